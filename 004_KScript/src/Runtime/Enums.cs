@@ -1,0 +1,16 @@
+namespace KScript.Runtime;
+
+internal enum Compilation { Full, Regions, Scopes, Off }
+
+internal enum ConfigLayerKind { Json, Manifest, Script, EnvFile }
+
+public enum ExtraKeys { Drop, Keep, Error }
+
+/// <summary>
+/// Declared from Trace up to Fatal, with Off last.
+/// </summary>
+public enum LogLevel { Trace, Debug, Info, Warn, Error, Fatal, Off }
+
+internal enum PlainKind { None, Number, String, Bool, Map, List, Any }
+
+public enum RawText { Word, Handle, Slash }

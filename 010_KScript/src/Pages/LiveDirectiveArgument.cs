@@ -1,0 +1,10 @@
+namespace KScript.Pages;
+
+public enum LiveDirectiveArgument
+{
+    Text,
+    OptionalText,
+    Flag,
+    Statements,
+    OptionalExpression
+}
