@@ -34,14 +34,6 @@ public enum LiteralKind
     FilePath
 }
 
-public enum TemplateSegmentKind
-{
-    Text,
-    Interpolation,
-    RawInterpolation,
-    Reference
-}
-
 public enum TokenKind
 {
     EndOfInput,

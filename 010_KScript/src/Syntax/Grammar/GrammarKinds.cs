@@ -1,12 +1,5 @@
 namespace KScript.Syntax.Grammar;
 
-public enum ModelSettingForm
-{
-    Text,
-    Flag,
-    List
-}
-
 /// <summary>
 /// OperatorTable groups operators by these kinds, and Joined never returns a Punctuation operator.
 /// </summary>
@@ -19,13 +12,6 @@ public enum OperatorKind
     Assignment,
     Other,
     Punctuation
-}
-
-public enum StatementFollows
-{
-    Other,
-    Value,
-    Condition
 }
 
 public enum StatementKind

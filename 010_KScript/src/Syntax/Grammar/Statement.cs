@@ -1,7 +1,7 @@
 namespace KScript.Syntax.Grammar;
 
 /// <summary>What follows a statement's head.</summary>
-public enum StatementFollows { Nothing, PostfixCondition, AndWhen, OrWhenever }
+public enum StatementFollows { Nothing, PostfixCondition, AndWhen, OrWhenever, Other, Value, Condition }
 
 /// <summary>One statement the language has. <see cref="Follows"/> is what comes after its head:
 /// nothing, an expression as a postfix condition, or one with <c>and when</c>/<c>or whenever</c>.</summary>
@@ -23,7 +23,7 @@ public sealed record Statement(string Word, StatementKind Kind)
 }
 
 /// <summary>How a model validates a member of a type.</summary>
-public enum ModelSettingForm { Present, Inline, Rules }
+public enum ModelSettingForm { Present, Inline, Rules, Text, Flag, List }
 
 /// <summary>One model validation setting and its form.</summary>
 /// <param name="Inherited">True when the setting comes from the model it extends rather than
