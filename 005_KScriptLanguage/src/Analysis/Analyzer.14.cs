@@ -2,7 +2,6 @@ using KScript.Language.Catalog;
 using KScript.Metadata;
 using KScript.Runtime;
 using KScript.Syntax;
-using KScript.Syntax.Evaluation;
 using KScript.Syntax.Markup;
 using KScript.Syntax.Text;
 
@@ -10,16 +9,6 @@ namespace KScript.Language.Analysis;
 
 public sealed partial class Analyzer
 {
-    private readonly LanguageCatalog catalog;
-    private readonly IFileSystem files;
-    private readonly DocumentAnalysis result;
-    private readonly SourceText source;
-    private readonly string directory;
-    private TypeInference? types;
-    private bool projectExtensionFile;
-    private readonly HashSet<string> importedPackages = new(StringComparer.Ordinal);
-
-    private DocumentKind Kind => result.Markup.Kind;
 
     private static string ToStringHint(CallableInfo method, string type, string arrow, string name)
     {

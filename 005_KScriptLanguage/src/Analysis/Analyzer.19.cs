@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using KScript.Language.Analysis.Statement;
 using KScript.Syntax;
-using KScript.Syntax.Analysis;
-using KScript.Syntax.Diagnostics;
-using KScript.Syntax.Diagnostics.Spelling;
 using KScript.Syntax.Markup;
 using KScript.Syntax.Text;
 

@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using KScript.Language.Catalog;
-using KScript.Language.Validation;
 using KScript.Metadata;
 using KScript.Pages;
 using KScript.Projects;

@@ -1,6 +1,5 @@
 using KScript.Data;
 using KScript.Http;
-using KScript.Queue;
 using KScript.Language.Catalog;
 using KScript.Runtime;
 using KScript.Syntax;

@@ -1,16 +1,10 @@
-using KScript.Core.Packages.Project;
-using KScript.Core;
 using KScript.Metadata;
 using KScript.Runtime;
 using KScript.Syntax.Markup;
-using KScript.Syntax.Stores;
 using KScript.Syntax.Text;
-using KScript.Syntax.Views;
-using KScript.Syntax.Visits;
 using KScript.Syntax;
 using KScript.Language.Features;
 using KScript.Language.Catalog;
-using KScript.Language.Text;
 
 namespace KScript.Language.Analysis;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using KScript.Metadata;
 using KScript.Syntax;
 using KScript.Runtime;
-using KScript.Native.Runtime;
 
 namespace KScript.Language.Analysis;
 

@@ -1,4 +1,3 @@
-using KScript.Filesystem;
 using KScript.Pages;
 using KScript.Runtime;
 using KScript.Metadata;

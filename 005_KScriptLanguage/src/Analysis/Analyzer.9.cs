@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using KScript.Language.Catalog;
-using KScript.Language.Projects;
 using KScript.Pages;
 using KScript.Runtime;
 using KScript.Syntax;

@@ -6,9 +6,7 @@ using KScript.Metadata;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
 using KScript.Syntax.Text;
-using KScript.Language.Sources;
 using KScript.Language.Catalog;
-using KScript.Language.Semantics;
 
 namespace KScript.Language.Analysis;
 

@@ -1,7 +1,6 @@
 using KScript.Syntax;
 using KScript.Syntax.Markup;
 using KScript.Syntax.Text;
-using KScript.Language.Structure;
 
 namespace KScript.Language.Analysis;
 

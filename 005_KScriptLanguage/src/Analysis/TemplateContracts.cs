@@ -1,6 +1,5 @@
 using KScript.Pages;
 using KScript.Runtime;
-using KScript.Syntax.Diagnostics;
 using KScript.Syntax.Markup;
 using KScript.Syntax.Text;
 

@@ -3,12 +3,8 @@ using KScript.Language.Catalog;
 using KScript.Metadata;
 using KScript.Runtime;
 using KScript.Syntax;
-using KScript.Syntax.Common;
 using KScript.Syntax.Markup;
-using KScript.Syntax.Markup.Parsing;
 using KScript.Syntax.Text;
-using KScript.Syntax.Tokens;
-using KScript.Syntax.Tokens.Lexing;
 
 namespace KScript.Language.Features;
 

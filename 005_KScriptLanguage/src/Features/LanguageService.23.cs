@@ -32,8 +32,6 @@ public sealed partial class LanguageService
 
     private sealed record KeySpan(TextSpan Span, string Type);
 
-    /// <summary>A doc comment's line: where its content begins and where its text sits.</summary>
-    private readonly record struct DocCommentSpot(int LineContentStart, int CommentStart, int CommentEnd);
 
     /// <summary>What kind of value an empty value slot expects.</summary>
     private readonly record struct ExpectedValueSlot(

@@ -3,11 +3,7 @@ using KScript.Language.Catalog;
 using KScript.Metadata;
 using KScript.Pages;
 using KScript.Syntax;
-using KScript.Syntax.Directives;
-using KScript.Syntax.Expressions;
-using KScript.Syntax.Lowering;
 using KScript.Syntax.Markup;
-using KScript.Syntax.Narrowing;
 using KScript.Syntax.Text;
 
 namespace KScript.Language.Features;

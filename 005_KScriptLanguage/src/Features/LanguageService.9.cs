@@ -1,8 +1,6 @@
 using KScript.Data;
 using KScript.Language.Analysis;
 using KScript.Language.Catalog;
-using KScript.Language.Diagnostics;
-using KScript.Language.Rename;
 using KScript.Queueing;
 using KScript.Syntax;
 using KScript.Syntax.Grammar;

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using KScript.Document;
 using KScript.Http;
 using KScript.Language.Analysis;
 using KScript.Language.Catalog;

@@ -1,13 +1,13 @@
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
-using IxlaTra.Language.Catalog;
-using IxlaTra.Metadata;
-using IxlaTra.Pages;
-using IxlaTra.Syntax;
-using IxlaTra.Syntax.Markup;
-using IxlaTra.Syntax.Text;
+using KScript.Language.Catalog;
+using KScript.Metadata;
+using KScript.Pages;
+using KScript.Syntax;
+using KScript.Syntax.Markup;
+using KScript.Syntax.Text;
 
-namespace IxlaTra.Language.Analysis;
+namespace KScript.Language.Analysis;
 
 /// <summary>The analysis of one document: what it declares that another document could use,
 /// and everything that is wrong with it.</summary>
@@ -229,18 +229,18 @@ public sealed partial class Analyzer
     internal static readonly string[] BaseErrorFields =
         ["type", "message", "line", "column", "file", "status", "cause"];
 
-    private bool IsListener(MarkupElement x) => IsIxlaTraElementName(x, "listener");
+    private bool IsListener(MarkupElement x) => IsKScriptElementName(x, "listener");
     /// <summary>
     /// The name alone is not enough; the catalog must also classify the policy element as a policy.
     /// </summary>
-    private bool IsPolicy(MarkupElement x) => IsIxlaTraElementName(x, "policy")
+    private bool IsPolicy(MarkupElement x) => IsKScriptElementName(x, "policy")
         && catalog.GetElement("policy")?.Role == ElementRole.Policy;
 
     private bool IsRouteCall(MarkupElement element)
         => catalog.GetElement(ElementInfo.BareName(element.Name))?.IsRouting == true;
 
     private bool IsFunctionWithoutSignature(MarkupElement element)
-        => IsIxlaTraElementName(element, "fn") && element.GetAttribute("signature") is null;
+        => IsKScriptElementName(element, "fn") && element.GetAttribute("signature") is null;
 
     /// <summary>
     /// For example, "Invoice2" matches but "invoiceLine" does not.

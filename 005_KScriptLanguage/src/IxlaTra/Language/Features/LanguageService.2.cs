@@ -1,19 +1,15 @@
-using IxlaTra.Expressions;
-using IxlaTra.Http;
-using IxlaTra.Language.Analysis;
-using IxlaTra.Language.Catalog;
-using IxlaTra.Language.Dom;
-using IxlaTra.Language.Occurrences;
-using IxlaTra.Projects;
-using IxlaTra.Runtime;
-using IxlaTra.Runtime.Errors;
-using IxlaTra.Syntax;
-using IxlaTra.Syntax.Markup;
-using IxlaTra.Syntax.Text;
+using KScript.Http;
+using KScript.Language.Analysis;
+using KScript.Language.Catalog;
+using KScript.Projects;
+using KScript.Runtime;
+using KScript.Syntax;
+using KScript.Syntax.Markup;
+using KScript.Syntax.Text;
 using System.Text.RegularExpressions;
-using BodyType = IxlaTra.Language.Catalog.TypeNames.BuiltIn;
+using BodyType = KScript.Language.Catalog.TypeNames.BuiltIn;
 
-namespace IxlaTra.Language.Features;
+namespace KScript.Language.Features;
 
 public sealed partial class LanguageService
 {
@@ -40,7 +36,7 @@ public sealed partial class LanguageService
                     SortText: "0 " + name))
                 .ToList();
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or IxlaTra.Projects.ProjectConfigException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or KScript.Projects.ProjectConfigException)
         {
             return new List<CompletionItem>();
         }

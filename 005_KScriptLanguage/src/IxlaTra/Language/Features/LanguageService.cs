@@ -1,12 +1,12 @@
-using IxlaTra.Data.Migrations;
-using IxlaTra.Language.Analysis;
-using IxlaTra.Language.Catalog;
-using IxlaTra.Metadata;
-using IxlaTra.Syntax;
-using IxlaTra.Syntax.Markup;
-using IxlaTra.Syntax.Text;
+using KScript.Data.Migrations;
+using KScript.Language.Analysis;
+using KScript.Language.Catalog;
+using KScript.Metadata;
+using KScript.Syntax;
+using KScript.Syntax.Markup;
+using KScript.Syntax.Text;
 
-namespace IxlaTra.Language.Features;
+namespace KScript.Language.Features;
 
 public sealed partial class LanguageService
 {
@@ -514,7 +514,7 @@ public sealed partial class LanguageService
             .GetElement(cursor.TagElement.Name)
             ?? this.Catalog.GetElement(ElementInfo
                 .BareName(cursor.TagElement.Name));
-        if (description?.Package != "IxlaTra.Data"
+        if (description?.Package != "KScript.Data"
             || description.GetAttribute("values") is
                 not { IsNameList: true }
             || description.GetAttribute("references") is null)
@@ -680,7 +680,7 @@ public sealed partial class LanguageService
             ?? this.Catalog.GetElement(ElementInfo.BareName(tag.Name));
         // The cursor must sit past the attribute name. Otherwise the slice of source text below
         // would have a negative length and throw.
-        if (description?.Package != "IxlaTra.Data"
+        if (description?.Package != "KScript.Data"
             || description.GetAttribute("references") is null
             || attribute.NameSpan.End > cursor.Offset)
         {
