@@ -213,7 +213,7 @@ public sealed class BindingPlan
       {
         if (variadic >= 0)
           bindings[a] = new ArgumentBinding(a, -1, -1,
-            flag ? BindingRole.Flag : role == BindingRole.Value ? BindingRole.Variadic : role, data);
+            flag ? BindingRole.Flag : role == BindingRole.Value ? BindingRole.Rest : role, data);
         else
         { problems.Add(new BindingProblem(BindingProblemKind.UnknownName, a, -1, name)); bindings[a] = new ArgumentBinding(a, -1, -1, role, data); }
         continue;

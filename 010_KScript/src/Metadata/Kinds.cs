@@ -23,7 +23,9 @@ public enum AttributeKind
     TypeName,
     TypeNames,
     Fields,
-    ErrorType
+    ErrorType,
+    Component,
+    Html
 }
 
 public enum BindingProblemKind

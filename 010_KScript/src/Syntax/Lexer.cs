@@ -197,7 +197,7 @@ public sealed class Lexer
                 }
             // The token's text is the bare name, without its sigil; the span still covers the
             // sigil.
-            return new Token(c == '$' ? TokenKind.Variable : TokenKind.Ambient, text.Substring(begin, Position - begin), TextSpan.FromBounds(start, Position));
+            return new Token(c == '$' ? TokenKind.Variable : TokenKind.Command, text.Substring(begin, Position - begin), TextSpan.FromBounds(start, Position));
         }
 
         //'~name' once marked an array. Say what to write instead.

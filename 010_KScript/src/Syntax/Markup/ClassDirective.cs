@@ -157,7 +157,7 @@ namespace KScript.Syntax.Markup
             int ternary = 0;
             // A token starting at or past end ends the loop, so nothing beyond the trimmed list is
             // read.
-            for (Token token = lexer.Next(); token.Kind != TokenKind.EndOfFile && token.Span.Start < end;
+            for (Token token = lexer.Next(); token.Kind != TokenKind.EndOfInput && token.Span.Start < end;
                  token = lexer.Next())
             {
                 if (token.Is("(") || token.Is("[") || token.Is("{"))

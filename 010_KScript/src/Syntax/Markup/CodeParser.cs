@@ -3947,5 +3947,5 @@ public sealed class CodeParser
     /// whole span.
     /// </summary>
     private void Spelling(TextSpan span, string message, string fixTitle, string replacement)
-        => document.Diagnostics.Add(new Diagnostic(span, DiagnosticSeverity.Error, "KS6012", message, new QuickFix(fixTitle, new TextChange(span, replacement))));
+        => document.Diagnostics.Add(new Diagnostic(span, DiagnosticSeverity.Error, "KS6012", message, [new QuickFix(fixTitle, new TextChange(span, replacement))]));
 }

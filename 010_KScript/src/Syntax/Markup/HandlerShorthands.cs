@@ -358,7 +358,7 @@ public static partial class HandlerShorthands
         {
             IdentifierNode identifier => identifier.Name,
             LiteralNode { Kind: LiteralKind.String, Template: null } text => text.Value?.ToString(),
-            LiteralNode { Kind: LiteralKind.Int } number
+            LiteralNode { Kind: LiteralKind.Number } number
                 when number.Value is string digit && digit.Length == 1 && char.IsDigit(digit[0]) => digit,
             _ => null,
         };
@@ -389,6 +389,14 @@ public static partial class HandlerShorthands
         // All four modifier flags must agree, not just the listed ones, so key: [ctrl, s] does not
         // answer to ctrl+shift+s. A flag counts as held only when it is the bool true.
         return ModifierKeys.All(m => with.Contains(m) == (ev!.TryGetValue(m, out var flag) && flag is true));
+    }
+
+    /// <summary>A key: value read as its one key and the modifiers held with it.</summary>
+    private static (string? Key, HashSet<string> With) Keys(ExprNode value)
+    {
+        IEnumerable<ExprNode> items = value is ListNode l ? l.Items : new[] { value };
+        var names = items.Select(KeyName).OfType<string>().ToList();
+        return (names.FirstOrDefault(n => !ModifierKeys.Contains(n)), names.Where(ModifierKeys.Contains).ToHashSet());
     }
 
     public static string WindowModifierMessage(string name) =>

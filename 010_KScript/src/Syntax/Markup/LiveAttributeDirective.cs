@@ -68,7 +68,7 @@ public readonly record struct LiveAttributeDirective(
             int depth = 1;
             int limit = text.Length;
             Token tk = lex.Next();
-            while (tk.Kind != TokenKind.Eof)
+            while (tk.Kind != TokenKind.EndOfInput)
             {
                 int s = tk.Span.Start;
                 if (tk.Is("<") && text.AsSpan(s).StartsWith("</", StringComparison.Ordinal)) {
@@ -109,8 +109,8 @@ public readonly record struct LiveAttributeDirective(
         if (p < text.Length && text[p] == ')')
         {
             directive = new LiveAttributeDirective(
-                name, nameSpan, arg != KScript.Pages.LiveDirectiveArgument.Quoted ? null : new TextSpan(p, 0),
-                '\0', p + 1, arg != KScript.Pages.LiveDirectiveArgument.Quoted ? null : "@" + name + " needs a quoted value.");
+                name, nameSpan, arg != KScript.Pages.LiveDirectiveArgument.Text ? null : new TextSpan(p, 0),
+                '\0', p + 1, arg != KScript.Pages.LiveDirectiveArgument.Text ? null : "@" + name + " needs a quoted value.");
             return true;
         }
         if (p < text.Length && (text[p] is '"' or '\''))

@@ -129,7 +129,7 @@ public static class PendingDirective
         }
 
         var token = lexer.Next();
-        while (token.Kind != TokenKind.EndOfFile)
+        while (token.Kind != TokenKind.EndOfInput)
         {
             // Commas split parts only at depth zero, so commas inside lists or calls stay in one
             // part.
