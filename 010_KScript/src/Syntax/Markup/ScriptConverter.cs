@@ -129,6 +129,9 @@ public static class ScriptConverter
         sb.Append(indent);
         switch (e.Name)
         {
+            case "do" when body is [MarkupText expression]:
+                sb.Append(expression.Value.Trim()).Append('\n');
+                return;
             case "echo" when A("value") is { } value:
                 sb.Append("echo ").Append(value).Append('\n');
                 return;
@@ -136,7 +139,7 @@ public static class ScriptConverter
                 sb.Append("echo ").Append(Quote(text.Value.Trim())).Append('\n');
                 return;
             case "let" or "const" when A("name") is { } name:
-                sb.Append(e.Name).Append(' ').Append(name.TrimStart('$'));
+                sb.Append(e.Name == "const" ? "const " : "$").Append(name.TrimStart('$'));
                 if (A("type") is { } type) sb.Append(": ").Append(type);
                 if (A("value") is { } initial) sb.Append(" = ").Append(Code(initial));
                 sb.Append('\n');
