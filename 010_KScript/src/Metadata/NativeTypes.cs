@@ -122,13 +122,15 @@ public static class NativeTypes
 
     /// <summary>
     /// Static field initialisers run before this body, so Register calls made from the registry's
-    /// constructor on this thread find Gate and Types ready. Type.GetType gives null when
-    /// KScript.Core can't be found, and the list then starts empty.
+    /// constructor on this thread find Gate and Types ready. Without the registry the list starts
+    /// empty.
     /// </summary>
     static NativeTypes()
     {
         // Running the registry's class constructor registers the built-in types, when it is there.
-        var registry = Type.GetType("KScript.Runtime.NativeTypeRegistry, KScript.Core");
+        // In the one-assembly build the registry stands beside this class, not in KScript.Core.
+        var registry = Type.GetType("KScript.Runtime.NativeTypeRegistry, KScript.Core")
+            ?? typeof(NativeTypes).Assembly.GetType("KScript.Runtime.NativeTypeRegistry");
         if (registry is not null) { RuntimeHelpers.RunClassConstructor(registry.TypeHandle); }
     }
 
