@@ -3,7 +3,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using KScript.Syntax;
-using static KScript.Runtime.ScriptHelpers;
+
 
 namespace KScript.Runtime;
 

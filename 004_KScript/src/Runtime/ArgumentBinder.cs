@@ -4,9 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using KScript.Metadata;
 using KScript.Syntax;
-using KScript.Syntax.Collections;
-using KScript.Syntax.Computation;
-using KScript.Syntax.Functions;
 using KScript.Syntax.Markup;
 using KScript.Syntax.Text;
 

@@ -43,7 +43,7 @@ namespace KScript.Runtime
 				+ "<echo>{ $x.bytes }</echo>");
 		}
 
-		public override (object Value, string Problem) Parse(string s)
+		public override (object? Value, string? Problem) Parse(string s)
 		{
 			s = s.Trim();
 			if (s.Length == 0) return (null, "it is empty");

@@ -1,6 +1,5 @@
 using KScript.Syntax;
 using KScript.Syntax.Markup;
-using KScript.Syntax.Visitors;
 
 namespace KScript.Runtime;
 

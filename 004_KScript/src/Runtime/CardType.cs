@@ -40,7 +40,7 @@ public sealed class CardType : NativeType
             "<let name=\"x\" type=\"card\" value=\"'4242 4242 4242 4242'\" />\n<echo>{ $x->reveal()->count() }</echo>");
     }
 
-    public override (object? Value, string? Error) Parse(string s)
+    public override (object? Value, string? Problem) Parse(string s)
     {
         // Spaces and dashes are the separators people type between groups, so "4242-4242 4242
         // 4242" reads the same as the bare digits. Any other character fails the digit check

@@ -2,7 +2,6 @@ using System.Runtime.ExceptionServices;
 using KScript.Metadata;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
-using KScript.Syntax.Visitors;
 
 namespace KScript.Runtime;
 

@@ -64,7 +64,7 @@ public sealed class CidrType : NativeType
             "<let name=\"x\" type=\"cidr\" value=\"'10.0.0.0/8'\" />\n<echo>{ $x.size }</echo>");
     }
 
-    public override (object? Value, string? Error) Parse(string s)
+    public override (object? Value, string? Problem) Parse(string s)
     {
         s = s.Trim();
         int slash = s.IndexOf('/');

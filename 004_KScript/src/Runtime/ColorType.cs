@@ -84,7 +84,7 @@ public sealed class ColorType : NativeType
             }, "<let name=\"x\" type=\"color\" value=\"'#ff8800'\" />\n<echo>{ $x->contrast_ratio('white') }</echo>");
     }
 
-    public override (object? Value, string? Error) Parse(string s)
+    public override (object? Value, string? Problem) Parse(string s)
     {
         // Lowercasing first lets "Orange", "#FF8800" and "RGB(...)" all match, and keeps the
         // stored hex lowercase.

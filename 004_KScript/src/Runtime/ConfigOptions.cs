@@ -1,7 +1,5 @@
 using KScript.Metadata;
 using KScript.Syntax;
-using KScript.Syntax.Markup.Pages;
-using KScript.Syntax.Visitors;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 

@@ -1,6 +1,6 @@
 using System.Linq.Expressions;
 using System.Text.Json;
-using KScriptPackage;
+using static KScript.Runtime.KScriptPackage;
 
 namespace KScript.Runtime;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using KScript.Interpretation;
 using KScript.Metadata;
 using KScript.Syntax;
 

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
 using KScript.Syntax.Text;
-using KScript.Syntax.Time;
 using KScript.Metadata;
 
 namespace KScript.Runtime;

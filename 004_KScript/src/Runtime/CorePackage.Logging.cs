@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using KScript.Metadata;
-using KScript.Runtime.Providers;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using KScript.Metadata;
-using KScript.Runtime.Stdlib;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
 using static KScript.Runtime.Values;

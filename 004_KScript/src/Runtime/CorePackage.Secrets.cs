@@ -1,4 +1,3 @@
-using KScript.Runtime.Providers;
 using KScript.Syntax;
 
 namespace KScript.Runtime;

@@ -53,7 +53,7 @@ public sealed class CountryType : NativeType
 			""");
 	}
 
-	public override (object? Converted, string? Error) Parse(string s) => Read(s);
+	public override (object? Value, string? Problem) Parse(string s) => Read(s);
 
 	// -- shared ------------------------------------------------------------
 

@@ -43,7 +43,7 @@ public sealed class CronType : NativeType
 			""");
 	}
 
-	public override (object? Converted, string? Error) Parse(string s)
+	public override (object? Value, string? Problem) Parse(string s)
 	{
 		// Lowercases and collapses runs of spaces so macro lookup and the kept text ignore case
 		// and spacing: "  0  9 * *  MON " becomes "0 9 * * mon".

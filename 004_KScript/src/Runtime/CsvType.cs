@@ -121,7 +121,7 @@ public sealed class CsvType : NativeType
             """);
     }
 
-    public override (object? Value, string? Error) Parse(string text)
+    public override (object? Value, string? Problem) Parse(string text)
     {
         // A null problem means the text is valid CSV. The text is kept exactly as given.
         string? problem = Csv.Problem(text);

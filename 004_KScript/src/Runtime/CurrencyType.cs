@@ -77,7 +77,7 @@ public sealed class CurrencyType : NativeType
             """);
     }
 
-    public override (object? Value, string? Error) Parse(string s) => Read(s);
+    public override (object? Value, string? Problem) Parse(string s) => Read(s);
 
     static (object? Value, string? Error) Read(string s)
     {

@@ -1,5 +1,4 @@
 using KScript.Metadata;
-using KScript.Runtime.Engine;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
 using KScript.Syntax.Text;

@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using KScript.Extensions;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
 

@@ -1,4 +1,3 @@
-using KScript.Runtime.Backends;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
 using System.Globalization;

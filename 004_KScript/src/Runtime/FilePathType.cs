@@ -104,7 +104,7 @@ public sealed class FilePathType : NativeType
 			(t, _) => Segments(t).Cast<object>().ToList(), example: "$p: file_path = ./reports/may/summary.final.pdf\necho $p.segments");
 	}
 
-	public override (object? Value, string Problem) Parse(string s)
+	public override (object? Value, string? Problem) Parse(string s)
 	{
 		s = s.Trim();
 

@@ -32,6 +32,6 @@ public sealed class HandleType : NativeType
 	/// <summary>
 	/// Checking is left to HandleName.TryParse, and its problem text is passed on as it stands.
 	/// </summary>
-	public override (object? Value, string Problem) Parse(string text) =>
+	public override (object? Value, string? Problem) Parse(string text) =>
 		HandleName.TryParse(text, out var h, out var problem) ? (h, null) : (null, problem);
 }

@@ -53,7 +53,7 @@ public sealed class HexType : NativeType
 		}, example: "<let name=\"x\" type=\"hex\" value=\"'0xFF80'\" />\n<echo>{ $x->to_number() }</echo>");
 	}
 
-	public override (object? Value, string Problem) Parse(string s)
+	public override (object? Value, string? Problem) Parse(string s)
 	{
 		s = s.Trim();
 

@@ -3,7 +3,6 @@ using System.Text;
 using KScript.Metadata;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
-using KScript.Syntax.Runtime;
 using KScript.Syntax.Text;
 
 namespace KScript.Runtime;

@@ -42,7 +42,7 @@ public sealed class IbanType : NativeType
 			(t, _) => ((NativeText)t).Part("bban"), example: "<let name=\"x\" type=\"iban\" value=\"'GB82 WEST 1234 5698 7654 32'\" />\n<echo>{ $x.bban }</echo>");
 	}
 
-	public override (object? Value, string Problem) Parse(string s)
+	public override (object? Value, string? Problem) Parse(string s)
 	{
 		// Spaces and hyphens are taken out before any check, so the grouped form people print is
 		// read as one run of letters and digits.

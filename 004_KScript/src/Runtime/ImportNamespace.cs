@@ -2,8 +2,6 @@ using System.Collections;
 using KScript.Metadata;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
-using KScript.Syntax.Markup.Pages;
-using KScript.Syntax.Visitors;
 using YamlDotNet.Serialization;
 
 namespace KScript.Runtime;

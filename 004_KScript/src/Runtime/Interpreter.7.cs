@@ -6,7 +6,6 @@ using KScript.Syntax;
 using KScript.Syntax.Markup;
 using MarkupElement = KScript.Syntax.Markup.MarkupElement;
 using System.Reflection;
-using KScript.Errors;
 using KScript.Runtime.Timing;
 
 

@@ -6,16 +6,13 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using KScript.Configuration;
 using KScript.Metadata;
 using KScript.Projects;
 using KScript.Runtime.Debugging;
 using KScript.Runtime.Dependencies;
-using KScript.Runtime.Operators;
 using KScript.Runtime.Timing;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
-using KScript.Syntax.Statements;
 using KScript.Syntax.Text;
 
 namespace KScript.Runtime

@@ -1,5 +1,4 @@
 using KScript.Syntax;
-using KScript.Syntax.Runtime;
 using KScript.Syntax.Text;
 
 namespace KScript.Runtime;

@@ -1,11 +1,8 @@
-using KScript.Diagnostics;
-using KScript.Interpreter;
 using KScript.Metadata;
-using KScript.Std;
 using KScript.Syntax;
 using KScript.Syntax.Grammar;
 using KScript.Syntax.Text;
-using KScriptPackage;
+using static KScript.Runtime.KScriptPackage;
 
 namespace KScript.Runtime;
 
@@ -266,7 +263,7 @@ public abstract class NativeType
     public abstract string Example { get; }
 
     /// <summary>Reads a value of this type from its text.</summary>
-    public abstract (object? Value, string Text) Parse(string text);
+    public abstract (object? Value, string? Problem) Parse(string text);
 
     public abstract RawText RawText { get; }
     public abstract Equality Equality { get; }

@@ -152,7 +152,7 @@ public sealed class MoneyType : NativeType
     /// Accepts a code followed by the amount (GBP 9.50), the amount followed by a code (9.50 GBP), or the ISO
     /// symbol in front (£9.50): the orders people write money in. The symbol reads as its currency's code.
     /// </summary>
-    public override (object? value, string? error) Parse(string s)
+    public override (object? Value, string? Problem) Parse(string s)
     {
         string trimmed = s.Trim();
         if (trimmed.Length == 0) return (null, "it is empty");

@@ -95,6 +95,6 @@ public sealed class PasswordType : NativeType
     /// <summary>
     /// On failure the value is null and TryCreate's message is the error.
     /// </summary>
-    public override (object? Value, string? Error) Parse(string text) =>
+    public override (object? Value, string? Problem) Parse(string text) =>
         PasswordValue.TryCreate(text, out var v, out var error) ? (v, null) : (null, error);
 }

@@ -39,7 +39,7 @@ public sealed class PhoneType : NativeType
             "<let name=\"x\" type=\"phone\" value=\"'+44 7700 900123'\" />\n<echo>{ $x->tel() }</echo>");
     }
 
-    public override (object? Value, string? Error) Parse(string s)
+    public override (object? Value, string? Problem) Parse(string s)
     {
         var text = s.Trim();
 

@@ -1,8 +1,6 @@
 using KScript.Metadata;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
-using KScript.Syntax.Markup.Pages;
-using KScript.Syntax.Visitors;
 
 namespace KScript.Runtime;
 

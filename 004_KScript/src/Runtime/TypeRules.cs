@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using KScript.Metadata;
-using KScript.Numbers;
 using KScript.Syntax;
 using KScript.Syntax.Grammar;
 using KScript.Syntax.Markup;

@@ -1,13 +1,13 @@
-using IxlaTra.Syntax;
-using IxlaTra.Syntax.Text;
+using KScript.Syntax;
+using KScript.Syntax.Text;
 
-namespace IxlaTra.Runtime;
+namespace KScript.Runtime;
 
 public sealed partial class CorePackage
 {
     #region IxlaTra.Runtime.List
 
-    private static void RegisterListMethods(IxlaTraPackage.PackageBuilder p)
+    private static void RegisterListMethods(KScriptPackage.PackageBuilder p)
     {
         var TYPE = "list";
         p.Method(TYPE, "count", "", "The number of items.", "number", ListCount);
@@ -345,7 +345,7 @@ public sealed partial class CorePackage
     #endregion
     #region IxlaTra.Runtime.Map
 
-    private static void RegisterMapMethods(IxlaTraPackage.PackageBuilder p)
+    private static void RegisterMapMethods(KScriptPackage.PackageBuilder p)
     {
         var TYPE = "map";
         p.Method(TYPE, "keys", "", "The keys, as a list.", "list",
