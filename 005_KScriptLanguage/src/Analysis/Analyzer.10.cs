@@ -82,7 +82,7 @@ public sealed partial class Analyzer
                 foreach (var part in literal.Template.Expressions.Where(p => p.Node is not null))
                 {
                     // Only plain literals get the quoted-interpolation check.
-                    if (literal.Kind == LiteralKind.Plain)
+                    if (literal.Kind == LiteralKind.String)
                         CheckQuotedInterpolation(region, part, forUrl: false);
                     AnalyzeExpr(part.Node, region, scope, ExprContext.Value);
                     // The part's node is non-null here because the Where above removes empty
@@ -98,7 +98,7 @@ public sealed partial class Analyzer
                     var at = FenceLine(region.Source.ToSource(text.Span), problemLine);
                     Report(at, DiagnosticSeverity.Warning, "KS5005", $"This ```csv block isn't csv: {csvProblem}.");
                 }
-                if (text.Kind == LiteralKind.Plain && text.FenceTag is null && region.Kind != RegionKind.Template)
+                if (text.Kind == LiteralKind.String && text.FenceTag is null && region.Kind != RegionKind.Template)
                     CheckPlainTextQuotes(region.Source.ToSource(text.Span));
                 return;
 
@@ -367,7 +367,7 @@ public sealed partial class Analyzer
         // The subject is non-null here because a null subject leaves receiver null, and the method
         // returns above.
         var shown = region.Source.Value[match.Subject!.Span.Start..match.Subject.Span.End].Trim();
-        foreach (var arm in match.Arms.SelectMany(a => a.Patterns).OfType<LiteralNode>().Where(l => l.Kind == LiteralKind.Plain && l.Template is null))
+        foreach (var arm in match.Arms.SelectMany(a => a.Patterns).OfType<LiteralNode>().Where(l => l.Kind == LiteralKind.String && l.Template is null))
         {
             var span = region.Source.ToSource(arm.Span);
             // The expected type is recorded before the membership test, so arms that do match get

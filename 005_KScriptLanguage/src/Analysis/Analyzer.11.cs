@@ -127,7 +127,7 @@ public sealed partial class Analyzer
 		}
 		// Only a first positional argument that is plain text without a template is checked.
 		if (arguments.FirstOrDefault(a => a.Name is null)?.Value is not LiteralNode literal
-			|| literal.Kind is not LiteralKind.Text || literal.Template is not null)
+			|| literal.Kind is not LiteralKind.String || literal.Template is not null)
 		{
 			return;
 		}
@@ -221,7 +221,7 @@ public sealed partial class Analyzer
 			return;
 		}
 		if (arguments.FirstOrDefault(a => a.Name is null)?.Value is not LiteralNode literal
-			|| literal.Kind is not LiteralKind.Text || literal.Template is not null)
+			|| literal.Kind is not LiteralKind.String || literal.Template is not null)
 		{
 			return;
 		}

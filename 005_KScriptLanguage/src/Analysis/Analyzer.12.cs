@@ -13,7 +13,7 @@ public sealed partial class Analyzer
     {
         // Only the first argument is scanned, and only when it is positional and a text literal. A
         // named or computed first argument leaves the SQL unchecked.
-        if (args.Count is 0 || args[0].Name is not null || args[0].Value is not LiteralNode { Kind: LiteralKind.Text } sql) return;
+        if (args.Count is 0 || args[0].Name is not null || args[0].Value is not LiteralNode { Kind: LiteralKind.String } sql) return;
 
         string content = sql.Value;
         int braces = 0;

@@ -107,8 +107,8 @@ public sealed partial class Analyzer
         {
             return false;
         }
-        return join.Left is LiteralNode { Kind: LiteralKind.Text }
-            || join.Right is LiteralNode { Kind: LiteralKind.Text }
+        return join.Left is LiteralNode { Kind: LiteralKind.String }
+            || join.Right is LiteralNode { Kind: LiteralKind.String }
             || JoinsText(join.Left) || JoinsText(join.Right);
     }
 
@@ -118,7 +118,7 @@ public sealed partial class Analyzer
     private void CheckTextIsNotATemplate(LiteralNode literal, ExpressionRegion region, Scope scope)
     {
         if (argumentTexts.Contains(literal)
-            || literal.Kind != LiteralKind.Text
+            || literal.Kind != LiteralKind.String
             || string.IsNullOrEmpty(literal.Value)
             || literal.Value.IndexOf('$') < 0)
         {
@@ -457,7 +457,7 @@ public sealed partial class Analyzer
     {
         // This applies only to documents in the custom-element syntax, and only to holes that
         // parsed.
-        if (result.Markup.Syntax != SourceSyntax.CustomElements
+        if (result.Markup.Syntax != SourceSyntax.Xml
             || segment.Kind != TemplateSegmentKind.Hole
             || !segment.Expression.Success)
         {

@@ -148,7 +148,7 @@ public sealed partial class Analyzer
         {
             // The layout must be a plain text literal without template parts, or a fenced block
             // starting with three backticks.
-            var resolvedRegex = ExpressionParser.ParseExpression(layoutAttribute.ValueText) is { Success: true, Root: LiteralNode { Kind: LiteralKind.Text, Template: null } }
+            var resolvedRegex = ExpressionParser.ParseExpression(layoutAttribute.ValueText) is { Success: true, Root: LiteralNode { Kind: LiteralKind.String, Template: null } }
                                 || layoutAttribute.ValueText.TrimStart().StartsWith("```", StringComparison.Ordinal);
             if (!resolvedRegex)
                 Report(declaration.LayoutSpan, DiagnosticSeverity.Warning, "KS5005", MaskContract.LayoutIsText);
@@ -193,7 +193,7 @@ public sealed partial class Analyzer
             if (symbol.Meaning == MaskDeclaration.Meaning.Anything) maskAnySpans.Add(symbol.ValueSpan);
             // Only the `same` keyword itself is marked, which is its first four characters.
             if (symbol.Meaning == MaskDeclaration.Meaning.Same) maskAnySpans.Add(new TextSpan(symbol.ValueSpan.Start, "same".Length));
-            if (symbol.Meaning == MaskDeclaration.Meaning.Value && symbol.Written is "'same'" or "\"same\"") Report(symbol.ValueSpan, DiagnosticSeverity.Info, "KS3006", MaskContract.SameQuoted, new QuickFix("Write same", new TextChange(symbol.ValueSpan, "same")));
+            if (symbol.Meaning == MaskDeclaration.Meaning.Value && symbol.Written is "'same'" or "\"same\"") Report(symbol.ValueSpan, DiagnosticSeverity.Information, "KS3006", MaskContract.SameQuoted, new QuickFix("Write same", new TextChange(symbol.ValueSpan, "same")));
 
             var entry = SymbolEntryWithComma(symbol, source);
             var removeOne = new QuickFix($"Remove '{symbol.Character}'", new TextChange(entry, string.Empty));
@@ -209,7 +209,7 @@ public sealed partial class Analyzer
                     Report(symbol.ValueSpan, DiagnosticSeverity.Warning, "KS3004", MaskContract.NullIsAny, new QuickFix("Write any", new TextChange(symbol.ValueSpan, "any")));
 
                 if (mask.Cells.Count > 0 && !mask.Characters.Contains(symbol.Character))
-                    Report(symbol.KeySpan, DiagnosticSeverity.Info, "KS6026", MaskContract.NotInLayout(symbol.Character), removeOne);
+                    Report(symbol.KeySpan, DiagnosticSeverity.Information, "KS6026", MaskContract.NotInLayout(symbol.Character), removeOne);
                 else if (symbol is { Meaning: MaskDeclaration.Meaning.Value } && IsItself(symbol))
                 {
                     // For a mask that is `made`, a self-mapping is reported only when the mask's
@@ -221,7 +221,7 @@ public sealed partial class Analyzer
                         var fix = list.Count(s => s is not { Meaning: MaskDeclaration.Meaning.Value } || !IsItself(s)) == 0
                             ? removeAll
                             : removeOne;
-                        Report(TextSpan.FromBounds(symbol.KeySpan.Start, symbol.ValueSpan.End), DiagnosticSeverity.Info, "KS6025", MaskContract.AlreadyItself(symbol.Character), fix);
+                        Report(TextSpan.FromBounds(symbol.KeySpan.Start, symbol.ValueSpan.End), DiagnosticSeverity.Information, "KS6025", MaskContract.AlreadyItself(symbol.Character), fix);
                     }
                 }
             }
@@ -231,7 +231,7 @@ public sealed partial class Analyzer
     private static bool IsItself(MaskDeclaration.Symbol symbol)
     {
         // True when the written value is a plain text literal equal to its key, as in `'x': "x"`.
-        return ExpressionParser.ParseExpression(symbol.Written) is { Success: true, Root: LiteralNode { Kind: LiteralKind.Text, Template: null } literal } && literal.Value != null && literal.Value == symbol.Character;
+        return ExpressionParser.ParseExpression(symbol.Written) is { Success: true, Root: LiteralNode { Kind: LiteralKind.String, Template: null } literal } && literal.Value != null && literal.Value == symbol.Character;
     }
 
     /// <summary>
@@ -320,7 +320,7 @@ public sealed partial class Analyzer
                 && !text.AsSpan(line, before + 1 - line).TrimStart().StartsWith("echo ", StringComparison.Ordinal)
                 && !text.AsSpan(line, before + 1 - line).TrimStart().StartsWith("return ", StringComparison.Ordinal)) continue;
             var span = new TextSpan(start, 2);
-            Report(span, DiagnosticSeverity.Info, "KS6022", $"// starts a comment, so {body.Trim()} is never used. Whole-number division is ~/.",
+            Report(span, DiagnosticSeverity.Information, "KS6022", $"// starts a comment, so {body.Trim()} is never used. Whole-number division is ~/.",
                 new QuickFix("Use ~/ for whole-number division", new TextChange(span, "~/")));
         }
     }
@@ -345,7 +345,7 @@ public sealed partial class Analyzer
         var worked = $"-({left} ** {right})";
         var negated = $"(-{left}) ** {right}";
         // For example, `-2 ** 2` gives -(2 ** 2) = -4, while (-2) ** 2 = 4.
-        Report(whole, DiagnosticSeverity.Info, "KS6023",
+        Report(whole, DiagnosticSeverity.Information, "KS6023",
             $"The power is worked out before the minus, so this is {worked}. Add brackets to say which you mean: {worked}, or {negated} to raise the negative number.",
             new QuickFix($"Write {worked}", new TextChange(whole, worked)),
             new QuickFix($"Write {negated}", new TextChange(whole, negated)));
@@ -380,7 +380,7 @@ public sealed partial class Analyzer
         if (noted >= 0 && text[noted] == '(' && InBrackets(sum, region)) start = noted;
         var span = region.Source.ToSource(TextSpan.FromBounds(start, binary.Span.End));
         var written = Written(number) + " %% " + modulus;
-        Report(span, DiagnosticSeverity.Info, "KS6021", $"Write {written}: %% wraps round like a clock, so adding {modulus} first isn't needed.",
+        Report(span, DiagnosticSeverity.Information, "KS6021", $"Write {written}: %% wraps round like a clock, so adding {modulus} first isn't needed.",
             new QuickFix("Use %%", new TextChange(span, written)));
     }
 }

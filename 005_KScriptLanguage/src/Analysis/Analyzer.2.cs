@@ -457,7 +457,7 @@ public sealed partial class Analyzer
         ListNode => new ConfigKey { Type = "list" },
         LiteralNode { Kind: LiteralKind.String } => new ConfigKey { Type = "string" },
         LiteralNode { Kind: LiteralKind.Number } => new ConfigKey { Type = "number" },
-        LiteralNode { Kind: LiteralKind.Boolean } => new ConfigKey { Type = "bool" },
+        LiteralNode { Kind: LiteralKind.Bool } => new ConfigKey { Type = "bool" },
         _ => new ConfigKey { Open = true },
     };
 

@@ -380,7 +380,7 @@ public sealed partial class Analyzer
                 => double.Parse(literal.Value, System.Globalization.CultureInfo.InvariantCulture),
             LiteralNode literal when literal.Template == null && literal.Kind == LiteralKind.String
                 => literal.Value,
-            LiteralNode literal when literal.Kind == LiteralKind.Boolean
+            LiteralNode literal when literal.Kind == LiteralKind.Bool
                 => literal.Value == "true",
             // A bare word counts only as a value of an enum column.
             IdentifierNode identifier when kind == KScript.Data.ColumnKind.Enum => identifier.Name,

@@ -121,9 +121,9 @@ public sealed partial class Analyzer
         // checked. Anything else is known only at run time, so nothing is reported for it.
         object? captured = which.Value switch
         {
-            LiteralNode { Kind: LiteralKind.Int } literal when double.TryParse(literal.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) => number,
+            LiteralNode { Kind: LiteralKind.Number } literal when double.TryParse(literal.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) => number,
             LiteralNode { Kind: LiteralKind.String, Template: null } literal => literal.Value,
-            UnaryNode { Operator: "-", Operand: LiteralNode { Kind: LiteralKind.Int } literal } when double.TryParse(literal.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) => -number,
+            UnaryNode { Operator: "-", Operand: LiteralNode { Kind: LiteralKind.Number } literal } when double.TryParse(literal.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) => -number,
             _ => null
         };
         if (captured is null) { return; }

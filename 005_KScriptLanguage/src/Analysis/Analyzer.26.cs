@@ -67,7 +67,7 @@ public sealed partial class Analyzer
 
     private void CheckElse(MarkupElement e, MarkupElement previous, bool markupMode)
     {
-        if (Kind != DocumentKind.KScript || markupMode || e.Name is not ("else" or "elif"))
+        if (Kind != DocumentKind.Script || markupMode || e.Name is not ("else" or "elif"))
             return;
         if (previous == null || previous.Name is not ("if" or "elif"))
             return;
@@ -103,7 +103,7 @@ public sealed partial class Analyzer
             var with = exit == "return" ? "return early" : "continue (or break) early";
             message = $"Avoid {name}: {with} from the {cond} branch and write the rest after it.";
         }
-        Report(e.NameSpan, DiagnosticSeverity.Info, "KS6001", message, fix == null ? null : new[] { fix });
+        Report(e.NameSpan, DiagnosticSeverity.Information, "KS6001", message, fix == null ? null : new[] { fix });
     }
 
     /// <summary>
@@ -112,7 +112,7 @@ public sealed partial class Analyzer
     /// </summary>
     private void CheckOneTypePerFile()
     {
-        if (Kind != DocumentKind.KScript || directory == null) return;
+        if (Kind != DocumentKind.Script || directory == null) return;
         var root = result.Markup.RootElements.FirstOrDefault();
         if (root == null) return;
 
@@ -148,7 +148,7 @@ public sealed partial class Analyzer
                 "Move " + declared + " to " + target, result.Path, result.Source, result.Markup, declaration,
                 System.IO.Path.Combine(projectDirectory, target), true);
             // The move is offered only while the target file doesn't exist yet.
-            Report(TrimmedSpan(declaration.GetAttribute("name").Value), DiagnosticSeverity.Info, "KS6008", $"This file already declares {keptName}. Give each type its own file: move the {kind} {declared} to {target} and import it where it is used.",
+            Report(TrimmedSpan(declaration.GetAttribute("name").Value), DiagnosticSeverity.Information, "KS6008", $"This file already declares {keptName}. Give each type its own file: move the {kind} {declared} to {target} and import it where it is used.",
                 fix == null || files.FileExists(System.IO.Path.Combine(projectDirectory, target)) ? null : new[] { fix });
         }
     }
@@ -446,7 +446,7 @@ public sealed partial class Analyzer
 
             var columns = row.Fields.Keys.ToArray();
             // Rows from a named source warn. Rows of unknown origin only inform.
-            var severity = row.Name != null ? DiagnosticSeverity.Warning : DiagnosticSeverity.Info;
+            var severity = row.Name != null ? DiagnosticSeverity.Warning : DiagnosticSeverity.Information;
             // Map keys are ignored; only the values name columns.
             var items = expression switch { ListNode list => list.Items.Select(i => i), MapNode map => map.Entries.Select(entry => entry.Value), _ => [] };
             foreach (var value in items)

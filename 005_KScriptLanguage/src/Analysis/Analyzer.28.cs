@@ -263,7 +263,7 @@ public sealed partial class Analyzer
             {
                 LiteralKind.Number => new TypeShape("number"),
                 LiteralKind.String => new TypeShape(StringBlock.ValueType(l.FenceTag)),
-                LiteralKind.Boolean => new TypeShape("bool"),
+                LiteralKind.Bool => new TypeShape("bool"),
                 _ => TypeShape.Unknown,
             },
             ListNode => new TypeShape("list"),

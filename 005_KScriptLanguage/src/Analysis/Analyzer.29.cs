@@ -76,7 +76,7 @@ public sealed partial class Analyzer
 		}
 		// With this syntax doc comments are "///" lines. They are walked upward from the line
 		// above the start until a line is not one.
-		if (result.Markup.Syntax == SourceSyntax.DoubleSlash)
+		if (result.Markup.Syntax == SourceSyntax.Code)
 			for (var line = source.GetPosition(start).Line - 1; line >= 0; line--)
 			{
 				var lineStart = source.GetOffset(line, 0);

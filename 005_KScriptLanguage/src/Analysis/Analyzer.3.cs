@@ -490,7 +490,7 @@ namespace KScript.Language.Analysis
         /// <summary>
         /// Inside component HTML, the document is treated as a view whatever its own kind.
         /// </summary>
-        DocumentKind Kind => inComponentHtml ? DocumentKind.View : result.Kind;
+        DocumentKind Kind => inComponentHtml ? DocumentKind.Page : result.Kind;
 
         bool IsComponentPage => result.Kind != DocumentKind.Script
             && result.Path != null

@@ -45,7 +45,7 @@ public sealed partial class Analyzer
 
     private void CheckScriptRoot()
     {
-        if (Kind != DocumentKind.Code) return;
+        if (Kind != DocumentKind.Script) return;
         List<MarkupElement> roots = result.Markup.RootElements.ToList();
         // Only the second root is flagged, however many roots follow it.
         if (roots.Count > 1)
@@ -92,25 +92,25 @@ public sealed partial class Analyzer
     {
         // The prefix is eight characters, so "KScript.let" is looked up as "let". This applies in
         // code documents only.
-        string lookup = (Kind == DocumentKind.Code && e.Name.StartsWith("KScript.", StringComparison.Ordinal))
+        string lookup = (Kind == DocumentKind.Script && e.Name.StartsWith("KScript.", StringComparison.Ordinal))
             ? e.Name[8..] : e.Name;
         ElementInfo? info = catalog.GetElement(lookup);
         if (info is null) return null;
         // In code documents the catalogue hit must match the name exactly (ordinal). Any other
         // spelling is treated as an unknown element.
-        if (!string.Equals(info.Name, lookup, StringComparison.Ordinal) && Kind == DocumentKind.Code) return null;
+        if (!string.Equals(info.Name, lookup, StringComparison.Ordinal) && Kind == DocumentKind.Script) return null;
         // In pages, markup mode yields to HTML for elements marked HtmlWins or not allowed in
         // markup. Those are walked as plain elements.
-        if (markupMode && Kind != DocumentKind.Code && (info.HtmlWins || !info.Context.HasFlag(ElementContext.Markup))) return null;
+        if (markupMode && Kind != DocumentKind.Script && (info.HtmlWins || !info.Context.HasFlag(ElementContext.Page))) return null;
         // In code documents, markup mode only defers to HTML for HtmlWins elements.
-        if (markupMode && Kind == DocumentKind.Code && info.HtmlWins) return null;
+        if (markupMode && Kind == DocumentKind.Script && info.HtmlWins) return null;
         return info;
     }
 
     private bool IsKScriptElementName(MarkupElement e, string name)
     {
         // Code documents match element names exactly. Pages ignore case.
-        StringComparison option = Kind == DocumentKind.Code ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+        StringComparison option = Kind == DocumentKind.Script ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         return string.Equals(e.Name, name, option);
     }
 
@@ -143,17 +143,17 @@ public sealed partial class Analyzer
             && toAttr.FormError == null && e.GetAttribute("path") != null)
             CheckRouteTarget(e, toAttr, scope);
 
-        if (Kind != DocumentKind.Code)
+        if (Kind != DocumentKind.Script)
             switch (info.Name)
             {
                 case "layout":
                 case "include": CheckTemplateInputs(e, ResolvePath(e.GetAttributeValue("path"))); break;
             }
 
-        if (Kind != DocumentKind.Code && info.Name == "prop" && e.Parent != null)
+        if (Kind != DocumentKind.Script && info.Name == "prop" && e.Parent != null)
             Report(e.NameSpan, DiagnosticSeverity.Error, "KS3007",
                 "Declare props at the top level of the layout or component.");
-        if (Kind == DocumentKind.Code && info.Name == "slot"
+        if (Kind == DocumentKind.Script && info.Name == "slot"
             && !e.Ancestors().Any(ComponentScript.IsRender))
             Report(e.NameSpan, DiagnosticSeverity.Error, "KS3007",
                 Wording.Prose("<slot> only works in a component's render, where it draws what was written inside the component."));
@@ -167,12 +167,12 @@ public sealed partial class Analyzer
         NoteResourceUses(e, info, scope);
         CheckElse(e, previous, markupMode);
         RequirePackage(info.Package, e.NameSpan, "<" + e.Name + ">", adapt: false);
-        if (Kind != DocumentKind.Code && !info.Context.HasFlag(ElementContext.Markup))
+        if (Kind != DocumentKind.Script && !info.Context.HasFlag(ElementContext.Page))
             Report(e.NameSpan, DiagnosticSeverity.Warning, "KS3007", $"<{e.Name}> only works in scripts, not in pages.");
-        else if (Kind == DocumentKind.Code && !info.Context.HasFlag(ElementContext.Code))
+        else if (Kind == DocumentKind.Script && !info.Context.HasFlag(ElementContext.Script))
             Report(e.NameSpan, DiagnosticSeverity.Warning, "KS3007", $"<{e.Name}> only works in pages served by kscript serve.");
         // A planned element is an error only in code documents.
-        if (info.Planned && Kind == DocumentKind.Code)
+        if (info.Planned && Kind == DocumentKind.Script)
             Report(e.NameSpan, DiagnosticSeverity.Error, "KS5006", $"<{e.Name}> is planned but not built yet, so it can't run.");
 
         bool functionBody = info.Name is "fn" or "catch";
@@ -348,7 +348,7 @@ public sealed partial class Analyzer
     {
         switch (info.Content)
         {
-            case ContentKind.Literal:
+            case ContentKind.Empty:
                 // Only the first child that is not a comment or whitespace is reported, so a
                 // literal element gets at most one KS3008.
                 if (e.Children.FirstOrDefault(c => c is not MarkupComment && c is not MarkupText { IsWhitespace: true })
@@ -364,20 +364,20 @@ public sealed partial class Analyzer
                         DiagnosticSeverity.Error, "KS3008", ContentRules.NoContent(e.Name));
                 }
                 break;
-            case ContentKind.Children:
+            case ContentKind.AssignmentStatements:
                 WalkChildren(e.Children, inner!, markupMode);
                 break;
-            case ContentKind.MarkupOnly:
+            case ContentKind.Markup:
                 WalkChildren(e.Children, inner!, markupMode: true);
                 break;
-            case ContentKind.Statements:
+            case ContentKind.Template:
                 foreach (MarkupNode c in e.Children)
                 {
                     if (c is MarkupText t && IsLiteralJson(e, t)) continue;
                     switch (c)
                     {
                         case MarkupText t2:
-                            AnalyzeTemplate(t2.Content, scope, e, null, Kind == DocumentKind.Code, info.LiteralText);
+                            AnalyzeTemplate(t2.Content, scope, e, null, Kind == DocumentKind.Script, info.LiteralText);
                             break;
 
                         case MarkupElement child:
@@ -395,7 +395,7 @@ public sealed partial class Analyzer
                 if (e.SingleText is { IsWhitespace: false } single)
                     AnalyzeExpressionRegion(single.Content, RegionKind.Expression, scope, e);
                 break;
-            case ContentKind.Text:
+            case ContentKind.Statements:
                 AnalyzeStatementsContent(e, scope, allowMarkup: false);
                 break;
         }
@@ -435,7 +435,7 @@ public sealed partial class Analyzer
         }
 
         // A hyphenated name is treated as definitely a component.
-        string? usedComponent = Kind != DocumentKind.Code && PageElementNames.CanBeComponent(e.Name)
+        string? usedComponent = Kind != DocumentKind.Script && PageElementNames.CanBeComponent(e.Name)
             ? CheckComponent(e, hyphenatedIsDefinitiveComponent: e.Name.Contains('-'))
             : null;
         if (usedComponent != null)
@@ -453,7 +453,7 @@ public sealed partial class Analyzer
                     CheckLoadCallback(e, a, scope);
                 continue;
             }
-            if (usedComponent == null && Kind != DocumentKind.Code && TemplateContract.NeedsLiveOwner(a.Name))
+            if (usedComponent == null && Kind != DocumentKind.Script && TemplateContract.NeedsLiveOwner(a.Name))
             {
                 RequireLive(e, a);
                 if (a.Name.Equals("live-action", StringComparison.OrdinalIgnoreCase)
@@ -461,23 +461,23 @@ public sealed partial class Analyzer
                     Report(a.NameSpan, DiagnosticSeverity.Error, "KS3005",
                         "A live-action name needs an on-action handler.");
             }
-            if (usedComponent == null && Kind != DocumentKind.Code
+            if (usedComponent == null && Kind != DocumentKind.Script
                 && LiveAttributes.Retired.TryGetValue(a.Name, out string? replacement))
                 ReportRetired(e, a, replacement);
-            if (a.Name == "autogrow" && Kind != DocumentKind.Code && usedComponent == null
+            if (a.Name == "autogrow" && Kind != DocumentKind.Script && usedComponent == null
                 && !e.Name.Equals("textarea", StringComparison.OrdinalIgnoreCase))
                 Report(a.NameSpan, DiagnosticSeverity.Error, "KS1004",
                     "Use @autogrow() on a textarea.");
             // A value containing '{' is not checked, since the input name is not known until run
             // time. The name found inside must equal the trimmed value exactly (ordinal).
-            if (a.Name == "drop-files" && Kind != DocumentKind.Code && usedComponent == null
+            if (a.Name == "drop-files" && Kind != DocumentKind.Script && usedComponent == null
                 && a.Value is not null && a.ValueText.Trim() is { Length: > 0 } upload
                 && !upload.Contains('{') && !HasUploadInput(e, upload))
                 Report(a.Span, DiagnosticSeverity.Error, "KS3006",
                     $"@drop-files('{upload}') needs a file input named {upload} with live-upload inside this element.");
             if (a.Value is not null)
             {
-                if (usedComponent == null && a.Name.StartsWith("on-", StringComparison.OrdinalIgnoreCase) && Kind != DocumentKind.Code)
+                if (usedComponent == null && a.Name.StartsWith("on-", StringComparison.OrdinalIgnoreCase) && Kind != DocumentKind.Script)
                 {
                     // Each on- handler gets a scope limited to its own attribute, holding the
                     // event symbol.
@@ -486,17 +486,17 @@ public sealed partial class Analyzer
                     if (HandlerShorthands.IsShorthand(a.ValueText)) AnalyzeShorthands(a, e, handler);
                     else AnalyzeStatements(a.Value, e, a, handler, allowMarkup: false, barePath: true);
                 }
-                else if (a.Name == "class-if" && Kind != DocumentKind.Code)
+                else if (a.Name == "class-if" && Kind != DocumentKind.Script)
                     AnalyzeClassDirective(a, e, scope);
-                else if (a.Name is "show" or "live-disable" && Kind != DocumentKind.Code && a.Value is not null)
+                else if (a.Name is "show" or "live-disable" && Kind != DocumentKind.Script && a.Value is not null)
                     AnalyzeConditionDirective(a, e, scope);
-                else if (usedComponent == null && a.Name == "focus" && Kind != DocumentKind.Code)
+                else if (usedComponent == null && a.Name == "focus" && Kind != DocumentKind.Script)
                     AnalyzeFocusDirective(a, e, scope);
-                else if (usedComponent == null && a.Name == "pending" && Kind != DocumentKind.Code)
+                else if (usedComponent == null && a.Name == "pending" && Kind != DocumentKind.Script)
                     AnalyzePendingDirective(a, e, scope);
-                else if (usedComponent == null && a.Name == "drag" && Kind != DocumentKind.Code)
+                else if (usedComponent == null && a.Name == "drag" && Kind != DocumentKind.Script)
                     AnalyzeDragDirective(a, e, scope);
-                else if (usedComponent == null && a.Name.Equals("bind", StringComparison.OrdinalIgnoreCase) && Kind != DocumentKind.Code)
+                else if (usedComponent == null && a.Name.Equals("bind", StringComparison.OrdinalIgnoreCase) && Kind != DocumentKind.Script)
                     CheckBinding(e, a, scope);
                 else AnalyzeTemplate(a.Value, scope, e, a, false);
             }

@@ -39,7 +39,7 @@ public sealed partial class Analyzer
 
         // Suggestions come only from elements with the Generic context.
         IEnumerable<string> known =
-            catalog.Elements.Where(x => x.Context.HasFlag(ElementContext.Generic)).Select(x => x.Name);
+            catalog.Elements.Where(x => x.Context.HasFlag(ElementContext.Everywhere)).Select(x => x.Name);
         string? suggestion = Spelling.Closest(e.Name, known);
         Report(e.NameSpan, DiagnosticSeverity.Warning, "KS3001",
                IsCode
@@ -173,7 +173,7 @@ public sealed partial class Analyzer
         {
             AttributeKind kind = a.Kind;
             // Json and Collection attributes keep their quotes.
-            if (kind is not (AttributeKind.Json or AttributeKind.Collection) &&
+            if (kind is not (AttributeKind.Expression or AttributeKind.ExpressionList) &&
                 NameList.IsArray(attr.ValueText))
             {
                 foreach ((string item, int start) in NameList.Split(attr.ValueText))
@@ -287,7 +287,7 @@ public sealed partial class Analyzer
             return; // interpolated: only known at run time
 
         // An empty option list accepts any keyword.
-        if (a.Kind == AttributeKind.Keyword && a.Options.Count > 0
+        if (a.Kind == AttributeKind.Enum && a.Options.Count > 0
             && !a.Options.Contains(value, StringComparer.OrdinalIgnoreCase))
         {
             string? suggestion = Spelling.Closest(value, a.Options);

@@ -102,7 +102,7 @@ public sealed partial class Analyzer
 
     private void LinkDocMentions()
     {
-        foreach (var mention in DocComment.MentionsIn(source.Text, result.Markup.Syntax == SourceSyntax.Html))
+        foreach (var mention in DocComment.MentionsIn(source.Text, result.Markup.Syntax == SourceSyntax.Code))
         {
             var symbol = result.ScopeAt(mention.Start).Lookup(mention.Name, mention.Start, true);
             // The double negation keeps only Import, Constant and Function symbols. Other kinds

@@ -104,7 +104,7 @@ namespace KScript.Language.Analysis
 
         private bool IsEntryFunction(Symbol fn)
         {
-            return Kind == DocumentKind.KScript && fn.Kind == SymbolKind.Function && fn.SourcePath == null
+            return Kind == DocumentKind.Script && fn.Kind == SymbolKind.Function && fn.SourcePath == null
                    && fn.DeclaringElement is { Name: "fn" } e && e.Parent == result.Markup.RootElements.FirstOrDefault() && !Projects.TestSettings.IsTestFileName(result.Path)
                    && fn.Name == EntryFunctionName();
         }

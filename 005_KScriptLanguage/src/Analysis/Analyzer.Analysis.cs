@@ -56,7 +56,7 @@ public sealed partial class Analyzer
                 // Only element content counts here, not attributes, and only in brace syntax; a
                 // name visible at this point is written rather than declared.
                 bool firstInDo = !declare && writesWholeName && e.Name == "do" && attr is null &&
-                                 result.Markup.Syntax == SourceSyntax.Brace && scope.LookupVariable(a.Name!, nameSpan.Start) is null;
+                                 result.Markup.Syntax == SourceSyntax.Code && scope.LookupVariable(a.Name!, nameSpan.Start) is null;
                 if ((declare && writesWholeName) || firstInDo)
                 {
                     var symbol = NewVariable(a.Name!, nameSpan, e, SymbolKind.Variable, valueShape);
@@ -466,7 +466,7 @@ public sealed partial class Analyzer
 
     /// <summary>Whether this file's body is strict: its own `<strict />` or
     /// `strict` declaration, or the project's default for a file that has none.</summary>
-    internal bool IsStrictFile => Kind == DocumentKind.Html && (
+    internal bool IsStrictFile => Kind == DocumentKind.Script && (
         KScript.Runtime.StrictTypes.Declares(result.Markup.RootElements.FirstOrDefault()) ||
         result.Path is not null && ProjectFor(out _) is { Strict: true });
 

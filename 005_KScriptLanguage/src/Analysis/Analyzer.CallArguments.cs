@@ -269,7 +269,7 @@ public sealed partial class Analyzer
     {
         // Only code files, flag slots and a named argument whose value is a boolean literal
         // qualify.
-        if (!IsCodeFile || !slot.Flag || a.Name is null || a.Value is not LiteralNode { Kind: LiteralKind.Boolean } boolean)
+        if (!IsCodeFile || !slot.Flag || a.Name is null || a.Value is not LiteralNode { Kind: LiteralKind.Bool } boolean)
         {
             return;
         }

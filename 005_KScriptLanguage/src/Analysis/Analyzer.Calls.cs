@@ -150,7 +150,7 @@ public sealed partial class Analyzer
         var span = region.Source.ToSource(a.Value.Span);
         // A plain quoted name with optional [] suffixes, such as 'Price[]'. Templates and fenced
         // text are left alone.
-        if (a.Value is LiteralNode { Kind: LiteralKind.Text, Template: null, FenceTag: null } l
+        if (a.Value is LiteralNode { Kind: LiteralKind.String, Template: null, FenceTag: null } l
             && Regex.IsMatch(l.Value.Trim(), @"^[A-Za-z_]\w*(?:\[\])*$"))
         {
             var written = l.Value.Trim();
@@ -258,7 +258,7 @@ public sealed partial class Analyzer
         // Quoted items get a quoted correction. Bare ones were handled above.
         foreach (var item in ((ListNode)a.Value).Items)
         {
-            if (item is LiteralNode { Kind: LiteralKind.Text } l && slot.MatchItem(l.Value) is null)
+            if (item is LiteralNode { Kind: LiteralKind.String } l && slot.MatchItem(l.Value) is null)
             {
                 ReportBadValue(display, enumSlot, l.Value, region.Source.ToSource(l.Span), true);
             }
@@ -275,7 +275,7 @@ public sealed partial class Analyzer
     void CheckEnumLiteral(string display, ArgumentNode a, ParameterSlot slot, ExpressionRegion region)
     {
         // Only quoted text given to an enum. Bare words go through ResolveEnumWord.
-        if (!slot.IsEnum || a.Value is not LiteralNode { Kind: LiteralKind.Text } l) return;
+        if (!slot.IsEnum || a.Value is not LiteralNode { Kind: LiteralKind.String } l) return;
         if (slot.Match(l.Value) is null) ReportBadValue(display, slot, l.Value, region.Source.ToSource(l.Span), true);
     }
 

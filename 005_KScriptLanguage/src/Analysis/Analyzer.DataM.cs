@@ -294,7 +294,7 @@ public sealed partial class Analyzer
         {
             LiteralNode { Kind: LiteralKind.String, Template: null } literal => literal.Value,
             LiteralNode { Kind: LiteralKind.Number } literal => double.Parse(literal.Value, CultureInfo.InvariantCulture),
-            LiteralNode { Kind: LiteralKind.Boolean } literal => literal.Value == "true",
+            LiteralNode { Kind: LiteralKind.Bool } literal => literal.Value == "true",
             IdentifierNode identifier => identifier.Name,
             _ => null
         };

@@ -160,7 +160,7 @@ public sealed partial class Analyzer
     }
 
     // The import line in the syntax the document uses.
-    private string ImportLine(string package) => result.Markup.Syntax == SourceSyntax.Kscript ? $"import {package}" : $"<import package=\"{package}\" />";
+    private string ImportLine(string package) => result.Markup.Syntax == SourceSyntax.Code ? $"import {package}" : $"<import package=\"{package}\" />";
 
     private QuickFix[]? AddImportFix(string package)
     {
@@ -173,7 +173,7 @@ public sealed partial class Analyzer
     internal static TextChange? ImportChange(DocumentAnalysis result, string package)
     {
         var source = result.Source;
-        if (result.Markup.Syntax == SourceSyntax.Kscript)
+        if (result.Markup.Syntax == SourceSyntax.Code)
         {
             // Only children of the first root element are searched. With no import there, the line
             // goes at offset 0.
@@ -382,7 +382,7 @@ public sealed partial class Analyzer
 
     private void CheckPolicies()
     {
-        var xml = result.Markup.Syntax == SourceSyntax.Kscript;
+        var xml = result.Markup.Syntax == SourceSyntax.Xml;
         foreach (var policy in result.Markup.DescendantElements().Where(IsPolicy))
         {
             // Only policies nested below the first root element are reported. A policy with no
@@ -472,7 +472,7 @@ public sealed partial class Analyzer
         // Only a bare identifier or a plain text literal without a template names an ability.
         // Anything else is not checked.
         string? abilityName = ability?.Value is IdentifierNode id ? id.Name
-            : ability?.Value is LiteralNode { Kind: LiteralKind.Text, Template: null } lit ? lit.Value
+            : ability?.Value is LiteralNode { Kind: LiteralKind.String, Template: null } lit ? lit.Value
             : null;
         if (abilityName is null || target is null)
         {

@@ -292,7 +292,7 @@ public sealed partial class Analyzer
 
         // Only literals without a template are checked as known values.
         if (node is LiteralNode { Template: null } literal
-            && literal.Kind is LiteralKind.Number or LiteralKind.Text or LiteralKind.Boolean or LiteralKind.Code)
+            && literal.Kind is LiteralKind.Number or LiteralKind.String or LiteralKind.Bool or LiteralKind.Duration)
         {
             // Parsing with the invariant culture reads "1.5" the same whatever the machine's
             // culture.

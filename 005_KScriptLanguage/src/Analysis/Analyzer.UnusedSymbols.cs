@@ -13,7 +13,7 @@ public sealed partial class Analyzer
     HashSet<Symbol> CheckUnusedFunctions(Func<ProjectUses> project)
     {
         var unusedFunctions = new HashSet<Symbol>();
-        if (Kind != DocumentKind.Code)
+        if (Kind != DocumentKind.Script)
             return unusedFunctions;
 
         var candidates = result.Symbols.Where(s => s.Kind == SymbolKind.Function
@@ -174,7 +174,7 @@ public sealed partial class Analyzer
                 continue;
 
             // In a page a local only exists inside a fn.
-            if (Kind != DocumentKind.Code && symbol.DeclaringElement.Name != "fn"
+            if (Kind != DocumentKind.Script && symbol.DeclaringElement.Name != "fn"
                 && !symbol.DeclaringElement.Ancestors().Any(a => a.Name == "fn"))
                 continue;
 
@@ -183,7 +183,7 @@ public sealed partial class Analyzer
 
             // A top-level const must be kept until we know no importer reads it: const
             // from a kscript: script shows up in another script's import list.
-            if (Kind == DocumentKind.Code && symbol.IsConst && symbol.DeclaringElement.Parent == root)
+            if (Kind == DocumentKind.Script && symbol.IsConst && symbol.DeclaringElement.Parent == root)
             {
                 // This is deferred because project uses are needed. When the check is not
                 // project-wide, these constants are never reported.
@@ -290,7 +290,7 @@ public sealed partial class Analyzer
         MarkupElement e = s.DeclaringElement!;
         // "let $a, $b" gives two declaration spans, so it can't be removed as one.
         return (e.Name == "let" || e.Name == "const"
-                || (e.Name == "do" && result.Markup.Syntax == SourceSyntax.Javascript))
+                || (e.Name == "do" && result.Markup.Syntax == SourceSyntax.Code))
             && result.Symbols.Where(x => x.DeclaringElement == e && x.Kind != SymbolKind.Parameter)
                 .Select(x => x.DeclarationSpan).Distinct().Count() == 1;
     }
@@ -367,7 +367,7 @@ public sealed partial class Analyzer
         }
         // The only parameter: in JavaScript syntax its text goes, elsewhere the whole
         // attribute with the blanks before it.
-        if (result.Markup.Syntax == SourceSyntax.Javascript)
+        if (result.Markup.Syntax == SourceSyntax.Code)
             return new QuickFix(message, [new TextChange(text, string.Empty)]);
         int start = attribute.Span.Start;
         // Blanks before the attribute go with it, so `<fn name="f" params="$x">` becomes `<fn

@@ -216,9 +216,9 @@ public sealed partial class Analyzer
             return;
         }
 
-        var (written, literal) = compare.Right is LiteralNode { Kind: LiteralKind.Text, Template: null } right
+        var (written, literal) = compare.Right is LiteralNode { Kind: LiteralKind.String, Template: null } right
                 ? ((ExprNode?)compare.Left, right)
-                : compare.Left is LiteralNode { Kind: LiteralKind.Text, Template: null } left
+                : compare.Left is LiteralNode { Kind: LiteralKind.String, Template: null } left
                     ? ((ExprNode?)compare.Right, left)
                     : (null, null);
 
@@ -271,9 +271,9 @@ public sealed partial class Analyzer
             return;
         }
 
-        var (written, literal) = compare.Right is LiteralNode { Kind: LiteralKind.Text, Template: null } right
+        var (written, literal) = compare.Right is LiteralNode { Kind: LiteralKind.String, Template: null } right
             ? ((ExprNode?)compare.Left, right)
-            : compare.Left is LiteralNode { Kind: LiteralKind.Text, Template: null } left
+            : compare.Left is LiteralNode { Kind: LiteralKind.String, Template: null } left
                 ? ((ExprNode?)compare.Right, left)
                 : (null, null);
 
@@ -380,7 +380,7 @@ public sealed partial class Analyzer
 
         switch (a.Kind)
         {
-            case AttributeKind.Code:
+            case AttributeKind.Expression:
                 {
                     var region = AnalyzeExpressionRegion(attr.Value, RegionKind.Expression, scope, e, attr);
 
@@ -394,7 +394,7 @@ public sealed partial class Analyzer
                     break;
                 }
 
-            case AttributeKind.CodeList:
+            case AttributeKind.ExpressionList:
                 AnalyzeExpressionRegion(attr.Value, RegionKind.ExpressionList, scope, e, attr);
                 break;
 
@@ -402,14 +402,14 @@ public sealed partial class Analyzer
                 AnalyzeTemplate(attr.Value, scope, e, attr, true);
                 break;
 
-            case AttributeKind.String:
+            case AttributeKind.Text:
                 if (attr.ValueText.Contains('{') && !a.Literal)
                 {
                     AnalyzeTemplate(attr.Value, scope, e, attr);
                 }
                 break;
 
-            case AttributeKind.Variable:
+            case AttributeKind.VariableReference:
                 // For bind, only the path part of the directive names the variable. A forward
                 // reference is allowed and the name may be declared. Only bind results are added
                 // to boundVariables.
@@ -420,11 +420,11 @@ public sealed partial class Analyzer
 
                 break;
 
-            case AttributeKind.Function:
+            case AttributeKind.FunctionReference:
                 ReferenceFunctionByName(attr.Value, scope);
                 break;
 
-            case AttributeKind.FunctionList:
+            case AttributeKind.FunctionReferences:
                 if (e.Name != "import")
                     foreach (var (name, span) in SplitNames(attr.Value))
                     {
@@ -470,11 +470,11 @@ public sealed partial class Analyzer
 
                 break;
 
-            case AttributeKind.FilePath:
+            case AttributeKind.Path:
                 CheckPath(attr.ValueText.Trim(), TrimmedSpan(attr.Value), e.Name);
                 break;
 
-            case AttributeKind.Identifier:
+            case AttributeKind.DeclareVariable:
                 CheckIdentifier(attr.Value);
                 break;
 
@@ -486,7 +486,7 @@ public sealed partial class Analyzer
                 CheckErrorTypeAttribute(e, attr, scope);
                 break;
 
-            case AttributeKind.Event:
+            case AttributeKind.Statements:
                 // The event symbol exists only inside the handler body.
                 var bodyScope = new Scope(scope, attr.Span);
                 bodyScope.Declare(EventSymbol(e, attr.Name), attr.Span.Start);
@@ -553,7 +553,7 @@ public sealed partial class Analyzer
 
                 // Only the item name of a one- or two-name loop is recorded, and only in
                 // documents.
-                if (index == names.Count - 1 && names.Count <= 2 && Kind == DocumentKind.Document)
+                if (index == names.Count - 1 && names.Count <= 2 && Kind == DocumentKind.Script)
                 {
                     loopItems[e] = (e.ContentSpan, name);
                 }
@@ -574,7 +574,7 @@ public sealed partial class Analyzer
         loop.Fields["first"] = new FieldInfo("first", new TypeShape("bool"), null, "Whether this is the first iteration.");
 
         // last and count exist only in documents.
-        if (Kind == DocumentKind.Document)
+        if (Kind == DocumentKind.Script)
         {
             loop.Fields["last"] = new FieldInfo("last", new TypeShape("bool"), null, "Whether this is the last iteration.");
             loop.Fields["count"] = new FieldInfo("count", new TypeShape("number"), null, "The number of items in the loop.");

@@ -133,7 +133,7 @@ public sealed partial class Analyzer
         // A null spelling means the flag is already written as a bare word.
         if (DirectiveFlags.Spelling(argument) is not { } word) return;
         var span = text.ToSource(DirectiveFlags.Span(argument));
-        Report(span, DiagnosticSeverity.Suggestion, "KS6024", DirectiveFlags.Message(argument),
+        Report(span, DiagnosticSeverity.Hint, "KS6024", DirectiveFlags.Message(argument),
             new[] { new KScript.Syntax.QuickFix($"Write {word}", new[] { new TextChange(span, word) }) });
     }
 
@@ -267,7 +267,7 @@ public sealed partial class Analyzer
         {
             // NameSpan, not Span, since the tag may span lines.
             if (e.Name == "do")
-                Report(e.NameSpan, DiagnosticSeverity.Suggestion, "KS2003", "<do> is empty.");
+                Report(e.NameSpan, DiagnosticSeverity.Hint, "KS2003", "<do> is empty.");
             return;
         }
 

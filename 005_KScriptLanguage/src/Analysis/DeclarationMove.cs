@@ -19,7 +19,7 @@ namespace KScript.Language.Analysis
             IEnumerable<TextChange>? currentChanges = null)
         {
             // Both paths are needed to rewrite imports relative to each file.
-            if (markup.Syntax != SourceSyntax.Markup || sourcePath is null || target is null)
+            if (markup.Syntax != SourceSyntax.Xml || sourcePath is null || target is null)
                 return null;
 
             // A leading $ is stripped, so "$User" and "User" give the same name. A blank name
@@ -102,7 +102,7 @@ namespace KScript.Language.Analysis
         /// <summary>An import of the relocated file, placed after the page's last import or at its top when the page has none. It is null outside markup.</summary>
         internal static TextChange? ImportChange(MarkupDocument markup, string relative)
         {
-            if (markup.Syntax != SourceSyntax.Markup)
+            if (markup.Syntax != SourceSyntax.Xml)
                 return null;
             var imports = markup.RootElements.FirstOrDefault()?.ChildElements.LastOrDefault(c => c.Name == "import");
 

@@ -315,7 +315,7 @@ internal sealed class FunctionErrors
             ExprNode? value = thrown.GetValueOrDefault(element);
             if (type is not null)
                 escaping.Add(type.Trim());
-            else if (value is MapNode map && map.Entries.LastOrDefault(e => e.Key == "type")?.Value is LiteralNode { Kind: LiteralKind.Text, Template: null } type2)
+            else if (value is MapNode map && map.Entries.LastOrDefault(e => e.Key == "type")?.Value is LiteralNode { Kind: LiteralKind.String, Template: null } type2)
                 escaping.Add(type2.Value);
             else if (value is CallNode { Callee: IdentifierNode constructor }
                      && (parents.ContainsKey(constructor.Name) || ErrorTypes.BuiltIn.ContainsKey(constructor.Name)))

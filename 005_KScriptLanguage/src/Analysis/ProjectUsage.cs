@@ -69,7 +69,7 @@ public static class ProjectUsage
         foreach (var (file, read) in candidates)
         {
             // A non-script file whose companion is the target counts even when not reached.
-            var companion = MarkupParser.KindFromPath(file) != DocumentKind.KScript && SamePath(TemplateContracts.CompanionFile(files, file), target);
+            var companion = MarkupParser.KindFromPath(file) != DocumentKind.Script && SamePath(TemplateContracts.CompanionFile(files, file), target);
             if (!companion && !reaches.Contains(file)) continue;
 
             // Only files analysed in full have their text recorded. The others are known only by
@@ -86,7 +86,7 @@ public static class ProjectUsage
         }
 
         // Pages first: a family with pages worth showing should not lead with includes.
-        var pages = result.Importers.Where(f => MarkupParser.KindFromPath(f) == DocumentKind.KScript).ToList();
+        var pages = result.Importers.Where(f => MarkupParser.KindFromPath(f) == DocumentKind.Page).ToList();
         // Except keeps the order of the remaining importers, so each group stays in walk order.
         var rest = result.Importers.Except(pages).ToList();
         result.Importers.Clear();

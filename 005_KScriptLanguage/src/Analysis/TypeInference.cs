@@ -766,7 +766,7 @@ public sealed class TypeInference
     /// The first unnamed or size argument must be an integer literal; otherwise the result is -1.
     /// </summary>
     private static int PickSize(IReadOnlyList<ArgumentNode> args)
-        => args.FirstOrDefault(a => a.Name is null or "size")?.Value is LiteralNode { Kind: LiteralKind.Integer } size
+        => args.FirstOrDefault(a => a.Name is null or "size")?.Value is LiteralNode { Kind: LiteralKind.Number } size
            && int.TryParse(size.Value, out int n) ? n : -1;
 
     private TypeShape ShapesResult(TypeShape receiver, IReadOnlyList<ArgumentNode> args, ExpressionRegion region)

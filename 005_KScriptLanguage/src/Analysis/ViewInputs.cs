@@ -49,7 +49,7 @@ public static class ViewInputs
         string baseName = Path.GetFileNameWithoutExtension(full);
         foreach (string file in ProjectUsage.ProjectFiles(root, true, files))
         {
-            if (MarkupParser.KindFromPath(file) != DocumentKind.K)
+            if (MarkupParser.KindFromPath(file) != DocumentKind.Script)
             {
                 continue;
             }

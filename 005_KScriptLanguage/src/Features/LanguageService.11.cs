@@ -85,7 +85,7 @@ public sealed partial class LanguageService
         // start index of -1.
         var lineStart = offset == 0 ? 0 : text.LastIndexOf('\n', offset - 1) + 1;
 
-        if (analysis.Markup.Syntax == SourceSyntax.Ks)
+        if (analysis.Markup.Syntax == SourceSyntax.Code)
         {
             // Script doc comments are runs of lines starting with "///"; the caret must sit past the slashes.
             var prefixEnd = SkipBlanks(text, lineStart);
@@ -511,7 +511,7 @@ public sealed partial class LanguageService
         }
         var lexer = new Lexer(document, block.Start, block.End);
         var token = lexer.Next();
-        while (token.Kind != TokenKind.EndOfCode && token.Span.Start < index)
+        while (token.Kind != TokenKind.EndOfInput && token.Span.Start < index)
         {
             // An unterminated string also counts at its very end.
             if (token.Kind is TokenKind.String && index <= token.Span.End && (index != token.Span.End || token.Error is not null))
@@ -531,7 +531,7 @@ public sealed partial class LanguageService
     /// </summary>
     private static Token? QuotedValueAt(DocumentAnalysis analysis, int offset)
     {
-        if (offset == 0 || analysis.Markup.Syntax != SourceSyntax.Ks || !ReferenceEquals(analysis.MarkupAt(offset), analysis.Markup))
+        if (offset == 0 || analysis.Markup.Syntax != SourceSyntax.Code || !ReferenceEquals(analysis.MarkupAt(offset), analysis.Markup))
         {
             return null;
         }
@@ -548,7 +548,7 @@ public sealed partial class LanguageService
         var start = element is null ? lineStart : ((MarkupNode)element).Span.Start;
         var end = element is null ? text.Length : ((MarkupNode)element).Span.End;
         var lexer = new Lexer(text, start, end);
-        for (var token = lexer.Next(); token.Kind != TokenKind.EndOfCode && token.Span.Start < offset; token = lexer.Next())
+        for (var token = lexer.Next(); token.Kind != TokenKind.EndOfInput && token.Span.Start < offset; token = lexer.Next())
         {
             // An unterminated string also counts at its very end.
             if (token.Kind == TokenKind.String && (offset < token.Span.End || token.Error is not null && offset == token.Span.End))

@@ -135,7 +135,7 @@ public sealed partial class LanguageService
         lines.Append(code ? "**" + e.Name + "**" : "**<" + e.Name + ">**");
         if (e.Planned) lines.Append(" (KScript 2, planned: no package implements it yet)");
         lines.Append("\n\n").Append(DeprecationLine(e.Deprecated, code ? e.Name : "<" + e.Name + ">")).Append(statementHelp ?? TagsAsCode(e.Description, code));
-        if (e.Package is not null && e.Package != "KScript.Core") lines.Append("\n\nFrom ").Append(e.Package).Append(e.Context == ElementContext.Pages ? " (pages)." : ".");
+        if (e.Package is not null && e.Package != "KScript.Core") lines.Append("\n\nFrom ").Append(e.Package).Append(e.Context == ElementContext.Page ? " (pages)." : ".");
         IReadOnlyList<AttributeInfo> attributes = code ? CodeStatementHelp.Options(e).ToList() : e.Attributes;
         if (attributes.Count > 0)
         {
@@ -148,7 +148,7 @@ public sealed partial class LanguageService
                     .Append(" |\n");
         }
         // A page element's example is shown as HTML exactly as written, with no conversion.
-        if (e.Context == ElementContext.Pages && !string.IsNullOrWhiteSpace(e.Example)) lines.Append("\n\n```html\n").Append(e.Example.Trim()).Append("\n```");
+        if (e.Context == ElementContext.Page && !string.IsNullOrWhiteSpace(e.Example)) lines.Append("\n\n```html\n").Append(e.Example.Trim()).Append("\n```");
         else if (ExampleBlock(e.Example, code) is { } block) lines.Append("\n\n").Append(block);
         return lines.ToString();
     }
@@ -182,7 +182,7 @@ public sealed partial class LanguageService
     {
         // The element is looked up by its full name first, then by its bare name.
         var info = LanguageCatalog.Default.GetElement(tag.Groups[1].Value) ?? LanguageCatalog.Default.GetElement(ElementInfo.BareName(tag.Groups[1].Value));
-        return info is null || !info.Context.HasFlag(ElementContext.Scripts) || !string.Equals(ElementInfo.BareName(info.Name), ElementInfo.BareName(tag.Groups[1].Value), StringComparison.Ordinal);
+        return info is null || !info.Context.HasFlag(ElementContext.Script) || !string.Equals(ElementInfo.BareName(info.Name), ElementInfo.BareName(tag.Groups[1].Value), StringComparison.Ordinal);
     });
 
     /// <summary>Whether a <c>style</c> block holds a stylesheet rather than KScript (a statement also has <c>.</c> and <c>:</c>, so the rule's <c>{…}</c> has to be there).</summary>

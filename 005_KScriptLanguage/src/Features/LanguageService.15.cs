@@ -44,7 +44,7 @@ public sealed partial class LanguageService
     {
         var c = new Cursor { Offset = offset };
         MarkupDocument doc = analysis.MarkupAt(offset);
-        bool sgml = doc.Syntax == SourceSyntax.SimpleMarkup;
+        bool sgml = doc.Syntax == SourceSyntax.Xml;
 
         foreach (MarkupElement e in doc.DescendantElements()) {
             // The cursor must be past the tag's first character, and inside the start tag. It may
@@ -120,7 +120,7 @@ public sealed partial class LanguageService
     /// </summary>
     private static MaskDeclaration? MaskAt(DocumentAnalysis analysis, int offset)
     {
-        if (analysis.Markup.Syntax != SourceSyntax.SimpleMarkup) return null;
+        if (analysis.Markup.Syntax != SourceSyntax.Xml) return null;
         MarkupElement? element = analysis.Markup.FindElementAt(offset);
         while (element is not null && element.Name != "type") element = element.Parent;
         return MaskDeclaration.Read(element);
@@ -159,7 +159,7 @@ public sealed partial class LanguageService
     private List<CompletionItem>? InheritanceCompletionsAt(DocumentAnalysis analysis, int offset) {
         // FindElementAt reads offset - 1, so offset 0 is refused first. Only the top-level markup
         // is served, not an embedded document.
-        if (offset == 0 || analysis.Kind != DocumentKind.Chunk ||
+        if (offset == 0 || analysis.Kind != DocumentKind.Script ||
             !ReferenceEquals(analysis.MarkupAt(offset), analysis.Markup)) return null;
         MarkupElement? declaration = analysis.Markup.FindElementAt(offset - 1);
         // Past the start tag's end the cursor is in content and nothing is offered.
@@ -186,7 +186,7 @@ public sealed partial class LanguageService
         } else {
             // With no attribute, what it narrows is read the way `extends X' is -
             // here, only once the text after the name has said it narrows.
-            MarkupAttribute? name = analysis.Markup.Syntax == SourceSyntax.SimpleMarkup
+            MarkupAttribute? name = analysis.Markup.Syntax == SourceSyntax.Xml
                 ? declaration.GetAttribute("name") : null;
             // Needs a name attribute ending at or before the cursor, and the narrowing word
             // matched between the two. The insertion point is the match's end.
@@ -200,7 +200,7 @@ public sealed partial class LanguageService
         // The cursor must lie within the value. In simple markup it may also sit past the value's
         // end with only whitespace between.
         if (offset < start || (offset > end &&
-            (analysis.Markup.Syntax != SourceSyntax.SimpleMarkup || text.AsSpan(end, offset - end).Trim().Length > 0)))
+            (analysis.Markup.Syntax != SourceSyntax.Xml || text.AsSpan(end, offset - end).Trim().Length > 0)))
             return null;
 
         // Replaces the whole word under the caret, clamped to the value's bounds on both sides.
@@ -227,7 +227,7 @@ public sealed partial class LanguageService
         var chosen = (model && ModelComposition.TryReadBases(typed, out var bases, out _)
             ? bases.Select(b => b.Name)
             : model
-                ? before.Where(t => !t.Is("(") && !t.Is(")")).Where(t => t.Kind == TokenKind.Ident).Select(t => t.Text)
+                ? before.Where(t => !t.Is("(") && !t.Is(")")).Where(t => t.Kind == TokenKind.Identifier).Select(t => t.Text)
                 : Enumerable.Empty<string>()).ToHashSet(StringComparer.Ordinal);
         // The word being replaced is dropped from the chosen set so it is still offered.
         chosen.Remove(text[replaceStart..replaceEnd]);
@@ -298,7 +298,7 @@ public sealed partial class LanguageService
                 int offset = parametersAttribute?.Value is not null ? parametersAttribute.Span.End : s.DeclarationSpan.End;
                 if (parametersAttribute?.Value is null &&
                     s.DeclaringElement.GetAttribute("name") is { } nameAttribute) offset = nameAttribute.Span.End;
-                if (analysis.Markup.Syntax == SourceSyntax.SimpleMarkup)
+                if (analysis.Markup.Syntax == SourceSyntax.Xml)
                     offset = AfterParameterList(analysis.Source.Text, offset);
                 Add(offset, " → " + s.ReturnShape.Brief(),
                     $"`@{s.Name}` returns\n\n```kscript-code\n{s.ReturnShape.Pretty()}\n```");
@@ -380,7 +380,7 @@ public sealed partial class LanguageService
         // Callers pass only symbols with a declaring element, so the null-forgiveness holds.
         MarkupElement? element = s.DeclaringElement!;
         if (s.IsField) return true; // the attribute says so
-        if (analysis.Markup.Syntax == SourceSyntax.SimpleMarkup &&
+        if (analysis.Markup.Syntax == SourceSyntax.Xml &&
             NextNonSpace(analysis.Source.Text, s.DeclarationSpan.End) == ':') return true;
         if (s.Kind == SymbolKind.Parameter) {
             bool declared = element.GetAttribute("params")?.Value is { } paramsValue &&
@@ -425,6 +425,6 @@ public sealed partial class LanguageService
     /// <summary>
     /// A unary counts only over an integer literal, so -1 is literal and -1.5 is not.
     /// </summary>
-    private static bool IsLiteral(ExprNode? node) => node is LiteralNode { Kind: LiteralKind.Integer or LiteralKind.Decimal or LiteralKind.String or LiteralKind.Boolean } or
-        UnaryNode { Operand: LiteralNode { Kind: LiteralKind.Integer } };
+    private static bool IsLiteral(ExprNode? node) => node is LiteralNode { Kind: LiteralKind.Number or LiteralKind.String or LiteralKind.Bool } or
+        UnaryNode { Operand: LiteralNode { Kind: LiteralKind.Number } };
 }

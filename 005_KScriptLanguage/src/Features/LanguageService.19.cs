@@ -190,7 +190,7 @@ namespace KScript.Language.Features {
         }
 
         private SignatureHelpResult? ElementSignatureHelp(DocumentAnalysis analysis, int offset) {
-            if (analysis.Markup.Syntax != SourceSyntax.KScript) return null;
+            if (analysis.Markup.Syntax != SourceSyntax.Code) return null;
             string text = analysis.Source.Text;
             // Elements are tried from the latest name start backwards, so the element nearest
             // before the cursor wins. Elements with empty names are skipped.
@@ -255,11 +255,11 @@ namespace KScript.Language.Features {
         /// later arms.
         /// </summary>
         private static string ShortKind(AttributeInfo a) => a.Kind switch {
-            AttributeKind.Native or AttributeKind.Any when a.Type is not null => a.Type,
+            AttributeKind.Text or AttributeKind.Expression when a.Type is not null => a.Type,
             _ when FieldNameType.Of(a) is not null || TableNameType.Is(a) => a.Type,
-            AttributeKind.Any => "any",
-            AttributeKind.String => "string",
-            AttributeKind.Boolean => "bool",
+            AttributeKind.Expression => "any",
+            AttributeKind.Text => "string",
+            AttributeKind.Bool => "bool",
             _ => KindLabel(a)
         };
 

@@ -24,7 +24,7 @@ public sealed partial class LanguageService
             bool catchFollows = e.Name == "catch" &&
                 (previous?.Name is "try" or "fn" or "type" or "model" ||
                  (previous?.Name == "catch" && previous.Parent?.Name is "try" or "fn" or "type" or "model"));
-            if (e.Context.HasFlag(ElementContext.Code) && !e.Planned &&
+            if (e.Context.HasFlag(ElementContext.Script) && !e.Planned &&
                 !NotCodeStatements.Contains(e.Name) &&
                 (e.Name == "catch" ? catchFollows : tail == followOn && FitsHere(e, parent, previous)) &&
                 !NeedsImport(analysis, e.Package) && !OtherSurface(e, parent))
@@ -92,7 +92,7 @@ public sealed partial class LanguageService
         var call = args.Count > 0 ? "(" + string.Join(", ", args) + ")" : string.Empty;
         // Code or literal content gets a block with the final cursor inside. Otherwise the item is
         // just the call, or null when there are no required arguments, so the label is inserted.
-        return e.Content is ContentKind.Code or ContentKind.Literal ? e.Name + call + " {" + "\n\t$0\n}"
+        return e.Content is ContentKind.Statements or ContentKind.Template ? e.Name + call + " {" + "\n\t$0\n}"
             : call.Length > 0 ? e.Name + call : null;
     }
     private static bool FirstArgumentSuggests(ElementInfo e)
@@ -109,7 +109,7 @@ public sealed partial class LanguageService
         var items = new List<CompletionItem>();
         // Core elements and elements that must sit inside another element are not offered here.
         foreach (var e in Catalog.Elements.Where(e => e.Package != null && e.Package != "KScript.Core" &&
-            e.Context.HasFlag(ElementContext.Code) && (e.MustBeInside == null || e.MustBeInside.Count == 0)))
+            e.Context.HasFlag(ElementContext.Script) && (e.MustBeInside == null || e.MustBeInside.Count == 0)))
         {
             string? insert = null;
             if (snippets)

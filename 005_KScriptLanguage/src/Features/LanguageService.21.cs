@@ -46,14 +46,14 @@ public sealed partial class LanguageService
 			// are not lexed again.
 			var highlightRanges = region.CodeSpans.Where(span => !bareQuoted.Contains(region.Source.ToSource(span))).ToList();
 
-			foreach (var literal in allNodes.OfType<LiteralNode>().Where(literal => literal.Kind is LiteralKind.Template or LiteralKind.Tagged))
+			foreach (var literal in allNodes.OfType<LiteralNode>().Where(literal => literal.Kind is LiteralKind.String && literal.Template is not null))
 			{
 				var segments = literal.Template.Segments;
 				// This records where the lexer's token for the whole literal starts, one character
 				// earlier for tagged literals. The String and Id cases skip that token so the
 				// per-segment colours below stay visible. Starts here are region-local, like
 				// t.Span.Start.
-				nativeTokenStarts.Add(segments[0].Span.Start - (literal.Kind == LiteralKind.Tagged ? 1 : 0));
+				nativeTokenStarts.Add(segments[0].Span.Start - (literal.FenceTag is not null ? 1 : 0));
 				foreach (var segment in segments)
 				{
 					if (segment.Kind == TemplateSegmentKind.Text)
@@ -92,7 +92,7 @@ public sealed partial class LanguageService
 						case TokenKind.Duration:
 							tokens.Add(new SemanticToken(sourceSpan, SemanticTokenType.Number, SemanticTokenModifiers.None));
 							break;
-						case TokenKind.Id:
+						case TokenKind.Email:
 							if (nativeTokenStarts.Contains(t.Span.Start))
 							{
 								break;
@@ -101,10 +101,10 @@ public sealed partial class LanguageService
 							tokens.Add(new SemanticToken(sourceSpan, SemanticTokenType.String, isNative ? SemanticTokenModifiers.Native : SemanticTokenModifiers.None));
 							break;
 						case TokenKind.String:
-						case TokenKind.Template:
-						case TokenKind.TaggedString:
-						case TokenKind.TaggedTemplate:
-						case TokenKind.Depth:
+						case TokenKind.Uuid:
+						case TokenKind.Url:
+						case TokenKind.SlashPath:
+						case TokenKind.FilePath:
 							if (nativeTokenStarts.Contains(t.Span.Start))
 							{
 								break;
@@ -125,14 +125,14 @@ public sealed partial class LanguageService
 								(declaration?.Symbol.Kind == SymbolKind.BuiltIn ? SemanticTokenModifiers.DefaultLibrary : SemanticTokenModifiers.None) |
 								(declaration?.IsDeclaration == true ? SemanticTokenModifiers.Declaration : SemanticTokenModifiers.None)));
 							break;
-						case TokenKind.Word:
+						case TokenKind.Command:
 							// A catalogued command name gets DefaultLibrary unless the root scope
 							// binds it to a function.
 							var affixStyle = Catalog.GetCommand(t.Text) is not null && analysis.RootScope.Lookup(t.Text, int.MaxValue)?.Kind != SymbolKind.Function
 								? SemanticTokenModifiers.DefaultLibrary : SemanticTokenModifiers.None;
 							tokens.Add(new SemanticToken(sourceSpan, SemanticTokenType.Function, affixStyle));
 							break;
-						case TokenKind.Symbol:
+						case TokenKind.Identifier:
 							if (declarationsByStart.TryGetValue(sourceSpan.Start, out var literalPattern) && literalPattern.IsPatternLiteral)
 							{
 								tokens.Add(new SemanticToken(sourceSpan, SemanticTokenType.String, SemanticTokenModifiers.Native));
@@ -197,7 +197,7 @@ public sealed partial class LanguageService
 									declarationRef.IsDeclaration ? SemanticTokenModifiers.Declaration : SemanticTokenModifiers.None));
 							}
 							break;
-						case TokenKind.Op:
+						case TokenKind.Punctuation:
 							// Brackets and separators get no token. Every other operator is
 							// coloured.
 							if (!"()[]{},;:".Contains(t.Text))
@@ -238,7 +238,7 @@ public sealed partial class LanguageService
 		var pages = analysis.ComponentMarkup.Select(fragment => fragment.Fragment);
 		// Component documents take their markup only from the component fragments. Other documents
 		// put the page markup first.
-		if (analysis.Kind != DocumentKind.Component)
+		if (analysis.Kind != DocumentKind.Script)
 		{
 			pages = pages.Prepend(analysis.Markup);
 		}
@@ -280,7 +280,7 @@ public sealed partial class LanguageService
 
 		AddTypeNameTokens(analysis, tokens);
 		AddMaskLayoutTokens(analysis, tokens);
-		if (analysis.Markup.Syntax == SourceSyntax.Mask)
+		if (analysis.Markup.Syntax == SourceSyntax.Code)
 		{
 			foreach (var element in analysis.Markup.DescendantElements())
 			{
@@ -359,7 +359,7 @@ public sealed partial class LanguageService
 	/// </summary>
 	static void AddMaskLayoutTokens(DocumentAnalysis analysis, List<SemanticToken> tokens)
 	{
-		if (analysis.Markup.Syntax != SourceSyntax.Mask)
+		if (analysis.Markup.Syntax != SourceSyntax.Code)
 		{
 			return;
 		}

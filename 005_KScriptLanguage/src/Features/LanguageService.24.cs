@@ -18,7 +18,7 @@ internal static class ArgumentSnippets
     internal static string Argument(AttributeInfo a, int tab, bool named = true)
     {
         // A spread takes neither a "name: " prefix nor a value placeholder.
-        if (a.Kind == AttributeKind.NamedArguments)
+        if (a.Kind == AttributeKind.Parameters)
             return a.Name; // a spread
         return (named ? a.Name + ": " : string.Empty) + Value(a, tab);
     }
@@ -26,14 +26,14 @@ internal static class ArgumentSnippets
     internal static string Value(AttributeInfo a, int tab)
     {
         var at = "$" + tab;
-        if (a.Kind == AttributeKind.Code) return "{ " + at + " }";
+        if (a.Kind == AttributeKind.Expression) return "{ " + at + " }";
         // Checked before the plain list case, so known list words become a choice inside the
         // brackets rather than an empty tab stop.
         if (a.ListWords is { Count: > 0 } words) return "[" + Choice(words, tab) + "]";
         if (CodeArguments.IsList(a.Kind, a)) return "[" + at + "]";
-        if (a.Kind == AttributeKind.Reference && a.Options.Count > 0)
+        if (a.Kind == AttributeKind.VariableReference && a.Options.Count > 0)
             return Choice(a.Options, tab);
-        if (a.Kind == AttributeKind.Variable) return "@" + at;
+        if (a.Kind == AttributeKind.FunctionReference) return "@" + at;
         if (a.Type == "slash_path") return "/" + at;
         // Text is quoted unless it is a name; everything else is a bare tab stop.
         return CodeArguments.IsText(a.Kind) && !a.IsName ? "'" + at + "'" : at;
@@ -42,8 +42,8 @@ internal static class ArgumentSnippets
     internal static bool SuggestsValues(AttributeInfo a)
     {
         // No suggestions for spreads, known list words, references, paths or durations.
-        return a.Kind != AttributeKind.NamedArguments && a.ListWords == null &&
-               a.Kind != AttributeKind.Reference &&
+        return a.Kind != AttributeKind.Parameters && a.ListWords == null &&
+               a.Kind != AttributeKind.VariableReference &&
                (a.IsNameList || (a.Type != null && a.Type != "slash_path" && a.Type != "duration"));
     }
 

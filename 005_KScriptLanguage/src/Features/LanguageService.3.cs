@@ -23,7 +23,7 @@ public sealed partial class LanguageService
         // newline before the caret it returns -1, and +1 makes the line start 0.
         var lineStart = offset == 0 ? 0 : text.LastIndexOf('\n', offset - 1) + 1;
         // `fn show(): Int` — the caret is waiting for a RETURN TYPE, which is a type, never an expression.
-        if (analysis.Markup.Syntax == SourceSyntax.Ksml)
+        if (analysis.Markup.Syntax == SourceSyntax.Code)
         {
             // The match is limited to the current line, from its start up to the caret.
             var returnType = ReturnTypeBeforeCaret.Match(text, lineStart, offset - lineStart);
@@ -103,7 +103,7 @@ public sealed partial class LanguageService
             if (runAs)
                 return TypeCompletions(analysis, TextSpan.FromBounds(start, offset));
         }
-        if (analysis.Kind == DocumentKind.Component && analysis.Markup.FrontMatter is { } frontMatter
+        if (analysis.Kind == DocumentKind.Markdown && analysis.Markup.FrontMatter is { } frontMatter
             && offset <= frontMatter.Span.End && offset > 3)
             return FrontMatterCompletions(analysis, offset);
 
@@ -152,7 +152,7 @@ public sealed partial class LanguageService
             return ExpressionCompletions(analysis, cursor.Region, cursor.LocalIndex, cursor.InCode);
         // Only in markup content: `$` names a variable, `@` a command.
         if (start > 0 && (text[start - 1] == '$' || text[start - 1] == '@')
-            && analysis.MarkupAt(offset).Kind == DocumentKind.Markup)
+            && analysis.MarkupAt(offset).Kind == DocumentKind.Page)
             return text[start - 1] == '$'
                 ? VariableCompletions(analysis, offset, TextSpan.FromBounds(start, offset))
                 : CommandCompletions(analysis, TextSpan.FromBounds(start, offset));
@@ -204,15 +204,15 @@ public sealed partial class LanguageService
     {
         var items = new List<CompletionItem>();
         // The document's own markup takes one element context, everything else the other
-        var inMarkup = analysis.Kind == DocumentKind.Markup && analysis.MarkupAt(replace.Start) == analysis.Markup;
-        var context = inMarkup ? ElementContext.Element : ElementContext.Component;
+        var inMarkup = analysis.Kind == DocumentKind.Page && analysis.MarkupAt(replace.Start) == analysis.Markup;
+        var context = inMarkup ? ElementContext.Page : ElementContext.Script;
         foreach (var el in Catalog.Elements)
         {
             if ((el.Context & context) == 0 || el.Planned) continue;
             // Outside the document's own markup the HTML element of the same name wins
-            if (context == ElementContext.Component && el.HtmlWins) continue;
+            if (context == ElementContext.Script && el.HtmlWins) continue;
             // Elements of a package that is not imported are not offered
-            if (context == ElementContext.Element && NeedsImport(analysis, el.Package)) continue;
+            if (context == ElementContext.Page && NeedsImport(analysis, el.Package)) continue;
             // Content model, required parents and required previous siblings
             if (!FitsHere(el, parent, previous)) continue;
             // A component named like a surface that the real element owns is left out
@@ -222,7 +222,7 @@ public sealed partial class LanguageService
                 Label = el.Name,
                 Kind = CompletionKind.Element,
                 Detail = el.Deprecated is not null ? "KScript element (deprecated)" : "KScript element",
-                Documentation = ElementMarkdown(el, analysis.Markup.Syntax == SourceSyntax.Ksml),
+                Documentation = ElementMarkdown(el, analysis.Markup.Syntax == SourceSyntax.Code),
                 Deprecated = el.Deprecated is not null,
                 InsertText = snippets ? openBracket + ElementSnippet(el) : null,
                 IsSnippet = snippets,
@@ -233,7 +233,7 @@ public sealed partial class LanguageService
             });
         }
         // Components found beside the document, with their required props (or all props) as a snippet
-        if (context == ElementContext.Component && analysis.Path is not null)
+        if (context == ElementContext.Script && analysis.Path is not null)
         {
             var folder = ComponentFiles.Folder(analysis.Path, Files);
             if (folder is not null)
@@ -305,7 +305,7 @@ public sealed partial class LanguageService
     // holder does not allow.
     private bool InCodeBesideSteps(DocumentAnalysis analysis, int offset)
     {
-        if (analysis.Kind != DocumentKind.Markup || analysis.MarkupAt(offset) != analysis.Markup) return false;
+        if (analysis.Kind != DocumentKind.Script || analysis.MarkupAt(offset) != analysis.Markup) return false;
         // The innermost element around the caret is taken as the one with the shortest span. A
         // caret at the element's very start does not count.
         var at = analysis.Markup.DescendantElements()
@@ -323,7 +323,7 @@ public sealed partial class LanguageService
     // backticks. Tags only play in Ksml.
     private static List<CompletionItem>? FenceTagCompletions(DocumentAnalysis analysis, int offset)
     {
-        if (analysis.Markup.Syntax != KScript.Syntax.Markup.SourceSyntax.Ksml) return null;
+        if (analysis.Markup.Syntax != KScript.Syntax.Markup.SourceSyntax.Code) return null;
         var text = analysis.Source.Text;
         var start = offset;
         // The tag may hold letters, digits and `# + - . _`, and exactly three backticks must come
@@ -347,7 +347,7 @@ public sealed partial class LanguageService
 
     private static bool InCodeComment(DocumentAnalysis analysis, int offset)
     {
-        if (analysis.Markup.Syntax != KScript.Syntax.Markup.SourceSyntax.Ksml) return false;
+        if (analysis.Markup.Syntax != KScript.Syntax.Markup.SourceSyntax.Code) return false;
         var text = analysis.Source.Text;
         foreach (var c in analysis.Markup.DescendantNodes().OfType<KScript.Syntax.Markup.MarkupComment>())
             if (offset >= c.Span.Start + 2 && offset <= c.Span.End
@@ -403,15 +403,15 @@ public sealed partial class LanguageService
         if (shorthand is not null && attrs == " " + shorthand + "=\"$1\"") attrs = " $1";
         switch (e.Content)
         {
-            case ContentKind.None:
+            case ContentKind.Empty:
                 return e.Name + attrs + " />";
-            case ContentKind.ValueOrContent:
+            case ContentKind.Expression:
                 // It self-closes only when the attribute text contains `value`. Otherwise it falls
                 // through to the one-line open/close form below.
                 if (attrs.Contains("value")) return e.Name + attrs + " />";
                 break;
-            case ContentKind.Elements:
-            case ContentKind.Steps:
+            case ContentKind.Markup:
+            case ContentKind.Statements:
                 // Element and step bodies go on their own indented line, with $0 as the final
                 // caret position.
                 return $"{e.Name}{attrs}>\n\t$0\n</{e.Name}>";

@@ -191,26 +191,26 @@ public sealed partial class LanguageService
     private static string KindLabel(Metadata.AttributeInfo a)
     {
         // a name-list attribute shows its declared type
-        if (a.IsNameList && a.Kind == Metadata.AttributeKind.NameList) return a.Type ?? "string[]";
+        if (a.IsNameList && a.Kind == Metadata.AttributeKind.Fields) return a.Type ?? "string[]";
         return KindLabel(a.Kind);
     }
 
     private static string KindLabel(Metadata.AttributeKind kind) => kind switch
     {
         Metadata.AttributeKind.Expression => "expression",
-        Metadata.AttributeKind.Expressions => "expressions",
-        Metadata.AttributeKind.StringInterp => "string with { }",
-        Metadata.AttributeKind.LocalName => "name (declares)",
-        Metadata.AttributeKind.LocalNames => "names (declares)",
-        Metadata.AttributeKind.VariableName => "variable name",
+        Metadata.AttributeKind.ExpressionList => "expressions",
+        Metadata.AttributeKind.Template => "string with { }",
+        Metadata.AttributeKind.DeclareVariable => "name (declares)",
+        Metadata.AttributeKind.DeclareVariables => "names (declares)",
+        Metadata.AttributeKind.VariableReference => "variable name",
         Metadata.AttributeKind.Parameters => "parameters",
-        Metadata.AttributeKind.FunctionName => "function name (declares)",
-        Metadata.AttributeKind.TemplateName => "function name",
-        Metadata.AttributeKind.TemplateNames => "function names",
-        Metadata.AttributeKind.FilePath => "file path",
+        Metadata.AttributeKind.DeclareFunction => "function name (declares)",
+        Metadata.AttributeKind.FunctionReference => "function name",
+        Metadata.AttributeKind.FunctionReferences => "function names",
+        Metadata.AttributeKind.Path => "file path",
         Metadata.AttributeKind.Selector => "CSS selector",
-        Metadata.AttributeKind.FixedValue => "one of a set",
-        Metadata.AttributeKind.BooleanValue => "true/false",
+        Metadata.AttributeKind.Enum => "one of a set",
+        Metadata.AttributeKind.Bool => "true/false",
         _ => "string",
     };
 

@@ -18,7 +18,7 @@ public sealed partial class LanguageService
     {
         // A value completes from the type its declaration names: a typed `let`, a parameter default,
         // or an assignment to a typed variable or parameter.
-        if (analysis.Markup.Syntax != SourceSyntax.KScript) return null;
+        if (analysis.Markup.Syntax != SourceSyntax.Code) return null;
         var text = analysis.Source.Text;
         // The valueStart == 0 guard is needed because LastIndexOf throws on a start index of -1.
         // With no earlier newline, LastIndexOf gives -1 and lineStart becomes 0.
@@ -79,13 +79,13 @@ public sealed partial class LanguageService
                 quoted = true;
             }
         if (slot is null || typed.StartsWith('\'') || typed.StartsWith('"'))
-            if (analysis.Markup.Syntax == SourceSyntax.KScript && analysis.MarkupAt(offset) == analysis.Markup
+            if (analysis.Markup.Syntax == SourceSyntax.Code && analysis.MarkupAt(offset) == analysis.Markup
                 && analysis.RegionAt(offset) is { } expressionRegion
                 && expressionRegion.Source.FromSource(offset) is { } rawOffset and >= 0)
             {
                 var lexer = new Lexer(expressionRegion.Source.Value);
                 var token = lexer.Next();
-                while (token.Kind != TokenKind.End && token.Span.Start < rawOffset)
+                while (token.Kind != TokenKind.EndOfInput && token.Span.Start < rawOffset)
                 {
                     // The caret counts as inside a string when it is before the token's end, or
                     // exactly at the end of an unterminated string. Just after a closing quote it
@@ -179,7 +179,7 @@ public sealed partial class LanguageService
         // without spaces or delimiters.
         var isQuote = quoted || (slot.InMap || refinement) && IsTextualChoice(analysis, slot.Type);
         var markupKind = XmlFieldValueAt(analysis, replace.Start)
-            ?? (analysis.Markup.Syntax == SourceSyntax.KScript ? null : analysis.Markup.FindElementAt(replace.Start)?.GetAttribute("value"));
+            ?? (analysis.Markup.Syntax == SourceSyntax.Code ? null : analysis.Markup.FindElementAt(replace.Start)?.GetAttribute("value"));
         // Explicit slot values are used only when the type does not name an enum. Otherwise the
         // accepted values come from the type, filtered by typed.
         var suggestions = slot.Values is not null && EnumValuesOf(analysis, name) is null
@@ -393,7 +393,7 @@ public sealed partial class LanguageService
     private List<CompletionItem>? LeadingDotCompletions(DocumentAnalysis analysis, int offset)
     {
         var text = analysis.Source.Text;
-        if (offset > text.Length || analysis.Markup.Syntax != SourceSyntax.KScript) return null;
+        if (offset > text.Length || analysis.Markup.Syntax != SourceSyntax.Code) return null;
         var identStart = offset; while (identStart > 0 && Lexer.IsIdentChar(text[identStart - 1])) identStart--;
         if (identStart == 0 || text[identStart - 1] != '.') return null;
         var dot = identStart - 1;

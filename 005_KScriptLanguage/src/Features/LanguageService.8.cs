@@ -36,7 +36,7 @@ public sealed partial class LanguageService
         var items = new List<CompletionItem>();
         // Constants are offered only in a saved Libretto script; any other document gets an empty
         // list.
-        if (analysis.Path == null || analysis.Kind != DocumentKind.Script || analysis.Markup.Syntax != SourceSyntax.Libretto) return items;
+        if (analysis.Path == null || analysis.Kind != DocumentKind.Script || analysis.Markup.Syntax != SourceSyntax.Code) return items;
 
         var self = Path.GetFullPath(analysis.Path);
         var here = Path.GetDirectoryName(self)!;
@@ -80,7 +80,7 @@ public sealed partial class LanguageService
     /// own script source, and picking one imports its file or names it through its import.</summary>
     private List<CompletionItem>? ProjectEnumMembers(DocumentAnalysis analysis, string name, TextSpan nameSpan, TextSpan replace)
     {
-        if (analysis.Path == null || analysis.Markup.Syntax != SourceSyntax.Libretto) return null;
+        if (analysis.Path == null || analysis.Markup.Syntax != SourceSyntax.Code) return null;
         var self = Path.GetFullPath(analysis.Path);
         var here = Path.GetDirectoryName(self)!;
         var root = ProjectRoot(here);

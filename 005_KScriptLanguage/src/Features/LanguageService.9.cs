@@ -86,7 +86,7 @@ namespace KScript.Language.Features
 
             // A quote pair is added only for a single name, not a name list, and only when none is
             // already there. It also needs either the rows case or markup syntax.
-            bool quote = !attribute.IsNameList && !quoted && (rows || analysis.Markup.Syntax == SourceSyntax.Markup);
+            bool quote = !attribute.IsNameList && !quoted && (rows || analysis.Markup.Syntax == SourceSyntax.Xml);
             TextSpan replace = TextSpan.FromBounds(value.ToSource(start), value.ToSource(end));
 
             // Entries already listed, except the one being typed.
@@ -251,7 +251,7 @@ namespace KScript.Language.Features
         private List<CompletionItem>? ModelOptionCompletionsAt(DocumentAnalysis analysis, int offset)
         {
             // Only the model option asker reads this, so a style of source that carries no markup never enters.
-            if (analysis.Markup.Syntax != SourceSyntax.Markup || analysis.Markup.FindElementAt(offset) is not { Name: "model" or "job" } element)
+            if (analysis.Markup.Syntax != SourceSyntax.Xml || analysis.Markup.FindElementAt(offset) is not { Name: "model" or "job" } element)
                 return null;
 
             // No options can be written before the element's name.
@@ -345,7 +345,7 @@ namespace KScript.Language.Features
                 {
                     Label = name, Kind = CompletionKind.Attribute, Detail = "model option", Documentation = info?.Description,
                     InsertText = info is null ? name + ": $1" : Metadata.FieldNameType.Of(info) is { IsSelf: true, IsList: true } ? name + ": [$1]" : ArgumentSnippets.Argument(info, 1, true),
-                    IsSnippet = info?.Kind != Metadata.AttributeKind.ResourceList, SuggestAgain = Metadata.FieldNameType.Of(info)?.IsSelf == true || name == "extra",
+                    IsSnippet = info?.Kind != Metadata.AttributeKind.Fields, SuggestAgain = Metadata.FieldNameType.Of(info)?.IsSelf == true || name == "extra",
                     ReplaceSpan = replace, SortText = "0" + name,
                 });
             }

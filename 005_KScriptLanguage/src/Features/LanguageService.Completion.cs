@@ -113,7 +113,7 @@ public sealed partial class LanguageService
 
     private List<CompletionItem>? RenderSurfaceCompletions(DocumentAnalysis analysis, int offset)
     {
-        if (analysis.Markup.Syntax != SourceSyntax.Cmp) return null;
+        if (analysis.Markup.Syntax != SourceSyntax.Code) return null;
         var text = analysis.Source.Text;
         // LastIndexOf gives -1 when there is no earlier newline, so lineStart is 0 on the first
         // line.
@@ -149,7 +149,7 @@ public sealed partial class LanguageService
         if (analysis.Kind != DocumentKind.Script || analysis.MarkupAt(cursor.Offset) != analysis.Markup) return null;
         var text = analysis.Source.Text;
         var offset = cursor.Offset;
-        var isCmp = analysis.Markup.Syntax == SourceSyntax.Cmp;
+        var isCmp = analysis.Markup.Syntax == SourceSyntax.Code;
         // In a .cmp file, a type body offers its own members first.
         if (isCmp)
         {
@@ -227,7 +227,7 @@ public sealed partial class LanguageService
         // Needs no typed word and a cursor at the start of text, after whitespace or after `>`.
         bool betweenTags = wordStart == offset &&
                          (offset == 0 || char.IsWhiteSpace(text[offset - 1]) || text[offset - 1] == '>') &&
-                         element is not null && Catalog.GetElement(element.Name) is { Content: ContentKind.Mixed };
+                         element is not null && Catalog.GetElement(element.Name) is { Content: ContentKind.Markup };
         return !betweenTags ? null
             : ExpressionStartCompletions(analysis, offset, new TextSpan(offset, 0), includeKeywords: false)
                 .Where(i => i.Kind != CompletionKind.Keyword).ToList();
@@ -294,7 +294,7 @@ public sealed partial class LanguageService
         while (p > 0 && (text[p - 1] is ' ' or '\t')) p--;
         // Start of text counts as a line start.
         char prev = p == 0 ? '\n' : text[p - 1];
-        if (analysis.Markup.Syntax == SourceSyntax.Cmp)
+        if (analysis.Markup.Syntax == SourceSyntax.Code)
             return prev is ';' or '{' ||
                 (prev is '\n' or '\r' && !ContinuesExpression(analysis, p - 1)) || AfterIfArrow(analysis, p);
 
@@ -306,7 +306,7 @@ public sealed partial class LanguageService
         if (e is null || e.Name == MarkupFence || e.Name.StartsWith("KScript.", StringComparison.Ordinal)
             || analysis.Markup.RootElements.FirstOrDefault() == e)
             return true;
-        return Catalog.GetElement(e.Name)?.Content == ContentKind.Element;
+        return Catalog.GetElement(e.Name)?.Content == ContentKind.Markup;
     }
 
     /// <summary>Right after the `=>` of an arrow body, a statement may start.</summary>
@@ -356,7 +356,7 @@ public sealed partial class LanguageService
             : null;
         var parent = typed is not null ? typed.Parent : analysis.Markup.FindElementAt(wordStart);
         var previous = typed is not null ? PreviousSibling(typed) : PreviousElementBefore(analysis.Source.Text, parent, wordStart);
-        if (analysis.Markup.Syntax != SourceSyntax.Cmp)
+        if (analysis.Markup.Syntax != SourceSyntax.Code)
             // Outside a .cmp file, elements are offered as tags.
             return ElementCompletions(analysis, parent, replace, previous, forStatement: true, "<");
 
@@ -428,7 +428,7 @@ public sealed partial class LanguageService
     private bool FitsInBlock(MarkupElement? parent, string name)
     {
         // Only a nested element whose content is elements restricts what fits.
-        if (parent?.Parent is null || Catalog.GetElement(parent.Name)?.Content is not ContentKind.Element)
+        if (parent?.Parent is null || Catalog.GetElement(parent.Name)?.Content is not ContentKind.Markup)
             return true;
 
         if (parent.Name is "Routes" or "Group")

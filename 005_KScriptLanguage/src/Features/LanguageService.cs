@@ -527,7 +527,7 @@ public sealed partial class LanguageService
     /// </summary>
     private IEnumerable<(string name, MarkupElement type)> ScriptComponents(DocumentAnalysis analysis, int offset)
     {
-        if (analysis.Markup.Syntax != SourceSyntax.Html || analysis.Kind != DocumentKind.Page) yield break;
+        if (analysis.Markup.Syntax != SourceSyntax.Xml || analysis.Kind != DocumentKind.Page) yield break;
         var scope = analysis.ScopeAt(offset);
         // Unreadable files are cached as null too, so each path is read at most once per call.
         var parsed = new Dictionary<string, MarkupDocument>(StringComparer.Ordinal);

@@ -47,8 +47,8 @@ public sealed partial class LanguageService
     private List<CompletionItem> ProjectTypeCompletions(DocumentAnalysis analysis, TextSpan replace, params string[] kinds)
     {
         var result = new List<CompletionItem>();
-        if (analysis.Path is null || analysis.Kind != DocumentKind.KScriptFile ||
-            analysis.Markup.Syntax != SourceSyntax.Component) return result;
+        if (analysis.Path is null || analysis.Kind != DocumentKind.Script ||
+            analysis.Markup.Syntax != SourceSyntax.Code) return result;
         var path = System.IO.Path.GetFullPath(analysis.Path);
         var directory = System.IO.Path.GetDirectoryName(path);
         var root = ProjectRoot(directory);
@@ -162,11 +162,11 @@ public sealed partial class LanguageService
             var typed = analysis.Source.Text.Substring(nameSpan.Start, nameSpan.Length);
             // Where the source spells the name differently from the element, a statement keyword
             // so spelled is described as written.
-            if (analysis.Markup.Syntax == SourceSyntax.Component && typed != tagEl.Name &&
+            if (analysis.Markup.Syntax == SourceSyntax.Code && typed != tagEl.Name &&
                 Lexicon.Statement(typed)?.Help is { } keywordHelp)
                 return new HoverResult($"**{typed}**\n\n{keywordHelp}{DocsLink(typed)}", nameSpan);
             // Planned elements get no docs link.
-            if (el is not null) return new HoverResult(ElementMarkdown(el, analysis.Markup.Syntax == SourceSyntax.Component) + (el.Planned ? "" : DocsLink(el.Name)), nameSpan);
+            if (el is not null) return new HoverResult(ElementMarkdown(el, analysis.Markup.Syntax == SourceSyntax.Code) + (el.Planned ? "" : DocsLink(el.Name)), nameSpan);
             if (Catalog.GetRetiredElement(tagEl.Name) is { } renamedElement)
                 return new HoverResult(renamedElement.Renamed
                     ? renamedElement.Message("**" + tagEl.Name + "**")
@@ -183,7 +183,7 @@ public sealed partial class LanguageService
             var attribute = element?.GetAttribute(at.Attribute!.Name);
             // Live-view attributes are looked up only outside KScript files, and only for tags
             // that are neither KScript page elements nor component files.
-            if (attribute is null && analysis.MarkupAt(offset).Kind != DocumentKind.KScriptFile && !KScript.Pages.PageElementNames.KScript.Contains(tag.Name) && ComponentFile(analysis.Path, tag.Name) is null)
+            if (attribute is null && analysis.MarkupAt(offset).Kind != DocumentKind.Script && !KScript.Pages.PageElementNames.KScript.Contains(tag.Name) && ComponentFile(analysis.Path, tag.Name) is null)
                 attribute = KScript.Pages.LiveAttributes.Get(at.Attribute!.Name); // live-view sugar, no KScript element → hover it
             if (attribute is not null)
                 return new HoverResult($"**{attribute.Name}** ({KindLabel(attribute)}{(attribute.Required ? ", required" : "")})\n\n{DeprecationLine(attribute.Deprecated, attribute.Name)}{attribute.Description}{OptionsLine(attribute)}{HereLine(analysis, tag, attribute)}{(element is not null && !element.Planned ? DocsLink(element.Name) : string.Empty)}", at.Attribute!.NameSpan);
@@ -275,7 +275,7 @@ public sealed partial class LanguageService
                 if ((Catalog.GetField(shape.Kind, member.Name) ?? Catalog.GetField(shape.Type, member.Name)) is { } knownField)
                 {
                     var line = $"```kscript-code\n{knownField.Receiver}.{knownField.Name}: {knownField.Type ?? "any"}\n```\n\n{knownField.Description}";
-                    var sample = ExampleBlock(knownField.Example, analysis.Markup.Syntax == SourceSyntax.Component);
+                    var sample = ExampleBlock(knownField.Example, analysis.Markup.Syntax == SourceSyntax.Code);
                     return new HoverResult(line + (sample is { } ? "\n\n" + sample : string.Empty), region.Source.ToSource(member.NameSpan));
                 }
                 break;
@@ -284,7 +284,7 @@ public sealed partial class LanguageService
         foreach (var codeSpan in region.CodeSpans)
         foreach (var token in Lexer.Tokenize(region.Source.Value, codeSpan.Start, Math.Min(codeSpan.End, region.Source.Value.Length)))
         {
-            if (token.Span.Start <= index && index <= token.Span.End && token.Kind is TokenKind.Operator or TokenKind.Punctuation && OperatorDocs.TryGetValue(token.Text, out var doc))
+            if (token.Span.Start <= index && index <= token.Span.End && token.Kind is TokenKind.Punctuation && OperatorDocs.TryGetValue(token.Text, out var doc))
                 return new HoverResult($"**{token.Text}**\n\n{doc}{RangeNote(region, token.Span)}", region.Source.ToSource(token.Span));
         }
         // A literal or a computed value gets its inferred type — so an expression's type is
@@ -346,7 +346,7 @@ public sealed partial class LanguageService
         foreach (var codeSpan in region.CodeSpans)
         foreach (var token in Lexer.Tokenize(region.Source.Value, codeSpan.Start, Math.Min(codeSpan.End, region.Source.Value.Length)))
         {
-            if (token.Span.Start == index && token.Kind == TokenKind.Operator && OperatorDocs.TryGetValue(token.Text, out var doc))
+            if (token.Span.Start == index && token.Kind == TokenKind.Punctuation && OperatorDocs.TryGetValue(token.Text, out var doc))
                 return new HoverResult($"**{token.Text}**\n\n{doc}{RangeNote(region, token.Span)}", region.Source.ToSource(token.Span));
         }
         return null;
@@ -357,7 +357,7 @@ public sealed partial class LanguageService
     /// only as the first word on its line. A word right after <c>$ . &gt; @</c> doesn't count.</summary>
     private HoverResult? HeaderWordHover(DocumentAnalysis analysis, int offset)
     {
-        if (analysis.Markup.Syntax != SourceSyntax.Component) return null;
+        if (analysis.Markup.Syntax != SourceSyntax.Code) return null;
         var text = analysis.Source.Text;
         var start = WordStart(text, offset);
         // The word extends past the cursor to its last identifier character, so a hover in the

@@ -199,7 +199,7 @@ public static class CodeFormatter
             // The block's start is an offset in the decoded attribute value, so it is mapped to
             // the source before the verbatim test.
             if (scan.Verbatim[entry.html.ToSource(block.Start)]) continue;
-            var formatted = Formatter.Format(block.Value, DocumentKind.Html, options, rules);
+            var formatted = Formatter.Format(block.Value, DocumentKind.Page, options, rules);
             // Only a success counts: anything else leaves the block as it was.
             if (!formatted.Succeeded) continue;
             // Endings and trailing newlines are normalized, so an HTML result equal to the block's

@@ -53,7 +53,7 @@ public sealed class DocumentRules
     {
         SourceText source = new(text);
         MarkupDocument markup = CodeParser.Parse(source);
-        DocumentAnalysis document = new(source, path, DocumentKind.Source, markup) { RootScope = new Scope(null, new TextSpan(0, source.Length)) };
+        DocumentAnalysis document = new(source, path, DocumentKind.Script, markup) { RootScope = new Scope(null, new TextSpan(0, source.Length)) };
         document.Diagnostics.AddRange(Parse(markup).diagnostics);
         return document;
     }
@@ -73,7 +73,7 @@ public sealed class DocumentRules
         {
             // Element names match case-sensitively in Source documents and ignore case in every
             // other kind.
-            StringComparison comparison = document.Kind == DocumentKind.Source
+            StringComparison comparison = document.Kind == DocumentKind.Script
                 ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             if (!element.Name.Equals(rule.Element, comparison)) continue;
             // A check that throws becomes a KS1006 error on that element, and the remaining rules
@@ -103,7 +103,7 @@ public sealed class DocumentRules
                 null => null,
                 _ => throw new KScriptException("A lint function must return text, bool or null.", "Type")
             };
-        bool hasAttribute = element.Attributes.Any(a => a.Name.Equals(rule.Attribute, kind == DocumentKind.Source
+        bool hasAttribute = element.Attributes.Any(a => a.Name.Equals(rule.Attribute, kind == DocumentKind.Script
             ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
         // A missing_attribute rule (Forbid false) stays quiet when the attribute is present. A
         // forbidden_attribute rule stays quiet when it is absent.
@@ -119,10 +119,10 @@ public sealed class DocumentRules
     {
         string name = element.Name;
         if (openTags.TryGetValue(name, out RuleFunction? opening))
-            return Layout(opening.Evaluate(RuleFunction.Node(element, kind, SourceSyntax.Document)));
+            return Layout(opening.Evaluate(RuleFunction.Node(element, kind, SourceSyntax.Xml)));
         if (tags.TryGetValue(name, out bool one)) return one;
         if (openTags.TryGetValue("*", out RuleFunction? any))
-            return Layout(any.Evaluate(RuleFunction.Node(element, kind, SourceSyntax.Document)));
+            return Layout(any.Evaluate(RuleFunction.Node(element, kind, SourceSyntax.Xml)));
         return tags.TryGetValue("*", out bool fallback)
             ? fallback
             : !ReferenceEquals(this, Default) ? Default.WrapTag(element, kind) : null;
@@ -237,7 +237,7 @@ public sealed class DocumentRules
         if (split < 0) return default;
         var lexer = new Lexer(span, split + 1, -1);
         Token literal = lexer.Next();
-        return literal.Error is null && lexer.Next().Kind == TokenKind.End ? literal : default;
+        return literal.Error is null && lexer.Next().Kind == TokenKind.EndOfInput ? literal : default;
     }
     private void ReadStyle(SourceText source, MarkupElement statement)
     {
@@ -305,7 +305,7 @@ public sealed class DocumentRules
             && args.TryGetValue("attribute", out string? attribute) && !string.IsNullOrWhiteSpace(valueElement)
             && !string.IsNullOrWhiteSpace(attribute)) values[(valueElement.ToLowerInvariant(), attribute.ToLowerInvariant())] = function!;
         else if (args.TryGetValue("statement", out string? statementName) && !string.IsNullOrWhiteSpace(statementName) && functionKey == "arguments" && args.Count == 1)
-            statements[statementName] = element => Layout(function!.Evaluate(RuleFunction.Node(element, DocumentKind.Source, SourceSyntax.Statements)));
+            statements[statementName] = element => Layout(function!.Evaluate(RuleFunction.Node(element, DocumentKind.Script, SourceSyntax.Code)));
         else if (function is null && args.Count == 2 && args.TryGetValue("statement", out statementName)
             && args.GetValueOrDefault("arguments") is "one_per_line" or "inline"
             && !string.IsNullOrWhiteSpace(statementName))

@@ -38,7 +38,7 @@ internal sealed class RuleFunction
     /// </summary>
     private static bool Allowed(ExprNode node, string parameter) => node switch
     {
-        LiteralNode literal => literal.Kind is not LiteralKind.Element,
+        LiteralNode literal => literal.Kind is not LiteralKind.Regex,
         VariableNode variable => variable.Name == parameter,
         MethodCallNode call => Methods.Contains(call.Name),
         BinaryNode { Operator: "==" or "!=" or "<" or "<=" or ">" or ">=" or "and" or "or" or "??" or "===" or "!==" or "+" }
@@ -77,7 +77,7 @@ internal sealed class RuleFunction
         return new(StringComparer.Ordinal)
         {
             ["name"] = element.Name,
-            ["kind"] = kind == DocumentKind.Html ? "html" : syntax == SourceSyntax.KScript ? "kscript" : "xml",
+            ["kind"] = kind == DocumentKind.Page ? "html" : syntax == SourceSyntax.Code ? "kscript" : "xml",
             ["attributes"] = attributes,
             ["has_body_content"] = element.Children.Any(child => child is not KScript.Syntax.Markup.MarkupText text
                 || !text.IsWhitespace),

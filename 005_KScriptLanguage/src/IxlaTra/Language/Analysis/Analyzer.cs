@@ -28,7 +28,7 @@ public sealed partial class Analyzer
 
         // Native documents take no template contract: no declared props, no props or data, and
         // nothing from a companion script.
-        if (Kind == DocumentKind.Native) return;
+        if (Kind == DocumentKind.Script) return;
 
         var props = new HashSet<string>(StringComparer.Ordinal);
         foreach (var declaration in TemplateContracts.Declarations(result.Markup))

@@ -50,7 +50,7 @@ public sealed partial class LanguageService
         var list = new List<TestItem>();
         // Only the first root element of a test file is searched. Other documents yield an empty
         // list.
-        var root = analysis.Kind == DocumentKind.Document && TestSettings.IsTestFileName(analysis.Path)
+        var root = analysis.Kind == DocumentKind.Script && TestSettings.IsTestFileName(analysis.Path)
             ? analysis.Markup.RootElements.FirstOrDefault()
             : null;
         if (root is not null)
@@ -107,7 +107,7 @@ public sealed partial class LanguageService
     public List<CodeLens> GetCodeLenses(DocumentAnalysis analysis)
     {
         var lenses = new List<CodeLens>();
-        var root = analysis.Kind == DocumentKind.Document ? analysis.Markup.RootElements.FirstOrDefault() : null;
+        var root = analysis.Kind == DocumentKind.Script ? analysis.Markup.RootElements.FirstOrDefault() : null;
         if (root is null)
             return lenses;
 

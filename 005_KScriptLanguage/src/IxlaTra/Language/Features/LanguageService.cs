@@ -217,7 +217,7 @@ public sealed partial class LanguageService
            name a catalog element no local symbol shadows. The element's
            options not yet written are offered. */
 
-        if (analysis.Markup.Syntax == SourceSyntax.Markup)
+        if (analysis.Markup.Syntax == SourceSyntax.Xml)
         {
             // Files in markup syntax have no statement elements to complete.
             return null;
