@@ -125,7 +125,7 @@ public sealed partial class Analyzer {
         else {
             if (accepting.Any(m => m.KeepsBareWords) && args != null) KeepBareWords(args);
             // A database method takes precedence over one that only names fields.
-            var fieldsMethod = accepting.FirstOrDefault(m => m.Role == CallableRole.Database)
+            var fieldsMethod = accepting.FirstOrDefault(m => m.Role == CallableRole.Table)
                 ?? accepting.FirstOrDefault(DataColumns.NamesFields);
             if (fieldsMethod != null) CheckColumns(fieldsMethod, receiver, args, region);
             var verifies = accepting.FirstOrDefault(TakesUserFields);

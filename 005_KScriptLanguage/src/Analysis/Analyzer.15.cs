@@ -354,7 +354,7 @@ public sealed partial class Analyzer
         {
             parse = new ParseResult(text.Value, [], []);
 
-            if (kind == RegionKind.ExpressionAttribute)
+            if (kind == RegionKind.Expression)
             {
                 TextSpan missingSpan = attribute?.Span ?? element!.NameSpan;
                 string missingMessage = attribute is null
@@ -458,7 +458,7 @@ public sealed partial class Analyzer
         // This applies only to documents in the custom-element syntax, and only to holes that
         // parsed.
         if (result.Markup.Syntax != SourceSyntax.Xml
-            || segment.Kind != TemplateSegmentKind.Hole
+            || segment.Kind != TemplateSegmentKind.Interpolation
             || !segment.Expression.Success)
         {
             return;

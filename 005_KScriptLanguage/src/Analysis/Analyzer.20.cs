@@ -340,7 +340,7 @@ public sealed partial class Analyzer
 
         // Warns when auto sits on a non-int column, or on an int column without a set key.
         if (e.GetAttribute("auto") is MarkupAttribute auto && Flagged(auto) && kind != null &&
-            (kind != KScript.Data.ColumnKind.Int || e.GetAttribute("key") is not MarkupAttribute key || !Flagged(key)))
+            (kind != KScript.Data.ColumnKind.Integer || e.GetAttribute("key") is not MarkupAttribute key || !Flagged(key)))
             Report(auto.NameSpan, KScript.Syntax.DiagnosticSeverity.Warning, "KS5005",
                 "auto numbers the rows of an int key: type: int, key, auto.");
 
@@ -410,18 +410,18 @@ public sealed partial class Analyzer
         // passes. Kinds not listed are not checked.
         problem = kind switch
         {
-            KScript.Data.ColumnKind.Int when !(value is double d && d == Math.Floor(d)) && !(
+            KScript.Data.ColumnKind.Integer when !(value is double d && d == Math.Floor(d)) && !(
                 value is string text && long.TryParse(text, System.Globalization.NumberStyles.Integer,
                     System.Globalization.CultureInfo.InvariantCulture, out _))
                 => "an int column holds a whole number: default: 0.",
-            KScript.Data.ColumnKind.Number when !(value is double) && !(
+            KScript.Data.ColumnKind.Real when !(value is double) && !(
                 value is string text && double.TryParse(text, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out _))
                 => "a number column holds a number: default: 0.",
-            KScript.Data.ColumnKind.Boolean when !(value is bool)
+            KScript.Data.ColumnKind.Bool when !(value is bool)
                 => "a bool column holds true or false.",
-            KScript.Data.ColumnKind.String or KScript.Data.ColumnKind.Text
-                or KScript.Data.ColumnKind.Email or KScript.Data.ColumnKind.Phone or KScript.Data.ColumnKind.Url when !(value is string)
+            KScript.Data.ColumnKind.Text
+                or KScript.Data.ColumnKind.Email or KScript.Data.ColumnKind.Handle when !(value is string)
                 => "a " + type + " column holds text, in quotes: default: ''.",
             _ => null,
         };

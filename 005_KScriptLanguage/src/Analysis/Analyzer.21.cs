@@ -25,7 +25,7 @@ public sealed partial class Analyzer
             new ParameterSlot(p.Name, !p.Optional && !p.Variadic && !p.InGroup, p.Variadic, p.IsFlag,
                 p.Values.Count > 0 ? p.Values : null, null, null, p.RawText, p.Type, knownReceiver && p.AcceptsModel,
                 p.Optional && p.Type == "fn" ? true : false, false, p.TypeConstraint, p.FunctionSignature,
-                p.IsNonEmptyText, p.Group, p.GroupOptional, p.PositionalOnly, c.Kind == CallableKind.Plugin && !c.IgnoresCallbackResult)).ToList()))
+                p.IsNonEmptyText, p.Group, p.GroupOptional, p.PositionalOnly, c.Kind == CallableKind.Function && !c.IgnoresCallbackResult)).ToList()))
             .ToList();
     }
 
@@ -57,7 +57,7 @@ public sealed partial class Analyzer
                     : enumeratedItem?.EnumValues is not null ? enumeratedItem.Noun ?? enumeratedItem.Name : null;
                 return new ParameterSlot(p.Name, !p.HasDefault && !p.InGroup, false, p.Type == "bool",
                     enumerated?.EnumValues, noun, enumeratedItem?.EnumValues, rawKind, p.Type, false, false,
-                    true, TypeArgumentConstraint.Unknown, null, false, p.Group, p.GroupOptional);
+                    true, TypeArgumentConstraint.None, null, false, p.Group, p.GroupOptional);
             }).ToList()
         };
     }
@@ -104,7 +104,7 @@ public sealed partial class Analyzer
         TypeShape? meant = inferred.Instance;
         // Under any constraint but Model, a string literal is judged as the type it names rather
         // than as text.
-        if (slot.TypeConstraint != TypeArgumentConstraint.Model
+        if (slot.TypeConstraint != TypeArgumentConstraint.DeclaredRecord
             && value is LiteralNode { Kind: LiteralKind.String } typeWord)
         {
             meant = new TypeInference(catalog, result).TypeNamed(typeWord.Value,
@@ -118,11 +118,11 @@ public sealed partial class Analyzer
         // iterates.
         var meets = slot.TypeConstraint switch
         {
-            TypeArgumentConstraint.Model => meant is { Type: "map", Name: not null, Kind: null },
-            TypeArgumentConstraint.List => meant?.Type == "list",
+            TypeArgumentConstraint.DeclaredRecord => meant is { Type: "map", Name: not null, Kind: null },
+            TypeArgumentConstraint.Array => meant?.Type == "list",
             TypeArgumentConstraint.Iterable => meant?.Type is "list" or "map" or "number" or "string"
                 || meant?.Type is { } iterated && NativeTypes.Get(iterated)?.Iterates != null,
-            TypeArgumentConstraint.Table => meant?.Type is "list" or "map",
+            TypeArgumentConstraint.Mappable => meant?.Type is "list" or "map",
             _ => true
         };
         if (!meets)

@@ -377,9 +377,9 @@ public sealed partial class Analyzer
 
         foreach (var (mod, argument) in read.Modifiers)
         {
-            if (mod.Value == HandlerShorthands.ModifierValue.Directive)
+            if (mod.Value == HandlerShorthands.ModifierValue.Flag)
                 ReportDirectiveFlag(argument, value);
-            if (mod.Value is HandlerShorthands.ModifierValue.Bool or HandlerShorthands.ModifierValue.FromEvent)
+            if (mod.Value is HandlerShorthands.ModifierValue.Text)
                 AnalyzeExpressionRegion(Slice(value, argument.Value.Span), RegionKind.Expression, scope, e, attr);
         }
         foreach (var step in read.Steps)

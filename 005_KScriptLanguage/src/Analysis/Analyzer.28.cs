@@ -64,7 +64,7 @@ public sealed partial class Analyzer
                                 TypeText.ItemOf(p.Type!) ?? TypeText.WithoutOptional(p.Type!).Trim(), int.MaxValue)))
                             .Where(p => p.Type is not null && TypeInference.IsTypeSymbol(p.Type!))
                             .GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.First().Type, StringComparer.Ordinal)));
-                else if (symbol.Kind is SymbolKind.Constant or SymbolKind.Unknown
+                else if (symbol.Kind is SymbolKind.Constant or SymbolKind.Variable
                          && callableScopes.Any(scope => scope.Symbols.Any(r => ReferenceEquals(r.Symbol, symbol))))
                     members.TryAdd(symbol.Name, new ImportedName(symbol.Kind, symbol.Shape));
             }
@@ -294,7 +294,7 @@ public sealed partial class Analyzer
     /// importing it through an attribute keeps the declaration and its methods live.
     private void NoteResourceUses(MarkupElement e, ElementInfo info, Scope scope)
     {
-        if (info.Role != ElementRole.ResourceUsage || e.GetAttribute("to")?.Value is not { } target) return;
+        if (info.Role != ElementRole.Resource || e.GetAttribute("to")?.Value is not { } target) return;
         var targetSpan = TrimmedSpan(target);
         var symbol = scope.Lookup(target.Value.Trim(), targetSpan.Start);
         if (symbol is not { Kind: SymbolKind.Import }) return;

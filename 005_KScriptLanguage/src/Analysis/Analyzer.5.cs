@@ -124,7 +124,7 @@ public sealed partial class Analyzer
         }
         // A normalizer inside a declared type that refines a base gets a scope that records the
         // refined type.
-        if (info.Role == ElementRole.Normalizer && e.Parent is { } fieldOwner
+        if (info.Role == ElementRole.Normalize && e.Parent is { } fieldOwner
             && result.DeclaredTypes.TryGetValue(fieldOwner, out TypeShape refining) && refining.RefinementBase != null)
             scope = new Scope(scope, e.Span) { Normalizing = refining };
 
@@ -198,7 +198,7 @@ public sealed partial class Analyzer
             case "state":
                 // Any case below that breaks on a role mismatch falls through to the generic
                 // attribute and content handling.
-                if (info.Name == "const" && info.Role != ElementRole.Binding) break;
+                if (info.Name == "const" && info.Role != ElementRole.Constant) break;
                 // let, const and state declare a new name. set only assigns.
                 AnalyzeLetOrSet(e, info.Name != "set", scope, deferred);
                 return;
@@ -214,7 +214,7 @@ public sealed partial class Analyzer
                     {
                         "type" => ElementRole.Type,
                         "model" => ElementRole.Model,
-                        _ => ElementRole.EventDeclaration
+                        _ => ElementRole.Event
                     })) break;
                 AnalyzeType(e, info, scope, inner, markupMode);
                 return;
@@ -223,7 +223,7 @@ public sealed partial class Analyzer
                 AnalyzeError(e, info, scope, inner, markupMode);
                 return;
             case "extend":
-                if (info.Role != ElementRole.Extension) break;
+                if (info.Role != ElementRole.Extend) break;
                 AnalyzeExtend(e, scope, inner, markupMode);
                 return;
             case "job":

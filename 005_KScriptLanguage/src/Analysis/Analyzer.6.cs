@@ -67,7 +67,7 @@ public sealed partial class Analyzer
         string constHint = string.Empty;
 
         // Type declarations are excluded even when their kind would otherwise match.
-        if (variable is { Kind: SymbolKind.Variable or SymbolKind.Table or SymbolKind.Function or SymbolKind.Constant } value
+        if (variable is { Kind: SymbolKind.Variable or SymbolKind.LoopVariable or SymbolKind.Function or SymbolKind.Constant } value
             && !value.IsTypeDeclaration)
             fixes.Add(new QuickFix($"Change to ${name}", [new TextChange(e.NameSpan, "$" + name)]));
         else if (variable == null)

@@ -226,7 +226,7 @@ public sealed partial class Analyzer
         var at = region.Source.ToSource(dot.Span.Start);
         // A dot that finds no owner here is saved in unclaimedDots for a later ClaimDot.
         if (claimedDots.Contains(at)) return;
-        if (OwnerAt(scope, at, dot.DotName!, dot.IsBareDot ? OwnerMode.Dot : OwnerMode.Any) is (var self, _))
+        if (OwnerAt(scope, at, dot.DotName!, dot.IsBareDot ? OwnerMode.Maybe : OwnerMode.Any) is (var self, _))
             AnalyzeOnThis(dot, region, scope, self);
         else unclaimedDots[at] = (dot, region, scope);
     }

@@ -47,7 +47,7 @@ public sealed partial class Analyzer
             }
             else
             {
-                shapes.Add(new(afterNamed ? ArgumentForm.AfterNamed : ArgumentForm.Positional, null, null, false, false));
+                shapes.Add(new(afterNamed ? ArgumentForm.Late : ArgumentForm.Value, null, null, false, false));
             }
         }
         var (group, plan) = BindingPlan.Choose(
@@ -55,7 +55,7 @@ public sealed partial class Analyzer
             shapes,
             new() { Infers = TypeInferable });
         var parameters = signatures[group];
-        var unmatchedNames = plan.Problems.Where(p => p.Kind == BindingProblemKind.NoParameter).ToList();
+        var unmatchedNames = plan.Problems.Where(p => p.Kind == BindingProblemKind.UnknownName).ToList();
         // Unknown names end the check early, so a misspelled name does not also produce missing or
         // extra argument errors from a plan built around it.
         if (unmatchedNames.Count > 0)
@@ -94,10 +94,10 @@ public sealed partial class Analyzer
             return true;
         }
         var unusable = plan.Problems.Where(p => p.Kind == BindingProblemKind.NotAValue).Select(p => p.Argument).ToHashSet();
-        var conflict = plan.Problems.Where(p => p.Kind == BindingProblemKind.OverBinding).ToDictionary(p => p.Argument);
-        var conflictsWith = plan.Problems.Where(p => p.Kind == BindingProblemKind.DuplicateBinding).Select(p => p.Argument).ToHashSet();
+        var conflict = plan.Problems.Where(p => p.Kind == BindingProblemKind.GivenTwice).ToDictionary(p => p.Argument);
+        var conflictsWith = plan.Problems.Where(p => p.Kind == BindingProblemKind.GivenTwice).Select(p => p.Argument).ToHashSet();
         Dictionary<int, ArgumentNode> byPosition = new();
-        foreach (var unpassable in plan.Problems.Where(p => p.Kind == BindingProblemKind.NotPassableByName))
+        foreach (var unpassable in plan.Problems.Where(p => p.Kind == BindingProblemKind.PositionalOnly))
         {
             var given = Arg(unpassable.Argument);
             if (given is not null)
@@ -122,7 +122,7 @@ public sealed partial class Analyzer
                 {
                     message = "'" + repeated + "' is already given as argument 1 (the piped value).";
                 }
-                else if (earlier is null || shapes[first.First].Form != ArgumentForm.Positional)
+                else if (earlier is null || shapes[first.First].Form != ArgumentForm.Value)
                 {
                     message = "'" + repeated + "' is given twice.";
                 }
@@ -143,13 +143,13 @@ public sealed partial class Analyzer
                     byPosition.TryAdd(binding.Position, given!);
                 }
                 // Piped values have no node, and ellipsis bindings skip every per-argument check.
-                if (given is not null && binding.Role != BindingRole.Ellipsis)
+                if (given is not null && binding.Role != BindingRole.Rest)
                 {
                     var collide = SlotAt(binding.Slot);
                     // A positional value that lands on a grouped slot gets only this error, and no
                     // other checks run on it.
                     if (conflictsWith.Contains(binding.Argument) && collide is { } grouped
-                        && shape.Form is ArgumentForm.Positional or ArgumentForm.AfterNamed)
+                        && shape.Form is ArgumentForm.Value or ArgumentForm.Late)
                     {
                         Report(region.Source.ToSource(given.Span), DiagnosticSeverity.Error, "KS5008",
                             $"{display} takes '{grouped.Name}' by name, as one of a group: write {grouped.Name}: and the value.");
@@ -192,7 +192,7 @@ public sealed partial class Analyzer
                                         otherParameter is not null && !shape.Negated ? new[] { new QuickFix("Change to " + otherParameter, new[] { new TextChange(span, otherParameter) }) } : null);
                                 }
                                 break;
-                            case BindingRole.Type:
+                            case BindingRole.Inferred:
                                 pendingBare.Remove(given);
                                 if (collide is { } typeSlot)
                                 {
@@ -203,10 +203,10 @@ public sealed partial class Analyzer
                                     }
                                 }
                                 break;
-                            case BindingRole.Text:
+                            case BindingRole.Kept:
                                 pendingBare.Remove(given);
                                 TryPatternLiteral((IdentifierNode)given.Value, region, null, true);
-                                if (shape.Form != ArgumentForm.AfterNamed && collide is { AcceptsModel: true } textSlot)
+                                if (shape.Form != ArgumentForm.Late && collide is { AcceptsModel: true } textSlot)
                                 {
                                     ClaimTyped(given, textSlot, region, display);
                                 }
@@ -234,7 +234,7 @@ public sealed partial class Analyzer
 
         // Too many arguments is reported once, and nothing else after it. With 2 parameters and 3
         // given, this reads "takes at most 2 arguments, but 3 were given".
-        var extra = plan.Problems.FirstOrDefault(p => p.Kind == BindingProblemKind.TooManyArguments);
+        var extra = plan.Problems.FirstOrDefault(p => p.Kind == BindingProblemKind.TooMany);
         if (extra is not null)
         {
             var maximum = parameters.Count;
@@ -242,13 +242,13 @@ public sealed partial class Analyzer
                 $"{display} takes at most {maximum} argument{(maximum == 1 ? string.Empty : "s")}, but {extra.Count} {(extra.Count == 1 ? "was" : "were")} given.");
             return true;
         }
-        foreach (var unbound in plan.Problems.Where(p => p.Kind == BindingProblemKind.NoParameterLeft))
+        foreach (var unbound in plan.Problems.Where(p => p.Kind == BindingProblemKind.NoSlotLeft))
         {
             Report(region.Source.ToSource(Arg(unbound.Argument)!.Span), DiagnosticSeverity.Error, "KS5004",
                 $"{display} has no parameter left for this argument.");
         }
         // All missing inputs go into one message, for example "needs a value for 'a' and 'b'".
-        var missingNames = plan.Problems.Where(p => p.Kind == BindingProblemKind.MissingInput).Select(p => p.Name).ToList();
+        var missingNames = plan.Problems.Where(p => p.Kind == BindingProblemKind.Missing).Select(p => p.Name).ToList();
         if (missingNames.Count > 0)
         {
             Report(callSpan, DiagnosticSeverity.Error, "KS5004",

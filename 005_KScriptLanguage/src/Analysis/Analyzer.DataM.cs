@@ -238,7 +238,7 @@ public sealed partial class Analyzer
                 if (DataColumns.Use(method?.Signatures.FirstOrDefault()?.Parameters.FirstOrDefault(p => p.Name == argument.Name))
                     == ColumnUse.Field)
                     CheckFieldNames(@record, argument, region);
-                else if (DataColumns.Named(method, argument.Name) is var use and not ColumnUse.No
+                else if (DataColumns.Named(method, argument.Name) is var use and not ColumnUse.None
                     && Column(@record, argument.Name, region.Source.ToSource(argument.NameSpan))
                     && use == ColumnUse.Value && @record.Fields.TryGetValue(argument.Name, out var expected))
                 {

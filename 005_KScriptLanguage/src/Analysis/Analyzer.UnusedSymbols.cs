@@ -244,7 +244,7 @@ public sealed partial class Analyzer
                         value = assignment.Value;
                     }
                 }
-                else if (region.Kind == RegionKind.Attribute && region.Attribute?.Name == "value")
+                else if (region.Kind == RegionKind.Expression && region.Attribute?.Name == "value")
                 {
                     // In a value attribute the whole parsed expression is the value.
                     value = region.Parse.Root;
@@ -437,7 +437,7 @@ public sealed partial class Analyzer
             // An import by path with no as= from which nothing is taken can go; a listed
             // value or type still counts as intentional.
             if (namespaceSymbol is null && !importedSymbols.Any() && exportedSymbols.Count > 0
-                && !exportedSymbols.Any(s => s.Kind is SymbolKind.Variable or SymbolKind.Constant or SymbolKind.Type or SymbolKind.Enum or SymbolKind.Error))
+                && !exportedSymbols.Any(s => s.Kind is SymbolKind.Variable or SymbolKind.Constant || s.IsTypeDeclaration))
             {
                 if (element.GetAttribute("path")?.Value is { } pathValue)
                     Report(TrimmedSpan(pathValue), DiagnosticSeverity.Information, "KS6005",

@@ -7,7 +7,7 @@ namespace KScript.Language.Analysis
     internal static class DataTables
     {
         /// <summary>Whether the command is a database command.</summary>
-        public static bool IsDb(KScript.Metadata.CallableInfo? command) => command?.Role == KScript.Metadata.CallableRole.Database;
+        public static bool IsDb(KScript.Metadata.CallableInfo? command) => command?.Role == KScript.Metadata.CallableRole.Table;
 
         /// <summary>The <c>table</c> argument. It is taken by name when given that way, and otherwise positionally: data commands take the table first, and a positional argument's name is empty.</summary>
         public static ArgumentNode? TableArgument(IReadOnlyList<ArgumentNode> arguments) =>

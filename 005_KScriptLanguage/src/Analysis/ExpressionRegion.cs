@@ -36,7 +36,7 @@ public sealed class ExpressionRegion
             }
             foreach (var segment in Template.Expressions)
             {
-                if (segment.Kind == TemplateSegmentKind.CodeAssignment)
+                if (segment.Kind == TemplateSegmentKind.Reference)
                 {
                     // An assignment segment's span is already pure code.
                     yield return segment.Span;
@@ -45,7 +45,7 @@ public sealed class ExpressionRegion
                 // This skips the opening delimiter: two characters for an output segment, one
                 // otherwise.
                 var innerStart = segment.Span.Start
-                    + (segment.Kind == TemplateSegmentKind.CodeOutput ? 2 : 1);
+                    + (segment.Kind == TemplateSegmentKind.RawInterpolation ? 2 : 1);
                 var lastClosingBrace = segment.Span.Start + 1;
                 // A trailing `}` is trimmed only when it really is there and within the text.
                 var closingLength = segment.Span.End <= Source.Value.Length

@@ -706,7 +706,7 @@ public sealed class TypeInference
         TypeShape self = DataColumns.SelfOf(receiver);
         // Only model-role methods on a receiver with a self shape apply; a return type other than
         // query or record gives null.
-        if (self is null || method.Role != CallableRole.Model)
+        if (self is null || method.Role != CallableRole.Records)
             return null;
         return method.ReturnType == "query"
             ? new TypeShape("query") { Name = self.Name, Instance = self }

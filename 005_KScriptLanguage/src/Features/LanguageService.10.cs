@@ -165,7 +165,7 @@ public sealed partial class LanguageService
             for (var i = start; i < offset; i++)
                 if (text[i] == '[') depth++;
                 else if (text[i] == ']') depth--;
-            if (depth < 1 || depth > (fieldType.Shape == FieldNameShape.Map ? 2 : 1)) return [];
+            if (depth < 1 || depth > (fieldType.Shape == FieldNameShape.Groups ? 2 : 1)) return [];
             var end = model.GetAttribute(setting)?.Span.End ?? offset;
             // At depth 2, the scan starts from the nearest `[` before the word. Because wordAt >
             // start is checked above, wordAt - 1 stays inside the value.
@@ -358,7 +358,7 @@ public sealed partial class LanguageService
             var layers = ConfigLoader.ProjectLayers(options, options.Root ?? folder, options.Environment, Files.FileExists, ref plain);
             ConfigKey? owner = null;
             // Environment layers are skipped because they have no file text to point into.
-            foreach (var layer in layers.Where(l => l.Kind != ConfigLayerKind.Environment))
+            foreach (var layer in layers.Where(l => l.Kind != ConfigLayerKind.EnvFile))
             {
                 var path = Path.GetFullPath(layer.Path);
                 var relative = Path.GetRelativePath(root, path);
@@ -371,8 +371,8 @@ public sealed partial class LanguageService
                 // layers hold them at the top level.
                 var found = layer.Kind switch
                 {
-                    ConfigLayerKind.ProjectJson => JsonKey(layerText, ["config", .. names]),
-                    ConfigLayerKind.ProjectScript => ScriptKey(layerText, path, names),
+                    ConfigLayerKind.Json => JsonKey(layerText, ["config", .. names]),
+                    ConfigLayerKind.Script => ScriptKey(layerText, path, names),
                     _ => JsonKey(layerText, names)
                 };
                 if (!found.Found) continue;

@@ -110,7 +110,7 @@ public sealed partial class LanguageService
         var command = Catalog.GetMethods(name, new TypeInference(Catalog, analysis).ReceiverType(name, type)).FirstOrDefault();
         if (command is null) return null;
         // The SQL sketch needs the call node and a query command; otherwise no preview is added.
-        var sql = call is not null && command.Role == CallableRole.Query ? QuerySql.Sketch(call, n => InferAt(analysis, region, n)) : null;
+        var sql = call is not null && command.Role == CallableRole.Sql ? QuerySql.Sketch(call, n => InferAt(analysis, region, n)) : null;
         var preview = sql is null ? string.Empty : "\n\nThe SQL, roughly (? are the values):\n```sql\n" + sql + "\n```";
         return new HoverResult(CallableMarkdown(command, type) + preview + HoverExtras(command, analysis), region.Source.ToSource(nameSpan));
     }

@@ -306,7 +306,7 @@ public sealed partial class LanguageService
                 // A local, parameter, loop variable or constant with an inferable
                 // shape the code doesn't already make obvious.
                 switch (s.Kind) {
-                    case SymbolKind.Local:
+                    case SymbolKind.Variable:
                     case SymbolKind.Constant:
                     case SymbolKind.LoopVariable:
                     case SymbolKind.Parameter:
@@ -405,7 +405,7 @@ public sealed partial class LanguageService
                         a.Target is VariableNode v && v.Name == s.Name && v.IsPrivate == s.IsPrivate);
                     return assignment is not null && IsLiteral(assignment.Value);
                 }
-                case RegionKind.Execute:
+                case RegionKind.Expression:
                     // `for' binds its variable, not the value - read on to the next region.
                     if ((region.Attribute is null || region.Attribute.Name == "value") &&
                         element.Name != "for")

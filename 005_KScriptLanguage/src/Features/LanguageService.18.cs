@@ -23,7 +23,7 @@ public sealed partial class LanguageService
         string? receiverType = new TypeInference(Catalog, analysis).ReceiverType(call.Name, receiver);
         List<CallableInfo> methods = Catalog.GetMethods(call.Name, receiverType).ToList();
         // A container callable is preferred. Otherwise the first one that names fields is used.
-        CallableInfo? callable = methods.FirstOrDefault(c => c.Role == CallableRole.Container)
+        CallableInfo? callable = methods.FirstOrDefault(c => c.Role == CallableRole.Records)
                                  ?? methods.FirstOrDefault(DataColumns.NamesFields);
         IReadOnlyList<ParameterInfo> parameters = callable?.Signatures.FirstOrDefault()?.Parameters ?? Array.Empty<ParameterInfo>();
         List<ColumnUse> uses = parameters.Select(DataColumns.Use).ToList();

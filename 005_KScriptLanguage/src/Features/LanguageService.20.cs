@@ -344,7 +344,7 @@ public sealed partial class LanguageService {
         var scope = analysis.ScopeAt(sourceIndex);
         int dot = call.Name.IndexOf('.');
         var route = Catalog.GetCommand("route");
-        if (route?.Role != CallableRole.Route) {
+        if (route?.Role != CallableRole.RouteUrl) {
             return null;
         }
         bool named;

@@ -121,7 +121,7 @@ public sealed partial class LanguageService
 							tokens.Add(new SemanticToken(
 								sourceSpan,
 								declaration?.Symbol.Kind == SymbolKind.Parameter ? SemanticTokenType.Parameter : SemanticTokenType.Variable,
-								(declaration?.Symbol.IsConst == true ? SemanticTokenModifiers.Constant : SemanticTokenModifiers.None) |
+								(declaration?.Symbol.IsConst == true ? SemanticTokenModifiers.Readonly : SemanticTokenModifiers.None) |
 								(declaration?.Symbol.Kind == SymbolKind.BuiltIn ? SemanticTokenModifiers.DefaultLibrary : SemanticTokenModifiers.None) |
 								(declaration?.IsDeclaration == true ? SemanticTokenModifiers.Declaration : SemanticTokenModifiers.None)));
 							break;
@@ -232,7 +232,7 @@ public sealed partial class LanguageService
 			};
 			tokens.Add(new SemanticToken(reference.Span, type,
 				(reference.IsDeclaration ? SemanticTokenModifiers.Declaration : SemanticTokenModifiers.None) |
-				(reference.Symbol.IsConst ? SemanticTokenModifiers.Constant : SemanticTokenModifiers.None)));
+				(reference.Symbol.IsConst ? SemanticTokenModifiers.Readonly : SemanticTokenModifiers.None)));
 		}
 
 		var pages = analysis.ComponentMarkup.Select(fragment => fragment.Fragment);

@@ -443,7 +443,7 @@ public sealed partial class LanguageService
             {
                 Label = withSigil && !s.IsTypeDeclaration ? "$" + name : name,
                 Kind = preferred ? CompletionKind.Module
-                    : s.Kind == SymbolKind.Parameter ? CompletionKind.Property
+                    : s.Kind == SymbolKind.Parameter ? CompletionKind.Parameter
                         : s.IsConst ? CompletionKind.Constant : CompletionKind.Variable,
                 Detail = s.Shape.Display(),
                 Documentation = SymbolMarkdown(analysis, s),

@@ -164,8 +164,8 @@ public sealed partial class LanguageService
                 insert = argument switch
                 {
                     LiveDirectiveArgument.Flag => label + "()",
-                    LiveDirectiveArgument.Expression => label + "($1)",
-                    LiveDirectiveArgument.Handler => label + "()",
+                    LiveDirectiveArgument.OptionalExpression => label + "($1)",
+                    LiveDirectiveArgument.Statements => label + "()",
                     _ => label + "('$1')",
                 };
                 // `live-use-` is a prefix, and the snippet fills in the rest of the name.
@@ -354,7 +354,7 @@ public sealed partial class LanguageService
         string? op = OperatorTable.Symbols.FirstOrDefault(s => text.AsSpan(Math.Max(0, at - s.Length), Math.Min(s.Length, at))
             .SequenceEqual(s.AsSpan()));
         var info = OperatorTable.Find(op!);
-        bool handled = info?.Kind is OperatorKind.Binary or OperatorKind.Comparison or OperatorKind.Composite
+        bool handled = info?.Kind is OperatorKind.Arithmetic or OperatorKind.Comparison or OperatorKind.Logic
             || op == "??";
         if (info is null || !handled) return null;
         int opStart = at - op!.Length;
@@ -366,7 +366,7 @@ public sealed partial class LanguageService
             : VariableCompletions(analysis, offset, span, true, false, false)
                 .Where(i => i.Kind is CompletionKind.Variable or CompletionKind.Parameter or CompletionKind.Constant).ToList();
         // The composite family and `??` accept any candidate, so nothing is hidden.
-        if (info.Kind == OperatorKind.Composite || op == "??") return candidates;
+        if (info.Kind == OperatorKind.Logic || op == "??") return candidates;
         var left = LeftOperandType(analysis, text, opStart);
         // `!=` binds tighter than `&&`, so only Variable, Parameter, Constant and Effect items can
         // be hidden, and only when their fit flag differs from OperandOf. When OperandOf is true,
