@@ -21,7 +21,7 @@ public sealed partial class Analyzer
         {
             case null or ErrorNode: return;
             case IdentifierNode or BinaryNode when CheckMoneyLiteral(node, region, scope, true): return;
-            case IdentifierNode id: AnalyzeBareIdentifier(id, region, scope, context, countAsRead: true); return;
+            case IdentifierNode id: AnalyzeBareIdentifier(id, region, scope, context, true); return;
             case BinaryNode or MemberNode when TryCompoundPatternLiteral(node, region, scope): return;
 
             // Underscores are removed before parsing, so "1_000" reads as 1000. Both "0" and "0.0"
@@ -83,7 +83,7 @@ public sealed partial class Analyzer
                 {
                     // Only plain literals get the quoted-interpolation check.
                     if (literal.Kind == LiteralKind.String)
-                        CheckQuotedInterpolation(region, part, forUrl: false);
+                        CheckQuotedInterpolation(region, part, false);
                     AnalyzeExpr(part.Node, region, scope, ExprContext.Value);
                     // The part's node is non-null here because the Where above removes empty
                     // parts.
@@ -173,7 +173,7 @@ public sealed partial class Analyzer
                 methodReceiver = receiver;
                 // An argument count of -1 marks a call written without parentheses, which keeps it
                 // apart from "()" with zero arguments.
-                CheckMethod(method.Name, region.Source.ToSource(method.NameSpan), receiver, method.ArgumentList is null ? -1 : method.Arguments.Count, false, argumentNodes: method.Arguments, region: region);
+                CheckMethod(method.Name, region.Source.ToSource(method.NameSpan), receiver, method.ArgumentList is null ? -1 : method.Arguments.Count, false, method.Arguments, region: region);
                 if (!TakesNull(method.Name))
                     CheckMaybeNull(method.Target, "->" + method.Name + "()", region);
 
@@ -189,7 +189,7 @@ public sealed partial class Analyzer
                 // index 2.
                 if (method.Name == "call" && receiver.Type == "fn" && receiver.Arity >= 0 && method.Arguments.All(a => a.Name is null) && method.Arguments.Count > receiver.Arity)
                     Report(region.Source.ToSource(method.Arguments[receiver.Arity].Value.Span), DiagnosticSeverity.Warning, "KS5004", Lambda.TooManyArguments("This fn", receiver.Arity, method.Arguments.Count));
-                CheckPrivate(receiver, method.Name, isMethod: true, region.Source.ToSource(method.NameSpan), region);
+                CheckPrivate(receiver, method.Name, true, region.Source.ToSource(method.NameSpan), region);
 
                 if (method.Name == "sql" && receiver.Type == "database")
                 {
@@ -229,7 +229,7 @@ public sealed partial class Analyzer
                 // empty member name.
                 if (!member.NullSafe && member.Name.Length > 0)
                     CheckMaybeNull(member.Target, "." + member.Name, region);
-                CheckPrivate(Infer(member.Target, region), member.Name, isMethod: false, region.Source.ToSource(member.NameSpan), region);
+                CheckPrivate(Infer(member.Target, region), member.Name, false, region.Source.ToSource(member.NameSpan), region);
                 return;
 
             case IndexNode index:

@@ -381,7 +381,7 @@ public sealed partial class Analyzer
 					return true;
 				case IdentifierNode w when w.Name != "_"
 					&& scope.Lookup(w.Name, region.Source.ToSource(w.Span.Start)) is null
-					&& !TryPatternLiteral(w, region, scope, allowInCode: false):
+					&& !TryPatternLiteral(w, region, scope, false):
 					words.Add(w);
 					return true;
 				default:
@@ -492,7 +492,7 @@ public sealed partial class Analyzer
 		var symbol = scope.Lookup(id.Name, span.Start);
 		// A bare word that is one of the language's own patterns is text, unless a symbol of the
 		// same name exists.
-		if (symbol is null && allowPattern && TryPatternLiteral(id, region, scope, allowInCode: true))
+		if (symbol is null && allowPattern && TryPatternLiteral(id, region, scope, true))
 		{
 			return;
 		}

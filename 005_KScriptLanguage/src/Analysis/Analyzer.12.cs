@@ -82,7 +82,7 @@ public sealed partial class Analyzer
         // to the written ones, so x |> @f(a, b) gives 3.
         int count = normalizerInput is not null ? 1 : commandCall.ArgumentList is null && piped is 0 ? -1 : commandCall.Arguments.Count + piped;
 
-        Symbol symbol = scope.Lookup(commandCall.Name, rename.Start, limit: true);
+        Symbol symbol = scope.Lookup(commandCall.Name, rename.Start, true);
         // A function in scope is tried before aliases and built-in commands, so a user function
         // shadows a built-in of the same name.
         if (symbol is { Kind: SymbolKind.Function })
@@ -218,7 +218,7 @@ public sealed partial class Analyzer
         TextSpan aliasSpan = new(nameSpan.Start, dot);
         TextSpan memberSpan = TextSpan.FromBounds(nameSpan.Start + dot + 1, nameSpan.End);
 
-        Symbol symbol = scope.Lookup(alias, aliasSpan.Start, limit: false);
+        Symbol symbol = scope.Lookup(alias, aliasSpan.Start, false);
         if (symbol?.Kind is not SymbolKind.Import)
         {
             Report(
@@ -276,7 +276,7 @@ public sealed partial class Analyzer
             TextSpan calleeSpan = region.Source.ToSource(identifier.Span);
             // A 'same' call inside a masked span is skipped before any lookup or diagnostic.
             if (identifier.Name is "same" && maskAnySpans.Contains(calleeSpan)) return;
-            Symbol function = scope.Lookup(identifier.Name, calleeSpan.Start, limit: true);
+            Symbol function = scope.Lookup(identifier.Name, calleeSpan.Start, true);
             if (isPipe)
             {
                 if (function is { Kind: SymbolKind.Function } f)
@@ -292,7 +292,7 @@ public sealed partial class Analyzer
                 // Piped order: a function in scope, then a type call, then a method on the piped
                 // shape.
                 if (AnalyzeTypeCall(call, identifier, region, scope, piped: true)) return;
-                CheckMethod(identifier.Name, calleeSpan, caught ?? TypeShape.Unknown, call.Arguments.Count, piped: true, call.Arguments, region);
+                CheckMethod(identifier.Name, calleeSpan, caught ?? TypeShape.Unknown, call.Arguments.Count, true, call.Arguments, region);
                 return;
             }
 
@@ -349,7 +349,7 @@ public sealed partial class Analyzer
         if (call.Callee is MemberNode { Target: IdentifierNode alias } memberAccess)
         {
             TextSpan aliasSpan = region.Source.ToSource(alias.Span);
-            Symbol symbol = scope.Lookup(alias.Name, aliasSpan.Start, limit: false);
+            Symbol symbol = scope.Lookup(alias.Name, aliasSpan.Start, false);
             if (symbol is { Kind: SymbolKind.Import })
             {
                 result.References.Add(new SymbolReference(symbol, aliasSpan));
@@ -511,6 +511,6 @@ public sealed partial class Analyzer
         }
 
         // The body scope covers the owner's content and sits under the parameter scope.
-        WalkChildren(bodyOwner.Children, new Scope(parameters, bodyOwner.ContentSpan), indexDocumentComments: false);
+        WalkChildren(bodyOwner.Children, new Scope(parameters, bodyOwner.ContentSpan), false);
     }
 }

@@ -84,7 +84,7 @@ public sealed partial class Analyzer
                 };
                 DecodedText? parameters = child.GetAttribute("params")?.Value;
                 if (parameters is not null)
-                    method.Parameters.AddRange(ParseParameters(parameters, markupMode: false));
+                    method.Parameters.AddRange(ParseParameters(parameters, false));
                 // The symbol and its declaration reference are added before the duplicate check,
                 // so a repeated method can still be navigated even though the first one keeps the
                 // map slot.
@@ -197,7 +197,7 @@ public sealed partial class Analyzer
                 Symbol method = new() { Name = name, Kind = SymbolKind.Function, Description = function.Documentation, SourcePath = path, ExtensionOf = receiver };
                 DecodedText? parameters = function.GetAttribute("params")?.Value;
                 if (parameters is not null)
-                    method.Parameters.AddRange(ParseParameters(parameters, markupMode: false));
+                    method.Parameters.AddRange(ParseParameters(parameters, false));
                 // This span belongs to the external file and is turned into positions with the
                 // local source, which hides the field of the same name.
                 TextSpan span = nameAttribute!.Value.SourceSpan;

@@ -526,7 +526,7 @@ public sealed partial class Analyzer
 
         result.Symbols.Add(symbol);
         // A declaration is also recorded as a write of the name.
-        result.References.Add(new SymbolReference(symbol, span, IsDeclaration: true, IsWrite: true));
+        result.References.Add(new SymbolReference(symbol, span, isDeclaration: true, isWrite: true));
 
         return symbol;
     }
@@ -630,7 +630,7 @@ public sealed partial class Analyzer
 
         if (symbol is not null)
         {
-            result.References.Add(new SymbolReference(symbol, span, IsDeclaration: false, IsWrite: isWrite));
+            result.References.Add(new SymbolReference(symbol, span, isDeclaration: false, isWrite: isWrite));
 
             // A const is reported before a built-in or front-matter name. Either way the reference
             // is already recorded and the symbol returned.
@@ -670,7 +670,7 @@ public sealed partial class Analyzer
             };
 
             result.RootScope.Declare(input, 0);
-            result.References.Add(new SymbolReference(input, span, IsDeclaration: false, IsWrite: false));
+            result.References.Add(new SymbolReference(input, span, isDeclaration: false, isWrite: false));
 
             return input;
         }

@@ -42,7 +42,7 @@ public sealed partial class Analyzer
         var symbol = scope.Lookup(name, int.MaxValue, true);
         if (symbol != null && symbol.Kind == SymbolKind.Function)
         {
-            result.References.Add(new SymbolReference(symbol, span, IsWrite: false, IsDeclaration: false));
+            result.References.Add(new SymbolReference(symbol, span, isWrite: false, isDeclaration: false));
             ReportIfDeprecated(symbol, span);
             if (contract != null) CheckCallArguments(new[] { symbol.PositionalSignature });
             return symbol;
@@ -93,7 +93,7 @@ public sealed partial class Analyzer
 
         // The alias is a read of the import: renaming the import's own line then renames every
         // `{alias.…}` use too, and hovering the alias shows the script the name points at.
-        result.References.Add(new SymbolReference(import, aliasSpan, IsWrite: false, IsDeclaration: false));
+        result.References.Add(new SymbolReference(import, aliasSpan, isWrite: false, isDeclaration: false));
 
         // The alias reference is already recorded, so "lib." with nothing after it still links to
         // the import.
@@ -367,7 +367,7 @@ public sealed partial class Analyzer
         if ((scope ?? result.RootScope).Lookup(name, span.Start, false) is { SourcePath: null } type && IsTypeSymbol(type))
         {
             // Declared in this file: find-references, rename and the breadcrumb count their uses.
-            result.References.Add(new SymbolReference(type, nameSpan, IsWrite: false, IsDeclaration: false));
+            result.References.Add(new SymbolReference(type, nameSpan, isWrite: false, isDeclaration: false));
             return;
         }
         ReferenceImportedType(text, nameSpan);

@@ -382,7 +382,7 @@ public sealed partial class Analyzer
         private bool AnalyzeJobCall(CallNode call, IdentifierNode id, ExpressionRegion region, Scope scope)
         {
             var span = region.Source.ToSource(id.Span);
-            var symbol = scope.Lookup(id.Name, span.Start, forRead: false);
+            var symbol = scope.Lookup(id.Name, span.Start, false);
             if (symbol?.Shape.Type != "job_type")
             {
                 return false;
@@ -463,7 +463,7 @@ public sealed partial class Analyzer
                 case VariableNode variable:
                 {
                     var position = region.Source.ToSource(variable.Span).Start;
-                    var symbol = result.RootScope.Innermost(position).Lookup(variable.Name, position, forRead: false);
+                    var symbol = result.RootScope.Innermost(position).Lookup(variable.Name, position, false);
                     // Only bindings that have recorded literal text are judged here. Other
                     // variables fall through to inference.
                     if (symbol != null && literalTexts.TryGetValue(symbol, out var text))

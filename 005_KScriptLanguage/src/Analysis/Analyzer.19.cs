@@ -66,7 +66,7 @@ public sealed partial class Analyzer
         {
             var offset = region.Source.ToSource(name.Span.Start);
             // Only declarations before this point count, because later ones are not looked up.
-            var declared = result.RootScope.Innermost(offset).Lookup(name.Name, offset, includeFuture: false);
+            var declared = result.RootScope.Innermost(offset).Lookup(name.Name, offset, false);
             var type = result.TypeElement(declared);
             if (type == null) continue;
             if (!MaskContract.IsMaskType(type))

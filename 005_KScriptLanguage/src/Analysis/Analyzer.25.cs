@@ -338,7 +338,7 @@ public sealed partial class Analyzer
                         FieldOf = pair.Value.Name,
                         MethodLocation = result.Path is null ? null : new(result.Path, source.GetPosition(d.Start), source.GetPosition(d.End))
                     };
-                    result.References.Add(new SymbolReference(field.Symbol, d, IsDeclaration: true, IsWrite: true));
+                    result.References.Add(new SymbolReference(field.Symbol, d, isDeclaration: true, isWrite: true));
                 }
             }
     }
@@ -346,7 +346,7 @@ public sealed partial class Analyzer
     private void ReferenceField(FieldInfo field, TextSpan span, bool write = false)
     {
         // Nothing is recorded for a null field, a field without a symbol, or a zero-length span.
-        if (field?.Symbol is not null && span.Length > 0) result.References.Add(new SymbolReference(field.Symbol, span, IsWrite: write));
+        if (field?.Symbol is not null && span.Length > 0) result.References.Add(new SymbolReference(field.Symbol, span, isWrite: write));
     }
 
     private void CheckRecordField(TypeShape target, MemberNode member, ExpressionRegion region)
@@ -404,7 +404,7 @@ public sealed partial class Analyzer
                     // The flag is cleared in finally, so it stays set only while call statements
                     // are analyzed, even if that analysis throws.
                     handlerShorthand = "call";
-                    try { AnalyzeStatements(Slice(value, step.Value.Value.Span), e, attr, scope, expression: false, dom: true); }
+                    try { AnalyzeStatements(Slice(value, step.Value.Value.Span), e, attr, scope, false, dom: true); }
                     finally { handlerShorthand = null; }
                     if (step.Companion is not null)
                         AnalyzeExpressionRegion(Slice(value, step.Companion.Value.Span), RegionKind.Expression, scope, e, attr);
@@ -431,7 +431,7 @@ public sealed partial class Analyzer
                         }
                         // The offsets are mapped to source, so diagnostics in the rebuilt
                         // statement point at the attribute text.
-                        AnalyzeStatements(new DecodedText(statement, offsets.Select(value.ToSource).ToArray()), e, attr, scope, expression: false, dom: true);
+                        AnalyzeStatements(new DecodedText(statement, offsets.Select(value.ToSource).ToArray()), e, attr, scope, false, dom: true);
                     }
                     break;
             }

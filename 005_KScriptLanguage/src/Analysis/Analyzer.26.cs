@@ -461,7 +461,7 @@ public sealed partial class Analyzer
                 // A name that isn't a column is left to `CheckColumnName` and gets no record.
                 if (!row.Fields.TryGetValue(literal.Value, out var field)) continue;
                 result.NamedColumns.Add(new NamedColumn(span, field.Name, row.Name ?? "the rows", "field", field.DeclaredType ?? field.Shape?.Display(), field.Declaration));
-                ReferenceField(field, span, qualified: false);
+                ReferenceField(field, span, false);
             }
         }
     }

@@ -166,7 +166,7 @@ public sealed partial class Analyzer
                 "The guard's failure block must leave with return, throw, break, continue or exit.");
         NoteResourceUses(e, info, scope);
         CheckElse(e, previous, markupMode);
-        RequirePackage(info.Package, e.NameSpan, "<" + e.Name + ">", adapt: false);
+        RequirePackage(info.Package, e.NameSpan, "<" + e.Name + ">", false);
         if (Kind != DocumentKind.Script && !info.Context.HasFlag(ElementContext.Page))
             Report(e.NameSpan, DiagnosticSeverity.Warning, "KS3007", $"<{e.Name}> only works in scripts, not in pages.");
         else if (Kind == DocumentKind.Script && !info.Context.HasFlag(ElementContext.Script))
@@ -247,7 +247,7 @@ public sealed partial class Analyzer
                 WalkChildren(e.Children, inner, markupMode);
                 return;
             case "do":
-                AnalyzeStatementsContent(e, scope, allowMarkup: false);
+                AnalyzeStatementsContent(e, scope, false);
                 return;
             case "test":
             case "before_each":
@@ -396,7 +396,7 @@ public sealed partial class Analyzer
                     AnalyzeExpressionRegion(single.Content, RegionKind.Expression, scope, e);
                 break;
             case ContentKind.Statements:
-                AnalyzeStatementsContent(e, scope, allowMarkup: false);
+                AnalyzeStatementsContent(e, scope, false);
                 break;
         }
     }
@@ -436,7 +436,7 @@ public sealed partial class Analyzer
 
         // A hyphenated name is treated as definitely a component.
         string? usedComponent = Kind != DocumentKind.Script && PageElementNames.CanBeComponent(e.Name)
-            ? CheckComponent(e, hyphenatedIsDefinitiveComponent: e.Name.Contains('-'))
+            ? CheckComponent(e, e.Name.Contains('-'))
             : null;
         if (usedComponent != null)
             CheckTemplateInputs(e, usedComponent);
@@ -484,7 +484,7 @@ public sealed partial class Analyzer
                     Scope handler = new(scope, a.Span);
                     handler.Declare(EventSymbol(e, a.Name), a.Span.Start);
                     if (HandlerShorthands.IsShorthand(a.ValueText)) AnalyzeShorthands(a, e, handler);
-                    else AnalyzeStatements(a.Value, e, a, handler, allowMarkup: false, barePath: true);
+                    else AnalyzeStatements(a.Value, e, a, handler, false, barePath: true);
                 }
                 else if (a.Name == "class-if" && Kind != DocumentKind.Script)
                     AnalyzeClassDirective(a, e, scope);

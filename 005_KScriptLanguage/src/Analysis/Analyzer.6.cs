@@ -62,7 +62,7 @@ public sealed partial class Analyzer
 
         string name = e.Name;
         Symbol? variable = result.RootScope.Innermost(e.NameSpan.Start)
-                                  .Lookup(name, e.NameSpan.Start, strict: false);
+                                  .Lookup(name, e.NameSpan.Start, false);
         List<QuickFix> fixes = [];
         string constHint = string.Empty;
 
@@ -409,7 +409,7 @@ public sealed partial class Analyzer
         {
             // No header and no type inference, so every line counts as a row and every cell stays
             // text.
-            rows = Csv.Read(null, new StringReader(block.Value), header: false, inferTypes: false);
+            rows = Csv.Read(null, new StringReader(block.Value), header: false, false);
         }
         catch (KScriptException)
         {

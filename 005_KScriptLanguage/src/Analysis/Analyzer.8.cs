@@ -79,7 +79,7 @@ namespace KScript.Language.Analysis
             // The int.MaxValue position makes everything in the scope visible regardless of where
             // it is declared. Results are de-duplicated by name, keeping the first, and sorted
             // ordinally so suggestions come out in a stable order.
-            return (scope ?? result.RootScope).VisibleAt(int.MaxValue, includeFunctions: false)
+            return (scope ?? result.RootScope).VisibleAt(int.MaxValue, false)
                 .Where(s => s.EnumValues != null && s.EnumValues.Contains(word, StringComparer.Ordinal))
                 .GroupBy(s => s.Name, StringComparer.Ordinal).Select(g => g.First()).OrderBy(s => s.Name, StringComparer.Ordinal);
         }
@@ -188,7 +188,7 @@ namespace KScript.Language.Analysis
                 if (string.IsNullOrEmpty(declared.Parent)) { declared.Parent = null; }
                 var shape = new TypeShape("error") { Name = typeName, Closed = true };
                 declared.Symbol = NewVariable(typeName, span, error, SymbolKind.Constant, new TypeShape("error_type") { Name = typeName, Instance = shape });
-                root.Declare(declared.Symbol);
+                root.Declare(declared.Symbol, 0);
                 declaredErrors[typeName] = declared;
                 FillFields(error, declared.Own);
                 NoteRequiredFields(declared);

@@ -67,7 +67,7 @@ public sealed partial class Analyzer
                     continue;
                 }
 
-                Symbol? existing = ReferenceVariable(a.Name!, nameSpan, scope, write: true,
+                Symbol? existing = ReferenceVariable(a.Name!, nameSpan, scope, true,
                     readThroughAnchoredBlocks: true, nameSpan.Start);
                 if (a.Target is IdentifierNode)
                     CheckOwnFieldWrite(a.Name!, nameSpan, existing, region);
@@ -128,7 +128,7 @@ public sealed partial class Analyzer
                 // The method is looked up at int.MaxValue, ignoring control blocks, so a function
                 // declared later in the file still counts. The component's own methods are the
                 // fallback.
-                Symbol? method = scope.Lookup(handlerVar.Name, int.MaxValue, ignoreControl: true);
+                Symbol? method = scope.Lookup(handlerVar.Name, int.MaxValue, true);
                 if (method?.Kind != SymbolKind.Function)
                     scope.Lookup("this", realSpan.Start)?.Shape?.Methods.TryGetValue(handlerVar.Name, out method);
 
@@ -137,7 +137,7 @@ public sealed partial class Analyzer
                 if ((symbol is null || symbol.Kind == SymbolKind.Function) &&
                     method?.Kind == SymbolKind.Function)
                 {
-                    result.References.Add(new SymbolReference(method, realSpan, Write: false, ShowInHover: false));
+                    result.References.Add(new SymbolReference(method, realSpan, isWrite: false));
                     ReportIfDeprecated(method, realSpan);
                     continue;
                 }
@@ -163,7 +163,7 @@ public sealed partial class Analyzer
                 {
                     // The name is recorded as written, because the toggle fix writes it. This
                     // happens even for argument attributes, which get no report.
-                    ReferenceVariable(handlerVar.Name, realSpan, scope, write: true,
+                    ReferenceVariable(handlerVar.Name, realSpan, scope, true,
                         readThroughAnchoredBlocks: true, realSpan.Start);
                     if (attr.IsArgument) continue;
                     TextSpan handlerSpan = region.Source.ToSource(node.Span);
@@ -319,7 +319,7 @@ public sealed partial class Analyzer
         // (dot 0) never splits the name.
         Symbol? resolved = dot > 0 && scope.Lookup(referenceName[..dot], at) is { Kind: SymbolKind.Import } imp
             ? imp.Members.TryGetValue(referenceName[(dot + 1)..], out Symbol? member) ? member : null
-            : scope.Lookup(referenceName, at, ignoreControl: true);
+            : scope.Lookup(referenceName, at, true);
         // An unresolved name gets the function wording, because only a known non-function matches
         // the first pattern.
         return resolved is { Kind: not SymbolKind.Function }
@@ -571,7 +571,7 @@ public sealed partial class Analyzer
         // A variable with a declared type is checked against its shape alone; the several-types
         // rule applies only to undeclared ones.
         if (symbol.DeclaredType is not null)
-            return Unproven(symbol.Shape, "$" + symbol.Name, unusablePreference: true);
+            return Unproven(symbol.Shape, "$" + symbol.Name, true);
         if (symbol.HoldsSeveralTypes)
             return $"${symbol.Name} is given values of different types. In a strict file a variable keeps " +
                    $"one type: write it, such as ${symbol.Name}: number = 0, or use another variable.";

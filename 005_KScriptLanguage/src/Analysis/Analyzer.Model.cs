@@ -69,8 +69,8 @@ public sealed partial class Analyzer
             _ = symbol.Shape.Fields.TryAdd(v.Key, new(v.Key, new(v.Value.Type), null, v.Value.Description));
         }
         result.Symbols.Add(symbol);
-        result.References.Add(new(symbol, aliasSpan, IsDeclaration: true, true));
-        root.Declare(symbol);
+        result.References.Add(new(symbol, aliasSpan, true, true));
+        root.Declare(symbol, 0);
     }
 
     private HashSet<string> MiddlewareGroups()
@@ -396,7 +396,7 @@ public sealed partial class Analyzer
             if (!string.IsNullOrEmpty(modelName))
             {
                 var modelSpan = TrimmedSpan(model!.Value);
-                var symbol = result.RootScope.Lookup(modelName);
+                var symbol = result.RootScope.Lookup(modelName, int.MaxValue);
                 // Only a type symbol gets a reference. Anything else, including an unknown name,
                 // is KS3006.
                 if (symbol?.Shape?.Type == "type")

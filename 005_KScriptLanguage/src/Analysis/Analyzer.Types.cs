@@ -221,7 +221,7 @@ public sealed partial class Analyzer
                 string nestedName = child.GetAttributeValue("name").Trim();
                 QuickFix? nestedFix = DeclarationMove.Fix(
                     "Move " + nestedName + " to " + ProjectRelative(nestedTo),
-                    result.Path, result.Source, result.Markup, child, nestedTo, keepPlaceholder: true);
+                    result.Path, result.Source, result.Markup, child, nestedTo, true);
                 // Fix can come back null, in which case no action is added.
                 if (nestedFix is not null) { result.Actions.Add(new CodeAction(TrimmedSpan(child.GetAttribute("name")!.Value!), nestedFix)); }
             }

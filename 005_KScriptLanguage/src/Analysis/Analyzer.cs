@@ -413,7 +413,7 @@ public sealed partial class Analyzer
                 // For bind, only the path part of the directive names the variable. A forward
                 // reference is allowed and the name may be declared. Only bind results are added
                 // to boundVariables.
-                if (ReferenceVariableByName(attr.Name == "bind" ? Slice(attr.Value, BindDirective.Read(attr.Value.Value).PathSpan) : attr.Value, scope, declare: true, allowForwardReference: true) is { } bound && attr.Name == "bind")
+                if (ReferenceVariableByName(attr.Name == "bind" ? Slice(attr.Value, BindDirective.Read(attr.Value.Value).PathSpan) : attr.Value, scope, true, allowForwardReference: true) is { } bound && attr.Name == "bind")
                 {
                     boundVariables.Add(bound);
                 }
@@ -447,7 +447,7 @@ public sealed partial class Analyzer
                         // not reported. int.MaxValue lets functions declared later in the file
                         // count.
                         if (a.Options.Count > 0 && !clean.Contains('.') && catalog.GetCommand(clean) == null
-                            && scope.Lookup(clean, int.MaxValue, referenceOnly: true)?.Kind != SymbolKind.Function)
+                            && scope.Lookup(clean, int.MaxValue, true)?.Kind != SymbolKind.Function)
                         {
                             var functions = result.VisibleFunctions(reference.Start).Select(s => s.Name);
                             // Suggestions draw on built-ins, groups and functions visible at the
@@ -614,7 +614,7 @@ public sealed partial class Analyzer
 
         try
         {
-            WalkChildren(document.Children, body, allowElements: true);
+            WalkChildren(document.Children, body, true);
         }
         finally
         {

@@ -152,7 +152,7 @@ internal sealed class DerivedTypeSymbols
     // Whether a bare name in a union names a type: an enum or a type known in scope.
     private bool IsType(string name, int offset)
     {
-        var symbol = result.RootScope.Innermost(offset).Lookup(name, offset, exported: false);
+        var symbol = result.RootScope.Innermost(offset).Lookup(name, offset, false);
         // Enums count as types here, so an enum's name in a union is never taken as a word.
         return symbol != null && (symbol.EnumValues != null || symbol.Shape.Type == "type");
     }
@@ -167,7 +167,7 @@ internal sealed class DerivedTypeSymbols
             if (self == null) throw new DerivedTypeException("Self is only inside a model or type. Name the type instead: Post.fields.");
             head = self.GetAttributeValue("name")?.Trim();
         }
-        var symbol = result.RootScope.Innermost(offset).Lookup(head, offset, exported: false);
+        var symbol = result.RootScope.Innermost(offset).Lookup(head, offset, false);
         if (symbol == null) throw new DerivedTypeException("Unknown type '" + head + "'.");
         // Only a type whose instances are maps has fields to walk.
         if (symbol.Shape.Type != "type" || symbol.Shape.Instance?.Type != "map")
@@ -293,7 +293,7 @@ internal sealed class DerivedTypeSymbols
         // A declared type ending in "]" is never read as an enum. The enum is looked up in the
         // root scope, not the scope at the offset.
         if (found != null && !found.EndsWith("]", StringComparison.Ordinal) &&
-            result.RootScope.Lookup(found, int.MaxValue, exported: false) is { EnumValues: { } words })
+            result.RootScope.Lookup(found, int.MaxValue, false) is { EnumValues: { } words })
             return new Symbol
             {
                 Name = display,

@@ -199,7 +199,7 @@ public sealed class FunctionParameter
 /// <summary>One reference site with its symbol resolved — the data behind rename and find-references.</summary>
 public sealed class SymbolReference
 {
-    public SymbolReference(Symbol symbol, TextSpan span, bool isDeclaration, bool isWrite)
+    public SymbolReference(Symbol symbol, TextSpan span, bool isDeclaration = false, bool isWrite = false)
     {
         Symbol = symbol;
         Span = span;

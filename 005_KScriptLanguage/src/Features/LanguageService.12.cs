@@ -93,7 +93,7 @@ public sealed partial class LanguageService
 				// Only a list slot yields an entry slot: `List<String>` gives `String`.
 				return !(containerType?.ListDepth > 0) ? null
 					: new ExpectedValueSlot(containerType!.Item.ToString(), containerSlot.InMap,
-						IsList: true, containerSlot.IsField, containerSlot.Shape?.Element);
+						true, containerSlot.IsField, containerSlot.Shape?.Element);
 			}
 			// A key at `index - 2` with its opener before it needs at least three tokens.
 			if (!previous.Is(":") || index < 3) return null;
@@ -130,7 +130,7 @@ public sealed partial class LanguageService
 						: null
 					: null;
 			return owner?.Fields.TryGetValue(key.Text, out var field) is true && field.ValueType is { } valueType
-				? new ExpectedValueSlot(valueType, opener.Is("{"), IsList: true, IsField: true, field.Shape)
+				? new ExpectedValueSlot(valueType, opener.Is("{"), true, IsField: true, field.Shape)
 				: null;
 		}
 

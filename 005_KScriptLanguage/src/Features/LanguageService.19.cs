@@ -44,7 +44,7 @@ namespace KScript.Language.Features {
             ExprNode call = InnermostCall(region, wordStart).Item1;
             if (call is null || typed.Length == 0) return new List<CompletionItem>();
 
-            List<SignatureInfo> signatures = SignaturesFor(analysis, region, call, out _, allowModels: true);
+            List<SignatureInfo> signatures = SignaturesFor(analysis, region, call, out _, true);
             // This is set from every signature, even when no value items come back.
             acceptsModel = signatures.Any(sig => sig.ModelParameters.Contains(typed));
 
@@ -146,7 +146,7 @@ namespace KScript.Language.Features {
                         var word = barely.Word;
                         var off = barely.Not;
                         var key = barely.Node;
-                        foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, allowModels: true).Where(sig => sig.Details is not null)) {
+                        foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, true).Where(sig => sig.Details is not null)) {
                             // Only an argument with no name can be a flag. Within one signature a
                             // flag match wins over a value match, and the first matching signature
                             // answers.
@@ -166,7 +166,7 @@ namespace KScript.Language.Features {
                     // next node.
                     continue;
                 }
-                foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, allowModels: true)) {
+                foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, true)) {
                     foreach ((string label, string? detail) in signature.Parameters) {
                         if (ParameterName(label) == named.Name) {
                             return new HoverResult($"```kscript-code\n{label}\n```\n\nParameter of `{signature.Label}`" + (detail is { } doc ? $"\n\n{doc}" : string.Empty), region.Source.ToSource(named.NameSpan));
@@ -293,7 +293,7 @@ namespace KScript.Language.Features {
             // argument index.
             int count = CountCommas(region.Source.Value, arguments.Span.Start + 1, index);
             var help = new SignatureHelpResult();
-            help.Signatures.AddRange(SignaturesFor(analysis, region, call, out int bias, allowModels: true));
+            help.Signatures.AddRange(SignaturesFor(analysis, region, call, out int bias, true));
             // The bias from SignaturesFor shifts the index onto the signatures' parameter
             // positions.
             count += bias;

@@ -198,7 +198,7 @@ public sealed partial class LanguageService
             var region = analysis.Regions.FirstOrDefault(r => r.SourceSpan.End == before);
             if (region != null)
                 return MethodCompletions(analysis,
-                    region, region.Source.FromSource(before - 2), span, callable: true);
+                    region, region.Source.FromSource(before - 2), span, true);
         }
         if (before >= 2 && text[before - 1] == '>' && text[before - 2] == '-')
         {
@@ -208,7 +208,7 @@ public sealed partial class LanguageService
             // null, so no later check runs.
             if (region == null) return new List<CompletionItem>();
             return MethodCompletions(analysis, region, region.Source.FromSource(before - 2),
-                span, callable: false);
+                span, false);
         }
         var lower = before;
         while (lower > 0 && Lexer.IsIdentChar(text[lower - 1])) lower--;

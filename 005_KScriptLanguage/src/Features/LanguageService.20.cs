@@ -363,7 +363,7 @@ public sealed partial class LanguageService {
             return null;
         }
 
-        var signature = SignaturesFor(analysis, region, call, out int shown, enrich: false).FirstOrDefault();
+        var signature = SignaturesFor(analysis, region, call, out int shown, false).FirstOrDefault();
         // Route names are offered only when the signature index reported through shown is 0.
         if (signature is null || shown != 0) {
             return null;

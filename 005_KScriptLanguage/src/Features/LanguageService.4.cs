@@ -257,9 +257,9 @@ public sealed partial class LanguageService
                 return CommandCompletions(analysis, replace, withSigil: false);
             // The characters are '-' then '>'; the receiver is located at the '-'.
             if (generic && previous == '>' && start >= 2 && text[start - 2] == '-')
-                return BareMemberCompletions(analysis, region, start - 2, replace, enumReceiverOnly: true);
+                return BareMemberCompletions(analysis, region, start - 2, replace, true);
             if (generic && previous == '.')
-                return BareMemberCompletions(analysis, region, start - 1, replace, enumReceiverOnly: false);
+                return BareMemberCompletions(analysis, region, start - 1, replace, false);
             if (generic && start == index)
             {
                 var items = ExpressionStartCompletions(analysis, offset, replace, false);
@@ -302,11 +302,11 @@ public sealed partial class LanguageService
         int pipe = start;
         while (pipe > 0 && char.IsWhiteSpace(text[pipe - 1])) pipe--;
         if (pipe >= 2 && text[pipe - 1] == '>' && text[pipe - 2] == '|')
-            return MethodCompletions(analysis, region, pipe - 2, replace, lambdaSlot: true);
+            return MethodCompletions(analysis, region, pipe - 2, replace, true);
         // A "->" immediately before the word was handled above. This case only catches "->"
         // followed by whitespace.
         if (pipe < start && pipe >= 2 && text[pipe - 1] == '>' && text[pipe - 2] == '-')
-            return MethodCompletions(analysis, region, pipe - 2, replace, lambdaSlot: false);
+            return MethodCompletions(analysis, region, pipe - 2, replace, false);
 
         // 'catch err X' names an error type, optionally filtered by the word (#3)
         if (AfterWord(text, start, "catch")) return ErrorTypeCompletions(analysis, offset, replace);

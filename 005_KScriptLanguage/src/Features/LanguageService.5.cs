@@ -172,7 +172,7 @@ public sealed partial class LanguageService
         var users = analysis.ExtensionMethodsFor(receiver);
         // A refinement's own methods win over extension methods of the same name.
         var userMethods = (receiver.RefinementBase != null ? receiver.Methods.Values.Concat(users) : users.Concat(receiver.Methods.Values))
-            .GroupBy(m => m.Name, StringComparer.Ordinal).Select(g => g.First()).Where(m => InsideType(analysis, Analyzer.PrivateOwner(receiver, m.Name, mutator: true), replace.Start)).ToList();
+            .GroupBy(m => m.Name, StringComparer.Ordinal).Select(g => g.First()).Where(m => InsideType(analysis, Analyzer.PrivateOwner(receiver, m.Name, true), replace.Start)).ToList();
         // User methods were deduplicated by exact name, but they hide built-ins ignoring case, so
         // a user "Size" removes a built-in "size".
         var names = new HashSet<string>(userMethods.Select(m => m.Name), StringComparer.OrdinalIgnoreCase);
@@ -290,7 +290,7 @@ public sealed partial class LanguageService
         var replace = TextSpan.FromBounds(wordStart, offset);
         var slot = ExpectedSlotAt(analysis, sigilIndex);
         // $ completes variables, ranked by the type the slot or the call argument expects.
-        if (sigil == '$') return RankVariables(analysis, offset, VariableCompletions(analysis, offset, replace, mutableOnly: false, fieldsOnly: false, scriptsTypeVisible: false), slot?.Type ?? CallArgumentTypeAt(analysis, sigilIndex), slot is { IsField: true });
+        if (sigil == '$') return RankVariables(analysis, offset, VariableCompletions(analysis, offset, replace, false, fieldsOnly: false, scriptsTypeVisible: false), slot?.Type ?? CallArgumentTypeAt(analysis, sigilIndex), slot is { IsField: true });
         // At a slot whose type splits to "handle", no commands are produced. The null here is the
         // same result as for a word after no sigil.
         if (slot?.Type is { } t && SplitType(t).Item1 == "handle") return null;

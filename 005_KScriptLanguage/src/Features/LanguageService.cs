@@ -110,7 +110,7 @@ public sealed partial class LanguageService
     private static IReadOnlyList<string> FiniteValueChoices(DocumentAnalysis analysis, string type)
     {
         var name = SplitType(type).Item1;
-        var shape = analysis.RootScope?.Lookup(name)?.Shape;
+        var shape = analysis.RootScope?.Lookup(name, int.MaxValue)?.Shape;
         var baseValues = shape?.ValueChoices;
         // With no options, this returns the base type's choices, which may be null.
         if (!type.Contains('('))
@@ -155,7 +155,7 @@ public sealed partial class LanguageService
         var ownEnum = analysis.Symbols.FirstOrDefault(x => x.Name == name && x.EnumValues is not null)?.EnumValues;
         if (ownEnum == null)
         {
-            var value = analysis.RootScope?.Lookup(name)?.EnumValues;
+            var value = analysis.RootScope?.Lookup(name, int.MaxValue)?.EnumValues;
             if (value != null) return value;
         }
         return ownEnum;
@@ -385,7 +385,7 @@ public sealed partial class LanguageService
                 KScript.Pages.TemplateContract.VariableName(
                     input.GetAttributeValue(Lexicon.Name) ?? string.Empty) == propName))
             return null;
-        var instance = target.RootScope.Lookup(type.GetAttributeValue("name"))?.Shape.Instance;
+        var instance = target.RootScope.Lookup(type.GetAttributeValue("name"), int.MaxValue)?.Shape.Instance;
         if (instance is null || !instance.Fields.TryGetValue(propName, out var field) || field.ValueType is null)
             return null;
         var attrSpan = attribute.Value.SourceSpan;

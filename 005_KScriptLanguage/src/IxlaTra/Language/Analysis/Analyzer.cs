@@ -23,7 +23,7 @@ public sealed partial class Analyzer
             var value = new Symbol { Name = name, Kind = SymbolKind.BuiltIn,
                 Shape = shape, Description = description };
             result.Symbols.Add(value);
-            root.Declare(value);
+            root.Declare(value, 0);
         }
 
         // Native documents take no template contract: no declared props, no props or data, and
@@ -81,7 +81,7 @@ public sealed partial class Analyzer
             // This records where the function is defined in the companion, so its location is
             // known even though the symbol is declared here.
             result.ExternalDeclarations[function] = export.Value.Location;
-            root.Declare(function);
+            root.Declare(function, 0);
         }
         var constantExports = ReadConstantExports(template);
         if (constantExports is null) return;
@@ -89,7 +89,7 @@ public sealed partial class Analyzer
         // result.Symbols.
         foreach (var export in constantExports)
             root.Declare(ImportedConstant(export.Key, default, null, template,
-                Path.GetFileName(template), export.Value));
+                Path.GetFileName(template), export.Value), 0);
     }
 
     /// <summary>
