@@ -15,7 +15,7 @@ public sealed partial class Analyzer
     /// Case order matters. A guarded case whose condition fails falls through to the later cases,
     /// so each special form must stay above the general case for the same node type.
     /// </summary>
-    private void AnalyzeExpr(ExprNode? node, ExpressionRegion region, Scope scope, ExprContext context)
+    private void AnalyzeExpr(ExprNode? node, ExpressionRegion region, Scope scope, ExprContext context = ExprContext.Value)
     {
         switch (node)
         {

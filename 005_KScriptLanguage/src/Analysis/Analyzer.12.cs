@@ -68,7 +68,7 @@ public sealed partial class Analyzer
         CommandCallNode commandCall,
         ExpressionRegion region,
         Scope scope,
-        int piped,
+        int piped = 0,
         ExprNode pipedValue = null)
     {
         AnalyzeArguments(commandCall.Arguments, region, scope, null);

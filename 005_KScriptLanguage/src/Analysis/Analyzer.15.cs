@@ -344,7 +344,7 @@ public sealed partial class Analyzer
         return region;
     }
 
-    private ExpressionRegion AnalyzeExpressionRegion(DecodedText text, RegionKind kind, Scope scope, MarkupElement? element, MarkupAttribute? attribute)
+    private ExpressionRegion AnalyzeExpressionRegion(DecodedText text, RegionKind kind, Scope scope, MarkupElement? element = null, MarkupAttribute? attribute = null)
     {
         ParseResult parse;
 
@@ -394,9 +394,9 @@ public sealed partial class Analyzer
     /// Analyses a text that can hold expressions between { } : an echo's text, or an
     /// attribute value.
     /// </summary>
-    private void AnalyzeTemplate(DecodedText text, Scope scope, MarkupElement? element, MarkupAttribute? attribute, bool allowBare, TextLiterals literals = TextLiterals.Expand)
+    private void AnalyzeTemplate(DecodedText text, Scope scope, MarkupElement? element, MarkupAttribute? attribute, bool allowBare = false, TextLiterals literals = TextLiterals.None)
     {
-        if (literals == TextLiterals.Verbatim)
+        if (literals == TextLiterals.All)
         {
             return;
         }

@@ -134,7 +134,7 @@ public sealed partial class Analyzer
 #region Declarations and parameters
 
     /// <summary>Parses @fn inputs written as <c>name: type = default</c> separated by commas, at the top level.</summary>
-    private List<FunctionParameter> ParseParameters(DecodedText value, bool report)
+    private List<FunctionParameter> ParseParameters(DecodedText value, bool report = false)
     {
         var result = new List<FunctionParameter>();
         var problems = report ? new List<ParameterProblem>() : null;
@@ -337,6 +337,8 @@ public sealed partial class Analyzer
         while (end > start && char.IsWhiteSpace(text[end - 1])) end--;
         return value.ToSource(TextSpan.FromBounds(start, end));
     }
+
+    private void Report(TextSpan span, DiagnosticSeverity severity, string code, Wording wording, QuickFix fix) => Report(span, severity, code, wording, [fix]);
 
     private void Report(TextSpan span, DiagnosticSeverity severity, string code, Wording wording, IReadOnlyList<QuickFix> fixes = null)
     {

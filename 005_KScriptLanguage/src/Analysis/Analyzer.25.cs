@@ -404,7 +404,7 @@ public sealed partial class Analyzer
                     // The flag is cleared in finally, so it stays set only while call statements
                     // are analyzed, even if that analysis throws.
                     handlerShorthand = "call";
-                    try { AnalyzeStatements(Slice(value, step.Value.Value.Span), e, attr, scope, false, dom: true); }
+                    try { AnalyzeStatements(Slice(value, step.Value.Value.Span), e, attr, scope, false, true); }
                     finally { handlerShorthand = null; }
                     if (step.Companion is not null)
                         AnalyzeExpressionRegion(Slice(value, step.Companion.Value.Span), RegionKind.Expression, scope, e, attr);
@@ -431,7 +431,7 @@ public sealed partial class Analyzer
                         }
                         // The offsets are mapped to source, so diagnostics in the rebuilt
                         // statement point at the attribute text.
-                        AnalyzeStatements(new DecodedText(statement, offsets.Select(value.ToSource).ToArray()), e, attr, scope, false, dom: true);
+                        AnalyzeStatements(new DecodedText(statement, offsets.Select(value.ToSource).ToArray()), e, attr, scope, false, true);
                     }
                     break;
             }

@@ -51,7 +51,7 @@ public sealed partial class Analyzer
         }
     }
 
-    private static string Unproven(TypeShape shape, string name, bool declared)
+    private static string Unproven(TypeShape shape, string name, bool declared = false)
     {
         // A written type already answers what the checker can't tell.
         if (declared) return null;

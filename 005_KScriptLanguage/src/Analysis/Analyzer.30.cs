@@ -23,5 +23,5 @@ public sealed partial class Analyzer
     /// <summary>
     /// ParameterTypes is null when omitted, not an empty dictionary.
     /// </summary>
-    private sealed record ImportedName(SymbolKind Kind, TypeShape Shape, IReadOnlyList<string> Errors, IReadOnlyDictionary<string, Symbol> ParameterTypes = null);
+    private sealed record ImportedName(SymbolKind Kind, TypeShape Shape, IReadOnlyList<string> Errors = null, IReadOnlyDictionary<string, Symbol> ParameterTypes = null);
 }

@@ -114,7 +114,7 @@ public sealed partial class Analyzer
         return string.Equals(e.Name, name, option);
     }
 
-    private void WalkElement(MarkupElement e, Scope scope, bool markupMode, MarkupElement? previous)
+    private void WalkElement(MarkupElement e, Scope scope, bool markupMode = false, MarkupElement? previous = null)
     {
         ElementInfo? info = ResolveElement(e, markupMode);
         if (info is null)
@@ -484,7 +484,7 @@ public sealed partial class Analyzer
                     Scope handler = new(scope, a.Span);
                     handler.Declare(EventSymbol(e, a.Name), a.Span.Start);
                     if (HandlerShorthands.IsShorthand(a.ValueText)) AnalyzeShorthands(a, e, handler);
-                    else AnalyzeStatements(a.Value, e, a, handler, false, barePath: true);
+                    else AnalyzeStatements(a.Value, e, a, handler, false, true);
                 }
                 else if (a.Name == "class-if" && Kind != DocumentKind.Script)
                     AnalyzeClassDirective(a, e, scope);

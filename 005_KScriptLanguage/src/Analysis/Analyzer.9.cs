@@ -103,7 +103,7 @@ public sealed partial class Analyzer
                 "cause" => depth < 3 ? BaseErrorShape(depth + 1) : TypeShape.Unknown,
                 _ => new TypeShape("string"),
             };
-            shape.Fields[name] = new FieldInfo(name, type, name switch
+            shape.Fields[name] = new FieldInfo(name, type, description: name switch
             {
                 "status" => "The HTTP status its error type carries, such as 404, or null.",
                 "cause" => "The error that led to this one, or null.",
@@ -154,7 +154,7 @@ public sealed partial class Analyzer
     {
         foreach (var field in BuiltInErrorFieldsCaughtBy(caught))
         {
-            shape.Fields.TryAdd(field.Key, new FieldInfo(field.Key, field.Value, "A field this file passes to the error when it throws it."));
+            shape.Fields.TryAdd(field.Key, new FieldInfo(field.Key, field.Value, description: "A field this file passes to the error when it throws it."));
         }
     }
 
@@ -284,7 +284,7 @@ public sealed partial class Analyzer
         return false;
     }
 
-    private Symbol EventSymbol(MarkupElement e, string? attribute)
+    private Symbol EventSymbol(MarkupElement e, string? attribute = null)
     {
         // Attributes starting with on_ take window event fields; any other, including null, takes
         // page fields.
@@ -297,7 +297,7 @@ public sealed partial class Analyzer
             var type = field.Type == "any" ? TypeShape.Unknown :
                 field.Type.Contains('<') || field.Type.EndsWith("[]", StringComparison.Ordinal) ?
                 ShapeText.Parse(field.Type) : new TypeShape(field.Type);
-            shape.Fields[field.Name] = new FieldInfo(field.Name, type, field.Description);
+            shape.Fields[field.Name] = new FieldInfo(field.Name, type, description: field.Description);
         }
         // The data of an on-event handler is whatever @emit_event sends with that event.
         if (string.Equals(attribute, "on-event", StringComparison.OrdinalIgnoreCase) && shape.Fields.ContainsKey("data"))
@@ -325,7 +325,7 @@ public sealed partial class Analyzer
         if (emits.Count == 0)
         {
             return new FieldInfo("data", TypeShape.Unknown,
-                $"What @emit_event sent with {subject}, or null. " +
+                description: $"What @emit_event sent with {subject}, or null. " +
                     $"No @emit_event call for {subject} was found, so its type isn't known.");
         }
 
@@ -335,7 +335,7 @@ public sealed partial class Analyzer
         // more". Lines are zero-based, hence the + 1.
         var where = string.Join(", ", emits.Take(3).Select(c => $"{EmitLocation(c)} (line {c.At.Line + 1})"))
                     + (emits.Count > 3 ? $" and {emits.Count - 3} more" : string.Empty);
-        return new FieldInfo("data", shape, $"What @emit_event sends with {subject}: from {where}.");
+        return new FieldInfo("data", shape, description: $"What @emit_event sends with {subject}: from {where}.");
     }
 
     private string EmitLocation(EmittedEvent call)

@@ -68,7 +68,7 @@ public sealed partial class Analyzer
                 }
 
                 Symbol? existing = ReferenceVariable(a.Name!, nameSpan, scope, true,
-                    readThroughAnchoredBlocks: true, nameSpan.Start);
+                    true, nameSpan.Start);
                 if (a.Target is IdentifierNode)
                     CheckOwnFieldWrite(a.Name!, nameSpan, existing, region);
                 else if (a.Target is VariableNode wholeTarget)
@@ -164,7 +164,7 @@ public sealed partial class Analyzer
                     // The name is recorded as written, because the toggle fix writes it. This
                     // happens even for argument attributes, which get no report.
                     ReferenceVariable(handlerVar.Name, realSpan, scope, true,
-                        readThroughAnchoredBlocks: true, realSpan.Start);
+                        true, realSpan.Start);
                     if (attr.IsArgument) continue;
                     TextSpan handlerSpan = region.Source.ToSource(node.Span);
                     Report(handlerSpan, DiagnosticSeverity.Error, "KS2003",

@@ -413,7 +413,7 @@ public sealed partial class Analyzer
                 // For bind, only the path part of the directive names the variable. A forward
                 // reference is allowed and the name may be declared. Only bind results are added
                 // to boundVariables.
-                if (ReferenceVariableByName(attr.Name == "bind" ? Slice(attr.Value, BindDirective.Read(attr.Value.Value).PathSpan) : attr.Value, scope, true, allowForwardReference: true) is { } bound && attr.Name == "bind")
+                if (ReferenceVariableByName(attr.Name == "bind" ? Slice(attr.Value, BindDirective.Read(attr.Value.Value).PathSpan) : attr.Value, scope, true, true) is { } bound && attr.Name == "bind")
                 {
                     boundVariables.Add(bound);
                 }
@@ -629,7 +629,7 @@ public sealed partial class Analyzer
         // Anything other than LaTeX is analysed as a template using script-block literal rules.
         if (StringBlock.ValueType(block.Tag) != "latex")
         {
-            AnalyzeTemplate(value, scope, attribute.Owner, attribute, false, TextLiterals.ScriptBlock);
+            AnalyzeTemplate(value, scope, attribute.Owner, attribute, false, TextLiterals.None);
             return;
         }
 

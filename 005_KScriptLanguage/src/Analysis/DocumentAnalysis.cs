@@ -257,4 +257,4 @@ public sealed class CodeAction(TextSpan span, QuickFix fix)
 // switches over, and the record it reads.
 internal sealed record DotSlot(
     System.Collections.Generic.IReadOnlyList<string> Words, Symbol? Enum,
-    TypeShape? Owner, bool Item = false, System.Collections.Generic.IReadOnlyList<TypeShape>? Others = null);
+    TypeShape? Owner = null, bool Item = false, System.Collections.Generic.IReadOnlyList<TypeShape>? Others = null);

@@ -11,7 +11,7 @@ namespace KScript.Language.Analysis;
 /// </summary>
 public sealed class FieldInfo
 {
-    public FieldInfo(string name, TypeShape shape, TextSpan? declaration, string? description = null,
+    public FieldInfo(string name, TypeShape shape, TextSpan? declaration = null, string? description = null,
         string? declaredType = null, bool optional = false)
     {
         Name = name;

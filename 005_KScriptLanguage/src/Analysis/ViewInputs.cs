@@ -148,7 +148,7 @@ public static class ViewInputs
         while (pending.Count > 0 && names.Count < 2000)
         {
             string directory = pending.Pop();
-            foreach (string file in files.ListFiles(directory).OrderBy(f => f, StringComparer.Ordinal))
+            foreach (string file in files.ListFiles(directory, "*").OrderBy(f => f, StringComparer.Ordinal))
             {
                 string extension = Path.GetExtension(file);
                 if (ViewExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase))

@@ -374,7 +374,7 @@ public sealed partial class LanguageService
 
     // expression starters: language keywords; plus variables, @ and type names
     private List<CompletionItem> ExpressionStartCompletions(
-        DocumentAnalysis analysis, int offset, TextSpan replace, bool template, bool preferModels = false)
+        DocumentAnalysis analysis, int offset, TextSpan replace, bool template = false, bool preferModels = false)
     {
         var results = new List<CompletionItem>();
         // no expression starter is valid in a template file: bare identifiers, function
@@ -402,7 +402,7 @@ public sealed partial class LanguageService
     }
 
     private List<CompletionItem> VariableCompletions(DocumentAnalysis analysis, int offset, TextSpan replace,
-        bool withSigil, bool preferModels = false, bool textOnly = false)
+        bool withSigil = true, bool preferModels = false, bool textOnly = false)
     {
         var scope = analysis.ScopeAt(offset);
         var symbols = scope.VisibleAt(offset)

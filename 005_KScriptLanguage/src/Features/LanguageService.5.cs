@@ -11,7 +11,7 @@ namespace KScript.Language.Features;
 public sealed partial class LanguageService
 {
     /// <param name="withSigil">Prefix labels and inserted text with the <c>@</c> call sigil.</param>
-    List<CompletionItem> CommandCompletions(DocumentAnalysis analysis, TextSpan replace, bool withSigil)
+    List<CompletionItem> CommandCompletions(DocumentAnalysis analysis, TextSpan replace, bool withSigil = true)
     {
         // Only the label and inserted text carry the sigil. FilterText stays bare, so filtering
         // matches whether or not "@" was typed.
@@ -290,7 +290,7 @@ public sealed partial class LanguageService
         var replace = TextSpan.FromBounds(wordStart, offset);
         var slot = ExpectedSlotAt(analysis, sigilIndex);
         // $ completes variables, ranked by the type the slot or the call argument expects.
-        if (sigil == '$') return RankVariables(analysis, offset, VariableCompletions(analysis, offset, replace, false, fieldsOnly: false, scriptsTypeVisible: false), slot?.Type ?? CallArgumentTypeAt(analysis, sigilIndex), slot is { IsField: true });
+        if (sigil == '$') return RankVariables(analysis, offset, VariableCompletions(analysis, offset, replace, false, false, scriptsTypeVisible: false), slot?.Type ?? CallArgumentTypeAt(analysis, sigilIndex), slot is { IsField: true });
         // At a slot whose type splits to "handle", no commands are produced. The null here is the
         // same result as for a word after no sigil.
         if (slot?.Type is { } t && SplitType(t).Item1 == "handle") return null;

@@ -31,7 +31,7 @@ public sealed partial class LanguageService
 
     /// <summary>A constant declared anywhere in the project, suggested where it is not in scope.
     /// Picking one writes the import for it in the same edit.</summary>
-    private List<CompletionItem> ProjectConstantCompletions(DocumentAnalysis analysis, int offset, TextSpan replace, bool withSigil)
+    private List<CompletionItem> ProjectConstantCompletions(DocumentAnalysis analysis, int offset, TextSpan replace, bool withSigil = true)
     {
         var items = new List<CompletionItem>();
         // Constants are offered only in a saved Libretto script; any other document gets an empty

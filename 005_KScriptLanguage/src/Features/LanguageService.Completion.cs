@@ -192,7 +192,7 @@ public sealed partial class LanguageService
             return PackageElementCompletions(
                 cursor.TagElement.NameSpan,
                 true,
-                trailingSpace: !cursor.TagElement.Attributes.Any() && !cursor.TagElement.StartTagClosed);
+                !cursor.TagElement.Attributes.Any() && !cursor.TagElement.StartTagClosed);
 
         // In a region, an attribute value or an end tag name there is nothing to offer.
         if (cursor.Region is not null || cursor.InAttributeValue || cursor.InEndTagName)
