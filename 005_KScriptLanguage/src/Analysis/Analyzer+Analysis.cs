@@ -201,7 +201,7 @@ public sealed partial class Analyzer
             // An existing target file means no fix is offered at all, so nothing is overwritten.
             if (target == null || files.FileExists(target)) return null;
             var fix = DeclarationMove.Fix($"Move {name} to {ProjectRelative(target)}", path, new SourceText(text), doc, declaration, target,
-                false, DeclarationMove.ImportChange(result.Markup, DeclarationMove.Relative(Path.GetDirectoryName(Path.GetFullPath(result.Path)), target)));
+                false, new[] { DeclarationMove.ImportChange(result.Markup, DeclarationMove.Relative(Path.GetDirectoryName(Path.GetFullPath(result.Path)), target)) }.OfType<TextChange>());
             return fix == null ? null : new[] { fix };
         }
         return null;

@@ -145,7 +145,7 @@ public sealed partial class Analyzer
 			(suggestion is not null ? $" Did you mean {suggestion}?"
 				: names.Count > 0 ? $" Its views are: {string.Join(", ", names.Take(10))}."
 					: string.Empty),
-			suggestion is null ? null : [new($"Change to {suggestion}", new(span, "'" + suggestion + "'"))]);
+			suggestion is null ? null : [new($"Change to {suggestion}", new TextChange(span, "'" + suggestion + "'"))]);
 	}
 
 	// An environment variable read by a statically known name: the editor offers the names the
@@ -281,7 +281,7 @@ public sealed partial class Analyzer
 				continue;
 			}
 			// A raw word expression whose identifiers nothing declares waits for the call too.
-			if (argument.Value is BinaryNode raw && KScript.Runtime.Interpreter.IsRawWord(raw, "word")
+			if (argument.Value is BinaryNode raw && KScript.Runtime.Interpreter.IsRawWord(raw, "word", scope, null)
 				&& raw.DescendantsAndSelf().OfType<IdentifierNode>().All(i => scope.Lookup(i.Name,
 					region.Source.ToSource(i.Span.Start)) is null))
 			{
@@ -441,7 +441,7 @@ public sealed partial class Analyzer
 		// The distinct names as prose: ["a", "b", "c"] becomes "a, b and c", and a single name
 		// stands alone.
 		var joined = names.Count == 1 ? names[0] : string.Join(", ", names.Take(names.Count - 1)) + " and " + names[^1];
-		var fixes = new List<QuickFix> { new($"Quote as '{text}'", new(span, "'" + text + "'")) };
+		var fixes = new List<QuickFix> { new($"Quote as '{text}'", new TextChange(span, "'" + text + "'")) };
 		var message = $"{text} isn't a value: {joined} {(names.Count == 1 ? "isn't a variable" : "aren't variables")}, " +
 			$"so it can't be worked out. Text needs quotes ('{text}').";
 		// A bare date pattern: in code, an assignment can give its variable the date_format type.
@@ -502,12 +502,12 @@ public sealed partial class Analyzer
 		// the quote path.
 		if (symbol is not null and not { Kind: SymbolKind.Function } and not { Kind: SymbolKind.Import })
 		{
-			fixes.Add(new($"Change to ${id.Name}", new(span, "$" + id.Name)));
+			fixes.Add(new($"Change to ${id.Name}", new TextChange(span, "$" + id.Name)));
 			hint = $" Did you mean ${id.Name}?";
 		}
 		else if (symbol?.Kind == SymbolKind.Function)
 		{
-			fixes.Add(new($"Change to @{id.Name}", new(span, "@" + id.Name)));
+			fixes.Add(new($"Change to @{id.Name}", new TextChange(span, "@" + id.Name)));
 			hint = $" To pass the function, write @{id.Name}.";
 		}
 		else
@@ -521,7 +521,7 @@ public sealed partial class Analyzer
 					$"such as ->convert(from: json, as: {id.Name}).");
 				return;
 			}
-			fixes.Add(new($"Quote as '{id.Name}'", new(span, "'" + id.Name + "'")));
+			fixes.Add(new($"Quote as '{id.Name}'", new TextChange(span, "'" + id.Name + "'")));
 			// A capitalized word is read as a type name that isn't declared or imported here.
 			if (char.IsUpper(id.Name[0]))
 			{

@@ -169,7 +169,7 @@ public sealed partial class Analyzer
         if (command.KeepsBareWords) KeepBareWords(arguments);
         if (TakesUserFields(command)) CheckUserFields(command, arguments, region);
         if (DataTables.IsDb(command)) CheckDbTable(arguments, region);
-        if (command.Role is CallableRole.Query)
+        if (command.Role is CallableRole.Sql)
         {
             CheckSqlTextIsNotFilledIn(arguments, region);
             ReferenceSqlValues(arguments, region, scope);
@@ -180,13 +180,13 @@ public sealed partial class Analyzer
 
         if (command.Name is "view" && command.Package is "KScript.Http") CheckViewName(arguments, region, callSpan);
         if (command.Name is "env") NoteEnvNames(arguments, region, callSpan);
-        if (command.Role is CallableRole.ServiceLookup) CheckInject(arguments, region, callSpan);
+        if (command.Role is CallableRole.Inject) CheckInject(arguments, region, callSpan);
         if (command.Role is CallableRole.Ability) CheckAbility(arguments, region);
 
         // The piped value fills the first parameter of the first signature only.
         if (pipedValue is not null && command.Signatures.FirstOrDefault()?.Parameters.FirstOrDefault() is { } first && first.IsNonEmptyText)
         {
-            CheckNonEmptyText(pipedValue, new ParameterSlot(first.Name, Required: true), region);
+            CheckNonEmptyText(pipedValue, new ParameterSlot(first.Name, Required: true, Variadic: false), region);
         }
 
         if (CheckNamedArguments($"@{writtenName}()", arguments, piped, SlotsOf([command], true), region, callSpan)) return;

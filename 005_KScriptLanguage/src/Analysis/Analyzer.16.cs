@@ -16,6 +16,13 @@ public sealed partial class Analyzer
 
     private Symbol ReferenceFunction(string name, TextSpan span, Scope scope, Signature contract = null)
     {
+        // A reference stands for a call with the contract's arguments: one of the signatures must take them.
+        void CheckCallArguments(IEnumerable<Signature> signatures)
+        {
+            if (contract != null && signatures.Any() && !signatures.Any(s => s.AcceptsPositionalCall(contract)))
+                Report(span, DiagnosticSeverity.Error, "KS5004", $"'{name}' can't be called as fn({contract.Label}).");
+        }
+
         // Only the first dot splits, so "a.b.c" uses the alias "a" and the function "b.c". A
         // leading dot (dot == 0) falls through to a plain name lookup.
         int dot = name.IndexOf('.');

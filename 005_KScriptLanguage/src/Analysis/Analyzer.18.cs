@@ -206,7 +206,7 @@ public sealed partial class Analyzer
         if (catalog.GetElement("listener") is not { Role: ElementRole.Listener })
             return;
 
-        var isDocument = result.Markup.Syntax is SourceSyntax.Document;
+        var isDocument = result.Markup.Syntax is SourceSyntax.Xml;
         foreach (var listener in result.Markup
             .DescendantElements().Where(x => IsKScriptElementName(x, "listener")))
         {
@@ -335,7 +335,8 @@ public sealed partial class Analyzer
         if (declaration                          is null
             || symbols.Entries.Any(e => e.Value is null)) return;       // an entry without a value
 
-        var words = symbols.Entries.Select(e => new MaskDeclaration.Symbol(e.Key!, e.Value!.Span)).ToList();
+        var words = symbols.Entries.Select(e => new MaskDeclaration.Symbol(e.Key!, region.Source.ToSource(e.KeySpan), region.Source.ToSource(e.Value!.Span),
+            MaskDeclaration.MeaningOf(e.Value), region.Source.Value.Substring(e.Value.Span.Start, e.Value.Span.Length).Trim())).ToList();
         var symbolArgument = call.Arguments.First(a => a.Name == "symbols");
         // The fix removes the `symbols:` argument together with its comma.
         CheckSymbols(declaration, words, result.Source.Text,

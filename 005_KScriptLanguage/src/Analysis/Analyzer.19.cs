@@ -347,8 +347,8 @@ public sealed partial class Analyzer
         // For example, `-2 ** 2` gives -(2 ** 2) = -4, while (-2) ** 2 = 4.
         Report(whole, DiagnosticSeverity.Information, "KS6023",
             $"The power is worked out before the minus, so this is {worked}. Add brackets to say which you mean: {worked}, or {negated} to raise the negative number.",
-            new QuickFix($"Write {worked}", new TextChange(whole, worked)),
-            new QuickFix($"Write {negated}", new TextChange(whole, negated)));
+            [new QuickFix($"Write {worked}", new TextChange(whole, worked)),
+            new QuickFix($"Write {negated}", new TextChange(whole, negated))]);
     }
 
     private static int ClosingBracket(string text, int open)

@@ -23,7 +23,7 @@ namespace KScript.Language.Analysis;
 public sealed partial class Analyzer
 {
     bool ChecksImports => result.Kind == DocumentKind.Page;
-    bool IsCode => !inComponentHtml && result.Markup.Syntax is SourceSyntax.Html;
+    bool IsCode => !inComponentHtml && result.Markup.Syntax is SourceSyntax.Code;
     string FnHint(string name) => IsCode ? "fn " + name + "() { }" : "<fn name=\"" + name + "\">";
 
     void CheckMadeAlone(MethodCallNode call, TypeShape receiver, ExpressionRegion region)

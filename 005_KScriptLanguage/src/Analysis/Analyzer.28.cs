@@ -226,7 +226,7 @@ public sealed partial class Analyzer
         if (symbol.Shape.IsVague) { symbol.Shape = assigned; return; }
         // Only Unknown-kind symbols turn loose on a second type. A constant keeps its first shape,
         // and a same-type assignment changes nothing.
-        if (symbol.Shape.Type != assigned.Type && symbol.Kind is SymbolKind.Unknown)
+        if (symbol.Shape.Type != assigned.Type && symbol.Kind is SymbolKind.Variable)
         {
             // holds several different types along the way; nothing effective tells what it is,
             // so it is taken as whatever comes its way
@@ -336,9 +336,9 @@ public sealed partial class Analyzer
         CheckEntryFunction();
         // Project-wide only: in a single file a function nothing in that file calls may have callers in another,
         // so checking it would be a guess. The same goes for non-call uses (bound to a dependency, exported).
-        var calledNowhere = projectWide ? CheckUnusedFunctions(() => project ??= ProjectUsage()) : [];
-        CheckUnusedVariables(projectWide, () => project ??= ProjectUsage());
-        CheckUnusedParameters(calledNowhere, projectWide ? () => project ??= ProjectUsage() : null);
+        var calledNowhere = projectWide ? CheckUnusedFunctions(() => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog)) : [];
+        CheckUnusedVariables(projectWide, () => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog));
+        CheckUnusedParameters(calledNowhere, projectWide ? () => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog) : (Func<ProjectUses>)null);
         CheckUnusedImports();
     }
 

@@ -110,7 +110,7 @@ public sealed partial class Analyzer
                 TextChange? added = ImportChange(result, package);
                 Report(TrimmedSpan(attribute.Value), DiagnosticSeverity.Error, "KS3006",
                     $"{name} comes with {package}. Import it: import {package}.",
-                    added != null ? new[] { new QuickFix("Import " + package, new[] { added }) } : null);
+                    added != null ? new[] { new QuickFix("Import " + package, added!) } : null);
                 continue;
             }
             if (parentElement == null || RefinedRoot(parentElement) != null || IsEnumName(name))

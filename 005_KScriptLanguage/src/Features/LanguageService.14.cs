@@ -412,11 +412,12 @@ public sealed partial class LanguageService
         // after it on the line: "type Point |" gets the words, "type Point x|" gets none.
         if (afterName >= offset || text[afterName..offset].Any(c => c is not '\t' and not ' ') || text[offset..lineEnd].Trim().Length > 0) return null;
 
+        var anchor = new CompletionAnchor { offset = offset };
         return
         [
-            Word("extends", "extends ", "follow a contract, such as Mask or Component", "0", offset),
-            Word("with", "with ", "made from another type: with [int]", "1", offset),
-            Word("{", "{\n\t$0\n}", "the type's block: its fields and methods", "2", offset),
+            Kw("extends", "extends ", "follow a contract, such as Mask or Component", "0", ref anchor),
+            Kw("with", "with ", "made from another type: with [int]", "1", ref anchor),
+            Kw("{", "{\n\t$0\n}", "the type's block: its fields and methods", "2", ref anchor),
         ];
     }
 }

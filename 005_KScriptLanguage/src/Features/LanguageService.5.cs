@@ -290,7 +290,7 @@ public sealed partial class LanguageService
         var replace = TextSpan.FromBounds(wordStart, offset);
         var slot = ExpectedSlotAt(analysis, sigilIndex);
         // $ completes variables, ranked by the type the slot or the call argument expects.
-        if (sigil == '$') return RankVariables(analysis, offset, VariableCompletions(analysis, offset, replace, false, false, scriptsTypeVisible: false), slot?.Type ?? CallArgumentTypeAt(analysis, sigilIndex), slot is { IsField: true });
+        if (sigil == '$') return RankVariables(analysis, offset, VariableCompletions(analysis, offset, replace, false, false, false), slot?.Type ?? CallArgumentTypeAt(analysis, sigilIndex), slot is { IsField: true });
         // At a slot whose type splits to "handle", no commands are produced. The null here is the
         // same result as for a word after no sigil.
         if (slot?.Type is { } t && SplitType(t).Item1 == "handle") return null;

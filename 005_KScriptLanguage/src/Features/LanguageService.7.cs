@@ -389,5 +389,5 @@ public sealed partial class LanguageService
     private static bool IsOperatorToken(ExpressionRegion region, int index, string op) =>
         region.CodeSpans.Any(code => code.Start <= index && index < code.End
             && Lexer.Tokenize(region.Source.Value, code.Start, Math.Min(code.End, region.Source.Value.Length))
-                .Any(t => t.Span.Start == index && t.Kind is TokenKind.Symbol && t.Text == op));
+                .Any(t => t.Span.Start == index && t.Kind is TokenKind.Punctuation && t.Text == op));
 }

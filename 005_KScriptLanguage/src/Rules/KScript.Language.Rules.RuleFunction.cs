@@ -57,12 +57,12 @@ internal sealed class RuleFunction
             new InterpreterOptions { MaxSteps = Steps });
         var scope = new Scope();
         scope.Declare(lambda.Parameters[0].Name, input, true);
-        var module = new Module(interpreter, source: new KScript.Syntax.Text.SourceText(string.Empty));
+        var module = new Module(interpreter, null, new KScript.Syntax.Text.SourceText(string.Empty), null);
         module.OwnTables();
         // Only the whitelisted core methods are registered, keyed as "receiver:name".
         foreach (var method in PureMethods)
             module.Methods.Add(method.Receiver + ":" + method.Name, method);
-        return interpreter.Evaluate(lambda.Body, scope, new EvalContext(module));
+        return interpreter.Evaluate(lambda.Body, scope, new EvalContext(module, null));
     }
 
     public static System.Collections.Generic.Dictionary<string, object> Node(

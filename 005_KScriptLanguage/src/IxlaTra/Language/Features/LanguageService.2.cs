@@ -78,7 +78,7 @@ public sealed partial class LanguageService
             // shown as that literal's value. Anything else keeps the trimmed raw text.
             if (nameAttribute is { CodeValue: true, QuotedValue: true })
             {
-                var template = TemplateParser.Parse(name);
+                var template = TemplateParser.Parse(name, false);
                 if (template.Segments is { Count: 1 } && template.Segments[0]?.Node is LiteralNode { Kind: LiteralKind.String, Template: null } literal)
                     name = literal.Value;
             }
