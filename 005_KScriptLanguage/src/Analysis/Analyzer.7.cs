@@ -130,7 +130,7 @@ public sealed partial class Analyzer
     /// comes first.
     /// </summary>
     private List<Symbol> LoopItemsAt(int offset)
-        => loopItems.Values.Where(l => l.block.Start <= offset && offset <= l.block.End)
+        => loopItems.Values.Where(l => l.Span.Start <= offset && offset <= l.Span.End)
             .OrderBy(l => l.block.Length).Select(l => l.item).ToList();
 
     /// <summary>
@@ -252,7 +252,7 @@ public sealed partial class Analyzer
         var at = source.ToSource(dot.Span.Start);
         // With no scope, the scope saved when the dot was deferred is used, and the enum is looked
         // up at int.MaxValue to see the whole scope.
-        var lookup = scope ?? (unclaimedDots.TryGetValue(at, out var deferred) ? deferred.scope : null);
+        var lookup = scope ?? (unclaimedDots.TryGetValue(at, out var deferred) ? deferred.Scope : null);
         var named = scope is not null ? EnumOf(type, scope, offset) : EnumOf(type, lookup, int.MaxValue);
         if (named is null) return false;
         // A dot already bound to a non-item owner counts as handled, so it isn't reread as an enum

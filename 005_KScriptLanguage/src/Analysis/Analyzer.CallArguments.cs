@@ -316,7 +316,7 @@ public sealed partial class Analyzer
             // time as a bare word.
             pendingBare.Remove(a);
             // Only the word itself is replaced, not the whole argument.
-            var span = region.Source.ToSource(BareWord(a)!.Value.Name!.Span);
+            var span = region.Source.ToSource(BareWord(a)!.Value.Node.Span);
             Report(span, DiagnosticSeverity.Error, "KS5007",
                 $"{display} has no flag '{shape.Word}'. Did you mean '{suggestion}'?",
                 new[] { new QuickFix("Change to " + suggestion, new[] { new TextChange(span, suggestion) }) });

@@ -43,7 +43,7 @@ public sealed partial class Analyzer
             // bare word can still keep the group from being missing without counting as a second
             // member.
             var given = filledOutside.Where(a => a.Value is LiteralNode or ListNode or MapNode or LambdaNode || (
-                a.Name is null && BareWord(a) is { } b && !b.degraded)).ToList();
+                a.Name is null && BareWord(a) is { } b && !b.Negated)).ToList();
             // No member gives the missing-group report and two or more given gives the conflict
             // report. Exactly one, or only members that don't count, gives nothing.
             var problem = filledOutside.Count == 0 ? ParameterList.GroupProblem(display, names, group.First().p.GroupOptional, 0)

@@ -186,7 +186,7 @@ public sealed partial class LanguageService
         // count unless the cursor directly follows '['.
         var written = (text[before - 1] is ',' or '{')
             ? mask.Symbols is not null && !ghost
-                ? new HashSet<string>(mask.Symbols.Values.Where(s => s.Meaning != MaskDeclaration.Meaning.Self).Select(s => s.Key), StringComparer.Ordinal)
+                ? new HashSet<string>(mask.Symbols.Values.Where(s => s.Meaning != MaskDeclaration.Meaning.Self).Select(s => s.Character), StringComparer.Ordinal)
                 : new HashSet<string>(WrittenKeys.Matches(text.Substring(braces.Value.Start, braces.Value.Length)).Where(m => text[offset - 1] == '[' || m.Index < offset - braces.Value.Start).Select(m => m.Groups[1].Value), StringComparer.Ordinal)
             : null;
         return written is null ? null : mask.Characters

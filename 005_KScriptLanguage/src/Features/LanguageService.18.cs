@@ -78,12 +78,12 @@ public sealed partial class LanguageService
         // Offered only when some signature has a rest parameter typed User and the document has a
         // users record.
         if (!signatures.Any(s => s.ParameterTypes is not null && Enumerable.Range(0, s.ParameterTypes.Count)
-                .Any(i => s.ParameterTypes[i]?.Trim() == "User" && s.Parameters[i].Name.Contains("...", StringComparison.Ordinal)))
+                .Any(i => s.ParameterTypes[i]?.Trim() == "User" && s.Parameters[i].Label.Contains("...", StringComparison.Ordinal)))
             || analysis.UsersRecord is not { } users)
             return items;
 
         // Fields already spelled as parameters are left out so they aren't offered twice.
-        HashSet<string> written = signatures.SelectMany(s => s.Parameters.Select(p => ParameterName(p.Name))).ToHashSet(StringComparer.Ordinal);
+        HashSet<string> written = signatures.SelectMany(s => s.Parameters.Select(p => ParameterName(p.Label))).ToHashSet(StringComparer.Ordinal);
         foreach (FieldInfo field in Analyzer.SettableUserFields(users))
         {
             if (named.Contains(field.Name) || written.Contains(field.Name))
@@ -142,7 +142,7 @@ public sealed partial class LanguageService
             {
                 if (marked || afterNamed
                     || slot >= signature.Details.Count
-                    || signature.Details[slot].Values is not { } words || !words.Contains(word, StringComparer.OrdinalIgnoreCase))
+                    || signature.Details[slot].Alternatives is not { } words || !words.Contains(word, StringComparer.OrdinalIgnoreCase))
                 {
                     reserved.Add(word);
                     continue;

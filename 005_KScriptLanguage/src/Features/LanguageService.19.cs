@@ -143,8 +143,8 @@ namespace KScript.Language.Features {
                     var name = arguments?.Arguments.FirstOrDefault(a => Analyzer.BareWord(a) is { } bare
                         && bare.Node.Span.Start <= index && index <= bare.Node.Span.End);
                     if (name is not null && Analyzer.BareWord(name) is { } barely) {
-                        var word = barely.Word;
-                        var off = barely.Not;
+                        var word = barely.Name;
+                        var off = barely.Negated;
                         var key = barely.Node;
                         foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, true).Where(sig => sig.Details is not null)) {
                             // Only an argument with no name can be a flag. Within one signature a

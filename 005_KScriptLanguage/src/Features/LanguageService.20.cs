@@ -178,9 +178,9 @@ public sealed partial class LanguageService {
         // With no recorded path, a symbol counts as declared in this file when it lives in the
         // root scope or in a scope that covers exactly a top-level element's content.
         if (path is null && s.DeclaringElement is not null &&
-                (analysis.RootScope.Symbols.Any(r => r.symbol == s) || analysis.RootScope.Children.Any(c =>
+                (analysis.RootScope.Symbols.Any(r => r.Symbol == s) || analysis.RootScope.Children.Any(c =>
                 analysis.Markup.RootElements.Any(e => e.ContentSpan.Equals(c.Span)) &&
-                c.Symbols.Any(r => r.symbol == s)))) {
+                c.Symbols.Any(r => r.Symbol == s)))) {
             path = analysis.Path;
         }
         // A full path, so it compares equal to the Path.GetFullPath values used by callers.

@@ -235,7 +235,7 @@ public sealed partial class LanguageService
 				(reference.Symbol.IsConst ? SemanticTokenModifiers.Readonly : SemanticTokenModifiers.None)));
 		}
 
-		var pages = analysis.ComponentMarkup.Select(fragment => fragment.Fragment);
+		var pages = analysis.ComponentMarkup.Select(fragment => fragment.Markup);
 		// Component documents take their markup only from the component fragments. Other documents
 		// put the page markup first.
 		if (analysis.Kind != DocumentKind.Script)

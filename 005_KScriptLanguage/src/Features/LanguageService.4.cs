@@ -387,7 +387,7 @@ public sealed partial class LanguageService
         results.AddRange(ProjectTypeCompletions(analysis, replace));
         var codeFile = analysis.Markup.Syntax == SourceSyntax.Code;
         // Code files drop the comparison words from the keyword list.
-        results.AddRange(ExpressionKeywords.Where(k => !codeFile || !ComparisonWords.Contains(k.Text)).Select(k =>
+        results.AddRange(ExpressionKeywords.Where(k => !codeFile || !ComparisonWords.Contains(k.Name)).Select(k =>
             new CompletionItem
             {
                 Label = k.Text,

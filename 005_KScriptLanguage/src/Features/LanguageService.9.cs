@@ -91,7 +91,7 @@ namespace KScript.Language.Features
 
             // Entries already listed, except the one being typed.
             HashSet<string> listed = attribute.IsNameList
-                ? [.. Metadata.NameList.Split(raw, false).Where(n => n.At != start).Select(n => n.Name)]
+                ? [.. Metadata.NameList.Split(raw, false).Where(n => n.Start != start).Select(n => n.Name)]
                 : [];
 
             // Names already listed are dropped first. Then only the first entry per name is kept,
@@ -161,7 +161,7 @@ namespace KScript.Language.Features
 
             // Inside a type's argument list, the type names are completed.
             if (TypeArgumentAt(analysis, offset) is { Symbol: not null, Exclude: not null } argument)
-                return TypeArgumentCompletions(argument.Symbol, argument.Replace, argument.Exclude);
+                return TypeArgumentCompletions(argument.Rule, argument.Replace, argument.Listed);
 
             MarkupElement? block = DeclarationBlockAt(analysis, offset);
 
@@ -211,8 +211,8 @@ namespace KScript.Language.Features
             var declared = job.ChildElements.Where(c => c.Name == "fn").Select(c => c.GetAttributeValue("name")?.Trim()).ToHashSet(StringComparer.Ordinal);
             return QueuePackage.JobFunctionHelp.Where(f => !declared.Contains(f.Name)).Select(f => new CompletionItem
             {
-                Label = "fn " + f.Name, Kind = CompletionKind.Function, Detail = "job function", Documentation = f.Doc,
-                InsertText = f.Snippet, IsSnippet = true, ReplaceSpan = replace, FilterText = f.Name, SortText = "0" + f.Name,
+                Label = "fn " + f.Name, Kind = CompletionKind.Function, Detail = "job function", Documentation = f.Help,
+                InsertText = f.Code, IsSnippet = true, ReplaceSpan = replace, FilterText = f.Name, SortText = "0" + f.Name,
             }).ToList();
         }
 

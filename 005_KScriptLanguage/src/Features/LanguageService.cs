@@ -164,7 +164,7 @@ public sealed partial class LanguageService
     /// <summary>
     /// Splits `Name(parts: 0, of: 'Product')` into ("Name", ["parts"]="0", ["of"]="Product").
     /// </summary>
-    internal static (string name, Dictionary<string, string> options) SplitType(string type)
+    internal static (string Name, Dictionary<string, string> Options) SplitType(string type)
     {
         var options = new Dictionary<string, string>(StringComparer.Ordinal);
         var plain = TypeText.WithoutOptional(type);
@@ -428,7 +428,7 @@ public sealed partial class LanguageService
         if (literal && typed.Length > 0) typed = typed[1..];
         // A declared enum or finite refinement suppresses the generic 0, [] and variable
         // suggestions.
-        var staticList = EnumValuesOf(target, SplitType(field.ValueType).name) != null
+        var staticList = EnumValuesOf(target, SplitType(field.ValueType).Name) != null
             || IsFiniteRefinement(target, field.ValueType);
         var fixedText = IsTextualChoice(target, field.ValueType);
         var items = new List<CompletionItem>();
@@ -496,7 +496,7 @@ public sealed partial class LanguageService
             // Keeps only suggestions whose additional edits all insert text.
             foreach (var suggestion in locals.Concat(commands)
                 .Where(suggestion => suggestion.AdditionalEdits == null
-                    || suggestion.AdditionalEdits.All(edit => edit.Text.Length > 0)))
+                    || suggestion.AdditionalEdits.All(edit => edit.NewText.Length > 0)))
             items.Add(new CompletionItem
             {
                 Label = suggestion.Label,
@@ -525,7 +525,7 @@ public sealed partial class LanguageService
     /// The components visible at <paramref name="offset"/>: each upper-case type declaration in scope whose
     /// element is a top-level component, with every defining file parsed at most once.
     /// </summary>
-    private IEnumerable<(string name, MarkupElement type)> ScriptComponents(DocumentAnalysis analysis, int offset)
+    private IEnumerable<(string Name, MarkupElement Declaration)> ScriptComponents(DocumentAnalysis analysis, int offset)
     {
         if (analysis.Markup.Syntax != SourceSyntax.Xml || analysis.Kind != DocumentKind.Page) yield break;
         var scope = analysis.ScopeAt(offset);

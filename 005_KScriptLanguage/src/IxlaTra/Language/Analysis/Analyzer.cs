@@ -74,9 +74,9 @@ public sealed partial class Analyzer
             var function = new Symbol
             {
                 Name = export.Key, Kind = SymbolKind.Function, SourcePath = template,
-                Description = export.Value.Description ?? "A function from this component's companion script.",
+                Description = export.Value.Documentation ?? "A function from this component's companion script.",
             };
-            function.Parameters.AddRange(export.Value.Parameters);
+            function.Parameters.AddRange(export.Value.Params);
             result.Symbols.Add(function);
             // This records where the function is defined in the companion, so its location is
             // known even though the symbol is declared here.
@@ -379,7 +379,7 @@ public sealed partial class Analyzer
     /// <summary>A native component's exports change only when that file does, so they are
     /// cached by path and file time.</summary>
     private static readonly ConcurrentDictionary<string,
-        (string Time, LanguageCatalog Catalog, Dictionary<string, ImportedName> Constants)> NativeExports = new(StringComparer.Ordinal);
+        (string Fingerprint, LanguageCatalog Catalog, Dictionary<string, ImportedName> Members)> NativeExports = new(StringComparer.Ordinal);
 
     private static readonly string[] ResourceActions = ["index", "store", "show", "update", "destroy"];
 }

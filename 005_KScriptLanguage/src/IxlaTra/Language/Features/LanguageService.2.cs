@@ -20,7 +20,7 @@ public sealed partial class LanguageService
             // Names are matched by ordinal prefix, de-duplicated, sorted ordinally and capped at
             // MaxAcceptedValues before the cap is applied to the output.
             return ProjectRouteDocuments(ProjectFolder(analysis.Path))
-                .SelectMany(t => t.Document.DescendantElements())
+                .SelectMany(t => t.document.DescendantElements())
                 .Where(e => e.Name is "section" or "sheet" or "modal" or "fn")
                 .Select(e => e.GetAttribute("name")?.ValueText?.Trim())
                 .Where(name => !string.IsNullOrEmpty(name) && name.StartsWith(prefix, StringComparison.Ordinal))
