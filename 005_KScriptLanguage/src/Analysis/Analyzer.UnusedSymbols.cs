@@ -259,9 +259,9 @@ public sealed partial class Analyzer
             // With no value found, the declaration's own text must hold no call.
             bool removable = value is null
                 ? source.Text.AsSpan(e.Span.Start, e.Span.Length).IndexOfAny(['@', '(']) < 0
-                : !value.DescendantsAndSelf().Any(n => n is InterpolatedStringNode or VariableNode
-                    or CallNode or MethodCallNode or MemberCallNode or CommandCallNode
-                    or ArrayNode or MapNode or ProcessNode or InvalidNode);
+                : !value.DescendantsAndSelf().Any(n => n is LiteralNode { Template: not null } or VariableNode
+                    or CallNode or MethodCallNode or CommandCallNode
+                    or ListNode or MapNode or PipeNode or ErrorNode);
             if (removable)
             {
                 fixes.Add(RemoveElementFix(e, "Remove $" + s.Name));

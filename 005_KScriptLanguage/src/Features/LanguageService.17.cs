@@ -104,8 +104,81 @@ namespace KScript.Language.Features
                         break;
                     }
             }
+
+            // The pipe whose right side is the call: its left side is the call's first argument.
+            PipeNode? PipeOf(ExprNode call) => region.Nodes.SelectMany(n => n.DescendantsAndSelf())
+                .OfType<PipeNode>().FirstOrDefault(p => ReferenceEquals(p.Right, call));
+
+            // A script function: its parameters as written.
+            void AddFunction(Symbol fn) => signatures.Add(new SignatureInfo
+            {
+                Label = fn.Name + "(" + string.Join(", ", fn.Parameters.Select(p => p.Label)) + ")",
+                Documentation = fn.Description,
+                Parameters = fn.Parameters.Select(p => (p.Label, (string?)null)).ToList(),
+                Details = fn.Parameters.Select(p => (p.Name, (IReadOnlyList<string>?)null, p.Type == "bool")).ToList(),
+                ParameterTypes = fn.Parameters.Select(p => p.Type).ToList(),
+            });
+
+            // A catalog command or method: one entry per signature.
+            void AddCallable(CallableInfo callable, string? head = null)
+            {
+                foreach (var s in callable.Signatures)
+                    signatures.Add(new SignatureInfo
+                    {
+                        Label = (head ?? callable.Name) + "(" + string.Join(", ", s.Parameters.Select(p => p.Label)) + ")",
+                        Documentation = callable.Description,
+                        Parameters = s.Parameters.Select(p => (p.Label, p.Description)).ToList(),
+                        Details = s.Parameters.Select(p => (p.Name, suggestValues && p.Values.Count > 0 ? p.Values : null, p.IsFlag)).ToList(),
+                        ParameterTypes = s.Parameters.Select(p => p.Type).ToList(),
+                        ParameterGroups = s.Parameters.Any(p => p.InGroup) ? s.Parameters.Select(p => p.Group).ToList() : null,
+                        Highlights = GroupHighlights(s.Parameters, p => p.Group, p => p.GroupOptional, p => p.Name, p => p.Type ?? "any"),
+                        DeprecatedParameters = s.Parameters.Where(p => p.Deprecated is not null).Select(p => p.Name).ToHashSet(StringComparer.Ordinal),
+                        ModelParameters = s.Parameters.Where(p => p.AcceptsModel).Select(p => p.Name).ToHashSet(StringComparer.Ordinal),
+                    });
+            }
+
+            // `Type.member(...)`: the member the catalog gives the type.
+            void AddConstructor(string type, string member)
+            {
+                foreach (var method in Catalog.GetMethods(member, type).Where(m => m.ReceiverType == type))
+                    AddCallable(method, type + "." + member);
+            }
+
+            // A method of the receiver's shape: a script method first, else the catalog's.
+            void AddApplyMethod(TypeShape receiver, string name)
+            {
+                if (receiver.Methods.TryGetValue(name, out var own)) AddFunction(own);
+                else foreach (var method in Catalog.GetMethods(name, receiver.Type)) AddCallable(method);
+            }
+
+            // A record made from its fields, each named.
+            void AddFields(string name, IEnumerable<(string Name, string? Type)> fields, string? documentation)
+            {
+                var list = fields.ToList();
+                signatures.Add(new SignatureInfo
+                {
+                    Label = name + "(" + string.Join(", ", list.Select(f => f.Name + "?: " + (f.Type ?? "any"))) + ")",
+                    Documentation = documentation,
+                    Parameters = list.Select(f => (f.Name + "?: " + (f.Type ?? "any"), (string?)null)).ToList(),
+                    Details = list.Select(f => (f.Name, (IReadOnlyList<string>?)null, false)).ToList(),
+                    ParameterTypes = list.Select(f => f.Type).ToList(),
+                });
+            }
+
+            // An error takes its message, then the fields its type declares.
+            void AddErrorConstructor(string name, TypeShape? instance) =>
+                AddFields(name, new[] { ("message", (string?)"string") }.Concat((instance?.Fields.Values ?? Enumerable.Empty<FieldInfo>())
+                    .Where(f => f.Name != "message").Select(f => (f.Name, f.DeclaredType ?? f.Shape.Type))), $"Makes a {name} error.");
+
+            void AddShapeConstructor(string name, TypeShape instance) =>
+                AddFields(name, instance.Fields.Values.Select(f => (f.Name, f.DeclaredType ?? f.Shape.Type)), $"Makes a {name}.");
+
             return signatures;
         }
+
+        /// <summary>How many detailed parameters past the open positions a signature may have before
+        /// positional values stop being offered.</summary>
+        private const int s_maxPositionalValues = 3;
 
         /// <summary>How a value is written as an argument: null where it can stand unquoted, as an
         /// identifier or a number, and quoted otherwise.</summary>

@@ -27,13 +27,11 @@ public sealed partial class LanguageService
                 .Distinct(StringComparer.Ordinal)
                 .OrderBy(name => name, StringComparer.Ordinal)
                 .Take(MaxAcceptedValues)
-                .Select(name => new CompletionItem(
-                    name,
-                    CompletionItemKind.Value,
-                    "Route named " + name,
-                    name,
-                    new TextEdit(replace, name),
-                    SortText: "0 " + name))
+                .Select(name => new CompletionItem
+                {
+                    Label = name, Kind = CompletionKind.Value, Detail = "Route named " + name,
+                    InsertText = name, ReplaceSpan = replace, SortText = "0 " + name,
+                })
                 .ToList();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or KScript.Projects.ProjectConfigException)
