@@ -426,7 +426,7 @@ public sealed partial class Analyzer
 		{
 			return false;
 		}
-		var quantitySpan = region.Source.ToSource(new(at, quantity.Length));
+		var quantitySpan = region.Source.ToSource(new TextSpan(at, quantity.Length));
 		result.MoneyLiterals[region.Source.ToSource(node.Span)] = quantitySpan;
 		CheckLiteralFits(quantity, "money", quantitySpan, scope, quantitySpan.Start);
 		return true;

@@ -345,7 +345,8 @@ public sealed partial class Analyzer
         return value.ToSource(TextSpan.FromBounds(start, end));
     }
 
-    private void Report(TextSpan span, DiagnosticSeverity severity, string code, Wording wording, QuickFix fix) => Report(span, severity, code, wording, [fix]);
+    // One fix on its own. The extra parameter leaves a null fix list to the overload below.
+    private void Report(TextSpan span, DiagnosticSeverity severity, string code, Wording wording, QuickFix fix, bool single = true) => Report(span, severity, code, wording, [fix]);
 
     private void Report(TextSpan span, DiagnosticSeverity severity, string code, Wording wording, IReadOnlyList<QuickFix> fixes = null)
     {

@@ -296,7 +296,7 @@ public sealed partial class Analyzer
         // One file the configure reads closes the book on - that is what its existence means. No script but it,
         // and a script position can read what's there anyway. That LOOK (`$$!config.mode`) is not a read.
         var complete = projectConfig != null && options!.UserFolder == null
-                       && !result.Markup.RootElements.SelectMany(Descendants).Any(e => e.Name == Analyzer.Known.Tui.Read);
+                       && !result.Markup.RootElements.SelectMany(Descendants).Any(e => e.Name == "read");
 
         var merged = new ConfigKey { Keys = new(StringComparer.Ordinal) };
         var manifest = Path.Combine(projectDir, "kscript.json");

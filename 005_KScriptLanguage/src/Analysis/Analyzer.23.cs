@@ -161,7 +161,7 @@ public sealed partial class Analyzer
     string VariableNullSource(VariableNode variable, ExpressionRegion region, int depth)
     {
         var source = region.Source.ToSource(variable.Span.Start);
-        if (region.Scope?.Lookup(variable.Name, source) is not ({ Kind: SymbolKind.Variable } or { Kind: SymbolKind.Parameter }) symbol)
+        if (region.Scope?.Lookup(variable.Name, source) is not { Kind: SymbolKind.Variable or SymbolKind.Parameter } symbol)
             return null;
         // A parameter's type comes from its parameter declaration, not DeclaredType.
         var declared = symbol.Kind == SymbolKind.Parameter ? symbol.ParameterType : symbol.DeclaredType;

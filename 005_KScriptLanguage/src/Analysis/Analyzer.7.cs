@@ -131,7 +131,7 @@ public sealed partial class Analyzer
     /// </summary>
     private List<Symbol> LoopItemsAt(int offset)
         => loopItems.Values.Where(l => l.Span.Start <= offset && offset <= l.Span.End)
-            .OrderBy(l => l.block.Length).Select(l => l.item).ToList();
+            .OrderBy(l => l.Span.Length).Select(l => l.Item).ToList();
 
     /// <summary>
     /// Order matters. Loop items that surely hold the name win, innermost first, then this. Has

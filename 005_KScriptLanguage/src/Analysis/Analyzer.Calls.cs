@@ -236,8 +236,7 @@ public sealed partial class Analyzer
         // Taking the words out here means they are reported as bad values and not as bare.
         var bare = pendingBareItems.Remove(a, out var words) ? words : new System.Collections.Generic.List<IdentifierNode>();
         // the values of the list's items, for the reports below
-        var enumSlot = slot;
-        enumSlot.Values = slot.ItemValues;
+        var enumSlot = slot with { Values = slot.ItemValues };
         var listAt = region.Source.ToSource(a.Span.Start);
         // Lambdas are checked against the item type, or against the item of an empty type when the
         // slot has none.

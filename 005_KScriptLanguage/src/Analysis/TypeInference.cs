@@ -904,11 +904,11 @@ public sealed class TypeInference
             if (name == "cells")
             {
                 bool keepsRow = args.Any(a => a.Name == "row"), keepsColumn = args.Any(a => a.Name == "column");
-                TypeShape grid = receiver.RefinementBase ?? receiver;
+                TypeShape table = receiver.RefinementBase ?? receiver;
                 // Giving both row and column picks one cell, giving one of them picks a row or
                 // column list, and giving neither keeps the whole grid.
-                return keepsRow && keepsColumn ? grid.Element?.Element ?? TypeShape.Unknown
-                    : keepsRow || keepsColumn ? grid.Element ?? new TypeShape("list") : grid;
+                return keepsRow && keepsColumn ? table.Element?.Element ?? TypeShape.Unknown
+                    : keepsRow || keepsColumn ? table.Element ?? new TypeShape("list") : table;
             }
             if (SameShapeListMethods.Contains(name))
                 return receiver.RefinementBase ?? receiver;

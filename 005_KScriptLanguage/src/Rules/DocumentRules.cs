@@ -53,7 +53,7 @@ public sealed class DocumentRules
     {
         SourceText source = new(text);
         MarkupDocument markup = CodeParser.Parse(source);
-        DocumentAnalysis document = new(source, path, DocumentKind.Script, markup) { RootScope = new Scope(null, new TextSpan(0, source.Length)) };
+        DocumentAnalysis document = new(source, path, DocumentKind.Script, markup) { RootScope = new KScript.Language.Analysis.Scope(null, new TextSpan(0, source.Length)) };
         document.Diagnostics.AddRange(Parse(markup).diagnostics);
         return document;
     }
