@@ -47,7 +47,7 @@ public sealed partial class Analyzer
         static bool GivesValue(MarkupElement fn)
         {
             if (fn.GetAttribute("value") != null) return true;
-            return ValueStatements(fn).Any();
+            return Statements(fn).Any();
         }
     }
 

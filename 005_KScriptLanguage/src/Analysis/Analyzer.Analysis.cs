@@ -507,7 +507,7 @@ public sealed partial class Analyzer
             // root, or when a declaration element comes before it.
             if (root is null || declaration.Parent != root ||
                 !root.ChildElements.TakeWhile(e => e != declaration)
-                    .All(e => e.Kind != MarkupElementKind.Declaration))
+                    .All(e => !IsDeclarationElement(e)))
             {
                 Report(declaration.NameSpan, DiagnosticSeverity.Error, "KS3007",
                     IsCode

@@ -50,6 +50,10 @@ public sealed partial class Analyzer
                 shapes.Add(new(afterNamed ? ArgumentForm.Late : ArgumentForm.Value, null, null, false, false));
             }
         }
+        // A bare word that names something in scope passes as that value.
+        bool TypeInferable(int argument, int slot) =>
+            argument >= piped && argument - piped < args.Count && BareWord(args[argument - piped]) is { Negated: false } word
+            && region.Scope?.Lookup(word.Name, region.Source.ToSource(word.Node.Span.Start)) is not null;
         var (group, plan) = BindingPlan.Choose(
             signatures.Select(s => s.Select(p => p.Plan).ToList()).Cast<IReadOnlyList<BindingSlot>>().ToList(),
             shapes,

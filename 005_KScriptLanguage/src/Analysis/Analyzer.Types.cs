@@ -252,10 +252,10 @@ public sealed partial class Analyzer
         if (e.ChildElements.Any(KScript.Syntax.Markup.ValueShapes.IsReturn))
         {
             // Only regions received by a `return` or `fn` directly under this type count.
-            List<TypeShape> returned = result.Regions.Where(r => r.ReceivingElement is { } receiver
+            List<TypeShape> returned = result.Regions.Where(r => r.Element is { } receiver && r.Parse?.Root is not null
                     && (IsKScriptElementName(receiver, "return") || IsKScriptElementName(receiver, "fn"))
                     && receiver.Parent == e)
-                .Select(r => r.Shape).ToList();
+                .Select(r => Infer(r.Parse.Root, r)).ToList();
             if (returned.Count > 0)
             {
                 foreach (MarkupElement ret in e.ChildElements.Where(KScript.Syntax.Markup.ValueShapes.IsReturn))

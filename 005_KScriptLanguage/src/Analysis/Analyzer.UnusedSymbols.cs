@@ -230,8 +230,8 @@ public sealed partial class Analyzer
             MarkupElement e = s.DeclaringElement!;
             ExprNode? value = null;
             int valueStart = -1;
-            foreach (var region in result.Regions.Where(r => r.Span.Start <= e.Span.Start
-                && e.Span.Start + e.Span.Length <= r.Span.Start + r.Span.Length))
+            foreach (var region in result.Regions.Where(r => r.SourceSpan.Start <= e.Span.Start
+                && e.Span.Start + e.Span.Length <= r.SourceSpan.Start + r.SourceSpan.Length))
             {
                 if (region.Kind == RegionKind.Statements)
                 {

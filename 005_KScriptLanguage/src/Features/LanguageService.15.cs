@@ -396,7 +396,7 @@ public sealed partial class LanguageService
         if (element.GetAttribute("type") is not null) return true;
         // Otherwise: whether the value the declaration was given is a literal.
         foreach (var region in analysis.Regions.Where(r =>
-            ReferenceEquals(r.Element, element) && ReferenceEquals(r.Document, analysis.Markup)))
+            ReferenceEquals(r.Element, element) && ReferenceEquals(analysis.MarkupAt(r.SourceSpan.Start), analysis.Markup)))
             switch (region.Kind) {
                 case RegionKind.Statements: {
                     // Only the first assignment to a variable of the same name and privacy is
