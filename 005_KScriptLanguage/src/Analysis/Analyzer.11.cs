@@ -281,7 +281,7 @@ public sealed partial class Analyzer
 				continue;
 			}
 			// A raw word expression whose identifiers nothing declares waits for the call too.
-			if (argument.Value is BinaryNode raw && KScript.Runtime.Interpreter.IsRawWord(raw, "word", scope, null)
+			if (argument.Value is BinaryNode raw && KScript.Runtime.Interpreter.IsRawWord(raw, "word", null, null)
 				&& raw.DescendantsAndSelf().OfType<IdentifierNode>().All(i => scope.Lookup(i.Name,
 					region.Source.ToSource(i.Span.Start)) is null))
 			{

@@ -214,7 +214,7 @@ public sealed partial class Analyzer
                 {
                     // For a mask that is `made`, a self-mapping is reported only when the mask's
                     // meaning for that character is Any.
-                    if (!made || mask.MeaningOf(symbol.Character) == MaskMeaning.Any)
+                    if (!made || mask.MeaningOf(symbol.Character) == MaskDeclaration.Meaning.Anything)
                     {
                         // When every entry maps a character to itself, the fix deletes the whole
                         // symbols field rather than one entry, so no empty map is left behind.

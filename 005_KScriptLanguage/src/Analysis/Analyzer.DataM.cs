@@ -104,7 +104,7 @@ public sealed partial class Analyzer
             // The first package whose alias resolves to the name is offered. This applies only
             // when the name is neither a declared type nor in scope.
             if (parentElement == null && result.RootScope.Lookup(name, model.Span.Start, false) == null
-                && catalog.Packages.Keys.FirstOrDefault(p => catalog.Packages[p].ResolveModelAlias(name) == name) is { } package)
+                && catalog.Packages.Keys.FirstOrDefault(p => catalog.SourcesOf(p).Any(s => TypeElementIn(MarkupParser.Parse(new SourceText(s.Text), MarkupParser.KindFromPath(s.FileName), s.FileName), name) is not null)) is { } package)
             {
                 // The error is still reported when no import edit can be made, just without a fix.
                 TextChange? added = ImportChange(result, package);

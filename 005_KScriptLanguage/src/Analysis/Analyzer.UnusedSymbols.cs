@@ -239,7 +239,7 @@ public sealed partial class Analyzer
                     // assignment to the same name in that region must not be taken as the declared
                     // value.
                     if (region.Parse.Nodes.OfType<AssignmentNode>()
-                        .FirstOrDefault(a => a.Name == s.Name && region.Source.ToSource(a.NameSpan) == s.DeclarationSpan) is { } assignment)
+                        .FirstOrDefault(a => a.Name == s.Name && region.Source.ToSource(a.NameSpan).Equals(s.DeclarationSpan)) is { } assignment)
                     {
                         value = assignment.Value;
                     }
