@@ -34,7 +34,7 @@ public sealed class DocumentAnalysis
     internal Dictionary<int, DotSlot> DotSlots { get; } = new();
 
     // The symbol a reserved word stands for. Go to definition, hover and rename all follow it.
-    internal List<(TextSpan Span, string Slot, Symbol Symbol)> DotTargets { get; } = new();
+    internal List<(TextSpan Span, string Shape, Symbol EnumSymbol)> DotTargets { get; } = new();
     internal List<MarkupElement> StatementElements { get; } = new();
     internal List<(string Arm, TextSpan Span)> BuiltInErrors { get; } = new();
 

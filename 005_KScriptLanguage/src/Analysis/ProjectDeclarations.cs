@@ -37,7 +37,7 @@ internal static class ProjectDeclarations
         return declaration?.Groups[1].Value;
     }
 
-    internal static IEnumerable<(string name, string path)> Find(
+    internal static IEnumerable<(string Name, string Path)> Find(
         IFileSystem files, string projectDir, KScript.Projects.ProjectConfig? config, string? name = null)
     {
         var seen = new HashSet<string>(StringComparer.Ordinal);

@@ -138,7 +138,7 @@ public sealed partial class LanguageService
             // A bare word naming a flag parameter is taken as that flag, with no slot used, unless
             // it is unmarked, follows no named argument and is one of the accepted values of the
             // current slot. Only then does it fill that slot as a value.
-            if (Analyzer.BareWord(earlier) is (var word, var marked, _) && signature.Details.Any(d => d.HasValue && d.Name == word))
+            if (Analyzer.BareWord(earlier) is (var word, var marked, _) && signature.Details.Any(d => d.Alternatives is not null && d.Name == word))
             {
                 if (marked || afterNamed
                     || slot >= signature.Details.Count
@@ -171,7 +171,7 @@ public sealed partial class LanguageService
         // arguments.
         HashSet<string> given = new(args.Arguments
             .Where(a => a.Span.Start > at || at > a.Span.End)
-            .Select(a => a.Name ?? (FlagName(a) is { } flag && signature.Details.Any(d => d.HasValue && d.Name == flag) ? flag : null))
+            .Select(a => a.Name ?? (FlagName(a) is { } flag && signature.Details.Any(d => d.Alternatives is not null && d.Name == flag) ? flag : null))
             .Where(n => n is not null)!, StringComparer.Ordinal);
         int slot = PositionalParameter(signature, args, at, piped);
         while (slot < signature.Details.Count && given.Contains(signature.Details[slot].Name))
@@ -186,7 +186,7 @@ public sealed partial class LanguageService
         int open = OpenParameter(signature, args, at, piped);
         HashSet<string> given = new(args.Arguments
             .Where(a => a.Span.Start > at || at > a.Span.End)
-            .Select(a => a.Name ?? (FlagName(a) is { } flag && signature.Details.Any(d => d.HasValue && d.Name == flag) ? flag : null))
+            .Select(a => a.Name ?? (FlagName(a) is { } flag && signature.Details.Any(d => d.Alternatives is not null && d.Name == flag) ? flag : null))
             .Where(n => n is not null)!, StringComparer.Ordinal);
         // With nothing named or flagged, plain position decides.
         if (open < signature.Details.Count && given.Count == 0)
@@ -260,7 +260,7 @@ public sealed partial class LanguageService
         if (type is null || new TypeInference(Catalog, analysis).TypeNamed(type, offset) is not { Type: not "any" } expected)
             return variables;
 
-        Scope scope = analysis.ScopeAt(offset);
+        KScript.Language.Analysis.Scope scope = analysis.ScopeAt(offset);
         TypeRef? target = TypeRef.Parse(type);
         string? enumName = target?.Name;
         bool isEnum = enumName is not null && scope.Lookup(enumName, offset) is { EnumValues: not null };

@@ -80,8 +80,8 @@ namespace KScript.Language.Features {
                 if (list is not null && NativeTypes.Get(list[..^2]) is { } listType) {
                     // The "000" sort prefix puts filters ahead of the "001" type names.
                     items.AddRange(listType.ListFilters.Select(f => new CompletionItem {
-                        Label = f.Name, Kind = CompletionKind.Value, Detail = $"{list} filter",
-                        Documentation = f.Description, ReplaceSpan = replace, SortText = "000" + f.Name
+                        Label = f.Item1, Kind = CompletionKind.Value, Detail = $"{list} filter",
+                        Documentation = f.Item2, ReplaceSpan = replace, SortText = "000" + f.Item1
                     }));
                 }
             }
@@ -340,7 +340,7 @@ namespace KScript.Language.Features {
                 help.ActiveParameter = named;
                 return help;
             }
-            var groups = signature.ParameterGroups;
+            var groups = signature.ParameterGroups is { } g ? signature.Parameters.Where((_, i) => g[i] >= 0).Select(p => ParameterName(p.Label)).ToList() : null;
             if (groups is not null) {
                 // Grouped parameters: the grouped arguments given so far map onto the
                 // group's lines.
@@ -348,7 +348,7 @@ namespace KScript.Language.Features {
                 // A line directly followed by "else:" is left out, except among the last two. For
                 // example, ["x:", "else:", "y:", "z:"] gives lines [1, 2, 3].
                 List<int> lines = Enumerable.Range(0, groups.Count).Where(i =>
-                    i >= groups.Count - 2 || groups[i + 1] != "else:").ToList();
+                    i >= groups.Count - 2 || groups[i + 1] != "else").ToList();
                 // Past the last line, the index points one past every group entry.
                 help.ActiveParameter = parameter < lines.Count ? lines[parameter] : groups.Count;
             }

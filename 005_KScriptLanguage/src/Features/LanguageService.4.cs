@@ -390,13 +390,13 @@ public sealed partial class LanguageService
         results.AddRange(ExpressionKeywords.Where(k => !codeFile || !ComparisonWords.Contains(k.Name)).Select(k =>
             new CompletionItem
             {
-                Label = k.Text,
+                Label = k.Name,
                 Kind = CompletionKind.Keyword,
-                Documentation = k.Doc,
-                InsertText = k.Text == "fn" ? "fn(${1:x}) => $0" : null,
-                IsSnippet = k.Text == "fn",
+                Documentation = k.Description,
+                InsertText = k.Name == "fn" ? "fn(${1:x}) => $0" : null,
+                IsSnippet = k.Name == "fn",
                 ReplaceSpan = replace,
-                SortText = "3" + k.Text,
+                SortText = "3" + k.Name,
             }));
         return results;
     }

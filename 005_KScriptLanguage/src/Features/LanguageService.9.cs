@@ -160,7 +160,7 @@ namespace KScript.Language.Features
             int lineStart = offset == 0 ? 0 : text.LastIndexOf('\n', offset - 1) + 1;
 
             // Inside a type's argument list, the type names are completed.
-            if (TypeArgumentAt(analysis, offset) is { Symbol: not null, Exclude: not null } argument)
+            if (TypeArgumentAt(analysis, offset) is { Rule: not null, Listed: not null } argument)
                 return TypeArgumentCompletions(argument.Rule, argument.Replace, argument.Listed);
 
             MarkupElement? block = DeclarationBlockAt(analysis, offset);
@@ -169,7 +169,7 @@ namespace KScript.Language.Features
 
             // An enum's body holds only its values; a type may be listing its factory's items.
             if (block.Name == "enum") return [];
-            if (block.Name == "type" && FactoryItemsAt(analysis, block, offset) is { Replace: var span, Names: { } names })
+            if (block.Name == "type" && FactoryItemsAt(analysis, block, offset) is { Replace: var span, Listed: { } names })
                 return FactoryItemCompletions(analysis, block, span, names);
 
             int openBrace = block.ContentSpan.Start - 1;

@@ -149,8 +149,8 @@ public sealed partial class LanguageService
         // A statement-tag attribute belongs to the tag, not to a host element in the markup.
         if (StatementElementHover(analysis, offset) is { } statement) return statement;
         // A built-in error type's name is explained as that error.
-        if (analysis.BuiltInErrorAt(offset) is { error: not null } caught)
-            return new HoverResult(ErrorTypeMarkdown(caught.error) + DocsLink(caught.error), caught.span);
+        if (analysis.BuiltInErrorAt(offset) is { Arm: not null } caught)
+            return new HoverResult(ErrorTypeMarkdown(caught.Arm) + DocsLink(caught.Arm), caught.Span);
         var at = Locate(analysis, offset);
         if (at.InAttributeValue && ShorthandHover(at) is { } shorthand) return shorthand;
         if (at.InElementName || at.InEndTagName)
