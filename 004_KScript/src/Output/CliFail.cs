@@ -11,7 +11,7 @@ namespace KScript.Output
         /// </summary>
         public static int Usage(TextWriter error, string message)
         {
-            new CliOutput(error).Error(message, usage: true);
+            new CliOutput(error).Error(message, true);
             return 2;
         }
 
@@ -26,7 +26,7 @@ namespace KScript.Output
         /// </summary>
         public static int Failed(TextWriter error, string message)
         {
-            new CliOutput(error).Error(message, usage: true);
+            new CliOutput(error).Error(message, true);
             return 1;
         }
 

@@ -232,7 +232,7 @@ public sealed partial class CorePackage : KScriptPackage
 			}
 
 			return null;
-		}, executesByDefault: false, requiresVariable: false);
+		});
 
 		// Each name passed to ConfigMethod has to be one that ConfigValue.TryCallMethod
 		// recognises.

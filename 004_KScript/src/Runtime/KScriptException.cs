@@ -61,6 +61,14 @@ public class KScriptException : Exception
         return this;
     }
 
+    /// <summary>Places the error at an expression, unless it already has a place.</summary>
+    internal KScriptException Stamp(ExprNode node, EvalContext ctx)
+    {
+        if (Offset == null && !HasLocation && node != null) Offset = ctx.ToSource(Interpreter.PointAt(node, this, ctx.Origin?.Value));
+        OffsetModule ??= ctx.Module;
+        return this;
+    }
+
     /// <summary>Places the error in a module: its file, and the form its message is read in.</summary>
     public KScriptException InFile(Module? module)
     {
