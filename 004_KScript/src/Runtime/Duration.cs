@@ -1,3 +1,4 @@
+using KScript.Syntax;
 using KScript.Metadata;
 
 namespace KScript.Runtime;

@@ -1,6 +1,6 @@
 namespace KScript.Runtime;
 
-internal enum Compilation { Full, Regions, Scopes, Off }
+internal enum Compilation { Full, Regions, Scopes, Off, On = Full, Trees = Full, Blocks = Scopes }
 
 internal enum ConfigLayerKind { Json, Manifest, Script, EnvFile }
 

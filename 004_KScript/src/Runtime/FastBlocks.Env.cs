@@ -2,6 +2,9 @@ namespace KScript.Runtime;
 
 internal sealed partial class FastBlocks
 {
+    /// <summary>The compilation levels this build has: blocks, regions over slots, and expression trees.</summary>
+    internal const bool Enabled = true, Regions = true, Trees = true;
+
     /// <summary>What a compiled statement runs on: the scope it reads names from and its local slots.</summary>
     internal sealed class Env
     {

@@ -1,3 +1,4 @@
+using KScript.Metadata;
 using System.Text;
 using System.Text.Json;
 

@@ -176,14 +176,14 @@ internal sealed class NativeOperator(string op, string? left, string right, stri
 /// <summary>
 /// A value of a native type: its text, its parts, and an optional localized <see cref="Display"/> used where it prints.
 /// </summary>
-public sealed class NativeText(string type, string text, IReadOnlyDictionary<string, object?>? parts = null,
-    string? display = null) : ISemanticText, IKObject
+public sealed class NativeText(string type, string text, Dictionary<string, object?>? parts = null,
+    string? show = null) : ISemanticText, IKObject
 {
     public string TypeName { get; } = type;
     public string Text { get; } = text;
     public IReadOnlyDictionary<string, object?> Parts { get; } = parts ?? new Dictionary<string, object?>();
     /// <summary>How it prints, when a locale has its own wording for what <see cref="Text"/> means. Otherwise null.</summary>
-    public string? Display { get; } = display;
+    public string? Display { get; } = show;
 
     /// <summary>
     /// Returns null both for a missing part and for a part stored as null.

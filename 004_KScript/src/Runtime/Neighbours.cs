@@ -54,7 +54,6 @@ public static class Neighbours
     public static void Guard(RefinedValue value, string name, Scope scope)
     {
         if (scope.TryGet("this", out var self) && self is RefinedValue own && Related(own.Type, value.Type)) return;
-        if (value.Type.TryGet(name, out _)) return;
         throw new KScriptException(NotRead(value.Type.Name, name), "Name");
     }
 
