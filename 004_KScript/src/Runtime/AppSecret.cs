@@ -53,7 +53,7 @@ public static class AppSecret
     /// </summary>
     public static string Encrypt(object? value)
     {
-        byte[] plain = System.Text.Encoding.UTF8.GetBytes(Values.ToJson(value, pretty: false));
+        byte[] plain = System.Text.Encoding.UTF8.GetBytes(Values.ToJson(value, indented: false));
         // A 12-byte nonce and a 16-byte tag; Decrypt slices by these same sizes.
         byte[] nonce = RandomNumberGenerator.GetBytes(AesGcm.NonceByteSizes.MaxSize);
         byte[] tag = new byte[AesGcm.TagByteSizes.MaxSize];

@@ -830,7 +830,7 @@ public static class ArgumentBinder
 		/// <summary>
 		/// A member of a parameter group: it can only be given by name.
 		/// </summary>
-		public bool NamedOnly { get; init; }
+		public bool NamedOnly { get; set; }
 
 		public bool IsEnumList => ItemValues is { Count: > 0 };
 

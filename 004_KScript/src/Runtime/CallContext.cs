@@ -1,3 +1,4 @@
+using System.Numerics;
 using KScript.Syntax;
 using KScript.Syntax.Markup;
 
@@ -112,6 +113,10 @@ public sealed class CallContext
         // The value is whole and inside the int range here, so the cast keeps it exactly.
         return (int)n;
     }
+
+    /// <summary>A value as a whole number of any size; throws naming what it is when it is not one.</summary>
+    public BigInteger WholeNumber(object? value, string what) => WholeNumbers.TryWhole(value, out var whole) ? whole
+        : throw Error($"{Display}: {what} must be a whole number, but got {Values.Describe(value)}.", "Argument");
 
     /// <summary>The argument as an integer, falling back when it was not given.</summary>
     public int Int(int i, int fallback) => Has(i) && Arg(i) != null ? Int(i) : fallback;

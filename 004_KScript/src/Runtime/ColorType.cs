@@ -152,7 +152,7 @@ public sealed class ColorType : NativeType
         if (Coerce(arg) is NativeText c) return c;
         string text = Values.ToStr(arg);
         // The message repeats Parse's own reason, so a bad argument reads like a bad literal.
-        throw new KScriptException($"'{text}' isn't {Info.WithArticle}: {Parse(text).Error}.", "Value");
+        throw new KScriptException($"'{text}' isn't {Info.WithArticle}: {Parse(text).Problem}.", "Value");
     }
 
     /// <summary>WCAG relative luminance: the channels linearised, then weighted by how the eye sees them.</summary>

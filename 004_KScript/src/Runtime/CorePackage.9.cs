@@ -27,7 +27,7 @@ public sealed partial class CorePackage : KScriptPackage
             status = parsed;
         }
         RecordType fields = new(name, run.Raw("description"), ExtraKeys.Error, run.Scope, run.Module);
-        Shapes.AddFields(run, fields, undeclared: false);
+        Shapes.AddFields(run, fields);
         // These names belong to every error, and a field with one of them would clash.
         string? reserved = fields.Fields.Select(f => f.Name).FirstOrDefault(f => f is "type" or "line" or "file" or "message" or "cause" or "status" or "column");
         if (reserved != null)

@@ -135,7 +135,7 @@ public sealed class CsvType : NativeType
     /// The whole text is read as rows, with the first line as the first row whether or not it names
     /// columns.
     /// </summary>
-    static List<object> Cells(NativeText csv) => Csv.Read(null, new StringReader(csv.Text), header: false, line: false);
+    static List<object> Cells(NativeText csv) => Csv.Read(null, new StringReader(csv.Text), header: false, typed: false);
 
     // ->cells(): the cells a csv has to give.
 
@@ -209,7 +209,7 @@ public sealed class CsvType : NativeType
                 if (n >= cells.Length)
                     throw call.Error($"Line {line} of the csv has {cells.Length} cell{(cells.Length == 1 ? "" : "s")}, so it has no column {n}.", "Format");
 
-                return Csv.Cell(cells[n], numbers: true);
+                return Csv.Cell(cells[n], typed: true);
             }
 
             return (object)Column(call, rows, names, n);
@@ -265,7 +265,7 @@ public sealed class CsvType : NativeType
             // differ in length.
             if (n < cells.Length)
             {
-                column.Add(Csv.Cell(cells[n], numbers: true));
+                column.Add(Csv.Cell(cells[n], typed: true));
             }
             else if (names != null)
             {

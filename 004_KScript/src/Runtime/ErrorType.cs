@@ -224,7 +224,7 @@ public sealed class ErrorType : IKObject, IDeclaredType, IDeclaredSource
       Scope scope = (t.Closure ?? Closure ?? new Scope()).Child();
       foreach (KeyValuePair<string, object?> p in values) { scope.Declare(p.Key, p.Value); }
       // The field values are declared as variables, so a msg can interpolate a field such as id.
-      return interpreter.Interpolate(t.Message, scope, t.Module ?? Module!, escape: true);
+      return interpreter.Interpolate(t.Message, scope, t.Module ?? Module!, false);
       }
     // Script type without msg or description, and every built-in: the type's name.
     return IsBuiltIn ? Name : Description ?? Name;

@@ -97,7 +97,7 @@ public sealed class FieldDefinition
 
         return DefaultNode == null
             ? interpreter.EvaluateTyped(DefaultText, scope, owner.Module, Type)
-            : interpreter.EvaluateTyped(DefaultNode, scope, new(owner.Module), Type);
+            : interpreter.EvaluateTyped(DefaultNode, scope, new(owner.Module, null), Type);
     }
 
     /// <summary>

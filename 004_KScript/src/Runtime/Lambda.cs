@@ -55,7 +55,7 @@ public sealed class Lambda : ICallable
         // name first.
         IReadOnlyList<object> args = call.Named.Count == 0 && !call.Args.Any( a => a is BareWord || a is BareList || a is LatePositional )
                 ? call.Args
-                : ArgumentBinder.BindByName( call, Parameters, out _, bareWordsAllowed: true );
+                : ArgumentBinder.BindByName( call, Parameters, out _, lenient: true );
         int count = Node.Parameters.Count;
         //  A lambda whose parameters are all distinct and few declares them all at once.
         if ( names == null )
@@ -120,7 +120,7 @@ public sealed class Lambda : ICallable
         }
         try
         {
-            ControlSignal signal = interpreter.ExecuteNodesSignalled( body.Children, scope.Child(), module, directOutput: false );
+            ControlSignal signal = interpreter.ExecuteNodesSignalled( body.Children, scope.Child(), module );
             // A signal returned, rather than thrown, is handled the same way: a return gives its
             // value, and break or continue is rethrown into the handler below.
             return signal is ReturnSignal returned ? returned.Value : ( signal == null ? null : throw signal );

@@ -99,9 +99,9 @@ internal static class ListFilters
         // The hint lists the filters of the element type. Failing that, it names the first item's
         // filters and says they need every item to share that type.
         var available = element is { ListFilters.Count: > 0 }
-            ? $" The filters for a list of {element.Name} values are {string.Join(", ", element.ListFilters.Select(f => f.Filter))}."
-            : items.Count > 0 && NativeTypeRegistry.Of(items[0]) is { ListFilters: { Count: > 0 } sample }
-                ? $" Filters such as {string.Join(", ", sample.ListFilters.Select(f => f.Filter))} work when every item is {sample.Info.WithArticle}."
+            ? $" The filters for a list of {element.Name} values are {string.Join(", ", element.ListFilters.Select(f => f.Name))}."
+            : items.Count > 0 && NativeTypeRegistry.Of(items[0]) is { ListFilters.Count: > 0 } sample
+                ? $" Filters such as {string.Join(", ", sample.ListFilters.Select(f => f.Name))} work when every item is {sample.Info.WithArticle}."
                 : string.Empty;
         throw c.Error($"'{what}' isn't a type or a filter of these items.{available}", "Argument");
     }

@@ -19,12 +19,12 @@ public sealed class NativeMembers
     public PackageBuilder Package => p;
 
     /// <summary>A <c>Type.field</c> member, optionally with its example.</summary>
-    public ValueFieldDefinition Field(string name, string returns, string description, FieldHandler handler, string? example = null)
+    public NativeMembers Field(string name, string returns, string description, FieldHandler handler, string? example = null)
     {
-        var field = p.Field(type, name, returns, description, handler);
+        p.Field(type, name, returns, description, handler);
         // The example is keyed "Type.name", matching how a field is written.
         if (example != null) p.Examples(($"{type}.{name}", example));
-        return field;
+        return this;
     }
 
     /// <summary>A <c>Type->method</c>, optionally with its example.</summary>

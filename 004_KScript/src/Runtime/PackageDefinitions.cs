@@ -168,7 +168,7 @@ public abstract class KScriptPackage
                 // property, EnsureRegistered returns at once on this thread (the lock is
                 // reentrant) instead of running Register again.
                 registered = true;
-                Conventions.Enforce(Conventions.Together(this));
+                Conventions.Enforce(Conventions.Together([this]));
             }
             catch
             {

@@ -105,7 +105,7 @@ public sealed class RecordType : IKObject, IDeclaredType, IDeclaredSource
         var owner = field.Owner ?? this;
         // Failure shows up either as a thrown error or as problems the lenient mapper collects.
         // Both mean no stored default.
-        var mapper = new ShapeMapper(interpreter, owner.Closure, owner.Module, lenient: true);
+        var mapper = new ShapeMapper(interpreter, owner.Closure, owner.Module);
 
         try
         {
@@ -479,7 +479,7 @@ public sealed class Record : Dictionary<string, object>
         // failure throws before the record is touched.
         object result = Shapes.Convert(
             interpreter, value, field.Type.WithOptional(field.Optional),
-            Type.Name + "." + name, owner.Closure, owner.Module, lenient: true);
+            Type.Name + "." + name, owner.Closure, owner.Module);
         // A change that leaves the record failing its validators is undone.
         TryGetValue(name, out var previous);
 

@@ -75,7 +75,7 @@ internal sealed class ShapeMapper {
     /// <param name="present">False when a record field, map key or list index is simply
     /// not there, so a missing value reads differently from a null one.</param>
     /// <returns>The converted value, or null once a problem has been recorded for it.</returns>
-    public object? Convert(object? value, bool present, TypeRef type, string path, string? field, int depth) {
+    public object? Convert(object? value, bool present, TypeRef type, string path, string? field = null, int depth = 0) {
         // This runs before the null test, so the null test sees its result.
         value = DotMembers.ForType(value, type, scope, module);
         if (value is null) {

@@ -180,7 +180,7 @@ public static class Shapes
         // it.
         TypeRef shape = TypeRef.Of(type, Values.Unwrap(value) is List<object?> ? 1 : 0, false);
         shaper.Convert(value, true, shape, "$");
-        return shaper.Problems.Select(p => p.ToValue()).ToList();
+        return shaper.Problems.Select(p => (object?)p.ToValue()).ToList();
     }
 
     /// <summary>
@@ -191,7 +191,7 @@ public static class Shapes
     {
         var shaper = new ShapeMapper(interpreter, scope, module, true);
         shaper.Convert(value, true, type, "$");
-        return shaper.Problems.Select(p => p.ToValue()).ToList();
+        return shaper.Problems.Select(p => (object?)p.ToValue()).ToList();
     }
 
     /// <summary>
@@ -526,7 +526,7 @@ public static class Shapes
         Dictionary<string, string> conflicts = JoinBases(type, joined, run, inheritField);
         // the joined types' catches, then this type's own
         type.Catches = TypeCatch.Collect(run,
-            type.Bases.SelectMany(b => b.Catches).ToArray(), typeLevel: true);
+            type.Bases.SelectMany(b => b.Catches).ToArray(), recordFields: true);
 
         if (run.Has("pattern"))
         {
@@ -639,7 +639,7 @@ public static class Shapes
             if (rulesAndMethods && element.Name == "catch") continue;   // already joined a line up (16)
             if (rulesAndMethods && ComponentScript.IsNestedDeclaration(element))
                 continue;   // executed before the fields
-            else if (rulesAndMethods && rules.TryAddChild(element, run, recordLevel: false))
+            else if (rulesAndMethods && rules.TryAddChild(element, run, allowNormalize: false))
                 continue;
             else if (ComponentScript.NestedDeclarations.Contains(element.Name))
                 // a nested declaration outside a component
@@ -784,7 +784,7 @@ public static class Shapes
                 // map.
                 methods[method] = element;
             }
-            else if (!rules.TryAddChild(element, run, recordLevel: true))
+            else if (!rules.TryAddChild(element, run, allowNormalize: true))
                 throw run.Error($"<type name=\"{name}\"> is made from {baseName}, so it can only hold <validate>, " +
                                 $"<normalize> and <value> rules or <fn> methods, not <{element.Name}>.", null);
         }
@@ -800,7 +800,7 @@ public static class Shapes
         };
 
         // the base refinement's catches, then this type's own (16, 17)
-        type.Catches = TypeCatch.Collect(run, type.BaseRefinement?.Catches ?? [], typeLevel: false);
+        type.Catches = TypeCatch.Collect(run, type.BaseRefinement?.Catches ?? [], recordFields: false);
 
         // the first problem with the declared rules against the type's root
         var declared = TypeRules.DeclarationProblems(run.Raw, type.Root(), name).FirstOrDefault();

@@ -634,7 +634,7 @@ public sealed class UserFunction : ICallable
           Shapes.CheckText(value, type, word);
 
           // A built-in type is converted toward the target, a user type is checked and resolved.
-          value = Shapes.Convert(interpreter, value, type, word, Closure, Module, report: true);
+          value = Shapes.Convert(interpreter, value, type, word, Closure, Module);
         }
       }
       catch (KScriptException ex) when (given.Contains(i))
@@ -663,7 +663,7 @@ public sealed class UserFunction : ICallable
   {
     if (ValueExpression is not null)
       if (plainValue)
-        return interpreter.Evaluate(ValueExpression, scope, ValueContext);
+        return interpreter.Evaluate(ValueExpression, scope, ValueContext.Value);
       else
       {
         // `with value` can also be an HTML component definition. When the fence only holds CSS or KScript CSS,
@@ -685,7 +685,7 @@ public sealed class UserFunction : ICallable
         // Not a component: from now on the expression is read as a plain value.
         plainValue = true;
 
-        return interpreter.Evaluate(ValueExpression, scope, ValueContext);
+        return interpreter.Evaluate(ValueExpression, scope, ValueContext.Value);
       }
 
     ControlSignal? signal = interpreter.ExecuteBody(body, scope, Module, ref compiledBody, out object? result, parameterPlan?.Names);

@@ -161,7 +161,7 @@ public sealed class EnumType : Dictionary<string, object>, IDeclaredType, IDecla
         if (value is DotMember dot && dot.Node is { IsBareDot: true }) value = dot.Node.DotName;
 
         // Unwrap runs after the dot check, so a bare dot name is already plain text here.
-        value = Values.Unwrap(value);
+        value = KScript.Runtime.Values.Unwrap(value);
 
         // Case doesn't matter; the answer is the member's own spelling.
         if (value is string s)
@@ -175,6 +175,6 @@ public sealed class EnumType : Dictionary<string, object>, IDeclaredType, IDecla
         // members.
         var guess = value is string t ? Syntax.Text.Spelling.Closest(t, Keys) : null;
         throw new KScriptException($"{what} must be {Noun}: {string.Join(", ", Keys)}." +
-            $" It was {Values.Describe(value)}." + (guess != null ? $" Did you mean {guess}?" : string.Empty), "Type");
+            $" It was {KScript.Runtime.Values.Describe(value)}." + (guess != null ? $" Did you mean {guess}?" : string.Empty), "Type");
     }
 }
