@@ -156,7 +156,7 @@ public sealed partial class CorePackage : KScriptPackage
         translator.Missing ??= (Action<string, string>)((key, locale) =>
         {
             var logger = new LoggerValue(interpreter, module, "i18n");
-            logger.Log(LogLevel.Warn, $"Missing translation '{key}' for {locale}");
+            logger.Log(LogLevel.Warn, $"Missing translation '{key}' for {locale}", null);
         });
         return translator;
     }

@@ -94,7 +94,7 @@ public sealed partial class Interpreter
         var info = definition.Info;
         // An element meant only for served pages is still accepted in a script when it has a
         // handler.
-        if ((info.Context & DocumentKind.Script) == 0 && definition.Handler is null)
+        if ((info.Context & ElementContext.Script) == 0 && definition.Handler is null)
         {
             throw Located(new KScriptException($"<{info.Name}> only works in web pages served by kscript serve, not in scripts.",
                 "Syntax"), module, e.NameSpan.Start);

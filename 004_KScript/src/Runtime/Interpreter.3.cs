@@ -427,7 +427,7 @@ public sealed partial class Interpreter
         }
 
         RunModule(imported);
-        module.Import(imported);
+        Extensions.Import(module, imported);
 
         // An aliased import declares none of the exported names in the scope.
         if (element.GetAttribute("as") != null)

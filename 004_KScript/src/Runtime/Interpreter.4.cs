@@ -275,7 +275,7 @@ public sealed partial class Interpreter
       }
       else if (StatementElement(statement, text, scope, module) is { } element)
       {
-        ExecuteElement(element, scope, module);
+        ExecuteElement(element, scope, module, null);
       }
       else Evaluate(statement, scope, ctx);
     }

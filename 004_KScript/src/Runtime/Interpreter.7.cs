@@ -284,7 +284,7 @@ public sealed partial class Interpreter
                 if (args.Count != 1 || named.Count > 0)
                     throw new KScriptException($"{refined.Name}() takes one value to check: {refined.Name}($value).", "Argument");
                 var refinedAgainst = TypeRef.Of(refined);
-                return Shapes.Convert(this, Typed.Value(args[0], refinedAgainst, refined.Closure, refined.Module), refinedAgainst, "The value", refined.Closure, refined.Module, throws: true);
+                return Shapes.Convert(this, Typed.Value(args[0], refinedAgainst, refined.Closure, refined.Module), refinedAgainst, "The value", refined.Closure, refined.Module);
             case EnumType @enum:
                 if (args.Count != 1 || named.Count > 0)
                     throw new KScriptException($"{@enum.Name}() takes one value to check: {@enum.Name}($value).", "Argument");

@@ -28,12 +28,12 @@ public sealed class NativeMembers
     }
 
     /// <summary>A <c>Type->method</c>, optionally with its example.</summary>
-    public MethodDefinition Method(string name, string parameters, string description, string returns, MethodHandler handler, string? example = null)
+    public NativeMembers Method(string name, string parameters, string description, string returns, MethodHandler handler, string? example = null)
     {
-        var method = p.Method(type, name, parameters, description, returns, handler);
+        p.Method(type, name, parameters, description, returns, handler);
         // Methods are keyed "Type->name", apart from fields' "Type.name".
         if (example != null) p.Examples(($"{type}->{name}", example));
-        return method;
+        return this;
     }
 }
 

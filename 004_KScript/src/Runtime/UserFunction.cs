@@ -566,8 +566,7 @@ public sealed class UserFunction : ICallable
 
                                                                return slot;
                                                              })],
-                                                             out HashSet<int> passed,
-                                                             allowPartialNamedLists: false);
+                                                             out HashSet<int> passed);
 
     object?[] ordered = new object?[Parameters.Count];
     HashSet<int> given = [];

@@ -1,0 +1,45 @@
+using KScript.Syntax;
+using KScript.Syntax.Markup;
+
+namespace KScript.Runtime;
+
+public sealed partial class Interpreter
+{
+    /// <summary>
+    /// Runs one element through its package's handler and gives back what it says about the if/elif
+    /// chain. A statement of a body counts a step and is a place the debugger stops. An error is
+    /// placed at the element and shown to the debugger once; a control signal goes up as it is.
+    /// </summary>
+    private bool? ExecuteElement(MarkupElement e, Scope scope, Module module, bool? chain, bool statement)
+    {
+        var definition = module.DefinitionOf(e) ?? ResolveElement(module, e);
+        if (statement)
+        {
+            Step();
+            if (Options.Debugger != null) DebugStatement(e, scope, module, chain);
+        }
+        try
+        {
+            return definition.Handler(new ElementRun(this, module, e, definition, scope, chain));
+        }
+        catch (KScriptException error)
+        {
+            Pending = null;
+            throw DebugThrown(Located(error, module, e.Span.Start));
+        }
+        catch (ControlSignal)
+        {
+            throw;
+        }
+        catch (OperationCanceledException) when (Options.Cancellation.IsCancellationRequested)
+        {
+            Pending = null;
+            throw Located(new KScriptException((Wording)"The script was stopped.", "Cancelled", null), module, e.Span.Start);
+        }
+        catch (Exception other) when (Wrap(other) is { } wrapped)
+        {
+            Pending = null;
+            throw DebugThrown(Located(wrapped, module, e.Span.Start));
+        }
+    }
+}
