@@ -39,7 +39,7 @@ public static class CliReference
                 ("kscript --debug --break 12 basket.kscript", "Runs basket.kscript in the debugger, pausing at line 12."),
                 ("kscript --jit solve.kscript", "Runs solve.kscript on the JIT runtime, for a script that spends seconds in loops."),
                 ("kscript --timings timings.trace.json basket.kscript", "Runs basket.kscript, shows where the time went, and saves a trace to open in Perfetto.")),
-            guide: "language")
+            Guide: "language")
         {
             // This value labels the record. Where run appears in kscript --help comes from the
             // Groups table below.
@@ -56,7 +56,7 @@ public static class CliReference
             Ex(("kscript check", "Checks every script in the project for errors and warnings."),
                 ("kscript check scripts/ --warnings-as-errors", "Checks one folder, and fails on warnings too (for CI)."),
                 ("kscript check --fix", "Fixes what can be fixed for you, such as old spellings, and reports the rest.")),
-            guide: "standards")
+            Guide: "standards")
         {
             Group = "code"
         },
@@ -66,7 +66,7 @@ public static class CliReference
                 O("--print", "Print AGENTS.md's generated section instead of writing files.")],
             Ex(("kscript agents", "Writes AGENTS.md for coding agents from the project's code."),
                 ("kscript agents --check", "Fails when AGENTS.md is out of date (for CI).")),
-            guide: "agents")
+            Guide: "agents")
         {
             Group = "code"
         },
@@ -76,7 +76,7 @@ public static class CliReference
                 O("--check", "Write nothing; fail if anything is out of date (for CI).")],
             Ex(("kscript watch", "Keeps the project's generated files up to date as you save."),
                 ("kscript watch --check", "Also checks each file you save and prints its problems.")),
-            guide: "agents")
+            Guide: "agents")
         {
             Group = "run"
         },
@@ -85,7 +85,7 @@ public static class CliReference
             [O("--check", "Only report files that would change, and fail if any would (for CI).")],
             Ex(("kscript fmt", "Formats every script and page in the project."),
                 ("kscript fmt --check", "Changes nothing, and fails when a file isn't formatted (for CI).")),
-            guide: "formatting")
+            Guide: "formatting")
         {
             Group = "code",
             Details = "Tidies .kscript and .ks.xml scripts and kscript serve .html pages. With no path, formats the current project."
@@ -106,7 +106,7 @@ public static class CliReference
                 ("kscript test --changed master", "Runs the tests this branch's changes since master can affect."),
                 ("kscript test --watch", "Runs the affected tests again each time you save."),
                 ("kscript test tests/cart.test.kscript --filter total", "Runs only the tests in one file whose names contain total.")),
-            guide: "testing")
+            Guide: "testing")
         {
             Group = "run",
             Details = "Runs *.test.kscript and *.test.ks.xml files (or the files test.include names in kscript.json). With no paths, runs the current project's tests: only those that reached something that changed since they last passed, unless --all is given or CI is set. Naming files or --filter runs what you name."
@@ -129,7 +129,7 @@ public static class CliReference
                 ("kscript serve --with-docs", "Also serves these docs, with a page about your project, on a second port."),
                 ("kscript serve --with-worker", "Also runs a queue worker, so queued jobs run while you work."),
                 ("kscript serve --with-worker --with-scheduler", "Also runs the scheduled tasks, and a worker for the jobs they dispatch.")),
-            guide: "web")
+            Guide: "web")
         {
             Group = "web"
         },
@@ -148,7 +148,7 @@ public static class CliReference
             Ex(("kscript worker", "Runs queued jobs until you stop it."),
                 ("kscript worker --queue high,default --concurrency 4", "Takes jobs from high before default, four at a time."),
                 ("kscript worker --stop-when-empty", "Runs the jobs waiting now, then stops (for CI or a scheduled task).")),
-            guide: "queues")
+            Guide: "queues")
         {
             Group = "queue",
             Details = "Settings come from the queue section of kscript.json."
@@ -168,7 +168,7 @@ public static class CliReference
             Ex(("kscript queue status", "Shows how many jobs are waiting, running and failed in each queue."),
                 ("kscript queue failed", "Lists the failed jobs with their errors."),
                 ("kscript queue retry --all", "Puts every failed job back on its queue.")),
-            guide: "queues")
+            Guide: "queues")
         {
             Group = "queue"
         },
@@ -184,7 +184,7 @@ public static class CliReference
             Ex(("kscript schedule work", "Runs the scheduled tasks at their times until you stop it."),
                 ("kscript schedule list", "Shows each task and when it next runs."),
                 ("kscript schedule run --task prune-sessions", "Runs one task now, to try it.")),
-            guide: "scheduling")
+            Guide: "scheduling")
         {
             Group = "queue",
             Details = "Jobs a task dispatches go on their queue, for kscript worker. In production, run kscript schedule work as a service, or kscript schedule run from cron every minute."
@@ -210,7 +210,7 @@ public static class CliReference
                 ("kscript db migrate", "Runs the migrations that haven't run yet."),
                 ("kscript db rollback", "Undoes the last batch of migrations."),
                 ("kscript db fresh --seed", "Drops every table, runs all the migrations again and fills the tables from the seeders.")),
-            guide: "data")
+            Guide: "data")
         {
             Group = "data",
             Details = "The database is the project's default connection: database in config, else SQLite at data/app.sqlite."
@@ -222,7 +222,7 @@ public static class CliReference
             Ex(("kscript routes", "Lists the project's routes: method, path, name and what answers it."),
                 ("kscript routes samples/http-app -v", "Lists a site's routes with their middleware and where each is declared."),
                 ("kscript routes --output json", "Prints the routes and file pages as JSON, for scripts and tools.")),
-            guide: "http")
+            Guide: "http")
         {
             Group = "web"
         },
@@ -232,7 +232,7 @@ public static class CliReference
                 O("--out file", "Write to a file instead of the terminal.")],
             Ex(("kscript openapi", "Prints the OpenAPI document for the project's routes, as JSON."),
                 ("kscript openapi --output yaml --out openapi.yaml", "Writes it to openapi.yaml as YAML.")),
-            guide: "http")
+            Guide: "http")
         {
             Group = "web"
         },
@@ -274,7 +274,7 @@ public static class CliReference
                 O("--port, -p N", "The port for --http (default 4181).")],
             Ex(("claude mcp add kscript -- kscript mcp", "Adds the KScript docs to Claude Code."),
                 ("kscript mcp --http", "Serves them on http://localhost:4181/mcp for clients that connect over HTTP.")),
-            guide: "mcp")
+            Guide: "mcp")
         {
             Group = "docs",
             Details = "Setup for Claude Code, Cursor, VS Code and other clients: the \"AI assistants (MCP)\" page of kscript docs."
@@ -285,7 +285,7 @@ public static class CliReference
                 O("--var name=value", "Set a stylesheet variable; repeat for more.")],
             Ex(("kscript css styles/ --out public", "Compiles every stylesheet in styles/ into public/."),
                 ("kscript css styles/ --var brand=#3355ff", "Compiles them with $vars.brand set to #3355ff.")),
-            guide: "stylesheets")
+            Guide: "stylesheets")
         {
             Group = "web"
         },
@@ -297,7 +297,7 @@ public static class CliReference
                 O("--force, -f", "Replace a file that is already there.")],
             Ex(("kscript convert hello.ks.xml", "Writes hello.kscript beside the XML script."),
                 ("kscript convert hello.kscript --syntax xml --stdout", "Prints the XML version instead of writing a file.")),
-            guide: "code-format")
+            Guide: "code-format")
         {
             // The '\n' splits this Details into two paragraphs in kscript help convert.
             Group = "code",
@@ -308,7 +308,7 @@ public static class CliReference
             [],
             Ex(("kscript repo add acme/kscript-libraries", "Adds a GitHub repository that publishes libraries to this project."),
                 ("kscript lib add acme/kscript-libraries@slugs", "Installs the slugs library from it.")),
-            guide: "projects")
+            Guide: "projects")
         {
             Group = "build",
             Details = "Give a custom publisher as owner/repo or its HTTPS GitHub URL. The command records the repository in .kscript/repos/ beside the nearest kscript.json, or in the current folder outside a project. The built-in catalog jallenix/kscript and public repositories under the trusted GitHub owners lorledex-gb and sydarel are available in every project."
@@ -320,7 +320,7 @@ public static class CliReference
             Ex(("kscript lib add galsarel-connect", "Finds a library by name and installs it."),
                 ("kscript lib add lorledex-gb/galsarel-connect@galsarel-connect", "Installs a library from one repository, without searching."),
                 ("kscript lib restore", "Installs the libraries kscript.json lists, at their recorded commits.")),
-            guide: "projects")
+            Guide: "projects")
         {
             Group = "build",
             Details = "A bare name searches jallenix/kscript, all public repositories under sydarel and lorledex-gb, and repositories registered in this project. Each repository can publish libraries/<name>/ or a matching library manifest at its root. One match installs immediately. For multiple matches, the CLI prints the count and each distinct owner/repo@library name. Rerun lib add with owner/repo@library to install your choice. A qualified name avoids the catalog search and uses GitHub API quota only for the selected publisher. Register another publisher with kscript repo add owner/repo. You can also install a GitHub repository or tree URL directly. The installer prints the import path and records the source and commit in the project's kscript.json. Commit that file so kscript lib restore fetches directly from the recorded repository at that commit."
@@ -335,7 +335,7 @@ public static class CliReference
                 O("--to exe", "What to make: exe, a program, is the default and the only choice so far.")],
             Ex(("kscript compile hello.kscript", "Builds hello.kscript into a program for this computer."),
                 ("kscript compile --target all", "Builds the project for macOS, Windows and Linux.")),
-            guide: "compile")
+            Guide: "compile")
         {
             // The '\n' starts the second paragraph, about what compiles when no script is named.
             Group = "build",
@@ -360,7 +360,7 @@ public static class CliReference
                 ("kscript make controller people --resource", "Makes a controller with the index, show, store, update and destroy actions."),
                 ("kscript make model Post --fields \"title: string\" --all", "Makes the Post model with its policy, migration, controller, seeder and component."),
                 ("kscript make mail welcome --vars name", "Makes views/mail/welcome.html, an email's view for @send_mail.")),
-            guide: "projects")
+            Guide: "projects")
         {
             Group = "build"
         },
@@ -375,7 +375,7 @@ public static class CliReference
                 ("kscript publish User", "Copies KScript.Auth's User model to models/user.kscript."),
                 ("kscript publish queue", "Writes the migration that makes the database queue's tables, so kscript db migrate makes them."),
                 ("kscript publish sessions", "Writes the migration for the table database sessions are kept in, and sets http.auth.sessions to database.")),
-            guide: "projects")
+            Guide: "projects")
         {
             Group = "build",
             Details = "The copy replaces the package's model everywhere the package is imported: in scripts, routes, tests, migrations and the editor. Change its fields, its key or its options there. Ownable's user and guest follow the User and Guest models, so a uuid key on User makes Ownable's user_id a uuid too."
@@ -386,7 +386,7 @@ public static class CliReference
                 O("--vsix file", "With install: an extension file you already have, instead of downloading one.")],
             Ex(("kscript ide install", "Installs the KScript extension in every editor it finds."),
                 ("kscript ide config neovim", "Prints the settings to use the language server in Neovim.")),
-            guide: "install")
+            Guide: "install")
         {
             Group = "tools"
         },
@@ -394,13 +394,13 @@ public static class CliReference
             "Start the step debugger (Debug Adapter Protocol over stdio).",
             [],
             Ex(("kscript debug", "Starts the debugger. VS Code runs it for you when you press F5 in a script.")),
-            guide: "debugging")
+            Guide: "debugging")
         {
             Group = "tools",
             Details = "Editors start it and talk to it on stdin and stdout: it runs the script, stops at breakpoints, steps in, over and out, and shows the variables of every call on the stack."
         },
         new("lsp", "kscript lsp", "Start the language server (LSP over stdio).", [],
-            Ex(("kscript lsp", "Starts the language server. Editors run it for you; kscript ide config shows how.")), guide: "install")
+            Ex(("kscript lsp", "Starts the language server. Editors run it for you; kscript ide config shows how.")), Guide: "install")
         {
             Group = "tools"
         },
@@ -411,7 +411,7 @@ public static class CliReference
                 O("--no-ide", "Leave the KScript extension in your editors as it is.")],
             Ex(("kscript update", "Updates kscript and its editor extension to the latest release."),
                 ("kscript update --check", "Says whether there is a newer release, without installing it.")),
-            guide: "install")
+            Guide: "install")
         {
             Group = "tools",
             Details = "The KScript extension is updated to the same release in every editor that has it (VS Code, Cursor, VSCodium, Windsurf). A default chosen with kscript version use is cleared, so the computer runs the new release; a project's own version in its kscript.json stays. To run an older release, use kscript version."
@@ -427,7 +427,7 @@ public static class CliReference
                 ("kscript version list --available", "Lists every release, marking the ones on this computer."),
                 ("kscript version jit", "Downloads the JIT runtime that kscript serve runs on, ahead of time."),
                 ("kscript --version", "Prints just the version number that runs here.")),
-            guide: "install")
+            Guide: "install")
         {
             Group = "tools",
             Details = "Versions are kept side by side in a versions folder beside the installed kscript (~/.kscript/versions), each checked against its release's SHA256SUMS. The kscript on your PATH picks the version for each command: KSCRIPT_USE first, then the nearest kscript.json's \"kscript\" setting, then the default from kscript version use, and otherwise itself. KSCRIPT_USE=0.49.0 kscript test runs one command with another version. A version can be exact (0.50.0), a series (0.50, its newest release) or latest."
@@ -566,7 +566,7 @@ public static class CliReference
         cli.NewLine();
         cli.Heading("Exit codes:");
         // Exit codes reuse the same column width, with the number as text in the name column.
-        cli.Definitions(ExitCodes.All.Select(c => (c.Code.ToString(), c.Description)), 2, width);
+        cli.Definitions(ExitCodes.All.Select(c => (c.Code.ToString(), c.Meaning)), 2, width);
         cli.NewLine();
         cli.Comment("  kscript help <command> shows a command's options and examples.");
     }

@@ -137,21 +137,21 @@ public sealed partial class CorePackage : KScriptPackage
 	}
 
 	private static void RegisterAgentNotes(PackageBuilder p) => p.AgentNotes(
-		("list->push", new AgentNotes(Traps: "Returns a new list and leaves the old one alone: write $items = $items->push($x).")),
-		("map->set", new AgentNotes(Traps: "Returns a new map: write $person = $person->set('age', 3).")),
-		("list->each", new AgentNotes(Prefer: "for item in $list { } for statements; ->each(fn) only calls fn and returns the list.")),
-		("list->sort", new AgentNotes(Prefer: "->sort(by: fn(p) => $p.age) to sort by a key.", Traps: "fn(a, b) returns a number (negative, 0, positive), not a bool.")),
-		("list->count", new AgentNotes(Prefer: "->count(); there is no ->length(), .length property or len().")),
-		("string->count", new AgentNotes(Prefer: "->count(); there is no ->length(), .length property or len().")),
-		("string->replace", new AgentNotes(Traps: "Replaces every match. Plain text is matched as written; pass a regex (/\\s+/) to match a pattern, and use $1 or ${name} for its groups.")),
-		("any->or", new AgentNotes(Traps: "0, '' and [] count as missing too. Use $x ?? fallback to replace only null.")),
-		("date->format", new AgentNotes(Traps: ".NET patterns: 'yyyy-MM-dd HH:mm' (MM is the month, mm the minutes).")),
-		("@range", new AgentNotes(Traps: "The end is left out: @range(1, 11) is 1 to 10. So is 1..11.")),
-		("any->convert", new AgentNotes(Prefer: "$text->convert(from: json, as: Type) to check the shape and get a typed record.")),
-		("set->add", new AgentNotes(Traps: "Returns a new set: write $seen = $seen->add($x), or $seen += $x. There is no set() function or {a, b} literal: write ['a', 'b'] as set.")),
-		("set->contains", new AgentNotes(Prefer: "$x in $set; a set answers in at once, so use one (not ->unique() on a list) for things already seen in a loop.")),
-		("list->unique", new AgentNotes(Prefer: "$list as set when you then test membership or take items away: ($line->chars() as set - ['?'])->count().")),
-		("string->to_number", new AgentNotes(Prefer: "$n: int = $text when a bad value should stop with a clear error; ->to_number(0) gives the default instead.")));
+		("list->push", new AgentNotes(pitfall: "Returns a new list and leaves the old one alone: write $items = $items->push($x).")),
+		("map->set", new AgentNotes(pitfall: "Returns a new map: write $person = $person->set('age', 3).")),
+		("list->each", new AgentNotes(prefer: "for item in $list { } for statements; ->each(fn) only calls fn and returns the list.")),
+		("list->sort", new AgentNotes(prefer: "->sort(by: fn(p) => $p.age) to sort by a key.", Traps: "fn(a, b) returns a number (negative, 0, positive), not a bool.")),
+		("list->count", new AgentNotes(prefer: "->count(); there is no ->length(), .length property or len().")),
+		("string->count", new AgentNotes(prefer: "->count(); there is no ->length(), .length property or len().")),
+		("string->replace", new AgentNotes(pitfall: "Replaces every match. Plain text is matched as written; pass a regex (/\\s+/) to match a pattern, and use $1 or ${name} for its groups.")),
+		("any->or", new AgentNotes(pitfall: "0, '' and [] count as missing too. Use $x ?? fallback to replace only null.")),
+		("date->format", new AgentNotes(pitfall: ".NET patterns: 'yyyy-MM-dd HH:mm' (MM is the month, mm the minutes).")),
+		("@range", new AgentNotes(pitfall: "The end is left out: @range(1, 11) is 1 to 10. So is 1..11.")),
+		("any->convert", new AgentNotes(prefer: "$text->convert(from: json, as: Type) to check the shape and get a typed record.")),
+		("set->add", new AgentNotes(pitfall: "Returns a new set: write $seen = $seen->add($x), or $seen += $x. There is no set() function or {a, b} literal: write ['a', 'b'] as set.")),
+		("set->contains", new AgentNotes(prefer: "$x in $set; a set answers in at once, so use one (not ->unique() on a list) for things already seen in a loop.")),
+		("list->unique", new AgentNotes(prefer: "$list as set when you then test membership or take items away: ($line->chars() as set - ['?'])->count().")),
+		("string->to_number", new AgentNotes(prefer: "$n: int = $text when a bad value should stop with a clear error; ->to_number(0) gives the default instead.")));
 
 
 	// The project's settings: kscript.json in layers (staging, a person's own

@@ -52,7 +52,7 @@ public sealed partial class CorePackage : KScriptPackage
         p.Element(new ElementInfo("const", "Declares a value that can't change: the same as <let const=\"true\">. Top-level consts are exported to scripts that import this one.",
                   ContentKind.Expression,
                   [
-                      new("name", AttributeKind.Name, "The constant to declare.", Required: true),
+                      new("name", AttributeKind.Name, "The constant to declare.", required: true),
                       new("value", AttributeKind.Expression, "Its value. Can be written as the element's text instead."),
                       new("type", AttributeKind.Type, "Convert the value to this type, or fail early: a built-in such as int, an <enum>, a <type>, T[] for a list, T? to allow null.", false, Values.DeclarableTypes.ToArray()),
                       new("description", AttributeKind.Text, "What the constant is for, shown on hover."),
@@ -78,11 +78,11 @@ public sealed partial class CorePackage : KScriptPackage
               return null;
           });
 
-        p.Element(new ElementInfo("enum", "Declares a set of named values. `Size.small` is 'small', and a parameter typed with it (`params=\"size: Size\"`) only takes those values, which calls can write bare: `@pack(large)`.",
+        p.Element(new ElementInfo("enum", "Declares a set of named values. `Size.small` is 'small', and a parameter typed with it (`params=\"size: Size\"`) only takes those values, which calls can write bare: `@pack(large)`.", ContentKind.Empty,
                   attributes:
                   [
-                      new("name", AttributeKind.Name, "The enum's name, used as a parameter type and as Name (Size.small).", Required: true),
-                      new("values", AttributeKind.Text, "The values, as a list: `[small, medium, large]` (in XML, `small, medium, large`).", Required: true) { NameList = true },
+                      new("name", AttributeKind.Name, "The enum's name, used as a parameter type and as Name (Size.small).", required: true),
+                      new("values", AttributeKind.Text, "The values, as a list: `[small, medium, large]` (in XML, `small, medium, large`).", required: true) { NameList = true },
                       new("description", AttributeKind.Text, "What the enum is for, shown on hover."),
                   ])
           {
@@ -114,7 +114,7 @@ public sealed partial class CorePackage : KScriptPackage
                   ContentKind.LineBlock,
                   attributes:
                   [
-                      new("name", AttributeKind.Name, "The type's name, used as `type=\"Repo\"`, `as: Repo` and Repo.", Required: true),
+                      new("name", AttributeKind.Name, "The type's name, used as `type=\"Repo\"`, `as: Repo` and Repo.", required: true),
                       new("fields", AttributeKind.Map, "A short type's fields on one line, like fn params: `login: string, id: int, avatar_url?: string`. Bigger types list their fields one per line instead (<field> elements).") { For = TypeOptions.For("fields") },
                       new("path", AttributeKind.Path, "A JSON file holding a sample of the data. Its keys become fields; <field> elements and `fields` replace the ones they name.") { For = TypeOptions.For("path") },
                       new("extra", AttributeKind.Keyword, "Keys in the data that the type doesn't list: drop them (the default), keep them, or make them an error. Written in brackets after the type's name: `type Repo(extra: error) { name: string }`.") { Type = "drop|keep|error", For = TypeOptions.For("extra") },
@@ -147,7 +147,7 @@ public sealed partial class CorePackage : KScriptPackage
                   ContentKind.LineBlock,
                   attributes:
                   [
-                      new("name", AttributeKind.Name, "The error type's name, starting with a capital letter: NotFound, PaymentFailed.", Required: true),
+                      new("name", AttributeKind.Name, "The error type's name, starting with a capital letter: NotFound, PaymentFailed.", required: true),
                       new("extends", AttributeKind.Error, "The error type it is a kind of, such as Validation or another <error>. `catch` of that type catches this one too, and it inherits its fields, message and status. Defaults to Error."),
                       new("message", AttributeKind.Template, "The message, with the fields as variables: `No {$kind} with id {$id}`. `throw NotFound(id: 1, message: '...')` gives one instead."),
                       new("status", AttributeKind.Text, "The HTTP status a KScript.Http route answers with, such as 404. Inherited from the type it extends."),
@@ -171,7 +171,7 @@ public sealed partial class CorePackage : KScriptPackage
         p.Element(new ElementInfo("field", "One field of a <type>, <error>, <model> or <job>: in a .kscript file, one line of the block, `stars: int from stargazers_count`.",
                   ContentKind.Empty,
                   [
-                      new("name", AttributeKind.Text, "The field's name. End it with ? to make it optional.", Required: true),
+                      new("name", AttributeKind.Text, "The field's name. End it with ? to make it optional.", required: true),
                       new("type", AttributeKind.Type, "The field's type: a built-in such as string or int, an <enum>, another <type>, T[] for a list, T? to allow null. Defaults to any.", false, Values.DeclarableTypes.ToArray()),
                       new("from", AttributeKind.Text, "Where to read the value, when it isn't the field's name: `stargazers_count`, `owner.login`, `items[0].name`."),
                       new("default", AttributeKind.Expression, "The value when the data has none (makes the field optional)."),
@@ -206,7 +206,7 @@ public sealed partial class CorePackage : KScriptPackage
         p.Element(new ElementInfo("validate", "A rule a <type> checks: the test must be true. In a type made from one other type, the value is `$value`. In a type with fields, each field is a variable (`$end > $start`). Every rule that fails is reported, with its message.",
                   ContentKind.Empty,
                   [
-                      new("test", AttributeKind.Expression, "What must be true: `$value % 5 == 0`, `$end > $start`.", Required: true),
+                      new("test", AttributeKind.Expression, "What must be true: `$value % 5 == 0`, `$end > $start`.", required: true),
                       new("message", AttributeKind.Text, "What to say when it isn't, such as `must end after it starts`."),
                   ])
           {
@@ -218,7 +218,7 @@ public sealed partial class CorePackage : KScriptPackage
         p.Element(new ElementInfo("normalize", "Cleans up a value before a <type>'s rules check it, such as trimming or lower-casing. The value is `$value`; the result is converted to the type again.",
                   ContentKind.Empty,
                   [
-                      new("value", AttributeKind.Expression, "The cleaned-up value: `$value->trim()->lower()`.", Required: true),
+                      new("value", AttributeKind.Expression, "The cleaned-up value: `$value->trim()->lower()`.", required: true),
                   ])
           {
               Role = ElementRole.Normalizer,
@@ -230,7 +230,7 @@ public sealed partial class CorePackage : KScriptPackage
         p.Element(new ElementInfo("value", "What a value of a <type> made from one other type reads as wherever it is used, worked out once its rules have passed. `$value` is the checked value (after normalize), and `.group(1)` reads what the pattern captured. The result can be of another type: `value: .group(1)->to_int()` makes the value read as a number.",
                   ContentKind.Empty,
                   [
-                      new("value", AttributeKind.Expression, "What the value reads as: `.group(1)->to_int()`, `$value->split(',')`.", Required: true),
+                      new("value", AttributeKind.Expression, "What the value reads as: `.group(1)->to_int()`, `$value->split(',')`.", required: true),
                   ])
           {
               MustBeInside = ["type"],
@@ -350,8 +350,8 @@ public sealed partial class CorePackage : KScriptPackage
                   ContentKind.LineBlock,
                   attributes:
                   [
-                      new("each", AttributeKind.Names, "The loop variable, or `key, value` for a map.", Required: true),
-                      new("in", AttributeKind.Expression, "What to loop over: a list, a map, a range, a number (0 up to it) or text (its characters).", Required: true),
+                      new("each", AttributeKind.Names, "The loop variable, or `key, value` for a map.", required: true),
+                      new("in", AttributeKind.Expression, "What to loop over: a list, a map, a range, a number (0 up to it) or text (its characters).", required: true),
                       new("at", AttributeKind.Name, "A variable for the position, from 0."),
                   ])
           {
@@ -404,7 +404,7 @@ public sealed partial class CorePackage : KScriptPackage
               return null;
           });
 
-        p.Element(new ElementInfo("break", "Leaves the innermost loop.")
+        p.Element(new ElementInfo("break", "Leaves the innermost loop.", ContentKind.Empty)
           {
               Example = "<for each=\"n\" in=\"1..100\">\n  <if $n gt 3>\n    <break />\n  </if>\n  <echo>$n</echo>\n</for>",
           },
@@ -417,7 +417,7 @@ public sealed partial class CorePackage : KScriptPackage
               return null;
           });
 
-        p.Element(new ElementInfo("continue", "Skips to the next turn of the innermost loop.")
+        p.Element(new ElementInfo("continue", "Skips to the next turn of the innermost loop.", ContentKind.Empty)
           {
               Example = "<for each=\"n\" in=\"1..6\">\n  <if $n % 2 eq 0>\n    <continue />\n  </if>\n  <echo>$n</echo>\n</for>",
           },
@@ -431,7 +431,7 @@ public sealed partial class CorePackage : KScriptPackage
 
         p.Element(new ElementInfo("match", "Compares one value against several cases. Inside, `$it` is the value.",
                   ContentKind.LineBlock,
-                  attributes: [new("value", AttributeKind.Expression, "The value to compare.", Required: true)])
+                  attributes: [new("value", AttributeKind.Expression, "The value to compare.", required: true)])
           {
               Example = "<let name=\"choice\" value=\"'other'\" />\n<match $choice>\n  <case is=\"1\"><echo>One</echo></case>\n  <case is=\"2, 3\"><echo>Two or three</echo></case>\n  <case when=\"$choice gt 9\"><echo>Big</echo></case>\n  <default><echo>Unknown</echo></default>\n</match>",
           }, Match);
@@ -458,7 +458,7 @@ public sealed partial class CorePackage : KScriptPackage
                   ContentKind.LineBlock,
                   attributes:
                   [
-                      new("type", AttributeKind.Text, "The type to add methods to: date, string, number, bool, list, map, fn, email, handle, uuid, regex, password, a package's type such as file or response, or a <type>'s name.", Required: true),
+                      new("type", AttributeKind.Text, "The type to add methods to: date, string, number, bool, list, map, fn, email, handle, uuid, regex, password, a package's type such as file or response, or a <type>'s name.", required: true),
                       new("description", AttributeKind.Text, "What the methods are for, shown on hover."),
                   ])
           {
@@ -477,7 +477,7 @@ public sealed partial class CorePackage : KScriptPackage
                   ContentKind.LineBlock,
                   attributes:
                   [
-                      new("name", AttributeKind.Command, "The function's name.", Required: true),
+                      new("name", AttributeKind.Command, "The function's name.", required: true),
                       new("generics", AttributeKind.Text, "Type parameters a call fills in, used in the parameter and return types: `T` for `fn first<T>(items: T[]): T`."),
                       new("params", AttributeKind.Parameters, "Parameters, with optional types and defaults: `who, greeting = 'Hello'` or `count: int = 1`."),
                       new("value", AttributeKind.Expression, "For one-line functions: the result, instead of a body."),
@@ -504,7 +504,7 @@ public sealed partial class CorePackage : KScriptPackage
         // handler defined there.
         p.Element(ComponentElements.SlotInfo, ComponentElements.Slot);
 
-        p.Element(new ElementInfo("return", "Ends the function with a value.",
+        p.Element(new ElementInfo("return", "Ends the function with a value.", ContentKind.Empty,
                   attributes:
                   [
                       new("value", AttributeKind.Expression, "The result. Without it the function returns null.")
@@ -560,10 +560,10 @@ public sealed partial class CorePackage : KScriptPackage
               return null;
           });
 
-        p.Element(new ElementInfo("call", "Calls a function for its effect, optionally keeping the result.",
+        p.Element(new ElementInfo("call", "Calls a function for its effect, optionally keeping the result.", ContentKind.Empty,
                   attributes:
                   [
-                      new("fn", AttributeKind.Call, "The function (or command) to call: `@greet` (in XML, fn=\"greet\").", Required: true),
+                      new("fn", AttributeKind.Call, "The function (or command) to call: `@greet` (in XML, fn=\"greet\").", required: true),
                       new("args", AttributeKind.List, "Arguments, comma separated."),
                       new("into", AttributeKind.Name, "A variable for the result."),
                   ])
@@ -571,10 +571,10 @@ public sealed partial class CorePackage : KScriptPackage
               Example = "<fn name=\"greet\" params=\"who: string\"><echo>Hello, $who!</echo></fn>\n<call fn=\"greet\" args=\"'World'\" />",
           }, Call);
 
-        p.Element(new ElementInfo("spawn", "Runs a function in the background. The script waits for it before it ends.",
+        p.Element(new ElementInfo("spawn", "Runs a function in the background. The script waits for it before it ends.", ContentKind.Empty,
                   attributes:
                   [
-                      new("fn", AttributeKind.Call, "The function to run: `@count_to` (in XML, fn=\"count_to\").", Required: true),
+                      new("fn", AttributeKind.Call, "The function to run: `@count_to` (in XML, fn=\"count_to\").", required: true),
                       new("args", AttributeKind.List, "Arguments, comma separated."),
                   ])
           {
@@ -630,7 +630,7 @@ public sealed partial class CorePackage : KScriptPackage
               Example = "<let name=\"age\" value=\"-1\" />\n<try>\n  <throw type=\"Validation\" message=\"Age must be positive, got {$age}\" />\n  <catch as=\"err\"><echo>{ $err.type }: { $err.message }</echo></catch>\n</try>",
           }, Throw);
 
-        p.Element(new ElementInfo("import", "Imports a package (`package=\"KScript.Terminal\"`), or the top-level <fn> functions and <let const> values of another script (`path`). Goes at the top of the script.",
+        p.Element(new ElementInfo("import", "Imports a package (`package=\"KScript.Terminal\"`), or the top-level <fn> functions and <let const> values of another script (`path`). Goes at the top of the script.", ContentKind.Empty,
                   attributes:
                   [
                       new("package", AttributeKind.Text, "A package such as KScript.Terminal, KScript.Math, KScript.IO or KScript.Net."),
@@ -652,22 +652,22 @@ public sealed partial class CorePackage : KScriptPackage
               return null;
           });
 
-        p.Element(new ElementInfo("strict", "Turns on strict types for the script: every value needs a type the checker can prove, and a type mistake is an error that stops the script before it runs. Goes at the top of the script, before anything but imports. `\"strict\": true` in kscript.json does the same for every script in a project.")
+        p.Element(new ElementInfo("strict", "Turns on strict types for the script: every value needs a type the checker can prove, and a type mistake is an error that stops the script before it runs. Goes at the top of the script, before anything but imports. `\"strict\": true` in kscript.json does the same for every script in a project.", ContentKind.Empty)
           {
               Example = "<strict />\n<fn name=\"area\" params=\"width: number, height: number\" returns=\"number\" value=\"$width * $height\" />\n<echo value=\"@area(3, 4)\" />",
           },
           // Only the checker reads it: running it does nothing.
           run => { return null; });
 
-        p.Element(new ElementInfo("exit", "Ends the script, with an exit code for the shell (0 means success).",
+        p.Element(new ElementInfo("exit", "Ends the script, with an exit code for the shell (0 means success).", ContentKind.Empty,
                   attributes: [new("code", AttributeKind.Expression, "The exit code. Defaults to 0.")])
           {
               Example = "<exit code=\"1\" />",
           },
           run => throw new ExitSignal((int)run.Number("code", 0)));
 
-        p.Element(new ElementInfo("wait", "Pauses the script.",
-                  attributes: [new("duration", AttributeKind.Expression, "How long to wait: 500ms, 2s, 1m30s. A plain number is seconds.", Required: true) { Type = "duration" }])
+        p.Element(new ElementInfo("wait", "Pauses the script.", ContentKind.Empty,
+                  attributes: [new("duration", AttributeKind.Expression, "How long to wait: 500ms, 2s, 1m30s. A plain number is seconds.", required: true) { Type = "duration" }])
           {
               Example = "<wait duration=\"1.5s\" />",
           },
@@ -686,7 +686,7 @@ public sealed partial class CorePackage : KScriptPackage
                   ContentKind.LineBlock,
                   attributes:
                   [
-                      new("name", AttributeKind.Name, "The variable to declare.", Required: true),
+                      new("name", AttributeKind.Name, "The variable to declare.", required: true),
                       new("const", AttributeKind.Flag, "true makes a later <set> an error."),
                   ])
           {

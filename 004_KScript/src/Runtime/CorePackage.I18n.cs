@@ -77,7 +77,7 @@ public sealed partial class CorePackage : KScriptPackage
             """
             <a href="{ @locale_path($request.path, 'fr') }">Français</a>
             """);
-        p.Element(new ElementInfo("locale", "Changes the current locale, which @t() and the @format_ commands use. Without `set`, picks the best available locale from `from` (a list of wishes, such as an Accept-Language header).",
+        p.Element(new ElementInfo("locale", "Changes the current locale, which @t() and the @format_ commands use. Without `set`, picks the best available locale from `from` (a list of wishes, such as an Accept-Language header).", ContentKind.Empty,
             attributes: new[]
             {
                 new AttributeInfo("set", AttributeKind.Template, "The locale, such as fr or en-GB."),
@@ -105,7 +105,7 @@ public sealed partial class CorePackage : KScriptPackage
                 }
                 throw run.Error("<locale> needs set=\"fr\" or from=\"...\".", type: "Syntax");
             });
-        p.Element(new ElementInfo("translations", "Says where translation files are and which locale to fall back to. Usually set in config under i18n instead.",
+        p.Element(new ElementInfo("translations", "Says where translation files are and which locale to fall back to. Usually set in config under i18n instead.", ContentKind.Empty,
             attributes: new[]
             {
                 new AttributeInfo("folder", AttributeKind.Template, "The folder of translation files (default locales): locales/en.json, locales/fr.yaml, or locales/fr/*.json."),

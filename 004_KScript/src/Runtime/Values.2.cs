@@ -20,6 +20,15 @@ public static class Values
     /// <summary>
     /// Only one layer of RefinedValue is removed.
     /// </summary>
+    /// <summary>A field of a map, record or object by name; null for a map without it or a null item.</summary>
+    public static object? Field(object? item, string field, string display) => Unwrap(item) switch
+    {
+        null => null,
+        Dictionary<string, object?> map => map.TryGetValue(field, out var value) ? value : null,
+        IKObject o when o.TryGetMember(field, out var member) => member,
+        var other => throw new KScriptException($"{display}: {Describe(other)} has no field '{field}'.", "Type")
+    };
+
     public static object? Unwrap(object? value) =>
         value is RefinedValue r ? r.Value : value;
 

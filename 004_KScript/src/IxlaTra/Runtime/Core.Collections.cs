@@ -297,8 +297,8 @@ public sealed partial class CorePackage
             var names = keys.Select(KeyName)
                 .Distinct(StringComparer.Ordinal)
                 .ToList();
-            return L(target).Select(item => Values.Unwrap(item) is IxlaTraObject model
-                ? SelectKeys(model.Fields.ToDictionary(kv => kv.Key, kv => kv.Value), names, true)
+            return L(target).Select(item => Values.Unwrap(item) is Dictionary<string, object?> model
+                ? SelectKeys(model, names, true)
                 : (object?)null).ToList();
         }
 
