@@ -7,7 +7,7 @@ namespace KScript.Language.Features;
 
 /// <summary>One completion suggestion: what the editor shows, and the text it puts in place of
 /// <see cref="ReplaceSpan"/>.</summary>
-public sealed class CompletionItem
+public sealed record CompletionItem
 {
     public string Label { get; init; } = string.Empty;
     public CompletionKind Kind { get; init; }
@@ -29,6 +29,9 @@ public sealed class CompletionItem
     public bool ShowsSignature { get; init; }
     /// <summary>Edits made elsewhere in the document, such as an import.</summary>
     public IReadOnlyList<TextChange>? AdditionalEdits { get; init; }
+
+    /// <summary>The same item, making one more edit when it is accepted.</summary>
+    public CompletionItem AlsoEditing(TextChange edit) => this with { AdditionalEdits = [.. AdditionalEdits ?? [], edit] };
 }
 
 /// <summary>The markdown shown for a hover, and the span it describes.</summary>

@@ -170,7 +170,7 @@ public sealed partial class LanguageService
 		}
 		// A distance of one still counts the cursor just past the closing quote, and an empty
 		// value is matched where it starts.
-		return item.Attributes.FirstOrDefault(a => a.Value?.SourceSpan.DistanceTo(offset) <= 1 || a.ValueSpan is { Length: 0 } at && at.Start == offset);
+		return item.Attributes.FirstOrDefault(a => a.Value is { } v && offset >= v.SourceSpan.Start - 1 && offset <= v.SourceSpan.End + 1);
 	}
 
 	private ExpectedValueSlot? AssignedFieldSlot(DocumentAnalysis analysis, int equals)

@@ -402,7 +402,7 @@ public sealed partial class LanguageService
                     // Only the first assignment to a variable of the same name and privacy is
                     // read. The first statements region decides.
                     AssignmentNode? assignment = region.Parse.Nodes.OfType<AssignmentNode>().FirstOrDefault(a =>
-                        a.Target is VariableNode v && v.Name == s.Name && v.IsPrivate == s.IsPrivate);
+                        a.Target is VariableNode v && v.Name == s.Name);
                     return assignment is not null && IsLiteral(assignment.Value);
                 }
                 case RegionKind.Expression:

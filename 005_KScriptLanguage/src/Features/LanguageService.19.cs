@@ -217,10 +217,10 @@ namespace KScript.Language.Features {
                 if (options.Count == 0) continue;
 
                 var signature = new SignatureInfo {
-                    Label = element.Name + "(" + string.Join(", ", options.Select(a => OptionLabel(a))) + ")",
+                    Label = element.Name + "(" + string.Join(", ", options.Select(a => Label(a))) + ")",
                     Documentation = CodeStatementHelp.For(element.Name) ?? info.Description,
                     Parameters = options.Select(a => (
-                        OptionLabel(a),
+                        Label(a),
                         DeprecationLine(a.Deprecated, a.Name) + a.Description + OptionsLine(a) + HereLine(analysis, element, a))).ToList()
                 };
                 // With no top-level comma the scan returns the '(' itself, so +1 starts the

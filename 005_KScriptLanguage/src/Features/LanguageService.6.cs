@@ -71,7 +71,7 @@ public sealed partial class LanguageService
             {
                 exprStart = quote.Span.Start;
                 slot = ExpectedSlotAt(analysis, exprStart);
-                typed = TextLiteral.Decode(text, exprStart + 1, offset, text[exprStart]);
+                typed = Quotes.Decode(text, exprStart + 1, offset, text[exprStart]);
                 // A terminated literal is replaced whole, including its closing quote. An
                 // unterminated one is replaced only up to the caret, so text after the caret
                 // survives.
@@ -189,12 +189,12 @@ public sealed partial class LanguageService
         // given order for up to 1000 items.
         return suggestions.Select((suggestion, ordinal) => new CompletionItem
         {
-            Label = suggestion.Kind is null ? suggestion.Value : $"{suggestion.Value} — {suggestion.Kind}",
+            Label = suggestion.Detail is null ? suggestion.Value : $"{suggestion.Value} — {suggestion.Detail}",
             Kind = CompletionKind.Value,
             Detail = suggestion.Detail,
             InsertText = quoted ? suggestion.Value
                 : suggestion.Value.Any(static character => char.IsWhiteSpace(character) || "(),=[]{}".IndexOf(character) >= 0) || isQuote
-                    ? Quotes.Quote(suggestion.Value)
+                    ? QuotedValue(suggestion.Value)
                     : suggestion.Value,
             ReplaceSpan = replace,
             FilterText = suggestion.Value,

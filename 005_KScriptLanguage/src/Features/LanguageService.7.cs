@@ -368,19 +368,16 @@ public sealed partial class LanguageService
         // The composite family and `??` accept any candidate, so nothing is hidden.
         if (info.Kind == OperatorKind.Logic || op == "??") return candidates;
         var left = LeftOperandType(analysis, text, opStart);
-        // `!=` binds tighter than `&&`, so only Variable, Parameter, Constant and Effect items can
-        // be hidden, and only when their fit flag differs from OperandOf. When OperandOf is true,
-        // effects without a message are hidden; when false, every other item of those kinds is
-        // hidden.
-        return candidates.Select(i => i with { Hidden = i.Kind is CompletionKind.Variable or CompletionKind.Parameter or CompletionKind.Constant
-            or CompletionKind.Effect && (!i.Kind.Equals(CompletionKind.Effect) || i.Message is not null)
-            != OperandOf(op!, left) }).ToList();
+        // Variables, parameters and constants are kept only where OperandOf says the operator's right
+        // side may take them.
+        return candidates.Where(i => i.Kind is not (CompletionKind.Variable or CompletionKind.Parameter or CompletionKind.Constant)
+            || OperandOf(op!, left)).ToList();
     }
 
     /// <summary>Whether the second operand of an operator may be a member of the given family.</summary>
-    private static bool OperandOf(string op, TypeShape? left) => op.StartsWith('<') || op.AsSpan().IndexOfAny("!~=".AsSpan()) >= 0 || left is null
-        ? left is null || op is ">" or "<" or ">=" or "<=" || left.Type == "text"
-        : left.Message is not null;
+    private static bool OperandOf(string op, string? left) => op.StartsWith('<') || op.AsSpan().IndexOfAny("!~=".AsSpan()) >= 0 || left is null
+        ? left is null || op is ">" or "<" or ">=" or "<=" || left == "text"
+        : true;
 
     /// <summary>
     /// Whether a symbol character run at an offset is exactly this operator in code (not

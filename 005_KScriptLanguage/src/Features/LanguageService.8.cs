@@ -285,7 +285,7 @@ public sealed partial class LanguageService
         var items = make();
         // On the first step every modifier is offered. After that, only the modifiers for the
         // action written so far. The "9" sort prefix places them after the actions' "0".
-        items.AddRange(HandlerShorthands.Modifiers.Where(m => written == null || m.With == written.Action.Name)
+        items.AddRange(HandlerShorthands.Modifiers.Where(m => written == null || !written.Modifiers.Any(w => w.Modifier == m))
             .Select(m => new CompletionItem
             {
                 Label = m.Name, Kind = CompletionKind.Keyword, Detail = m.Description,
