@@ -186,4 +186,15 @@ public sealed partial class Analyzer
                     Report(patterns[i].DeclarationSpan, DiagnosticSeverity.Warning, "KS4004",
                         $"{patterns[i].Name} matches the same words as {patterns[j].Name}, so a word can't tell them apart.");
     }
+
+    /// <summary>Whether a field holds a value shaped like the given one: the same type, and the same declared type where there is one.</summary>
+    internal static bool SameStructure(TypeShape self, FieldInfo field) => field.Shape.Type == self.Type && field.Shape.Name == self.Name;
+
+    /// <summary>The function a route's <c>to</c> names, when it is one this document can see.</summary>
+    internal static Symbol? RouteFunction(MarkupElement? route, MarkupAttribute? to, Scope scope)
+    {
+        string? name = to?.ValueText?.Trim().TrimStart('@');
+        if (route is null || string.IsNullOrEmpty(name)) return null;
+        return scope.Lookup(name, int.MaxValue, true) is { Kind: SymbolKind.Function } fn ? fn : null;
+    }
 }

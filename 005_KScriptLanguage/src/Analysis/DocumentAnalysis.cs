@@ -233,6 +233,12 @@ public sealed class DocumentAnalysis
     public IEnumerable<SymbolReference> ReferencesTo(Symbol symbol)
         => References.Where(r => ReferenceEquals(r.Symbol, symbol));
 
+    /// <summary>References to a symbol of the project, which another file's analysis holds as its own
+    /// symbol: the same kind under the same project name.</summary>
+    public IEnumerable<SymbolReference> ProjectReferencesTo(Symbol symbol)
+        => References.Where(r => ReferenceEquals(r.Symbol, symbol)
+            || r.Symbol.Kind == symbol.Kind && r.Symbol.ProjectUseName == symbol.ProjectUseName);
+
     public Scope ScopeAt(int offset) => RootScope.Innermost(offset);
 
     internal IEnumerable<Symbol> VisibleFunctions(int offset)

@@ -97,7 +97,7 @@ public sealed partial class LanguageService
 							{
 								break;
 							}
-							var isNative = NativeLiterals.IsNative(t.Text);
+							var isNative = t.Kind is TokenKind.Email or TokenKind.Uuid or TokenKind.Url or TokenKind.SlashPath or TokenKind.FilePath;
 							tokens.Add(new SemanticToken(sourceSpan, SemanticTokenType.String, isNative ? SemanticTokenModifiers.Native : SemanticTokenModifiers.None));
 							break;
 						case TokenKind.String:

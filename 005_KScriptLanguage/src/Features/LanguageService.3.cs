@@ -283,7 +283,7 @@ public sealed partial class LanguageService
                     || parent.Ancestors().Any(a => e.MustBeInside.Contains(ElementInfo.BareName(a.Name))));
             // `<return>` also runs inside a pipe
             if (!inside && !(e.Name == "return" && parent is not null
-                    && new[] { parent }.Concat(parent.Ancestors()).Any(a => a.Name == WellKnownNames.PipeElement)))
+                    && new[] { parent }.Concat(parent.Ancestors()).Any(a => a.Name == "pipe")))
                 return false;
         }
         // The previous element's name must match one of the listed names exactly. A missing

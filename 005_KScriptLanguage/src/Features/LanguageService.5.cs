@@ -250,7 +250,7 @@ public sealed partial class LanguageService
         // Private fields show only inside their owner. Fields whose structure matches "this" sort
         // first, and because OrderBy is stable the rest keep their declared order. When self is
         // null, all fields rank equally.
-        var items = shape.Fields.Values.Where(f => !f.mutator || InsideType(analysis, f.Owner, replace.Start)).OrderBy(f => (self != null && Analyzer.SameStructure(self, f)) ? 0 : 1).Select(f => new CompletionItem { Label = f.Name, Kind = CompletionKind.Field, Detail = f.Shape.Display(0), Documentation = f.Description, ReplaceSpan = replace }).ToList();
+        var items = shape.Fields.Values.Where(f => !f.Name.StartsWith('_') || InsideType(analysis, shape.Name, replace.Start)).OrderBy(f => (self != null && Analyzer.SameStructure(self, f)) ? 0 : 1).Select(f => new CompletionItem { Label = f.Name, Kind = CompletionKind.Field, Detail = f.Shape.Display(0), Documentation = f.Description, ReplaceSpan = replace }).ToList();
         // The kind is checked before the type, so a kind's catalog field hides a same-named one of
         // the type. Declared fields hide both.
         foreach (string type in new[] { shape.Kind, shape.Type })

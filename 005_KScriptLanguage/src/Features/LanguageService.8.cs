@@ -283,13 +283,12 @@ public sealed partial class LanguageService
         // What is written before the last comma, when anything is.
         var written = open ? null : HandlerShorthands.Read(text[..before.Length].TrimEnd(','));
         var items = make();
-        // On the first step every modifier is offered. After that, only the modifiers for the
-        // action written so far. The "9" sort prefix places them after the actions' "0".
+        // Modifiers not yet written are offered. The "9" sort prefix places them after the actions' "0".
         items.AddRange(HandlerShorthands.Modifiers.Where(m => written == null || !written.Modifiers.Any(w => w.Modifier == m))
             .Select(m => new CompletionItem
             {
                 Label = m.Name, Kind = CompletionKind.Keyword, Detail = m.Description,
-                InsertText = m.Argument == null ? m.Name : $"{m.Name}: {m.Argument}",
+                InsertText = m.Value == HandlerShorthands.ModifierValue.Flag ? m.Name : $"{m.Name}: ",
                 ReplaceSpan = replace, SortText = "9" + m.Name,
             }));
         // A trailing step says where its value goes unless something has decided that.

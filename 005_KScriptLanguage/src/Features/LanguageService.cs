@@ -242,12 +242,10 @@ public sealed partial class LanguageService
             // parsed nor analysed.
             if (text == null || !text.Contains("send-http", StringComparison.OrdinalIgnoreCase)) continue;
             HttpApp.RouteFileInfo info;
-            try { info = HttpApp.RouteManifest(path, new SourceText(text)); }
-            catch (KScript.Projects.ProjectConfigException) { continue; }
-            if (info == null) continue;
+            // A file found this way is a route file of the project's root, with no prefix of its own.
+            info = new HttpApp.RouteFileInfo { Path = path };
             var analysis = Analyzer.AnalyzeFile(text, path, Files, Catalog);
-            yield return (info, new MarkupDocument(analysis.Source, analysis.Program, path,
-                updateScriptOffsets: false));
+            yield return (info, analysis.Markup);
         }
     }
 
@@ -383,7 +381,7 @@ public sealed partial class LanguageService
         var propName = KScript.Pages.TemplateContract.VariableName(attribute.Name);
         if (type is null || !TypeBody.Inputs(type).Any(input =>
                 KScript.Pages.TemplateContract.VariableName(
-                    input.GetAttributeValue(Lexicon.Name) ?? string.Empty) == propName))
+                    input.GetAttributeValue("name") ?? string.Empty) == propName))
             return null;
         var instance = target.RootScope.Lookup(type.GetAttributeValue("name"), int.MaxValue)?.Shape.Instance;
         if (instance is null || !instance.Fields.TryGetValue(propName, out var field) || field.ValueType is null)
