@@ -362,7 +362,7 @@ public sealed partial class LanguageService
 	/// paths and `KScript.` imports are left alone.
 	/// `projectFolder` names the project whose files are searched; without
 	/// it, the project of the first moved file.
-	public List<(string, TextChange)> RenameFileEdits(IReadOnlyList<(string Source, string Destination)> moves, string? projectFolder = null)
+	public List<(string Path, TextChange Change)> RenameFileEdits(IReadOnlyList<(string Source, string Destination)> moves, string? projectFolder = null)
 	{
 		var edits = new List<(string, TextChange)>();
 		if (moves.Count == 0)

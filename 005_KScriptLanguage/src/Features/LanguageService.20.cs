@@ -95,7 +95,7 @@ public sealed partial class LanguageService {
 
     /// <summary>Every reference to the symbol at <paramref name="offset"/> in this file, declarations only when
     /// <paramref name="includeDeclaration"/> is set.</summary>
-    public List<SymbolReference> GetReferences(DocumentAnalysis analysis, int offset, bool includeDeclaration) {
+    public List<SymbolReference> GetReferences(DocumentAnalysis analysis, int offset, bool includeDeclaration = true) {
         var reference = analysis.ReferenceAt(offset);
         if (reference is null) {
             return [];
