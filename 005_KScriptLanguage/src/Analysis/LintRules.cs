@@ -10,7 +10,7 @@ public static class LintRules
     /// <summary>
     /// The given list is edited in place and returned.
     /// </summary>
-    public static List<Diagnostic> Apply(List<Diagnostic> diagnostics, ProjectConfig? config, string? path)
+    public static List<Diagnostic> Apply(List<Diagnostic> diagnostics, ProjectConfig? config, string? path = null)
     {
         if (diagnostics.Count == 0) return diagnostics;
         // Without a config there is no project policy - and no "correct" location - so files like quick
