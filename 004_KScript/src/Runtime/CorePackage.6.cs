@@ -140,7 +140,7 @@ public sealed partial class CorePackage : KScriptPackage
 		("list->push", new AgentNotes(pitfall: "Returns a new list and leaves the old one alone: write $items = $items->push($x).")),
 		("map->set", new AgentNotes(pitfall: "Returns a new map: write $person = $person->set('age', 3).")),
 		("list->each", new AgentNotes(prefer: "for item in $list { } for statements; ->each(fn) only calls fn and returns the list.")),
-		("list->sort", new AgentNotes(prefer: "->sort(by: fn(p) => $p.age) to sort by a key.", Traps: "fn(a, b) returns a number (negative, 0, positive), not a bool.")),
+		("list->sort", new AgentNotes(prefer: "->sort(by: fn(p) => $p.age) to sort by a key.", pitfall: "fn(a, b) returns a number (negative, 0, positive), not a bool.")),
 		("list->count", new AgentNotes(prefer: "->count(); there is no ->length(), .length property or len().")),
 		("string->count", new AgentNotes(prefer: "->count(); there is no ->length(), .length property or len().")),
 		("string->replace", new AgentNotes(pitfall: "Replaces every match. Plain text is matched as written; pass a regex (/\\s+/) to match a pattern, and use $1 or ${name} for its groups.")),

@@ -258,7 +258,7 @@ internal sealed partial class FastBlocks
     private sealed class Site
     {
         public ExprNode Node = null!;
-        public EvalContext Ctx = null!;
+        public EvalContext Ctx;
         public Lex? Lex;
         public string? Text;
         public ExprNode? Target;

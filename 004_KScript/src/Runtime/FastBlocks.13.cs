@@ -41,7 +41,8 @@ internal sealed partial class FastBlocks
         Int,
         Num,
         Obj,
-        List
+        List,
+        Condition
     }
 
     private sealed class AndOperation
@@ -80,7 +81,8 @@ internal sealed partial class FastBlocks
         Num,
         Bool,
         Obj,
-        List
+        List,
+        Unknown
     }
 
     private struct OuterValue

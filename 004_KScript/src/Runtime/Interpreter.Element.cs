@@ -10,7 +10,7 @@ public sealed partial class Interpreter
     /// chain. A statement of a body counts a step and is a place the debugger stops. An error is
     /// placed at the element and shown to the debugger once; a control signal goes up as it is.
     /// </summary>
-    private bool? ExecuteElement(MarkupElement e, Scope scope, Module module, bool? chain, bool statement)
+    internal bool? ExecuteElement(MarkupElement e, Scope scope, Module module, bool? chain, bool statement)
     {
         var definition = module.DefinitionOf(e) ?? ResolveElement(module, e);
         if (statement)
@@ -42,4 +42,14 @@ public sealed partial class Interpreter
             throw DebugThrown(Located(wrapped, module, e.Span.Start));
         }
     }
+
+    /// <summary>A compiled statement's failure under failure handling: the statement fails at its element.</summary>
+    internal ControlSignal? FailInStatement(FastBlocks.StatementFailure failure, Scope scope, Module module, MarkupElement? at, MarkupElement e)
+    {
+        failure.Stick();
+        throw Located(new KScriptException((Wording)$"<{(at ?? e).Name}> failed: a value wasn't the kind this statement works on.", "Type"), module, (at ?? e).Span.Start);
+    }
+
+    /// <summary>A variable's value, read as an expression reads it.</summary>
+    internal object Variable(string name, VariableNode node, Scope scope, EvalContext ctx) => Evaluate(node, scope, ctx);
 }
