@@ -565,7 +565,7 @@ public sealed partial class CorePackage : KScriptPackage
                   [
                       new("fn", AttributeKind.Call, "The function (or command) to call: `@greet` (in XML, fn=\"greet\").", required: true),
                       new("args", AttributeKind.List, "Arguments, comma separated."),
-                      new("into", AttributeKind.Name, "A variable for the result."),
+                      new("into", AttributeKind.VariableName, "A variable for the result."),
                   ])
           {
               Example = "<fn name=\"greet\" params=\"who: string\"><echo>Hello, $who!</echo></fn>\n<call fn=\"greet\" args=\"'World'\" />",
