@@ -156,8 +156,10 @@ namespace KScript.Runtime
             try
             {
                 // Type.GetType returns null rather than throwing when the type or its assembly
-                // cannot be resolved, and that null marks the entry missing below.
-                var type = Type.GetType(entry.TypeName, throwOnError: false);
+                // cannot be resolved, and that null marks the entry missing below. In the
+                // one-assembly build the named assembly is absent and the type stands in this one.
+                var type = Type.GetType(entry.TypeName, throwOnError: false)
+                    ?? typeof(PackageRegistry).Assembly.GetType(entry.TypeName.Split(',')[0].Trim());
                 if (type != null)
                     package = (KScriptPackage)Activator.CreateInstance(type)!;
             }
