@@ -32,7 +32,80 @@ public static class Formatter
             var position = document.Source.GetPosition(error.Span.Start);
             return new FormatResult { Error = $"not formatted: line {position.Line + 1}: {error.Message}", ErrorSpan = error.Span };
         }
-        return new FormatResult { Text = TidyLines(text, options) };
+        // The tag layout is kept only when the result still reads as the same elements and values.
+        var laidOut = LayOutTags(text, document, kind, options, rules);
+        if (laidOut != text && !SameElements(document, MarkupParser.Parse(laidOut, kind)))
+            laidOut = text;
+        return new FormatResult { Text = TidyLines(laidOut, options) };
+    }
+
+    /// <summary>Start tags laid out by the rules: one attribute per line where a tag wraps (or, with no rule,
+    /// where it runs past the print width), all on one line where a rule says inline; attribute values
+    /// rewritten by the value rules.</summary>
+    private static string LayOutTags(string text, MarkupDocument document, DocumentKind kind, FormatOptions options, DocumentRules rules)
+    {
+        var unit = options.UseTabs ? "\t" : new string(' ', Math.Max(1, options.IndentSize));
+        var edits = new List<(int Start, int End, string Text)>();
+        foreach (var element in document.DescendantElements())
+        {
+            var tag = element.StartTagSpan;
+            if (element.Attributes.Count == 0 || !element.StartTagClosed || tag.End > text.Length
+                || element.Attributes.Any(a => a.IsShorthand || a.IsDirective || a.Span.End > tag.End || a.Span.Start < element.NameSpan.End)) continue;
+            var attributes = element.Attributes.Select(a => AttributeText(text, element, a, rules)).ToList();
+            var lineStart = text.LastIndexOf('\n', Math.Max(0, tag.Start - 1)) + 1;
+            var indent = new string(text[lineStart..tag.Start].TakeWhile(c => c is ' ' or '\t').ToArray());
+            var closer = text[element.Attributes[^1].Span.End..tag.End].Trim();
+            var oneLine = "<" + element.Name + " " + string.Join(" ", attributes) + (closer == "/>" ? " />" : closer);
+            var written = text[tag.Start..tag.End];
+            // A tag with one attribute keeps its layout; with more, a rule decides, else the print width.
+            bool? wrap = element.Attributes.Count < 2 ? null : rules.WrapTag(element, kind)
+                ?? (options.WrapAttributes ? indent.Length + oneLine.Length > options.PrintWidth : null);
+            string? laid = wrap switch
+            {
+                true => "<" + element.Name + string.Concat(attributes.Select(a => "\n" + indent + unit + a)) + "\n" + indent + closer,
+                false => oneLine,
+                null => attributes.SequenceEqual(element.Attributes.Select(a => text[a.Span.Start..a.Span.End])) ? null
+                    : ReplaceValues(text, element, attributes),
+            };
+            if (laid is not null && laid != written) edits.Add((tag.Start, tag.End, laid));
+        }
+        var result = new StringBuilder(text);
+        foreach (var edit in edits.OrderByDescending(e => e.Start))
+            result.Remove(edit.Start, edit.End - edit.Start).Insert(edit.Start, edit.Text);
+        return result.ToString();
+    }
+
+    /// <summary>An attribute as written, with its value rewritten where a value rule says so.</summary>
+    private static string AttributeText(string text, MarkupElement element, MarkupAttribute attribute, DocumentRules rules)
+    {
+        var written = text[attribute.Span.Start..attribute.Span.End];
+        if (rules.FormatAttribute(element, attribute) is not { } value || attribute.Value is null) return written;
+        var valueSpan = attribute.Value.SourceSpan;
+        return text[attribute.Span.Start..valueSpan.Start] + value + text[valueSpan.End..attribute.Span.End];
+    }
+
+    /// <summary>The start tag as written, with only the attributes' values replaced.</summary>
+    private static string ReplaceValues(string text, MarkupElement element, List<string> attributes)
+    {
+        var tag = element.StartTagSpan;
+        var result = new StringBuilder();
+        int at = tag.Start;
+        for (int i = 0; i < attributes.Count; i++)
+        {
+            var span = element.Attributes[i].Span;
+            result.Append(text, at, span.Start - at).Append(attributes[i]);
+            at = span.End;
+        }
+        return result.Append(text, at, tag.End - at).ToString();
+    }
+
+    /// <summary>Whether two parses hold the same elements with the same attributes and values, in order.</summary>
+    private static bool SameElements(MarkupDocument before, MarkupDocument after)
+    {
+        if (after.Diagnostics.Any(d => d.Severity == DiagnosticSeverity.Error)) return false;
+        static IEnumerable<string> Shape(MarkupDocument document) => document.DescendantElements()
+            .Select(e => e.Name + "(" + string.Join(",", e.Attributes.Select(a => a.Name + "=" + a.ValueText)) + ")");
+        return Shape(before).SequenceEqual(Shape(after));
     }
 
     /// <summary>The line passes that hold for any markup: trailing blanks go, runs of blank lines shrink to
