@@ -28,7 +28,8 @@ public sealed partial class Analyzer
                 Report(TrimmedSpan(name.Value), DiagnosticSeverity.Error, "KS4004", $"A type named '{typeName}' is already declared.");
                 continue;
             }
-            var instance = new TypeShape("map") { Name = typeName, Closed = true };
+            // A type made from others is left open: what it takes from them is added below.
+            var instance = new TypeShape("map") { Name = typeName, Closed = WithNames(type).Count == 0 && type.GetAttribute("extends") is null };
             FillFields(type, instance);
             if (IsModelElement(type)) FillRelations(type, instance);
             result.DeclaredTypes[type] = instance;
@@ -37,6 +38,14 @@ public sealed partial class Analyzer
             symbol.Description = type.GetAttributeValue("description") ?? type.Documentation;
             root.Declare(symbol, 0);
         }
+
+        // Every type declared, each takes the fields of the declared types it is made from that it
+        // does not declare itself.
+        foreach (var (type, instance) in result.DeclaredTypes.ToList())
+            foreach (var parent in WithNames(type).Select(n => TypeElementNamed(TypeInference.WithoutTypeArguments(n))))
+                if (parent is not null && result.DeclaredTypes.TryGetValue(parent, out var inherited))
+                    foreach (var field in inherited.Fields)
+                        instance.Fields.TryAdd(field.Key, field.Value);
     }
 
     /// <summary>Elements that declare a type by name.</summary>
