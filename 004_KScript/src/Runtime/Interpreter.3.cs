@@ -317,6 +317,12 @@ public sealed partial class Interpreter
             // Exports are read after the body has run, so they hold the final values.
             CollectExports(module);
         }
+        catch (KScriptException error) when (!error.HasLocation)
+        {
+            // A compiled statement gives its error an offset only: it is placed here, in the
+            // module the offset was read in.
+            throw Located(error, module, null);
+        }
         finally
         {
             timing?.Leave();

@@ -216,7 +216,8 @@ public sealed partial class Interpreter
                     LiteralKind.Text => l.Template == null ? l.Value : FillIn(l.Template, scope, ctx),
                     LiteralKind.Boolean => l.Value == "true",
                     LiteralKind.Hours or LiteralKind.Minutes or LiteralKind.Days or LiteralKind.Weeks or LiteralKind.Months or LiteralKind.Percent
-                        or LiteralKind.Bytes => TypedLiteral(l, scope, ctx),
+                        or LiteralKind.Bytes or LiteralKind.Regex or LiteralKind.Email or LiteralKind.Uuid or LiteralKind.Url
+                        or LiteralKind.Duration or LiteralKind.SlashPath or LiteralKind.FilePath => TypedLiteral(l, scope, ctx),
                     _ => null
                 };
             case VariableNode v:
