@@ -17,11 +17,7 @@ namespace KScript.Docs;
 public sealed partial class DocsSite
 {
     /// <summary>One entry in the site's index.</summary>
-    internal sealed partial record IndexEntry(
-        string Kind,
-        string Name,
-        string Summary,
-        string? Section);
+    internal sealed partial record IndexEntry;
 
     /// <summary>The guide pages in sidebar order, each with its file, section and title.</summary>
     public static readonly IReadOnlyList<Guide> Guides = new Guide[]
