@@ -1,7 +1,6 @@
 namespace KScript.Testing;
 
 using System.Diagnostics;
-using KScript.Language;
 using KScript.Output;
 using KScript.Projects;
 
@@ -358,7 +357,7 @@ public static class TestCommand
     if (files.Any(f => Path.GetRelativePath(root, f).StartsWith("..", StringComparison.Ordinal))) return null;
     // Precedence: a git base wins, then --failed. --all, a named file, a filter or a CI
     // environment give All. Otherwise only tests a change can affect run.
-    return changedBase != null ? TestSelection.ForChanges(root, GitChanges.Since(root, changedBase.Length == 0 ? null : changedBase)) : TestSelection.For(root, failedOnly ? TestSelectionMode.Failed : runAll || named || TestSelection.InCi() ? TestSelectionMode.All : TestSelectionMode.Unhealthy);
+    return changedBase != null ? TestSelection.ForChanges(root, GitChanges.Since(root, changedBase.Length == 0 ? null : changedBase)) : TestSelection.For(root, failedOnly ? TestSelectionMode.Failed : runAll || named || TestSelection.InCi() ? TestSelectionMode.All : TestSelectionMode.Affected);
   }
 
   /// <summary>Prints one verdict as it is reached, the way jest, vitest, mocha and nunit announce each test.</summary>
