@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using KScript.Core;
 using KScript.Data;
 using KScript.Runtime;
 using KScript.Syntax;

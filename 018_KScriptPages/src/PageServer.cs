@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Net;
 using System.Text;
-using KScript.Engine;
 using KScript.Output;
 using KScript.Runtime;
 using KScript.Runtime.Timing;

@@ -2,10 +2,10 @@ using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
-using IxlaTra.Projects;
-using IxlaTra.Runtime;
+using KScript.Projects;
+using KScript.Runtime;
 
-namespace IxlaTra.Auth;
+namespace KScript.Auth;
 
 /// <summary>
 /// "Sign in with …": the OpenID Connect Relying Party. This is where the app talks to
@@ -35,14 +35,14 @@ internal sealed class OpenIdClient
     public static OpenIdClient For(AuthApp app)
     {
         var s = app.Settings.SignInWith
-            ?? throw new IxlaTraException(
+            ?? throw new KScriptException(
                 "The app doesn't sign people in with another site: set " +
                 "http.auth.sign_in_with in ixlatra.json (issuer, client_id, " +
                 "redirect_uri).", "Config");
         if (s.Issuer == null || string.IsNullOrWhiteSpace(s.ClientId) ||
             s.RedirectUri == null)
         {
-            throw new IxlaTraException(
+            throw new KScriptException(
                 "http.auth.sign_in_with needs issuer, client_id and redirect_uri.", "Config");
         }
         // Fields are joined with newlines and scopes with spaces. Changing any of them gives a new
@@ -200,7 +200,7 @@ internal sealed class OpenIdClient
         catch (ProviderUnavailable unavailable)
         {
             // The exception's message is its short code, which becomes the outcome's error. The
-            // missing-secret IxlaTraException from Exchange is not caught here.
+            // missing-secret KScriptException from Exchange is not caught here.
             return Outcome("failed", unavailable.Message, null);
         }
     }
@@ -229,7 +229,7 @@ internal sealed class OpenIdClient
         {
             // An unreachable provider is an error for the caller, not a refusal. Only messages
             // that reach verification are refused.
-            throw new IxlaTraException("The sign-in provider couldn't be reached to check the notice.", "Network");
+            throw new KScriptException("The sign-in provider couldn't be reached to check the notice.", "Network");
         }
         Dictionary<string, object?>? claims;
         try
@@ -238,7 +238,7 @@ internal sealed class OpenIdClient
         }
         catch (ProviderUnavailable)
         {
-            throw new IxlaTraException("The sign-in provider's keys couldn't be fetched to check the notice.", "Network");
+            throw new KScriptException("The sign-in provider's keys couldn't be fetched to check the notice.", "Network");
         }
         if (claims == null)
         {
@@ -334,7 +334,7 @@ internal sealed class OpenIdClient
         }
         catch (ProviderUnavailable)
         {
-            throw new IxlaTraException("The sign-in provider couldn't be reached to check the question.", "Network");
+            throw new KScriptException("The sign-in provider couldn't be reached to check the question.", "Network");
         }
         if (claims == null)
         {
@@ -473,7 +473,7 @@ internal sealed class OpenIdClient
     private static Dictionary<string, object?> GetJson(string address, string what)
     {
         // As in Exchange, a ProviderUnavailable thrown in here passes the filter untouched. A body
-        // that fails to parse surfaces as IxlaTraException and is reported as unavailable, not
+        // that fails to parse surfaces as KScriptException and is reported as unavailable, not
         // invalid.
         try
         {
@@ -485,7 +485,7 @@ internal sealed class OpenIdClient
             string text = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             return Values.ParseJson(text) as Dictionary<string, object?> ?? throw new ProviderUnavailable(what + "_invalid");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IxlaTraException or IOException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or KScriptException or IOException)
         {
             throw new ProviderUnavailable(what + "_unavailable");
         }
@@ -654,7 +654,7 @@ internal sealed class OpenIdClient
         var secret = Environment.GetEnvironmentVariable(settings.SecretEnv);
         if (string.IsNullOrEmpty(secret))
         {
-            throw new IxlaTraException($"The environment variable {settings.SecretEnv} is empty: it must hold the app's client secret for http.auth.sign_in_with.", "Config");
+            throw new KScriptException($"The environment variable {settings.SecretEnv} is empty: it must hold the app's client secret for http.auth.sign_in_with.", "Config");
         }
 
         using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint(doc, "token_endpoint"));
@@ -688,7 +688,7 @@ internal sealed class OpenIdClient
                 {
                     oauthError = Values.ParseJson(text) is Dictionary<string, object?> e ? e.GetValueOrDefault("error") as string : null;
                 }
-                catch (IxlaTraException)
+                catch (KScriptException)
                 {
                 }
                 // An error name of 1 to 63 characters becomes the code. Anything else becomes
@@ -697,7 +697,7 @@ internal sealed class OpenIdClient
             }
             return Values.ParseJson(text) as Dictionary<string, object?> ?? throw new ProviderUnavailable("token_response_invalid");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IxlaTraException or IOException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or KScriptException or IOException)
         {
             throw new ProviderUnavailable("token_request_failed");
         }

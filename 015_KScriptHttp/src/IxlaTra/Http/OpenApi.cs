@@ -2,13 +2,13 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using IxlaTra.Markdown;
-using IxlaTra.Metadata;
-using IxlaTra.Projects;
-using IxlaTra.Runtime;
-using IxlaTra.Syntax.Markup;
+using KScript.Markdown;
+using KScript.Metadata;
+using KScript.Projects;
+using KScript.Runtime;
+using KScript.Syntax.Markup;
 
-namespace IxlaTra.Http;
+namespace KScript.Http;
 
 /// <summary>
 /// The API as an OpenAPI document, from the router's own route table: each route's
