@@ -1,7 +1,7 @@
-using IxlaTra.Documents.Maths;
-using IxlaTra.Documents.Text;
+using KScript.Documents.Maths;
+using KScript.Documents.Text;
 
-namespace IxlaTra.Documents.Export;
+namespace KScript.Documents.Export;
 
 using System;
 using System.Collections.Generic;
@@ -47,7 +47,7 @@ public sealed class LatexWriter
         string size = this.S.FontSize <= 10.25 ? "10pt"
             : this.S.FontSize <= 11.25 ? "11pt" : "12pt";
         this.sb.Append($"\\documentclass[{size}{(this.S.TitlePage ? ",titlepage" : string.Empty)}]{{article}}\n");
-        this.sb.Append("% Written by IxlaTra.Document. Build it with: pdflatex <file>.tex (twice, for the contents and references).\n");
+        this.sb.Append("% Written by KScript.Document. Build it with: pdflatex <file>.tex (twice, for the contents and references).\n");
         this.sb.Append("\\usepackage[T1]{fontenc}\n\\usepackage[utf8]{inputenc}\n");
         if (this.S.Font == FontFamily.Sans)
             this.sb.Append("\\usepackage[scaled]{helvet}\n\\renewcommand{\\familydefault}{\\sfdefault}\n");

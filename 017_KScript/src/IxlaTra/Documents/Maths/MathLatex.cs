@@ -1,7 +1,7 @@
-using IxlaTra.Documents.Export;
+using KScript.Documents.Export;
 using System.Text;
 
-namespace IxlaTra.Documents.Maths;
+namespace KScript.Documents.Maths;
 
 /// <summary>
 /// Write a parsed formula back as LaTeX source, with single spacing and grouping

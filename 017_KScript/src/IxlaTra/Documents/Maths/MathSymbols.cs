@@ -1,4 +1,4 @@
-namespace IxlaTra.Documents.Maths;
+namespace KScript.Documents.Maths;
 
 /// <summary>
 /// TeX symbol and operator tables. A faithful small TeX-math vocabulary: Greek

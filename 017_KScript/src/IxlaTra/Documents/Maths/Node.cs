@@ -1,7 +1,7 @@
-namespace IxlaTra.Documents.Maths;
+namespace KScript.Documents.Maths;
 
-using static IxlaTra.Documents.Maths.AtomKind;
-using static IxlaTra.Documents.Maths.MathFont;
+using static KScript.Documents.Maths.AtomKind;
+using static KScript.Documents.Maths.MathFont;
 
 public abstract class MathNode {}
 

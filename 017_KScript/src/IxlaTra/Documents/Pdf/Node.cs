@@ -1,7 +1,7 @@
-namespace IxlaTra.Documents.Pdf;
+namespace KScript.Documents.Pdf;
 
 using System.IO.Compression;
-using IxlaTra.Documents.Maths;
+using KScript.Documents.Maths;
 
 /// <summary>
 /// The style of a run of text.

@@ -1,8 +1,5 @@
 using System.Linq;
-using KScript.Documents.Math;
-using KScript.Documents.Sketch;
 using KScript.Documents.Text;
-using KScript.Documents.Typeset;
 
 namespace KScript.Documents.Pdf;
 
