@@ -1036,7 +1036,7 @@ internal sealed class ModelInfo : IRecordKind
     ///     Every field of the model, each with the model type it is a
     ///     relation to, or null.
     /// </summary>
-    public IEnumerable<(FieldDefinition field, RecordType? record)> SchemaFields(RecordType type)
+    public IEnumerable<(FieldDefinition, RecordType?)> SchemaFields(RecordType type)
     {
         var relations = Relations;
         return Type.Fields

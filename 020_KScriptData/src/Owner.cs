@@ -1,14 +1,5 @@
 using System.Collections.Concurrent;
 using System.Data.Common;
-using KScript.Core.Abstractions;
-using KScript.Core.Exceptions;
-using KScript.Core.Guards;
-using KScript.Data.Connectors;
-using KScript.Data.Drivers;
-using KScript.Data.Engines;
-using KScript.Data.Schema;
-using KScript.Data.Schema.Relations;
-using KScript.Syntax.Ast.Abstractions;
 
 namespace KScript.Data;
 

@@ -1,4 +1,3 @@
-using KScript.Core;
 
 namespace KScript.Data.Migrations;
 

@@ -205,7 +205,3 @@ public static class Drift
         => ColumnSpec.TypeWords.FirstOrDefault(t => t.Kind == kind).Type;
 }
 
-/// <summary>
-/// Name is the model name and column name joined by a dot.
-/// </summary>
-public sealed record ModelColumn(string Name, string? Type, string? TypeWord, IReadOnlyList<string>? Words = null);

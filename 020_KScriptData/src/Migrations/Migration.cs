@@ -1,4 +1,3 @@
-using KScript.Data.Internal;
 using KScript.Projects;
 using KScript.Runtime;
 using KScript.Syntax;
@@ -23,4 +22,5 @@ internal sealed class MigrationPlan
     internal void Add(Step step) => (InDown ? Down! : Up).Add(step);
 }
 
-public sealed record ModelColumn(string Field, string FieldType, string Type, IReadOnlyList<string> Words);
+/// <summary>Field is the model name and column name joined by a dot.</summary>
+public sealed record ModelColumn(string Field, string? FieldType, string? Type, IReadOnlyList<string>? Words = null);

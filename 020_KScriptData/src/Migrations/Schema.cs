@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Globalization;
-using KScript.Data.Internal;
 using KScript.Projects;
 using KScript.Runtime;
 
