@@ -18,7 +18,7 @@ public static class QueueCommand
     /// Returns 0 on success or help, 1 when jobs failed in a run that ends by itself, and 2 when
     /// settings or the connection can't be loaded. Usage errors go through CliFail.Usage.
     /// </summary>
-    public static int RunWorker(string[] args, TextWriter output, TextWriter error, CancellationToken stop, string? workingDirectory = null,
+    public static int RunWorker(string[] args, TextWriter output, TextWriter error, CancellationToken stop, string? workingFolder = null,
         string? environment = null, Func<KScriptHost>? host = null)
     {
         CliArgs given = CliReference.Parse("worker", args);
@@ -86,11 +86,11 @@ public static class QueueCommand
         options.StopWhenEmpty = given.Flag("stop-when-empty") == true;
 
         string? projectDirectory = Dash("project");
-        // Without --project, the folder falls back to workingDirectory and then to the current
+        // Without --project, the folder falls back to workingFolder and then to the current
         // folder.
         if (given.Has("project") && projectDirectory is null) return Fail(error, "--project needs a folder");
 
-        QueueContext? context = Context(projectDirectory ?? workingDirectory ?? WorkingFolder.Current, environment, error);
+        QueueContext? context = Context(projectDirectory ?? workingFolder ?? WorkingFolder.Current, environment, error);
         // Load errors have already been written by Context, so only the exit code is left to
         // return.
         if (context is null) return 2;
@@ -127,6 +127,109 @@ public static class QueueCommand
         // A bare option reads as "true", so it counts as having no value, the same as an absent
         // one.
         string? Dash(string name) { string? v = given.Value(name); return v is not null && v != "true" ? v : null; }
+    }
+
+    /// <summary>
+    /// kscript queue status|list [queue]|failed|retry &lt;id&gt;|delete &lt;id&gt;|clear [queue] [--all]: looks after a
+    /// connection's queues through its driver. Returns 0 on success or help, 1 when no failed job has the id given,
+    /// and 2 when settings or the connection can't be loaded.
+    /// </summary>
+    public static int Run(string[] args, TextWriter output, TextWriter error, string? workingDirectory = null, string? environment = null)
+    {
+        CliArgs given = CliReference.Parse("queue", args);
+        if (given.Has("help"))
+        {
+            output.WriteLine(CliReference.Usage("queue"));
+            return 0;
+        }
+        string? problem = CliReference.OptionProblem("queue", given) ?? given.Positional.Skip(2).Select(p => CliReference.UnknownOption("queue", p)).FirstOrDefault();
+        if (problem is not null) return Fail(error, problem);
+        string? action = given.Positional.FirstOrDefault();
+        string? argument = given.Positional.Skip(1).FirstOrDefault();
+        bool all = given.Flag("all") == true;
+        if (action is not ("status" or "list" or "failed" or "retry" or "delete" or "clear"))
+            return Fail(error, (action is null ? "Say what to do." : "'" + action + "' isn't a queue command.") + " " + CliReference.Usage("queue"));
+        if (action is "retry" or "delete" && argument is null && !all)
+            return Fail(error, $"kscript queue {action} needs a failed job's id, from kscript queue failed, or --all.");
+        string format = (given.Value("output") ?? "text").Trim().ToLowerInvariant();
+        if (format is not ("text" or "json")) return Fail(error, "--output should be text or json, not '" + format + "'.");
+        string? projectDirectory = given.Value("project");
+        if (given.Has("project") && (projectDirectory is null || projectDirectory == "true")) return Fail(error, "--project needs a folder");
+
+        QueueContext? context = Context(projectDirectory ?? workingDirectory ?? WorkingFolder.Current, environment, error);
+        if (context is null) return 2;
+        IQueueDriver? driver;
+        try { driver = context.Driver(given.Value("connection")); }
+        catch (KScriptException ex) { Fail(error, ex); return 2; }
+        if (driver is null)
+        {
+            new CliOutput(error).Error("The sync connection runs each job as it is dispatched, so it keeps no queue. Name another with --connection.");
+            return 2;
+        }
+
+        CliOutput cli = new(output);
+        DateTime now = QueueRuntime.Clock();
+        List<QueuedJob> failed = driver.Failed();
+        List<QueuedJob> running = driver.Running();
+        List<string> names = context.Settings.Queues.Concat(driver.QueueNames()).Concat(running.Select(j => j.Queue))
+            .Concat(failed.Select(j => j.Queue)).Distinct(StringComparer.Ordinal).ToList();
+        switch (action)
+        {
+            case "status":
+            {
+                List<(string Queue, int Waiting, int Delayed, int Running, int Failed)> counts = names.Select(q =>
+                {
+                    List<QueuedJob> waiting = driver.Waiting(q);
+                    return (q, waiting.Count(j => j.AvailableAt <= now), waiting.Count(j => j.AvailableAt > now),
+                        running.Count(j => j.Queue == q), failed.Count(j => j.Queue == q));
+                }).ToList();
+                if (format == "json")
+                    output.WriteLine(Values.ToJson(counts.Select(c => (object?)new KValue(StringComparer.Ordinal)
+                    {
+                        ["queue"] = c.Queue, ["waiting"] = (double)c.Waiting, ["delayed"] = (double)c.Delayed,
+                        ["running"] = (double)c.Running, ["failed"] = (double)c.Failed,
+                    }).ToList(), true));
+                else
+                    cli.Table(["Queue", "Waiting", "Delayed", "Running", "Failed"],
+                        counts.Select(c => (IReadOnlyList<string>)[c.Queue, N(c.Waiting), N(c.Delayed), N(c.Running), N(c.Failed)]),
+                        [CliAlign.Left, CliAlign.Right, CliAlign.Right, CliAlign.Right, CliAlign.Right]);
+                return 0;
+            }
+            case "list":
+            {
+                List<QueuedJob> jobs = (argument is not null ? [argument] : names).SelectMany(q => driver.Waiting(q)).ToList();
+                if (format == "json") output.WriteLine(Values.ToJson(jobs.Select(j => (object?)j.ToValue()).ToList(), true));
+                else if (jobs.Count == 0) cli.Info("No jobs are waiting" + (argument is not null ? " on " + argument : string.Empty) + ".");
+                else cli.Table(["Id", "Job", "Queue", "Runs", "Tries", "Fields"],
+                    jobs.Select(j => (IReadOnlyList<string>)[j.Id, j.Job, j.Queue, When(j.AvailableAt), N(j.Attempts) + "/" + N(j.Tries), Fields(j)]));
+                return 0;
+            }
+            case "failed":
+                if (format == "json") output.WriteLine(Values.ToJson(failed.Select(j => (object?)j.ToValue()).ToList(), true));
+                else if (failed.Count == 0) cli.Info("No jobs have failed.");
+                else cli.Table(["Id", "Job", "Queue", "Failed", "Error"],
+                    failed.Select(j => (IReadOnlyList<string>)[j.Id, j.Job, j.Queue, j.FailedAt is { } at ? When(at) : string.Empty, Error(j)]));
+                return 0;
+            case "retry":
+            case "delete":
+            {
+                List<string> ids = all ? failed.Select(j => j.Id).ToList() : [argument!];
+                int done = ids.Count(id => action == "retry" ? driver.Retry(id) : driver.Forget(id));
+                if (!all && done == 0)
+                {
+                    new CliOutput(error).Error($"No failed job has the id '{argument}'. kscript queue failed lists them.");
+                    return 1;
+                }
+                cli.Success((action == "retry" ? "Put back " : "Deleted ") + N(done) + " failed job" + (done == 1 ? string.Empty : "s") + ".");
+                return 0;
+            }
+            default:
+            {
+                int cleared = (argument is not null ? [argument] : names).Sum(q => driver.Clear(q));
+                cli.Success($"Removed {N(cleared)} waiting job{(cleared == 1 ? string.Empty : "s")}" + (argument is not null ? " from " + argument : string.Empty) + ".");
+                return 0;
+            }
+        }
     }
 
     private static QueueContext? Context(string directory, string? environment, TextWriter error)
