@@ -6,9 +6,7 @@ using System.Text.Json;
 using KScript.Cli;
 using KScript.Databases;
 using KScript.Debugging;
-using KScript.Deployment;
 using KScript.Docs;
-using KScript.Docs.Export;
 using KScript.Docs.Mcp;
 using KScript.Http;
 using KScript.LanguageServer;
@@ -20,7 +18,6 @@ using KScript.Runtime.Timing;
 using KScript.Testing;
 using KScript.UI;
 using KScript.Updates;
-using KScript.Language.Transpiler;
 using KScript.Language.Outputs;
 using KScript.Style;
 
