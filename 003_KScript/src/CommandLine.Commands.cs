@@ -86,7 +86,6 @@ sealed partial class CommandLine
             "convert" => ConvertCommand.Run(rest, Out, Error),
             "repo" => RepoCommand.Run(rest, Out, Error),
             "lib" => LibCommand.Run(rest, Out, Error),
-            "compile" => KScript.Compile.CompileCommand.Run(rest, Out, Error),
             "make" => MakeCommand.Run(rest, Out, Error),
             "publish" => PublishCommand.Run(rest, Out, Error),
             "ide" => IdeCommand.Run(rest, Out, Error),

@@ -396,7 +396,7 @@ sealed partial class CommandLine
                     Out,
                     Cancellation,
                     liveReload: watch && liveReload && !production,
-                    productionMode: production).GetAwaiter().GetResult();
+                    production: production).GetAwaiter().GetResult();
             }
             catch (DirectoryNotFoundException missing)
             {
@@ -514,7 +514,7 @@ sealed partial class CommandLine
                             ? args[++i] : null;
                     // FormatOf sets why when it rejects the name, and that becomes the exception's
                     // message.
-                    if (target != null && TimingReport.FormatOf(target, ref why) is null)
+                    if (target != null && TimingReport.FormatOf(target, out why) is null)
                     {
                         throw new ArgumentException(why);
                     }
@@ -764,7 +764,7 @@ sealed partial class CommandLine
             Error.WriteLine($"Site folder not found: {path}");
             return 2;
         }
-        return HttpServer.ListRoutes(path ?? ".", project, Out, Error, verbose, asJson: format == "json");
+        return HttpServer.ListRoutes(path ?? ".", project, Out, Error, verbose, json: format == "json");
     }
 
     /// <summary>Project file writers the shared session uses, kept out of the language assembly.</summary>

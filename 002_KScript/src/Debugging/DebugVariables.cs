@@ -89,7 +89,7 @@ public sealed class DebugVariables
             return value;
         }
 
-        return interpreter.EvaluateText(DecodedText.Plain(text), scope, frame.Module);
+        return interpreter.EvaluateText(DecodedText.Plain(text, 0), scope, frame.Module);
     }
 
     /// <summary>

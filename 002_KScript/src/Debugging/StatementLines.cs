@@ -28,7 +28,7 @@ internal static class StatementLines
         }
 
         var source = new SourceText(text);
-        MarkupDocument document = MarkupParser.Parse(source, DocumentKind.Source, path);
+        MarkupDocument document = MarkupParser.Parse(source, DocumentKind.Script, path);
         var lines = new HashSet<int>();
 
         // Function bodies are kept apart from the document's elements, so they are walked as well.

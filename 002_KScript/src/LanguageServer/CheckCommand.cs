@@ -192,7 +192,7 @@ public static class CheckCommand
                 }
             }
             IReadOnlyList<Diagnostic> diagnostics;
-            var frame = Timings.Enter(TimingKind.Check, IoPath.GetRelativePath(Directory.GetCurrentDirectory(), file));
+            var frame = Timings.Enter(TimingKind.File, IoPath.GetRelativePath(Directory.GetCurrentDirectory(), file));
             try
             {
                 diagnostics = checker.Problems(file, text, config, explicitFile);

@@ -699,7 +699,7 @@ public sealed class KScriptLanguageServer
         var analysis = Analysis(p, out _);
         if (analysis is null) return null;
         var highlights = new JsonArray();
-        foreach (var reference in service.GetReferences(analysis, Offset(analysis.Source, p!["position"]!)))
+        foreach (var reference in service.GetReferences(analysis, Offset(analysis.Source, p!["position"]!), true))
             highlights.Add(new JsonObject { ["range"] = Range(analysis.Source, reference.Span), ["kind"] = reference.IsWrite ? 3 /* Write */ : 2 /* Read */ });
         return highlights;
     }
@@ -989,7 +989,7 @@ public sealed class KScriptLanguageServer
             // Paths are made full before the duplicate check, so two spellings of one file count
             // once.
             var path = Path.GetFullPath(file);
-            if (!seen.Add(path) || Markup.MarkupParser.KindFromPath(path) != Markup.DocumentKind.KScript) continue;
+            if (!seen.Add(path) || Markup.MarkupParser.KindFromPath(path) != Markup.DocumentKind.Script) continue;
             var text = workspace.ReadText(path);
             // A file whose text doesn't contain the query anywhere is skipped without being
             // analysed.
@@ -1043,7 +1043,7 @@ public sealed class KScriptLanguageServer
         if (!result.Succeeded)
         {
             // Failures in agent documents are not logged.
-            if (doc.Kind != Markup.DocumentKind.Agent) Log($"{doc.Path ?? doc.Uri}: {result.Error}");
+            if (doc.Kind != Markup.DocumentKind.Markdown) Log($"{doc.Path ?? doc.Uri}: {result.Error}");
             return includeFences ? null : new JsonArray();
         }
         if (result.Warning != null) Log($"{doc.Path ?? doc.Uri}: {result.Warning}");
@@ -1173,29 +1173,29 @@ public sealed class KScriptLanguageServer
 
     internal static int OutlineKindToLsp(OutlineKind kind) => kind switch
     {
-        OutlineKind.Global => 12,    // Function
-        OutlineKind.Service => 14,   // Constant
-        OutlineKind.Template => 2,   // Module
-        OutlineKind.Declaration => 8, // Field
+        OutlineKind.Function => 12,  // Function
+        OutlineKind.Constant => 14,  // Constant
+        OutlineKind.Module => 2,     // Module
+        OutlineKind.Element => 8,    // Field
         _ => 13                       // Variable
     };
 
     internal static int CompletionKindToLsp(CompletionKind kind) => kind switch
     {
-        CompletionKind.Type => 10,       // Property
-        CompletionKind.Global => 5,      // Field
-        CompletionKind.This => 12,       // Value
+        CompletionKind.Attribute => 10,  // Property
+        CompletionKind.Field => 5,       // Field
+        CompletionKind.Value => 12,      // Value
         CompletionKind.Parameter => 6,   // Variable
-        CompletionKind.Service => 6,     // Variable
-        CompletionKind.Template => 21,   // Constant
-        CompletionKind.Declaration => 3, // Function
-        CompletionKind.Router => 3,      // Function
-        CompletionKind.Attribute => 2,   // Method
-        CompletionKind.Value => 5,       // Field
-        CompletionKind.Snippet => 14,    // Keyword
-        CompletionKind.Package => 9,     // Module
-        CompletionKind.Constant => 17,   // File
-        CompletionKind.Directive => 19,  // Folder
+        CompletionKind.Variable => 6,    // Variable
+        CompletionKind.Constant => 21,   // Constant
+        CompletionKind.Function => 3,    // Function
+        CompletionKind.Command => 3,     // Function
+        CompletionKind.Method => 2,      // Method
+        CompletionKind.Element => 14,    // Keyword
+        CompletionKind.Keyword => 14,    // Keyword
+        CompletionKind.Module => 9,      // Module
+        CompletionKind.File => 17,       // File
+        CompletionKind.Folder => 19,     // Folder
         _ => 15                          // Snippet
     };
 
@@ -1208,7 +1208,7 @@ public sealed class KScriptLanguageServer
         var path = uri is null ? null : Workspace.UriToPath(uri);
         if (path is null || path.EndsWith(".md", StringComparison.OrdinalIgnoreCase)) return;
         var dir = AgentDocs.FindRoot(path);
-        foreach (var result in ProjectOutputs.Build(dir, clean: false))
+        foreach (var result in ProjectOutputs.Build(dir))
         {
             // Only a failure is logged as an error.
             foreach (var line in ProjectOutputs.Describe([result])) Log(line, result.Error is null ? LogLevel.Info : LogLevel.Error);
@@ -1368,7 +1368,7 @@ public sealed class KScriptLanguageServer
                     // still goes out.
                     if (other != null) operations.Add(DocumentEdit(uri, Edits(other, file.Changes)));
                     break;
-                case FileChangeKind.Move:
+                case FileChangeKind.Rename:
                     moves.Add(new JsonObject { ["kind"] = "rename", ["oldUri"] = uri, ["newUri"] = Workspace.PathToUri(file.NewPath!) });
                     break;
             }
@@ -1440,9 +1440,9 @@ public sealed class KScriptLanguageServer
         var byFile = new JsonObject();
         // Edits are positioned against each file's current text on disk. A file that can't be read
         // gets no edits.
-        foreach (var file in service.RenameFileEdits(renamed).GroupBy(c => c.Path))
+        foreach (var file in service.RenameFileEdits(renamed).GroupBy(c => c.Item1))
             if (TextOf(file.Key) is { } source)
-                byFile[Workspace.PathToUri(file.Key)] = Edits(source, file.Select(c => c.Change));
+                byFile[Workspace.PathToUri(file.Key)] = Edits(source, file.Select(c => c.Item2));
         // Null tells the client that no other file needs changing before the rename.
         return byFile.Count == 0 ? null : new JsonObject { ["changes"] = byFile };
     }
@@ -1691,9 +1691,9 @@ public sealed class KScriptLanguageServer
         // re-analysed.
         if (symbolCache.TryGetValue(path, out var cached) && cached.Text == text) return cached.Items;
         var analysis = Analyzer.AnalyzeFile(text, path, workspace, service.Catalog);
-        // Only globals and services are searchable as workspace symbols.
+        // Only functions and constants are searchable as workspace symbols.
         var items = service.GetOutline(analysis)
-            .Where(i => i.Kind is OutlineKind.Global or OutlineKind.Service)
+            .Where(i => i.Kind is OutlineKind.Function or OutlineKind.Constant)
             .Select(i => (i, Range(analysis.Source, i.SelectionSpan)))
             .ToList();
         symbolCache[path] = (text, items);

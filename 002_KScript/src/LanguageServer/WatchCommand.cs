@@ -25,7 +25,7 @@ public static class WatchCommand
         }
 
         // Only one folder may be given.
-        if (CliReference.OptionProblem("watch", parsed) is { } problem || parsed.Positional.Count > 1)
+        if (CliReference.OptionProblem("watch", parsed) is var problem && (problem is not null || parsed.Positional.Count > 1))
         {
             if (problem is not null) output.WriteLine(problem);
             output.WriteLine(Usage);

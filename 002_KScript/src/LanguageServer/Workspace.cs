@@ -35,9 +35,9 @@ public sealed class OpenDocument
         ? MarkupParser.KindFromPath(Path)
         : LanguageId switch
         {
-            "html" => DocumentKind.Html,
+            "html" => DocumentKind.Page,
             "markdown" => DocumentKind.Markdown,
-            _ => DocumentKind.Source
+            _ => DocumentKind.Script
         };
 }
 
