@@ -127,7 +127,7 @@ public sealed partial class Analyzer
 		}
 		// Only a first positional argument that is plain text without a template is checked.
 		if (arguments.FirstOrDefault(a => a.Name is null)?.Value is not LiteralNode literal
-			|| literal.Kind is not LiteralKind.Text || literal.Template is not null)
+			|| literal.Kind is not LiteralKind.String || literal.Template is not null)
 		{
 			return;
 		}
@@ -221,7 +221,7 @@ public sealed partial class Analyzer
 			return;
 		}
 		if (arguments.FirstOrDefault(a => a.Name is null)?.Value is not LiteralNode literal
-			|| literal.Kind is not LiteralKind.Text || literal.Template is not null)
+			|| literal.Kind is not LiteralKind.String || literal.Template is not null)
 		{
 			return;
 		}
@@ -381,7 +381,7 @@ public sealed partial class Analyzer
 					return true;
 				case IdentifierNode w when w.Name != "_"
 					&& scope.Lookup(w.Name, region.Source.ToSource(w.Span.Start)) is null
-					&& !TryPatternLiteral(w, region, scope, allowInCode: false):
+					&& !TryPatternLiteral(w, region, scope, false):
 					words.Add(w);
 					return true;
 				default:
@@ -492,7 +492,7 @@ public sealed partial class Analyzer
 		var symbol = scope.Lookup(id.Name, span.Start);
 		// A bare word that is one of the language's own patterns is text, unless a symbol of the
 		// same name exists.
-		if (symbol is null && allowPattern && TryPatternLiteral(id, region, scope, allowInCode: true))
+		if (symbol is null && allowPattern && TryPatternLiteral(id, region, scope, true))
 		{
 			return;
 		}

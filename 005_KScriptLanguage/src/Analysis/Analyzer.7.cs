@@ -102,7 +102,7 @@ public sealed partial class Analyzer
 
     private void LinkDocMentions()
     {
-        foreach (var mention in DocComment.MentionsIn(source.Text, result.Markup.Syntax == SourceSyntax.Html))
+        foreach (var mention in DocComment.MentionsIn(source.Text, result.Markup.Syntax == SourceSyntax.Code))
         {
             var symbol = result.ScopeAt(mention.Start).Lookup(mention.Name, mention.Start, true);
             // The double negation keeps only Import, Constant and Function symbols. Other kinds
@@ -226,7 +226,7 @@ public sealed partial class Analyzer
         var at = region.Source.ToSource(dot.Span.Start);
         // A dot that finds no owner here is saved in unclaimedDots for a later ClaimDot.
         if (claimedDots.Contains(at)) return;
-        if (OwnerAt(scope, at, dot.DotName!, dot.IsBareDot ? OwnerMode.Dot : OwnerMode.Any) is (var self, _))
+        if (OwnerAt(scope, at, dot.DotName!, dot.IsBareDot ? OwnerMode.Maybe : OwnerMode.Any) is (var self, _))
             AnalyzeOnThis(dot, region, scope, self);
         else unclaimedDots[at] = (dot, region, scope);
     }

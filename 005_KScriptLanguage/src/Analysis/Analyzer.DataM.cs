@@ -238,7 +238,7 @@ public sealed partial class Analyzer
                 if (DataColumns.Use(method?.Signatures.FirstOrDefault()?.Parameters.FirstOrDefault(p => p.Name == argument.Name))
                     == ColumnUse.Field)
                     CheckFieldNames(@record, argument, region);
-                else if (DataColumns.Named(method, argument.Name) is var use and not ColumnUse.No
+                else if (DataColumns.Named(method, argument.Name) is var use and not ColumnUse.None
                     && Column(@record, argument.Name, region.Source.ToSource(argument.NameSpan))
                     && use == ColumnUse.Value && @record.Fields.TryGetValue(argument.Name, out var expected))
                 {
@@ -294,7 +294,7 @@ public sealed partial class Analyzer
         {
             LiteralNode { Kind: LiteralKind.String, Template: null } literal => literal.Value,
             LiteralNode { Kind: LiteralKind.Number } literal => double.Parse(literal.Value, CultureInfo.InvariantCulture),
-            LiteralNode { Kind: LiteralKind.Boolean } literal => literal.Value == "true",
+            LiteralNode { Kind: LiteralKind.Bool } literal => literal.Value == "true",
             IdentifierNode identifier => identifier.Name,
             _ => null
         };

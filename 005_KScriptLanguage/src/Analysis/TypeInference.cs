@@ -706,7 +706,7 @@ public sealed class TypeInference
         TypeShape self = DataColumns.SelfOf(receiver);
         // Only model-role methods on a receiver with a self shape apply; a return type other than
         // query or record gives null.
-        if (self is null || method.Role != CallableRole.Model)
+        if (self is null || method.Role != CallableRole.Records)
             return null;
         return method.ReturnType == "query"
             ? new TypeShape("query") { Name = self.Name, Instance = self }
@@ -766,7 +766,7 @@ public sealed class TypeInference
     /// The first unnamed or size argument must be an integer literal; otherwise the result is -1.
     /// </summary>
     private static int PickSize(IReadOnlyList<ArgumentNode> args)
-        => args.FirstOrDefault(a => a.Name is null or "size")?.Value is LiteralNode { Kind: LiteralKind.Integer } size
+        => args.FirstOrDefault(a => a.Name is null or "size")?.Value is LiteralNode { Kind: LiteralKind.Number } size
            && int.TryParse(size.Value, out int n) ? n : -1;
 
     private TypeShape ShapesResult(TypeShape receiver, IReadOnlyList<ArgumentNode> args, ExpressionRegion region)

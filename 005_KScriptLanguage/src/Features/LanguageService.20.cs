@@ -344,7 +344,7 @@ public sealed partial class LanguageService {
         var scope = analysis.ScopeAt(sourceIndex);
         int dot = call.Name.IndexOf('.');
         var route = Catalog.GetCommand("route");
-        if (route?.Role != CallableRole.Route) {
+        if (route?.Role != CallableRole.RouteUrl) {
             return null;
         }
         bool named;
@@ -363,7 +363,7 @@ public sealed partial class LanguageService {
             return null;
         }
 
-        var signature = SignaturesFor(analysis, region, call, out int shown, enrich: false).FirstOrDefault();
+        var signature = SignaturesFor(analysis, region, call, out int shown, false).FirstOrDefault();
         // Route names are offered only when the signature index reported through shown is 0.
         if (signature is null || shown != 0) {
             return null;

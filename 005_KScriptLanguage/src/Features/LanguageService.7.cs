@@ -164,8 +164,8 @@ public sealed partial class LanguageService
                 insert = argument switch
                 {
                     LiveDirectiveArgument.Flag => label + "()",
-                    LiveDirectiveArgument.Expression => label + "($1)",
-                    LiveDirectiveArgument.Handler => label + "()",
+                    LiveDirectiveArgument.OptionalExpression => label + "($1)",
+                    LiveDirectiveArgument.Statements => label + "()",
                     _ => label + "('$1')",
                 };
                 // `live-use-` is a prefix, and the snippet fills in the rest of the name.
@@ -186,7 +186,7 @@ public sealed partial class LanguageService
                     Label = label, Kind = CompletionKind.Attribute, Detail = "KScript live attribute",
                     Documentation = attribute.Description + OptionsLine(attribute), InsertText = hasValue ? label : insert,
                     IsSnippet = !hasValue && insert.Contains('$'), ReplaceSpan = TextSpan.FromBounds(start, end),
-                    SortText = "0" + label, SuggestAgain = !hasValue && (name == "bind" || attribute.Kind == AttributeKind.Choice),
+                    SortText = "0" + label, SuggestAgain = !hasValue && (name == "bind" || attribute.Kind == AttributeKind.Enum),
                 });
         }
     }
@@ -235,13 +235,13 @@ public sealed partial class LanguageService
         if (info is null || PageElementNames.KScript.Contains(cursor.TagElement.Name)
             || ComponentFile(analysis.Path, cursor.TagElement.Name) is not null)
             return null;
-        if (info.Kind != AttributeKind.Choice && info.Name != "bind") return null;
+        if (info.Kind != AttributeKind.Enum && info.Name != "bind") return null;
         // When the attribute does not fit the element, an empty list is returned rather than null.
         if (!FitsLiveElement(info.Name, cursor.TagElement, cursor.TagElement.Name.ToLowerInvariant(), false,
                 HasLiveOwner(analysis, cursor.TagElement, cursor.Offset)))
             return new List<CompletionItem>();
         string text = analysis.Source.Text;
-        if (info.Kind == AttributeKind.Choice)
+        if (info.Kind == AttributeKind.Enum)
             return info.Options.Select(label =>
             {
                 // An unquoted `@name(` value gets a quoted label, plus `)` when the directive is
@@ -354,7 +354,7 @@ public sealed partial class LanguageService
         string? op = OperatorTable.Symbols.FirstOrDefault(s => text.AsSpan(Math.Max(0, at - s.Length), Math.Min(s.Length, at))
             .SequenceEqual(s.AsSpan()));
         var info = OperatorTable.Find(op!);
-        bool handled = info?.Kind is OperatorKind.Binary or OperatorKind.Comparison or OperatorKind.Composite
+        bool handled = info?.Kind is OperatorKind.Arithmetic or OperatorKind.Comparison or OperatorKind.Logic
             || op == "??";
         if (info is null || !handled) return null;
         int opStart = at - op!.Length;
@@ -366,7 +366,7 @@ public sealed partial class LanguageService
             : VariableCompletions(analysis, offset, span, true, false, false)
                 .Where(i => i.Kind is CompletionKind.Variable or CompletionKind.Parameter or CompletionKind.Constant).ToList();
         // The composite family and `??` accept any candidate, so nothing is hidden.
-        if (info.Kind == OperatorKind.Composite || op == "??") return candidates;
+        if (info.Kind == OperatorKind.Logic || op == "??") return candidates;
         var left = LeftOperandType(analysis, text, opStart);
         // `!=` binds tighter than `&&`, so only Variable, Parameter, Constant and Effect items can
         // be hidden, and only when their fit flag differs from OperandOf. When OperandOf is true,

@@ -113,7 +113,7 @@ public sealed partial class LanguageService
 
     private List<CompletionItem>? RenderSurfaceCompletions(DocumentAnalysis analysis, int offset)
     {
-        if (analysis.Markup.Syntax != SourceSyntax.Cmp) return null;
+        if (analysis.Markup.Syntax != SourceSyntax.Code) return null;
         var text = analysis.Source.Text;
         // LastIndexOf gives -1 when there is no earlier newline, so lineStart is 0 on the first
         // line.
@@ -149,7 +149,7 @@ public sealed partial class LanguageService
         if (analysis.Kind != DocumentKind.Script || analysis.MarkupAt(cursor.Offset) != analysis.Markup) return null;
         var text = analysis.Source.Text;
         var offset = cursor.Offset;
-        var isCmp = analysis.Markup.Syntax == SourceSyntax.Cmp;
+        var isCmp = analysis.Markup.Syntax == SourceSyntax.Code;
         // In a .cmp file, a type body offers its own members first.
         if (isCmp)
         {
@@ -191,7 +191,7 @@ public sealed partial class LanguageService
         if (!isCmp && cursor.InElementName && cursor.TagElement.Name.StartsWith("KScript.", StringComparison.Ordinal))
             return PackageElementCompletions(
                 cursor.TagElement.NameSpan,
-                closeTag: true,
+                true,
                 trailingSpace: !cursor.TagElement.Attributes.Any() && !cursor.TagElement.StartTagClosed);
 
         // In a region, an attribute value or an end tag name there is nothing to offer.
@@ -227,9 +227,9 @@ public sealed partial class LanguageService
         // Needs no typed word and a cursor at the start of text, after whitespace or after `>`.
         bool betweenTags = wordStart == offset &&
                          (offset == 0 || char.IsWhiteSpace(text[offset - 1]) || text[offset - 1] == '>') &&
-                         element is not null && Catalog.GetElement(element.Name) is { Content: ContentKind.Mixed };
+                         element is not null && Catalog.GetElement(element.Name) is { Content: ContentKind.Markup };
         return !betweenTags ? null
-            : ExpressionStartCompletions(analysis, offset, new TextSpan(offset, 0), includeKeywords: false)
+            : ExpressionStartCompletions(analysis, offset, new TextSpan(offset, 0), false)
                 .Where(i => i.Kind != CompletionKind.Keyword).ToList();
     }
 
@@ -269,7 +269,7 @@ public sealed partial class LanguageService
                 return ParameterValueCompletions(analysis, attr.ValueText + gap, offset, TextSpan.FromBounds(wordStart, offset));
         }
 
-        return ExpressionGapCompletions(analysis, wordStart, offset, betweenWords: true);
+        return ExpressionGapCompletions(analysis, wordStart, offset, true);
     }
 
     private List<CompletionItem>? ParameterValueCompletions(DocumentAnalysis analysis, string before, int offset, TextSpan replace)
@@ -279,7 +279,7 @@ public sealed partial class LanguageService
         // `=` is tested before `:`, so `b: int = ` offers a default value, not a type.
         if (arm.Contains('='))
             // After `=`: an expression, the arm's default value
-            return ExpressionStartCompletions(analysis, offset, replace, includeKeywords: false);
+            return ExpressionStartCompletions(analysis, offset, replace, false);
         if (!arm.Contains(':'))
             // No shape named yet: nothing to offer
             return [];
@@ -294,7 +294,7 @@ public sealed partial class LanguageService
         while (p > 0 && (text[p - 1] is ' ' or '\t')) p--;
         // Start of text counts as a line start.
         char prev = p == 0 ? '\n' : text[p - 1];
-        if (analysis.Markup.Syntax == SourceSyntax.Cmp)
+        if (analysis.Markup.Syntax == SourceSyntax.Code)
             return prev is ';' or '{' ||
                 (prev is '\n' or '\r' && !ContinuesExpression(analysis, p - 1)) || AfterIfArrow(analysis, p);
 
@@ -306,7 +306,7 @@ public sealed partial class LanguageService
         if (e is null || e.Name == MarkupFence || e.Name.StartsWith("KScript.", StringComparison.Ordinal)
             || analysis.Markup.RootElements.FirstOrDefault() == e)
             return true;
-        return Catalog.GetElement(e.Name)?.Content == ContentKind.Element;
+        return Catalog.GetElement(e.Name)?.Content == ContentKind.Markup;
     }
 
     /// <summary>Right after the `=>` of an arrow body, a statement may start.</summary>
@@ -356,9 +356,9 @@ public sealed partial class LanguageService
             : null;
         var parent = typed is not null ? typed.Parent : analysis.Markup.FindElementAt(wordStart);
         var previous = typed is not null ? PreviousSibling(typed) : PreviousElementBefore(analysis.Source.Text, parent, wordStart);
-        if (analysis.Markup.Syntax != SourceSyntax.Cmp)
+        if (analysis.Markup.Syntax != SourceSyntax.Code)
             // Outside a .cmp file, elements are offered as tags.
-            return ElementCompletions(analysis, parent, replace, previous, forStatement: true, "<");
+            return ElementCompletions(analysis, parent, replace, previous, true, "<");
 
         // Inside `match (value) { ... }` an arm header is `value =>`, `_ when condition =>`, or `_ =>`.
         if (parent?.Name == "match")
@@ -375,7 +375,7 @@ public sealed partial class LanguageService
                     InsertText = "_ => $0", IsSnippet = true, ReplaceSpan = replace, SortText = "0c" }
             ];
 
-        var items = CodeStatementItems(analysis, parent, previous, replace, addFocus: false);
+        var items = CodeStatementItems(analysis, parent, previous, replace, false);
         items.RemoveAll(i => !FitsInBlock(parent, i.Label));
         // A steps holder takes statement keywords only, with no components or names.
         if (StepsHolder(parent) is not null)
@@ -428,7 +428,7 @@ public sealed partial class LanguageService
     private bool FitsInBlock(MarkupElement? parent, string name)
     {
         // Only a nested element whose content is elements restricts what fits.
-        if (parent?.Parent is null || Catalog.GetElement(parent.Name)?.Content is not ContentKind.Element)
+        if (parent?.Parent is null || Catalog.GetElement(parent.Name)?.Content is not ContentKind.Markup)
             return true;
 
         if (parent.Name is "Routes" or "Group")
@@ -464,6 +464,6 @@ public sealed partial class LanguageService
         if (finished is null) return [];
         // The finished construct becomes the previous sibling and its parent the block, so its
         // chain keywords are offered.
-        return CodeStatementItems(analysis, finished.Parent, finished, replace, addFocus: true);
+        return CodeStatementItems(analysis, finished.Parent, finished, replace, true);
     }
 }
