@@ -133,7 +133,7 @@ public static class ConvertCommand
             }
 
             var source = File.ReadAllText(file);
-            var document = isCode ? CodeParser.Parse(source) : MarkupParser.Parse(source);
+            var document = isCode ? CodeParser.Parse(source) : MarkupParser.Parse(source, DocumentKind.Script);
             if (document.Diagnostics.FirstOrDefault(d => d.Severity == DiagnosticSeverity.Error) is { } failure)
             {
                 // Names the line and column of the first error.
@@ -283,7 +283,7 @@ public static class ConvertCommand
             .Select(configs => Path.GetDirectoryName(configs!)!)
             .Where(AgentDocs.IsEnabled))
         {
-            var refreshed = AgentDocs.Write(dir, preview: false, syntax: defaultIsCode ? "kscript" : "xml", converting: converting);
+            var refreshed = AgentDocs.Write(dir, check: false, format: defaultIsCode ? "kscript" : "xml", skip: converting);
             if (refreshed.Count > 0)
             {
                 output.WriteLine($"{Path.Combine(dir, "AGENTS.md")}: updated for the converted files");

@@ -228,7 +228,7 @@ public static class DbCommand
         var fileName = Path.Combine(migrator.Relative(migrator.MigrationsFolder), Scaffolder.Clock().ToString("yyyy_MM_dd_HHmmss", CultureInfo.InvariantCulture) + "_" + name + ".kscript").Replace('\\', '/');
 
         // --syntax, if given, otherwise the project's choice.
-        var style = ScriptFormat.Resolve(args.Value("syntax") is { } s ? new() { ["syntax"] = s } : null, project);
+        var style = ScriptFormat.Resolve(args.Value("syntax") is { } s ? new Dictionary<string, string> { ["syntax"] = s } : null, project);
         (fileName, body) = ScriptFormat.Apply("migration.kscript", fileName, body, style);
 
         // A dry run prints the file and writes nothing, so the rename warnings are also skipped.

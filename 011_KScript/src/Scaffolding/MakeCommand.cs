@@ -286,7 +286,7 @@ public static class MakeCommand
                 if (dryRun)
                     new CliOutput(output).Info($"Would run kscript db diff create_{table}, to write the migration that makes its table.");
                 else
-                    return DbCommand.Run([.. run], output, error, null, null, null, publish: false);
+                    return DbCommand.Run([.. run], output, error, null, null, null, interactive: false);
             }
 
             return 0;
@@ -575,7 +575,7 @@ public static class MakeCommand
             // A template's own category comes first, then the built-in category that lists its
             // type. When none lists it, FirstOrDefault gives a default tuple whose Title is null,
             // so it lands in "Your templates".
-            var category = t.Category ?? Scaffolder.Categories.FirstOrDefault(c => c.Types.Contains(t.Type, StringComparer.OrdinalIgnoreCase)).Title ?? "Your templates";
+            var category = t.Category ?? Scaffolder.Categories.FirstOrDefault(c => c.Names.Contains(t.Type, StringComparer.OrdinalIgnoreCase)).Title ?? "Your templates";
             var index = groups.FindIndex(g => g.Title == category);
             if (index < 0) groups.Add((category, [t]));
             else groups[index].Templates.Add(t);

@@ -212,7 +212,7 @@ public static class Publisher
             path,
             change is null ? item.Source.Text : change(item.Source.Text),
             format,
-            options).text;
+            options).Content;
 
     /// <summary>
     /// Writes the model of a package into the project's <c>models/</c> folder,

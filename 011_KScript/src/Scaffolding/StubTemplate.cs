@@ -35,7 +35,7 @@ public static class StubTemplate
         var last = 0;
         foreach (var token in KScript.Syntax.Lexer.Tokenize(code))
         {
-            if (token.Kind != KScript.Syntax.TokenKind.StringLiteral || token.Span.Length < 2) continue;
+            if (token.Kind != KScript.Syntax.TokenKind.String || token.Span.Length < 2) continue;
             // Only literals that start and end with a double quote are rewritten; single-quoted
             // ones are left as they are.
             if (code[token.Span.Start] is not '"' || code[token.Span.End - 1] is not '"') continue;

@@ -1,7 +1,7 @@
 namespace KScript.Updates;
 
 /// <summary>The version wanted, which setting picked it, and where that setting is kept.</summary>
-internal sealed record WantedVersion(string? Version, VersionSource Source, string? From)
+internal sealed record WantedVersion(string? Version, VersionSource Source, string? From = null)
 {
     /// <summary>
     /// Any source other than these three means nothing chose a version, so the installed kscript
