@@ -127,7 +127,7 @@ public sealed class StorageFolder : IKObject
             "path_of" => Resolve(call.Str(0)),
             "exists" => call.Has(0) && call.Arg(0) != null ? Exists(Resolve(call.Str(0))) : Directory.Exists(Path),
             "read" => Read(call, File.ReadAllText),
-            "read_json" => Read(call, path => Shapes.MapJson(call, Values.ParseJson(File.ReadAllText(path)))),
+            "read_json" => Read(call, path => Shapes.MapJson(call, Values.ParseJson(File.ReadAllText(path)), 2)),
             "read_bytes" => Read(call, path => Base64Type.EncodeBytes(File.ReadAllBytes(path))),
             "write_bytes" => WriteBytes(call),
             "file" => new FileValue(Resolve(call.Str(0)), Path),
@@ -135,7 +135,7 @@ public sealed class StorageFolder : IKObject
             "copy" => Transfer(call, move: false),
             "write" => Write(call, call.Str(1), append: false),
             "append" => Write(call, call.Str(1), append: true),
-            "write_json" => Write(call, Values.ToJson(call.Arg(1), pretty: true), append: false),
+            "write_json" => Write(call, Values.ToJson(call.Arg(1), true), append: false),
             "delete" => Delete(call),
             "list" => List(call),
             "folder" => new StorageFolder(App, Kind, Resolve(call.Str(0))),
@@ -322,7 +322,7 @@ public sealed class StorageFolder : IKObject
         // them in that form.
         return Directory.EnumerateFiles(Path, pattern, option)
             .Select(f => System.IO.Path.GetRelativePath(Path, f).Replace('\\', '/'))
-            .Where(f => regex == null || regex.Run(r => r.IsMatch(f)))
+            .Where(f => regex == null || RegexValue.Run(regex, r => r.IsMatch(f)))
             .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
             .Cast<object?>()
             .ToList();

@@ -31,22 +31,22 @@ public sealed class TerminalPackage : KScriptPackage
                     new AttributeInfo("secret", AttributeKind.Bool, "true hides what is typed. type=\"password\" hides it too and keeps the answer as a password."),
                     new AttributeInfo("error", AttributeKind.Text, "What to say when the answer doesn't fit the type.")
                 ) { Context = ElementContext.OutsideEvaluation, HtmlWins = true, Example = "<input into=\"name\">What's your name? </input>\n<input into=\"age\" type=\"int\">Age: </input>" },
-                Input)
-            .Element(
+                Input);
+            p.Element(
                 new ElementInfo("picker", "Asks for a file or folder path, and asks again until it exists.", ContentKind.Text,
                     new AttributeInfo("into", AttributeKind.Variable, "The variable that receives the path.", required: true),
                     new AttributeInfo("type", AttributeKind.Enum, "What to ask for: folder (the default) or file.") { Type = "folder|file" },
                     new AttributeInfo("must_exist", AttributeKind.Bool, "no accepts paths that don't exist yet."),
                     new AttributeInfo("error", AttributeKind.Text, "What to say when the path doesn't exist.")) { Context = ElementContext.OutsideEvaluation, Example = "<picker into=\"folder\">Which folder? </picker>" },
-                Picker)
-            .Element(
+                Picker);
+            p.Element(
                 new ElementInfo("menu", "Shows a numbered list and stores the chosen item. The element text is the title.", ContentKind.Text,
                     new AttributeInfo("into", AttributeKind.Variable, "The variable that receives the chosen item.", required: true),
                     new AttributeInfo("options", AttributeKind.Expression, "The choices: a list, or a map (the key is shown, the value is stored).", required: true),
                     new AttributeInfo("at", AttributeKind.Variable, "A variable for the chosen position, from 0 (a list of positions with multiple)."),
                     new AttributeInfo("multiple", AttributeKind.Bool, "true lets the answer pick several, such as 1, 3: the variable is then a list of the chosen items, in the menu's order.")) { Context = ElementContext.OutsideEvaluation, HtmlWins = true, Example = "<menu into=\"choice\" options=\"['Settings', 'Exit']\">What next?</menu>\n<menu into=\"toppings\" options=\"['Cheese', 'Ham', 'Olives']\" multiple=\"true\">Toppings?</menu>" },
-                Menu)
-            .Element(
+                Menu);
+            p.Element(
                 new ElementInfo("progress",
                     "Shows a progress bar for work done in steps, and stores it: $bar->advance() moves it on. The element text is its label. At a terminal it is redrawn in place; piped output gets one line when it is done.",
                     ContentKind.Text,
@@ -59,7 +59,7 @@ public sealed class TerminalPackage : KScriptPackage
                     double total = Values.ToNumber(run.Eval("total"), run.Module.ArgumentHint("progress", "total"));
                     if (total < 0 || double.IsNaN(total)) throw run.Error($"<progress> needs a total of 0 or more, not {Values.FormatNumber(total)}.", "total", "Argument");
                     // With no element text, the label is "Working".
-                    run.Scope.Declare(run.VariableName("into", writes: true), new ProgressBar(run.Host, run.HasContent ? run.Text().Trim() : "Working", total));
+                    run.Scope.Declare(run.VariableName("into", true), new ProgressBar(run.Host, run.HasContent ? run.Text().Trim() : "Working", total));
                     return null;
                 });
 
@@ -74,8 +74,8 @@ public sealed class TerminalPackage : KScriptPackage
                     new AttributeInfo("into", AttributeKind.Variable, "The variable that receives the answer.", required: true),
                     new AttributeInfo("default", AttributeKind.Bool, "The answer when nothing is typed.")
                 ) { Context = ElementContext.OutsideEvaluation, Example = "<confirm into=\"sure\">Delete the files?</confirm>" },
-                Confirm)
-            .Element(
+                Confirm);
+            p.Element(
                 new ElementInfo("clear", "Clears the terminal.", ContentKind.Empty) { Context = ElementContext.OutsideEvaluation, Example = "<clear />\n<echo>A fresh screen</echo>" },
                 run =>
                 {
@@ -87,8 +87,8 @@ public sealed class TerminalPackage : KScriptPackage
                         catch (IOException) { run.Host.Write("\x1b[2J\x1b[H"); }
                     }
                     return null;
-                })
-            .Element(
+                });
+            p.Element(
                 new ElementInfo("pause", "Waits for a key press (or Enter when input is piped). The element text is the prompt.", ContentKind.Text) { Context = ElementContext.OutsideEvaluation, Example = "<pause>Press any key to continue...</pause>" },
                 run =>
                 {
@@ -103,8 +103,8 @@ public sealed class TerminalPackage : KScriptPackage
                     // This starts the next output on its own line after the key press.
                     run.Host.WriteLine(string.Empty);
                     return null;
-                })
-            .Command("color", "text, color", "Text in a colour: red, green, yellow, blue, magenta, cyan, white, gray (or a bright_ one). Plain text when the output isn't a terminal.", "string",
+                });
+            p.Command("color", "text, color", "Text in a colour: red, green, yellow, blue, magenta, cyan, white, gray (or a bright_ one). Plain text when the output isn't a terminal.", "string",
                 c =>
                 {
                     var host = c.Host;
@@ -113,20 +113,20 @@ public sealed class TerminalPackage : KScriptPackage
                     string? code = Ansi.Colour(name);
                     if (code is null) throw c.Error($"Unknown colour '{c.Str(1)}'. Use one of: {string.Join(", ", Ansi.ColourNames)}.", "Argument");
                     return Ansi.Style(host, text, code);
-                }, "<echo>{ @color('Done', 'green') }</echo>")
-            .Command("bold", "text", "Bold text.", "string", c => Ansi.Style(c.Host, c.Str(0), "1"))
-            .Command("dim", "text", "Dimmed text.", "string", c => Ansi.Style(c.Host, c.Str(0), "2"))
-            .Command("italic", "text", "Italic text.", "string", c => Ansi.Style(c.Host, c.Str(0), "3"))
-            .Command("underline", "text", "Underlined text.", "string", c => Ansi.Style(c.Host, c.Str(0), "4"))
-            .Command("terminal_width", "", "The width of the terminal in characters (80 when it isn't a terminal).", "number",
+                }, "<echo>{ @color('Done', 'green') }</echo>");
+            p.Command("bold", "text", "Bold text.", "string", c => Ansi.Style(c.Host, c.Str(0), "1"));
+            p.Command("dim", "text", "Dimmed text.", "string", c => Ansi.Style(c.Host, c.Str(0), "2"));
+            p.Command("italic", "text", "Italic text.", "string", c => Ansi.Style(c.Host, c.Str(0), "3"));
+            p.Command("underline", "text", "Underlined text.", "string", c => Ansi.Style(c.Host, c.Str(0), "4"));
+            p.Command("terminal_width", "", "The width of the terminal in characters (80 when it isn't a terminal).", "number",
                 c =>
                 {
                     // The width is returned as a double, the script's number type. Output that
                     // isn't a terminal, or a width that can't be read, gives 80.
                     try { return c.Host.IsInteractive ? (object)(double)c.Host.TerminalWidth : 80.0; }
                     catch (IOException) { return 80.0; }
-                })
-            .Command("is_terminal", "", "True when a person is at a terminal, false when input or output is redirected (a pipe, a file, a test). Use it to skip animations and prompts.", "bool", c => c.Host.IsInteractive,
+                });
+            p.Command("is_terminal", "", "True when a person is at a terminal, false when input or output is redirected (a pipe, a file, a test). Use it to skip animations and prompts.", "bool", c => c.Host.IsInteractive,
                 "<if @is_terminal()><clear /></if>");
 
         RegisterOutput(p);
@@ -147,7 +147,7 @@ public sealed class TerminalPackage : KScriptPackage
                     new ElementInfo(name, description, ContentKind.Text) { Context = ElementContext.OutsideEvaluation, Example = $"<{name}>Saved [report.pdf].</{name}>" },
                     run =>
                     {
-                        Write(run, o => o.Label(label, code, run.Text(), bracketed: true));
+                        Write(run, o => o.Label(label, code, run.Text(), format: true));
                         return null;
                     });
 
@@ -172,27 +172,27 @@ public sealed class TerminalPackage : KScriptPackage
                         case "success": Write(run, o => o.Success(text)); break;
                         case "warn": Write(run, o => o.Warn(text)); break;
                         // Only errors go to the error stream.
-                        case "error": Write(run, o => o.Error(text, bracketed: true), error: true); break;
+                        case "error": Write(run, o => o.Error(text, format: true), error: true); break;
                         default: Write(run, o => o.Info(text)); break;
                     }
                     return null;
-                })
-            .Element(
+                });
+            p.Element(
                 new ElementInfo("heading", "Prints a heading in bold yellow, like the sections of kscript --help.", ContentKind.Text) { Context = ElementContext.OutsideEvaluation, Example = "<heading>Settings:</heading>" },
                 run =>
                 {
                     Write(run, o => o.Heading(run.Text()));
                     return null;
-                })
-            .Element(
+                });
+            p.Element(
                 new ElementInfo("detail", "Prints a name, a line of dots and a value: \"  Version ........ 1.2\". The text is the value.", ContentKind.Text,
                     new AttributeInfo("name", AttributeKind.Text, "The name on the left.", required: true)) { Context = ElementContext.OutsideEvaluation, Example = "<detail name=\"Total\">{ 1 + 2 }</detail>" },
                 run =>
                 {
                     Write(run, o => o.TwoColumn(run.Template("name"), run.Text()));
                     return null;
-                })
-            .Element(
+                });
+            p.Element(
                 new ElementInfo("bullets", "Prints each item of a list on its own line, after a ⇂.", ContentKind.Empty,
                     new AttributeInfo("items", AttributeKind.Expression, "The list.", required: true)) { Context = ElementContext.OutsideEvaluation, Example = "<bullets items=\"['routes/web.kscript', 'views/home.html']\" />" },
                 run =>
@@ -202,8 +202,8 @@ public sealed class TerminalPackage : KScriptPackage
                     if (value is not List<object?> items) throw run.Error($"items needs a list, but got {Values.Describe(value)}.", "items", "Type");
                     Write(run, o => o.Bullets(items.Select(i => Values.ToStr(i))));
                     return null;
-                })
-            .Element(
+                });
+            p.Element(
                 new ElementInfo("task",
                     "Runs what's inside, then prints \"  name ........ 12ms DONE\" (or FAIL, when it throws: the error goes on to be caught as usual).",
                     ContentKind.Script,
@@ -227,8 +227,8 @@ public sealed class TerminalPackage : KScriptPackage
                         Write(run, o => o.TaskLine(name, ok, clock.Elapsed));
                     }
                     return null;
-                })
-            .Element(
+                });
+            p.Element(
                 new ElementInfo("table",
                     "Prints a list of maps (or of lists) as a table with borders, like kscript queue status. It takes the same rows, columns, align and header as a document's Table.", ContentKind.Empty,
                     new AttributeInfo("rows", AttributeKind.Expression, "The rows: a list of maps (each a row), or a list of lists (the first is the heading row).", required: true),
@@ -326,7 +326,7 @@ public sealed class TerminalPackage : KScriptPackage
 
     private static bool? Input(ElementRun run)
     {
-        string into = run.VariableName("into", writes: true);
+        string into = run.VariableName("into", true);
         // Case and surrounding spaces in type are ignored. No type means "string".
         string? type = run.Raw("type")?.Trim().ToLowerInvariant() ?? "string";
         // type="password" always hides the typing, even without secret.
@@ -384,7 +384,7 @@ public sealed class TerminalPackage : KScriptPackage
 
     private static bool? Picker(ElementRun run)
     {
-        string into = run.VariableName("into", writes: true);
+        string into = run.VariableName("into", true);
         // Only "file" asks for a file. Every other value, and none, asks for a folder.
         bool file = (run.Raw("type")?.Trim() ?? "folder") == "file";
         // Paths must exist unless must_exist is set to false.
@@ -417,7 +417,7 @@ public sealed class TerminalPackage : KScriptPackage
 
     private static bool? Menu(ElementRun run)
     {
-        string into = run.VariableName("into", writes: true);
+        string into = run.VariableName("into", true);
         bool multiple = run.Flag("multiple", false);
         var options = run.Eval("options");
         // What's shown, and what it stands for: a map shows its keys and stores their values.
@@ -446,7 +446,7 @@ public sealed class TerminalPackage : KScriptPackage
                 {
                     run.Scope.Declare(into, picked.Select(i => choices[i].Value).ToList());
                     // Positions are stored as doubles, the script's number type, counted from 0.
-                    if (run.Has("at")) run.Scope.Declare(run.VariableName("at", writes: true), picked.Select(i => (object?)(double)i).ToList());
+                    if (run.Has("at")) run.Scope.Declare(run.VariableName("at", true), picked.Select(i => (object?)(double)i).ToList());
                     return null;
                 }
                 run.Host.WriteLine($"Please choose numbers from 1 to {choices.Count}, such as 1, 3.");
@@ -460,7 +460,7 @@ public sealed class TerminalPackage : KScriptPackage
             if (chosen >= 0)
             {
                 run.Scope.Declare(into, choices[chosen].Value);
-                if (run.Has("at")) run.Scope.Declare(run.VariableName("at", writes: true), (double)chosen);
+                if (run.Has("at")) run.Scope.Declare(run.VariableName("at", true), (double)chosen);
                 return null;
             }
             run.Host.WriteLine($"Please choose a number from 1 to {choices.Count}.");
@@ -492,7 +492,7 @@ public sealed class TerminalPackage : KScriptPackage
 
     private static bool? Confirm(ElementRun run)
     {
-        string into = run.VariableName("into", writes: true);
+        string into = run.VariableName("into", true);
         // fallback is null when there is no default attribute. With a default, it is that flag's
         // value.
         bool? fallback = run.Has("default") ? run.Flag("default", false) : null;

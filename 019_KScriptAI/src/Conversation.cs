@@ -100,7 +100,7 @@ internal static class Conversation
 
             var result = interpreter.Call(tool.Function, [], arguments, scope, module);
             // A string result is sent as is, not JSON-quoted.
-            var text = result is string s ? s : Values.ToJson(result, pretty: false);
+            var text = result is string s ? s : Values.ToJson(result, false);
             return new() { Kind = AiBlockKind.ToolResult, Id = call.Id, Text = text };
         }
         catch (KScriptException error)

@@ -180,7 +180,7 @@ public sealed class FakeLanguageModel : ILanguageModel, IKObject
         // A map or list becomes compact JSON, so a schema-shaped answer parses back. Anything else
         // becomes its text.
         var text = Values.Unwrap(content) is Dictionary<string, object?> or List<object?>
-            ? Values.ToJson(content, pretty: false)
+            ? Values.ToJson(content, false)
             : Values.ToStr(content);
 
         // Always end_turn with text only, so Conversation returns after one round and never runs

@@ -277,7 +277,7 @@ public sealed partial class NetPackage : KScriptPackage
                 // Only an explicit false keeps an existing file, and then no request is made.
                 // Omitted or true downloads again.
                 if (File.Exists(path) && c.Has(2, "overwrite") && !Values.Truthy(c.Arg(2, "overwrite"))) return path;
-                if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || uri.Scheme is not (Uri.UriSchemeHttp or Uri.UriSchemeHttps))
+                if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || uri.Scheme is not ("http" or "https"))
                     throw c.Error((Wording)$"'{url}' isn't an http:// or https:// address.", "Argument");
                 // With a stub in place no network is used, and the file is written directly
                 // without the side file.
@@ -453,6 +453,43 @@ public sealed partial class NetPackage : KScriptPackage
         try { parsed = Values.ParseJson(response.Body); }
         catch (KScriptException e) { throw new KScriptException((Wording)$"The response from {response.Url} isn't JSON ({e.Message}).", "Format"); }
         return Shapes.MapAs(c.Interpreter, parsed, Shorthand("as"), "The response from " + response.Url, c.Scope, c.Module);
+    }
+    /// <summary>The request logic @api and @http_client share. A path such as '/api/notes' goes to the project's own routes in
+    /// this process; anything else must be an http(s) URL, sent with the options' method, body, headers and query, within its
+    /// timeout (100 seconds unless given). GET, HEAD and OPTIONS are tried again, retry_delay apart (100ms unless given), up to
+    /// retries more times when the network fails, the time runs out, or the server answers 429 or 5xx.</summary>
+    static ResponseValue Api(CallContext c, string url, Dictionary<string, object?> options)
+    {
+        url = WithQuery(c, url, options);
+        if (url.StartsWith('/')) return Local(c, url, options);
+        if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || uri.Scheme is not ("http" or "https"))
+            throw c.Error((Wording)$"'{url}' isn't an http:// or https:// address, or a path of this app such as '/api/notes'.", "Argument");
+        string method = options.GetValueOrDefault("method") is { } m ? Values.ToStr(m).ToUpperInvariant() : "GET";
+        if (!IsToken(method)) throw c.Error((Wording)$"'{method}' isn't an HTTP method.", "Argument");
+        double seconds = options.GetValueOrDefault("timeout") is { } t ? Duration.Seconds(t, "timeout") : 100;
+        if (seconds <= 0 || !double.IsFinite(seconds) || seconds > MaxWait)
+            throw c.Error((Wording)"timeout must be positive and at most 24 days.", "Argument");
+        double retries = options.GetValueOrDefault("retries") is { } r ? Values.ToNumber(r, "retries") : 0;
+        if (retries < 0 || retries != Math.Truncate(retries)) throw c.Error((Wording)"retries must be a whole number of 0 or more.", "Argument");
+        double delay = options.GetValueOrDefault("retry_delay") is { } d ? Duration.Seconds(d, "retry_delay") : 0.1;
+        bool again = method is "GET" or "HEAD" or "OPTIONS";
+        for (int attempt = 0; ; attempt++)
+        {
+            bool last = !again || attempt >= retries;
+            using CancellationTokenSource source = CancellationTokenSource.CreateLinkedTokenSource(c.Interpreter.Options.Cancellation);
+            source.CancelAfter(TimeSpan.FromSeconds(seconds));
+            try
+            {
+                ResponseValue response = Send(c, uri, method, options, source.Token);
+                if (last || (response.Status != 429 && response.Status < 500)) return response;
+            }
+            catch (OperationCanceledException) when (!c.Interpreter.Options.Cancellation.IsCancellationRequested)
+            {
+                if (last) throw new KScriptException((Wording)$"{url} didn't answer within {seconds} seconds. Give a longer timeout: if it is slow.", "Timeout");
+            }
+            catch (KScriptException e) when (e.Type == "Network" && !last) { }
+            Thread.Sleep(TimeSpan.FromSeconds(delay));
+        }
     }
     /// <summary>
     /// True only for a non-empty string of the characters an HTTP token allows, such as a header

@@ -204,6 +204,27 @@ internal sealed partial class LoopbackJsonConnection : IKObject, IDisposable {
     public bool TryCallMethod(CallContext call, string name, out object? result) {
       result = null; return false;
     }
+    /// <summary>One read or write on the socket: one at a time each way, only while the transaction is active, within
+    /// its deadline. A failure part-way closes the connection, since it may leave half a frame on the socket.</summary>
+    private object? Use(SemaphoreSlim gate, Func<Stream, object?> work) {
+      lock (lifetime) {
+        if (!Active) throw new KScriptException("The transaction has ended: use the stream only inside its action.", "Argument");
+        operations++;
+      }
+      try {
+        gate.Wait(deadline);
+        try { return work(owner.client.GetStream()); }
+        finally { gate.Release(); }
+      } catch (OperationCanceledException) when (!userCancellation.IsCancellationRequested) {
+        owner.Dispose(); throw TimedOut();
+      } catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException or SocketException) {
+        owner.Dispose(); throw Disconnected(e.Message);
+      } catch (Exception e) when (e is InvalidDataException or JsonException) {
+        owner.Dispose(); throw new KScriptException(e.Message, "Format");
+      } finally {
+        lock (lifetime) operations--;
+      }
+    }
     internal void Send(Dictionary<string, object?> frame) => Use(writers, stream => {
       JsonLineFrames.Write(stream, frame, deadline); return null;
     });

@@ -29,7 +29,7 @@ namespace KScript.UI
 
         // <KScript.Stack>, <KScript.Row>, <KScript.Label>, <KScript.Button> and
         // <KScript.Spacer>: each becomes a node of the window's tree.
-        internal static bool? Node(Runtime.ElementRun run, string type, bool text)
+        internal static bool? Node(Runtime.ElementRun run, string type, bool withContent = false)
         {
             UINode? parent = UISession.CurrentParent;
             if (parent == null)
@@ -40,7 +40,7 @@ namespace KScript.UI
             parent.Children.Add(node);
 
             // Text nodes take their content as text, and their child elements aren't run.
-            if (text) node.Text = run.Text();
+            if (withContent) node.Text = run.Text();
             else if (run.Element.ChildElements.Any())
             {
                 // Push and Pop bracket the children so they attach here, and finally restores the
@@ -102,7 +102,7 @@ namespace KScript.UI
                         if (reading.Problems.Count > 0) throw run.Error(reading.Problems[0].Item2.Replace("@bind", run.Element.Name), "bind", "Syntax");
                         string path = reading.Path;
                         // The variable's current value seeds the node's "value" prop.
-                        if (!scope.TryGet(path, ref window))
+                        if (!scope.TryGet(path, out window))
                             throw run.Error($"bind=\"{path}\": ${path} isn't declared. Add <let name=\"{path}\" value=\"…\" /> directly inside <KScript.Window>.", "bind", "Name");
                         node.Bind = path;
                         node.Binding = reading;

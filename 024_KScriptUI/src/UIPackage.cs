@@ -61,7 +61,7 @@ public sealed class UIPackage : KScriptPackage
     /// Bind is one shared instance, used by TextBox, CheckBox, Select and Slider. Required: true
     /// makes every one of them need a bind.
     /// </summary>
-    static readonly AttributeInfo Bind = new("bind", AttributeKind.Name, "The variable it shows and changes. Declare it with <let> directly inside <KScript.Window>.", Required: true);
+    static readonly AttributeInfo Bind = new("bind", AttributeKind.Name, "The variable it shows and changes. Declare it with <let> directly inside <KScript.Window>.", required: true);
     /// <summary>
     /// These options are spread only into TextBox. The other bound elements take Bind without them.
     /// </summary>
@@ -112,7 +112,7 @@ public sealed class UIPackage : KScriptPackage
         // The Layout example adds columns="2" only for Grid, because its columns attribute is
         // required.
         Layout(p, "Grid", "Lays its items out in equal columns, filling each row in turn: a board, a keypad, a gallery.", [Gap,
-            new AttributeInfo("columns", AttributeKind.Value, "How many columns.", Required: true)]);
+            new AttributeInfo("columns", AttributeKind.Value, "How many columns.", required: true)]);
 
         p.Element(new ElementInfo("Text", "Shows text. `{ }` inserts values.", ContentKind.Text,
                 With(Box,
@@ -160,7 +160,7 @@ public sealed class UIPackage : KScriptPackage
         // options is required, since a Select has nothing to show without choices.
         p.Element(new ElementInfo("Select", "A drop-down list tied to a variable.", ContentKind.Empty,
                 With(Box,
-            [Bind, new AttributeInfo("options", AttributeKind.Value, "The choices: a list of values, a list of { label, value } maps, or a map from label to value.", Required: true),
+            [Bind, new AttributeInfo("options", AttributeKind.Value, "The choices: a list of values, a list of { label, value } maps, or a map from label to value.", required: true),
             OnChange, Disabled]))
         { Context = ElementContext.Blocks, Example = """<Select bind="speed" options="{ Slow: 400, Normal: 150, Fast: 40 }" />""" },
             run => UIElements.Node(run, "Select"));
@@ -193,9 +193,9 @@ public sealed class UIPackage : KScriptPackage
         // The every attribute is typed as a duration. A plain number is read as seconds, so
         // every="1" means the same as 1s.
         p.Element(new ElementInfo("Timer", "Runs on_tick again and again while it is in the layout (and `when` is true). The next tick is counted from when the last one finished.", ContentKind.Empty,
-                [new AttributeInfo("every", AttributeKind.Value, "How long between ticks: 500ms, 1s. A plain number is seconds.", Required: true) { Type = "duration" },
+                [new AttributeInfo("every", AttributeKind.Value, "How long between ticks: 500ms, 1s. A plain number is seconds.", required: true) { Type = "duration" },
             new AttributeInfo("when", AttributeKind.Value, "Only tick while this is true, e.g. when=\"$playing\"."),
-            new AttributeInfo("on_tick", AttributeKind.Expression, "Runs on every tick.", Required: true)])
+            new AttributeInfo("on_tick", AttributeKind.Expression, "Runs on every tick.", required: true)])
         { Context = ElementContext.Blocks, Example = """<Timer every="100ms" when="$playing" on_tick="$frame += 1" />""" },
             run => UIElements.Node(run, "Timer"));
 

@@ -125,7 +125,7 @@ public sealed class UISession
 	{
 		if (CurrentParent != null)
 		{
-			throw run.Error($"A <Window> can't be inside another window.", code: "Syntax");
+			throw run.Error($"A <Window> can't be inside another window.", type: "Syntax");
 		}
 		var session = new UISession(run);
 		var setup = run.Element.Children
@@ -202,7 +202,7 @@ public sealed class UISession
 		try
 		{
 			var scope = h.Scope.Child();
-			scope.Declare("event", evt ?? new Dictionary<string, object>(), readOnly: false);
+			scope.Declare("event", evt ?? new Dictionary<string, object>(), isConst: false);
 			Interpreter.RunHandler(h.Statements, scope, h.Module, true);
 		}
 		catch (KScriptException error)

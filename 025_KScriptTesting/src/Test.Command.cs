@@ -136,11 +136,11 @@ public static class TestCommand
     {
       var badPaths = new List<string>();
       var files = TestRunner.Discover(paths, badPaths);
-      foreach (var bad in badPaths) new CliOutput(error).Error($"There is no file or folder at '{bad}'.", wrap: true);
+      foreach (var bad in badPaths) new CliOutput(error).Error($"There is no file or folder at '{bad}'.", format: true);
       if (badPaths.Count > 0) return 2;
       if (files.Count == 0)
       {
-        new CliOutput(error).Error($"No test files found in {string.Join(", ", paths)}. Test files are named like greet.test.kscript (or greet.test.ks.xml); create one with kscript make test greet.", wrap: true);
+        new CliOutput(error).Error($"No test files found in {string.Join(", ", paths)}. Test files are named like greet.test.kscript (or greet.test.ks.xml); create one with kscript make test greet.", format: true);
         return 1;
       }
 
