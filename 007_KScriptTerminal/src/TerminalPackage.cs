@@ -246,7 +246,7 @@ public sealed class TerminalPackage : KScriptPackage
                     var align = Enumerable.Range(0, data.ColumnCount).Select(i => data.AlignOf(i) switch
                     {
                         "right" => CliAlign.Right,
-                        "center" => CliAlign.Centre,
+                        "center" => CliAlign.Center,
                         _ => CliAlign.Left
                     }).ToList();
                     // Null cells print as empty strings.

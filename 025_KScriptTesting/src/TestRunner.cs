@@ -186,7 +186,7 @@ public static class TestRunner
 
         var fileOutput = new StringWriter();
         // The file's output goes to a buffer of its own, and it runs from its own folder.
-        var host = new KScriptHost(fileOutput, fileOutput, new StringReader(string.Empty), explicitConsole: false)
+        var host = new KScriptHost(fileOutput, fileOutput, new StringReader(string.Empty), interactive: false)
         {
             WorkingDirectory = Path.GetDirectoryName(full),
             TestFile = full,
@@ -253,7 +253,7 @@ public static class TestRunner
                     Outcome = TestOutcome.Skipped, Message = test.Skip ?? "not marked only", Line = test.Line });
                 continue;
             }
-            var span = Timings.Enter(TimingKind.TestRun, test.FullName, null, $"{test.Module.DisplayName}:{test.Line}");
+            var span = Timings.Enter(TimingKind.Test, test.FullName, null, $"{test.Module.DisplayName}:{test.Line}");
             TestResult ran;
             try { ran = RunTest(test, interpreter, session, settings, test.Timeout ?? timeout, full); }
             finally { span?.Leave(); }
