@@ -218,7 +218,7 @@ public sealed class AuthApp
         // one.
         return Apps.GetOrAdd(key, _ => Create());
 
-        AuthApp Create() => new(full, AppFolders.CleanName(AppFolders.AppNameFor(full)), settings);
+        AuthApp Create() => new(full, AppFolders.CleanName(AppFolders.AppNameFor(full, null)), settings);
     }
 
     /// <summary>The application serving the given CGI folder, with the project's settings —
@@ -353,7 +353,7 @@ public sealed class AuthApp
         // Rounded up, so the wait never shows as 0: with Lockout 300 and 299.2 seconds waited,
         // left is 1 and the text reads "1 second".
         var left = (int)Math.Ceiling(Settings.Lockout - waited);
-        throw new KScriptException(new Wording($"Too many sign-in attempts. Try again in {left} second{(left == 1 ? "" : "s")}."),
+        throw new KScriptException((Wording)$"Too many sign-in attempts. Try again in {left} second{(left == 1 ? "" : "s")}.",
             "TooManyRequests")
         { Fields = { ["retry_after"] = (double)left } };
         }

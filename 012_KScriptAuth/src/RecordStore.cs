@@ -70,7 +70,7 @@ public abstract class RecordStore
         // from AuthApp.KeyOf passes.
         if (key == null || !SafeKey.IsMatch(key))
         {
-            throw new KScriptException(new Wording($"'{key}' isn't a record key."), "Argument");
+            throw new KScriptException((Wording)$"'{key}' isn't a record key.", "Argument");
         }
         return key;
     }
@@ -142,7 +142,7 @@ public sealed class FileRecordStore : RecordStore
         // The staged name ends in .tmp- and eight hex digits, not .json, so All never lists a
         // half-written file, and two concurrent Puts to one key write different files.
         var staged = path + ".tmp-" + Guid.NewGuid().ToString("N")[..8];
-        File.WriteAllText(staged, Values.ToJson(record, pretty: true)!, new System.Text.UTF8Encoding(false));
+        File.WriteAllText(staged, Values.ToJson(record, indented: true)!, new System.Text.UTF8Encoding(false));
         // The rename swaps the record in one step: a reader sees the old file or the new one,
         // never a partial write; the last rename wins.
         File.Move(staged, path, overwrite: true);

@@ -266,7 +266,7 @@ public sealed partial class HttpApp
         StartupConfig?.CopyTo(host);
         // Each request's interpreter shares the server script cache and stops at MaxSteps, at a
         // call depth of 200, or at the request deadline.
-        return new Interpreter(host, options: new InterpreterOptions { MaxSteps = MaxSteps, MaxCallDepth = 200, Scripts = ScriptCache.Server, ShortLived = true, Cancellation = RequestDeadline.TokenOr() });
+        return new Interpreter(host, options: new InterpreterOptions { MaxSteps = MaxSteps, MaxCallDepth = 200, Scripts = ScriptCache.Server, ShortLived = true, Cancellation = RequestDeadline.TokenOr(CancellationToken.None) });
     }
 
     /// <summary>Run the declared route files in order, each into the same route table.</summary>
@@ -399,6 +399,52 @@ public sealed partial class HttpApp
         var cookies = RequestHooks.Finish(request);
         result?.Cookies.AddRange(cookies);                           // the cookies the request hooks set ride the answer
         return result;
+    }
+
+    /// <summary>Run the route files for this request, match the route, and answer through its middleware and controller; null when no route matches and the path is no API path, so the pages answer.</summary>
+    private PageResult? HandleHere(Dictionary<string, object?> request)
+    {
+        var ctx = new RequestContext(this, request);
+        var method = Values.ToStr(request[RequestFields.Method.Name]);
+        var path = Values.ToStr(request[RequestFields.Path.Name]);
+        HttpResponse response;
+        try
+        {
+            // The route files run again for each request, so their controllers belong to this request's interpreter.
+            var interpreter = NewInterpreter(ctx);
+            RunRouteFiles(ctx, interpreter);
+            var match = ctx.Table.Match(method, path);
+            if (match == null)
+            {
+                if (!IsApiPath(path)) return null;
+                response = ctx.ErrorResponse(404, $"There is no route for {method} {path}.");
+            }
+            else if (match.Route == null)
+            {
+                // The path is known under other methods: OPTIONS is told which, anything else gets 405.
+                var allowed = (match.Allowed ?? []).Append("OPTIONS").Distinct().ToList();
+                response = method == "OPTIONS" ? new HttpResponse(204, string.Empty) : ctx.ErrorResponse(405, $"{path} doesn't answer {method}. It answers {string.Join(", ", allowed)}.");
+                response.Headers["Allow"] = string.Join(", ", allowed);
+            }
+            else
+            {
+                var route = match.Route;
+                ctx.Route = route;
+                var pathParams = (Dictionary<string, object?>)request[RequestFields.Params.Name]!;
+                foreach (var pair in match.Parameters) pathParams[pair.Key] = pair.Value;
+                request[RouteRequestFields.Route.Name] = route.Name;
+                request[RequestFields.RouteInfo.Name] = RouteCatalog.HttpInfo(route, null);
+                response = ReadJson(ctx, request, out var bad)
+                    ? Pipeline(ctx, interpreter, route.Middleware, 0, request, r => CallController(ctx, interpreter, route, r))
+                    : bad!;
+            }
+        }
+        catch (HttpAbortSignal stop) { response = stop.Response; }
+        catch (KScriptException ex) when (ErrorTypes.StatusOf(ex) is int status) { response = StatusAnswer(ctx, request, ex, status); }
+        catch (Exception ex) when (StatusError(ex) is { } inner) { response = StatusAnswer(ctx, request, inner, ErrorTypes.StatusOf(inner)!.Value); }
+        catch (KScriptException ex) { response = Failure(ctx, ex.Location != null ? ex.Location + ": " + ex.Message : ex.Message); }
+        catch (PageException ex) { response = Failure(ctx, ex.Message); }
+        return ToPage(response, method);
     }
 
     /// <summary>

@@ -307,8 +307,8 @@ sealed record ModelFormBinding(string Model, string Owner, HashSet<string> Field
 
     // Session auth and CSRF come after the inherited middleware and before the element's own.
     var middleware = ctx.MiddlewareFor(run).ToList();
-    middleware.Add(new("auth", "session"));
-    middleware.Add(new("csrf"));
+    middleware.Add(new("auth", "session", null));
+    middleware.Add(new("csrf", null, null));
     middleware.AddRange(HttpPackage.ResolveMiddleware(run, run.Raw("middleware"), "middleware"));
 
     ctx.Add(run, new()
@@ -318,7 +318,7 @@ sealed record ModelFormBinding(string Model, string Owner, HashSet<string> Field
       Pattern = new(path),
       Methods = ["POST"],
       Middleware = middleware,
-      Controller = new(name, call => binding.Submit(ctx, call)),
+      Controller = new NativeFunction(name, call => binding.Submit(ctx, call)),
       ControllerName = binding.Model + " model form",
       Api = ctx.Api,
       Module = run.Module,

@@ -107,7 +107,7 @@ public static class HttpServer
             }
         }
         var (authData, authState) = AuthApp.StorageFolders(projectRoot,
-            AppFolders.AppNameFor(projectRoot), settings);
+            AppFolders.AppNameFor(projectRoot, null), settings);
         HideAuthStores(authData, authState);
         // The auth settings may name their own folder.
         if (settings.Folder is { } folder)
@@ -180,9 +180,9 @@ public static class HttpServer
             {
                 // The merged route table as JSON, schemas inline.
                 app.LoadStartupConfig();
-                var routes = RouteCatalog.Entries(app, app.Table(), null, null, null, withVersions: false);
+                var routes = RouteCatalog.Entries(app, app.Table(), null, null, null, includeData: true);
                 if (!app.HasRoutes && routes.Count == 0) return NoRoutes();
-                output.WriteLine(Runtime.Values.ToJson(routes, indent: true));
+                output.WriteLine(Runtime.Values.ToJson(routes, indented: true));
                 return 0;
             }
             if (plain) { output.Write(HttpApp.Describe(app.LoadRoutes(), app.SiteRoot)); return 0; }

@@ -144,3 +144,25 @@ internal static partial class PasskeyEndpoints
         Headers = { ["Cache-Control"] = "no-store" },
     };
 }
+
+internal static partial class PasskeyEndpoints
+{
+    /// <summary>Run the ceremony step the path names for the request's session, and answer its JSON; the session's cookies ride the answer.</summary>
+    private static PageResult Finish(HttpApp app, Dictionary<string, object?> request)
+    {
+        string[] parts = Values.ToStr(request["path"])[Prefix.Length..].Split('/');
+        var auth = KScript.Auth.AuthRequest.For(request, app.Auth);
+        PageResult result;
+        try
+        {
+            result = Json(200, KScript.Auth.Passkeys.Handle(auth, parts[0], parts[1], Values.ToStr(request.GetValueOrDefault("body") ?? string.Empty)));
+        }
+        catch (KScriptException ex)
+        {
+            result = Json(ErrorTypes.StatusOf(ex) ?? 400, Values.ToJson(new Dictionary<string, object?> { ["error"] = ex.Message }, false));
+            if (ex.Fields.TryGetValue("retry_after", out var retry)) result.Headers["Retry-After"] = Values.ToStr(retry);
+        }
+        result.Cookies.AddRange(RequestHooks.Finish(request));
+        return result;
+    }
+}

@@ -95,7 +95,7 @@ internal static class ProviderEndpoints
         {
             limit.MaxRequestBodySize = MaxBodyBytes;
         }
-        (Dictionary<string, object?> fields, PageResult? refused) = await PageServer.ReadPageRequestAsync(request, delta: false, cap: 0, memoryCap: 1 << 20);
+        (Dictionary<string, object?> fields, PageResult? refused) = await PageServer.ReadPageRequestAsync(request, live: false, bodyLimit: MaxBodyBytes);
         // A refusal from the form reader, such as a body over its cap, is returned as it is.
         if (refused != null)
         {
@@ -195,7 +195,7 @@ internal static class ProviderEndpoints
         // Json is chosen first, then Html, then Text. A missing Text gives an empty plain body.
         if (answer.Json != null)
         {
-            return new PageResult { Status = answer.Status, ContentType = "application/json; charset=utf-8", Body = Values.ToJson(answer.Json, pretty: false) };
+            return new PageResult { Status = answer.Status, ContentType = "application/json; charset=utf-8", Body = Values.ToJson(answer.Json, indented: false) };
         }
         if (answer.Html != null)
         {

@@ -168,7 +168,7 @@ internal sealed class RequestContext
         }
     }
 
-    public void Push(string prefix, string middleware, string namePrefix, bool? api)
+    public void Push(string prefix, string middleware, string namePrefix, bool? api = null)
     {
         // The first group pushes a file-level frame beneath it. It carries the file's prefix, its
         // Api flag and the settings' middleware, so those wrap every group in the file.
