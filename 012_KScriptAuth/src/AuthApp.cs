@@ -56,7 +56,7 @@ public sealed class AuthApp
             ? new FileRecordStore(Path.Combine(data, "users"))
             : new ModelRecordStore(ModelStore.Load(
                 AppFolders.TestHost ?? KScriptHost.ForText(new StringWriter(), null), root,
-                settings.Users, "http.auth.users"), signupByPasskey: settings.PasskeySignup);
+                settings.Users, "http.auth.users"), passkeySignup: settings.PasskeySignup);
 
         stateFolder = state;
         if (settings.Sessions == "database")
@@ -84,7 +84,7 @@ public sealed class AuthApp
 
         PasskeyStore = settings.Passkeys == "database"
             ? new PasskeyStore(Database.For(AppFolders.TestHost ??
-                new KScriptHost(null, null, null, false) { WorkingDirectory = root }, root), settings.AutoCreate)
+                new KScriptHost(null, null, null, false) { WorkingDirectory = root }, root, null), settings.AutoCreate)
             : new PasskeyStore(Path.Combine(data, "_passkeys", "passkeys.sqlite"));
     }
 

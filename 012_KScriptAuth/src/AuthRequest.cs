@@ -273,7 +273,7 @@ public sealed class AuthRequest
     }
 
     // The session the passkey handshake runs in, allowed to make a session for a guest that sent none.
-    internal string? PasskeySessionKey(bool create) => Session(create) is not null ? AuthApp.KeyOf(sessionId!) : null;
+    internal string? PasskeySessionKey(bool create = false) => Session(create) is not null ? AuthApp.KeyOf(sessionId!) : null;
 
     /// <summary>
     /// Reading the token creates a session if there is none, so a page that renders a form starts
@@ -516,7 +516,7 @@ public sealed class AuthRequest
 
     // @session()->intended reads this back: the local path a visitor was headed to before signing in.
     public void RememberIntended(string url) { if (Safe(url)) Put("_intended", url); }
-    public string Intended(string fallback)
+    public string Intended(string? fallback = null)
     {
         string? url = AuthApp.Text(Get("_intended"));
         Forget("_intended");

@@ -146,7 +146,7 @@ internal sealed class PasskeyStore
             var textKey = q.KeyText;
             var longText = q.LongText;
             foreach (var sql in q.CreateTable(AccountsTable, new[] { $"{Q("rp")} {textKey} NOT NULL", $"{user} {textKey} NOT NULL",
-                        $"{Q("handle")} {textKey} NOT NULL UNIQUE", $"PRIMARY KEY ({Q("rp")}, {user})" })
+                        $"{Q("handle")} {textKey} NOT NULL UNIQUE", $"PRIMARY KEY ({Q("rp")}, {user})" }, Array.Empty<TableIndex>(), true)
                     .Concat(q.CreateTable(UsersTable, new[] { $"{Q("id")} {textKey} PRIMARY KEY",
                         $"{Q("rp")} {textKey} NOT NULL", $"{Q("profile")} {longText} NOT NULL",
                         $"FOREIGN KEY ({Q("rp")}, {Q("id")}) REFERENCES {Q(AccountsTable)} ({Q("rp")}, {user}) ON DELETE CASCADE" }))
@@ -155,8 +155,8 @@ internal sealed class PasskeyStore
                         $"{Q("backup_eligible")} {q.BigInteger} NOT NULL", $"{Q("created_at")} {textKey} NOT NULL",
                         $"{Q("last_used_at")} {textKey}", $"PRIMARY KEY ({Q("rp")}, {Q("id")})",
                         $"FOREIGN KEY ({Q("rp")}, {user}) REFERENCES {Q(AccountsTable)} ({Q("rp")}, {user}) ON DELETE CASCADE" },
-                        new[] { new TableIndex("ix_kscript_passkeys_owner", new[] { "rp", "user_id" }, false) })))
-                database.Execute(null, new SqlStatement(sql), null);
+                        new[] { new TableIndex("ix_kscript_passkeys_owner", new[] { "rp", "user_id" }, false) }, true)))
+                database.Execute(null, new SqlStatement(sql, []), null);
             initialized = true;
         }
     }

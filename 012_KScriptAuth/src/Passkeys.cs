@@ -137,8 +137,8 @@ public static class Passkeys
         var pending_key = AuthApp.KeyOf(string.Join("\n", session_key, origin, rp, action, user_id));
         var fido = new Fido2(new Fido2Configuration
         {
-            RPID = rp,
-            RPName = auth.App.Name,
+            ServerDomain = rp,
+            ServerName = auth.App.Name,
             Origins = new HashSet<string> { origin },
             Timeout = (uint)(Lifetime * 1000),
             ChallengeSize = 32,

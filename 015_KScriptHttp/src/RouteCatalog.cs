@@ -23,10 +23,10 @@ internal static class RouteCatalog
                         new ParameterInfo("kind", true, false, null, null, new[] { "page", "http" }),
                         new ParameterInfo("data_type", true, false, "A declared record type used by the routes' data option.", "type")
                         {
-                            TypeConstraint = TypeArgumentConstraint.RuntimeType,
+                            TypeConstraint = TypeArgumentConstraint.DeclaredRecord,
                             ResultField = "data"
                         },
-                        new ParameterInfo("locale", true, false, typeName: "string")
+                        new ParameterInfo("locale", true, false, type: "string")
                     })
                 })
         {
@@ -137,7 +137,7 @@ internal static class RouteCatalog
         // Pages carry no route data, so any data_type filter leaves them out entirely.
         if (kind != "http" && dataType == null)
             foreach (var page in app.PageSite.Pages(path => OwnsPath(app, table, path)))
-                entries.Add(PageInfo(page.Path, page.Params, PageLabelKey(app, page.File), label));
+                entries.Add(PageInfo(page.UrlPath, page.ParamNames.OfType<string>(), PageLabelKey(app, page.File), label));
         return entries;
     }
 
@@ -159,7 +159,7 @@ internal static class RouteCatalog
                     lines.Add(line);
                     if (line == "---") break;
                 }
-                return MarkdownText.SplitFrontMatter(string.Join('\n', lines) + '\n').Attributes
+                return MarkdownText.SplitFrontMatter(string.Join('\n', lines) + '\n').Meta
                     .GetValueOrDefault("label_key") as string;
             }
             var block = new char[32768];
