@@ -149,7 +149,7 @@ internal sealed class PasskeyStore
                         $"{Q("handle")} {textKey} NOT NULL UNIQUE", $"PRIMARY KEY ({Q("rp")}, {user})" }, Array.Empty<TableIndex>(), true)
                     .Concat(q.CreateTable(UsersTable, new[] { $"{Q("id")} {textKey} PRIMARY KEY",
                         $"{Q("rp")} {textKey} NOT NULL", $"{Q("profile")} {longText} NOT NULL",
-                        $"FOREIGN KEY ({Q("rp")}, {Q("id")}) REFERENCES {Q(AccountsTable)} ({Q("rp")}, {user}) ON DELETE CASCADE" }))
+                        $"FOREIGN KEY ({Q("rp")}, {Q("id")}) REFERENCES {Q(AccountsTable)} ({Q("rp")}, {user}) ON DELETE CASCADE" }, Array.Empty<TableIndex>(), true))
                     .Concat(q.CreateTable(CredentialsTable, new[] { $"{Q("rp")} {textKey} NOT NULL", $"{Q("id")} {textKey} NOT NULL",
                         $"{user} {textKey} NOT NULL", $"{Q("public_key")} {longText} NOT NULL", $"{Q("counter")} {q.BigInteger} NOT NULL",
                         $"{Q("backup_eligible")} {q.BigInteger} NOT NULL", $"{Q("created_at")} {textKey} NOT NULL",

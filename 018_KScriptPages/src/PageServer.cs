@@ -66,12 +66,8 @@ public static class PageServer
             app.Run(async http =>
             {
                 var start = DateTime.UtcNow;
-                var recorder = http.Features.Get<TimingFeature>()?.Recorder;
-                var waited = recorder?.Elapsed ?? 0;
-                // One deadline covers the whole request, named after the request line the log shows.
-                var deadline = new RequestDeadline(http.Request.Method + " " + http.Request.Path, site.RequestTimeout);
-                // Keep the pages route in the access-log line, so serving keeps saying what it served.
-                KScript.Output.AccessLog.SetDescription(http, site.DescribeRoute(http.Request.Path.Value ?? "/"));
+                // One deadline covers the whole request.
+                using var deadline = RequestDeadline.Start(site.RequestTimeout, http.RequestAborted);
                 // The live stream is bound before the page runs and completed only after errors
                 // and response problems have become a reply. That way it sees the same status the
                 // browser gets.
@@ -79,20 +75,13 @@ public static class PageServer
                 PageResult result;
                 try
                 {
-                    using (deadline.Scope(http.RequestAborted))
-                    {
-                        // The deadline scope covers only producing the result. Writing the
-                        // response happens outside it.
-                        result = handler is not null
-                            ? await handler(http.Request)
-                            : await HandleAsync(site, http.Request, types);
-                    }
+                    result = handler is not null
+                        ? await handler(http.Request)
+                        : await HandleAsync(site, http.Request, types);
                 }
-                catch (DeadlineExceeded) when (deadline.Expired)
+                catch (Exception ex) when (deadline?.Expired == true && ex is OperationCanceledException or KScriptException)
                 {
-                    // Only a deadline that has really run out becomes a 503. Any other
-                    // DeadlineExceeded propagates.
-                    if (site.RequestTimeout is { } limit) RequestTimeout.Note(http, limit.ToString());
+                    // Only a deadline that has really run out becomes a 503.
                     result = TimedOut(deadline, !site.HideErrorDetails);
                 }
                 catch (LiveExpiredException ex)
@@ -126,7 +115,6 @@ public static class PageServer
                 }
                 await live.CompleteAsync(result.Status, deadline);
                 http.Response.StatusCode = result.Status;
-                if (RequestTimeout.Current(http) is { } behind && result.Status != 408) behind.Wrote = true;
                 http.Response.ContentType = result.ContentType;
                 // Headers replace any value already set. Cookies are appended, so several
                 // Set-Cookie lines all go out.
@@ -136,16 +124,13 @@ public static class PageServer
                 if (result.FilePath is not null)
                 {
                     await http.Response.SendFileAsync(result.FilePath);
-                    // Timing is finished only once the response has started. The time already
-                    // waited before this request's work is passed along with it.
-                    if (http.Response.HasStarted) recorder?.Finish(TimingPart.Respond, waited);
-                    cli?.Log($"{http.Request.Path} {http.Response.StatusCode} {(DateTime.UtcNow - start).TotalMilliseconds:0}ms");
+                    cli?.Line($"{http.Request.Path} {http.Response.StatusCode} {(DateTime.UtcNow - start).TotalMilliseconds:0}ms");
                     return;
                 }
                 // A client that goes away cancels the write through RequestAborted.
-                await http.Response.WriteAsync(result.Body, http.RequestAborted);
-                if (http.Response.HasStarted) recorder?.Finish(TimingPart.Respond, waited);
-                cli?.Log($"{http.Request.Path} {http.Response.StatusCode} {(DateTime.UtcNow - start).TotalMilliseconds:0}ms");
+                if (result.BodyBytes is not null) await http.Response.Body.WriteAsync(result.BodyBytes, http.RequestAborted);
+                else await http.Response.WriteAsync(result.Body, http.RequestAborted);
+                cli?.Line($"{http.Request.Path} {http.Response.StatusCode} {(DateTime.UtcNow - start).TotalMilliseconds:0}ms");
             });
             url = host == "localhost" ? $"http://localhost:{port}" : $"http://{host}:{port}";
             // A slot that is already taken fails in StartAsync, before anything is printed.

@@ -27,16 +27,16 @@ public sealed class WebPackage : KScriptPackage
       new ElementInfo(
         "live",
         "A reactive block: its on-* handlers run on the server and only this block is redrawn. No page JavaScript needed.",
-        ContentKind.Declarations,
+        ContentKind.Markup,
         new[]
         {
-          new AttributeInfo("id", AttributeKind.String, "A name for the block, unique on the page. Omit it to assign one in render order."),
+          new AttributeInfo("id", AttributeKind.Text, "A name for the block, unique on the page. Omit it to assign one in render order."),
           new AttributeInfo("lazy", AttributeKind.Bool, "Load the block when it enters the viewport."),
           new AttributeInfo("defer", AttributeKind.Bool, "Load the block after the initial document is ready."),
         }
       )
       {
-        Context = ElementContext.File,
+        Context = ElementContext.Page,
         Example =
           "<live id=\"counter\">\n"
           + "  <state name=\"count\" value=\"0\" />\n"
@@ -50,7 +50,7 @@ public sealed class WebPackage : KScriptPackage
       new ElementInfo(
         "placeholder",
         "What a lazy or deferred live component shows before it loads.",
-        ContentKind.Declarations
+        ContentKind.Markup
       )
       {
         Example =
@@ -59,7 +59,7 @@ public sealed class WebPackage : KScriptPackage
           + "  <state name=\"day\" value=\"@today()\" />\n"
           + "  <p>The report for {$day}</p>\n"
           + "</live>",
-        Context = ElementContext.File,
+        Context = ElementContext.Page,
         MustBeInside = new[] { "live" },
       }
     );
@@ -68,18 +68,18 @@ public sealed class WebPackage : KScriptPackage
       new ElementInfo(
         "state",
         "A variable of a <live> block that keeps its value between events.",
-        ContentKind.None,
+        ContentKind.Empty,
         new[]
         {
-          new AttributeInfo("name", AttributeKind.Name, "The variable to declare.", required: true),
-          new AttributeInfo("value", AttributeKind.Value, "Its starting value.", required: true),
-          new AttributeInfo("session", AttributeKind.String, "A session key used to keep this state across page visits."),
+          new AttributeInfo("name", AttributeKind.DeclareVariable, "The variable to declare.", required: true),
+          new AttributeInfo("value", AttributeKind.Expression, "Its starting value.", required: true),
+          new AttributeInfo("session", AttributeKind.Text, "A session key used to keep this state across page visits."),
           new AttributeInfo("locked", AttributeKind.Bool, "Only actions on the server can change this state."),
-          new AttributeInfo("query", AttributeKind.String, "A URL query parameter synchronized with this state."),
+          new AttributeInfo("query", AttributeKind.Text, "A URL query parameter synchronized with this state."),
         }
       )
       {
-        Context = ElementContext.File,
+        Context = ElementContext.Page,
         MustBeInside = new[] { "live" },
         Example = "<live id=\"search\"><state name=\"query\" value=\"''\" /><input @bind($query)></live>",
       }
@@ -92,7 +92,7 @@ public sealed class WebPackage : KScriptPackage
       new ElementInfo(
         "include",
         "Renders another page file here. Other attributes become its variables.",
-        ContentKind.None,
+        ContentKind.Empty,
         new[]
         {
           new AttributeInfo("path", AttributeKind.Path, "The file to include, relative to this page.", required: true),
@@ -100,7 +100,7 @@ public sealed class WebPackage : KScriptPackage
       )
       {
         Example = "<include path=\"_partials/card.html\" title=\"Welcome\" body=\"Thanks for signing up.\" />",
-        Context = ElementContext.File,
+        Context = ElementContext.Page,
         AllowsExtraAttributes = true,
       }
     );
@@ -109,7 +109,7 @@ public sealed class WebPackage : KScriptPackage
       new ElementInfo(
         "layout",
         "Wraps the page in a layout file. Extra attributes become variables in the layout (`$title`).",
-        ContentKind.Declarations,
+        ContentKind.Markup,
         new[]
         {
           new AttributeInfo("path", AttributeKind.Path, "The layout file, such as _layout.html.", required: true),
@@ -121,7 +121,7 @@ public sealed class WebPackage : KScriptPackage
           + "  <p>We make tools for people who write scripts.</p>\n"
           + "</layout>",
         AllowsExtraAttributes = true,
-        Context = ElementContext.File,
+        Context = ElementContext.Page,
       }
     );
     Page(
@@ -129,15 +129,15 @@ public sealed class WebPackage : KScriptPackage
       new ElementInfo(
         "prop",
         "Declares a value a layout or component receives from its caller.",
-        ContentKind.None,
+        ContentKind.Empty,
         new[]
         {
-          new AttributeInfo("name", AttributeKind.String, "The input name, available as a variable in the template.", required: true),
+          new AttributeInfo("name", AttributeKind.Text, "The input name, available as a variable in the template.", required: true),
           new AttributeInfo("required", AttributeKind.Bool, "Require the caller to supply a non-null value."),
         }
       )
       {
-        Context = ElementContext.File,
+        Context = ElementContext.Page,
         Example = "<prop name=\"title\" required />",
       }
     );
@@ -146,17 +146,17 @@ public sealed class WebPackage : KScriptPackage
       new ElementInfo(
         "respond",
         "Ends the request with this response. header-<name>=\"...\" attributes send headers, such as header-set-cookie.",
-        ContentKind.Text,
+        ContentKind.Template,
         new[]
         {
-          new AttributeInfo("status", AttributeKind.Value, "The HTTP status code."),
-          new AttributeInfo("json", AttributeKind.Value, "Send this value as JSON."),
-          new AttributeInfo("redirect", AttributeKind.Url, "Send the visitor to this address instead. The status is 302 unless status says otherwise."),
-          new AttributeInfo("type", AttributeKind.String, "The Content-Type."),
+          new AttributeInfo("status", AttributeKind.Expression, "The HTTP status code."),
+          new AttributeInfo("json", AttributeKind.Expression, "Send this value as JSON."),
+          new AttributeInfo("redirect", AttributeKind.Template, "Send the visitor to this address instead. The status is 302 unless status says otherwise."),
+          new AttributeInfo("type", AttributeKind.Text, "The Content-Type."),
         }
       )
       {
-        Context = ElementContext.File,
+        Context = ElementContext.Page,
         Example =
           "<respond status=\"404\">Not found</respond>\n<respond json=\"$people\" />\n<respond redirect=\"/thanks\" />",
       }
@@ -167,11 +167,11 @@ public sealed class WebPackage : KScriptPackage
       new ElementInfo(
         "markdown",
         "Renders its Markdown text (with `{ }` values, escaped) to HTML.",
-        ContentKind.Text
+        ContentKind.Template
       )
       {
         Example = "<markdown>\n# Hello, {$name}\n\nYou have **{$count}** new messages.\n</markdown>",
-        Context = ElementContext.File,
+        Context = ElementContext.Page,
       }
     );
 
@@ -397,6 +397,6 @@ public sealed class WebPackage : KScriptPackage
   private static void Page(PackageBuilder p, ElementInfo info) =>
     p.Element(
       info,
-      (run) => throw run.Error((Wording)$"<{info.Name}> only works in pages served by kscript serve.", context: "Context")
+      (run) => throw run.Error((Wording)$"<{info.Name}> only works in pages served by kscript serve.", null, "Context")
     );
 }
