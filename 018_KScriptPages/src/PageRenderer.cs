@@ -1211,12 +1211,12 @@ public static class PageRenderer {
             string expression = handler[argument.Value.Span.Start..argument.Value.Span.End];
             switch (modifier.Value) {
                 case HandlerShorthands.ModifierValue.Keys: {
-                    (string action, IReadOnlyList<string> keys) = HandlerShorthands.Keys(argument.Value);
+                    (string? action, HashSet<string> keys) = HandlerShorthands.Keys(argument.Value);
                     modifiers["key"] = action;
                     modifiers["with"] = keys.Cast<object?>().ToList();
                     break;
                 }
-                case HandlerShorthands.ModifierValue.Milliseconds:
+                case HandlerShorthands.ModifierValue.Duration:
                     modifiers[modifier.Name] = Math.Max(0,
                         Math.Round(Duration.Seconds(Eval(expression, scope, state), modifier.Name) * 1000));
                     break;
@@ -1242,7 +1242,7 @@ public static class PageRenderer {
     private static string SwitchedClasses(string directive, Scope scope, RenderState state) {
         ClassDirective.Reading reading = ClassDirective.Read(directive);
         if (reading.Problems.Count > 0)
-            throw new PageException($"@class: {reading.Problems[0].Message}");
+            throw new PageException($"@class: {reading.Problems[0].Item2}");
         List<string> classes = [];
         foreach (ClassDirective.Entry entry in reading.Entries) {
             string condition = directive[entry.Condition.Start..entry.Condition.End];

@@ -86,7 +86,7 @@ internal sealed class PageRuntime
             MaxSteps = ctx.MaxSteps,
             MaxCallDepth = 200,
             Cancellation = RequestDeadline.TokenOr(LiveActionStream.Cancellation(ctx.Request)),
-            Scripts = Dependencies.ScriptCache.Server, ShortLived = true
+            Scripts = Runtime.Dependencies.ScriptCache.Server, ShortLived = true
         });
     }
 
@@ -295,7 +295,7 @@ internal sealed class PageRuntime
     public List<object?> EvaluateList(string expressions, Scope scope, Module module) =>
         (List<object?>)Run(module, () => Interpreter.EvaluateList(Text(module, 1, expressions), scope, module));
 
-    public void Execute(string statements, Scope scope, Module module, bool declare) =>
+    public void Execute(string statements, Scope scope, Module module, bool declare = false) =>
         Run(module, () =>
         {
             Interpreter.ExecuteStatements(Text(module, 2, statements), scope, module, declare);
@@ -331,7 +331,7 @@ internal sealed class PageRuntime
         }
         if (!texts.TryGetValue((module, mode, value), out var decoded))
         {
-            decoded = DecodedText.Plain(value);
+            decoded = DecodedText.Plain(value, 0);
             texts[(module, mode, value)] = decoded;
         }
         return decoded;

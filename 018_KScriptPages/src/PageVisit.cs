@@ -105,7 +105,7 @@ public sealed class PageVisit : IKObject
         // The localhost base only splits path from query. The host is never contacted.
         var uri = new Uri(new Uri("http://localhost"), path);
         var route = site.Resolve(uri.AbsolutePath);
-        if (route.Kind != PageRoute.OutcomeKind.Page)
+        if (route.Kind != PageRoute.RouteKind.Page)
         {
             throw call.Error($"@visit('{path}'): the site has no page at {uri.AbsolutePath}.", "NotFound");
         }
