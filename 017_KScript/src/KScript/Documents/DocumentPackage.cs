@@ -47,7 +47,7 @@ public sealed class DocumentPackage : KScriptPackage
             Context = ElementContext.Template,
             MustBeInside = name == "Document" ? null : Inside,
             InsideAnyAncestor = true,
-            LiteralText = content == ContentKind.Text ? TextLiterals.Allowed : TextLiterals.Unsupported,
+            LiteralText = content == ContentKind.Text ? TextLiterals.Maths : TextLiterals.None,
             Example = example,
         };
 
@@ -91,10 +91,8 @@ public sealed class DocumentPackage : KScriptPackage
                 new AttributeInfo("into", AttributeKind.VariableName,
                     "A variable that receives the document, for ->save(), ->pages() or ->convert(to: markdown) later."),
                 new AttributeInfo("paper", AttributeKind.Name,
-                    "Paper size: a4 (the default), a3, a5, b5, letter, legal, or a size such as '15cm x 20cm'.")
-                {
-                    Examples = ["a4", "a3", "a5", "b5", "letter", "legal"],
-                },
+                    "Paper size: a4 (the default), a3, a5, b5, letter, legal, or a size such as '15cm x 20cm'.",
+                    false, "a4", "a3", "a5", "b5", "letter", "legal"),
                 new AttributeInfo("landscape", AttributeKind.Flag, "true turns the paper sideways."),
                 new AttributeInfo("margin", AttributeKind.Name,
                     "Margins: one size (2.5cm), or top/right/bottom/left like CSS ('2cm 2.5cm')."),
@@ -191,7 +189,7 @@ public sealed class DocumentPackage : KScriptPackage
             </KScript.Document>
             """,
             new AttributeInfo("title", AttributeKind.Name,
-                "The heading. It may hold **bold**, *italic* and \\( maths \\).") { Required = true },
+                "The heading. It may hold **bold**, *italic* and \\( maths \\).", true),
             Id,
             new AttributeInfo("numbered", AttributeKind.Flag,
                 "false leaves this section without a number."),
@@ -225,7 +223,7 @@ public sealed class DocumentPackage : KScriptPackage
             """,
             new AttributeInfo("path", AttributeKind.File, "A Markdown file, relative to the script.")),
             DocumentElements.Markdown);
-        // Built directly because it needs LiteralText = TextLiterals.Required, which Info never
+        // Built directly because it needs LiteralText = TextLiterals.All, which Info never
         // sets. That is why Context, MustBeInside and InsideAnyAncestor are repeated here and must
         // be kept in step with Info by hand.
         p.Element(new ElementInfo("Latex",
@@ -242,7 +240,7 @@ public sealed class DocumentPackage : KScriptPackage
             Context = ElementContext.Template,
             MustBeInside = Inside,
             InsideAnyAncestor = true,
-            LiteralText = TextLiterals.Required,
+            LiteralText = TextLiterals.All,
             Example =
                 """
                 <KScript.Document title="Gliders" to="gliders.pdf">
@@ -277,7 +275,7 @@ public sealed class DocumentPackage : KScriptPackage
         {
             Context = ElementContext.Template,
             MustBeInside = ["List"],
-            LiteralText = TextLiterals.Allowed,
+            LiteralText = TextLiterals.Maths,
             Example =
                 """
                 <KScript.Document title="Gliders" to="gliders.pdf">
@@ -328,7 +326,7 @@ public sealed class DocumentPackage : KScriptPackage
         {
             Context = ElementContext.Template,
             MustBeInside = ["Table"],
-            LiteralText = TextLiterals.Allowed,
+            LiteralText = TextLiterals.Maths,
             Example =
                 """
                 <KScript.Document title="Gliders" to="gliders.pdf">
@@ -348,7 +346,7 @@ public sealed class DocumentPackage : KScriptPackage
               <Figure path="glider.png" caption="A glider" id="fig-glider" width="0.5" />
             </KScript.Document>
             """,
-            new AttributeInfo("path", AttributeKind.File, "The image, relative to the script.") { Required = true },
+            new AttributeInfo("path", AttributeKind.File, "The image, relative to the script.", true),
             new AttributeInfo("caption", AttributeKind.Name,
                 "The caption, shown below as 'Figure 1: ...'."),
             Id,
@@ -369,7 +367,7 @@ public sealed class DocumentPackage : KScriptPackage
             Context = ElementContext.Template,
             MustBeInside = Inside,
             InsideAnyAncestor = true,
-            LiteralText = TextLiterals.Required,
+            LiteralText = TextLiterals.All,
             Example =
                 """
                 <KScript.Document title="Gliders" to="gliders.pdf">
@@ -391,7 +389,7 @@ public sealed class DocumentPackage : KScriptPackage
             Context = ElementContext.Template,
             MustBeInside = Inside,
             InsideAnyAncestor = true,
-            LiteralText = TextLiterals.Required,
+            LiteralText = TextLiterals.All,
             Example =
                 """
                 <KScript.Document title="Gliders" to="gliders.pdf">
@@ -440,11 +438,9 @@ public sealed class DocumentPackage : KScriptPackage
             + "BibTeX fields (author, title, year, journal, volume, pages, publisher, url, doi...).",
             ContentKind.None,
             [
-                new AttributeInfo("id", AttributeKind.Name, "The citation key, as in [@conway1970].")
-                {
+                new AttributeInfo("id", AttributeKind.Name, "The citation key, as in [@conway1970].",
                     // Without an id, a written-out source has no key for [@key] to cite.
-                    Required = true,
-                },
+                    true),
                 new AttributeInfo("type", AttributeKind.OpenEnum,
                     "article, book, inproceedings, misc..."),
                 new AttributeInfo("author", AttributeKind.Name,
@@ -482,7 +478,7 @@ public sealed class DocumentPackage : KScriptPackage
             </KScript.Document>
             """,
             new AttributeInfo("height", AttributeKind.Name,
-                "How much: a length such as '12pt', '5mm' or '1cm'.") { Required = true }), DocumentElements.VSpace);
+                "How much: a length such as '12pt', '5mm' or '1cm'.", true)), DocumentElements.VSpace);
         p.Element(Info("Rule", "A horizontal line across the text.", ContentKind.None,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
@@ -522,10 +518,7 @@ public sealed class DocumentPackage : KScriptPackage
             </KScript.Document>
             """,
             new AttributeInfo("items", AttributeKind.Any,
-                "The lines: a list of maps with description, quantity (default 1) and price (or amount).")
-            {
-                Required = true,
-            },
+                "The lines: a list of maps with description, quantity (default 1) and price (or amount).", true),
             new AttributeInfo("number", AttributeKind.Name, "The invoice number."),
             new AttributeInfo("from", AttributeKind.Name, "Your name and address, one line each."),
             new AttributeInfo("to", AttributeKind.Name, "The customer's name and address."),

@@ -71,7 +71,7 @@ public sealed class DocxWriter
 
     DocumentStyle S => doc.Style;
 
-    static string E(string s) => SecurityElement.Escape(Text.XmlChars.Clean(s));
+    static string E(string s) => SecurityElement.Escape(XmlChars.Clean(s));
     static int Twips(double pt) => (int)Math.Round(pt * 20);
 
     static string FontName(FontFamily f) => f == FontFamily.Sans ? "Arial" :

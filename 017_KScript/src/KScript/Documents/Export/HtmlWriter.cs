@@ -226,11 +226,11 @@ public sealed class HtmlWriter {
         if (resolved.Cited.Count == 0) break;
         sb.Append("<section class=\"references\"").Append(IdAttr(b)).Append(">\n<h2>").Append(H(b.Title)).Append("</h2>\n");
         // Author-year entries are not numbered, so they go in an unordered list.
-        sb.Append(S.Citations == KScript.Documents.Text.CitationStyle.AuthorYear ? "<ul>\n" : "<ol>\n");
+        sb.Append(S.Citations == CitationStyle.AuthorYear ? "<ul>\n" : "<ol>\n");
         // The "ref-key" ids are the targets of the citation links written in Inlines.
         foreach (var s in resolved.Cited)
           sb.Append("<li id=\"ref-").Append(H(s.Key)).Append("\">").Append(Inlines(KScript.Documents.Text.BibTex.Format(s, S.Citations))).Append("</li>\n");
-        sb.Append(S.Citations == KScript.Documents.Text.CitationStyle.AuthorYear ? "</ul>\n" : "</ol>\n").Append("</section>\n");
+        sb.Append(S.Citations == CitationStyle.AuthorYear ? "</ul>\n" : "</ol>\n").Append("</section>\n");
         break;
       }
     }

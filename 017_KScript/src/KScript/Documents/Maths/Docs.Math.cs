@@ -255,7 +255,7 @@ public sealed class MathParser
         {
             // A character that stands for a command takes that command's kind, or is that big operator.
             if (MathSymbols.Symbols.TryGetValue(command.Substring(1), out var named)) kind = named.Kind;
-            else if (MathSymbols.BigOps.TryGetValue(command.Substring(1), out var op)) return new MathBigOp(op.Name, command.Substring(1), op.Limits, false);
+            else if (MathSymbols.BigOps.TryGetValue(command.Substring(1), out var op)) return new MathBigOp(op.Glyph, command.Substring(1), op.Limits, false);
             return new MathAtom(s, kind, command, MathFont.Normal);
         }
         return new MathAtom(s, kind, null, MathFont.Normal);
@@ -269,8 +269,8 @@ public sealed class MathParser
         if (command == "\\") throw Error(@"\\ starts a new line, which only works inside an environment such as aligned or matrix.");
         // The tables are tried in this order and the first match wins.
         if (MathSymbols.Spaces.TryGetValue(command, out double space)) return new MathSpace(space, "\\" + command);
-        if (MathSymbols.Symbols.TryGetValue(command, out var symbol)) return new MathAtom(symbol.Text, symbol.Kind, "\\" + command, MathFont.Normal);
-        if (MathSymbols.BigOps.TryGetValue(command, out var op)) return new MathBigOp(op.Name, command, op.Limits, false);
+        if (MathSymbols.Symbols.TryGetValue(command, out var symbol)) return new MathAtom(symbol.Glyph, symbol.Kind, "\\" + command, MathFont.Normal);
+        if (MathSymbols.BigOps.TryGetValue(command, out var op)) return new MathBigOp(op.Glyph, command, op.Limits, false);
         if (MathSymbols.Functions.TryGetValue(command, out var roman)) return new MathBigOp(command, command, roman, true);
         if (MathSymbols.Ignored.Contains(command))
         {
@@ -350,7 +350,7 @@ public sealed class MathParser
             string name = ReadCommandName();
             if (MathSymbols.Symbols.TryGetValue(name, out var s) &&
                 (s.Kind == AtomKind.Open || s.Kind == AtomKind.Close || name == "|" || name == "vert" || name == "Vert"))
-                return s.Text;
+                return s.Glyph;
             throw Error($@"\{name} can't follow \{after}. Use ( ) [ ] \{{ \}} | \| \langle \rangle, or . for none.");
         }
         char c = text[pos++];

@@ -1,6 +1,6 @@
 namespace KScript.Documents.Pdf;
 
-public readonly record struct Face(FontFamily Family, bool Bold, bool Italic)
+public readonly record struct Face(FontFamily Family, bool Bold = false, bool Italic = false)
 {
     /// <summary>
     /// Any family besides Sans and Mono, even an undefined enum value, maps to Times; only Times

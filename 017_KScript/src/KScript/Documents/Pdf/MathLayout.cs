@@ -298,7 +298,7 @@ internal sealed class MathLayout
         box.Add(b, 0, 0);
         double width = b.Width;
         // TeX sets a math italic correction after a slanted glyph like f
-        bool slanted = sc.Base is MathAtom t && t.Kind == AtomKind.Ord && t.Font == MathFont.Variable
+        bool slanted = sc.Base is MathAtom t && t.Kind == AtomKind.Ord && t.Font == MathFont.Normal
             && t.Text.All(char.IsLetter);
 
         var sup = sc.Sup != null ? Node(sc.Sup, childSize, childStyle) : null;
@@ -586,7 +586,7 @@ internal sealed class MathLayout
         double above = -(Math.Max(body.Ascent, size * 0.5) + size * 0.1);   // over
         double x = body.Width / 2;
         // a single italic letter carries a slant correction, as in ^
-        double italicCorrection = ac.Body is MathAtom t && t.Font == MathFont.Variable
+        double italicCorrection = ac.Body is MathAtom t && t.Font == MathFont.Normal
             && t.Text.All(char.IsLetter) ? size * 0.05 : 0;
         x += italicCorrection;
 

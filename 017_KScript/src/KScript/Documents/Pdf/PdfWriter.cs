@@ -761,11 +761,11 @@ public sealed class PdfWriter
 		// continuation page.
 		void HeaderRules(bool _)
 		{
-			if (t.Rules == TableRules.Horizontal)
+			if (t.Rules == TableRules.Booktabs)
 				HorizontalRule(y, thick);
 			for (int i = 0; i < headerRows; i++)
 				DrawRow(i);
-			if (headerRows > 0 && t.Rules == TableRules.Horizontal)
+			if (headerRows > 0 && t.Rules == TableRules.Booktabs)
 				HorizontalRule(y, thin);
 		}
 		HeaderRules(false);
@@ -777,7 +777,7 @@ public sealed class PdfWriter
 			if (!pageEmpty && y + rowHeights[r] > Limit)
 			{
 				// Close off the current page, repeat the header, carry on.
-				if (t.Rules == TableRules.Horizontal)
+				if (t.Rules == TableRules.Booktabs)
 					HorizontalRule(y, thick);
 				else if (t.Rules == TableRules.Grid)
 					HorizontalRule(y, thin);
@@ -786,7 +786,7 @@ public sealed class PdfWriter
 			}
 			DrawRow(r);
 		}
-		if (t.Rules == TableRules.Horizontal)
+		if (t.Rules == TableRules.Booktabs)
 			HorizontalRule(y, thick);
 		else if (t.Rules == TableRules.Grid)
 			HorizontalRule(y, thin);
