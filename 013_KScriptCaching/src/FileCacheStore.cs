@@ -117,7 +117,7 @@ public sealed class FileCacheStore : CacheStore
         var tmp = file + ".tmp-" + Guid.NewGuid().ToString("N")[..8];
         // After a successful move the temporary file is gone, and deleting a missing file does not
         // throw. After a failure the leftover is removed.
-        try { File.WriteAllText(tmp, Values.ToJson(entry, pretty: false)); File.Move(tmp, file, overwrite: true); }
+        try { File.WriteAllText(tmp, Values.ToJson(entry, indented: false)); File.Move(tmp, file, overwrite: true); }
         finally { File.Delete(tmp); }
     }
 

@@ -68,7 +68,7 @@ internal abstract class Dialect
     public virtual string LongText => "TEXT";
 
     /// <summary>The LIMIT and OFFSET clause for a limit and/or offset, with the numbers written inline.</summary>
-    public virtual string Limit(int? limit, int? offset)
+    public virtual string Limit(int? limit, int? offset = null)
     {
         var s = new StringBuilder();
         // A limit of 0 is still written. The invariant culture keeps locale settings from changing
@@ -143,7 +143,7 @@ internal abstract class Dialect
 
     /// <summary>An index name. If it would be longer than 60 characters it is cut and made unique again
     /// by a hash of the full name.</summary>
-    public static string IndexName(string table, IEnumerable<string> columns, bool unique)
+    public static string IndexName(string table, IEnumerable<string> columns, bool unique = false)
     {
         var full = (unique ? "ux_" : "ix_") + table + "_" + string.Join("_", columns);
         if (full.Length <= 60) return full;
@@ -230,7 +230,7 @@ internal abstract class Dialect
     /// <summary>The DDL a table is built from: CREATE TABLE with one column definition per line, then
     /// CREATE UNIQUE/INDEX ... for each index.</summary>
     public virtual IEnumerable<string> CreateTable(string table, IReadOnlyList<string> columns,
-        IReadOnlyList<TableIndex> indexes, bool ifMissing)
+        IReadOnlyList<TableIndex> indexes, bool ifMissing = false)
     {
         var head = new StringBuilder("CREATE TABLE ");
         if (ifMissing) head.Append("IF NOT EXISTS ");

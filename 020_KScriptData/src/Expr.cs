@@ -105,10 +105,10 @@ internal sealed class SqlSubquery(string select, string table, string? alias, Sq
 }
 
 /// <summary>SQL text and its parameters: what a backend actually runs.</summary>
-internal sealed class SqlStatement(string text, IReadOnlyList<object?> parameters)
+internal sealed class SqlStatement(string text, IReadOnlyList<object?>? parameters = null)
 {
     public string Text { get; } = text;
-    public IReadOnlyList<object?> Parameters { get; } = parameters;
+    public IReadOnlyList<object?> Parameters { get; } = parameters ?? [];
 
     /// <summary>
     /// Shows the text only, never the bound parameters.
@@ -134,9 +134,13 @@ internal sealed class SqlWriter(Dialect dialect)
     /// </summary>
     public SqlWriter Value(object? value) { parameters.Add(value); sb.Append(Dialect.Parameter(parameters.Count)); return this; }
 
-    /// <summary>Prints an expression; nested enough that it is parenthesised.</summary>
-    public SqlWriter Expr(SqlExpr e, bool nested = false)
+    /// <summary>Prints an expression; nested enough that it is parenthesised. fn marks an operand of an operator a
+    /// dialect writes whole (LIKE, REGEXP, concatenation), grouped as any other operand; forbidBool one compared as
+    /// text, so a boolean value is sent as its text rather than as a boolean the engine won't compare with text.</summary>
+    public SqlWriter Expr(SqlExpr e, bool nested = false, bool fn = false, bool forbidBool = false)
     {
+        nested |= fn || forbidBool;
+        if (forbidBool && e is SqlValue { Value: bool flag }) return Value(flag ? "true" : "false");
         switch (e)
         {
             case SqlColumn c:

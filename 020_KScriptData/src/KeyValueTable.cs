@@ -134,7 +134,7 @@ public sealed class KeyValueTable
     /// <summary>
     /// The key's value and expiry, or null when it's absent or expired.
     /// </summary>
-    public (string, long?)? Get(string scope, string key, long now)
+    public (string Value, long? ExpiresAt)? Get(string scope, string key, long now)
     {
         var row = Rows($"SELECT {Q("value")}, {Q("expires")} FROM {Q(Table)} WHERE {Q("id")} = @p1", Id(scope, key)).FirstOrDefault();
         // An expired row is hidden here, not deleted.
@@ -183,7 +183,7 @@ public sealed class KeyValueTable
     /// the same pair, for a touch: write the same value and the same
     /// expiry back).
     /// </summary>
-    public (string, long?) Update(string scope, string key, long now, Func<(string, long?)?, (string, long?)> change) =>
+    public (string Value, long? ExpiresAt) Update(string scope, string key, long now, Func<(string Value, long? ExpiresAt)?, (string Value, long? ExpiresAt)> change) =>
         Transaction(tx =>
         {
             var id = Id(scope, key);
@@ -232,7 +232,7 @@ public sealed class KeyValueTable
     /// <summary>
     /// Every live key in the scope, expired ones hidden, sorted by key.
     /// </summary>
-    public List<(string, string, long?)> All(string scope, long now) =>
+    public List<(string Key, string Value, long? ExpiresAt)> All(string scope, long now) =>
         Rows($"SELECT {Q("key")}, {Q("value")}, {Q("expires")} FROM {Q(Table)} WHERE {Q("scope")} = @p1 AND ({Q("expires")} IS NULL OR {Q("expires")} > @p2) ORDER BY {Q("key")}", scope, now)
             .Select(r => (ToStr(r["key"]), ToStr(r["value"]), Ms(r["expires"]))).ToList();
 

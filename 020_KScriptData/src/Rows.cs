@@ -115,7 +115,8 @@ internal static class Rows
     /// value where it converts, a password as a <see cref="PasswordHash"/> to ask to verify with,
     /// and a JSON document as its value.
     /// </summary>
-    private static object? ReadColumn(object raw, Column? column)
+    /// <remarks>The interpreter the read is for is taken as the callers pass it; the column alone decides the value.</remarks>
+    public static object? FromDb(object? raw, Column? column, Interpreter? interpreter = null)
     {
         // Null and DBNull are read as null before the column is consulted.
         if (raw is null or DBNull) return null;

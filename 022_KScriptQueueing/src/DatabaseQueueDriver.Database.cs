@@ -42,11 +42,11 @@ public sealed partial class DatabaseQueueDriver
 				[Q("id") + " " + key + " PRIMARY KEY", Q("queue") + " " + key + " NOT NULL", Q("available_at") + " " + number + " NOT NULL", Q("reserved_until") + " " + number, Q("payload") + " " + text + " NOT NULL"],
 				[new TableIndex("ix_" + jobs + "_next", ["queue", "available_at"], false)])
 			.Concat(d.CreateTable(failed,
-				[Q("id") + " " + key + " PRIMARY KEY", Q("queue") + " " + key + " NOT NULL", Q("failed_at") + " " + number + " NOT NULL", Q("payload") + " " + text + " NOT NULL"]))
+				[Q("id") + " " + key + " PRIMARY KEY", Q("queue") + " " + key + " NOT NULL", Q("failed_at") + " " + number + " NOT NULL", Q("payload") + " " + text + " NOT NULL"], []))
 			.Concat(d.CreateTable(locks,
-				[Q("key") + " " + key + " PRIMARY KEY", Q("until") + " " + number + " NOT NULL"]))
+				[Q("key") + " " + key + " PRIMARY KEY", Q("until") + " " + number + " NOT NULL"], []))
 			.Concat(d.CreateTable(batches,
-				[Q("id") + " " + key + " PRIMARY KEY", Q("created_at") + " " + number + " NOT NULL", Q("payload") + " " + text + " NOT NULL"])))
+				[Q("id") + " " + key + " PRIMARY KEY", Q("created_at") + " " + number + " NOT NULL", Q("payload") + " " + text + " NOT NULL"], [])))
 			db.Execute(null!, new SqlStatement(sql, []));
 		// This runs only after every statement succeeds, so a failed creation is tried again on
 		// the next call.

@@ -137,6 +137,24 @@ public sealed partial class FileQueueDriver : IBatchStore, IQueueDriver
         Retrying(() => File.Move(temp, path, true));
     }
 
+    // Runs a read, rename or delete again, a moment apart, while another process holds the file; after a
+    // few tries its error stands. A file that is gone is no clash, and fails at once.
+    static void Retrying(Action work)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                work();
+                return;
+            }
+            catch (Exception e) when (attempt < 5 && e is (IOException and not FileNotFoundException and not DirectoryNotFoundException) or UnauthorizedAccessException)
+            {
+                Thread.Sleep(20);
+            }
+        }
+    }
+
     // Windows will not let two things change what the other is reading at once:
     // a worker lists the directory while another server moves a file out of it,
     // a reader catches a file between the writer creating it and filling it in.

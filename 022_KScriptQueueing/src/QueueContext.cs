@@ -56,7 +56,7 @@ public sealed class QueueContext
         throw new KScriptException((Wording)($"There is no queue connection '{name}'." + (closest != null ? $" Did you mean {closest}?" : string.Empty) + $" Connections: {string.Join(", ", Settings.Connections.Keys)}. Add one under queue.connections in kscript.json."), "Config");
     }
 
-    public IQueueDriver? Driver(string? name)
+    public IQueueDriver? Driver(string? name = null)
     {
         var connection = Connection(name);
         // A null driver means sync: the caller runs the job in process. An unrecognised driver

@@ -65,7 +65,7 @@ public sealed class QueuePackage : KScriptPackage
                     "The fields on one line, like fn params: `user_id: int, email: email`. Bigger jobs list them one per line."),
                 new Metadata.AttributeInfo("description", Metadata.AttributeKind.TextValue,
                     "What the job does, shown on hover."))
-                { Role = Metadata.ElementRole.AppDefinition,
+                { Role = Metadata.ElementRole.Job,
                   Example = "<job name=\"SendWelcome\" queue=\"mail\" tries=\"5\" backoff=\"[10s, 1m]\">\n  <field name=\"email\" type=\"email\" />\n  <fn name=\"handle\">\n    <echo>Welcome, { $email }</echo>\n  </fn>\n</job>\n<do>SendWelcome(email: 'joan@example.com')->run()</do>",
                   Agent = new Metadata.AgentNotes(null, "Keep jobs small and idempotent: a retry runs handle again from the start.") },
             run =>
@@ -94,7 +94,7 @@ public sealed class QueuePackage : KScriptPackage
                     "The fields on one line, like fn params: `order_id: int, total: number`. Bigger events list them one per line."),
                 new Metadata.AttributeInfo("description", Metadata.AttributeKind.TextValue,
                     "What happened, shown on hover."))
-                { Role = Metadata.ElementRole.Data, Context = Metadata.ElementContext.Declaration,
+                { Role = Metadata.ElementRole.Event, Context = Metadata.ElementContext.Declaration,
                   Example = "<event name=\"OrderPlaced\">\n  <field name=\"order_id\" type=\"int\" />\n</event>\n<echo>{ OrderPlaced(order_id: 7).order_id }</echo>" },
             run =>
             {
@@ -112,7 +112,7 @@ public sealed class QueuePackage : KScriptPackage
                     "The event it listens for.", true) { IsName = true },
                 new Metadata.AttributeInfo("description", Metadata.AttributeKind.TextValue,
                     "What the listener does, shown on hover."))
-                { Role = Metadata.ElementRole.Logic, Context = Metadata.ElementContext.Declaration,
+                { Role = Metadata.ElementRole.Listener, Context = Metadata.ElementContext.Declaration,
                   Example = "<event name=\"OrderPlaced\">\n  <field name=\"order_id\" type=\"int\" />\n</event>\n<listener for=\"OrderPlaced\">\n  <fn name=\"log_order\" params=\"event: OrderPlaced\">\n    <echo>Order { $event.order_id } placed</echo>\n  </fn>\n</listener>\n<do>@dispatch_event(OrderPlaced(order_id: 7))</do>" },
             run =>
             {
@@ -369,8 +369,8 @@ public sealed class QueuePackage : KScriptPackage
         if (run.Raw("fail_on") is { } failOn) options.FailOn = ErrorNames(run, "fail_on", failOn);
 
         // The description may be null when the attribute is absent.
-        var job = new RecordType(name, run.Raw("description"), ExtraKeys.Rejected, run.Scope, run.Module);
-        Shapes.AddFields(run, job, functionParameters: true);
+        var job = new RecordType(name, run.Raw("description"), ExtraKeys.Error, run.Scope, run.Module);
+        Shapes.AddFields(run, job, rulesAndMethods: true);
         // This must come after AddFields, because the fields only exist once added. A
         // password-typed field stops the declaration, since a queued job's fields are saved to
         // disk.

@@ -83,7 +83,7 @@ internal sealed class Scheduler
             (TaskOutcome outcome, string note) = RunTask(interpreter, task);
             // the task's name, then when it runs, dimmed, then what became of it.
             string text = task.Name + " " + cli.Style.Gray("(" + task.When + ")") + (note is null ? string.Empty : " " + note);
-            if (outcome is TaskOutcome.Skipped) cli.Label("SKIP", "1;30;43", text, strong: true);
+            if (outcome is TaskOutcome.Skipped) cli.Label("SKIP", "1;30;43", text);
             else cli.TaskLine(text, outcome is not TaskOutcome.Failed, sw.Elapsed);
             if (outcome is TaskOutcome.Failed) failed++;
         }
