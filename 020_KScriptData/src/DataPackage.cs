@@ -722,7 +722,7 @@ public sealed class DataPackage : KScriptPackage
             (q, c) => RelationOf(q, c).Attach(c, q.Parent, c.Arg(0))),
         new("detach", "records?", "Unlinks records from a many to many relation, or every record when none are " +
             "given. Returns how many links were removed.", "number",
-            (q, c) => RelationOf(q, c).Detach(c, q.Parent, c.Arg(0), missingMeansAll: !c.Has(0))),
+            (q, c) => RelationOf(q, c).Detach(c, q.Parent, c.Arg(0), all: !c.Has(0))),
         new("sync", "records", "Links exactly these records through a many to many relation, unlinking the " +
             "rest: `$post->tags()->sync($form.tag_ids)`. Returns { attached, detached }, the keys added " +
             "and removed.", "map",
@@ -1379,7 +1379,7 @@ public sealed class DataPackage : KScriptPackage
         // A result that isn't rows, such as a changed-row count, is returned as it is.
         if (raw is not List<Dictionary<string, object?>> rows)
             return raw;
-        List<object?> mapped = rows.Select(r => Rows.Map(r)).ToList();
+        List<object?> mapped = rows.Select(r => (object?)Rows.Map(r)).ToList();
         // With as: a type, the mapped rows are shaped to it, and errors call them "The rows".
         // Without one they stay as maps.
         return type != null ? Shapes.MapAs(call.Interpreter, mapped, type, "The rows", call.Scope, call.Module) : mapped;
@@ -1487,7 +1487,7 @@ public sealed class DataPackage : KScriptPackage
             int retries = run.Has("retries") ? Count(run.Eval("retries"), run.Module.ArgumentHint("transaction", "retries")) : 0;
             // The children run as the transaction's work. The element gives no value, so a failing
             // child's error is the only thing that carries on.
-            database.InTransaction(
+            database.InTransaction<object?>(
                 run.Interpreter,
                 () =>
                 {

@@ -26,7 +26,7 @@ internal sealed class Database : IKObject
     public Dialect Dialect => Settings.Dialect;
 
     /// <returns>The database the file runs against.</returns>
-    public static Database For(KScriptHost host, string folder, string? name)
+    public static Database For(KScriptHost host, string folder, string? name = null)
     {
         if (host != null && (name == null || name == "main"))
             if (host.MemoryDatabase) return ForSandbox(host).InZoneOf(folder);

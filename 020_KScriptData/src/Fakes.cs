@@ -69,7 +69,7 @@ internal static class Fakes
             data[column.Name] = Value(model, column, n);
         }
 
-        return Records.Create(call, model, data, validate: false);
+        return Records.Create(call, model, data, fillable: false);
     }
 
     private static object? Value(ModelInfo model, Column column, int n)

@@ -198,7 +198,7 @@ internal sealed class LambdaSql
                     if (relation is not null)
                     {
                         // A to-one relation has its own join target, so its key column is what's compared rather than refetching the record.
-                        if (relation.Kind == Relations.ToOne)
+                        if (relation.Kind == RelationKind.BelongsTo)
                         {
                             // Comparing a to-one link as a value compares its foreign key. The key
                             // column types the value on the other side.
@@ -297,7 +297,7 @@ internal sealed class LambdaSql
         {
             // With a to-one link, the foreign key column being null is the same as having no
             // linked record.
-            if (relation.Kind == Relations.ToOne)
+            if (relation.Kind == RelationKind.BelongsTo)
             {
                 result = target.Wrap(new SqlUnary(equal ? "IS NULL" : "IS NOT NULL", Column(target, relation.ForeignKey, member)), null);
                 return true;
@@ -312,7 +312,7 @@ internal sealed class LambdaSql
             result = target.Wrap(equal ? new SqlUnary("NOT", condition) : condition, null);
             return true;
         }
-        if (relation.Kind != Relations.ToOne)
+        if (relation.Kind != RelationKind.BelongsTo)
         {
             throw Cannot(b, $"{target.Text}.{member.Name} {relation.Describe()}: compare one of its fields instead, such as {target.Text}.{member.Name}->any(fn(x) => $x.{relation.Target.Key} == ...).");
         }
@@ -575,7 +575,7 @@ internal sealed class LambdaSql
         }
     }
 
-    private static bool IsNull(ExprNode node) => node is LiteralNode { Kind: LiteralKind.None };
+    private static bool IsNull(ExprNode node) => node is LiteralNode { Kind: LiteralKind.Null };
 
     /// <summary>Text in any form KScript's <c>+</c> is concatenation for, so SQL's <c>||</c> matches.</summary>
     private static bool IsText(SqlExpr e)

@@ -40,8 +40,8 @@ public static class ModelHooks
         if (!record.Type.OwnMethods.TryGetValue(hook, out var body)) return;
         var owner = record.Type.MethodOwner(hook, body);
         // The hook's scope is the declaring type's closure, with the record bound as the receiver.
-        var scope = CatchClauses.BindReceiver(owner.Closure, record, permanentFields: true);
-        var function = call.Interpreter.DeclareFunction(body, scope, owner.Module, record.Type.Catches, @this: record);
+        var scope = CatchClauses.BindReceiver(owner.Closure, record, recordFields: true);
+        var function = call.Interpreter.DeclareFunction(body, scope, owner.Module, record.Type.Catches, receiver: record);
         // Parameters are checked only when the hook runs, and raise a Syntax error.
         if (function.Parameters.Count > 0) throw new KScriptException(TakesNothing(hook), "Syntax");
         // Called with no arguments, in the caller's scope and module, so it shares the caller's

@@ -190,8 +190,8 @@ internal sealed class ModelInfo : IRecordKind
             // column.
             Ready();
             var list = new List<Column>();
-            foreach (var field in Type.Fields.Where(f => !f.Computed && !relations.ContainsKey(f.Name)))
-                list.Add(ColumnFor(field, foreignKeys.GetValueOrDefault(field.Name)));
+            foreach (var @field in Type.Fields.Where(f => !f.Computed && !relations.ContainsKey(f.Name)))
+                list.Add(ColumnFor(@field, foreignKeys.GetValueOrDefault(@field.Name)));
 
             return columns = list;
         }
@@ -286,8 +286,8 @@ internal sealed class ModelInfo : IRecordKind
                     relation.ForeignKey,
                     TypeRef.Parse(key.Type!.ToString()).WithOptional(true),
                     null,
-                    new List<object> { relation.ForeignKey },
-                    description: $"The {target.Key} of the {field.Name} (a {target.Name})."));
+                    new List<object> { relation.ForeignKey }, null, null, null,
+                    $"The {target.Key} of the {field.Name} (a {target.Name}).", false));
             }
 
             // signups[user], [order, user] and the like name the key the
@@ -527,7 +527,7 @@ internal sealed class ModelInfo : IRecordKind
 
         // Outside a package's own source, the options only mixins use may
         // be given neither directly nor through a base.
-        if (!run.Module.Path.IsSource())
+        if (!PackageSource.IsSource(run.Module.Path))
         {
             var modelName = run.Raw("name")?.Trim();
             foreach (var option in ModelMixins.ForOption.Keys)
@@ -585,7 +585,7 @@ internal sealed class ModelInfo : IRecordKind
                 var strange = field.Type.Args.Keys.FirstOrDefault(k => !RelationOptions.Contains(k));
                 if (strange != null)
                     throw run.Error(
-                        $"{declaration.Name}.{field.Name}: '{strange}' isn't an option of a relation. Its options are {RelationOptions.OrList()}.",
+                        $"{declaration.Name}.{field.Name}: '{strange}' isn't an option of a relation. Its options are {Values.OrList(RelationOptions)}.",
                         null, "Syntax");
 
                 // The type is rebuilt without its arguments but keeps its list depth and
@@ -744,8 +744,8 @@ internal sealed class ModelInfo : IRecordKind
     ///     required argument, and described.
     /// </summary>
     private static FieldDefinition Field(string name, string type, string description) =>
-        new(name, TypeRef.Parse(type).WithOptional(true), null, new List<object> { name },
-            description: description);
+        new(name, TypeRef.Parse(type).WithOptional(true), null, new List<object> { name }, null, null, null,
+            description, false);
 
     /// <summary>
     ///     A model flag, which must parse to true or false.
@@ -758,7 +758,7 @@ internal sealed class ModelInfo : IRecordKind
         if (written == null)
             return false;
 
-        var value = written.ParseBool();
+        var value = Values.ParseBool(written);
         if (value == null)
             throw run.Error($"{name} is true or false, not '{written}'.", name, "Syntax");
 
@@ -816,11 +816,11 @@ internal sealed class ModelInfo : IRecordKind
 
     /// The table a model uses: as written, else the snake_case plural of its name.
     internal static string TableOf(string? written, string model) =>
-        written.UnquoteWhole() is { Length: > 0 } table ? table : TableName(model);
+        Quotes.UnquoteWhole(written) is { Length: > 0 } table ? table : TableName(model);
 
     /// The column a model's records are found with: as written, else its id.
     internal static string KeyOf(string? written) =>
-        written.UnquoteWhole() is { Length: > 0 } key ? key : DefaultKey;
+        Quotes.UnquoteWhole(written) is { Length: > 0 } key ? key : DefaultKey;
 
     /// <summary>
     /// For example, a snake form of "blog_post" becomes the table "blog_posts".

@@ -129,7 +129,7 @@ public sealed class ModelStore
     internal void CheckFormFields(string owner, IReadOnlySet<string> fields)
     {
         // The owner column must hold an ID type a user ID string can be compared against.
-        if (model.Column(owner)?.Kind is not (ColumnKind.Integer or ColumnKind.Text or ColumnKind.Uuid or ColumnKind.Ulid)) throw new KScriptException($"{Name}.{owner} must be a stored user ID field for a model form.", "Config");
+        if (model.Column(owner)?.Kind is not (ColumnKind.Integer or ColumnKind.Text or ColumnKind.Uuid)) throw new KScriptException($"{Name}.{owner} must be a stored user ID field for a model form.", "Config");
         foreach (string field in fields)
         {
             Column? column = model.Column(field);
@@ -153,7 +153,7 @@ public sealed class ModelStore
         return rows.Database.InTransaction(interpreter, () => {
             // The row is read under a lock and its owner and key are compared again as strings. A
             // missing row and another user's row both return false.
-            if (rows.Locking("update", updating: false).First(call) is not Record record || Values.ToStr(record[owner]) != userId || Values.ToStr(record[Key]) != key) return false;
+            if (rows.Locking("update", skip: false).First(call) is not Record record || Values.ToStr(record[owner]) != userId || Values.ToStr(record[Key]) != key) return false;
             Dictionary<string, object?> converted = new(StringComparer.Ordinal);
             foreach ((string name, object? value) in input)
             {
@@ -170,14 +170,14 @@ public sealed class ModelStore
                 List<string> failures = Shapes.Failures(interpreter, record);
                 if (failures.Count > 0) throw new KScriptException(Name + " " + failures[0] + ".", "Validation");
             }
-            rows.Update(call, converted, updating: true);
+            rows.Update(call, converted, converted: true);
             return true;
         });
     });
     /// <summary>
-    /// real: true is passed to Records.Delete, so this is not a soft delete.
+    /// force: true is passed to Records.Delete, so this is not a soft delete.
     /// </summary>
-    public bool Delete(Record record) => Locked(() => Records.Delete(Call("delete"), record, real: true));
+    public bool Delete(Record record) => Locked(() => Records.Delete(Call("delete"), record, force: true));
 
     /// <summary>Wraps already-hashed text so a save stores it exactly as it is.</summary>
     public static object Hash(string stored) => new PasswordHash(stored);

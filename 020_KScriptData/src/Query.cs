@@ -1304,7 +1304,7 @@ internal sealed record Query : IKObject
     ///     the inserted row rather than a write count, which is how save() reads a database-assigned key.
     /// </summary>
     internal static SqlStatement InsertStatement(Dialect d, string table, List<(string, SqlExpr)> values,
-        string returning)
+        string? returning = null)
     {
         var w = new SqlWriter(d).Append("INSERT INTO ").Name(table);
         if (values.Count == 0)

@@ -80,7 +80,7 @@ internal static class Records
             var scope = record.Type.Closure.Child();
             // Every entry is declared, including computed fields already evaluated. A computed
             // field can therefore see those before it in field order, and its own previous value.
-            foreach (var kv in record) scope.Declare(kv.Key, kv.Value, mutable: false);
+            foreach (var kv in record) scope.Declare(kv.Key, kv.Value, isConst: true);
             record[field.Name] = call.Interpreter.EvaluateText(field.ValueText!, scope, record.Type.Module);
         }
     }
@@ -229,10 +229,10 @@ internal static class Records
     internal static KScriptException OwnerIsFixed(ModelInfo model) => new((Wording)($"Whose a {model.Name} is ({"user"} or {"guest"}) is set when the record is made and can't be changed."), "Forbidden");
 
     /// <summary>A record new from a map of its fields: `User->create(name: "ada", ...)`.</summary>
-    public static Record Create(CallContext call, ModelInfo model, Dictionary<string, object?> values, bool fillable = true)
+    public static Record Create(CallContext call, ModelInfo model, Dictionary<string, object?> values, bool fillable = true, bool save = true)
     {
         Record record = Prepare(call, model, values, fillable);
-        return Save(call, record);
+        return save ? Save(call, record) : record;
     }
 
     /// <summary>

@@ -193,7 +193,7 @@ internal sealed partial class Relation
         // Queries run on the target model's database. The scope, if any, is applied before callers
         // add their own conditions.
         var query = new Query(Database.For(call, Target), Target.Table, Target);
-        return Scope is null ? query : Target.ApplyScope(call, query, Scope, Array.Empty<object?>());
+        return Scope is null ? query : Target.ApplyScope(call, query, Scope, Array.Empty<object?>(), new Dictionary<string, object?>());
     }
 
     /// <summary>
@@ -238,6 +238,13 @@ internal sealed partial class Relation
 
     public Column PivotOwnerColumn => PivotColumn(PivotOwner!, Owner);
     public Column PivotTargetColumn => PivotColumn(PivotTarget!, Target);
+
+    /// <summary>A pivot column: named for its side of the link, and holding what that model's key holds.</summary>
+    private static Column PivotColumn(string name, ModelInfo model)
+    {
+        Column key = model.KeyColumn;
+        return new Column { Name = name, Field = key.Field, Refinement = key.Refinement, Kind = key.Kind, Length = key.Length, Words = key.Words };
+    }
 
     internal static string? KeyText(object? value) => value is null ? null : KScript.Runtime.Values.ToStr(value);
 

@@ -45,7 +45,7 @@ internal static class TableDescription {
 	// WHY binds the table name rather than interpolating it: @p1 is the engines' uniform parameter syntax, so
 	// the same catalogue query serves every engine (RULES 8.1).
 	static List<object> Query(Database db, CallContext call, string table, string sql, object? argument = null)
-		=> db.Rows(call.Interpreter, new SqlStatement(sql, argument ?? table), table)
+		=> db.Rows(call.Interpreter, new SqlStatement(sql, [argument ?? table]), table)
 			.Select(row => (object)row.ToDictionary(entry => entry.Key, entry => Rows.Plain(entry.Value), StringComparer.Ordinal)).ToList();
 
 	static Dict Description(string table, List<object> columns, List<object> indexes, List<object> keys) => new() {

@@ -202,6 +202,6 @@ public static class Drift
     }
 
     private static string? TypeWordOf(ColumnKind kind)
-        => ColumnSpec.TypeWords.FirstOrDefault(t => t.Kind == kind).Type;
+        => ColumnSpec.TypeWords.FirstOrDefault(t => t.Kind == kind).Word;
 }
 

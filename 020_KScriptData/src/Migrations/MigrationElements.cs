@@ -290,7 +290,7 @@ internal static class MigrationElements
         if (kind == ColumnKind.Enum && (words is null || words.Count == 0)) throw run.Error("An enum column needs its values: values: [member, admin].", "values", "Migration");
         // max is cut to a whole number before the check: 12.7 becomes 12, and 0.5 becomes 0 and is
         // rejected. A missing max stays null and passes the check.
-        var length = run.Has("max") ? (int?)(int)run.Number("max") : null;
+        var length = run.Has("max") ? (int?)(int)run.Number("max", 0) : null;
         if (length is <= 0) throw run.Error("max should be a number of characters, more than 0.", "max", "Migration");
         var defaultValue = run.Has("default") ? run.Eval("default") : null;
         // Only string, double and bool values pass. A default that evaluates to null counts as no
