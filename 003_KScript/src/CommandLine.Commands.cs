@@ -86,6 +86,7 @@ sealed partial class CommandLine
             "convert" => ConvertCommand.Run(rest, Out, Error),
             "repo" => RepoCommand.Run(rest, Out, Error),
             "lib" => LibCommand.Run(rest, Out, Error),
+            "compile" => Compile(rest),
             "make" => MakeCommand.Run(rest, Out, Error),
             "publish" => PublishCommand.Run(rest, Out, Error),
             "ide" => IdeCommand.Run(rest, Out, Error),
