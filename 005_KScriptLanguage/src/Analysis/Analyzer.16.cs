@@ -16,6 +16,13 @@ public sealed partial class Analyzer
 
     private Symbol ReferenceFunction(string name, TextSpan span, Scope scope, Signature contract = null)
     {
+        // A reference stands for a call with the contract's arguments: one of the signatures must take them.
+        void CheckCallArguments(IEnumerable<Signature> signatures)
+        {
+            if (contract != null && signatures.Any() && !signatures.Any(s => s.AcceptsPositionalCall(contract)))
+                Report(span, DiagnosticSeverity.Error, "KS5004", $"'{name}' can't be called as fn({contract.Label}).");
+        }
+
         // Only the first dot splits, so "a.b.c" uses the alias "a" and the function "b.c". A
         // leading dot (dot == 0) falls through to a plain name lookup.
         int dot = name.IndexOf('.');
@@ -134,7 +141,7 @@ public sealed partial class Analyzer
 #region Declarations and parameters
 
     /// <summary>Parses @fn inputs written as <c>name: type = default</c> separated by commas, at the top level.</summary>
-    private List<FunctionParameter> ParseParameters(DecodedText value, bool report)
+    private List<FunctionParameter> ParseParameters(DecodedText value, bool report = false)
     {
         var result = new List<FunctionParameter>();
         var problems = report ? new List<ParameterProblem>() : null;
@@ -337,6 +344,9 @@ public sealed partial class Analyzer
         while (end > start && char.IsWhiteSpace(text[end - 1])) end--;
         return value.ToSource(TextSpan.FromBounds(start, end));
     }
+
+    // One fix on its own. The extra parameter leaves a null fix list to the overload below.
+    private void Report(TextSpan span, DiagnosticSeverity severity, string code, Wording wording, QuickFix fix, bool single = true) => Report(span, severity, code, wording, [fix]);
 
     private void Report(TextSpan span, DiagnosticSeverity severity, string code, Wording wording, IReadOnlyList<QuickFix> fixes = null)
     {

@@ -214,7 +214,7 @@ public sealed partial class Analyzer
                 {
                     // For a mask that is `made`, a self-mapping is reported only when the mask's
                     // meaning for that character is Any.
-                    if (!made || mask.MeaningOf(symbol.Character) == MaskMeaning.Any)
+                    if (!made || mask.MeaningOf(symbol.Character) == MaskDeclaration.Meaning.Anything)
                     {
                         // When every entry maps a character to itself, the fix deletes the whole
                         // symbols field rather than one entry, so no empty map is left behind.
@@ -347,8 +347,8 @@ public sealed partial class Analyzer
         // For example, `-2 ** 2` gives -(2 ** 2) = -4, while (-2) ** 2 = 4.
         Report(whole, DiagnosticSeverity.Information, "KS6023",
             $"The power is worked out before the minus, so this is {worked}. Add brackets to say which you mean: {worked}, or {negated} to raise the negative number.",
-            new QuickFix($"Write {worked}", new TextChange(whole, worked)),
-            new QuickFix($"Write {negated}", new TextChange(whole, negated)));
+            [new QuickFix($"Write {worked}", new TextChange(whole, worked)),
+            new QuickFix($"Write {negated}", new TextChange(whole, negated))]);
     }
 
     private static int ClosingBracket(string text, int open)

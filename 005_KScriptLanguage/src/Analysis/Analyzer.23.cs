@@ -23,7 +23,7 @@ namespace KScript.Language.Analysis;
 public sealed partial class Analyzer
 {
     bool ChecksImports => result.Kind == DocumentKind.Page;
-    bool IsCode => !inComponentHtml && result.Markup.Syntax is SourceSyntax.Html;
+    bool IsCode => !inComponentHtml && result.Markup.Syntax is SourceSyntax.Code;
     string FnHint(string name) => IsCode ? "fn " + name + "() { }" : "<fn name=\"" + name + "\">";
 
     void CheckMadeAlone(MethodCallNode call, TypeShape receiver, ExpressionRegion region)
@@ -161,7 +161,7 @@ public sealed partial class Analyzer
     string VariableNullSource(VariableNode variable, ExpressionRegion region, int depth)
     {
         var source = region.Source.ToSource(variable.Span.Start);
-        if (region.Scope?.Lookup(variable.Name, source) is not ({ Kind: SymbolKind.Variable } or { Kind: SymbolKind.Parameter }) symbol)
+        if (region.Scope?.Lookup(variable.Name, source) is not { Kind: SymbolKind.Variable or SymbolKind.Parameter } symbol)
             return null;
         // A parameter's type comes from its parameter declaration, not DeclaredType.
         var declared = symbol.Kind == SymbolKind.Parameter ? symbol.ParameterType : symbol.DeclaredType;

@@ -47,11 +47,11 @@ public sealed partial class Analyzer
         static bool GivesValue(MarkupElement fn)
         {
             if (fn.GetAttribute("value") != null) return true;
-            return ValueStatements(fn).Any();
+            return Statements(fn).Any();
         }
     }
 
-    private static string Unproven(TypeShape shape, string name, bool declared)
+    private static string Unproven(TypeShape shape, string name, bool declared = false)
     {
         // A written type already answers what the checker can't tell.
         if (declared) return null;

@@ -50,6 +50,10 @@ public sealed partial class Analyzer
                 shapes.Add(new(afterNamed ? ArgumentForm.Late : ArgumentForm.Value, null, null, false, false));
             }
         }
+        // A bare word that names something in scope passes as that value.
+        bool TypeInferable(int argument, int slot) =>
+            argument >= piped && argument - piped < args.Count && BareWord(args[argument - piped]) is { Negated: false } word
+            && region.Scope?.Lookup(word.Name, region.Source.ToSource(word.Node.Span.Start)) is not null;
         var (group, plan) = BindingPlan.Choose(
             signatures.Select(s => s.Select(p => p.Plan).ToList()).Cast<IReadOnlyList<BindingSlot>>().ToList(),
             shapes,
@@ -316,7 +320,7 @@ public sealed partial class Analyzer
             // time as a bare word.
             pendingBare.Remove(a);
             // Only the word itself is replaced, not the whole argument.
-            var span = region.Source.ToSource(BareWord(a)!.Value.Name!.Span);
+            var span = region.Source.ToSource(BareWord(a)!.Value.Node.Span);
             Report(span, DiagnosticSeverity.Error, "KS5007",
                 $"{display} has no flag '{shape.Word}'. Did you mean '{suggestion}'?",
                 new[] { new QuickFix("Change to " + suggestion, new[] { new TextChange(span, suggestion) }) });

@@ -43,7 +43,7 @@ public sealed partial class Analyzer
             // bare word can still keep the group from being missing without counting as a second
             // member.
             var given = filledOutside.Where(a => a.Value is LiteralNode or ListNode or MapNode or LambdaNode || (
-                a.Name is null && BareWord(a) is { } b && !b.degraded)).ToList();
+                a.Name is null && BareWord(a) is { } b && !b.Negated)).ToList();
             // No member gives the missing-group report and two or more given gives the conflict
             // report. Exactly one, or only members that don't count, gives nothing.
             var problem = filledOutside.Count == 0 ? ParameterList.GroupProblem(display, names, group.First().p.GroupOptional, 0)
@@ -236,8 +236,7 @@ public sealed partial class Analyzer
         // Taking the words out here means they are reported as bad values and not as bare.
         var bare = pendingBareItems.Remove(a, out var words) ? words : new System.Collections.Generic.List<IdentifierNode>();
         // the values of the list's items, for the reports below
-        var enumSlot = slot;
-        enumSlot.Values = slot.ItemValues;
+        var enumSlot = slot with { Values = slot.ItemValues };
         var listAt = region.Source.ToSource(a.Span.Start);
         // Lambdas are checked against the item type, or against the item of an empty type when the
         // slot has none.

@@ -230,8 +230,8 @@ public sealed partial class Analyzer
             MarkupElement e = s.DeclaringElement!;
             ExprNode? value = null;
             int valueStart = -1;
-            foreach (var region in result.Regions.Where(r => r.Span.Start <= e.Span.Start
-                && e.Span.Start + e.Span.Length <= r.Span.Start + r.Span.Length))
+            foreach (var region in result.Regions.Where(r => r.SourceSpan.Start <= e.Span.Start
+                && e.Span.Start + e.Span.Length <= r.SourceSpan.Start + r.SourceSpan.Length))
             {
                 if (region.Kind == RegionKind.Statements)
                 {
@@ -239,7 +239,7 @@ public sealed partial class Analyzer
                     // assignment to the same name in that region must not be taken as the declared
                     // value.
                     if (region.Parse.Nodes.OfType<AssignmentNode>()
-                        .FirstOrDefault(a => a.Name == s.Name && region.Source.ToSource(a.NameSpan) == s.DeclarationSpan) is { } assignment)
+                        .FirstOrDefault(a => a.Name == s.Name && region.Source.ToSource(a.NameSpan).Equals(s.DeclarationSpan)) is { } assignment)
                     {
                         value = assignment.Value;
                     }
@@ -259,9 +259,9 @@ public sealed partial class Analyzer
             // With no value found, the declaration's own text must hold no call.
             bool removable = value is null
                 ? source.Text.AsSpan(e.Span.Start, e.Span.Length).IndexOfAny(['@', '(']) < 0
-                : !value.DescendantsAndSelf().Any(n => n is InterpolatedStringNode or VariableNode
-                    or CallNode or MethodCallNode or MemberCallNode or CommandCallNode
-                    or ArrayNode or MapNode or ProcessNode or InvalidNode);
+                : !value.DescendantsAndSelf().Any(n => n is LiteralNode { Template: not null } or VariableNode
+                    or CallNode or MethodCallNode or CommandCallNode
+                    or ListNode or MapNode or PipeNode or ErrorNode);
             if (removable)
             {
                 fixes.Add(RemoveElementFix(e, "Remove $" + s.Name));

@@ -396,13 +396,13 @@ public sealed partial class LanguageService
         if (element.GetAttribute("type") is not null) return true;
         // Otherwise: whether the value the declaration was given is a literal.
         foreach (var region in analysis.Regions.Where(r =>
-            ReferenceEquals(r.Element, element) && ReferenceEquals(r.Document, analysis.Markup)))
+            ReferenceEquals(r.Element, element) && ReferenceEquals(analysis.MarkupAt(r.SourceSpan.Start), analysis.Markup)))
             switch (region.Kind) {
                 case RegionKind.Statements: {
                     // Only the first assignment to a variable of the same name and privacy is
                     // read. The first statements region decides.
                     AssignmentNode? assignment = region.Parse.Nodes.OfType<AssignmentNode>().FirstOrDefault(a =>
-                        a.Target is VariableNode v && v.Name == s.Name && v.IsPrivate == s.IsPrivate);
+                        a.Target is VariableNode v && v.Name == s.Name);
                     return assignment is not null && IsLiteral(assignment.Value);
                 }
                 case RegionKind.Expression:

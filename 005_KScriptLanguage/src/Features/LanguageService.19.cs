@@ -80,8 +80,8 @@ namespace KScript.Language.Features {
                 if (list is not null && NativeTypes.Get(list[..^2]) is { } listType) {
                     // The "000" sort prefix puts filters ahead of the "001" type names.
                     items.AddRange(listType.ListFilters.Select(f => new CompletionItem {
-                        Label = f.Name, Kind = CompletionKind.Value, Detail = $"{list} filter",
-                        Documentation = f.Description, ReplaceSpan = replace, SortText = "000" + f.Name
+                        Label = f.Item1, Kind = CompletionKind.Value, Detail = $"{list} filter",
+                        Documentation = f.Item2, ReplaceSpan = replace, SortText = "000" + f.Item1
                     }));
                 }
             }
@@ -143,8 +143,8 @@ namespace KScript.Language.Features {
                     var name = arguments?.Arguments.FirstOrDefault(a => Analyzer.BareWord(a) is { } bare
                         && bare.Node.Span.Start <= index && index <= bare.Node.Span.End);
                     if (name is not null && Analyzer.BareWord(name) is { } barely) {
-                        var word = barely.Word;
-                        var off = barely.Not;
+                        var word = barely.Name;
+                        var off = barely.Negated;
                         var key = barely.Node;
                         foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, true).Where(sig => sig.Details is not null)) {
                             // Only an argument with no name can be a flag. Within one signature a
@@ -217,10 +217,10 @@ namespace KScript.Language.Features {
                 if (options.Count == 0) continue;
 
                 var signature = new SignatureInfo {
-                    Label = element.Name + "(" + string.Join(", ", options.Select(a => OptionLabel(a))) + ")",
+                    Label = element.Name + "(" + string.Join(", ", options.Select(a => Label(a))) + ")",
                     Documentation = CodeStatementHelp.For(element.Name) ?? info.Description,
                     Parameters = options.Select(a => (
-                        OptionLabel(a),
+                        Label(a),
                         DeprecationLine(a.Deprecated, a.Name) + a.Description + OptionsLine(a) + HereLine(analysis, element, a))).ToList()
                 };
                 // With no top-level comma the scan returns the '(' itself, so +1 starts the
@@ -340,7 +340,7 @@ namespace KScript.Language.Features {
                 help.ActiveParameter = named;
                 return help;
             }
-            var groups = signature.ParameterGroups;
+            var groups = signature.ParameterGroups is { } g ? signature.Parameters.Where((_, i) => g[i] >= 0).Select(p => ParameterName(p.Label)).ToList() : null;
             if (groups is not null) {
                 // Grouped parameters: the grouped arguments given so far map onto the
                 // group's lines.
@@ -348,7 +348,7 @@ namespace KScript.Language.Features {
                 // A line directly followed by "else:" is left out, except among the last two. For
                 // example, ["x:", "else:", "y:", "z:"] gives lines [1, 2, 3].
                 List<int> lines = Enumerable.Range(0, groups.Count).Where(i =>
-                    i >= groups.Count - 2 || groups[i + 1] != "else:").ToList();
+                    i >= groups.Count - 2 || groups[i + 1] != "else").ToList();
                 // Past the last line, the index points one past every group entry.
                 help.ActiveParameter = parameter < lines.Count ? lines[parameter] : groups.Count;
             }

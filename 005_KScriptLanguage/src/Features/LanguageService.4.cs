@@ -374,7 +374,7 @@ public sealed partial class LanguageService
 
     // expression starters: language keywords; plus variables, @ and type names
     private List<CompletionItem> ExpressionStartCompletions(
-        DocumentAnalysis analysis, int offset, TextSpan replace, bool template, bool preferModels = false)
+        DocumentAnalysis analysis, int offset, TextSpan replace, bool template = false, bool preferModels = false)
     {
         var results = new List<CompletionItem>();
         // no expression starter is valid in a template file: bare identifiers, function
@@ -387,22 +387,22 @@ public sealed partial class LanguageService
         results.AddRange(ProjectTypeCompletions(analysis, replace));
         var codeFile = analysis.Markup.Syntax == SourceSyntax.Code;
         // Code files drop the comparison words from the keyword list.
-        results.AddRange(ExpressionKeywords.Where(k => !codeFile || !ComparisonWords.Contains(k.Text)).Select(k =>
+        results.AddRange(ExpressionKeywords.Where(k => !codeFile || !ComparisonWords.Contains(k.Name)).Select(k =>
             new CompletionItem
             {
-                Label = k.Text,
+                Label = k.Name,
                 Kind = CompletionKind.Keyword,
-                Documentation = k.Doc,
-                InsertText = k.Text == "fn" ? "fn(${1:x}) => $0" : null,
-                IsSnippet = k.Text == "fn",
+                Documentation = k.Description,
+                InsertText = k.Name == "fn" ? "fn(${1:x}) => $0" : null,
+                IsSnippet = k.Name == "fn",
                 ReplaceSpan = replace,
-                SortText = "3" + k.Text,
+                SortText = "3" + k.Name,
             }));
         return results;
     }
 
     private List<CompletionItem> VariableCompletions(DocumentAnalysis analysis, int offset, TextSpan replace,
-        bool withSigil, bool preferModels = false, bool textOnly = false)
+        bool withSigil = true, bool preferModels = false, bool textOnly = false)
     {
         var scope = analysis.ScopeAt(offset);
         var symbols = scope.VisibleAt(offset)

@@ -31,7 +31,7 @@ public sealed partial class LanguageService
 
     /// <summary>A constant declared anywhere in the project, suggested where it is not in scope.
     /// Picking one writes the import for it in the same edit.</summary>
-    private List<CompletionItem> ProjectConstantCompletions(DocumentAnalysis analysis, int offset, TextSpan replace, bool withSigil)
+    private List<CompletionItem> ProjectConstantCompletions(DocumentAnalysis analysis, int offset, TextSpan replace, bool withSigil = true)
     {
         var items = new List<CompletionItem>();
         // Constants are offered only in a saved Libretto script; any other document gets an empty
@@ -285,7 +285,7 @@ public sealed partial class LanguageService
         var items = make();
         // On the first step every modifier is offered. After that, only the modifiers for the
         // action written so far. The "9" sort prefix places them after the actions' "0".
-        items.AddRange(HandlerShorthands.Modifiers.Where(m => written == null || m.With == written.Action.Name)
+        items.AddRange(HandlerShorthands.Modifiers.Where(m => written == null || !written.Modifiers.Any(w => w.Modifier == m))
             .Select(m => new CompletionItem
             {
                 Label = m.Name, Kind = CompletionKind.Keyword, Detail = m.Description,
