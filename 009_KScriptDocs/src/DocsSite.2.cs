@@ -226,7 +226,7 @@ public sealed partial class DocsSite
             // HTML block and does not wrap it in a paragraph.
             return $"\n<div data-block=\"{blocks.Count - 1}\"></div>\n";
         });
-        var html = Markdown.ToHtml(withSlots, Html.Pipeline);
+        var html = Markdig.Markdown.ToHtml(withSlots, Html.Pipeline);
         // "<table[ >]" matches only the table tag itself, not thead or tbody, so each table is
         // wrapped exactly once.
         html = Regex.Replace(html, "<table[ >]", m => "<div class=\"table\">" + m.Value).Replace("</table>", "</table></div>");

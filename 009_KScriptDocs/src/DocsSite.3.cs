@@ -192,10 +192,10 @@ namespace KScript.Docs
             foreach (JsonObject key in (contrib["keybindings"]?.AsArray() ?? []).OfType<JsonObject>())
             {
                 // A command with several keybindings lists them all, joined with ", " in manifest
-                // order, each key passed through ed.
+                // order, each key passed through KeyCombo.
                 keys[(string?)key["command"]!] = keys.TryGetValue((string?)key["command"]!, out string? so_far)
-                    ? so_far + ", " + ed((string?)key["key"]!)
-                    : ed((string?)key["key"]!);
+                    ? so_far + ", " + KeyCombo((string?)key["key"]!)
+                    : KeyCombo((string?)key["key"]!);
             }
 
             // Commands: the same list as the Command Palette, with the key from the manifest and the
@@ -244,7 +244,7 @@ namespace KScript.Docs
                     JsonArray? notes = setting["enumDescriptions"]?.AsArray();
                     // Notes are paired with choices by position. If there are three choices and
                     // two notes, the third choice shows bare.
-                    description += " One of " + string.Join(", ", choices.Select((choice, index) => notes is not null && index < notes.Count ? $"`{choice}` ({ee((string)notes[index]!)})" : $"`{choice}`")) + ".";
+                    description += " One of " + string.Join(", ", choices.Select((choice, index) => notes is not null && index < notes.Count ? $"`{choice}` ({LowerFirst((string)notes[index]!)})" : $"`{choice}`")) + ".";
                 }
                 JsonNode? fallback = setting["default"];
                 // A missing default and a JSON null both show "none". An empty string shows

@@ -15,7 +15,7 @@ public sealed partial class DocsSite {
 		/// <summary>
 		/// A mixin attribute counts only on a model.
 		/// </summary>
-		public bool IsMixin => Kind is "model" && Element.GetAttributeValue("mixin").IsYes();
+		public bool IsMixin => Kind is "model" && FlagText.IsYes(Element.GetAttributeValue("mixin"));
 		/// <summary>
 		/// Mixin wins over the kind; "fn" reads as "function", and other kinds pass through
 		/// unchanged.

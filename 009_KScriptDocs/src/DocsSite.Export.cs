@@ -74,13 +74,13 @@ public sealed partial class DocsSite
         if (xml is not null && kscript is not null)
         {
             // A code-pair shows both formats.
-            html.Append($"<div class=\"code-pair\">{Html.Single(xml.TrimEnd('\n'), "xml", exportable: true)}{Html.Single(kscript.TrimEnd('\n'), "kscript", exportable: true)}</div>");
+            html.Append($"<div class=\"code-pair\">{Html.Single(xml.TrimEnd('\n'), "xml", paired: true)}{Html.Single(kscript.TrimEnd('\n'), "kscript", paired: true)}</div>");
         }
         else
         {
             // The block shows the preferred format's source and falls back to the other one. When
             // neither is present it shows an empty block.
-            html.Append(Html.Single((format == "xml" ? xml ?? kscript : kscript ?? xml) ?? string.Empty, format, exportable: false));
+            html.Append(Html.Single((format == "xml" ? xml ?? kscript : kscript ?? xml) ?? string.Empty, format, paired: false));
         }
 
         // Keep the placeholder's attributes too, so it can still be rebuilt as a

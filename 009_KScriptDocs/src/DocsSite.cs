@@ -158,7 +158,7 @@ public sealed partial class DocsSite
     {
         var schema = SettingsSchema;
         var definitions = schema["definitions"];
-        return Settings(schema, string.Empty, 0);
+        return SchemaProperties(schema, string.Empty, 0);
     }
 
     /// <summary>A setting's shape, as the schema states it: a $ref, the enum values, the type, or the alternatives.</summary>

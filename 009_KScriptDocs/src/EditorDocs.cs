@@ -21,7 +21,7 @@ public sealed class EditorDocs
 
         // Lazy's default mode runs the factory once, even when two first calls race.
         tools = new Lazy<DocsTools>(() => new DocsTools(
-            new DocsMarkdown((build ?? (() => DocsSite.Build(watching: true))).Invoke()),
+            new DocsMarkdown((build ?? (() => DocsSite.Build())).Invoke()),
             this.format,
             WorkingFolder.Current
         ));

@@ -9,7 +9,7 @@ public sealed class DocPage {
 	/// Body and Markdown stay settable, so they can be filled in after the page is built.
 	/// </summary>
 	public string? Body { get; set; }
-	public List<ValueTuple<int, string, string>> Toc { get; } = [];
+	public List<(int Depth, string Id, string Text)> Toc { get; } = [];
 	public string? NavTitle { get; init; }
 	public string? Source { get; init; }
 	internal string? ParentPath { get; init; }

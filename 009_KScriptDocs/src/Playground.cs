@@ -175,7 +175,7 @@ public static class Playground
         KScriptHost host = null;
         try
         {
-            host = new KScriptHost(output, output, new StringReader(input ?? string.Empty), resume: false)
+            host = new KScriptHost(output, output, new StringReader(input ?? string.Empty), interactive: false)
             {
                 WorkingDirectory = folder,
                 FileRoot = folder,
@@ -274,7 +274,7 @@ public static class Playground
             {
                 return null;
             }
-            string kscript = ScriptConverter.ToCode(document, name => LanguageCatalog.Default.Hover(name)?.DocumentationPath, (method, param) => LanguageCatalog.Default.IsNameList(method, param)).Text?.TrimEnd();
+            string kscript = ScriptConverter.ToCode(document, null, (method, param) => LanguageCatalog.Default.IsNameList(method, param)).Text?.TrimEnd();
             return Fixer.OwnFields(kscript + "\n", "example.kscript");
         }
         MarkupDocument parsed = CodeParser.Parse(code);
@@ -282,7 +282,7 @@ public static class Playground
         {
             return null;
         }
-        string xml = ScriptConverter.ToXml(parsed, name => LanguageCatalog.Default.Hover(name)?.DocumentationPath, (method, param) => LanguageCatalog.Default.IsNameList(method, param)).Text;
+        string xml = ScriptConverter.ToXml(parsed, null, (method, param) => LanguageCatalog.Default.IsNameList(method, param)).Text;
         return xml == null ? null : Unwrap(xml);
     }
 

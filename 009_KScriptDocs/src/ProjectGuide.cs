@@ -174,7 +174,7 @@ public sealed class ProjectGuide
             if (element is null || element.Parent != (MarkupNode?)root) continue;
             if (!Declares.Contains(element.Name)) continue;
             if (analysis.ExternalDeclarations.ContainsKey(symbol)) continue;
-            if (symbol.Kind == SymbolKind.Module) continue;
+            if (symbol.Kind == SymbolKind.Import) continue;
 
             // Order matters: a function wins over the element name, and an element with enum
             // values is an enum even if its name is not.

@@ -732,7 +732,7 @@ public sealed class DocsTools
 
         var analysis = Analyzer.Analyze(code, path);
         // Lint rules are applied before counting, so a rule's severity shows in the totals.
-        LintRules.Apply(analysis.Diagnostics, ConfigFor(Path.GetDirectoryName(path)!));
+        LintRules.Apply(analysis.Diagnostics, ConfigFor(Path.GetDirectoryName(path)!), path);
 
         var text = new StringBuilder();
         var errors = 0;

@@ -222,7 +222,7 @@ public sealed class DocsTranslator {
                         // The page's own leading and trailing spaces go back round the
                         // translation. Whitespace isn't collapsed here, so the spacing stays as
                         // the translation gives it.
-                        List<HtmlNode> replaced = HtmlTree.Parse(lead + t + tail, keepRaw: false, collapseWhitespace: false).Children.ToList();
+                        List<HtmlNode> replaced = HtmlTree.Parse(lead + t + tail, comments: false, page: false).Children.ToList();
                         HtmlElement parent = nodes[0].Parent;
                         // Looked up when Set runs, not when the run is found: another run's Set in
                         // the same parent may have shifted the indexes by then.
@@ -402,7 +402,7 @@ public sealed class DocsTranslator {
     /// Publish reads pages with these same options. Sources, and so keys, only match when both
     /// parse alike.
     /// </summary>
-    private HtmlElement Read(string file) => HtmlTree.Parse(File.ReadAllText(Path.Combine(Folder, file)), keepRaw: true, collapseWhitespace: true);
+    private HtmlElement Read(string file) => HtmlTree.Parse(File.ReadAllText(Path.Combine(Folder, file)), comments: true, page: true);
 
     // The file a page's pieces are kept under: the first two parts of its path.
     private static string GroupOf(string file) => string.Join("-", Regex.Replace(file, @"\.html$", string.Empty).Split('/').Take(2));
@@ -596,11 +596,11 @@ public sealed class DocsTranslator {
     // remember a choice at the end of the body. A page that already has a menu is left alone.
     private void AddMenu(HtmlElement root, string file, string lang) {
         if (root.Find(".lang-menu") != null) return;
-        root.Find("header")?.Insert(atTop: false, LanguageMenu(file, lang));
-        if (lang == "en") root.Find("head")?.Insert(atTop: true, LanguageScript(file));
+        root.Find("header")?.Insert(atStart: false, LanguageMenu(file, lang));
+        if (lang == "en") root.Find("head")?.Insert(atStart: true, LanguageScript(file));
         // The cookie keeps the base subtag lowercased, so "pt-BR" is kept as "pt". Its max-age is
         // 365 days.
-        root.Find("body")?.Insert(atTop: false, Remember + VersionScript(file, lang));
+        root.Find("body")?.Insert(atStart: false, Remember + VersionScript(file, lang));
     }
 
     private static string Repeat(string s, int n) => string.Concat(Enumerable.Repeat(s, Math.Max(0, n)));
