@@ -28,12 +28,10 @@ internal sealed class Releases : IDisposable
 
     readonly HttpClient http;
     readonly string repository;
-    readonly string api;
 
     public Releases(UpdateEnvironment env)
     {
         repository = env.Repository;
-        api = env.ApiAddress.TrimEnd('/');
         // The handler belongs to the environment, which may hand it to the next Releases too.
         http = new HttpClient(env.Handler, disposeHandler: false) { Timeout = TimeSpan.FromMinutes(5) };
         http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("kscript", env.CurrentVersion));
@@ -99,7 +97,7 @@ internal sealed class Releases : IDisposable
 
     async Task<JsonDocument> GetJsonAsync(string path, string missing)
     {
-        using var response = await http.GetAsync($"{api}/repos/{repository}/{path}");
+        using var response = await http.GetAsync($"https://api.github.com/repos/{repository}/{path}");
         if (response.StatusCode == HttpStatusCode.NotFound) throw new ReleaseException(missing);
         if (response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.TooManyRequests)
             throw new ReleaseException("GitHub refused the request (rate limit). Try again later, or set GITHUB_TOKEN.");

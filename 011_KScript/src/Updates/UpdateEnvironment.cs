@@ -15,9 +15,6 @@ internal sealed class UpdateEnvironment
     /// <summary>The repository releases come from: KSCRIPT_REPO, or kscript's own.</summary>
     public string Repository { get; init; } = Environment.GetEnvironmentVariable("KSCRIPT_REPO") is { Length: > 0 } repo ? repo : SelfUpdater.DefaultRepository;
 
-    /// <summary>Where GitHub's API answers.</summary>
-    public string ApiAddress { get; init; } = "https://api.github.com";
-
     /// <summary>What carries the requests to GitHub.</summary>
     public HttpMessageHandler Handler { get; init; } = new HttpClientHandler();
 
