@@ -7,6 +7,7 @@ any key but "bad-key".
 It computes its answer from the request, nothing is canned:
 - no x-api-key / Authorization, or the key "bad-key": 401 with an error body;
 - the last user text contains "refuse": stop_reason "refusal" with an explanation;
+- the last user text contains "forbidden": 403 with a permission_error body;
 - the last user text contains "flaky": 529 with x-should-retry: true for the first
   request with that text, then an answer (so retries can be seen);
 - tools offered and no tool result yet: a tool_use block for the first tool, whose
@@ -132,6 +133,8 @@ class Handler(BaseHTTPRequestHandler):
         if not body.get("messages") or not body.get("model") or "max_tokens" not in body:
             return self.send(400, {"type": "error", "error": {"type": "invalid_request_error", "message": "model, max_tokens and messages are required"}})
         prompt = next((user_text(m) for m in reversed(body["messages"]) if m.get("role") == "user" and user_text(m)), "")
+        if "forbidden" in prompt:
+            return self.send(403, {"type": "error", "error": {"type": "permission_error", "message": "this prompt is not allowed"}})
         if "flaky" in prompt and prompt not in seen_flaky:
             seen_flaky.add(prompt)
             return self.send(529, {"type": "error", "error": {"type": "overloaded_error", "message": "Overloaded"}}, [("x-should-retry", "true")])
