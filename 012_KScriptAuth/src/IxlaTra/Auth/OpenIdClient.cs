@@ -37,7 +37,7 @@ internal sealed class OpenIdClient
         var s = app.Settings.SignInWith
             ?? throw new KScriptException(
                 "The app doesn't sign people in with another site: set " +
-                "http.auth.sign_in_with in ixlatra.json (issuer, client_id, " +
+                "http.auth.sign_in_with in kscript.json (issuer, client_id, " +
                 "redirect_uri).", "Config");
         if (s.Issuer == null || string.IsNullOrWhiteSpace(s.ClientId) ||
             s.RedirectUri == null)
