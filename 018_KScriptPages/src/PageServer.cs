@@ -65,6 +65,8 @@ public static class PageServer
             var types = new FileExtensionContentTypeProvider();
             app.Run(async http =>
             {
+                // With live reload on, its script and its event stream are answered here.
+                if (reload is not null && await reload.TryHandleAsync(http, stop)) return;
                 var start = DateTime.UtcNow;
                 // One deadline covers the whole request.
                 using var deadline = RequestDeadline.Start(site.RequestTimeout, http.RequestAborted);
@@ -113,6 +115,7 @@ public static class PageServer
                         };
                     }
                 }
+                if (reload is not null) BrowserReload.Inject(result, http.Request, reload.Revision);
                 await live.CompleteAsync(result.Status, deadline);
                 http.Response.StatusCode = result.Status;
                 http.Response.ContentType = result.ContentType;
