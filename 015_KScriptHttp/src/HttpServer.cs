@@ -15,15 +15,15 @@ public static class HttpServer
     public static Task<int> RunAsync(
         string siteFolder, ProjectConfig? project, int port, string host, TextWriter log,
         CancellationToken stop = default, Func<Microsoft.AspNetCore.Http.HttpRequest, Task<PageResult?>>? before = null,
-        Action<string>? started = null, bool liveReload = false, bool production = false)
+        Action<string>? started = null, bool liveReload = false, bool productionMode = false)
     {
         // Settings are read from the startup config, so it must load before the site options below
         // are set.
-        var app = new HttpApp(siteFolder, project, log) { Production = production };
+        var app = new HttpApp(siteFolder, project, log) { Production = productionMode };
         app.LoadStartupConfig(); // before any routes load
         var site = app.PageSite;
         // In production, error pages leave out details.
-        site.HideErrorDetails = production;
+        site.HideErrorDetails = productionMode;
         site.RequestTimeout = app.Settings.Timeout;
         site.Outbound = new OutboundPolicy(app.Settings.OutboundAllow);
         site.RenderPage = app.RenderFilePage;
@@ -160,7 +160,7 @@ public static class HttpServer
     /// (<paramref name="plain"/> for the editor) or as JSON with the merged schemas inline
     /// (<paramref name="json"/>).</summary>
     public static int ListRoutes(string siteFolder, ProjectConfig? project, TextWriter output, TextWriter error,
-        bool verbose = false, bool plain = false, bool json = false)
+        bool verbose = false, bool plain = false, bool asJson = false)
     {
         HttpApp app;
         int NoRoutes()
@@ -173,10 +173,10 @@ public static class HttpServer
         catch (FileNotFoundException ex) { ErrorReport.Write(error, ex); return 2; }
         // JSON output checks for routes later, after the startup config and the table load, and
         // fails only when there are no route files and no entries.
-        if (!json && !app.HasRoutes) return NoRoutes();
+        if (!asJson && !app.HasRoutes) return NoRoutes();
         try
         {
-            if (json)
+            if (asJson)
             {
                 // The merged route table as JSON, schemas inline.
                 app.LoadStartupConfig();

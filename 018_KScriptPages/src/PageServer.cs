@@ -67,6 +67,8 @@ public static class PageServer
             {
                 // With live reload on, its script and its event stream are answered here.
                 if (reload is not null && await reload.TryHandleAsync(http, stop)) return;
+                // Scripts run for this request fetch only where http.outbound.allow lets them.
+                OutboundPolicy.Current = site.Outbound;
                 var start = DateTime.UtcNow;
                 // One deadline covers the whole request.
                 using var deadline = RequestDeadline.Start(site.RequestTimeout, http.RequestAborted);
