@@ -79,9 +79,9 @@ public static class PageServer
                 PageResult result;
                 try
                 {
-                    result = handler is not null
-                        ? await handler(http.Request)
-                        : await HandleAsync(site, http.Request, types);
+                    // A handler that leaves the request (null) lets the pages answer it.
+                    result = (handler is not null ? await handler(http.Request) : null)
+                        ?? await HandleAsync(site, http.Request, types);
                 }
                 catch (Exception ex) when (deadline?.Expired == true && ex is OperationCanceledException or KScriptException)
                 {
