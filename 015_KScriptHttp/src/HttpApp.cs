@@ -422,8 +422,12 @@ public sealed partial class HttpApp
             else if (match.Route == null)
             {
                 // The path is known under other methods: OPTIONS is told which, anything else gets 405.
+                // An OPTIONS request goes through the path's middleware, so cors can answer a preflight.
                 var allowed = (match.Allowed ?? []).Append("OPTIONS").Distinct().ToList();
-                response = method == "OPTIONS" ? new HttpResponse(204, string.Empty) : ctx.ErrorResponse(405, $"{path} doesn't answer {method}. It answers {string.Join(", ", allowed)}.");
+                ctx.Route = method == "OPTIONS" ? match.PathRoute : null;
+                response = method == "OPTIONS"
+                    ? Pipeline(ctx, interpreter, match.PathRoute!.Middleware, 0, request, _ => new HttpResponse(204, string.Empty))
+                    : ctx.ErrorResponse(405, $"{path} doesn't answer {method}. It answers {string.Join(", ", allowed)}.");
                 response.Headers["Allow"] = string.Join(", ", allowed);
             }
             else
