@@ -65,6 +65,10 @@ public static class PageServer
             var types = new FileExtensionContentTypeProvider();
             app.Run(async http =>
             {
+                // With live reload on, its script and its event stream are answered here.
+                if (reload is not null && await reload.TryHandleAsync(http, stop)) return;
+                // Scripts run for this request fetch only where http.outbound.allow lets them.
+                OutboundPolicy.Current = site.Outbound;
                 var start = DateTime.UtcNow;
                 // One deadline covers the whole request.
                 using var deadline = RequestDeadline.Start(site.RequestTimeout, http.RequestAborted);
@@ -75,9 +79,9 @@ public static class PageServer
                 PageResult result;
                 try
                 {
-                    result = handler is not null
-                        ? await handler(http.Request)
-                        : await HandleAsync(site, http.Request, types);
+                    // A handler that leaves the request (null) lets the pages answer it.
+                    result = (handler is not null ? await handler(http.Request) : null)
+                        ?? await HandleAsync(site, http.Request, types);
                 }
                 catch (Exception ex) when (deadline?.Expired == true && ex is OperationCanceledException or KScriptException)
                 {
@@ -113,6 +117,7 @@ public static class PageServer
                         };
                     }
                 }
+                if (reload is not null) BrowserReload.Inject(result, http.Request, reload.Revision);
                 await live.CompleteAsync(result.Status, deadline);
                 http.Response.StatusCode = result.Status;
                 http.Response.ContentType = result.ContentType;
