@@ -86,11 +86,11 @@ public sealed class DataPackage : KScriptPackage
         RegisterDatabase(p);
         Migrations.MigrationElements.Register(p);
 
-        // Every method registered so far gets the Test role, including the migration elements'
+        // Every method registered so far gets the Records role, including the migration elements'
         // methods. Anything registered after this loop keeps its own role, so the order of these
         // calls matters.
         foreach (var method in p.Methods)
-            method.Role = Metadata.CallableRole.Test;
+            method.Role = Metadata.CallableRole.Records;
 
         // The examples and the two scripts come after the role loop and aren't changed by it.
         RegisterExamples(p);
@@ -108,17 +108,17 @@ public sealed class DataPackage : KScriptPackage
 
         var attributes = new List<Metadata.AttributeInfo>
         {
-            new("name", Metadata.AttributeKind.Symbol,
+            new("name", Metadata.AttributeKind.TypeName,
                 "The model's name, such as User: User->where(...) queries it, and its records have its " +
                 "fields.", true),
-            new("fields", Metadata.AttributeKind.Compact,
+            new("fields", Metadata.AttributeKind.Fields,
                 "A short model's fields on one line: `name: string, email: email`. Bigger models list " +
                 "one <field> per line."),
-            new("with", Metadata.AttributeKind.Symbols,
+            new("with", Metadata.AttributeKind.TypeNames,
                 "The record types, models and mixins this model extends, in order."),
-            new("mixin", Metadata.AttributeKind.Flag,
+            new("mixin", Metadata.AttributeKind.Bool,
                 "Declares reusable fields, methods and options for other models. A mixin has no table."),
-            new("auto_create", Metadata.AttributeKind.Flag,
+            new("auto_create", Metadata.AttributeKind.Bool,
                 "Creates this model's table and indexes on first use if the table is missing."),
             new("table", Metadata.AttributeKind.Text,
                 "The table its records are kept in. Default: the plural of the name in snake case " +
@@ -129,10 +129,10 @@ public sealed class DataPackage : KScriptPackage
             new("key", Metadata.AttributeKind.Text,
                 "The field that is the key. Default: id, an int the database numbers, " +
                 "added when the model doesn't declare it.") { Type = "Self.fields" },
-            new("timestamps", Metadata.AttributeKind.Flag,
+            new("timestamps", Metadata.AttributeKind.Bool,
                 "Retired: extend the Timestamps mixin instead. Only KScript.Data's own script, which " +
                 "declares the mixin, sets it."),
-            new("soft_deletes", Metadata.AttributeKind.Flag,
+            new("soft_deletes", Metadata.AttributeKind.Bool,
                 "Retired: extend the SoftDeletes mixin instead. Only KScript.Data's own script, which " +
                 "declares the mixin, sets it."),
             new("unique", Metadata.AttributeKind.Text,
@@ -149,7 +149,7 @@ public sealed class DataPackage : KScriptPackage
                 "Fields ->create($form) and ->update($form) don't set, so a form can't change them: " +
                 "`[role]`. Set them on the record instead: `user.role = 'admin'`.")
                 { Type = "Self.fields[]" },
-            new("extra", Metadata.AttributeKind.Choice,
+            new("extra", Metadata.AttributeKind.Enum,
                 "Keys ->create() is given that the model doesn't have: drop them (the default), " +
                 "keep them, or make them an error.")
                 { Type = "drop|keep|error" },
@@ -167,7 +167,7 @@ public sealed class DataPackage : KScriptPackage
                     $"KScript.Data: the model setting '{setting.Name}' has no attribute on <model>.");
             // A setting that is a flag in the lexicon must be a flag attribute, and the other way
             // round. The comparison of two booleans catches a mismatch in either direction.
-            if ((setting.Form == Syntax.Grammar.ModelSettingForm.Flag) != (attribute.Kind == Metadata.AttributeKind.Flag))
+            if ((setting.Form == Syntax.Grammar.ModelSettingForm.Flag) != (attribute.Kind == Metadata.AttributeKind.Bool))
                 throw new ConventionException(
                     $"KScript.Data: the model setting '{setting.Name}' is a flag in one place and not the other.");
         }
@@ -178,7 +178,7 @@ public sealed class DataPackage : KScriptPackage
                 "`User->where(role: admin)->get()` reads them, `User->create({...})` adds one, and " +
                 "`$user->save()` writes changes. Its fields are checked by their types and rules on " +
                 "every save.",
-            content: Metadata.ContentKind.Children,
+            content: Metadata.ContentKind.Statements,
             attributes: attributes.ToArray())
         {
             Role = Metadata.ElementRole.Type,
@@ -1429,7 +1429,7 @@ public sealed class DataPackage : KScriptPackage
             }).Info;
         // KeepsBareWords lets the table and connection be bare words, read through Word.
         dbInfo.KeepsBareWords = true;
-        dbInfo.Role = Metadata.CallableRole.Database;
+        dbInfo.Role = Metadata.CallableRole.Table;
 
         // The Info is kept for the same reason, to set bare words and the Sql role.
         var sqlInfo = p.Command("sql", "text, as?, connection?",
@@ -1456,7 +1456,7 @@ public sealed class DataPackage : KScriptPackage
             description: "Runs its statements in a transaction: what they save is kept when the block " +
                 "ends, and undone if anything in it fails (the error then carries on). A transaction " +
                 "inside another is a savepoint, so only its own changes are undone.",
-            content: Metadata.ContentKind.Children,
+            content: Metadata.ContentKind.Statements,
             attributes:
             [
                 new("retries", Metadata.AttributeKind.Expression,

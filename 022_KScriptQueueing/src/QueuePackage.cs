@@ -30,40 +30,40 @@ public sealed class QueuePackage : KScriptPackage
     {
         p.Element(new Metadata.ElementInfo("job",
                 "Declares a job: work to do later, on a queue, by `kscript worker`. Its fields are the data it needs, typed like a <type>'s; `fn handle()` does the work and sees the fields as variables. `SendWelcome(user_id: 7)->dispatch()` queues one. An error in handle is retried after its backoff until its tries run out; then `fn failed(err)` runs and the job is kept with the failed jobs (`kscript queue failed`). `fn middleware()` gives what runs around each attempt, such as `[@without_overlapping()]`.",
-                Metadata.ContentKind.Elements,
-                new Metadata.AttributeInfo("name", Metadata.AttributeKind.Name,
+                Metadata.ContentKind.Statements,
+                new Metadata.AttributeInfo("name", Metadata.AttributeKind.TypeName,
                     "The job's name, starting with a capital letter: SendWelcome, BuildReport.", true),
-                new Metadata.AttributeInfo("queue", Metadata.AttributeKind.TextValue,
+                new Metadata.AttributeInfo("queue", Metadata.AttributeKind.Text,
                     "The queue it goes on, unless the dispatch names one. Defaults to default."),
-                new Metadata.AttributeInfo("connection", Metadata.AttributeKind.TextValue,
+                new Metadata.AttributeInfo("connection", Metadata.AttributeKind.Text,
                     "The connection in kscript.json's queue.connections it goes to, unless the dispatch names one. Defaults to queue.default."),
-                new Metadata.AttributeInfo("tries", Metadata.AttributeKind.TextValue,
+                new Metadata.AttributeInfo("tries", Metadata.AttributeKind.Text,
                     "Attempts before it counts as failed. Defaults to 3."),
-                new Metadata.AttributeInfo("backoff", Metadata.AttributeKind.Attribute,
+                new Metadata.AttributeInfo("backoff", Metadata.AttributeKind.Text,
                     "How long to wait before each retry: one time (30s), a list ([10s, 1m, 5m], the last one repeats), or 'exponential' (2s, 4s, 8s, up to 10m; the default).")
                     { Type = "duration" },
-                new Metadata.AttributeInfo("timeout", Metadata.AttributeKind.Attribute,
+                new Metadata.AttributeInfo("timeout", Metadata.AttributeKind.Text,
                     "The longest one attempt may run, such as 30s or 5m. Past it the attempt stops with a JobTimeout error. Defaults to 60s.")
                     { Type = "duration" },
-                new Metadata.AttributeInfo("retry_until", Metadata.AttributeKind.Attribute,
+                new Metadata.AttributeInfo("retry_until", Metadata.AttributeKind.Text,
                     "How long after it was dispatched it may still be retried, such as 1h.")
                     { Type = "duration" },
-                new Metadata.AttributeInfo("unique_for", Metadata.AttributeKind.Attribute,
+                new Metadata.AttributeInfo("unique_for", Metadata.AttributeKind.Text,
                     "While a job with the same fields is waiting or running, another dispatch of it is dropped, for this long at most, such as 10m.")
                     { Type = "duration" },
-                new Metadata.AttributeInfo("unique_by", Metadata.AttributeKind.TextValue,
+                new Metadata.AttributeInfo("unique_by", Metadata.AttributeKind.Text,
                     "The fields that make two dispatches the same for unique_for: [user_id]. Defaults to all of them.")
                     { NameList = true, Type = "Self.fields[]" },
-                new Metadata.AttributeInfo("retry_on", Metadata.AttributeKind.Context,
+                new Metadata.AttributeInfo("retry_on", Metadata.AttributeKind.ErrorType,
                     "Only errors of these types are retried: [Timeout, Network]. Others fail the job at once."),
-                new Metadata.AttributeInfo("fail_on", Metadata.AttributeKind.Context,
+                new Metadata.AttributeInfo("fail_on", Metadata.AttributeKind.ErrorType,
                     "Errors of these types fail the job at once, without more tries: [Validation, NotFound]."),
-                new Metadata.AttributeInfo("listens_to", Metadata.AttributeKind.TextValue,
+                new Metadata.AttributeInfo("listens_to", Metadata.AttributeKind.Text,
                     "An event the job listens to: each @dispatch_event() of it queues the job, with its fields filled from the event's.")
                     { IsName = true },
-                new Metadata.AttributeInfo("fields", Metadata.AttributeKind.Offered,
+                new Metadata.AttributeInfo("fields", Metadata.AttributeKind.Fields,
                     "The fields on one line, like fn params: `user_id: int, email: email`. Bigger jobs list them one per line."),
-                new Metadata.AttributeInfo("description", Metadata.AttributeKind.TextValue,
+                new Metadata.AttributeInfo("description", Metadata.AttributeKind.Text,
                     "What the job does, shown on hover."))
                 { Role = Metadata.ElementRole.Job,
                   Example = "<job name=\"SendWelcome\" queue=\"mail\" tries=\"5\" backoff=\"[10s, 1m]\">\n  <field name=\"email\" type=\"email\" />\n  <fn name=\"handle\">\n    <echo>Welcome, { $email }</echo>\n  </fn>\n</job>\n<do>SendWelcome(email: 'joan@example.com')->run()</do>",
@@ -87,14 +87,14 @@ public sealed class QueuePackage : KScriptPackage
 
         p.Element(new Metadata.ElementInfo("event",
                 "Declares an event: something that happened in the app, with the fields its listeners need, typed like a <type>'s. Keep events in the project's events folder. `@dispatch_event(OrderPlaced(order_id: $order.id))` tells every listener: each `listener for OrderPlaced { }` function, and each job declared with `listens_to: OrderPlaced`, which is queued.",
-                Metadata.ContentKind.Elements,
-                new Metadata.AttributeInfo("name", Metadata.AttributeKind.Name,
+                Metadata.ContentKind.Statements,
+                new Metadata.AttributeInfo("name", Metadata.AttributeKind.TypeName,
                     "The event's name, starting with a capital letter and saying what happened: OrderPlaced, UserSignedUp.", true),
-                new Metadata.AttributeInfo("fields", Metadata.AttributeKind.Offered,
+                new Metadata.AttributeInfo("fields", Metadata.AttributeKind.Fields,
                     "The fields on one line, like fn params: `order_id: int, total: number`. Bigger events list them one per line."),
-                new Metadata.AttributeInfo("description", Metadata.AttributeKind.TextValue,
+                new Metadata.AttributeInfo("description", Metadata.AttributeKind.Text,
                     "What happened, shown on hover."))
-                { Role = Metadata.ElementRole.Event, Context = Metadata.ElementContext.Declaration,
+                { Role = Metadata.ElementRole.Event, Context = Metadata.ElementContext.Script,
                   Example = "<event name=\"OrderPlaced\">\n  <field name=\"order_id\" type=\"int\" />\n</event>\n<echo>{ OrderPlaced(order_id: 7).order_id }</echo>" },
             run =>
             {
@@ -107,12 +107,12 @@ public sealed class QueuePackage : KScriptPackage
 
         p.Element(new Metadata.ElementInfo("listener",
                 "Listens for an event. Each <fn> inside takes the event and runs, in order, when @dispatch_event() dispatches it: `listener for OrderPlaced { fn send_receipt(event: OrderPlaced) { } }`. An error in one stops the rest and reaches the dispatch. Keep listeners in the project's listeners folder, whose scripts run the first time an event is dispatched. Work that should happen later goes in a job with `listens_to: OrderPlaced` instead.",
-                Metadata.ContentKind.Elements,
-                new Metadata.AttributeInfo("for", Metadata.AttributeKind.TextValue,
+                Metadata.ContentKind.Statements,
+                new Metadata.AttributeInfo("for", Metadata.AttributeKind.Text,
                     "The event it listens for.", true) { IsName = true },
-                new Metadata.AttributeInfo("description", Metadata.AttributeKind.TextValue,
+                new Metadata.AttributeInfo("description", Metadata.AttributeKind.Text,
                     "What the listener does, shown on hover."))
-                { Role = Metadata.ElementRole.Listener, Context = Metadata.ElementContext.Declaration,
+                { Role = Metadata.ElementRole.Listener, Context = Metadata.ElementContext.Script,
                   Example = "<event name=\"OrderPlaced\">\n  <field name=\"order_id\" type=\"int\" />\n</event>\n<listener for=\"OrderPlaced\">\n  <fn name=\"log_order\" params=\"event: OrderPlaced\">\n    <echo>Order { $event.order_id } placed</echo>\n  </fn>\n</listener>\n<do>@dispatch_event(OrderPlaced(order_id: 7))</do>" },
             run =>
             {

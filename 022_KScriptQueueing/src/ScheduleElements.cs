@@ -16,9 +16,9 @@ internal static class ScheduleElements
 
     public static void Register(KScriptPackage.PackageBuilder p)
     {
-        p.Element(new ElementInfo("Schedule", "The schedule file (schedule.kscript): the tasks `kscript schedule work` runs at their times, each a <Task> with a cron schedule or an every: time, and a job to dispatch or a function to run.", ContentKind.Elements)
+        p.Element(new ElementInfo("Schedule", "The schedule file (schedule.kscript): the tasks `kscript schedule work` runs at their times, each a <Task> with a cron schedule or an every: time, and a job to dispatch or a function to run.", ContentKind.Statements)
         {
-            Context = ElementContext.TopLevel,
+            Context = ElementContext.Script,
             Example = "<Schedule>\n  <Task every=\"5m\" run=\"tidy\" />\n</Schedule>",
         }, run =>
         {
@@ -26,19 +26,19 @@ internal static class ScheduleElements
             run.Run(run.Element.Children, run.Scope);
             return null;
         });
-        p.Element(new ElementInfo("Task", "A task of the schedule: when it runs (cron or every) and what it does (job, dispatched to its queue, or run, a function called by the scheduler). `Task(cron: '0 3 * * *', job: PruneSessions(), without_overlapping: true)`.", ContentKind.None, [
+        p.Element(new ElementInfo("Task", "A task of the schedule: when it runs (cron or every) and what it does (job, dispatched to its queue, or run, a function called by the scheduler). `Task(cron: '0 3 * * *', job: PruneSessions(), without_overlapping: true)`.", ContentKind.Empty, [
             new AttributeInfo("cron", AttributeKind.Text, "When it runs, as a cron schedule: '0 3 * * *' (03:00 every day), '*/15 9-17 * * mon-fri', @hourly, @daily.") { Type = "cron" },
             new AttributeInfo("every", AttributeKind.Expression, "How often it runs instead, in whole minutes: 1m, 5m, 1h, 1d. Counted from midnight, so every: 15m runs at :00, :15, :30 and :45.") { Type = "duration" },
             new AttributeInfo("job", AttributeKind.Expression, "A job to dispatch each time: `PruneSessions()` or `SendDigest(kind: 'daily')`. It is built when the task is due and goes on its queue for `kscript worker`."),
-            new AttributeInfo("run", AttributeKind.Reference, "A function the scheduler calls each time, with no arguments: `@tidy` or `@reports.nightly`."),
+            new AttributeInfo("run", AttributeKind.FunctionReference, "A function the scheduler calls each time, with no arguments: `@tidy` or `@reports.nightly`."),
             new AttributeInfo("name", AttributeKind.Text, "The task's name in kscript schedule list and the scheduler's output. Defaults to the job's or the function's name."),
-            new AttributeInfo("without_overlapping", AttributeKind.Flag, "The task is skipped while its last run is still going (a dispatched job counts until a worker finishes it). Uses the queue's locks, so it holds across processes with a file or database connection."),
+            new AttributeInfo("without_overlapping", AttributeKind.Bool, "The task is skipped while its last run is still going (a dispatched job counts until a worker finishes it). Uses the queue's locks, so it holds across processes with a file or database connection."),
             new AttributeInfo("queue", AttributeKind.Text, "The queue its job goes on, instead of the job's own."),
             new AttributeInfo("connection", AttributeKind.Text, "The connection its job goes to, instead of the job's own."),
             new AttributeInfo("description", AttributeKind.Text, "What the task is for, shown by kscript schedule list."),
         ])
         {
-            Context = ElementContext.TopLevel,
+            Context = ElementContext.Script,
             MustBeInside = ["Schedule"],
             Example = "<Schedule>\n  <Task cron=\"0 3 * * *\" run=\"tidy\" without_overlapping=\"true\" />\n</Schedule>",
         }, run =>

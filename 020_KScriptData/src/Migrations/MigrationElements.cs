@@ -12,16 +12,16 @@ internal static class MigrationElements
     {
         table ? new AttributeInfo("table", AttributeKind.Text, "The table " + what + ".", true) { Literal = true, Type = "table" } : null!,
         new AttributeInfo("name", AttributeKind.Text, "The column's name.", true) { Literal = true, Type = existing ? "table.fields" : null },
-        new AttributeInfo("type", AttributeKind.Word, "string, int, number, bool, date, email, handle, uuid, password, json or enum (with values:). Each database stores it the way models do.", true) { Type = WordUnion.Write(TypeWords) },
-        new AttributeInfo("max", AttributeKind.Any, "The most characters a string may have: varchar(max)."),
+        new AttributeInfo("type", AttributeKind.Enum, "string, int, number, bool, date, email, handle, uuid, password, json or enum (with values:). Each database stores it the way models do.", true) { Type = WordUnion.Write(TypeWords) },
+        new AttributeInfo("max", AttributeKind.Expression, "The most characters a string may have: varchar(max)."),
         new AttributeInfo("values", AttributeKind.Text, "The words an enum column may hold: [member, admin], or the enum it takes them from: NoteColor.") { NameList = true },
-        new AttributeInfo("optional", AttributeKind.Flag, "Lets the column be empty (null)."),
-        new AttributeInfo("default", AttributeKind.Any, "What the database fills in when a row doesn't give it: 'member', 0, true."),
-        new AttributeInfo("key", AttributeKind.Flag, "true makes it the table's key."),
-        new AttributeInfo("auto", AttributeKind.Flag, "true on an int key: the database numbers the rows itself."),
+        new AttributeInfo("optional", AttributeKind.Bool, "Lets the column be empty (null)."),
+        new AttributeInfo("default", AttributeKind.Expression, "What the database fills in when a row doesn't give it: 'member', 0, true."),
+        new AttributeInfo("key", AttributeKind.Bool, "true makes it the table's key."),
+        new AttributeInfo("auto", AttributeKind.Bool, "true on an int key: the database numbers the rows itself."),
         new AttributeInfo("references", AttributeKind.Text, "A foreign key: the table the column points to.") { Literal = true, Type = "table" },
         new AttributeInfo("references_column", AttributeKind.Text, "The column it points to there, the table's key by default.") { Literal = true, Type = "references.fields" },
-        new AttributeInfo("on_delete", AttributeKind.Word, "What deleting the row it points to does: cascade (the default for a required column), set_null (the default for one that may be null) or restrict.") { Type = "cascade|set_null|restrict" },
+        new AttributeInfo("on_delete", AttributeKind.Enum, "What deleting the row it points to does: cascade (the default for a required column), set_null (the default for one that may be null) or restrict.") { Type = "cascade|set_null|restrict" },
     }.Where(a => a is not null).ToArray()!;
 
     /// <summary>An index's attributes, after the table when the element names one.</summary>
@@ -29,7 +29,7 @@ internal static class MigrationElements
     {
         table ? new AttributeInfo("table", AttributeKind.Text, "The table.", true) { Literal = true, Type = "table" } : null!,
         new AttributeInfo("columns", AttributeKind.Text, "The columns, in order: [status, created_at].", true) { NameList = true, Type = table ? "table.fields[]" : "CreateTable.fields[]" },
-        new AttributeInfo("unique", AttributeKind.Flag, "Stops two rows from having the same values: Index(columns: [email], unique)."),
+        new AttributeInfo("unique", AttributeKind.Bool, "Stops two rows from having the same values: Index(columns: [email], unique)."),
     }.Where(a => a is not null).ToArray()!;
 
     /// <summary>An element that is one step of a migration, in the migration itself or in its Down block.</summary>
@@ -43,7 +43,7 @@ internal static class MigrationElements
     private static ElementInfo Step(string name, string description, ContentKind content, string example, bool stepsOnly, AttributeInfo[] attributes)
         => new(name, description, content, attributes)
         {
-            Context = ElementContext.Block,
+            Context = ElementContext.Script,
             MustBeInside = Steps,
             StepsOnly = stepsOnly,
             Example = "<KScript.Migration>\n  " + example + "\n</KScript.Migration>",
@@ -52,9 +52,9 @@ internal static class MigrationElements
     public static void Register(KScriptPackage.PackageBuilder p)
     {
         p.Element(
-            new ElementInfo("Migration", "A migration file, in database/migrations: the steps that change the tables, run in order by kscript db migrate and undone by kscript db rollback. kscript db diff writes them from the models.", ContentKind.Code)
+            new ElementInfo("Migration", "A migration file, in database/migrations: the steps that change the tables, run in order by kscript db migrate and undone by kscript db rollback. kscript db diff writes them from the models.", ContentKind.Statements)
             {
-                Context = ElementContext.Block, StepsOnly = true, CodeStep = "Run",
+                Context = ElementContext.Script, StepsOnly = true, CodeStep = "Run",
                 Example = "<KScript.Migration>\n  <AddField table=\"users\" name=\"bio\" type=\"string\" optional=\"true\" />\n</KScript.Migration>",
             },
             (run =>
@@ -66,7 +66,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            Step("CreateTable", "Makes a table, with a Field for each column, its Index lines and a Key of two columns if it has one.", ContentKind.Code,
+            Step("CreateTable", "Makes a table, with a Field for each column, its Index lines and a Key of two columns if it has one.", ContentKind.Statements,
                 "<CreateTable name=\"posts\">\n    <Field name=\"id\" type=\"int\" key=\"true\" auto=\"true\" />\n    <Field name=\"title\" type=\"string\" max=\"200\" />\n  </CreateTable>",
                 stepsOnly: true,
                 new[] { new AttributeInfo("name", AttributeKind.Text, "The table's name.", true) { Literal = true } }),
@@ -86,14 +86,14 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            new ElementInfo("Field", "A column of the table CreateTable makes.", ContentKind.Tag, ColumnAttributes(false, null)) { Context = ElementContext.Block, MustBeInside = new[] { "CreateTable" }, Example = "<KScript.Migration>\n  <CreateTable name=\"users\">\n    <Field name=\"email\" type=\"email\" />\n  </CreateTable>\n</KScript.Migration>" },
+            new ElementInfo("Field", "A column of the table CreateTable makes.", ContentKind.Empty, ColumnAttributes(false, null)) { Context = ElementContext.Script, MustBeInside = new[] { "CreateTable" }, Example = "<KScript.Migration>\n  <CreateTable name=\"users\">\n    <Field name=\"email\" type=\"email\" />\n  </CreateTable>\n</KScript.Migration>" },
             (run =>
             {
                 InTable(run).Columns.Add(Column(run));
                 return null;
             }));
         p.Element(
-            new ElementInfo("Index", "An index of the table CreateTable makes.", ContentKind.Tag, IndexAttributes(false)) { Context = ElementContext.Block, MustBeInside = new[] { "CreateTable" }, Example = "<KScript.Migration>\n  <CreateTable name=\"orders\">\n    <Field name=\"status\" type=\"string\" />\n    <Field name=\"created_at\" type=\"date\" />\n    <Index columns=\"status, created_at\" />\n  </CreateTable>\n</KScript.Migration>" },
+            new ElementInfo("Index", "An index of the table CreateTable makes.", ContentKind.Empty, IndexAttributes(false)) { Context = ElementContext.Script, MustBeInside = new[] { "CreateTable" }, Example = "<KScript.Migration>\n  <CreateTable name=\"orders\">\n    <Field name=\"status\" type=\"string\" />\n    <Field name=\"created_at\" type=\"date\" />\n    <Index columns=\"status, created_at\" />\n  </CreateTable>\n</KScript.Migration>" },
             (run =>
             {
                 var columns = Names(run, "columns");
@@ -102,7 +102,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            new ElementInfo("Key", "A key of two or more columns, for the table CreateTable makes: a pivot table's.", ContentKind.Tag, new AttributeInfo("columns", AttributeKind.Text, "The columns: [post_id, tag_id].", true) { NameList = true, Type = "CreateTable.fields[]" }) { Context = ElementContext.Block, MustBeInside = new[] { "CreateTable" }, Example = "<KScript.Migration>\n  <CreateTable name=\"post_tag\">\n    <Field name=\"post_id\" type=\"int\" />\n    <Field name=\"tag_id\" type=\"int\" />\n    <Key columns=\"post_id, tag_id\" />\n  </CreateTable>\n</KScript.Migration>" },
+            new ElementInfo("Key", "A key of two or more columns, for the table CreateTable makes: a pivot table's.", ContentKind.Empty, new AttributeInfo("columns", AttributeKind.Text, "The columns: [post_id, tag_id].", true) { NameList = true, Type = "CreateTable.fields[]" }) { Context = ElementContext.Script, MustBeInside = new[] { "CreateTable" }, Example = "<KScript.Migration>\n  <CreateTable name=\"post_tag\">\n    <Field name=\"post_id\" type=\"int\" />\n    <Field name=\"tag_id\" type=\"int\" />\n    <Key columns=\"post_id, tag_id\" />\n  </CreateTable>\n</KScript.Migration>" },
             (run =>
             {
                 // A later Key in the same CreateTable replaces an earlier one.
@@ -110,7 +110,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            Step("DropTable", "Drops a table and its rows. Rollback makes it again, empty.", ContentKind.Tag, "<DropTable name=\"sessions\" />",
+            Step("DropTable", "Drops a table and its rows. Rollback makes it again, empty.", ContentKind.Empty, "<DropTable name=\"sessions\" />",
                 new AttributeInfo("name", AttributeKind.Text, "The table.", true) { Literal = true, Type = "table" }),
             (run =>
             {
@@ -120,7 +120,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            Step("RenameTable", "Renames a table. Foreign keys that point to it follow.", ContentKind.Tag, "<RenameTable from=\"people\" to=\"users\" />",
+            Step("RenameTable", "Renames a table. Foreign keys that point to it follow.", ContentKind.Empty, "<RenameTable from=\"people\" to=\"users\" />",
                 new AttributeInfo("from", AttributeKind.Text, "The table's name now.", true) { Literal = true, Type = "table" },
                 new AttributeInfo("to", AttributeKind.Text, "Its new name.", true) { Literal = true }),
             (run =>
@@ -129,7 +129,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            Step("AddField", "Adds a column to a table. A required column needs a default when the table has rows.", ContentKind.Tag,
+            Step("AddField", "Adds a column to a table. A required column needs a default when the table has rows.", ContentKind.Empty,
                 "<AddField table=\"users\" name=\"bio\" type=\"string\" optional=\"true\" />", ColumnAttributes(true, "to add it to")),
             (run =>
             {
@@ -137,7 +137,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            Step("DropField", "Drops a column, with its indexes. Rollback adds it back, empty.", ContentKind.Tag, "<DropField table=\"users\" name=\"nickname\" />",
+            Step("DropField", "Drops a column, with its indexes. Rollback adds it back, empty.", ContentKind.Empty, "<DropField table=\"users\" name=\"nickname\" />",
                 new AttributeInfo("table", AttributeKind.Text, "The table.", true) { Literal = true, Type = "table" },
                 new AttributeInfo("name", AttributeKind.Text, "The column.", true) { Literal = true, Type = "table.fields" }),
             (run =>
@@ -146,7 +146,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            Step("RenameField", "Renames a column, keeping its rows.", ContentKind.Tag, "<RenameField table=\"users\" from=\"nick\" to=\"handle\" />",
+            Step("RenameField", "Renames a column, keeping its rows.", ContentKind.Empty, "<RenameField table=\"users\" from=\"nick\" to=\"handle\" />",
                 new AttributeInfo("table", AttributeKind.Text, "The table.", true) { Literal = true, Type = "table" },
                 new AttributeInfo("from", AttributeKind.Text, "The column's name now.", true) { Literal = true, Type = "table.fields" },
                 new AttributeInfo("to", AttributeKind.Text, "Its new name.", true) { Literal = true }),
@@ -156,7 +156,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            Step("ChangeField", "Changes a column to the one described: its type, whether it may be null, its default or what it references. The rows are kept.", ContentKind.Tag,
+            Step("ChangeField", "Changes a column to the one described: its type, whether it may be null, its default or what it references. The rows are kept.", ContentKind.Empty,
                 "<ChangeField table=\"users\" name=\"bio\" type=\"string\" max=\"500\" optional=\"true\" />", ColumnAttributes(true, "the column is in", existing: true)),
             (run =>
             {
@@ -164,21 +164,21 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            Step("AddIndex", "Adds an index to a table.", ContentKind.Tag, "<AddIndex table=\"orders\" columns=\"status, created_at\" />", IndexAttributes(true)),
+            Step("AddIndex", "Adds an index to a table.", ContentKind.Empty, "<AddIndex table=\"orders\" columns=\"status, created_at\" />", IndexAttributes(true)),
             (run =>
             {
                 Plan(run).Add(new AddIndexStep(run.RequiredRaw("table").Trim(), Names(run, "columns"), run.Flag("unique", false)));
                 return null;
             }));
         p.Element(
-            Step("DropIndex", "Drops the index on these columns.", ContentKind.Tag, "<DropIndex table=\"orders\" columns=\"status\" />", IndexAttributes(true)),
+            Step("DropIndex", "Drops the index on these columns.", ContentKind.Empty, "<DropIndex table=\"orders\" columns=\"status\" />", IndexAttributes(true)),
             (run =>
             {
                 Plan(run).Add(new DropIndexStep(run.RequiredRaw("table").Trim(), Names(run, "columns"), run.Flag("unique", false)));
                 return null;
             }));
         p.Element(
-            Step("Sql", "SQL to run as it is, for what the other steps can't do. db diff doesn't see what it changes, and rollback needs its down: to undo it.", ContentKind.Tag, "<Sql up=\"UPDATE users SET active = TRUE\" down=\"UPDATE users SET active = FALSE\" />",
+            Step("Sql", "SQL to run as it is, for what the other steps can't do. db diff doesn't see what it changes, and rollback needs its down: to undo it.", ContentKind.Empty, "<Sql up=\"UPDATE users SET active = TRUE\" down=\"UPDATE users SET active = FALSE\" />",
                 new AttributeInfo("up", AttributeKind.Text, "The SQL that migrates.", true) { Literal = true },
                 new AttributeInfo("down", AttributeKind.Text, "The SQL that undoes it.") { Literal = true }),
             (run =>
@@ -189,7 +189,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            Step("Run", "KScript that runs at its place among the steps, in the migration's transaction: to move rows into a table or column made above it before an old one is dropped. db diff can't see what it does, and rollback needs a Down block to undo it.", ContentKind.Code,
+            Step("Run", "KScript that runs at its place among the steps, in the migration's transaction: to move rows into a table or column made above it before an old one is dropped. db diff can't see what it does, and rollback needs a Down block to undo it.", ContentKind.Statements,
                 "<Run>\n    <do>@db('users')->where(name: '')->update(name: 'Guest')</do>\n  </Run>"),
             (run =>
             {
@@ -211,7 +211,7 @@ internal static class MigrationElements
                 return null;
             }));
         p.Element(
-            new ElementInfo("Down", "The steps that undo the migration, run by kscript db rollback in place of undoing each step.", ContentKind.Code) { Context = ElementContext.Block, MustBeInside = new[] { "Migration" }, StepsOnly = true, CodeStep = "Run", Example = "<KScript.Migration>\n  <Sql up=\"...\" />\n  <Down>\n    <Sql up=\"...\" />\n  </Down>\n</KScript.Migration>" },
+            new ElementInfo("Down", "The steps that undo the migration, run by kscript db rollback in place of undoing each step.", ContentKind.Statements) { Context = ElementContext.Script, MustBeInside = new[] { "Migration" }, StepsOnly = true, CodeStep = "Run", Example = "<KScript.Migration>\n  <Sql up=\"...\" />\n  <Down>\n    <Sql up=\"...\" />\n  </Down>\n</KScript.Migration>" },
             (run =>
             {
                 var migration = Plan(run);
