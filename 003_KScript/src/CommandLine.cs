@@ -396,7 +396,7 @@ sealed partial class CommandLine
                     Out,
                     Cancellation,
                     liveReload: watch && liveReload && !production,
-                    production: production).GetAwaiter().GetResult();
+                    productionMode: production).GetAwaiter().GetResult();
             }
             catch (DirectoryNotFoundException missing)
             {
@@ -764,7 +764,7 @@ sealed partial class CommandLine
             Error.WriteLine($"Site folder not found: {path}");
             return 2;
         }
-        return HttpServer.ListRoutes(path ?? ".", project, Out, Error, verbose, json: format == "json");
+        return HttpServer.ListRoutes(path ?? ".", project, Out, Error, verbose, asJson: format == "json");
     }
 
     /// <summary>Project file writers the shared session uses, kept out of the language assembly.</summary>
