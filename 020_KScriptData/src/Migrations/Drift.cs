@@ -202,10 +202,6 @@ public static class Drift
     }
 
     private static string? TypeWordOf(ColumnKind kind)
-        => ColumnSpec.TypeWords.FirstOrDefault(t => t.Kind == kind).Type;
+        => ColumnSpec.TypeWords.FirstOrDefault(t => t.Kind == kind).Word;
 }
 
-/// <summary>
-/// Name is the model name and column name joined by a dot.
-/// </summary>
-public sealed record ModelColumn(string Name, string? Type, string? TypeWord, IReadOnlyList<string>? Words = null);
