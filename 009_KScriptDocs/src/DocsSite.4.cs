@@ -277,10 +277,10 @@ public sealed partial class DocsSite
             sb.Append($"<div class=\"table{formatClass}\"><table class=\"params\"><thead><tr><th>{label}</th><th>Value</th>{(formatColumn ? "<th>For</th>" : "")}<th>Description</th></tr></thead><tbody>");
             foreach (var attr in list)
             {
-                // Precedence: a OneOf with a Type, then an explicit options list, then a value
+                // Precedence: an Enum with a Type, then an explicit options list, then a value
                 // hint, then the generic kind name. BreakAtBars runs on text that is already
                 // escaped.
-                var kind = attr.Kind == AttributeKind.OneOf && attr.Type != null ? "<code>" + Html.BreakAtBars(Html.H(attr.Type)) + "</code>"
+                var kind = attr.Kind == AttributeKind.Enum && attr.Type != null ? "<code>" + Html.BreakAtBars(Html.H(attr.Type)) + "</code>"
                     : attr.Options.Count > 0 ? string.Join(" | ", attr.Options.Select(o => "<code>" + Html.H(o) + "</code>"))
                     : attr.ValueHint != null ? Html.Inline(attr.ValueHint) : KindName(attr);
                 var option = attr.Deprecated != null ? "<del><code>" + Html.H(attr.Name) + "</code></del> <span class=\"badge deprecated-badge\">deprecated</span>" : "<code>" + Html.H(attr.Name) + "</code>";
@@ -305,11 +305,11 @@ public sealed partial class DocsSite
         // content.
         facts.Add(e.Content switch
         {
-            ContentKind.None => Html.Dual("Self-closing.", "A statement on its own."),
-            ContentKind.Block => Html.Dual("Holds statements.", "Holds statements in <code>{ }</code>."),
-            ContentKind.Text => "Holds text with <code>{ }</code> values.",
+            ContentKind.Empty => Html.Dual("Self-closing.", "A statement on its own."),
+            ContentKind.Statements => Html.Dual("Holds statements.", "Holds statements in <code>{ }</code>."),
+            ContentKind.Template => "Holds text with <code>{ }</code> values.",
             ContentKind.Expression => "Its text is one expression.",
-            ContentKind.PairList => "Its text is assignments separated by <code>;</code>.",
+            ContentKind.AssignmentStatements => "Its text is assignments separated by <code>;</code>.",
             _ => "Holds HTML and KScript elements."
         });
         if (e.Context == ElementContext.Page) facts.Add("Pages only.");
@@ -356,7 +356,7 @@ public sealed partial class DocsSite
     }
 
     /// <summary>What sort of value an attribute accepts.</summary>
-    internal static string KindName(AttributeInfo attribute) => attribute.IsNameList && attribute.Kind == AttributeKind.StringList
+    internal static string KindName(AttributeInfo attribute) => attribute.IsNameList && attribute.Kind != AttributeKind.FunctionReferences
         ? "a list of names: <code>[a, b]</code>"
         : KindName(attribute.Kind);
 
@@ -367,19 +367,19 @@ public sealed partial class DocsSite
     {
         AttributeKind.Expression => "expression",
         AttributeKind.ExpressionList => "expressions, comma separated",
-        AttributeKind.TemplateString => "a <code>string</code> with <code>{ }</code>",
-        AttributeKind.VariableName => "a new variable's name",
-        AttributeKind.VariableNames => "new variable names",
-        AttributeKind.ExistingName => "a variable's name",
-        AttributeKind.Members => "parameters",
-        AttributeKind.CommandName => "a function name",
-        AttributeKind.CommandBody => "a function: <code>@name</code>",
-        AttributeKind.CommandMap => "a list of functions: <code>[a, b]</code>",
+        AttributeKind.Template => "a <code>string</code> with <code>{ }</code>",
+        AttributeKind.DeclareVariable => "a new variable's name",
+        AttributeKind.DeclareVariables => "new variable names",
+        AttributeKind.VariableReference => "a variable's name",
+        AttributeKind.Parameters => "parameters",
+        AttributeKind.DeclareFunction => "a function name",
+        AttributeKind.FunctionReference => "a function: <code>@name</code>",
+        AttributeKind.FunctionReferences => "a list of functions: <code>[a, b]</code>",
         AttributeKind.Path => "a file path",
-        AttributeKind.CssSelector => "a CSS selector",
-        AttributeKind.OneOf => "one of a set of words",
-        AttributeKind.Flag => "<code>true</code> or <code>false</code>",
-        AttributeKind.Body => "statements",
+        AttributeKind.Selector => "a CSS selector",
+        AttributeKind.Enum => "one of a set of words",
+        AttributeKind.Bool => "<code>true</code> or <code>false</code>",
+        AttributeKind.Statements => "statements",
         AttributeKind.TypeName => "a type",
         AttributeKind.Fields => "fields",
         AttributeKind.ErrorType => "an error type",

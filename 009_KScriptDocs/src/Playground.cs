@@ -269,7 +269,7 @@ public static class Playground
         if (to == "kscript")
         {
             // The XML is read the way the interpreter reads a script: every bare call between whitespace, the `<kscript>` root or not.
-            MarkupDocument document = MarkupParser.Parse(AsScript(code, "xml"), DocumentKind.ScriptFile, promoteBareRoots: true);
+            MarkupDocument document = MarkupParser.Parse(AsScript(code, "xml"), DocumentKind.Script);
             if (document.Diagnostics.Any(d => d.Severity == DiagnosticSeverity.Error))
             {
                 return null;

@@ -274,7 +274,7 @@ public sealed class DocsMarkdown
                 // A script reference with a type shows that type; otherwise the allowed options,
                 // joined by an escaped pipe; otherwise the kind name with its <code> tags turned
                 // into backticks.
-                var values = a.Kind is AttributeKind.ScriptReference && a.Type != null ? "`" + a.Type.Replace("|", "\\|") + "`"
+                var values = a.Kind is AttributeKind.Enum && a.Type != null ? "`" + a.Type.Replace("|", "\\|") + "`"
                     : a.Options.Count > 0 ? string.Join(" \\| ", a.Options.Select(o => "`" + o + "`"))
                     : Regex.Replace(DocsSite.KindName(a), "</?code>", "`");
                 target.Append($"| `{a.Name}`{(a.Required ? " (required)" : string.Empty)}{(a.Deprecated != null ? " (deprecated)" : string.Empty)} | {values} | {Cell(Deprecated(a.Deprecated).Trim() + " " + a.Description)} |\n");
@@ -302,10 +302,10 @@ public sealed class DocsMarkdown
         var presence = new List<string> { e.Content switch
         {
             ContentKind.Empty => "Self-closing.",
-            ContentKind.Steps => "Holds statements.",
-            ContentKind.Text => "Holds text with `{ }` values.",
+            ContentKind.Statements => "Holds statements.",
+            ContentKind.Template => "Holds text with `{ }` values.",
             ContentKind.Expression => "Its text is one expression.",
-            ContentKind.Assignments => "Its text is assignments separated by `;`.",
+            ContentKind.AssignmentStatements => "Its text is assignments separated by `;`.",
             _ => "Holds HTML and KScript elements.",
         } };
         if (e.Context == ElementContext.Page) presence.Add("Pages only.");

@@ -400,7 +400,7 @@ namespace KScript.Scaffolding {
     /// "/auth/" with path "login" gives "/auth/login".
     /// </summary>
     static List<(string Path, string Name, string To, string Middleware)> KitRoutes(string text, bool xml) {
-      var document = xml ? MarkupParser.Parse(text, DocumentKind.Routes, tolerant: true) : CodeParser.Parse(text);
+      var document = xml ? MarkupParser.Parse(text, DocumentKind.Script) : CodeParser.Parse(text);
       CodeArguments.Normalise(document, name => Language.Catalog.LanguageCatalog.Default.GetElement(name));
       var routes = new List<(string Path, string Name, string To, string Middleware)>();
       foreach (var element in document.DescendantElements()) {

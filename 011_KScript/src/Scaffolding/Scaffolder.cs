@@ -625,7 +625,7 @@ public static partial class Scaffolder
     }
 
     private static MarkupDocument ReadScript(string source, string path) =>
-        MarkupParser.Parse(new SourceText(source), DocumentKind.Unit, path);
+        MarkupParser.Parse(new SourceText(source), DocumentKind.Script, path);
 
     /// <summary>
     /// The route that declares a ModelUpdate. From the project block when there is one, from the
