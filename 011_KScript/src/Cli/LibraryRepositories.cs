@@ -2,7 +2,7 @@ namespace KScript.Cli;
 
 internal static class LibraryRepositories
 {
-    internal const string DefaultRepository = "example-dev/kscript";
+    internal const string DefaultRepository = "jallenix/kscript";
     internal static IReadOnlyList<string> PublisherOwners { get; } = new[] { "example-org", "sample-publisher" };
 
     /// <summary>
