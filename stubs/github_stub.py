@@ -17,19 +17,43 @@ Everything comes from a folder of local files (the first argument):
 A repository's commit is the SHA-1 of its files' paths and bytes (in path order),
 so it changes when they do. A release's SHA256SUMS asset is computed from its other assets
 unless the folder has one. Releases are listed newest version first.
-Usage: github_stub.py <folder> [port]   (0 or none: a free port; the port is printed)
+With --proxy it is also an HTTPS proxy for kscript run as it is: HTTPS_PROXY=
+http://127.0.0.1:PORT and SSL_CERT_FILE=<folder>/ca.pem (a certificate authority
+made at start with openssl, which signs the GitHub hosts' certificate) send
+kscript's own requests to https://api.github.com and the rest here.
+Usage: github_stub.py <folder> [port] [--proxy]   (0 or none: a free port; the port is printed)
 """
 import hashlib
 import io
 import json
 import os
 import re
+import ssl
+import subprocess
 import sys
 import zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlparse, parse_qs, unquote
 
-ROOT = os.path.abspath(sys.argv[1] if len(sys.argv) > 1 else ".")
+ARGS = [a for a in sys.argv[1:] if a != "--proxy"]
+ROOT = os.path.abspath(ARGS[0] if ARGS else ".")
+HOSTS = ["github.com", "api.github.com", "codeload.github.com", "raw.githubusercontent.com"]
+TLS = None
+
+
+def make_certificates():
+    """A certificate authority (ca.pem) and, signed by it, a certificate for the GitHub hosts."""
+    def run(*args):
+        subprocess.run(["openssl", *args], cwd=ROOT, check=True, capture_output=True)
+    run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", "ca.key", "-out", "ca.pem", "-days", "2",
+        "-subj", "/CN=GitHub stand-in CA", "-addext", "basicConstraints=critical,CA:TRUE", "-addext", "keyUsage=critical,keyCertSign,cRLSign")
+    run("req", "-newkey", "rsa:2048", "-nodes", "-keyout", "host.key", "-out", "host.csr", "-subj", "/CN=github.com")
+    with open(os.path.join(ROOT, "host.ext"), "w") as f:
+        f.write("subjectAltName=" + ",".join("DNS:" + h for h in HOSTS) + "\nbasicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\n")
+    run("x509", "-req", "-in", "host.csr", "-CA", "ca.pem", "-CAkey", "ca.key", "-CAcreateserial", "-out", "host.pem", "-days", "2", "-extfile", "host.ext")
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(os.path.join(ROOT, "host.pem"), os.path.join(ROOT, "host.key"))
+    return context
 
 
 def repo_dir(owner, repo):
@@ -123,6 +147,18 @@ class Handler(BaseHTTPRequestHandler):
     def missing(self):
         self.send(404, {"message": "Not Found"})
 
+    def do_CONNECT(self):
+        host = self.path.split(":")[0]
+        if TLS is None or host not in HOSTS:
+            self.send_error(403, "Only GitHub's hosts go through this proxy.")
+            return
+        self.send_response(200, "Connection established")
+        self.end_headers()
+        self.wfile.flush()
+        tunnel = TLS.wrap_socket(self.connection, server_side=True)
+        Inside(tunnel, self.client_address, self.server, host)
+        self.close_connection = True
+
     def do_GET(self):
         url = urlparse(self.path)
         parts = [unquote(p) for p in url.path.split("/") if p]
@@ -187,8 +223,21 @@ class Handler(BaseHTTPRequestHandler):
         return self.missing()
 
 
+class Inside(Handler):
+    """The requests inside one proxied TLS connection: its path is put under its host."""
+    def __init__(self, request, address, server, host):
+        self.host = host
+        super().__init__(request, address, server)
+
+    def do_GET(self):
+        self.path = "/" + self.host + self.path
+        super().do_GET()
+
+
 if __name__ == "__main__":
-    port = int(sys.argv[2]) if len(sys.argv) > 2 else 0
+    if "--proxy" in sys.argv:
+        TLS = make_certificates()
+    port = int(ARGS[1]) if len(ARGS) > 1 else 0
     server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
     print(server.server_address[1], flush=True)
     server.serve_forever()
