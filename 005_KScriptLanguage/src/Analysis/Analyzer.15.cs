@@ -107,8 +107,8 @@ public sealed partial class Analyzer
         {
             return false;
         }
-        return join.Left is LiteralNode { Kind: LiteralKind.Text }
-            || join.Right is LiteralNode { Kind: LiteralKind.Text }
+        return join.Left is LiteralNode { Kind: LiteralKind.String }
+            || join.Right is LiteralNode { Kind: LiteralKind.String }
             || JoinsText(join.Left) || JoinsText(join.Right);
     }
 
@@ -118,7 +118,7 @@ public sealed partial class Analyzer
     private void CheckTextIsNotATemplate(LiteralNode literal, ExpressionRegion region, Scope scope)
     {
         if (argumentTexts.Contains(literal)
-            || literal.Kind != LiteralKind.Text
+            || literal.Kind != LiteralKind.String
             || string.IsNullOrEmpty(literal.Value)
             || literal.Value.IndexOf('$') < 0)
         {
@@ -344,7 +344,7 @@ public sealed partial class Analyzer
         return region;
     }
 
-    private ExpressionRegion AnalyzeExpressionRegion(DecodedText text, RegionKind kind, Scope scope, MarkupElement? element, MarkupAttribute? attribute)
+    private ExpressionRegion AnalyzeExpressionRegion(DecodedText text, RegionKind kind, Scope scope, MarkupElement? element = null, MarkupAttribute? attribute = null)
     {
         ParseResult parse;
 
@@ -354,7 +354,7 @@ public sealed partial class Analyzer
         {
             parse = new ParseResult(text.Value, [], []);
 
-            if (kind == RegionKind.ExpressionAttribute)
+            if (kind == RegionKind.Expression)
             {
                 TextSpan missingSpan = attribute?.Span ?? element!.NameSpan;
                 string missingMessage = attribute is null
@@ -394,9 +394,9 @@ public sealed partial class Analyzer
     /// Analyses a text that can hold expressions between { } : an echo's text, or an
     /// attribute value.
     /// </summary>
-    private void AnalyzeTemplate(DecodedText text, Scope scope, MarkupElement? element, MarkupAttribute? attribute, bool allowBare, TextLiterals literals = TextLiterals.Expand)
+    private void AnalyzeTemplate(DecodedText text, Scope scope, MarkupElement? element, MarkupAttribute? attribute, bool allowBare = false, TextLiterals literals = TextLiterals.None)
     {
-        if (literals == TextLiterals.Verbatim)
+        if (literals == TextLiterals.All)
         {
             return;
         }
@@ -457,8 +457,8 @@ public sealed partial class Analyzer
     {
         // This applies only to documents in the custom-element syntax, and only to holes that
         // parsed.
-        if (result.Markup.Syntax != SourceSyntax.CustomElements
-            || segment.Kind != TemplateSegmentKind.Hole
+        if (result.Markup.Syntax != SourceSyntax.Xml
+            || segment.Kind != TemplateSegmentKind.Interpolation
             || !segment.Expression.Success)
         {
             return;
@@ -526,7 +526,7 @@ public sealed partial class Analyzer
 
         result.Symbols.Add(symbol);
         // A declaration is also recorded as a write of the name.
-        result.References.Add(new SymbolReference(symbol, span, IsDeclaration: true, IsWrite: true));
+        result.References.Add(new SymbolReference(symbol, span, isDeclaration: true, isWrite: true));
 
         return symbol;
     }
@@ -630,7 +630,7 @@ public sealed partial class Analyzer
 
         if (symbol is not null)
         {
-            result.References.Add(new SymbolReference(symbol, span, IsDeclaration: false, IsWrite: isWrite));
+            result.References.Add(new SymbolReference(symbol, span, isDeclaration: false, isWrite: isWrite));
 
             // A const is reported before a built-in or front-matter name. Either way the reference
             // is already recorded and the symbol returned.
@@ -670,7 +670,7 @@ public sealed partial class Analyzer
             };
 
             result.RootScope.Declare(input, 0);
-            result.References.Add(new SymbolReference(input, span, IsDeclaration: false, IsWrite: false));
+            result.References.Add(new SymbolReference(input, span, isDeclaration: false, isWrite: false));
 
             return input;
         }

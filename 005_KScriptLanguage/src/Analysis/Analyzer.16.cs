@@ -16,6 +16,13 @@ public sealed partial class Analyzer
 
     private Symbol ReferenceFunction(string name, TextSpan span, Scope scope, Signature contract = null)
     {
+        // A reference stands for a call with the contract's arguments: one of the signatures must take them.
+        void CheckCallArguments(IEnumerable<Signature> signatures)
+        {
+            if (contract != null && signatures.Any() && !signatures.Any(s => s.AcceptsPositionalCall(contract)))
+                Report(span, DiagnosticSeverity.Error, "KS5004", $"'{name}' can't be called as fn({contract.Label}).");
+        }
+
         // Only the first dot splits, so "a.b.c" uses the alias "a" and the function "b.c". A
         // leading dot (dot == 0) falls through to a plain name lookup.
         int dot = name.IndexOf('.');
@@ -42,7 +49,7 @@ public sealed partial class Analyzer
         var symbol = scope.Lookup(name, int.MaxValue, true);
         if (symbol != null && symbol.Kind == SymbolKind.Function)
         {
-            result.References.Add(new SymbolReference(symbol, span, IsWrite: false, IsDeclaration: false));
+            result.References.Add(new SymbolReference(symbol, span, isWrite: false, isDeclaration: false));
             ReportIfDeprecated(symbol, span);
             if (contract != null) CheckCallArguments(new[] { symbol.PositionalSignature });
             return symbol;
@@ -93,7 +100,7 @@ public sealed partial class Analyzer
 
         // The alias is a read of the import: renaming the import's own line then renames every
         // `{alias.…}` use too, and hovering the alias shows the script the name points at.
-        result.References.Add(new SymbolReference(import, aliasSpan, IsWrite: false, IsDeclaration: false));
+        result.References.Add(new SymbolReference(import, aliasSpan, isWrite: false, isDeclaration: false));
 
         // The alias reference is already recorded, so "lib." with nothing after it still links to
         // the import.
@@ -134,7 +141,7 @@ public sealed partial class Analyzer
 #region Declarations and parameters
 
     /// <summary>Parses @fn inputs written as <c>name: type = default</c> separated by commas, at the top level.</summary>
-    private List<FunctionParameter> ParseParameters(DecodedText value, bool report)
+    private List<FunctionParameter> ParseParameters(DecodedText value, bool report = false)
     {
         var result = new List<FunctionParameter>();
         var problems = report ? new List<ParameterProblem>() : null;
@@ -338,6 +345,9 @@ public sealed partial class Analyzer
         return value.ToSource(TextSpan.FromBounds(start, end));
     }
 
+    // One fix on its own. The extra parameter leaves a null fix list to the overload below.
+    private void Report(TextSpan span, DiagnosticSeverity severity, string code, Wording wording, QuickFix fix, bool single = true) => Report(span, severity, code, wording, [fix]);
+
     private void Report(TextSpan span, DiagnosticSeverity severity, string code, Wording wording, IReadOnlyList<QuickFix> fixes = null)
     {
         var message = wording?.For(IsCode);
@@ -367,7 +377,7 @@ public sealed partial class Analyzer
         if ((scope ?? result.RootScope).Lookup(name, span.Start, false) is { SourcePath: null } type && IsTypeSymbol(type))
         {
             // Declared in this file: find-references, rename and the breadcrumb count their uses.
-            result.References.Add(new SymbolReference(type, nameSpan, IsWrite: false, IsDeclaration: false));
+            result.References.Add(new SymbolReference(type, nameSpan, isWrite: false, isDeclaration: false));
             return;
         }
         ReferenceImportedType(text, nameSpan);

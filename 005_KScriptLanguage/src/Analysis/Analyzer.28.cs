@@ -64,7 +64,7 @@ public sealed partial class Analyzer
                                 TypeText.ItemOf(p.Type!) ?? TypeText.WithoutOptional(p.Type!).Trim(), int.MaxValue)))
                             .Where(p => p.Type is not null && TypeInference.IsTypeSymbol(p.Type!))
                             .GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.First().Type, StringComparer.Ordinal)));
-                else if (symbol.Kind is SymbolKind.Constant or SymbolKind.Unknown
+                else if (symbol.Kind is SymbolKind.Constant or SymbolKind.Variable
                          && callableScopes.Any(scope => scope.Symbols.Any(r => ReferenceEquals(r.Symbol, symbol))))
                     members.TryAdd(symbol.Name, new ImportedName(symbol.Kind, symbol.Shape));
             }
@@ -226,7 +226,7 @@ public sealed partial class Analyzer
         if (symbol.Shape.IsVague) { symbol.Shape = assigned; return; }
         // Only Unknown-kind symbols turn loose on a second type. A constant keeps its first shape,
         // and a same-type assignment changes nothing.
-        if (symbol.Shape.Type != assigned.Type && symbol.Kind is SymbolKind.Unknown)
+        if (symbol.Shape.Type != assigned.Type && symbol.Kind is SymbolKind.Variable)
         {
             // holds several different types along the way; nothing effective tells what it is,
             // so it is taken as whatever comes its way
@@ -263,7 +263,7 @@ public sealed partial class Analyzer
             {
                 LiteralKind.Number => new TypeShape("number"),
                 LiteralKind.String => new TypeShape(StringBlock.ValueType(l.FenceTag)),
-                LiteralKind.Boolean => new TypeShape("bool"),
+                LiteralKind.Bool => new TypeShape("bool"),
                 _ => TypeShape.Unknown,
             },
             ListNode => new TypeShape("list"),
@@ -294,7 +294,7 @@ public sealed partial class Analyzer
     /// importing it through an attribute keeps the declaration and its methods live.
     private void NoteResourceUses(MarkupElement e, ElementInfo info, Scope scope)
     {
-        if (info.Role != ElementRole.ResourceUsage || e.GetAttribute("to")?.Value is not { } target) return;
+        if (info.Role != ElementRole.Resource || e.GetAttribute("to")?.Value is not { } target) return;
         var targetSpan = TrimmedSpan(target);
         var symbol = scope.Lookup(target.Value.Trim(), targetSpan.Start);
         if (symbol is not { Kind: SymbolKind.Import }) return;
@@ -336,9 +336,9 @@ public sealed partial class Analyzer
         CheckEntryFunction();
         // Project-wide only: in a single file a function nothing in that file calls may have callers in another,
         // so checking it would be a guess. The same goes for non-call uses (bound to a dependency, exported).
-        var calledNowhere = projectWide ? CheckUnusedFunctions(() => project ??= ProjectUsage()) : [];
-        CheckUnusedVariables(projectWide, () => project ??= ProjectUsage());
-        CheckUnusedParameters(calledNowhere, projectWide ? () => project ??= ProjectUsage() : null);
+        var calledNowhere = projectWide ? CheckUnusedFunctions(() => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog)) : [];
+        CheckUnusedVariables(projectWide, () => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog));
+        CheckUnusedParameters(calledNowhere, projectWide ? () => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog) : (Func<ProjectUses>)null);
         CheckUnusedImports();
     }
 

@@ -102,7 +102,7 @@ public sealed partial class Analyzer
 
     private void LinkDocMentions()
     {
-        foreach (var mention in DocComment.MentionsIn(source.Text, result.Markup.Syntax == SourceSyntax.Html))
+        foreach (var mention in DocComment.MentionsIn(source.Text, result.Markup.Syntax == SourceSyntax.Code))
         {
             var symbol = result.ScopeAt(mention.Start).Lookup(mention.Name, mention.Start, true);
             // The double negation keeps only Import, Constant and Function symbols. Other kinds
@@ -130,8 +130,8 @@ public sealed partial class Analyzer
     /// comes first.
     /// </summary>
     private List<Symbol> LoopItemsAt(int offset)
-        => loopItems.Values.Where(l => l.block.Start <= offset && offset <= l.block.End)
-            .OrderBy(l => l.block.Length).Select(l => l.item).ToList();
+        => loopItems.Values.Where(l => l.Span.Start <= offset && offset <= l.Span.End)
+            .OrderBy(l => l.Span.Length).Select(l => l.Item).ToList();
 
     /// <summary>
     /// Order matters. Loop items that surely hold the name win, innermost first, then this. Has
@@ -226,7 +226,7 @@ public sealed partial class Analyzer
         var at = region.Source.ToSource(dot.Span.Start);
         // A dot that finds no owner here is saved in unclaimedDots for a later ClaimDot.
         if (claimedDots.Contains(at)) return;
-        if (OwnerAt(scope, at, dot.DotName!, dot.IsBareDot ? OwnerMode.Dot : OwnerMode.Any) is (var self, _))
+        if (OwnerAt(scope, at, dot.DotName!, dot.IsBareDot ? OwnerMode.Maybe : OwnerMode.Any) is (var self, _))
             AnalyzeOnThis(dot, region, scope, self);
         else unclaimedDots[at] = (dot, region, scope);
     }
@@ -252,7 +252,7 @@ public sealed partial class Analyzer
         var at = source.ToSource(dot.Span.Start);
         // With no scope, the scope saved when the dot was deferred is used, and the enum is looked
         // up at int.MaxValue to see the whole scope.
-        var lookup = scope ?? (unclaimedDots.TryGetValue(at, out var deferred) ? deferred.scope : null);
+        var lookup = scope ?? (unclaimedDots.TryGetValue(at, out var deferred) ? deferred.Scope : null);
         var named = scope is not null ? EnumOf(type, scope, offset) : EnumOf(type, lookup, int.MaxValue);
         if (named is null) return false;
         // A dot already bound to a non-item owner counts as handled, so it isn't reread as an enum

@@ -43,7 +43,7 @@ public sealed partial class Analyzer
             // bare word can still keep the group from being missing without counting as a second
             // member.
             var given = filledOutside.Where(a => a.Value is LiteralNode or ListNode or MapNode or LambdaNode || (
-                a.Name is null && BareWord(a) is { } b && !b.degraded)).ToList();
+                a.Name is null && BareWord(a) is { } b && !b.Negated)).ToList();
             // No member gives the missing-group report and two or more given gives the conflict
             // report. Exactly one, or only members that don't count, gives nothing.
             var problem = filledOutside.Count == 0 ? ParameterList.GroupProblem(display, names, group.First().p.GroupOptional, 0)
@@ -150,7 +150,7 @@ public sealed partial class Analyzer
         var span = region.Source.ToSource(a.Value.Span);
         // A plain quoted name with optional [] suffixes, such as 'Price[]'. Templates and fenced
         // text are left alone.
-        if (a.Value is LiteralNode { Kind: LiteralKind.Text, Template: null, FenceTag: null } l
+        if (a.Value is LiteralNode { Kind: LiteralKind.String, Template: null, FenceTag: null } l
             && Regex.IsMatch(l.Value.Trim(), @"^[A-Za-z_]\w*(?:\[\])*$"))
         {
             var written = l.Value.Trim();
@@ -236,8 +236,7 @@ public sealed partial class Analyzer
         // Taking the words out here means they are reported as bad values and not as bare.
         var bare = pendingBareItems.Remove(a, out var words) ? words : new System.Collections.Generic.List<IdentifierNode>();
         // the values of the list's items, for the reports below
-        var enumSlot = slot;
-        enumSlot.Values = slot.ItemValues;
+        var enumSlot = slot with { Values = slot.ItemValues };
         var listAt = region.Source.ToSource(a.Span.Start);
         // Lambdas are checked against the item type, or against the item of an empty type when the
         // slot has none.
@@ -258,7 +257,7 @@ public sealed partial class Analyzer
         // Quoted items get a quoted correction. Bare ones were handled above.
         foreach (var item in ((ListNode)a.Value).Items)
         {
-            if (item is LiteralNode { Kind: LiteralKind.Text } l && slot.MatchItem(l.Value) is null)
+            if (item is LiteralNode { Kind: LiteralKind.String } l && slot.MatchItem(l.Value) is null)
             {
                 ReportBadValue(display, enumSlot, l.Value, region.Source.ToSource(l.Span), true);
             }
@@ -275,7 +274,7 @@ public sealed partial class Analyzer
     void CheckEnumLiteral(string display, ArgumentNode a, ParameterSlot slot, ExpressionRegion region)
     {
         // Only quoted text given to an enum. Bare words go through ResolveEnumWord.
-        if (!slot.IsEnum || a.Value is not LiteralNode { Kind: LiteralKind.Text } l) return;
+        if (!slot.IsEnum || a.Value is not LiteralNode { Kind: LiteralKind.String } l) return;
         if (slot.Match(l.Value) is null) ReportBadValue(display, slot, l.Value, region.Source.ToSource(l.Span), true);
     }
 

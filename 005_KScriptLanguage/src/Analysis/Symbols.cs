@@ -11,7 +11,7 @@ namespace KScript.Language.Analysis;
 /// </summary>
 public sealed class FieldInfo
 {
-    public FieldInfo(string name, TypeShape shape, TextSpan? declaration, string? description = null,
+    public FieldInfo(string name, TypeShape shape, TextSpan? declaration = null, string? description = null,
         string? declaredType = null, bool optional = false)
     {
         Name = name;
@@ -199,7 +199,7 @@ public sealed class FunctionParameter
 /// <summary>One reference site with its symbol resolved — the data behind rename and find-references.</summary>
 public sealed class SymbolReference
 {
-    public SymbolReference(Symbol symbol, TextSpan span, bool isDeclaration, bool isWrite)
+    public SymbolReference(Symbol symbol, TextSpan span, bool isDeclaration = false, bool isWrite = false)
     {
         Symbol = symbol;
         Span = span;

@@ -706,7 +706,7 @@ public sealed class TypeInference
         TypeShape self = DataColumns.SelfOf(receiver);
         // Only model-role methods on a receiver with a self shape apply; a return type other than
         // query or record gives null.
-        if (self is null || method.Role != CallableRole.Model)
+        if (self is null || method.Role != CallableRole.Records)
             return null;
         return method.ReturnType == "query"
             ? new TypeShape("query") { Name = self.Name, Instance = self }
@@ -766,7 +766,7 @@ public sealed class TypeInference
     /// The first unnamed or size argument must be an integer literal; otherwise the result is -1.
     /// </summary>
     private static int PickSize(IReadOnlyList<ArgumentNode> args)
-        => args.FirstOrDefault(a => a.Name is null or "size")?.Value is LiteralNode { Kind: LiteralKind.Integer } size
+        => args.FirstOrDefault(a => a.Name is null or "size")?.Value is LiteralNode { Kind: LiteralKind.Number } size
            && int.TryParse(size.Value, out int n) ? n : -1;
 
     private TypeShape ShapesResult(TypeShape receiver, IReadOnlyList<ArgumentNode> args, ExpressionRegion region)
@@ -904,11 +904,11 @@ public sealed class TypeInference
             if (name == "cells")
             {
                 bool keepsRow = args.Any(a => a.Name == "row"), keepsColumn = args.Any(a => a.Name == "column");
-                TypeShape grid = receiver.RefinementBase ?? receiver;
+                TypeShape table = receiver.RefinementBase ?? receiver;
                 // Giving both row and column picks one cell, giving one of them picks a row or
                 // column list, and giving neither keeps the whole grid.
-                return keepsRow && keepsColumn ? grid.Element?.Element ?? TypeShape.Unknown
-                    : keepsRow || keepsColumn ? grid.Element ?? new TypeShape("list") : grid;
+                return keepsRow && keepsColumn ? table.Element?.Element ?? TypeShape.Unknown
+                    : keepsRow || keepsColumn ? table.Element ?? new TypeShape("list") : table;
             }
             if (SameShapeListMethods.Contains(name))
                 return receiver.RefinementBase ?? receiver;

@@ -44,7 +44,7 @@ namespace KScript.Language.Features {
             ExprNode call = InnermostCall(region, wordStart).Item1;
             if (call is null || typed.Length == 0) return new List<CompletionItem>();
 
-            List<SignatureInfo> signatures = SignaturesFor(analysis, region, call, out _, allowModels: true);
+            List<SignatureInfo> signatures = SignaturesFor(analysis, region, call, out _, true);
             // This is set from every signature, even when no value items come back.
             acceptsModel = signatures.Any(sig => sig.ModelParameters.Contains(typed));
 
@@ -143,10 +143,10 @@ namespace KScript.Language.Features {
                     var name = arguments?.Arguments.FirstOrDefault(a => Analyzer.BareWord(a) is { } bare
                         && bare.Node.Span.Start <= index && index <= bare.Node.Span.End);
                     if (name is not null && Analyzer.BareWord(name) is { } barely) {
-                        var word = barely.Word;
-                        var off = barely.Not;
+                        var word = barely.Name;
+                        var off = barely.Negated;
                         var key = barely.Node;
-                        foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, allowModels: true).Where(sig => sig.Details is not null)) {
+                        foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, true).Where(sig => sig.Details is not null)) {
                             // Only an argument with no name can be a flag. Within one signature a
                             // flag match wins over a value match, and the first matching signature
                             // answers.
@@ -166,7 +166,7 @@ namespace KScript.Language.Features {
                     // next node.
                     continue;
                 }
-                foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, allowModels: true)) {
+                foreach (SignatureInfo signature in SignaturesFor(analysis, region, node, out _, true)) {
                     foreach ((string label, string? detail) in signature.Parameters) {
                         if (ParameterName(label) == named.Name) {
                             return new HoverResult($"```kscript-code\n{label}\n```\n\nParameter of `{signature.Label}`" + (detail is { } doc ? $"\n\n{doc}" : string.Empty), region.Source.ToSource(named.NameSpan));
@@ -190,7 +190,7 @@ namespace KScript.Language.Features {
         }
 
         private SignatureHelpResult? ElementSignatureHelp(DocumentAnalysis analysis, int offset) {
-            if (analysis.Markup.Syntax != SourceSyntax.KScript) return null;
+            if (analysis.Markup.Syntax != SourceSyntax.Code) return null;
             string text = analysis.Source.Text;
             // Elements are tried from the latest name start backwards, so the element nearest
             // before the cursor wins. Elements with empty names are skipped.
@@ -255,11 +255,11 @@ namespace KScript.Language.Features {
         /// later arms.
         /// </summary>
         private static string ShortKind(AttributeInfo a) => a.Kind switch {
-            AttributeKind.Native or AttributeKind.Any when a.Type is not null => a.Type,
+            AttributeKind.Text or AttributeKind.Expression when a.Type is not null => a.Type,
             _ when FieldNameType.Of(a) is not null || TableNameType.Is(a) => a.Type,
-            AttributeKind.Any => "any",
-            AttributeKind.String => "string",
-            AttributeKind.Boolean => "bool",
+            AttributeKind.Expression => "any",
+            AttributeKind.Text => "string",
+            AttributeKind.Bool => "bool",
             _ => KindLabel(a)
         };
 
@@ -293,7 +293,7 @@ namespace KScript.Language.Features {
             // argument index.
             int count = CountCommas(region.Source.Value, arguments.Span.Start + 1, index);
             var help = new SignatureHelpResult();
-            help.Signatures.AddRange(SignaturesFor(analysis, region, call, out int bias, allowModels: true));
+            help.Signatures.AddRange(SignaturesFor(analysis, region, call, out int bias, true));
             // The bias from SignaturesFor shifts the index onto the signatures' parameter
             // positions.
             count += bias;

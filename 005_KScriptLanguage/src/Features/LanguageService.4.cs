@@ -191,26 +191,26 @@ public sealed partial class LanguageService
     private static string KindLabel(Metadata.AttributeInfo a)
     {
         // a name-list attribute shows its declared type
-        if (a.IsNameList && a.Kind == Metadata.AttributeKind.NameList) return a.Type ?? "string[]";
+        if (a.IsNameList && a.Kind == Metadata.AttributeKind.Fields) return a.Type ?? "string[]";
         return KindLabel(a.Kind);
     }
 
     private static string KindLabel(Metadata.AttributeKind kind) => kind switch
     {
         Metadata.AttributeKind.Expression => "expression",
-        Metadata.AttributeKind.Expressions => "expressions",
-        Metadata.AttributeKind.StringInterp => "string with { }",
-        Metadata.AttributeKind.LocalName => "name (declares)",
-        Metadata.AttributeKind.LocalNames => "names (declares)",
-        Metadata.AttributeKind.VariableName => "variable name",
+        Metadata.AttributeKind.ExpressionList => "expressions",
+        Metadata.AttributeKind.Template => "string with { }",
+        Metadata.AttributeKind.DeclareVariable => "name (declares)",
+        Metadata.AttributeKind.DeclareVariables => "names (declares)",
+        Metadata.AttributeKind.VariableReference => "variable name",
         Metadata.AttributeKind.Parameters => "parameters",
-        Metadata.AttributeKind.FunctionName => "function name (declares)",
-        Metadata.AttributeKind.TemplateName => "function name",
-        Metadata.AttributeKind.TemplateNames => "function names",
-        Metadata.AttributeKind.FilePath => "file path",
+        Metadata.AttributeKind.DeclareFunction => "function name (declares)",
+        Metadata.AttributeKind.FunctionReference => "function name",
+        Metadata.AttributeKind.FunctionReferences => "function names",
+        Metadata.AttributeKind.Path => "file path",
         Metadata.AttributeKind.Selector => "CSS selector",
-        Metadata.AttributeKind.FixedValue => "one of a set",
-        Metadata.AttributeKind.BooleanValue => "true/false",
+        Metadata.AttributeKind.Enum => "one of a set",
+        Metadata.AttributeKind.Bool => "true/false",
         _ => "string",
     };
 
@@ -257,9 +257,9 @@ public sealed partial class LanguageService
                 return CommandCompletions(analysis, replace, withSigil: false);
             // The characters are '-' then '>'; the receiver is located at the '-'.
             if (generic && previous == '>' && start >= 2 && text[start - 2] == '-')
-                return BareMemberCompletions(analysis, region, start - 2, replace, enumReceiverOnly: true);
+                return BareMemberCompletions(analysis, region, start - 2, replace, true);
             if (generic && previous == '.')
-                return BareMemberCompletions(analysis, region, start - 1, replace, enumReceiverOnly: false);
+                return BareMemberCompletions(analysis, region, start - 1, replace, false);
             if (generic && start == index)
             {
                 var items = ExpressionStartCompletions(analysis, offset, replace, false);
@@ -302,11 +302,11 @@ public sealed partial class LanguageService
         int pipe = start;
         while (pipe > 0 && char.IsWhiteSpace(text[pipe - 1])) pipe--;
         if (pipe >= 2 && text[pipe - 1] == '>' && text[pipe - 2] == '|')
-            return MethodCompletions(analysis, region, pipe - 2, replace, lambdaSlot: true);
+            return MethodCompletions(analysis, region, pipe - 2, replace, true);
         // A "->" immediately before the word was handled above. This case only catches "->"
         // followed by whitespace.
         if (pipe < start && pipe >= 2 && text[pipe - 1] == '>' && text[pipe - 2] == '-')
-            return MethodCompletions(analysis, region, pipe - 2, replace, lambdaSlot: false);
+            return MethodCompletions(analysis, region, pipe - 2, replace, false);
 
         // 'catch err X' names an error type, optionally filtered by the word (#3)
         if (AfterWord(text, start, "catch")) return ErrorTypeCompletions(analysis, offset, replace);
@@ -374,7 +374,7 @@ public sealed partial class LanguageService
 
     // expression starters: language keywords; plus variables, @ and type names
     private List<CompletionItem> ExpressionStartCompletions(
-        DocumentAnalysis analysis, int offset, TextSpan replace, bool template, bool preferModels = false)
+        DocumentAnalysis analysis, int offset, TextSpan replace, bool template = false, bool preferModels = false)
     {
         var results = new List<CompletionItem>();
         // no expression starter is valid in a template file: bare identifiers, function
@@ -387,7 +387,7 @@ public sealed partial class LanguageService
         results.AddRange(ProjectTypeCompletions(analysis, replace));
         var codeFile = analysis.Markup.Syntax == SourceSyntax.Code;
         // Code files drop the comparison words from the keyword list.
-        results.AddRange(ExpressionKeywords.Where(k => !codeFile || !ComparisonWords.Contains(k.Text)).Select(k =>
+        results.AddRange(ExpressionKeywords.Where(k => !codeFile || !ComparisonWords.Contains(k.Name)).Select(k =>
             new CompletionItem
             {
                 Label = k.Text,
@@ -402,7 +402,7 @@ public sealed partial class LanguageService
     }
 
     private List<CompletionItem> VariableCompletions(DocumentAnalysis analysis, int offset, TextSpan replace,
-        bool withSigil, bool preferModels = false, bool textOnly = false)
+        bool withSigil = true, bool preferModels = false, bool textOnly = false)
     {
         var scope = analysis.ScopeAt(offset);
         var symbols = scope.VisibleAt(offset)
@@ -443,7 +443,7 @@ public sealed partial class LanguageService
             {
                 Label = withSigil && !s.IsTypeDeclaration ? "$" + name : name,
                 Kind = preferred ? CompletionKind.Module
-                    : s.Kind == SymbolKind.Parameter ? CompletionKind.Property
+                    : s.Kind == SymbolKind.Parameter ? CompletionKind.Parameter
                         : s.IsConst ? CompletionKind.Constant : CompletionKind.Variable,
                 Detail = s.Shape.Display(),
                 Documentation = SymbolMarkdown(analysis, s),

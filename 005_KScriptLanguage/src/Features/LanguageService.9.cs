@@ -86,12 +86,12 @@ namespace KScript.Language.Features
 
             // A quote pair is added only for a single name, not a name list, and only when none is
             // already there. It also needs either the rows case or markup syntax.
-            bool quote = !attribute.IsNameList && !quoted && (rows || analysis.Markup.Syntax == SourceSyntax.Markup);
+            bool quote = !attribute.IsNameList && !quoted && (rows || analysis.Markup.Syntax == SourceSyntax.Xml);
             TextSpan replace = TextSpan.FromBounds(value.ToSource(start), value.ToSource(end));
 
             // Entries already listed, except the one being typed.
             HashSet<string> listed = attribute.IsNameList
-                ? [.. Metadata.NameList.Split(raw, false).Where(n => n.At != start).Select(n => n.Name)]
+                ? [.. Metadata.NameList.Split(raw, false).Where(n => n.Start != start).Select(n => n.Name)]
                 : [];
 
             // Names already listed are dropped first. Then only the first entry per name is kept,
@@ -161,7 +161,7 @@ namespace KScript.Language.Features
 
             // Inside a type's argument list, the type names are completed.
             if (TypeArgumentAt(analysis, offset) is { Symbol: not null, Exclude: not null } argument)
-                return TypeArgumentCompletions(argument.Symbol, argument.Replace, argument.Exclude);
+                return TypeArgumentCompletions(argument.Rule, argument.Replace, argument.Listed);
 
             MarkupElement? block = DeclarationBlockAt(analysis, offset);
 
@@ -211,8 +211,8 @@ namespace KScript.Language.Features
             var declared = job.ChildElements.Where(c => c.Name == "fn").Select(c => c.GetAttributeValue("name")?.Trim()).ToHashSet(StringComparer.Ordinal);
             return QueuePackage.JobFunctionHelp.Where(f => !declared.Contains(f.Name)).Select(f => new CompletionItem
             {
-                Label = "fn " + f.Name, Kind = CompletionKind.Function, Detail = "job function", Documentation = f.Doc,
-                InsertText = f.Snippet, IsSnippet = true, ReplaceSpan = replace, FilterText = f.Name, SortText = "0" + f.Name,
+                Label = "fn " + f.Name, Kind = CompletionKind.Function, Detail = "job function", Documentation = f.Help,
+                InsertText = f.Code, IsSnippet = true, ReplaceSpan = replace, FilterText = f.Name, SortText = "0" + f.Name,
             }).ToList();
         }
 
@@ -251,7 +251,7 @@ namespace KScript.Language.Features
         private List<CompletionItem>? ModelOptionCompletionsAt(DocumentAnalysis analysis, int offset)
         {
             // Only the model option asker reads this, so a style of source that carries no markup never enters.
-            if (analysis.Markup.Syntax != SourceSyntax.Markup || analysis.Markup.FindElementAt(offset) is not { Name: "model" or "job" } element)
+            if (analysis.Markup.Syntax != SourceSyntax.Xml || analysis.Markup.FindElementAt(offset) is not { Name: "model" or "job" } element)
                 return null;
 
             // No options can be written before the element's name.
@@ -345,7 +345,7 @@ namespace KScript.Language.Features
                 {
                     Label = name, Kind = CompletionKind.Attribute, Detail = "model option", Documentation = info?.Description,
                     InsertText = info is null ? name + ": $1" : Metadata.FieldNameType.Of(info) is { IsSelf: true, IsList: true } ? name + ": [$1]" : ArgumentSnippets.Argument(info, 1, true),
-                    IsSnippet = info?.Kind != Metadata.AttributeKind.ResourceList, SuggestAgain = Metadata.FieldNameType.Of(info)?.IsSelf == true || name == "extra",
+                    IsSnippet = info?.Kind != Metadata.AttributeKind.Fields, SuggestAgain = Metadata.FieldNameType.Of(info)?.IsSelf == true || name == "extra",
                     ReplaceSpan = replace, SortText = "0" + name,
                 });
             }

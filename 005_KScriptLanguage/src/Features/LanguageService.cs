@@ -110,7 +110,7 @@ public sealed partial class LanguageService
     private static IReadOnlyList<string> FiniteValueChoices(DocumentAnalysis analysis, string type)
     {
         var name = SplitType(type).Item1;
-        var shape = analysis.RootScope?.Lookup(name)?.Shape;
+        var shape = analysis.RootScope?.Lookup(name, int.MaxValue)?.Shape;
         var baseValues = shape?.ValueChoices;
         // With no options, this returns the base type's choices, which may be null.
         if (!type.Contains('('))
@@ -155,7 +155,7 @@ public sealed partial class LanguageService
         var ownEnum = analysis.Symbols.FirstOrDefault(x => x.Name == name && x.EnumValues is not null)?.EnumValues;
         if (ownEnum == null)
         {
-            var value = analysis.RootScope?.Lookup(name)?.EnumValues;
+            var value = analysis.RootScope?.Lookup(name, int.MaxValue)?.EnumValues;
             if (value != null) return value;
         }
         return ownEnum;
@@ -164,7 +164,7 @@ public sealed partial class LanguageService
     /// <summary>
     /// Splits `Name(parts: 0, of: 'Product')` into ("Name", ["parts"]="0", ["of"]="Product").
     /// </summary>
-    internal static (string name, Dictionary<string, string> options) SplitType(string type)
+    internal static (string Name, Dictionary<string, string> Options) SplitType(string type)
     {
         var options = new Dictionary<string, string>(StringComparer.Ordinal);
         var plain = TypeText.WithoutOptional(type);
@@ -385,7 +385,7 @@ public sealed partial class LanguageService
                 KScript.Pages.TemplateContract.VariableName(
                     input.GetAttributeValue(Lexicon.Name) ?? string.Empty) == propName))
             return null;
-        var instance = target.RootScope.Lookup(type.GetAttributeValue("name"))?.Shape.Instance;
+        var instance = target.RootScope.Lookup(type.GetAttributeValue("name"), int.MaxValue)?.Shape.Instance;
         if (instance is null || !instance.Fields.TryGetValue(propName, out var field) || field.ValueType is null)
             return null;
         var attrSpan = attribute.Value.SourceSpan;
@@ -428,7 +428,7 @@ public sealed partial class LanguageService
         if (literal && typed.Length > 0) typed = typed[1..];
         // A declared enum or finite refinement suppresses the generic 0, [] and variable
         // suggestions.
-        var staticList = EnumValuesOf(target, SplitType(field.ValueType).name) != null
+        var staticList = EnumValuesOf(target, SplitType(field.ValueType).Name) != null
             || IsFiniteRefinement(target, field.ValueType);
         var fixedText = IsTextualChoice(target, field.ValueType);
         var items = new List<CompletionItem>();
@@ -496,7 +496,7 @@ public sealed partial class LanguageService
             // Keeps only suggestions whose additional edits all insert text.
             foreach (var suggestion in locals.Concat(commands)
                 .Where(suggestion => suggestion.AdditionalEdits == null
-                    || suggestion.AdditionalEdits.All(edit => edit.Text.Length > 0)))
+                    || suggestion.AdditionalEdits.All(edit => edit.NewText.Length > 0)))
             items.Add(new CompletionItem
             {
                 Label = suggestion.Label,
@@ -525,9 +525,9 @@ public sealed partial class LanguageService
     /// The components visible at <paramref name="offset"/>: each upper-case type declaration in scope whose
     /// element is a top-level component, with every defining file parsed at most once.
     /// </summary>
-    private IEnumerable<(string name, MarkupElement type)> ScriptComponents(DocumentAnalysis analysis, int offset)
+    private IEnumerable<(string Name, MarkupElement Declaration)> ScriptComponents(DocumentAnalysis analysis, int offset)
     {
-        if (analysis.Markup.Syntax != SourceSyntax.Html || analysis.Kind != DocumentKind.Page) yield break;
+        if (analysis.Markup.Syntax != SourceSyntax.Xml || analysis.Kind != DocumentKind.Page) yield break;
         var scope = analysis.ScopeAt(offset);
         // Unreadable files are cached as null too, so each path is read at most once per call.
         var parsed = new Dictionary<string, MarkupDocument>(StringComparer.Ordinal);

@@ -38,7 +38,7 @@ internal sealed class RuleFunction
     /// </summary>
     private static bool Allowed(ExprNode node, string parameter) => node switch
     {
-        LiteralNode literal => literal.Kind is not LiteralKind.Element,
+        LiteralNode literal => literal.Kind is not LiteralKind.Regex,
         VariableNode variable => variable.Name == parameter,
         MethodCallNode call => Methods.Contains(call.Name),
         BinaryNode { Operator: "==" or "!=" or "<" or "<=" or ">" or ">=" or "and" or "or" or "??" or "===" or "!==" or "+" }
@@ -57,12 +57,12 @@ internal sealed class RuleFunction
             new InterpreterOptions { MaxSteps = Steps });
         var scope = new Scope();
         scope.Declare(lambda.Parameters[0].Name, input, true);
-        var module = new Module(interpreter, source: new KScript.Syntax.Text.SourceText(string.Empty));
+        var module = new Module(interpreter, null, new KScript.Syntax.Text.SourceText(string.Empty), null);
         module.OwnTables();
         // Only the whitelisted core methods are registered, keyed as "receiver:name".
         foreach (var method in PureMethods)
             module.Methods.Add(method.Receiver + ":" + method.Name, method);
-        return interpreter.Evaluate(lambda.Body, scope, new EvalContext(module));
+        return interpreter.Evaluate(lambda.Body, scope, new EvalContext(module, null));
     }
 
     public static System.Collections.Generic.Dictionary<string, object> Node(
@@ -77,7 +77,7 @@ internal sealed class RuleFunction
         return new(StringComparer.Ordinal)
         {
             ["name"] = element.Name,
-            ["kind"] = kind == DocumentKind.Html ? "html" : syntax == SourceSyntax.KScript ? "kscript" : "xml",
+            ["kind"] = kind == DocumentKind.Page ? "html" : syntax == SourceSyntax.Code ? "kscript" : "xml",
             ["attributes"] = attributes,
             ["has_body_content"] = element.Children.Any(child => child is not KScript.Syntax.Markup.MarkupText text
                 || !text.IsWhitespace),

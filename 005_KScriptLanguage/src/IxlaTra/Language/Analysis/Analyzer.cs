@@ -23,12 +23,12 @@ public sealed partial class Analyzer
             var value = new Symbol { Name = name, Kind = SymbolKind.BuiltIn,
                 Shape = shape, Description = description };
             result.Symbols.Add(value);
-            root.Declare(value);
+            root.Declare(value, 0);
         }
 
         // Native documents take no template contract: no declared props, no props or data, and
         // nothing from a companion script.
-        if (Kind == DocumentKind.Native) return;
+        if (Kind == DocumentKind.Script) return;
 
         var props = new HashSet<string>(StringComparer.Ordinal);
         foreach (var declaration in TemplateContracts.Declarations(result.Markup))
@@ -74,14 +74,14 @@ public sealed partial class Analyzer
             var function = new Symbol
             {
                 Name = export.Key, Kind = SymbolKind.Function, SourcePath = template,
-                Description = export.Value.Description ?? "A function from this component's companion script.",
+                Description = export.Value.Documentation ?? "A function from this component's companion script.",
             };
-            function.Parameters.AddRange(export.Value.Parameters);
+            function.Parameters.AddRange(export.Value.Params);
             result.Symbols.Add(function);
             // This records where the function is defined in the companion, so its location is
             // known even though the symbol is declared here.
             result.ExternalDeclarations[function] = export.Value.Location;
-            root.Declare(function);
+            root.Declare(function, 0);
         }
         var constantExports = ReadConstantExports(template);
         if (constantExports is null) return;
@@ -89,7 +89,7 @@ public sealed partial class Analyzer
         // result.Symbols.
         foreach (var export in constantExports)
             root.Declare(ImportedConstant(export.Key, default, null, template,
-                Path.GetFileName(template), export.Value));
+                Path.GetFileName(template), export.Value), 0);
     }
 
     /// <summary>
@@ -379,7 +379,7 @@ public sealed partial class Analyzer
     /// <summary>A native component's exports change only when that file does, so they are
     /// cached by path and file time.</summary>
     private static readonly ConcurrentDictionary<string,
-        (string Time, LanguageCatalog Catalog, Dictionary<string, ImportedName> Constants)> NativeExports = new(StringComparer.Ordinal);
+        (string Fingerprint, LanguageCatalog Catalog, Dictionary<string, ImportedName> Members)> NativeExports = new(StringComparer.Ordinal);
 
     private static readonly string[] ResourceActions = ["index", "store", "show", "update", "destroy"];
 }

@@ -20,20 +20,18 @@ public sealed partial class LanguageService
             // Names are matched by ordinal prefix, de-duplicated, sorted ordinally and capped at
             // MaxAcceptedValues before the cap is applied to the output.
             return ProjectRouteDocuments(ProjectFolder(analysis.Path))
-                .SelectMany(t => t.Document.DescendantElements())
+                .SelectMany(t => t.document.DescendantElements())
                 .Where(e => e.Name is "section" or "sheet" or "modal" or "fn")
                 .Select(e => e.GetAttribute("name")?.ValueText?.Trim())
                 .Where(name => !string.IsNullOrEmpty(name) && name.StartsWith(prefix, StringComparison.Ordinal))
                 .Distinct(StringComparer.Ordinal)
                 .OrderBy(name => name, StringComparer.Ordinal)
                 .Take(MaxAcceptedValues)
-                .Select(name => new CompletionItem(
-                    name,
-                    CompletionItemKind.Value,
-                    "Route named " + name,
-                    name,
-                    new TextEdit(replace, name),
-                    SortText: "0 " + name))
+                .Select(name => new CompletionItem
+                {
+                    Label = name, Kind = CompletionKind.Value, Detail = "Route named " + name,
+                    InsertText = name, ReplaceSpan = replace, SortText = "0 " + name,
+                })
                 .ToList();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or KScript.Projects.ProjectConfigException)
@@ -50,7 +48,7 @@ public sealed partial class LanguageService
         var list = new List<TestItem>();
         // Only the first root element of a test file is searched. Other documents yield an empty
         // list.
-        var root = analysis.Kind == DocumentKind.Document && TestSettings.IsTestFileName(analysis.Path)
+        var root = analysis.Kind == DocumentKind.Script && TestSettings.IsTestFileName(analysis.Path)
             ? analysis.Markup.RootElements.FirstOrDefault()
             : null;
         if (root is not null)
@@ -78,7 +76,7 @@ public sealed partial class LanguageService
             // shown as that literal's value. Anything else keeps the trimmed raw text.
             if (nameAttribute is { CodeValue: true, QuotedValue: true })
             {
-                var template = TemplateParser.Parse(name);
+                var template = TemplateParser.Parse(name, false);
                 if (template.Segments is { Count: 1 } && template.Segments[0]?.Node is LiteralNode { Kind: LiteralKind.String, Template: null } literal)
                     name = literal.Value;
             }
@@ -107,7 +105,7 @@ public sealed partial class LanguageService
     public List<CodeLens> GetCodeLenses(DocumentAnalysis analysis)
     {
         var lenses = new List<CodeLens>();
-        var root = analysis.Kind == DocumentKind.Document ? analysis.Markup.RootElements.FirstOrDefault() : null;
+        var root = analysis.Kind == DocumentKind.Script ? analysis.Markup.RootElements.FirstOrDefault() : null;
         if (root is null)
             return lenses;
 
