@@ -157,6 +157,49 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void ScriptReadsConfigAndEnvOfItsEnvironment()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-project").FullName;
+        File.WriteAllText(Path.Combine(dir, "kscript.json"), """{ "name": "demo", "config": { "db": { "host": "localhost" } } }""");
+        File.WriteAllText(Path.Combine(dir, "kscript.staging.json"), """{ "config": { "db": { "host": "staging.example" } } }""");
+        File.WriteAllText(Path.Combine(dir, ".env.staging"), "TOKEN=abc\n");
+        var output = new StringWriter();
+        var host = KScriptHost.ForText(output);
+        host.Config = new ConfigOptions { Root = dir, Environment = "staging" };
+        new Interpreter(host).RunText("echo $config.db.host\necho $config->environment()\necho @env('TOKEN')\n", Path.Combine(dir, "main.kscript"));
+        Assert.Equal("staging.example\nstaging\nabc\n", output.ToString());
+    }
+
+    [Fact]
+    public void SecretsRoundTripWithTheAppSecret()
+    {
+        Environment.SetEnvironmentVariable("KSCRIPT_SECRET", "h004-test-secret-0123456789abcdef0123");
+        Assert.Equal("1\n", Out("echo @decrypt(@encrypt({ a: 1 })).a\n"));
+        var error = Assert.Throws<KScriptException>(() => Run("@decrypt('not-a-token')\n"));
+        Assert.Equal("Format", error.Type);
+    }
+
+    [Fact]
+    public void LoggingAndTranslations()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-i18n").FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "locales"));
+        File.WriteAllText(Path.Combine(dir, "locales", "en.json"), """{ "greeting": "Hello {name}" }""");
+        var output = new StringWriter();
+        new Interpreter(KScriptHost.ForText(output)).RunText("$log->info('started')\necho @t('greeting', { name: 'Ada' })\n", Path.Combine(dir, "main.kscript"));
+        Assert.Contains("INFO  started", output.ToString());
+        Assert.EndsWith("Hello Ada\n", output.ToString());
+    }
+
+    [Fact]
+    public void MoneyAddsInOneCurrencyAndRefusesTwo()
+    {
+        Assert.Equal("EUR 15.00\n", Out("$m: money = '12.50 EUR'\necho $m + '2.50 EUR'\n"));
+        var error = Assert.Throws<KScriptException>(() => Run("$a: money = '1 EUR'\n$b: money = '1 USD'\necho $a + $b\n"));
+        Assert.Equal("Type", error.Type);
+    }
+
+    [Fact]
     public void RequiredSettingThatIsMissingFails()
     {
         var dir = Directory.CreateTempSubdirectory("h004-config").FullName;
