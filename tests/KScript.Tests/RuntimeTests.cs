@@ -85,9 +85,63 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void CatchMatchesByTypeAndLetsOthersThrough()
+    {
+        Assert.Equal("not found\n", Out("""
+            try {
+              throw NotFound "gone"
+            } catch err when $err.type == 'Argument' {
+              echo 'argument'
+            } catch err {
+              echo 'not found'
+            }
+            """));
+        var error = Assert.Throws<KScriptException>(() => Run("try {\n  throw Argument \"x\"\n} catch err when $err.type == 'IO' {\n  echo 'io'\n}\n"));
+        Assert.Equal("Argument", error.Type);
+    }
+
+    [Fact]
+    public void BreakOutsideALoopIsASyntaxError()
+    {
+        var error = Assert.Throws<KScriptException>(() => Run("echo 'a'\nbreak\n"));
+        Assert.Equal("Syntax", error.Type);
+        Assert.Equal(2, error.Line);
+    }
+
+    [Fact]
+    public void BadProjectFileIsAConfigError()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-bad").FullName;
+        File.WriteAllText(Path.Combine(dir, "kscript.json"), "{ \"name\": ");
+        var error = Assert.Throws<KScript.Projects.ProjectConfigException>(() => KScript.Projects.ProjectConfig.FindAndLoad(dir));
+        Assert.Equal("Config", error.ToKScriptError().Type);
+        Assert.Contains("not valid JSON", error.Message);
+    }
+
+    [Fact]
     public void ExitCodeComesBack()
     {
         Assert.Equal(3, Run("echo 'bye'\nexit 3\n").Exit);
+    }
+
+    sealed class RecordingDebugger : KScript.Runtime.Debugging.ScriptDebugger
+    {
+        public readonly List<string> Stops = [];
+        public override void Statement(Interpreter interpreter, KScript.Runtime.Debugging.DebugStack stack) =>
+            Stops.Add($"{stack.Top.Name}:{stack.Top.Line}:{stack.Count}");
+        public override void Thrown(Interpreter interpreter, KScript.Runtime.Debugging.DebugStack stack, KScriptException error) =>
+            Stops.Add($"thrown {error.Type} at {stack.Top.Line}");
+    }
+
+    [Fact]
+    public void DebuggerStopsAtEachStatementWithItsFrames()
+    {
+        var debugger = new RecordingDebugger();
+        var interpreter = new Interpreter(KScriptHost.ForText(new StringWriter()), options: new InterpreterOptions { Debugger = debugger });
+        Assert.Throws<KScriptException>(() => interpreter.RunText("fn f(n) {\n  return $n + 1\n}\n$x = @f(1)\nthrow Argument \"stop\"\n", Path.Combine(Path.GetTempPath(), "h004-debug.kscript")));
+        Assert.Contains(debugger.Stops, s => s.EndsWith(":4:1"));
+        Assert.Contains(debugger.Stops, s => s.StartsWith("f:2:2"));
+        Assert.Equal("thrown Argument at 5", debugger.Stops[^1]);
     }
 
     // ---- the core package ----
