@@ -27,7 +27,7 @@ public static class ConfigLoader
         var dotenv = new Dictionary<string, string>(StringComparer.Ordinal);
         if (options.Defaults != null) Merge(values, CopySettings(options.Defaults!));
 
-        var files = options.Files ?? DefaultFiles(root, name);
+        var files = options.Files ?? DefaultFiles(root, name, File.Exists);
         foreach (var entry in files)
         {
             var optional = entry.EndsWith('?');
@@ -99,11 +99,11 @@ public static class ConfigLoader
     }
 
     /// <summary>The layers read when no files are named: kscript.json, kscript.&lt;env&gt;.json, config.kscript, .env, .env.&lt;env&gt;.</summary>
-    private static List<string> DefaultFiles(string root, string? environment)
+    private static List<string> DefaultFiles(string root, string? environment, Func<string, bool> fileExists)
     {
         var files = new List<string> { "kscript.json?" };
         if (environment != null) files.Add($"kscript.{environment}.json?");
-        files.AddRange(ScriptNames.Where(n => root != null && File.Exists(Path.Combine(root, n))).Take(1));
+        files.AddRange(ScriptNames.Where(n => root != null && fileExists(Path.Combine(root, n))).Take(1));
         files.Add(".env?");
         if (environment != null) files.Add($".env.{environment}?");
         return files;
@@ -111,6 +111,41 @@ public static class ConfigLoader
 
     private static bool IsProjectFile(string fileName) =>
         fileName.StartsWith("kscript.", StringComparison.OrdinalIgnoreCase) && fileName.EndsWith(".json", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>One layer the settings are read from, in order: what kind it is and where.</summary>
+    internal readonly record struct Layer(ConfigLayerKind Kind, string? Path);
+
+    /// <summary>
+    /// The layers a load reads, in the order they are laid over each other: the files that are there
+    /// (kscript.json and kscript.&lt;env&gt;.json, config.kscript, other JSON files, .env files), then the
+    /// environment variables under the prefix. <paramref name="plain"/> gets the plain JSON files.
+    /// </summary>
+    internal static List<Layer> ProjectLayers(ConfigOptions options, string root, string? environment, Func<string, bool> fileExists, ref List<string> plain)
+    {
+        plain = [];
+        var layers = new List<Layer>();
+        foreach (var entry in options.Files ?? DefaultFiles(root, environment, fileExists))
+        {
+            var file = entry.TrimEnd('?');
+            var isEnv = System.IO.Path.GetFileName(file).StartsWith(".env", StringComparison.Ordinal);
+            if (!isEnv && System.IO.Path.GetExtension(file).Length == 0) file += ".json";
+            var path = System.IO.Path.GetFullPath(System.IO.Path.Combine(root ?? ".", file));
+            if (!fileExists(path)) continue;
+            var name = System.IO.Path.GetFileName(path);
+            var kind = isEnv ? ConfigLayerKind.EnvFile
+                : System.IO.Path.GetExtension(path).ToLowerInvariant() is ".kscript" or ".xml" ? ConfigLayerKind.Script
+                : IsProjectFile(name) ? ConfigLayerKind.Manifest : ConfigLayerKind.Json;
+            if (kind == ConfigLayerKind.Json) plain.Add(path);
+            layers.Add(new Layer(kind, path));
+        }
+        if (options.UserFolder != null && System.IO.Path.Combine(options.UserFolder, "config.json") is var own && fileExists(own))
+        {
+            plain.Add(own);
+            layers.Add(new Layer(ConfigLayerKind.Json, own));
+        }
+        if (!string.IsNullOrEmpty(options.Prefix)) layers.Add(new Layer(ConfigLayerKind.Environment, null));
+        return layers;
+    }
 
     /// <summary>Whether a script is the configuration script of the options' folder.</summary>
     public static bool IsConfiguredScript(ConfigOptions options, string path) =>

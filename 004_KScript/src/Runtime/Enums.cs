@@ -2,7 +2,7 @@ namespace KScript.Runtime;
 
 internal enum Compilation { Full, Regions, Scopes, Off, On = Full, Trees = Full, Blocks = Scopes }
 
-internal enum ConfigLayerKind { Json, Manifest, Script, EnvFile }
+internal enum ConfigLayerKind { Json, Manifest, Script, EnvFile, Environment, ProjectJson = Manifest, ProjectScript = Script }
 
 public enum ExtraKeys { Drop, Keep, Error }
 
