@@ -85,9 +85,63 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void CatchMatchesByTypeAndLetsOthersThrough()
+    {
+        Assert.Equal("not found\n", Out("""
+            try {
+              throw NotFound "gone"
+            } catch err when $err.type == 'Argument' {
+              echo 'argument'
+            } catch err {
+              echo 'not found'
+            }
+            """));
+        var error = Assert.Throws<KScriptException>(() => Run("try {\n  throw Argument \"x\"\n} catch err when $err.type == 'IO' {\n  echo 'io'\n}\n"));
+        Assert.Equal("Argument", error.Type);
+    }
+
+    [Fact]
+    public void BreakOutsideALoopIsASyntaxError()
+    {
+        var error = Assert.Throws<KScriptException>(() => Run("echo 'a'\nbreak\n"));
+        Assert.Equal("Syntax", error.Type);
+        Assert.Equal(2, error.Line);
+    }
+
+    [Fact]
+    public void BadProjectFileIsAConfigError()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-bad").FullName;
+        File.WriteAllText(Path.Combine(dir, "kscript.json"), "{ \"name\": ");
+        var error = Assert.Throws<KScript.Projects.ProjectConfigException>(() => KScript.Projects.ProjectConfig.FindAndLoad(dir));
+        Assert.Equal("Config", error.ToKScriptError().Type);
+        Assert.Contains("not valid JSON", error.Message);
+    }
+
+    [Fact]
     public void ExitCodeComesBack()
     {
         Assert.Equal(3, Run("echo 'bye'\nexit 3\n").Exit);
+    }
+
+    sealed class RecordingDebugger : KScript.Runtime.Debugging.ScriptDebugger
+    {
+        public readonly List<string> Stops = [];
+        public override void Statement(Interpreter interpreter, KScript.Runtime.Debugging.DebugStack stack) =>
+            Stops.Add($"{stack.Top.Name}:{stack.Top.Line}:{stack.Count}");
+        public override void Thrown(Interpreter interpreter, KScript.Runtime.Debugging.DebugStack stack, KScriptException error) =>
+            Stops.Add($"thrown {error.Type} at {stack.Top.Line}");
+    }
+
+    [Fact]
+    public void DebuggerStopsAtEachStatementWithItsFrames()
+    {
+        var debugger = new RecordingDebugger();
+        var interpreter = new Interpreter(KScriptHost.ForText(new StringWriter()), options: new InterpreterOptions { Debugger = debugger });
+        Assert.Throws<KScriptException>(() => interpreter.RunText("fn f(n) {\n  return $n + 1\n}\n$x = @f(1)\nthrow Argument \"stop\"\n", Path.Combine(Path.GetTempPath(), "h004-debug.kscript")));
+        Assert.Contains(debugger.Stops, s => s.EndsWith(":4:1"));
+        Assert.Contains(debugger.Stops, s => s.StartsWith("f:2:2"));
+        Assert.Equal("thrown Argument at 5", debugger.Stops[^1]);
     }
 
     // ---- the core package ----
@@ -154,6 +208,49 @@ public class RuntimeTests
         Assert.True(ConfigLoader.TryGet(loaded.Values, "db.port", out var port));
         Assert.Equal(5432.0, port);
         Assert.Equal("staging", loaded.Name);
+    }
+
+    [Fact]
+    public void ScriptReadsConfigAndEnvOfItsEnvironment()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-project").FullName;
+        File.WriteAllText(Path.Combine(dir, "kscript.json"), """{ "name": "demo", "config": { "db": { "host": "localhost" } } }""");
+        File.WriteAllText(Path.Combine(dir, "kscript.staging.json"), """{ "config": { "db": { "host": "staging.example" } } }""");
+        File.WriteAllText(Path.Combine(dir, ".env.staging"), "TOKEN=abc\n");
+        var output = new StringWriter();
+        var host = KScriptHost.ForText(output);
+        host.Config = new ConfigOptions { Root = dir, Environment = "staging" };
+        new Interpreter(host).RunText("echo $config.db.host\necho $config->environment()\necho @env('TOKEN')\n", Path.Combine(dir, "main.kscript"));
+        Assert.Equal("staging.example\nstaging\nabc\n", output.ToString());
+    }
+
+    [Fact]
+    public void SecretsRoundTripWithTheAppSecret()
+    {
+        Environment.SetEnvironmentVariable("KSCRIPT_SECRET", "h004-test-secret-0123456789abcdef0123");
+        Assert.Equal("1\n", Out("echo @decrypt(@encrypt({ a: 1 })).a\n"));
+        var error = Assert.Throws<KScriptException>(() => Run("@decrypt('not-a-token')\n"));
+        Assert.Equal("Format", error.Type);
+    }
+
+    [Fact]
+    public void LoggingAndTranslations()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-i18n").FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "locales"));
+        File.WriteAllText(Path.Combine(dir, "locales", "en.json"), """{ "greeting": "Hello {name}" }""");
+        var output = new StringWriter();
+        new Interpreter(KScriptHost.ForText(output)).RunText("$log->info('started')\necho @t('greeting', { name: 'Ada' })\n", Path.Combine(dir, "main.kscript"));
+        Assert.Contains("INFO  started", output.ToString());
+        Assert.EndsWith("Hello Ada\n", output.ToString());
+    }
+
+    [Fact]
+    public void MoneyAddsInOneCurrencyAndRefusesTwo()
+    {
+        Assert.Equal("EUR 15.00\n", Out("$m: money = '12.50 EUR'\necho $m + '2.50 EUR'\n"));
+        var error = Assert.Throws<KScriptException>(() => Run("$a: money = '1 EUR'\n$b: money = '1 USD'\necho $a + $b\n"));
+        Assert.Equal("Type", error.Type);
     }
 
     [Fact]
