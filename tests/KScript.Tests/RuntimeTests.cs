@@ -179,6 +179,14 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void ShapesFindsMasksAndFlaggedShapes()
+    {
+        Assert.Equal("1\n1\n", Out("type Ell extends Mask {\n  layout: string = \"#\n##\"\n}\n" +
+            "echo [['#', '.'], ['#', '#']]->shapes(Ell)->count()\n" +
+            "echo [['#', '#', '.'], ['#', '#', '.']]->shapes(square, of: '#')->count()\n"));
+    }
+
+    [Fact]
     public void SemanticTypeRefusesBadText()
     {
         var error = Assert.Throws<KScriptException>(() => Run("$who: email = 'not an email'\n"));
