@@ -269,4 +269,19 @@ public class RuntimeTests
         var error = Assert.Throws<KScriptException>(() => ConfigLoader.LoadWithEnvironment(options, KScriptHost.ForText(new StringWriter()), dir));
         Assert.Equal("Config", error.Type);
     }
+
+    // ---- the command reference and its output ----
+
+    [Fact]
+    public void CommandReferenceParsesOptionsAndPrintsHelp()
+    {
+        var args = CliReference.Parse("check", ["src", "--output", "json", "--fix", "--wrong"]);
+        Assert.Equal(["src"], args.Positional);
+        Assert.Equal("json", args.Value("output"));
+        Assert.True(args.Flag("fix"));
+        Assert.Equal("--wrong", Assert.Single(CliReference.Unknown("check", args)));
+        var help = new StringWriter();
+        CliReference.PrintCommand(help, CliReference.Get("run"));
+        Assert.Contains("--env", help.ToString());
+    }
 }
