@@ -179,6 +179,14 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void ShapesFindsMasksAndFlaggedShapes()
+    {
+        Assert.Equal("1\n1\n", Out("type Ell extends Mask {\n  layout: string = \"#\n##\"\n}\n" +
+            "echo [['#', '.'], ['#', '#']]->shapes(Ell)->count()\n" +
+            "echo [['#', '#', '.'], ['#', '#', '.']]->shapes(square, of: '#')->count()\n"));
+    }
+
+    [Fact]
     public void SemanticTypeRefusesBadText()
     {
         var error = Assert.Throws<KScriptException>(() => Run("$who: email = 'not an email'\n"));
@@ -260,5 +268,20 @@ public class RuntimeTests
         var options = new ConfigOptions { Root = dir, Required = ["api.key"] };
         var error = Assert.Throws<KScriptException>(() => ConfigLoader.LoadWithEnvironment(options, KScriptHost.ForText(new StringWriter()), dir));
         Assert.Equal("Config", error.Type);
+    }
+
+    // ---- the command reference and its output ----
+
+    [Fact]
+    public void CommandReferenceParsesOptionsAndPrintsHelp()
+    {
+        var args = CliReference.Parse("check", ["src", "--output", "json", "--fix", "--wrong"]);
+        Assert.Equal(["src"], args.Positional);
+        Assert.Equal("json", args.Value("output"));
+        Assert.True(args.Flag("fix"));
+        Assert.Equal("--wrong", Assert.Single(CliReference.Unknown("check", args)));
+        var help = new StringWriter();
+        CliReference.PrintCommand(help, CliReference.Get("run"));
+        Assert.Contains("--env", help.ToString());
     }
 }
