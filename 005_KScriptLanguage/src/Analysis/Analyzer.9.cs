@@ -244,7 +244,7 @@ public sealed partial class Analyzer
                 $"{id.Name} has no field '{argument.Name}'." +
                 (Spelling.Closest(argument.Name!, known) is { } argumentTypo ? $" Did you mean {argumentTypo}?" :
                     known.Count > 0 ? $" Its fields are: {string.Join(", ", known)}." : $" {id.Name} has no fields."),
-                SuggestFix(span, argument.Name!, known));
+                SuggestFix(span, argument.Name!, known, n => n));
         }
 
         // Required names are gathered over the whole ErrorChain and deduplicated, so a field
