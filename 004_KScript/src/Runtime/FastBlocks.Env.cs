@@ -9,11 +9,11 @@ namespace KScript.Runtime;
 internal sealed partial class FastBlocks
 {
     /// <summary>
-    /// The compilation levels this build has: plain blocks, regions over slots. Expression trees and
-    /// loop nests are off: their compilers (tree variables, loop walks, nest fallbacks) decline, and
-    /// every such statement runs in the interpreter, which is complete.
+    /// The compilation levels this build has: plain blocks, regions over slots and expression trees.
+    /// Loop nests are off: a nest whose variable can't stay a whole number isn't built (see
+    /// <see cref="Fallback(object, Nest)"/>), so its loop runs in the tree, which is complete.
     /// </summary>
-    internal const bool Enabled = true, Regions = true, Trees = false, Loops = false;
+    internal const bool Enabled = true, Regions = true, Trees = true, Loops = false;
 
     /// <summary>The core statements a region may compile; any other element keeps the region with the interpreter.</summary>
     private static readonly HashSet<string> RegionStatements = new(StringComparer.Ordinal)
@@ -145,8 +145,8 @@ internal sealed partial class FastBlocks
     private Expr? Unary(UnaryNode node, EvalContext ctx, Lex lex) => null;
     private Expr? Chain(ChainNode node, EvalContext ctx, Lex lex) => null;
 
-    /// <summary>A variable in a tree: trees are off in this build, so a tree that reads one is not built.</summary>
-    private Val TreeVariable(VariableNode node, EvalContext ctx, Lex lex, Tree t, List<Expression> code) => throw NotFast.Instance;
+    /// <summary>A variable in a tree, read as a region reads it (its slot, else the scope around) through the interpreter's call.</summary>
+    private Val TreeVariable(VariableNode node, EvalContext ctx, Lex lex, Tree t, List<Expression> code) => Fallback(node, ctx, lex, t, code);
 
     /// <summary>A nest variable that can't stay a whole number: the nest is not built, and the loop runs in the interpreter.</summary>
     private static Expression Fallback(object what, Nest nest) => throw NotFast.Instance;
