@@ -62,6 +62,33 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void LongLoopsGiveTheSameAnswersOnceCompiled()
+    {
+        // Past 64 runs a loop body is compiled; the answers must not change.
+        Assert.Equal("499999 267 8955050\n", Out("""
+            fn sq(n) => $n * $n
+            $total = 0
+            for i in 1..1000 {
+              $total += $i
+              if $i % 2 == 0 { $total += 1 } else { $total += 0 }
+            }
+            $i = 0
+            $hits = 0
+            while $i < 500 {
+              $i += 1
+              if $i % 3 == 0 { continue }
+              if $i > 400 { break }
+              $hits += 1
+            }
+            $s = 0
+            for n in 0..300 {
+              $s = $s + @sq($n)
+            }
+            echo "{$total} {$hits} {$s}"
+            """));
+    }
+
+    [Fact]
     public void CatchClauseSeesTheError()
     {
         Assert.Equal("caught Argument: bad\n", Out("""
