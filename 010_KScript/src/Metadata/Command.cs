@@ -10,7 +10,9 @@ public enum ArgumentForm
 
     Named,
 
-    Late
+    Late,
+    BareWord = Bare,
+    LatePositional = 100,
 }
 
 /// <summary>
@@ -35,5 +37,8 @@ public enum TypeArgumentConstraint
 
     Iterable,
 
-    Mappable
+    Mappable,
+    List = Array,
+    MapOrRecord = 100,
+    Record = DeclaredRecord,
 }

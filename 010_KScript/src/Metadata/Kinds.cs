@@ -25,7 +25,31 @@ public enum AttributeKind
     Fields,
     ErrorType,
     Component,
-    Html
+    Html,
+    Assign = 102,
+    Boolean = Bool,
+    Call = FunctionReference,
+    Choice = Enum,
+    Code = Expression,
+    Command = DeclareFunction,
+    Commands = FunctionReferences,
+    Declare = DeclareVariable,
+    ElementName = Text,
+    Error = ErrorType,
+    Flag = Bool,
+    Keyword = Enum,
+    List = ExpressionList,
+    Literal = Text,
+    Map = Fields,
+    Name = 101,
+    Names = DeclareVariables,
+    Script = FunctionReference,
+    Type = TypeName,
+    Union = TypeNames,
+    Variable = VariableReference,
+    VariableName = DeclareVariable,
+    Words = 100,
+    YesNo = Bool,
 }
 
 public enum BindingProblemKind
@@ -37,7 +61,12 @@ public enum BindingProblemKind
     PositionalOnly,
     GivenTwice,
     NoSlotLeft,
-    Missing
+    Missing,
+    CallbackByName = 100,
+    Extraneous = TooMany,
+    Repeated = GivenTwice,
+    Unconsumed = 101,
+    UnknownParameter = 102,
 }
 
 public enum BindingRole
@@ -48,7 +77,10 @@ public enum BindingRole
     Kept,
     Inferred,
     Rest,
-    Unclaimed
+    Unclaimed,
+    LiteralBareWord = Flag,
+    Pass = Value,
+    Text = Word,
 }
 
 public enum CallableKind
@@ -66,7 +98,8 @@ public enum CallableRole
     Records,
     Inject,
     Ability,
-    RouteUrl
+    RouteUrl,
+    Injection = Inject,
 }
 
 public enum ContentKind
@@ -76,7 +109,16 @@ public enum ContentKind
     Template,
     Expression,
     AssignmentStatements,
-    Markup
+    Markup,
+    Annotation = Template,
+    Body = Statements,
+    Code = AssignmentStatements,
+    Elements = Markup,
+    ElementsOrText = Markup,
+    Inline = Template,
+    LineBlock = Statements,
+    None = Empty,
+    Split = 100,
 }
 
 /// <summary>
@@ -88,7 +130,11 @@ public enum ElementContext
 {
     Script = 1,
     Page = 2,
-    Everywhere = 3
+    Everywhere = 3,
+    Config = 4,
+    ScriptRoot = 8,
+    TopLevel = 16,
+    RequiresActiveUiContext = 32,
 }
 
 public enum ElementRole
@@ -110,7 +156,9 @@ public enum ElementRole
     ExpectError,
     Route,
     Resource,
-    Routing
+    Routing,
+    Extension = Extend,
+    Normalizer = Normalize,
 }
 
 public enum FieldNameShape
@@ -124,5 +172,6 @@ public enum TextLiterals
 {
     None,
     Maths,
-    All
+    All,
+    Stop = 100,
 }

@@ -44,7 +44,7 @@ public sealed class ParameterInfo
   /// <summary>The single-word values that fit this parameter, if any.</summary>
   public IReadOnlyList<string> Values { get; }
   /// <summary>Further checks on what its type accepts, if any.</summary>
-  public TypeArgumentConstraint? TypeConstraint { get; init; }
+  public TypeArgumentConstraint TypeConstraint { get; init; }
   /// <summary>The shape of the function it takes, where it takes one.</summary>
   public Signature? FunctionSignature { get; init; }
   /// <summary>Given only by position, never by name.</summary>

@@ -31,7 +31,17 @@ public enum LiteralKind
     Url,
     Duration,
     SlashPath,
-    FilePath
+    FilePath,
+    Boolean = Bool,
+    Bytes = 100,
+    Days = 101,
+    Flag = 102,
+    Hours = 103,
+    Minutes = 104,
+    Months = 105,
+    Percent = 106,
+    Text = String,
+    Weeks = 107,
 }
 
 public enum TokenKind

@@ -14,6 +14,8 @@ public enum TemplateSegmentKind
     RawInterpolation,
     /// <summary>A bare reference: $name or @call(…).</summary>
     Reference,
+    Literal = Text,
+    Sliced = 100,
 }
 
 /// <summary>

@@ -9,7 +9,8 @@ public enum DocumentKind
 {
     Script,
     Page,
-    Markdown
+    Markdown,
+    Template = 100,
 }
 
 public enum SourceSyntax
