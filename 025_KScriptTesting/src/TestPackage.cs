@@ -155,7 +155,7 @@ public sealed class TestPackage : KScriptPackage
 
         p.Element(new("capture", "Runs its body and keeps what it prints in a variable instead of showing it. `input` gives it lines to read.", ContentKind.Statements,
             [
-                new("into", AttributeKind.Name, "The variable that receives the output (line endings are \\n, without the last one).", required: true),
+                new("into", AttributeKind.Variable, "The variable that receives the output (line endings are \\n, without the last one).", required: true),
                 new("input", AttributeKind.Value, "What <input> and other prompts read: text, or a list of lines."),
             ])
         {

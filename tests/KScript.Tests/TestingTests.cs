@@ -1,0 +1,119 @@
+using System.Diagnostics;
+using KScript.Runtime;
+using KScript.Testing;
+using Xunit;
+
+namespace KScript.Tests;
+
+public class TestingTests
+{
+    const string MathLib = "<kscript>\n  <fn name=\"add\" params=\"a, b\" value=\"$a + $b\" />\n</kscript>\n";
+    const string TextLib = "<kscript>\n  <fn name=\"shout\" params=\"s\" value=\"$s->upper()\" />\n</kscript>\n";
+    const string MathTests = """
+        <kscript>
+          <import path="../lib/math.ks.xml" />
+          <describe name="add">
+            <test name="adds two numbers">
+              <expect value="@add(2, 3)" equals="5" />
+            </test>
+            <test name="breaks on purpose">
+              <do>@assert(@add(2, 2) == 5)</do>
+            </test>
+          </describe>
+          <test name="captures output">
+            <capture into="out"><echo>hi { @add(1, 1) }</echo></capture>
+            <expect value="$out" equals="'hi 2'" />
+          </test>
+        </kscript>
+        """;
+    const string TextTests = """
+        <kscript>
+          <import path="../lib/text.ks.xml" />
+          <test name="shouts">
+            <expect value="@shout('hi')" equals="'HI'" />
+          </test>
+        </kscript>
+        """;
+
+    // A project with two libraries and a test file for each.
+    static string Project()
+    {
+        string root = Directory.CreateTempSubdirectory("kscript-test-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "lib"));
+        Directory.CreateDirectory(Path.Combine(root, "tests"));
+        File.WriteAllText(Path.Combine(root, "kscript.json"), "{ \"name\": \"demo\" }");
+        File.WriteAllText(Path.Combine(root, ".gitignore"), ".kscript/\n");
+        File.WriteAllText(Path.Combine(root, "lib", "math.ks.xml"), MathLib);
+        File.WriteAllText(Path.Combine(root, "lib", "text.ks.xml"), TextLib);
+        File.WriteAllText(Path.Combine(root, "tests", "math.test.ks.xml"), MathTests);
+        File.WriteAllText(Path.Combine(root, "tests", "text.test.ks.xml"), TextTests);
+        return root;
+    }
+
+    static (int Code, string Output) Test(string root, params string[] args)
+    {
+        var output = new StringWriter();
+        int code = TestCommand.Run(args, output, output, color: false, workingDirectory: root);
+        return (code, output.ToString().ReplaceLineEndings("\n"));
+    }
+
+    static string Tests(string output) => output.Split('\n').First(l => l.TrimStart().StartsWith("Tests:")).Trim();
+
+    [Fact]
+    public void PackageLoadsByName() => Assert.Equal("KScript.Test", PackageRegistry.Default.Get("Test")?.Name);
+
+    [Fact]
+    public void RunsPassingAndFailingTests()
+    {
+        var (code, output) = Test(Project(), "--all");
+        Assert.Equal(1, code);
+        Assert.Equal("Tests:    1 failed, 3 passed, 4 total", Tests(output));
+        Assert.Contains("breaks on purpose", output);
+        Assert.Contains("@add(2, 2) is 4", output);
+    }
+
+    [Fact]
+    public void FilterPicksTests()
+    {
+        var (code, output) = Test(Project(), "--filter", "adds two");
+        Assert.Equal(0, code);
+        Assert.Equal("Tests:    1 passed, 1 total", Tests(output));
+    }
+
+    [Fact]
+    public void FailedRunsOnlyWhatFailedLastTime()
+    {
+        string root = Project();
+        Test(root, "--all");
+        var (code, output) = Test(root, "--failed");
+        Assert.Equal(1, code);
+        Assert.StartsWith("Tests:    1 failed, ", Tests(output));
+        Assert.DoesNotContain("adds two numbers", output);
+    }
+
+    [Fact]
+    public void ChangedRunsWhatAGitChangeReaches()
+    {
+        string root = Project();
+        foreach (var git in new[] { "init -q", "-c user.email=t@t -c user.name=t add -A", "-c user.email=t@t -c user.name=t commit -qm start" })
+            Process.Start(new ProcessStartInfo("git", git) { WorkingDirectory = root })!.WaitForExit();
+        Test(root, "--all");
+        File.WriteAllText(Path.Combine(root, "lib", "text.ks.xml"), TextLib.Replace("upper()", "upper() + '!'"));
+        var (code, output) = Test(root, "--changed");
+        Assert.Equal(1, code);
+        Assert.Contains("shouts", output);
+        Assert.DoesNotContain("adds two numbers", output);
+        Assert.Contains("not affected by the changes", Tests(output));
+    }
+
+    [Fact]
+    public void UnknownFlagIsRefused() => Assert.Equal(2, Test(Project(), "--everything").Code);
+
+    [Fact]
+    public void TestElementsOutsideKscriptTestAreRefused()
+    {
+        var error = Assert.Throws<KScriptException>(() => new Interpreter(KScriptHost.ForText(new StringWriter()), PackageRegistry.Default)
+            .RunText("<kscript><import package=\"KScript.Test\" /><test name=\"x\"><do>@assert(true)</do></test></kscript>", Path.Combine(Path.GetTempPath(), "x.ks.xml")));
+        Assert.Contains("only works in a test file run by kscript test", error.Message);
+    }
+}
