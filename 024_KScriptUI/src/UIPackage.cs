@@ -61,7 +61,7 @@ public sealed class UIPackage : KScriptPackage
     /// Bind is one shared instance, used by TextBox, CheckBox, Select and Slider. Required: true
     /// makes every one of them need a bind.
     /// </summary>
-    static readonly AttributeInfo Bind = new("bind", AttributeKind.Name, "The variable it shows and changes. Declare it with <let> directly inside <KScript.Window>.", required: true);
+    static readonly AttributeInfo Bind = new("bind", AttributeKind.Literal, "The variable it shows and changes. Declare it with <let> directly inside <KScript.Window>.", required: true);
     /// <summary>
     /// These options are spread only into TextBox. The other bound elements take Bind without them.
     /// </summary>
@@ -74,7 +74,7 @@ public sealed class UIPackage : KScriptPackage
     /// <summary>
     /// OnChange is shared by TextBox, CheckBox, Select and Slider.
     /// </summary>
-    static readonly AttributeInfo OnChange = new("on_change", AttributeKind.Expression, "Runs after the person changes the value ($event.value), e.g. on_change=\"saved = false\".");
+    static readonly AttributeInfo OnChange = new("on_change", AttributeKind.Handler, "Runs after the person changes the value ($event.value), e.g. on_change=\"saved = false\".");
 
     protected override void Register(PackageBuilder p)
     {
@@ -130,7 +130,7 @@ public sealed class UIPackage : KScriptPackage
         p.Element(new ElementInfo("Button", "A button. Its text is the label; on_click runs when it is pressed, or name the action straight on it: toggle=\"$open\".", ContentKind.Text,
                 With(Box,
             new AttributeInfo[] {
-            new AttributeInfo("on_click", AttributeKind.Expression, "Runs when the button is pressed, e.g. on_click=\"$count += 1\"."),
+            new AttributeInfo("on_click", AttributeKind.Handler, "Runs when the button is pressed, e.g. on_click=\"$count += 1\"."),
             new("variant", AttributeKind.Choice, "primary makes it stand out.") { Type = "normal|primary" },
             Disabled,
             }
@@ -144,7 +144,7 @@ public sealed class UIPackage : KScriptPackage
                 With(Box,
             [Bind, .. BindOptions,
             new AttributeInfo("placeholder", AttributeKind.String, "Grey text shown while it is empty."),
-            new AttributeInfo("on_enter", AttributeKind.Expression, "Runs when Enter is pressed."),
+            new AttributeInfo("on_enter", AttributeKind.Handler, "Runs when Enter is pressed."),
             OnChange,
             new AttributeInfo("multiline", AttributeKind.Bool, "true allows several lines."),
             Disabled]))
@@ -177,7 +177,7 @@ public sealed class UIPackage : KScriptPackage
         // rectangle.
         p.Element(new ElementInfo("Box", "A rectangle: a coloured cell, a card or a panel. It can hold other items, and on_click (or a shorthand such as toggle=\"$on\") makes it clickable.", ContentKind.Blocks,
                 With(Box,
-            [new AttributeInfo("on_click", AttributeKind.Expression, "Runs when it is clicked."),
+            [new AttributeInfo("on_click", AttributeKind.Handler, "Runs when it is clicked."),
             new AttributeInfo("border", AttributeKind.String, "A border colour."),
             .. Shorthands("on_click")]))
         { Context = ElementContext.Blocks,
@@ -195,7 +195,7 @@ public sealed class UIPackage : KScriptPackage
         p.Element(new ElementInfo("Timer", "Runs on_tick again and again while it is in the layout (and `when` is true). The next tick is counted from when the last one finished.", ContentKind.Empty,
                 [new AttributeInfo("every", AttributeKind.Value, "How long between ticks: 500ms, 1s. A plain number is seconds.", required: true) { Type = "duration" },
             new AttributeInfo("when", AttributeKind.Value, "Only tick while this is true, e.g. when=\"$playing\"."),
-            new AttributeInfo("on_tick", AttributeKind.Expression, "Runs on every tick.", required: true)])
+            new AttributeInfo("on_tick", AttributeKind.Handler, "Runs on every tick.", required: true)])
         { Context = ElementContext.Blocks, Example = """<Timer every="100ms" when="$playing" on_tick="$frame += 1" />""" },
             run => UIElements.Node(run, "Timer"));
 
