@@ -107,6 +107,16 @@ public class TestingTests
     }
 
     [Fact]
+    public void TimeoutFailsASlowTest()
+    {
+        string root = Project();
+        File.WriteAllText(Path.Combine(root, "tests", "slow.test.ks.xml"), "<kscript>\n  <test name=\"waits\">\n    <wait duration=\"5s\" />\n  </test>\n</kscript>\n");
+        var (code, output) = Test(root, Path.Combine(root, "tests", "slow.test.ks.xml"), "--timeout", "0.3");
+        Assert.Equal(1, code);
+        Assert.Equal("Tests:    1 failed, 1 total", Tests(output));
+    }
+
+    [Fact]
     public void UnknownFlagIsRefused() => Assert.Equal(2, Test(Project(), "--everything").Code);
 
     [Fact]
