@@ -48,6 +48,11 @@ public class IOTests
             Result("@write_json('p.json', { name: 'Ada', age: 36 })\n$p = @read_json('p.json')\n@write_yaml('p.yaml', $p)\n@write_csv('p.csv', [{ name: 'Joan', n: 1 }, { name: 'Ann', n: 2 }])\n$rows = @read_csv('p.csv')\necho \"{ $p.name } { $p.age } { @read_yaml('p.yaml').name }|{ $rows[0].name } { $rows->count() }\""));
 
     [Fact]
+    public void BytesAtomicWritesAndTemporaryFolders() =>
+        Assert.Equal((0, "aGk= hi Saved true 0"),
+            Result("@write_bytes('b.bin', 'hi'->to_base64())\n@write_atomic('n.txt', 'Saved')\necho \"{ @read_bytes('b.bin') } { @read_text('b.bin') } { @read_text('n.txt') } { @with_temp_folder(fn(folder) => @exists($folder)) } { @with_temp_file(fn(file) => $file.size) }\""));
+
+    [Fact]
     public void FileValueHasFieldsAndMethods() =>
         Assert.Equal((0, "report.json report json application/json 7 true"),
             Result("$f = @file('report.json')->write_text('[1,2,3]')\necho \"{ $f.name } { $f.stem } { $f.extension } { $f.mime } { $f.size } { $f->read_json()->count() == 3 }\""));
