@@ -16,7 +16,7 @@ public sealed class OutboundPolicy
 
     public OutboundPolicy() : this(Array.Empty<string>()) { }
 
-    /// <param name="allow">Host names (or "*.example.com") that may be reached whatever their addresses.</param>
+    /// <param name="allow">Hosts ("*.example.com" for a domain's) or origins that may be reached whatever their addresses.</param>
     public OutboundPolicy(IEnumerable<string> allow) => Allow = allow.ToList();
 
     public IReadOnlyList<string> Allow { get; }
@@ -39,10 +39,14 @@ public sealed class OutboundPolicy
             throw new KScriptException((Wording)$"Requests to {host} ({blocked}) are blocked: it is an internal address. Add the host to http.outbound.allow in kscript.json to allow it.", "Permission");
     }
 
-    private static bool Allows(string entry, string host) =>
-        entry.StartsWith("*.", StringComparison.Ordinal)
+    // An entry is a host ("api.example.com", "*.example.com") or an origin ("https://api.example.com").
+    private static bool Allows(string entry, string host)
+    {
+        if (Uri.TryCreate(entry, UriKind.Absolute, out Uri? origin) && origin.Host.Length > 0) entry = origin.IdnHost;
+        return entry.StartsWith("*.", StringComparison.Ordinal)
             ? host.EndsWith(entry[1..], StringComparison.OrdinalIgnoreCase)
             : string.Equals(entry, host, StringComparison.OrdinalIgnoreCase);
+    }
 
     private static bool Internal(IPAddress address)
     {

@@ -99,7 +99,7 @@ public class NetTests(NetServer server) : IClassFixture<NetServer>
             var (code, output) = Run($"@api('{server.Url}/hello')");
             Assert.NotEqual(0, code);
             Assert.Contains("are blocked: it is an internal address", output);
-            OutboundPolicy.Current = new OutboundPolicy(["127.0.0.1"]);
+            OutboundPolicy.Current = new OutboundPolicy([server.Url]);
             Assert.Equal((0, "200"), Run($"echo \"{{ @api('{server.Url}/hello').status }}\""));
         }
         finally { OutboundPolicy.Current = previous; }
