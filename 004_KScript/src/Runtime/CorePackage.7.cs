@@ -242,7 +242,7 @@ public sealed partial class CorePackage : KScriptPackage
                   ContentKind.Expression,
                   attributes:
                   [
-                      new("name", AttributeKind.Variable, "The variable to change."),
+                      new("name", AttributeKind.VariableReference, "The variable to change."),
                       new("value", AttributeKind.Expression, "The new value. Can be written as the element's text instead."),
                       new("op", AttributeKind.Keyword, "Update instead of replace: op=\"+=\" value=\"1\".") { Type = "'='|'+='|'-='|'*='|'/='|'??='" },
                       new("type", AttributeKind.Type, "Convert the value to this type, or fail: a built-in such as int, an <enum>, a <type>, T[] for a list, T? to allow null.", false, Values.DeclarableTypes.ToArray()),

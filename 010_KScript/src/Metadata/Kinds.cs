@@ -46,10 +46,14 @@ public enum AttributeKind
     Script = FunctionReference,
     Type = TypeName,
     Union = TypeNames,
-    Variable = VariableReference,
+    Variable = DeclareVariable,
     VariableName = DeclareVariable,
     Words = 100,
     YesNo = Bool,
+    FunctionList = FunctionReferences,
+    String = Text,
+    Value = Expression,
+    Handler = 103
 }
 
 public enum BindingProblemKind
@@ -119,6 +123,10 @@ public enum ContentKind
     LineBlock = Statements,
     None = Empty,
     Split = 100,
+    Blocks = Statements,
+    Script = Statements,
+    Text = Template,
+    Rich = Template
 }
 
 /// <summary>
@@ -135,6 +143,11 @@ public enum ElementContext
     ScriptRoot = 8,
     TopLevel = 16,
     RequiresActiveUiContext = 32,
+    // Elements that run where a script runs.
+    OutsideEvaluation = Script,
+    Statement = Script,
+    Block = Script,
+    Blocks = Script
 }
 
 public enum ElementRole
@@ -159,6 +172,7 @@ public enum ElementRole
     Routing,
     Extension = Extend,
     Normalizer = Normalize,
+    Assertion
 }
 
 public enum FieldNameShape
