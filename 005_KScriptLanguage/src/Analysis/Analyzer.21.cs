@@ -24,7 +24,7 @@ public sealed partial class Analyzer
         return callables.SelectMany(c => c.Signatures.Select(s => s.Parameters.Select(p =>
             new ParameterSlot(p.Name, !p.Optional && !p.Variadic && !p.InGroup, p.Variadic, p.IsFlag,
                 p.Values.Count > 0 ? p.Values : null, null, null, p.RawText, p.Type, knownReceiver && p.AcceptsModel,
-                p.Optional && p.Type == "fn" ? true : false, false, p.TypeConstraint ?? TypeArgumentConstraint.None, p.FunctionSignature,
+                p.Optional && p.Type == "fn" ? true : false, false, p.TypeConstraint, p.FunctionSignature,
                 p.IsNonEmptyText, p.Group, p.GroupOptional, p.PositionalOnly, c.Kind == CallableKind.Function && !c.IgnoresCallbackResult)).ToList()))
             .ToList();
     }
