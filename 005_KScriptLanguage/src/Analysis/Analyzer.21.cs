@@ -119,7 +119,7 @@ public sealed partial class Analyzer
         var meets = slot.TypeConstraint switch
         {
             TypeArgumentConstraint.DeclaredRecord => meant is { Type: "map", Name: not null, Kind: null },
-            TypeArgumentConstraint.Array => meant?.Type == "list",
+            TypeArgumentConstraint.List => meant?.Type == "list",
             TypeArgumentConstraint.Iterable => meant?.Type is "list" or "map" or "number" or "string"
                 || meant?.Type is { } iterated && NativeTypes.Get(iterated)?.Iterates != null,
             TypeArgumentConstraint.Mappable => meant?.Type is "list" or "map",

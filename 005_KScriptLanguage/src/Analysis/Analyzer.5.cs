@@ -169,7 +169,7 @@ public sealed partial class Analyzer
         RequirePackage(info.Package, e.NameSpan, "<" + e.Name + ">", false);
         if (Kind != DocumentKind.Script && !info.Context.HasFlag(ElementContext.Page))
             Report(e.NameSpan, DiagnosticSeverity.Warning, "KS3007", $"<{e.Name}> only works in scripts, not in pages.");
-        else if (Kind == DocumentKind.Script && !info.Context.HasFlag(ElementContext.Script))
+        else if (Kind == DocumentKind.Script && !info.Context.HasFlag(ElementContext.Script) && info.Context.HasFlag(ElementContext.Page))
             Report(e.NameSpan, DiagnosticSeverity.Warning, "KS3007", $"<{e.Name}> only works in pages served by kscript serve.");
         // A planned element is an error only in code documents.
         if (info.Planned && Kind == DocumentKind.Script)
@@ -364,12 +364,13 @@ public sealed partial class Analyzer
                         DiagnosticSeverity.Error, "KS3008", ContentRules.NoContent(e.Name));
                 }
                 break;
-            case ContentKind.AssignmentStatements:
+            case ContentKind.Split:
                 WalkChildren(e.Children, inner!, markupMode);
                 break;
             case ContentKind.Markup:
                 WalkChildren(e.Children, inner!, markupMode: true);
                 break;
+            case ContentKind.Statements:
             case ContentKind.Template:
                 foreach (MarkupNode c in e.Children)
                 {
@@ -395,7 +396,7 @@ public sealed partial class Analyzer
                 if (e.SingleText is { IsWhitespace: false } single)
                     AnalyzeExpressionRegion(single.Content, RegionKind.Expression, scope, e);
                 break;
-            case ContentKind.Statements:
+            case ContentKind.AssignmentStatements:
                 AnalyzeStatementsContent(e, scope, false);
                 break;
         }

@@ -287,7 +287,7 @@ public sealed partial class Analyzer
             return; // interpolated: only known at run time
 
         // An empty option list accepts any keyword.
-        if (a.Kind == AttributeKind.Enum && a.Options.Count > 0
+        if (a.Kind == AttributeKind.Keyword && a.Options.Count > 0
             && !a.Options.Contains(value, StringComparer.OrdinalIgnoreCase))
         {
             string? suggestion = Spelling.Closest(value, a.Options);

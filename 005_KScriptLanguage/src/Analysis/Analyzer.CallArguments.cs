@@ -207,7 +207,7 @@ public sealed partial class Analyzer
                                     }
                                 }
                                 break;
-                            case BindingRole.Kept:
+                            case BindingRole.Text:
                                 pendingBare.Remove(given);
                                 TryPatternLiteral((IdentifierNode)given.Value, region, null, true);
                                 if (shape.Form != ArgumentForm.Late && collide is { AcceptsModel: true } textSlot)

@@ -380,7 +380,7 @@ public sealed partial class Analyzer
 
         switch (a.Kind)
         {
-            case AttributeKind.Expression:
+            case AttributeKind.Code:
                 {
                     var region = AnalyzeExpressionRegion(attr.Value, RegionKind.Expression, scope, e, attr);
 
@@ -402,14 +402,14 @@ public sealed partial class Analyzer
                 AnalyzeTemplate(attr.Value, scope, e, attr, true);
                 break;
 
-            case AttributeKind.Text:
+            case AttributeKind.String:
                 if (attr.ValueText.Contains('{') && !a.Literal)
                 {
                     AnalyzeTemplate(attr.Value, scope, e, attr);
                 }
                 break;
 
-            case AttributeKind.VariableReference:
+            case AttributeKind.Variable:
                 // For bind, only the path part of the directive names the variable. A forward
                 // reference is allowed and the name may be declared. Only bind results are added
                 // to boundVariables.
@@ -424,7 +424,7 @@ public sealed partial class Analyzer
                 ReferenceFunctionByName(attr.Value, scope);
                 break;
 
-            case AttributeKind.FunctionReferences:
+            case AttributeKind.FunctionList:
                 if (e.Name != "import")
                     foreach (var (name, span) in SplitNames(attr.Value))
                     {
@@ -474,7 +474,7 @@ public sealed partial class Analyzer
                 CheckPath(attr.ValueText.Trim(), TrimmedSpan(attr.Value), e.Name);
                 break;
 
-            case AttributeKind.DeclareVariable:
+            case AttributeKind.Name:
                 CheckIdentifier(attr.Value);
                 break;
 

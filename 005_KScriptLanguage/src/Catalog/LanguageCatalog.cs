@@ -258,7 +258,7 @@ namespace KScript.Language.Catalog
         private void AddPlanned()
         {
             // DOM is a future stub.
-            AddPlannedElement(new ElementInfo("render", "Replaces the content of a page element. Non-KScript elements inside are output as HTML, with `{ }` values escaped.", ContentKind.Statements, new AttributeInfo("target", AttributeKind.Selector, "The element to fill, as a CSS selector.", true), new AttributeInfo("raw", AttributeKind.Bool, "true outputs values without HTML escaping.")));
+            AddPlannedElement(new ElementInfo("render", "Replaces the content of a page element. Non-KScript elements inside are output as HTML, with `{ }` values escaped.", ContentKind.Statements, new AttributeInfo("target", AttributeKind.Selector, "The element to fill, as a CSS selector.", true), new AttributeInfo("raw", AttributeKind.Boolean, "true outputs values without HTML escaping.")));
             AddPlannedElement(new ElementInfo("on", "Runs its body when a DOM event fires (browser). `$event` holds the event.", ContentKind.Statements, new AttributeInfo("event", AttributeKind.Text, "The event name, such as click or input.", true), new AttributeInfo("target", AttributeKind.Selector, "The element to listen on.", true)));
             AddPlannedCommand("dom", "selector", "A page element (browser): ->value(), ->text(), ->add_class()...", "element");
             AddPlannedMethod("element", "value", "", "The value of an input.", "string");

@@ -358,7 +358,7 @@ public sealed partial class LanguageService
             var layers = ConfigLoader.ProjectLayers(options, options.Root ?? folder, options.Environment, Files.FileExists, ref plain);
             ConfigKey? owner = null;
             // Environment layers are skipped because they have no file text to point into.
-            foreach (var layer in layers.Where(l => l.Kind != ConfigLayerKind.EnvFile))
+            foreach (var layer in layers.Where(l => l.Kind != ConfigLayerKind.Environment))
             {
                 var path = Path.GetFullPath(layer.Path);
                 var relative = Path.GetRelativePath(root, path);
@@ -371,8 +371,8 @@ public sealed partial class LanguageService
                 // layers hold them at the top level.
                 var found = layer.Kind switch
                 {
-                    ConfigLayerKind.Json => JsonKey(layerText, ["config", .. names]),
-                    ConfigLayerKind.Script => ScriptKey(layerText, path, names),
+                    ConfigLayerKind.ProjectJson => JsonKey(layerText, ["config", .. names]),
+                    ConfigLayerKind.ProjectScript => ScriptKey(layerText, path, names),
                     _ => JsonKey(layerText, names)
                 };
                 if (!found.Found) continue;

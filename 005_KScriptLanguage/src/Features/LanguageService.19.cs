@@ -259,7 +259,7 @@ namespace KScript.Language.Features {
             _ when FieldNameType.Of(a) is not null || TableNameType.Is(a) => a.Type,
             AttributeKind.Expression => "any",
             AttributeKind.Text => "string",
-            AttributeKind.Bool => "bool",
+            AttributeKind.Boolean => "bool",
             _ => KindLabel(a)
         };
 

@@ -92,7 +92,7 @@ public sealed partial class LanguageService
         var call = args.Count > 0 ? "(" + string.Join(", ", args) + ")" : string.Empty;
         // Code or literal content gets a block with the final cursor inside. Otherwise the item is
         // just the call, or null when there are no required arguments, so the label is inserted.
-        return e.Content is ContentKind.Statements or ContentKind.Template ? e.Name + call + " {" + "\n\t$0\n}"
+        return e.Content is ContentKind.Statements or ContentKind.AssignmentStatements ? e.Name + call + " {" + "\n\t$0\n}"
             : call.Length > 0 ? e.Name + call : null;
     }
     private static bool FirstArgumentSuggests(ElementInfo e)

@@ -26,14 +26,14 @@ internal static class ArgumentSnippets
     internal static string Value(AttributeInfo a, int tab)
     {
         var at = "$" + tab;
-        if (a.Kind == AttributeKind.Expression) return "{ " + at + " }";
+        if (a.Kind == AttributeKind.Code) return "{ " + at + " }";
         // Checked before the plain list case, so known list words become a choice inside the
         // brackets rather than an empty tab stop.
         if (a.ListWords is { Count: > 0 } words) return "[" + Choice(words, tab) + "]";
         if (CodeArguments.IsList(a.Kind, a)) return "[" + at + "]";
         if (a.Kind == AttributeKind.VariableReference && a.Options.Count > 0)
             return Choice(a.Options, tab);
-        if (a.Kind == AttributeKind.FunctionReference) return "@" + at;
+        if (a.Kind == AttributeKind.Variable) return "@" + at;
         if (a.Type == "slash_path") return "/" + at;
         // Text is quoted unless it is a name; everything else is a bare tab stop.
         return CodeArguments.IsText(a.Kind) && !a.IsName ? "'" + at + "'" : at;

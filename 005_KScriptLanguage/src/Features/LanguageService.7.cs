@@ -186,7 +186,7 @@ public sealed partial class LanguageService
                     Label = label, Kind = CompletionKind.Attribute, Detail = "KScript live attribute",
                     Documentation = attribute.Description + OptionsLine(attribute), InsertText = hasValue ? label : insert,
                     IsSnippet = !hasValue && insert.Contains('$'), ReplaceSpan = TextSpan.FromBounds(start, end),
-                    SortText = "0" + label, SuggestAgain = !hasValue && (name == "bind" || attribute.Kind == AttributeKind.Enum),
+                    SortText = "0" + label, SuggestAgain = !hasValue && (name == "bind" || attribute.Kind == AttributeKind.Choice),
                 });
         }
     }
@@ -235,13 +235,13 @@ public sealed partial class LanguageService
         if (info is null || PageElementNames.KScript.Contains(cursor.TagElement.Name)
             || ComponentFile(analysis.Path, cursor.TagElement.Name) is not null)
             return null;
-        if (info.Kind != AttributeKind.Enum && info.Name != "bind") return null;
+        if (info.Kind != AttributeKind.Choice && info.Name != "bind") return null;
         // When the attribute does not fit the element, an empty list is returned rather than null.
         if (!FitsLiveElement(info.Name, cursor.TagElement, cursor.TagElement.Name.ToLowerInvariant(), false,
                 HasLiveOwner(analysis, cursor.TagElement, cursor.Offset)))
             return new List<CompletionItem>();
         string text = analysis.Source.Text;
-        if (info.Kind == AttributeKind.Enum)
+        if (info.Kind == AttributeKind.Choice)
             return info.Options.Select(label =>
             {
                 // An unquoted `@name(` value gets a quoted label, plus `)` when the directive is
