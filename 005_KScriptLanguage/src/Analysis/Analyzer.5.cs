@@ -330,7 +330,7 @@ public sealed partial class Analyzer
         }
 
         AnalyzeAttributes(e, info, scope, null, null, null);
-        foreach (AttributeInfo attr in info.Attributes.Where(a => e.GetAttribute(a.Name)?.Value != null))
+        foreach (AttributeInfo attr in info.Attributes.Where(a => a.Kind is AttributeKind.DeclareVariable or AttributeKind.Assign && e.GetAttribute(a.Name)?.Value != null))
         {
             TypeShape? shape = info.Name == "collection" ? CollectionShape(e)
                 : info.Name == "llm" && e.GetAttribute("schema") != null ? new TypeShape("map")
