@@ -1,0 +1,91 @@
+using KScript.Language.Analysis;
+using KScript.Language.Features;
+using KScript.Language.Formatting;
+using KScript.Syntax;
+using Xunit;
+
+namespace KScript.Tests;
+
+public class LanguageTests
+{
+    private static int Line(DocumentAnalysis analysis, Diagnostic d) => analysis.Source.GetPosition(d.Span.Start).Line;
+
+    [Fact]
+    public void CheckReportsTypeErrorUnknownNameAndUnusedVariableByLine()
+    {
+        var text = "fn twice(n: number) => $n * 2\n$unused = 1\n$x = @twice('two')\necho $x + $missing\n";
+        var analysis = Analyzer.Analyze(text, "check.kscript");
+        Assert.Contains(analysis.Diagnostics, d => d.Code == "KS5005" && Line(analysis, d) == 2);
+        Assert.Contains(analysis.Diagnostics, d => d.Code == "KS4001" && d.Severity == DiagnosticSeverity.Error && Line(analysis, d) == 3);
+        Assert.Contains(analysis.Diagnostics, d => d.Code == "KS6003" && Line(analysis, d) == 1);
+        Assert.Equal(3, analysis.Diagnostics.Count);
+    }
+
+    [Fact]
+    public void CleanScriptPassesCheck()
+    {
+        var analysis = Analyzer.Analyze("$name = 'Ada'\necho \"Hello { $name }\"\n", "clean.kscript");
+        Assert.DoesNotContain(analysis.Diagnostics, d => d.Severity <= DiagnosticSeverity.Warning);
+    }
+
+    [Fact]
+    public void FormatTidiesAnUntidyScriptAndLeavesATidyOneAlone()
+    {
+        var result = CodeFormatter.Format("if $a == 1 {\necho 'x'\n}\n\n\n");
+        Assert.True(result.Succeeded, result.Error);
+        Assert.Contains("\n    echo 'x'\n", result.Text);
+        Assert.Equal(result.Text, CodeFormatter.Format(result.Text).Text);
+    }
+
+    [Fact]
+    public void FixRewritesWhatTheFixerCanMend()
+    {
+        var (text, count) = Fixer.Apply("$name = \"Ada\"\necho $name\n", "fix.kscript");
+        Assert.Equal(1, count);
+        Assert.Equal("$name = 'Ada'\necho $name\n", text);
+    }
+
+    [Fact]
+    public void MarkupFormatWrapsALongStartTagAndTidiesLines()
+    {
+        var value = new string('x', 90);
+        var result = Formatter.Format($"<kscript>   \n\n\n  <let name=\"a\" value=\"'{value}'\" />\n</kscript>", "page.ks.xml");
+        Assert.True(result.Succeeded, result.Error);
+        Assert.Equal($"<kscript>\n\n  <let\n      name=\"a\"\n      value=\"'{value}'\"\n  />\n</kscript>\n", result.Text);
+    }
+
+    [Fact]
+    public void FormatRefusesTextThatDoesNotParse()
+    {
+        var result = Formatter.Format("if {\n", "broken.kscript");
+        Assert.False(result.Succeeded);
+        Assert.StartsWith("not formatted: line 1", result.Error);
+    }
+
+    [Fact]
+    public void ServiceAnswersForASmallScript()
+    {
+        var text = "fn greet(name: string) => 'Hi ' + $name\n$who = 'Ada'\necho @greet($who)\n";
+        var analysis = Analyzer.Analyze(text, "lsp.kscript");
+        var service = new LanguageService();
+        int call = text.LastIndexOf("greet", StringComparison.Ordinal) + 1;
+        int use = text.LastIndexOf("$who", StringComparison.Ordinal) + 2;
+
+        Assert.Contains(service.GetCompletions(analysis, use), c => c.Label.Contains("who"));
+        Assert.Contains("greet", service.GetHover(analysis, call)!.Markdown);
+        Assert.Equal(text.IndexOf("greet", StringComparison.Ordinal), Assert.Single(service.GetDefinition(analysis, call)).Span.Start);
+        var rename = service.Rename(analysis, use, "person");
+        Assert.Null(rename.Error);
+        Assert.Equal(2, rename.Changes.Count);
+        Assert.Contains(service.GetOutline(analysis), o => o.Name == "greet");
+        Assert.Contains(service.GetSemanticTokens(analysis), t => t.Type == SemanticTokenType.Function);
+    }
+
+    [Fact]
+    public void RenameRefusesAnInvalidName()
+    {
+        var text = "$who = 'Ada'\necho $who\n";
+        var analysis = Analyzer.Analyze(text, "rename.kscript");
+        Assert.Equal("'1x' isn't a valid name.", new LanguageService().Rename(analysis, 1, "1x").Error);
+    }
+}
