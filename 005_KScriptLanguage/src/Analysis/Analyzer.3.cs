@@ -191,10 +191,10 @@ namespace KScript.Language.Analysis
             }
 
             var text = literal.Substring(1, literal.Length - 2);
-            // Text that can't be single-quoted, or that holds a double quote, is skipped. Add
+            // Text that can't be single-quoted, or that holds a double quote or a { }, is skipped. Add
             // fails for a start offset already reported, so the same literal is reported once
             // however often it is checked.
-            if (!ScriptConverter.CanSingleQuote(text) || text.Contains('"') || !plainQuoteReports.Add(written.Start))
+            if (!ScriptConverter.CanSingleQuote(text) || text.Contains('"') || text.Contains('{') || !plainQuoteReports.Add(written.Start))
             {
                 return;
             }
