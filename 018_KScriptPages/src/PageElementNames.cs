@@ -26,9 +26,8 @@ public static class PageElementNames
 
     public static bool IsKScript(string? name) => name is not null && KScript.Contains(name);
 
-    /// <summary>A tag that may name a component: not a page element, a capitalised name (Nav) or a hyphenated one (user-card).</summary>
+    /// <summary>A tag that may name a component (a file in the components folder): a tag name that isn't a page element, such as nav or user-card.</summary>
     public static bool CanBeComponent(string? name) =>
         !string.IsNullOrEmpty(name) && !IsKScript(name) && char.IsLetter(name[0])
-        && name.All(c => char.IsLetterOrDigit(c) || c is '-' or '_' or '.')
-        && (char.IsUpper(name[0]) || name.Contains('-'));
+        && name.All(c => char.IsLetterOrDigit(c) || c is '-' or '_');
 }

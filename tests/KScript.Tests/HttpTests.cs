@@ -1,0 +1,141 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using KScript.Http;
+using Xunit;
+
+namespace KScript.Tests;
+
+/// <summary>A site folder served by kscript serve's HttpServer on 127.0.0.1, asked over HTTP.</summary>
+public sealed class ServedSite : IAsyncDisposable
+{
+    private readonly CancellationTokenSource stop = new();
+    private Task<int>? running;
+
+    public string Folder { get; } = Directory.CreateTempSubdirectory("kscript-site-").FullName;
+    public HttpClient Client { get; private set; } = null!;
+    public StringWriter Log { get; } = new();
+
+    public ServedSite Write(string path, string text)
+    {
+        var full = Path.Combine(Folder, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+        File.WriteAllText(full, text);
+        return this;
+    }
+
+    public async Task<ServedSite> StartAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        running = HttpServer.RunAsync(Folder, null, port, "127.0.0.1", Log, stop.Token, started: url => ready.TrySetResult(url));
+        var first = await Task.WhenAny(ready.Task, running, Task.Delay(TimeSpan.FromSeconds(60)));
+        if (first != ready.Task) throw new InvalidOperationException("The server didn't start: " + Log);
+        Client = new HttpClient(new HttpClientHandler { UseCookies = true, AllowAutoRedirect = false }) { BaseAddress = new Uri(ready.Task.Result) };
+        return this;
+    }
+
+    public Task<HttpResponseMessage> PostJson(string path, string json) =>
+        Client.PostAsync(path, new StringContent(json, Encoding.UTF8, "application/json"));
+
+    public async ValueTask DisposeAsync()
+    {
+        stop.Cancel();
+        if (running != null) await Task.WhenAny(running, Task.Delay(5000));
+        Client?.Dispose();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
+
+public class HttpTests
+{
+    private const string Routes = """
+        import KScript.Http
+
+        type NewPerson {
+          name: string
+        }
+
+        fn show(id: int) {
+          return { id: $id, name: "Ada" }
+        }
+
+        fn store(json: NewPerson) {
+          return @response({ saved: $json.name }, status: 201)
+        }
+
+        Routes {
+          Get(path: /people/{id}, to: @show, where: { id: int }, name: "people.show")
+          Post(path: /people, to: @store)
+        }
+        """;
+
+    private static Task<ServedSite> Site() => new ServedSite().Write("routes.kscript", Routes).StartAsync();
+
+    [Fact]
+    public async Task GetRouteFillsItsPathParameterAndAnswersJson()
+    {
+        await using var site = await Site();
+        var response = await site.Client.GetAsync("/people/7");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.StartsWith("application/json", response.Content.Headers.ContentType!.ToString());
+        Assert.Equal("{\"id\":7,\"name\":\"Ada\"}", (await response.Content.ReadAsStringAsync()).Replace(" ", "").Trim());
+    }
+
+    [Fact]
+    public async Task PostRouteReadsTheJsonBody()
+    {
+        await using var site = await Site();
+        var response = await site.PostJson("/people", "{\"name\":\"Grace\"}");
+        Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+        Assert.Contains("\"saved\":\"Grace\"", (await response.Content.ReadAsStringAsync()).Replace(" ", ""));
+    }
+
+    [Fact]
+    public async Task PathNoRouteMatchesIsNotFound()
+    {
+        await using var site = await Site();
+        Assert.Equal(HttpStatusCode.NotFound, (await site.Client.GetAsync("/nobody")).StatusCode);
+        // The where rule refuses a non-number, so that path matches no route either.
+        Assert.Equal(HttpStatusCode.NotFound, (await site.Client.GetAsync("/people/ada")).StatusCode);
+    }
+
+    [Fact]
+    public async Task BodyTheTypedParameterRefusesIsUnprocessable()
+    {
+        await using var site = await Site();
+        var response = await site.PostJson("/people", "{\"nick\":\"G\"}");
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task WrongMethodIsRefusedWithTheAllowedOnes()
+    {
+        await using var site = await Site();
+        var response = await site.Client.DeleteAsync("/people");
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, response.StatusCode);
+        Assert.Contains("POST", string.Join(",", response.Content.Headers.Allow));
+    }
+
+    [Fact]
+    public void RoutesCommandListsTheTable()
+    {
+        var site = new ServedSite().Write("routes.kscript", Routes);
+        var output = new StringWriter();
+        Assert.Equal(0, HttpServer.ListRoutes(site.Folder, null, output, output, plain: true));
+        Assert.Contains("/people/{id}", output.ToString());
+        Assert.Contains("people.show", output.ToString());
+    }
+
+    [Fact]
+    public void OpenApiDescribesTheRoutes()
+    {
+        var site = new ServedSite().Write("routes.kscript", Routes);
+        var output = new StringWriter();
+        Assert.Equal(0, HttpServer.WriteOpenApi(site.Folder, null, false, null, output, output));
+        Assert.Contains("\"/people/{id}\"", output.ToString());
+    }
+}

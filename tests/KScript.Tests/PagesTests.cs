@@ -1,0 +1,83 @@
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace KScript.Tests;
+
+public class PagesTests
+{
+    private static Task<ServedSite> Site() => new ServedSite()
+        .Write("_layout.html", "<!doctype html><html><head><prop name=\"title\" /><title>{$title}</title></head><body><main><slot /></main></body></html>")
+        .Write("_components/greeting.html", "<prop name=\"name\" required /><p class=\"greeting\">Hello, {$name}!</p>")
+        .Write("index.html", "<layout path=\"_layout.html\" title=\"Home\"><h1>Welcome</h1><Greeting name=\"Ada\" /></layout>")
+        .Write("form.html", "<form method=\"post\"><input name=\"name\"></form><if test=\"$request.method == 'POST'\"><p>Thanks, {$request.form.name}</p></if>")
+        .Write("counter.html", "<live id=\"counter\"><state name=\"count\" value=\"0\" /><button on-click=\"$count += 1\">Count {$count}</button></live>")
+        .StartAsync();
+
+    [Fact]
+    public async Task PageRendersInsideItsLayoutWithItsComponent()
+    {
+        await using var site = await Site();
+        var response = await site.Client.GetAsync("/");
+        var html = await response.Content.ReadAsStringAsync();
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("<title>Home</title>", html);
+        Assert.Contains("<h1>Welcome</h1>", html);
+        Assert.Contains("Hello, Ada!", html);
+    }
+
+    [Fact]
+    public async Task FormPostReachesThePage()
+    {
+        await using var site = await Site();
+        var response = await site.Client.PostAsync("/form", new FormUrlEncodedContent([new("name", "Grace <3")]));
+        var html = await response.Content.ReadAsStringAsync();
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("Thanks, Grace &lt;3", html);
+    }
+
+    [Fact]
+    public async Task LiveBlockAnswersItsHandlerWithItsNewMarkup()
+    {
+        await using var site = await Site();
+        var page = await (await site.Client.GetAsync("/counter")).Content.ReadAsStringAsync();
+        string Attr(string name) => WebUtility.HtmlDecode(Regex.Match(page, name + "=\"([^\"]*)\"").Groups[1].Value);
+        Assert.Contains("Count 0", page);
+        var body = "{\"path\":\"/counter\",\"id\":\"counter\",\"state\":" + Json(Attr("data-ks-state"))
+            + ",\"handler\":0,\"args\":" + Json(Attr("data-ks-args-0")) + ",\"binds\":{},\"event\":{}}";
+        var post = new HttpRequestMessage(HttpMethod.Post, "/counter") { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        post.Headers.Add("X-KScript-Live", Attr("data-ks-route"));
+        var answer = await site.Client.SendAsync(post);
+        var block = await answer.Content.ReadAsStringAsync();
+        Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+        Assert.Contains("Count 1", block);
+        Assert.DoesNotContain("<html", block);
+    }
+
+    [Fact]
+    public async Task LivePostWithAForgedStateIsExpired()
+    {
+        await using var site = await Site();
+        var page = await (await site.Client.GetAsync("/counter")).Content.ReadAsStringAsync();
+        var route = WebUtility.HtmlDecode(Regex.Match(page, "data-ks-route=\"([^\"]*)\"").Groups[1].Value);
+        var post = new HttpRequestMessage(HttpMethod.Post, "/counter")
+        {
+            Content = new StringContent("{\"id\":\"counter\",\"state\":\"e30.forged\",\"handler\":0,\"binds\":{},\"event\":{}}", Encoding.UTF8, "application/json"),
+        };
+        post.Headers.Add("X-KScript-Live", route);
+        Assert.Equal(HttpStatusCode.Conflict, (await site.Client.SendAsync(post)).StatusCode);
+    }
+
+    [Fact]
+    public async Task MissingPageIsNotFound()
+    {
+        await using var site = await Site();
+        var response = await site.Client.GetAsync("/nowhere");
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+        // Files whose names start with _ are never served.
+        Assert.Equal(HttpStatusCode.NotFound, (await site.Client.GetAsync("/_layout.html")).StatusCode);
+    }
+
+    private static string Json(string text) => System.Text.Json.JsonSerializer.Serialize(text);
+}
