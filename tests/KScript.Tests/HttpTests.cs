@@ -138,4 +138,78 @@ public class HttpTests
         Assert.Equal(0, HttpServer.WriteOpenApi(site.Folder, null, false, null, output, output));
         Assert.Contains("\"/people/{id}\"", output.ToString());
     }
+
+    private const string Guarded = """
+        import KScript.Http
+
+        fn stamp(request, next) {
+          return $next($request)->with_header('X-Stamp', 'yes')
+        }
+
+        fn hello() {
+          return { hello: "world" }
+        }
+
+        Routes {
+          Get(path: /hello, to: @hello, middleware: [stamp, throttle:2], etag: true)
+        }
+        """;
+
+    [Fact]
+    public async Task MiddlewareWrapsTheControllerAndThrottleStopsTheThirdRequest()
+    {
+        await using var site = await new ServedSite().Write("routes.kscript", Guarded).StartAsync();
+        var first = await site.Client.GetAsync("/hello");
+        Assert.Equal("yes", first.Headers.GetValues("X-Stamp").Single());
+        await site.Client.GetAsync("/hello");
+        Assert.Equal(HttpStatusCode.TooManyRequests, (await site.Client.GetAsync("/hello")).StatusCode);
+    }
+
+    [Fact]
+    public async Task EtagRouteAnswersARepeatWithNotModified()
+    {
+        await using var site = await new ServedSite().Write("routes.kscript", Guarded).StartAsync();
+        var first = await site.Client.GetAsync("/hello");
+        var again = new HttpRequestMessage(HttpMethod.Get, "/hello");
+        again.Headers.TryAddWithoutValidation("If-None-Match", first.Headers.ETag!.ToString());
+        Assert.Equal(HttpStatusCode.NotModified, (await site.Client.SendAsync(again)).StatusCode);
+    }
+
+    [Fact]
+    public async Task ApiViewerAndDocumentAreServed()
+    {
+        await using var site = await Site();
+        Assert.Contains("<html", await site.Client.GetStringAsync("/_api"));
+        Assert.Contains("\"/people/{id}\"", await site.Client.GetStringAsync("/_openapi.json"));
+    }
+
+    [Fact]
+    public void ScriptBuildsRouteUrlsAndSitemaps()
+    {
+        var site = new ServedSite().Write("routes.kscript", Routes);
+        var output = new StringWriter();
+        var host = KScript.Runtime.KScriptHost.ForText(output);
+        host.WorkingDirectory = site.Folder;
+        new KScript.Runtime.Interpreter(host).RunText("""
+            import KScript.Http
+            echo @route('people.show', id: 3, tab: 'info')
+            echo @route_match('/people/4').parameters.id
+            echo @sitemap(['/about'], 'https://example.com')
+            """, Path.Combine(site.Folder, "links.kscript"));
+        var lines = output.ToString().Split('\n');
+        Assert.Equal("/people/3?tab=info", lines[0]);
+        Assert.Equal("4", lines[1]);
+        Assert.Contains("<loc>https://example.com/about</loc>", output.ToString());
+        // A route name the table doesn't hold is an error, not an empty link.
+        Assert.Throws<KScript.Runtime.KScriptException>(() => new KScript.Runtime.Interpreter(host)
+            .RunText("import KScript.Http\necho @route('nobody')\n", Path.Combine(site.Folder, "bad.kscript")));
+    }
+
+    [Fact]
+    public void PackagesLoadByName()
+    {
+        Assert.IsType<HttpPackage>(KScript.Runtime.PackageRegistry.Default.Get("KScript.Http"));
+        Assert.IsType<KScript.Web.WebPackage>(KScript.Runtime.PackageRegistry.Default.Get("KScript.Web"));
+        Assert.IsType<KScript.Auth.AuthPackage>(KScript.Runtime.PackageRegistry.Default.Get("KScript.Auth"));
+    }
 }
