@@ -24,14 +24,14 @@ public sealed class ServedSite : IAsyncDisposable
         return this;
     }
 
-    public async Task<ServedSite> StartAsync()
+    public async Task<ServedSite> StartAsync(bool liveReload = false)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        running = HttpServer.RunAsync(Folder, null, port, "127.0.0.1", Log, stop.Token, started: url => ready.TrySetResult(url));
+        running = HttpServer.RunAsync(Folder, null, port, "127.0.0.1", Log, stop.Token, started: url => ready.TrySetResult(url), liveReload: liveReload);
         var first = await Task.WhenAny(ready.Task, running, Task.Delay(TimeSpan.FromSeconds(60)));
         if (first != ready.Task) throw new InvalidOperationException("The server didn't start: " + Log);
         Client = new HttpClient(new HttpClientHandler { UseCookies = true, AllowAutoRedirect = false }) { BaseAddress = new Uri(ready.Task.Result) };

@@ -80,4 +80,32 @@ public class PagesTests
     }
 
     private static string Json(string text) => System.Text.Json.JsonSerializer.Serialize(text);
+
+    [Fact]
+    public async Task AddressThatWouldRunScriptIsBlocked()
+    {
+        await using var site = await new ServedSite()
+            .Write("link.html", "<a href=\"{$request.query.to}\">go</a>")
+            .Write("handler.html", "<button onclick=\"{$request.query.to}\">go</button>")
+            .StartAsync();
+        Assert.Contains("href=\"about:blank#blocked\"", await site.Client.GetStringAsync("/link?to=javascript:alert(1)"));
+        Assert.Contains("href=\"/home\"", await site.Client.GetStringAsync("/link?to=/home"));
+        // A value in an attribute the browser runs as script is refused outright.
+        Assert.Equal(HttpStatusCode.InternalServerError, (await site.Client.GetAsync("/handler?to=x")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ChangedFileTellsTheBrowserToReload()
+    {
+        await using var site = await new ServedSite().Write("index.html", "<p>one</p>").StartAsync(liveReload: true);
+        Assert.Contains("/_kscript/reload.js", await site.Client.GetStringAsync("/"));
+        Assert.Contains("EventSource", await site.Client.GetStringAsync("/_kscript/reload.js"));
+        using var events = new StreamReader(await site.Client.GetStreamAsync("/_kscript/reload"));
+        var first = await events.ReadLineAsync();
+        await events.ReadLineAsync();
+        File.WriteAllText(Path.Combine(site.Folder, "index.html"), "<p>two</p>");
+        var next = await events.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.StartsWith("data: ", first);
+        Assert.NotEqual(first, next);
+    }
 }
