@@ -74,4 +74,115 @@ public class AuthTests
         Assert.Equal(HttpStatusCode.Unauthorized, me.StatusCode);
         Assert.Contains("\"error\"", await me.Content.ReadAsStringAsync());
     }
+
+    private const string Kit = """
+        import KScript.Http
+        import KScript.Auth
+
+        type Post {
+          owner: string
+        }
+
+        policy for Post {
+          fn update(user, post) => $post.owner == $user.email
+        }
+
+        fn signup(json) {
+          $user = @register($json.email, $json.password)
+          @login($user)
+          return @response({ token: @create_token() }, status: 201)
+        }
+
+        fn me() {
+          return { email: @user().email }
+        }
+
+        fn may() {
+          return { mine: @can(update, Post(owner: @user().email)), theirs: @can(update, Post(owner: 'x@example.com')) }
+        }
+
+        fn forgot(json) {
+          return { token: @password_reset($json.email) }
+        }
+
+        fn reset(json) {
+          @reset_password($json.token, $json.password)
+          return { ok: true }
+        }
+
+        fn signin(json) {
+          return { ok: @attempt($json.email, $json.password) != null }
+        }
+
+        Routes {
+          Post(path: /signup, to: @signup)
+          Get(path: /me, to: @me, middleware: [auth])
+          Get(path: /may, to: @may, middleware: [auth])
+          Post(path: /forgot, to: @forgot)
+          Post(path: /reset, to: @reset)
+          Post(path: /login, to: @signin)
+        }
+        """;
+
+    private static string Token(string json) => System.Text.RegularExpressions.Regex.Match(json, "\"token\":\"([^\"]+)\"").Groups[1].Value;
+
+    [Fact]
+    public async Task ApiTokenSignsARequestInWithoutASession()
+    {
+        await using var site = await new ServedSite().Write("api.kscript", Kit).StartAsync();
+        var email = Email();
+        var token = Token(await (await site.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}")).Content.ReadAsStringAsync());
+        using var other = new HttpClient { BaseAddress = site.Client.BaseAddress };
+        other.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        Assert.Contains(email, await other.GetStringAsync("/api/me"));
+        other.DefaultRequestHeaders.Authorization = new("Bearer", token + "x");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await other.GetAsync("/api/me")).StatusCode);
+    }
+
+    [Fact]
+    public async Task PolicyDecidesWhatTheUserMayDo()
+    {
+        await using var site = await new ServedSite().Write("api.kscript", Kit).StartAsync();
+        await site.PostJson("/api/signup", "{\"email\":\"" + Email() + "\",\"password\":\"correct horse battery\"}");
+        Assert.Equal("{\"mine\":true,\"theirs\":false}", await site.Client.GetStringAsync("/api/may"));
+    }
+
+    [Fact]
+    public async Task PasswordResetTokenWorksOnce()
+    {
+        await using var site = await new ServedSite().Write("api.kscript", Kit).StartAsync();
+        var email = Email();
+        await site.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}");
+        var token = Token(await (await site.PostJson("/api/forgot", "{\"email\":\"" + email + "\"}")).Content.ReadAsStringAsync());
+        var reset = "{\"token\":\"" + token + "\",\"password\":\"another horse battery\"}";
+        Assert.Equal(HttpStatusCode.OK, (await site.PostJson("/api/reset", reset)).StatusCode);
+        Assert.Equal((HttpStatusCode)422, (await site.PostJson("/api/reset", reset)).StatusCode);
+        Assert.Contains("true", await (await site.PostJson("/api/login", "{\"email\":\"" + email + "\",\"password\":\"another horse battery\"}")).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task FormPostWithoutTheCsrfTokenIsRefused()
+    {
+        await using var site = await new ServedSite().Write("routes.kscript", """
+            import KScript.Http
+            import KScript.Auth
+
+            fn token() {
+              return { token: @csrf_token() }
+            }
+
+            fn note(form) {
+              return { saved: $form.text }
+            }
+
+            Routes {
+              Get(path: /token, to: @token)
+              Post(path: /note, to: @note)
+            }
+            """).StartAsync();
+        Assert.Equal((HttpStatusCode)419, (await site.Client.PostAsync("/note", new FormUrlEncodedContent([new("text", "hi")]))).StatusCode);
+        var token = Token(await site.Client.GetStringAsync("/token"));
+        var saved = await site.Client.PostAsync("/note", new FormUrlEncodedContent([new("text", "hi"), new("_token", token)]));
+        Assert.Contains("\"saved\":\"hi\"", await saved.Content.ReadAsStringAsync());
+    }
 }
