@@ -185,4 +185,48 @@ public class AuthTests
         var saved = await site.Client.PostAsync("/note", new FormUrlEncodedContent([new("text", "hi"), new("_token", token)]));
         Assert.Contains("\"saved\":\"hi\"", await saved.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task SignInWithAnotherSiteThroughItsOpenIdProvider()
+    {
+        // The provider is another kscript site with http.auth.provider: the app's own OidcProvider stands in for the outside one.
+        Environment.SetEnvironmentVariable("KSCRIPT_TEST_OIDC_KEYS", KScript.Runtime.Jose.NewKeySet());
+        Environment.SetEnvironmentVariable("KSCRIPT_TEST_CLIENT_SECRET", "a-client-secret-of-at-least-32-characters");
+        await using var provider = new ServedSite();
+        await using var app = new ServedSite();
+        provider.Write("kscript.json", "{\"name\": \"provider\", \"http\": {\"auth\": {\"provider\": {\"issuer\": \"" + provider.Url + "\", \"keys_env\": \"KSCRIPT_TEST_OIDC_KEYS\", \"clients\": \"clients.json\"}}}}")
+            .Write("clients.json", "[{\"client_id\": \"app\", \"redirect_uris\": [\"" + app.Url + "/callback\"], \"client_secret_env\": \"KSCRIPT_TEST_CLIENT_SECRET\"}]")
+            .Write("api.kscript", Api);
+        app.Write("kscript.json", "{\"name\": \"app\", \"http\": {\"auth\": {\"sign_in_with\": {\"issuer\": \"" + provider.Url + "\", \"client_id\": \"app\", \"secret_env\": \"KSCRIPT_TEST_CLIENT_SECRET\", \"redirect_uri\": \"" + app.Url + "/callback\"}}}}")
+            .Write("routes.kscript", """
+                import KScript.Http
+                import KScript.Auth
+
+                fn go() {
+                  return @redirect(@sign_in_with('/done'))
+                }
+
+                fn callback() {
+                  return @signed_in_with()
+                }
+
+                Routes {
+                  Get(path: /go, to: @go)
+                  Get(path: /callback, to: @callback)
+                }
+                """);
+        await provider.StartAsync();
+        await app.StartAsync();
+        var email = Email();
+        await provider.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}");
+        var toProvider = (await app.Client.GetAsync("/go")).Headers.Location!;
+        Assert.StartsWith(provider.Url + "/auth?", toProvider.ToString());
+        var back = (await provider.Client.GetAsync(toProvider)).Headers.Location!;
+        Assert.StartsWith(app.Url + "/callback?code=", back.ToString());
+        var outcome = await app.Client.GetStringAsync(back);
+        Assert.Contains("\"status\":\"signed_in\"", outcome);
+        Assert.Contains("\"return_to\":\"/done\"", outcome);
+        // The code was used up: the same callback again is refused.
+        Assert.DoesNotContain("signed_in", await app.Client.GetStringAsync(back));
+    }
 }

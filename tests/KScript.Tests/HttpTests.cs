@@ -13,6 +13,9 @@ public sealed class ServedSite : IAsyncDisposable
     private Task<int>? running;
 
     public string Folder { get; } = Directory.CreateTempSubdirectory("kscript-site-").FullName;
+    /// <summary>The port it will listen on, known before it starts so settings can name it.</summary>
+    public int Port { get; } = FreePort();
+    public string Url => "http://127.0.0.1:" + Port;
     public HttpClient Client { get; private set; } = null!;
     public StringWriter Log { get; } = new();
 
@@ -26,16 +29,22 @@ public sealed class ServedSite : IAsyncDisposable
 
     public async Task<ServedSite> StartAsync(bool liveReload = false)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
         var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        running = HttpServer.RunAsync(Folder, null, port, "127.0.0.1", Log, stop.Token, started: url => ready.TrySetResult(url), liveReload: liveReload);
+        var project = File.Exists(Path.Combine(Folder, "kscript.json")) ? KScript.Projects.ProjectConfig.Load(Path.Combine(Folder, "kscript.json")) : null;
+        running = HttpServer.RunAsync(Folder, project, Port, "127.0.0.1", Log, stop.Token, started: url => ready.TrySetResult(url), liveReload: liveReload);
         var first = await Task.WhenAny(ready.Task, running, Task.Delay(TimeSpan.FromSeconds(60)));
         if (first != ready.Task) throw new InvalidOperationException("The server didn't start: " + Log);
         Client = new HttpClient(new HttpClientHandler { UseCookies = true, AllowAutoRedirect = false }) { BaseAddress = new Uri(ready.Task.Result) };
         return this;
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public Task<HttpResponseMessage> PostJson(string path, string json) =>
