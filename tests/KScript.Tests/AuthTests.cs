@@ -229,4 +229,45 @@ public class AuthTests
         // The code was used up: the same callback again is refused.
         Assert.DoesNotContain("signed_in", await app.Client.GetStringAsync(back));
     }
+
+    // The passkey authenticator stand-in (stubs/passkey_authenticator.py) answers the server's options as a device would.
+    private static string Authenticator(string action, string origin, string keyfile, string options)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir!.FullName, "stubs"))) dir = dir.Parent;
+        var run = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (var arg in new[] { Path.Combine(dir.FullName, "stubs", "passkey_authenticator.py"), action, origin, keyfile }) run.ArgumentList.Add(arg);
+        using var process = System.Diagnostics.Process.Start(run)!;
+        process.StandardInput.Write(options);
+        process.StandardInput.Close();
+        var answer = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return answer;
+    }
+
+    [Fact]
+    public async Task PasskeySignsUpAndSignsInAgain()
+    {
+        await using var site = new ServedSite();
+        var origin = "http://localhost:" + site.Port;
+        site.Write("kscript.json", "{\"name\": \"passkeys\", \"http\": {\"auth\": {\"passkey_origin\": \"" + origin + "\", \"passkey_signup\": true}}}").Write("api.kscript", Api);
+        await site.StartAsync();
+        async Task<string> Post(HttpClient client, string path, string json)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+            request.Headers.Add("Origin", origin);
+            return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+        }
+        var keyfile = Path.Combine(site.Folder, "device-key.json");
+        var created = Authenticator("create", origin, keyfile, await Post(site.Client, "/_ks/passkeys/signup/options", "{\"name\":\"Ada\"}"));
+        Assert.Contains("\"ok\":true", await Post(site.Client, "/_ks/passkeys/signup/verify", created));
+        Assert.Equal(HttpStatusCode.OK, (await site.Client.GetAsync("/api/me")).StatusCode);
+
+        using var device = new HttpClient(new HttpClientHandler { UseCookies = true }) { BaseAddress = site.Client.BaseAddress };
+        var assertion = Authenticator("get", origin, keyfile, await Post(device, "/_ks/passkeys/login/options", "{}"));
+        Assert.Contains("\"ok\":true", await Post(device, "/_ks/passkeys/login/verify", assertion));
+        Assert.Equal(HttpStatusCode.OK, (await device.GetAsync("/api/me")).StatusCode);
+        // A replayed assertion finds no pending challenge.
+        Assert.DoesNotContain("\"ok\":true", await Post(device, "/_ks/passkeys/login/verify", assertion));
+    }
 }
