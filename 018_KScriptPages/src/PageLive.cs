@@ -52,20 +52,21 @@ public static class PageLive
     }
 
     /// <summary>
-    /// Read a live post: the page location it came from and the event. The state and arguments tokens are kept as sent;
+    /// Read a live post: the page it came from (page), its block, the handler, the block's state and the handler's arguments
+    /// as the page signed them, the bound values, the event, and for a routed block its parents ({ id, state }, outermost first). The state and arguments tokens are kept as sent;
     /// those signed without a scope are read here, the scoped ones by the block that owns them.
     /// </summary>
     public static (string Path, LiveEvent Event) ParseRequest(string json, bool routed)
     {
         if (ParseJson(json) is not Dictionary<string, object?> body)
             throw new PageException("A live request is a JSON object.");
-        var path = body.GetValueOrDefault("path") as string;
+        var path = body.GetValueOrDefault("page") as string;
         if (path is null && routed) path = "/";
         if (path is null || !path.StartsWith('/') || path.StartsWith("//", StringComparison.Ordinal) || path.Contains('\\'))
             throw new PageException("A live request names the page it came from, as a path starting with /.");
         var live = new LiveEvent
         {
-            BlockId = body.GetValueOrDefault("id") as string ?? throw new PageException("A live request names its block's id."),
+            BlockId = body.GetValueOrDefault("block") as string ?? throw new PageException("A live request names its block's id."),
             StateToken = body.GetValueOrDefault("state") as string,
             ArgsToken = body.GetValueOrDefault("args") as string,
             Handler = body.GetValueOrDefault("handler") is double handler && handler == Math.Floor(handler) ? (int)handler : -1,
@@ -74,7 +75,7 @@ public static class PageLive
         };
         if (body.GetValueOrDefault("parents") is List<object?> parents)
             foreach (var parent in parents)
-                live.Parents.Add(parent is List<object?> { Count: 2 } pair && pair[0] is string id && pair[1] is string token
+                live.Parents.Add(parent is Dictionary<string, object?> pair && pair.GetValueOrDefault("id") is string id && pair.GetValueOrDefault("state") is string token
                     ? (id, token) : throw new PageException("Each parent of a live block is its id and its state."));
         live.State = Unscoped(live.StateToken);
         live.Args = Unscoped(live.ArgsToken);
@@ -121,7 +122,7 @@ public static class PageLive
           function owner(el) { return el && el.closest ? el.closest('[data-ks-live]') : null; }
           function parents(block) {
             var list = [], p = owner(block.parentElement);
-            while (p) { list.unshift([p.getAttribute('data-ks-live'), p.getAttribute('data-ks-state')]); p = owner(p.parentElement); }
+            while (p) { list.unshift({ id: p.getAttribute('data-ks-live'), state: p.getAttribute('data-ks-state') }); p = owner(p.parentElement); }
             return list;
           }
           function binds(block) {
@@ -139,8 +140,8 @@ public static class PageLive
           function send(block, handler, source, detail) {
             var route = block.getAttribute('data-ks-route');
             var body = {
-              path: location.pathname + location.search,
-              id: block.getAttribute('data-ks-live'),
+              page: location.pathname + location.search,
+              block: block.getAttribute('data-ks-live'),
               parents: parents(block),
               state: block.getAttribute('data-ks-state'),
               handler: handler,

@@ -44,7 +44,7 @@ public class PagesTests
         var page = await (await site.Client.GetAsync("/counter")).Content.ReadAsStringAsync();
         string Attr(string name) => WebUtility.HtmlDecode(Regex.Match(page, name + "=\"([^\"]*)\"").Groups[1].Value);
         Assert.Contains("Count 0", page);
-        var body = "{\"path\":\"/counter\",\"id\":\"counter\",\"state\":" + Json(Attr("data-ks-state"))
+        var body = "{\"page\":\"/counter\",\"block\":\"counter\",\"state\":" + Json(Attr("data-ks-state"))
             + ",\"handler\":0,\"args\":" + Json(Attr("data-ks-args-0")) + ",\"binds\":{},\"event\":{}}";
         var post = new HttpRequestMessage(HttpMethod.Post, "/counter") { Content = new StringContent(body, Encoding.UTF8, "application/json") };
         post.Headers.Add("X-KScript-Live", Attr("data-ks-route"));
@@ -63,7 +63,7 @@ public class PagesTests
         var route = WebUtility.HtmlDecode(Regex.Match(page, "data-ks-route=\"([^\"]*)\"").Groups[1].Value);
         var post = new HttpRequestMessage(HttpMethod.Post, "/counter")
         {
-            Content = new StringContent("{\"id\":\"counter\",\"state\":\"e30.forged\",\"handler\":0,\"binds\":{},\"event\":{}}", Encoding.UTF8, "application/json"),
+            Content = new StringContent("{\"block\":\"counter\",\"state\":\"e30.forged\",\"handler\":0,\"binds\":{},\"event\":{}}", Encoding.UTF8, "application/json"),
         };
         post.Headers.Add("X-KScript-Live", route);
         Assert.Equal(HttpStatusCode.Conflict, (await site.Client.SendAsync(post)).StatusCode);
@@ -107,5 +107,17 @@ public class PagesTests
         var next = await events.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20));
         Assert.StartsWith("data: ", first);
         Assert.NotEqual(first, next);
+    }
+
+    [Fact]
+    public void ScriptVisitsAPageAndClicksItsLiveButton()
+    {
+        var site = new ServedSite().Write("counter.html", "<live id=\"counter\"><state name=\"count\" value=\"0\" /><button on-click=\"$count += 1\">Count {$count}</button></live>");
+        var output = new StringWriter();
+        var host = KScript.Runtime.KScriptHost.ForText(output);
+        host.WorkingDirectory = site.Folder;
+        new KScript.Runtime.Interpreter(host).RunText("import KScript.Web\n$page = @visit('/counter')\necho $page->click('Count 0')->click('Count 1').text\n", Path.Combine(site.Folder, "visit.kscript"));
+        Assert.Equal("Count 2", output.ToString().Trim());
+        Assert.Throws<KScript.Runtime.KScriptException>(() => new KScript.Runtime.Interpreter(host).RunText("import KScript.Web\n@visit('/nowhere')\n", Path.Combine(site.Folder, "missing.kscript")));
     }
 }
