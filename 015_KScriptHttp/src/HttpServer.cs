@@ -11,15 +11,15 @@ namespace KScript.Http;
 public static class HttpServer
 {
     /// <summary>Serves until Ctrl+C or <paramref name="stop"/> is cancelled. Returns an exit code.</summary>
-    /// <param name="started">Passed on to the page server, which calls it once it listens.</param>
+    /// <param name="report">Passed on to the page server, which calls it once it listens.</param>
     public static Task<int> RunAsync(
-        string siteFolder, ProjectConfig? project, int port, string host, TextWriter log,
-        CancellationToken stop = default, Func<Microsoft.AspNetCore.Http.HttpRequest, Task<PageResult?>>? before = null,
-        Action<string>? started = null, bool liveReload = false, bool productionMode = false)
+        string siteFolder, ProjectConfig? project, int port, string host, TextWriter? error,
+        CancellationToken stop = default, Func<Microsoft.AspNetCore.Http.HttpRequest, Task<PageResult?>>? handle = null,
+        Action<string>? report = null, bool liveReload = false, bool productionMode = false)
     {
         // Settings are read from the startup config, so it must load before the site options below
         // are set.
-        var app = new HttpApp(siteFolder, project, log) { Production = productionMode };
+        var app = new HttpApp(siteFolder, project, error) { Production = productionMode };
         app.LoadStartupConfig(); // before any routes load
         var site = app.PageSite;
         // In production, error pages leave out details.
@@ -36,9 +36,9 @@ public static class HttpServer
                 // so the server still starts.
                 var routes = app.Table();
                 // The log can be null, and then nothing is printed.
-                if (log is not null)
+                if (error is not null)
                 {
-                    var show = new CliOutput(log);
+                    var show = new CliOutput(error);
                     show.Info($"Routes: {routes.Routes.Count} from " +
                               $"{string.Join(", ", app.Files.Select(f => Path.GetFileName(f.Path)))} " +
                               "(kscript routes lists them).");
@@ -48,12 +48,12 @@ public static class HttpServer
             }
             catch (KScriptException ex)
             {
-                if (log is not null)
-                    ErrorReport.Write(log, "The routes have an error; requests get an error page until it is fixed.", ex);
+                if (error is not null)
+                    ErrorReport.Write(error, "The routes have an error; requests get an error page until it is fixed.", ex);
             }
         // The auth provider's endpoints start with the server.
         if (app.Settings.Auth.Provider is not null)
-            ProviderEndpoints.Start(app, log, stop);
+            ProviderEndpoints.Start(app, error, stop);
         // {client_origins} in a configured header stands for the provider's client origins.
         string origins = app.Settings.Auth.Provider is null ? string.Empty
             : string.Join(' ', OidcProvider.For(app.Auth).ClientOrigins.Order(StringComparer.Ordinal));
@@ -66,13 +66,13 @@ public static class HttpServer
         Func<Microsoft.AspNetCore.Http.HttpRequest, Task<PageResult?>>? handler =
             app.HasRoutes || app.Settings.Auth.PasskeyOrigin is not null || app.Settings.Auth.Provider is not null ? app.HandleAsync : null;
         // A non-null result from the before hook wins; null passes the request on to the handler.
-        var serve = before is null ? handler
-            : async request => await before(request) ?? (handler is null ? null : await handler(request));
+        var serve = handle is null ? handler
+            : async request => await handle(request) ?? (handler is null ? null : await handler(request));
         LocalApi.Install();
         LocalApi.Serve(app);
         // Live reload watches the project directory when there is a project, otherwise the site
         // root.
-        return RunAndForget(app, PageServer.RunAsync(site, port, host, log, serve, stop, started,
+        return RunAndForget(app, PageServer.RunAsync(site, port, host, error, serve, stop, report,
             liveReload ? project?.Directory ?? site.Root : null));
     }
 

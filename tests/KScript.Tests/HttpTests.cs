@@ -31,7 +31,7 @@ public sealed class ServedSite : IAsyncDisposable
     {
         var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var project = File.Exists(Path.Combine(Folder, "kscript.json")) ? KScript.Projects.ProjectConfig.Load(Path.Combine(Folder, "kscript.json")) : null;
-        running = HttpServer.RunAsync(Folder, project, Port, "127.0.0.1", Log, stop.Token, started: url => ready.TrySetResult(url), liveReload: liveReload);
+        running = HttpServer.RunAsync(Folder, project, Port, "127.0.0.1", Log, stop.Token, report: url => ready.TrySetResult(url), liveReload: liveReload);
         var first = await Task.WhenAny(ready.Task, running, Task.Delay(TimeSpan.FromSeconds(60)));
         if (first != ready.Task) throw new InvalidOperationException("The server didn't start: " + Log);
         Client = new HttpClient(new HttpClientHandler { UseCookies = true, AllowAutoRedirect = false }) { BaseAddress = new Uri(ready.Task.Result) };
