@@ -161,6 +161,20 @@ public sealed partial class HttpApp
         return files;
     }
 
+    /// <summary>The route file a script is, read from its text and its project's settings alone (for the editor): its path, and the
+    /// prefix and API flag it is served with; null when it holds no Routes block.</summary>
+    public static RouteFileInfo? RouteManifest(string path, KScript.Syntax.Text.SourceText source)
+    {
+        var document = KScript.Syntax.Markup.MarkupParser.Parse(source, KScript.Syntax.Markup.DocumentKind.Script, path);
+        if (!document.DescendantElements().Any(e => KScript.Metadata.ElementInfo.BareName(e.Name) == "Routes")) return null;
+        var full = Path.GetFullPath(path);
+        var project = ProjectConfig.FindAndLoad(Path.GetDirectoryName(full)!);
+        var settings = project?.Http ?? new HttpSettings();
+        var chosen = settings.Routes?.FirstOrDefault(r => string.Equals(Path.GetFullPath(Path.Combine(project?.SiteRoot ?? Path.GetDirectoryName(full)!, r.File)), full, StringComparison.Ordinal));
+        var api = chosen?.Api == true || IsApiName(full);
+        return new RouteFileInfo { Path = full, Prefix = chosen?.Prefix ?? (api ? settings.ApiPrefix : string.Empty), Api = api };
+    }
+
     /// <summary>Whether a file path is an API route file by its name: api.kscript or api.ks.xml.</summary>
     private static bool IsApiName(string path)
     {
