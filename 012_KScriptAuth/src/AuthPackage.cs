@@ -49,9 +49,9 @@ public sealed class AuthPackage : KScriptPackage
         p.Command("users", "", "The app's users: ->find(id), ->find_email(email), ->all(), ->update(id, ...), ->set_password(id, password), ->delete(id).", "users", c => Users(c));
         p.Command("csrf_token", "", "The session's CSRF token, which forms send back as _token.", "string", c => Request(c).CsrfToken);
         p.Command("can", "ability, target", "True when the model's policy lets the signed-in user do the ability to a record or the model: @can(update, $post).", "bool",
-            c => Policies.Ask(c, Policies.AbilityName(c, c.Arg(0, "ability")), c.Arg(1, "target"), out _) == Verdict.Allowed);
-        p.Command("authorize", "ability, target", "Stops the request unless the policy allows the ability: 403 for a user, 401 for a guest.", "bool",
-            c => { Policies.Authorize(c, Policies.AbilityName(c, c.Arg(0, "ability")), c.Arg(1, "target")); return true; });
+            c => Policies.Ask(c, Policies.AbilityName(c, c.Arg(0, "ability")), c.Arg(1, "target"), out _) == Verdict.Allowed).Info.KeepsBareWords = true;
+        p.Command("authorize", "ability, target", "Stops the request unless the policy allows the ability: 403 for a user, 401 for a guest.", "null",
+            c => { Policies.Authorize(c, Policies.AbilityName(c, c.Arg(0, "ability")), c.Arg(1, "target")); return null; }).Info.KeepsBareWords = true;
         p.Command("acting_as", "user", "The calls that follow see this user as signed in (for tests and jobs).", "any", c => Policies.ActAs(c.Host, c.Arg(0, "user")));
         p.Command("acting_as_guest", "id?", "The calls that follow act as a guest, with this guest's key or a new one.", "any", c => Policies.ActAsGuest(c, c.Arg(0, "id")));
         p.Command("create_token", "user?, expires?: duration", "A new API token for a user (the signed-in one by default), sent as Authorization: Bearer. Only its hash is kept, so show it once.", "string", CreateToken);
