@@ -221,4 +221,37 @@ public class HttpTests
         Assert.IsType<KScript.Web.WebPackage>(KScript.Runtime.PackageRegistry.Default.Get("KScript.Web"));
         Assert.IsType<KScript.Auth.AuthPackage>(KScript.Runtime.PackageRegistry.Default.Get("KScript.Auth"));
     }
+
+    [Fact]
+    public async Task ControllersAnswerWithViewsRedirectsGroupsAndResources()
+    {
+        await using var site = await new ServedSite()
+            .Write("routes.kscript", """
+                import KScript.Http
+                import "controllers/people.kscript" as people
+
+                fn show(id: int) {
+                  return @view("people/show", title: "Person " + $id)
+                }
+
+                Routes {
+                  Get(path: /old, redirect: '/people/1')
+                  Group(prefix: /admin, name: "admin.") {
+                    Get(path: /people/{id}, to: @show, name: "person")
+                  }
+                  Resource(path: /people, to: people)
+                }
+                """)
+            .Write("controllers/people.kscript", "fn index() {\n  return [{ id: 1 }]\n}\n\nfn show(id: int) {\n  return { id: $id }\n}\n")
+            .Write("views/people/show.html", "<h1>{$title}</h1>")
+            .StartAsync();
+        var moved = await site.Client.GetAsync("/old");
+        Assert.Equal(HttpStatusCode.Found, moved.StatusCode);
+        Assert.Equal("/people/1", moved.Headers.Location!.ToString());
+        Assert.Equal("<h1>Person 5</h1>", await site.Client.GetStringAsync("/admin/people/5"));
+        Assert.Equal("[{\"id\":1}]", await site.Client.GetStringAsync("/people"));
+        Assert.Equal("{\"id\":2}", await site.Client.GetStringAsync("/people/2"));
+        // The controller has no store, so the resource has no POST route.
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await site.PostJson("/people", "{}")).StatusCode);
+    }
 }
