@@ -28,10 +28,15 @@ public class AuthTests
           return { email: @user().email }
         }
 
+        fn welcome() {
+          return { welcome: true }
+        }
+
         Routes {
           Post(path: /signup, to: @signup)
           Post(path: /login, to: @signin)
           Get(path: /me, to: @me, middleware: [auth])
+          Get(path: /welcome, to: @welcome, middleware: [guest])
         }
         """;
 
@@ -45,12 +50,15 @@ public class AuthTests
     {
         await using var site = await Site();
         var email = Email();
+        Assert.Equal(HttpStatusCode.OK, (await site.Client.GetAsync("/api/welcome")).StatusCode);
         var signup = await site.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}");
         Assert.Equal(HttpStatusCode.Created, signup.StatusCode);
         Assert.True(signup.Headers.Contains("Set-Cookie"));
         var me = await site.Client.GetAsync("/api/me");
         Assert.Equal(HttpStatusCode.OK, me.StatusCode);
         Assert.Contains(email, await me.Content.ReadAsStringAsync());
+        // The guest middleware keeps a signed-in user off a page for guests.
+        Assert.Equal(HttpStatusCode.Forbidden, (await site.Client.GetAsync("/api/welcome")).StatusCode);
     }
 
     [Fact]
