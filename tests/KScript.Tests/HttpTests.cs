@@ -160,7 +160,7 @@ public class HttpTests
         }
 
         Routes {
-          Get(path: /hello, to: @hello, middleware: [stamp, throttle:2], etag: true)
+          Get(path: /hello, to: @hello, middleware: [stamp, throttle:2], etag: true, cache: 300)
         }
         """;
 
@@ -175,10 +175,11 @@ public class HttpTests
     }
 
     [Fact]
-    public async Task EtagRouteAnswersARepeatWithNotModified()
+    public async Task CachedRouteSaysForHowLongAndAnswersARepeatWithNotModified()
     {
         await using var site = await new ServedSite().Write("routes.kscript", Guarded).StartAsync();
         var first = await site.Client.GetAsync("/hello");
+        Assert.Equal("public, max-age=300", first.Headers.CacheControl!.ToString());
         var again = new HttpRequestMessage(HttpMethod.Get, "/hello");
         again.Headers.TryAddWithoutValidation("If-None-Match", first.Headers.ETag!.ToString());
         Assert.Equal(HttpStatusCode.NotModified, (await site.Client.SendAsync(again)).StatusCode);
