@@ -1,0 +1,230 @@
+using KScript.Data.Migrations;
+using KScript.Runtime;
+using Xunit;
+
+namespace KScript.Tests;
+
+/// <summary>
+/// KScript.Data through scripts run by the Interpreter. SQLite needs nothing; the PostgreSQL and MariaDB tests use
+/// KSCRIPT_TEST_POSTGRES and KSCRIPT_TEST_MARIADB (urls), by default the servers .ci/run starts on 127.0.0.1.
+/// </summary>
+public class DataTests
+{
+    internal static string Folder(string? config = null)
+    {
+        string folder = Directory.CreateTempSubdirectory("kscript-data-").FullName;
+        File.WriteAllText(Path.Combine(folder, "kscript.json"), config ?? "{ \"name\": \"shop\" }");
+        return folder;
+    }
+
+    /// <summary>Runs the script in the folder and gives back what it printed, errors included.</summary>
+    internal static string Run(string folder, string script, string file = "main.kscript")
+    {
+        string path = Path.Combine(folder, file);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, script);
+        var output = new StringWriter();
+        var host = new KScriptHost(output, output) { WorkingDirectory = folder };
+        new Interpreter(host).RunFile(path);
+        return output.ToString().Replace("\r\n", "\n").Trim();
+    }
+
+    private const string Tasks = """
+        import KScript.Data
+        model Task(unique: [title]) {
+          title: string
+          done: bool = false
+          points: int = 1
+        }
+        $db->create_table(Task)
+        Task->create(title: 'Write docs', points: 3)
+        Task->create(title: 'Fix bug', done: true, points: 2)
+        Task->create(title: 'Ship it', points: 5)
+
+        """;
+
+    [Fact]
+    public void ModelsAndQueriesOnSqlite()
+    {
+        string folder = Folder();
+        string output = Run(folder, Tasks + """
+            echo Task->where(done: false)->order_by(points: desc)->pluck(title)
+            echo Task->where(fn(t) => $t.points >= 3)->count()
+            echo $db.driver
+            """);
+        Assert.Equal("Ship it, Write docs\n2\nsqlite", output);
+        Assert.True(File.Exists(Path.Combine(folder, "data", "app.sqlite")));
+    }
+
+    [Fact]
+    public void RelationsLinkRecords()
+    {
+        string output = Run(Folder(), """
+            import KScript.Data
+            model Author {
+              name: string
+              posts: Post[]
+            }
+            model Post {
+              title: string
+              author: Author
+            }
+            $db->create_table(Author)
+            $db->create_table(Post)
+            $ada = Author->create(name: 'Ada')
+            Post->create(title: 'Notes', author: $ada)
+            Post->create(title: 'Draft', author: $ada)
+            echo $ada->posts()->count()
+            echo Post->where(title: 'Notes')->first().author.name
+            """);
+        Assert.Equal("2\nAda", output);
+    }
+
+    [Fact]
+    public void FailedTransactionKeepsNothing()
+    {
+        string output = Run(Folder(), Tasks + """
+            try {
+              $db->transaction(fn() {
+                Task->create(title: 'Half done')
+                throw Validation "stop"
+              })
+            } catch err {
+              echo $err.message
+            }
+            echo Task->count()
+            """);
+        Assert.Equal("stop\n3", output);
+    }
+
+    [Fact]
+    public void RawSqlTakesValuesAsParameters()
+    {
+        string output = Run(Folder(), Tasks + """
+            $title = "Fix bug' OR '1' = '1"
+            echo @sql("SELECT title FROM tasks WHERE title = {$title}")->count()
+            echo @sql("SELECT title FROM tasks WHERE points > {2} ORDER BY points")[0].title
+            """);
+        Assert.Equal("0\nWrite docs", output);
+    }
+
+    [Fact]
+    public void PasswordsAreStoredHashed()
+    {
+        string output = Run(Folder(), """
+            import KScript.Data
+            model Account {
+              email: email
+              password: password
+            }
+            $db->create_table(Account)
+            Account->create(email: 'joan@example.com', password: 'correct horse')
+            $account = Account->first()
+            echo $account.password->verify('correct horse')
+            echo $account.password->verify('wrong')
+            echo @sql("SELECT password FROM accounts")[0].password == 'correct horse'
+            """);
+        Assert.Equal("true\nfalse\nfalse", output);
+    }
+
+    [Fact]
+    public void FakesFillRequiredFields()
+    {
+        string output = Run(Folder(), Tasks + """
+            Task->fake_many(2, done: true)
+            echo Task->where(done: true)->count()
+            """);
+        Assert.Equal("3", output);
+    }
+
+    [Fact]
+    public void MigrateRollbackAndStatus()
+    {
+        string folder = Folder();
+        Directory.CreateDirectory(Path.Combine(folder, "database", "migrations"));
+        File.WriteAllText(Path.Combine(folder, "database", "migrations", "001_create_notes.kscript"), """
+            import KScript.Data
+
+            Migration {
+              CreateTable(name: 'notes') {
+                Field(name: 'id', type: int, key, auto)
+                Field(name: 'text', type: string)
+              }
+            }
+            """);
+        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
+        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        Assert.Single(migrator.Migrate());
+        Assert.Single(migrator.Applied());
+        Assert.Contains("notes", Run(folder, "import KScript.Data\necho $db->tables()"));
+        Assert.Single(migrator.Rollback());
+        Assert.Empty(migrator.Applied());
+        Assert.DoesNotContain("notes", Run(folder, "import KScript.Data\necho $db->tables()"));
+    }
+
+    [Fact]
+    public void UnknownConnectionIsAConfigError()
+    {
+        var error = Assert.Throws<KScriptException>(() => Run(Folder(), """
+            import KScript.Data
+            echo @db('tasks', connection: 'reports')
+            """));
+        Assert.Equal("Config", error.Type);
+        Assert.Contains("There is no database connection 'reports'", error.Message);
+    }
+
+    [Fact]
+    public void BadPortInUrlIsAConfigError()
+    {
+        var error = Assert.Throws<KScriptException>(() => Run(Folder("""{ "name": "shop", "config": { "database": { "connections": { "main": "postgres://u@localhost:port/db" } } } }"""),
+            "import KScript.Data\necho $db->tables()"));
+        Assert.Equal("Config", error.Type);
+        Assert.Contains("'port' as its port", error.Message);
+    }
+
+    /// <summary>The same model, query and migration on a server database.</summary>
+    private static void OnServer(string url)
+    {
+        string folder = Folder($$"""{ "name": "shop", "config": { "database": { "connections": { "main": "{{url}}" } } } }""");
+        Directory.CreateDirectory(Path.Combine(folder, "database", "migrations"));
+        File.WriteAllText(Path.Combine(folder, "database", "migrations", "001_create_tasks.kscript"), """
+            import KScript.Data
+
+            Migration {
+              CreateTable(name: 'tasks') {
+                Field(name: 'id', type: int, key, auto)
+                Field(name: 'title', type: string, max: 100)
+                Field(name: 'done', type: bool, default: false)
+                Field(name: 'points', type: int, default: 1)
+              }
+            }
+            """);
+        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
+        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        migrator.DropAll();
+        Assert.Single(migrator.Migrate());
+        string output = Run(folder, """
+            import KScript.Data
+            model Task {
+              title: string
+              done: bool = false
+              points: int = 1
+            }
+            Task->create(title: 'Write docs', points: 3)
+            Task->create(title: 'Fix bug', done: true, points: 2)
+            Task->create(title: 'Ship it', points: 5)
+            echo Task->where(done: false)->order_by(points: desc)->pluck(title)
+            echo Task->where(fn(t) => $t.points >= 3)->count()
+            """);
+        Assert.Equal("Ship it, Write docs\n2", output);
+        Assert.Single(migrator.Rollback());
+    }
+
+    [Fact]
+    public void SameModelOnPostgres() =>
+        OnServer(Environment.GetEnvironmentVariable("KSCRIPT_TEST_POSTGRES") ?? "postgres://kscript:kscript@127.0.0.1:5432/kscript_test");
+
+    [Fact]
+    public void SameModelOnMariaDb() =>
+        OnServer(Environment.GetEnvironmentVariable("KSCRIPT_TEST_MARIADB") ?? "mariadb://kscript:kscript@127.0.0.1:3306/kscript_test");
+}
