@@ -39,16 +39,16 @@ public sealed class QueuePackage : KScriptPackage
                     "The connection in kscript.json's queue.connections it goes to, unless the dispatch names one. Defaults to queue.default."),
                 new Metadata.AttributeInfo("tries", Metadata.AttributeKind.Text,
                     "Attempts before it counts as failed. Defaults to 3."),
-                new Metadata.AttributeInfo("backoff", Metadata.AttributeKind.Text,
+                new Metadata.AttributeInfo("backoff", Metadata.AttributeKind.Expression,
                     "How long to wait before each retry: one time (30s), a list ([10s, 1m, 5m], the last one repeats), or 'exponential' (2s, 4s, 8s, up to 10m; the default).")
                     { Type = "duration" },
-                new Metadata.AttributeInfo("timeout", Metadata.AttributeKind.Text,
+                new Metadata.AttributeInfo("timeout", Metadata.AttributeKind.Expression,
                     "The longest one attempt may run, such as 30s or 5m. Past it the attempt stops with a JobTimeout error. Defaults to 60s.")
                     { Type = "duration" },
-                new Metadata.AttributeInfo("retry_until", Metadata.AttributeKind.Text,
+                new Metadata.AttributeInfo("retry_until", Metadata.AttributeKind.Expression,
                     "How long after it was dispatched it may still be retried, such as 1h.")
                     { Type = "duration" },
-                new Metadata.AttributeInfo("unique_for", Metadata.AttributeKind.Text,
+                new Metadata.AttributeInfo("unique_for", Metadata.AttributeKind.Expression,
                     "While a job with the same fields is waiting or running, another dispatch of it is dropped, for this long at most, such as 10m.")
                     { Type = "duration" },
                 new Metadata.AttributeInfo("unique_by", Metadata.AttributeKind.Text,
