@@ -163,6 +163,49 @@ public class DataTests
     }
 
     [Fact]
+    public void HooksRunAroundASave()
+    {
+        string output = Run(Folder(), """
+            import KScript.Data
+            model Post {
+              title: string
+              fn creating() {
+                echo "creating { $this.title }"
+              }
+              fn saved() {
+                echo "saved { $this.title }"
+              }
+            }
+            $db->create_table(Post)
+            Post->create(title: 'Hello')
+            """);
+        Assert.Equal("creating Hello\nsaved Hello", output);
+    }
+
+    [Fact]
+    public void DiffWritesTheMigrationTheModelsWant()
+    {
+        string folder = Folder();
+        Directory.CreateDirectory(Path.Combine(folder, "models"));
+        File.WriteAllText(Path.Combine(folder, "models", "note.kscript"), """
+            import KScript.Data
+            model Note {
+              text: string
+              pinned: bool = false
+            }
+            """);
+        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
+        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        var steps = Differ.Diff(migrator.Replay(migrator.Files()), Schema.FromModels(migrator.Models()));
+        Assert.Equal("create_notes", Differ.NameFor(steps));
+        Directory.CreateDirectory(migrator.MigrationsFolder);
+        File.WriteAllText(Path.Combine(migrator.MigrationsFolder, "001_create_notes.kscript"), MigrationWriter.File(steps, null));
+        migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        Assert.Single(migrator.Migrate());
+        Assert.Empty(Differ.Diff(migrator.Replay(migrator.Files()), Schema.FromModels(migrator.Models())));
+    }
+
+    [Fact]
     public void UnknownConnectionIsAConfigError()
     {
         var error = Assert.Throws<KScriptException>(() => Run(Folder(), """
