@@ -692,9 +692,8 @@ public sealed class DataPackage : KScriptPackage
                         Relation? link = relation.Target.ForeignKeyOf(relation.ForeignKey);
                         if (link != null)
                             values.Remove(link.Name);
-                        // This record is created with save: false, unlike the many to many branch,
-                        // which passes save: true.
-                        KScript.Runtime.Record record = Records.Create(c, relation.Target, values, save: false);
+                        // The record is saved with its link, as the many to many branch saves it.
+                        KScript.Runtime.Record record = Records.Create(c, relation.Target, values, save: true);
 
                         // The parent's loaded relation is out of date now.
                         ((Dictionary<string, object?>)q.Parent).Remove(relation.Name);

@@ -76,8 +76,10 @@ public class DataTests
             Post->create(title: 'Draft', author: $ada)
             echo $ada->posts()->count()
             echo Post->where(title: 'Notes')->first().author.name
+            $ada->posts()->create(title: 'Hello')
+            echo Post->where(title: 'Hello')->first().author.name
             """);
-        Assert.Equal("2\nAda", output);
+        Assert.Equal("2\nAda\nAda", output);
     }
 
     [Fact]
