@@ -80,13 +80,49 @@ public class QueueTests
     }
 
     [Fact]
-    public void QueueCommandClearsAndDeletes()
+    public void DelayedJobWaitsAndQueueCommandClearsAndDeletes()
     {
         string folder = Project();
-        DataTests.Run(folder, "import KScript.Queue\nimport \"jobs/jobs.kscript\"\nGreet(name: 'a')->dispatch()\nGreet(name: 'b')->dispatch()");
-        Assert.Contains("Greet", Queue(folder, "list").Output);
-        Assert.Contains("Removed 2 waiting jobs", Queue(folder, "clear").Output);
+        DataTests.Run(folder, "import KScript.Queue\nimport \"jobs/jobs.kscript\"\nGreet(name: 'a')->dispatch()\nGreet(name: 'b')->dispatch(delay: 10m)\nBroken()->dispatch()");
+        Assert.Contains("│ default │       2 │       1 │       0 │      0 │", Queue(folder, "status").Output);
+        Assert.Contains("in 10m", Queue(folder, "list").Output);
+        Worker(folder);
+        Assert.Contains("Deleted 1 failed job.", Queue(folder, "delete", "--all").Output);
+        Assert.Contains("Removed 1 waiting job", Queue(folder, "clear").Output);
         Assert.Equal(2, Queue(folder, "frobnicate").Code);
+        Assert.Equal(2, Queue(folder, "retry").Code);
+    }
+
+    [Fact]
+    public void EventReachesItsListenerAndQueuesItsJob()
+    {
+        string folder = Project();
+        File.AppendAllText(Path.Combine(folder, "jobs", "jobs.kscript"), """
+            event OrderPlaced {
+              order_id: int
+            }
+
+            listener for OrderPlaced {
+              fn log_order(event: OrderPlaced) {
+                echo "Order { $event.order_id } placed"
+              }
+            }
+
+            job Receipt(listens_to: OrderPlaced) {
+              order_id: int
+              fn handle() {
+                echo "Receipt for { $order_id }"
+              }
+            }
+
+            """);
+        Assert.Equal("Order 7 placed\n2\n1", DataTests.Run(folder, """
+            import KScript.Queue
+            import "jobs/jobs.kscript"
+            echo @dispatch_event(OrderPlaced(order_id: 7))
+            echo @queue()->size()
+            """));
+        Assert.Contains("Receipt for 7", Worker(folder).Output);
     }
 
     [Fact]
@@ -147,5 +183,8 @@ public class QueueTests
         Assert.Contains("tidied", tasks.ToString());
         Assert.DoesNotContain("reported", tasks.ToString());
         Assert.Contains("tidy", output);
+        var (_, list) = Command((o, e) => ScheduleCommand.Run(["list"], o, e, CancellationToken.None, workingDirectory: folder,
+            host: () => new KScript.Runtime.KScriptHost(tasks, tasks)));
+        Assert.Contains("report", list);
     }
 }
