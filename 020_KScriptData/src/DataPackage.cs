@@ -604,7 +604,7 @@ public sealed class DataPackage : KScriptPackage
         new("cursor_paginate", "per_page?: number, after?, key?: string, descending?: bool",
             "Reads one page using a unique, non-null key (the model key by default). Returns " +
             "{ items, has_more, next }; pass next as after to continue.", "map",
-            (q, c) => q.CursorPaginate(c, c.Int(0, 15), c.Arg(1), c.Str(2), c.Bool(3))),
+            (q, c) => q.CursorPaginate(c, c.Int(0, 15), c.Arg(1), c.Str(2, null!), c.Bool(3))),
         new("chunk", "size: number, work: fn",
             "Reads the rows a batch at a time and calls work with each batch (and its number from 0): for " +
             "going through more rows than fit in memory. Return false from work to stop.", "null",
@@ -822,7 +822,7 @@ public sealed class DataPackage : KScriptPackage
                 // Every record gets the same merged values. Each one is made by its own Fakes.Make
                 // call.
                 return Enumerable.Range(0, count)
-                    .Select(_ => Fakes.Make(c, q.Model!, values, 0)).ToList();
+                    .Select(_ => (object?)Fakes.Make(c, q.Model!, values, 0)).ToList();
             }, Bare: true),
     ];
 

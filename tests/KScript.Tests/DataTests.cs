@@ -133,10 +133,12 @@ public class DataTests
     public void FakesFillRequiredFields()
     {
         string output = Run(Folder(), Tasks + """
-            Task->fake_many(2, done: true)
+            echo Task->fake_many(2, done: true)->count()
             echo Task->where(done: true)->count()
+            $page = Task->order_by(id)->cursor_paginate(3)
+            echo "{ $page.items->count() } { $page.has_more } { Task->cursor_paginate(3, after: $page.next).items->count() }"
             """);
-        Assert.Equal("3", output);
+        Assert.Equal("2\n3\n3 true 2", output);
     }
 
     [Fact]
