@@ -180,10 +180,18 @@ public static class PageLive
               }
               var block = owner(el);
               if (!block) return;
-              if (kind === 'submit' || (kind === 'click' && el.tagName === 'A')) e.preventDefault();
+              // The handler's modifiers (data-ks-mods-*): key, self, prevent, confirm, once and debounce.
+              var mods = JSON.parse(el.getAttribute('data-ks-mods-' + name) || '{}');
+              if (mods.key && (e.key || '').toLowerCase() !== String(mods.key).toLowerCase()) return;
+              if (mods.key && (mods['with'] || []).some(function (m) { return !e[m + 'Key']; })) return;
+              if (mods.self && e.target !== el) return;
+              if (mods.prevent || kind === 'submit' || (kind === 'click' && el.tagName === 'A')) e.preventDefault();
+              if (mods.confirm && !window.confirm(mods.confirm)) return;
+              if (mods.once) { if (el.__ksDone) return; el.__ksDone = true; }
               var detail = { type: name, value: e.target.value, checked: !!e.target.checked, key: e.key || null };
               if (kind === 'submit') { var form = {}; new FormData(el).forEach(function (v, k) { form[k] = typeof v === 'string' ? v : v.name; }); detail.form = form; }
-              send(block, parseInt(el.getAttribute('data-ks-on-' + name), 10), el, detail);
+              var fire = function () { send(block, parseInt(el.getAttribute('data-ks-on-' + name), 10), el, detail); };
+              if (mods.debounce) { clearTimeout(el.__ksTimer); el.__ksTimer = setTimeout(fire, mods.debounce); } else fire();
             }, true);
           });
           function start(root) {
