@@ -1,0 +1,31 @@
+using KScript.Runtime;
+using KScript.Style;
+using Xunit;
+
+namespace KScript.Tests;
+
+public class StyleTests
+{
+    [Fact]
+    public void StylesheetCompilesWithVarsAndColourHelpers()
+    {
+        var css = Stylesheets.CompileText(
+            ".btn { color: { $vars.brand }; background: { @darken('#ffffff', '50%') }; }\n",
+            Path.Combine(Path.GetTempPath(), "site.ks.css"), new() { ["brand"] = "#3355ff" });
+        Assert.Equal(".btn { color: #3355ff; background: #808080; }\n", css);
+    }
+
+    [Fact]
+    public void UnclosedExpressionGivesItsLine()
+    {
+        var error = Assert.Throws<KScriptException>(() => Stylesheets.CompileText(
+            "a { }\nb { color: { $vars.x ;\n", Path.Combine(Path.GetTempPath(), "bad.ks.css")));
+        Assert.Contains("line 2", error.Message);
+    }
+
+    [Fact]
+    public void OutputDropsTheKs() => Assert.Equal("site.scss", Stylesheets.OutputPath("site.ks.scss"));
+
+    [Fact]
+    public void PackageLoadsByName() => Assert.NotNull(PackageRegistry.Default.Get("KScript.Style"));
+}
