@@ -47,7 +47,7 @@ public sealed class DocumentPackage : KScriptPackage
             Context = ElementContext.Template,
             MustBeInside = name == "Document" ? null : Inside,
             InsideAnyAncestor = true,
-            LiteralText = content == ContentKind.Text ? TextLiterals.Maths : TextLiterals.None,
+            LiteralText = content == ContentKind.Template ? TextLiterals.Maths : TextLiterals.None,
             Example = example,
         };
 
@@ -60,7 +60,7 @@ public sealed class DocumentPackage : KScriptPackage
             "A document. Its content (Section, Paragraph, List, Table, Figure, Math...) is laid "
             + "out by the template and saved where to: says, or kept in into:. Statements such as "
             + "for, if and let work inside it.",
-            ContentKind.Template,
+            ContentKind.Statements,
             [
                 new AttributeInfo("template", AttributeKind.Enum,
                     "The look: plain (the default), paper, report, letter or invoice.")
@@ -159,7 +159,7 @@ public sealed class DocumentPackage : KScriptPackage
         // Text content means Info allows literal text, which becomes the author's name.
         p.Element(Info("Author",
             "An author, with an affiliation and email. Its text is the name.",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Author affiliation="University of Cambridge" email="ada@example.org">Ada Lovelace</Author>
@@ -170,7 +170,7 @@ public sealed class DocumentPackage : KScriptPackage
             DocumentElements.Author);
         p.Element(Info("Abstract",
             "The summary under the title. A blank line starts a new paragraph.",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Abstract>We measure how gliders move.</Abstract>
@@ -180,7 +180,7 @@ public sealed class DocumentPackage : KScriptPackage
         // Paragraph or a similar element.
         p.Element(Info("Section",
             "A section with a numbered heading. A Section inside a Section is a subsection.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Section title="Methods" id="methods">
@@ -198,7 +198,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(Info("Paragraph",
             "A paragraph. Its text may hold **bold**, *italic*, `code`, [links](https://...), "
             + "\\( maths \\), [@key] citations, [#id] cross-references and ^[footnotes]. A blank line starts a new paragraph.",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Paragraph>Gliders travel **diagonally**, one cell every \( 4 \) generations.^[Down and to the right.]</Paragraph>
@@ -215,7 +215,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(Info("Markdown",
             "Markdown, from its text or a file: # headings become sections, with paragraphs, lists, "
             + "tables, code, quotes, images and maths (\\[ \\] in scripts, also $ $ and $$ $$ in files).",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Markdown path="chapters/results.md" />
@@ -230,7 +230,7 @@ public sealed class DocumentPackage : KScriptPackage
             "LaTeX, from its text, a latex value or a .tex file, read as a document part reads it: "
             + "sections, paragraphs, lists, maths, quotes, figures and the usual text commands. Its "
             + "text is used as written, so braces are LaTeX's.",
-            ContentKind.Text,
+            ContentKind.Template,
             [
                 new AttributeInfo("path", AttributeKind.File, "A .tex file, relative to the script."),
                 new AttributeInfo("value", AttributeKind.Any,
@@ -250,7 +250,7 @@ public sealed class DocumentPackage : KScriptPackage
         }, DocumentElements.Latex);
         p.Element(Info("List",
             "A bulleted or numbered list of Item elements. A List right after an Item is nested in it.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <List style="number">
@@ -271,7 +271,7 @@ public sealed class DocumentPackage : KScriptPackage
         // one that Inside uses.
         p.Element(new ElementInfo("Item",
             "An item of a list. Its text works like a Paragraph's.",
-            ContentKind.Text)
+            ContentKind.Template)
         {
             Context = ElementContext.Template,
             MustBeInside = ["List"],
@@ -287,7 +287,7 @@ public sealed class DocumentPackage : KScriptPackage
         }, DocumentElements.Item);
         p.Element(Info("Table",
             "A table: from rows:, or from Tr rows inside it. Tables with a caption are numbered. It takes the same rows, columns, align and header as the terminal's table.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Table caption="Patterns" rows="$patterns" columns="{ Pattern: 'name', Period: 'period' }" align="['left', 'right']" />
@@ -321,7 +321,7 @@ public sealed class DocumentPackage : KScriptPackage
         // single attribute instead of an array.
         p.Element(new ElementInfo("Tr",
             "A table row: cells separated by |, each like a Paragraph's text. \\| is a | inside a cell.",
-            ContentKind.Text,
+            ContentKind.Template,
             new AttributeInfo("header", AttributeKind.Flag, "true makes it a heading row, repeated at the top of each page."))
         {
             Context = ElementContext.Template,
@@ -357,7 +357,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(new ElementInfo("Math",
             "A displayed equation in LaTeX, numbered unless numbered: false. Its text is used as "
             + "written, so braces are LaTeX's. Inside matrix, cases and aligned, a new line ends a row.",
-            ContentKind.Text,
+            ContentKind.Template,
             [
                 Id,
                 new AttributeInfo("numbered", AttributeKind.Flag,
@@ -379,7 +379,7 @@ public sealed class DocumentPackage : KScriptPackage
         // defaults from Info are copied here.
         p.Element(new ElementInfo("Code",
             "A block of source code in a monospaced font, used as written.",
-            ContentKind.Text,
+            ContentKind.Template,
             [
                 Id,
                 new AttributeInfo("language", AttributeKind.Name,
@@ -399,7 +399,7 @@ public sealed class DocumentPackage : KScriptPackage
         }, DocumentElements.Code);
         p.Element(Info("Quote",
             "A quotation, set in from both margins.",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Quote by="John Conway">I hate the Game of Life.</Quote>
@@ -421,7 +421,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(Info("Bibliography",
             "The list of works cited with [@key]: from a BibTeX file, Source elements inside it, "
             + "or both. Without one, the list goes at the end.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Paragraph>Life is universal [@berlekamp1982].</Paragraph>
@@ -490,7 +490,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(Info("Letter",
             "A letter: the sender's address and date on the right, the recipient, a subject line, "
             + "a greeting, the body inside it, a closing and a signature.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document template="letter" to="letter.pdf">
               <Letter from="1 High Street\nCambridge" to="Sam Smith\n2 Low Road\nLeeds" subject="Your order" opening="Dear Sam," closing="Best wishes," signature="Ada">

@@ -26,10 +26,12 @@ internal static class StandardFonts
         string? font = null;
         var bytes = new List<byte>();
         double width = 0;
-        foreach (char c in text ?? "")
+        foreach (char ch in text ?? "")
         {
+            // The standard fonts have one space, so a tab and the typographic spaces (en, em, thin...) are set as it.
+            char c = ch == '\t' || ch >= '\u2000' && ch <= '\u200A' ? ' ' : ch;
             string glyphFont; byte code; double advance;
-            if (WinAnsi(c == '\t' ? ' ' : c) is byte ansi && widths[ansi - 32] > 0) { glyphFont = name; code = ansi; advance = widths[ansi - 32]; }
+            if (WinAnsi(c) is byte ansi && widths[ansi - 32] > 0) { glyphFont = name; code = ansi; advance = widths[ansi - 32]; }
             else if (Symbol.TryGetValue(c, out var symbol)) { glyphFont = "Symbol"; code = symbol.Code; advance = symbol.Width; }
             else { glyphFont = name; code = (byte)'?'; advance = widths['?' - 32]; }
             if (font != null && glyphFont != font)

@@ -1,0 +1,132 @@
+using System.IO.Compression;
+using KScript.Runtime;
+using Xunit;
+
+namespace KScript.Tests;
+
+public class DocumentTests
+{
+    /// <summary>Runs an XML-form script in a fresh folder and gives back what it printed.</summary>
+    internal static string Run(string dir, string body)
+    {
+        var output = new StringWriter();
+        var host = KScriptHost.ForText(output);
+        host.WorkingDirectory = dir;
+        new Interpreter(host).RunText("<kscript>\n" + body + "\n</kscript>", Path.Combine(dir, "main.ks.xml"));
+        return output.ToString();
+    }
+
+    private static string Folder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "kscript-doc-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    private const string Report = """
+        <import package="KScript.Document" />
+        <KScript.Document template="report" title="Growth" author="Ada Lovelace" to="{ $to }">
+          <Section title="Introduction">
+            <Paragraph>Populations grow as \( N_0 e^{rt} \), as Conway showed [@conway1970].</Paragraph>
+            <Math id="eq-growth">\frac{dN}{dt} = r N</Math>
+            <Table caption="Counts">
+              <Tr header="true">Pattern | Period</Tr>
+              <Tr>Glider | 4</Tr>
+            </Table>
+          </Section>
+          <Bibliography path="refs.bib" />
+        </KScript.Document>
+        """;
+
+    private static string Save(string extension)
+    {
+        var dir = Folder();
+        File.WriteAllText(Path.Combine(dir, "refs.bib"),
+            "@article{conway1970, author = {John Conway}, title = {The Game of Life}, journal = {Scientific American}, year = {1970}}\n");
+        Run(dir, "<let name=\"to\" value=\"'report" + extension + "'\" />\n" + Report);
+        return Path.Combine(dir, "report" + extension);
+    }
+
+    [Fact]
+    public void ReportSavesAsPdf()
+    {
+        var path = Save(".pdf");
+        var bytes = File.ReadAllBytes(path);
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
+        Assert.Contains("/Type /Page", System.Text.Encoding.Latin1.GetString(bytes));
+        // pdftotext (Debian's poppler-utils, installed by .ci/run) reads the text back.
+        if (!File.Exists("/usr/bin/pdftotext")) return;
+        var read = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", [path, "-"]) { RedirectStandardOutput = true })!;
+        var text = read.StandardOutput.ReadToEnd();
+        read.WaitForExit();
+        Assert.Contains("1 Introduction", text);
+        Assert.Contains("[1] J. Conway. The Game of Life.", text);
+    }
+
+    [Fact]
+    public void ReportSavesAsDocxWithOmmlMaths()
+    {
+        using var zip = ZipFile.OpenRead(Save(".docx"));
+        using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
+        var xml = reader.ReadToEnd();
+        Assert.Contains("Introduction", xml);
+        Assert.Contains("<m:oMath", xml);
+        Assert.Contains("Glider", xml);
+    }
+
+    [Fact]
+    public void ReportSavesAsLatex()
+    {
+        var tex = File.ReadAllText(Save(".tex"));
+        Assert.Contains("\\section{Introduction}", tex);
+        Assert.Contains("\\frac{dN}{dt}", tex);
+        Assert.Contains("Conway", tex);
+    }
+
+    [Fact]
+    public void ReportSavesAsHtmlWithMathMlAndCitation()
+    {
+        var html = File.ReadAllText(Save(".html"));
+        Assert.Contains("<math", html);
+        Assert.Contains("<mfrac>", html);
+        Assert.Contains("[1]", html);
+        Assert.Contains("The Game of Life", html);
+    }
+
+    [Fact]
+    public void ReportSavesAsMarkdown()
+    {
+        var md = File.ReadAllText(Save(".md"));
+        Assert.Contains("Introduction", md);
+        Assert.Contains("| Glider", md);
+        Assert.Contains("The Game of Life", md);
+    }
+
+    [Fact]
+    public void MarkdownSourceBecomesADocument()
+    {
+        var dir = Folder();
+        var printed = Run(dir, """
+            <import package="KScript.Document" />
+            <let name="doc" value="@document('# Notes&#10;&#10;Some *ideas* for the launch.')" />
+            <echo>{ $doc->words() } { $doc->pages() }</echo>
+            """);
+        Assert.Equal("6 1", printed.Trim());
+    }
+
+    [Fact]
+    public void BadLatexMathsIsASyntaxError()
+    {
+        var dir = Folder();
+        var error = Assert.Throws<KScriptException>(() => Run(dir, """
+            <import package="KScript.Document" />
+            <KScript.Document title="x" to="x.pdf"><Math>\frac{a}{b</Math></KScript.Document>
+            """));
+        Assert.False(File.Exists(Path.Combine(dir, "x.pdf")));
+        Assert.Equal("Math", error.Type);
+        Assert.Contains("isn't closed", error.Message);
+    }
+
+    [Fact]
+    public void PackageLoadsByName() => Assert.NotNull(PackageRegistry.Default.Get("KScript.Document"));
+}
