@@ -44,7 +44,7 @@ public sealed class DocumentPackage : KScriptPackage
         params AttributeInfo[] attributes)
         => new(name, description, content, attributes)
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = name == "Document" ? null : Inside,
             InsideAnyAncestor = true,
             LiteralText = content == ContentKind.Template ? TextLiterals.Maths : TextLiterals.None,
@@ -144,7 +144,7 @@ public sealed class DocumentPackage : KScriptPackage
             // Document is not built through Info, so it sets its own context. DeclaresType
             // "document" is the type name that the command, fields and methods below register
             // under, so the two must match.
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             DeclaresType = "document",
             Example =
                 """
@@ -221,7 +221,7 @@ public sealed class DocumentPackage : KScriptPackage
               <Markdown path="chapters/results.md" />
             </KScript.Document>
             """,
-            new AttributeInfo("path", AttributeKind.File, "A Markdown file, relative to the script.")),
+            new AttributeInfo("path", AttributeKind.Path, "A Markdown file, relative to the script.")),
             DocumentElements.Markdown);
         // Built directly because it needs LiteralText = TextLiterals.All, which Info never
         // sets. That is why Context, MustBeInside and InsideAnyAncestor are repeated here and must
@@ -232,12 +232,12 @@ public sealed class DocumentPackage : KScriptPackage
             + "text is used as written, so braces are LaTeX's.",
             ContentKind.Template,
             [
-                new AttributeInfo("path", AttributeKind.File, "A .tex file, relative to the script."),
-                new AttributeInfo("value", AttributeKind.Any,
+                new AttributeInfo("path", AttributeKind.Path, "A .tex file, relative to the script."),
+                new AttributeInfo("value", AttributeKind.Expression,
                     "A latex value, such as what a function that returns a latex block gives."),
             ])
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = Inside,
             InsideAnyAncestor = true,
             LiteralText = TextLiterals.All,
@@ -264,7 +264,7 @@ public sealed class DocumentPackage : KScriptPackage
             {
                 Type = "bullet|'number'|letter|roman",
             },
-            new AttributeInfo("start", AttributeKind.Any, "The first number, such as 3.")),
+            new AttributeInfo("start", AttributeKind.Expression, "The first number, such as 3.")),
             DocumentElements.List);
         // This sets only MustBeInside = ["List"] and leaves out InsideAnyAncestor, unlike the
         // elements made by Info. The containment rule for Item is therefore not the any-ancestor
@@ -273,7 +273,7 @@ public sealed class DocumentPackage : KScriptPackage
             "An item of a list. Its text works like a Paragraph's.",
             ContentKind.Template)
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = ["List"],
             LiteralText = TextLiterals.Maths,
             Example =
@@ -296,17 +296,17 @@ public sealed class DocumentPackage : KScriptPackage
             new AttributeInfo("caption", AttributeKind.Name,
                 "The caption, shown above the table as 'Table 1: ...'."),
             Id,
-            new AttributeInfo("rows", AttributeKind.Any,
+            new AttributeInfo("rows", AttributeKind.Expression,
                 "The rows: a list of maps (each a row), or a list of lists (the first is the heading row)."),
-            new AttributeInfo("columns", AttributeKind.Any,
+            new AttributeInfo("columns", AttributeKind.Expression,
                 "Which values of each map to show, in order: a list of keys ['name', 'age'], "
                 + "or a map from heading to key { Name: 'name' }. Defaults to the first row's keys.")
             {
                 Type = "rows.item.fields[]",
             },
-            new AttributeInfo("align", AttributeKind.Any,
+            new AttributeInfo("align", AttributeKind.Expression,
                 "left, center or right for each column, such as ['left', 'right']. Numbers line up right by default."),
-            new AttributeInfo("widths", AttributeKind.Any,
+            new AttributeInfo("widths", AttributeKind.Expression,
                 "Relative column widths for a table across the page, such as [3, 1, 1]."),
             new AttributeInfo("rules", AttributeKind.Enum,
                 "booktabs, grid or none (the document's setting is the default).")
@@ -314,7 +314,7 @@ public sealed class DocumentPackage : KScriptPackage
                 Type = "booktabs|grid|none",
             },
             new AttributeInfo("header", AttributeKind.Flag, "false: no heading row."),
-            new AttributeInfo("size", AttributeKind.Any,
+            new AttributeInfo("size", AttributeKind.Expression,
                 "Text size relative to the body, such as 0.9.")),
             DocumentElements.Table);
         // Like Item, this is tied to its Table and does not set InsideAnyAncestor. It takes a
@@ -324,7 +324,7 @@ public sealed class DocumentPackage : KScriptPackage
             ContentKind.Template,
             new AttributeInfo("header", AttributeKind.Flag, "true makes it a heading row, repeated at the top of each page."))
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = ["Table"],
             LiteralText = TextLiterals.Maths,
             Example =
@@ -346,11 +346,11 @@ public sealed class DocumentPackage : KScriptPackage
               <Figure path="glider.png" caption="A glider" id="fig-glider" width="0.5" />
             </KScript.Document>
             """,
-            new AttributeInfo("path", AttributeKind.File, "The image, relative to the script.", true),
+            new AttributeInfo("path", AttributeKind.Path, "The image, relative to the script.", true),
             new AttributeInfo("caption", AttributeKind.Name,
                 "The caption, shown below as 'Figure 1: ...'."),
             Id,
-            new AttributeInfo("width", AttributeKind.Any,
+            new AttributeInfo("width", AttributeKind.Expression,
                 "The share of the text width, from 0 to 1 (or '60%').")), DocumentElements.Figure);
         // Built directly, like Latex, so the LaTeX source stays literal text. The defaults from
         // Info are copied here.
@@ -364,7 +364,7 @@ public sealed class DocumentPackage : KScriptPackage
                     "false leaves it without an equation number."),
             ])
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = Inside,
             InsideAnyAncestor = true,
             LiteralText = TextLiterals.All,
@@ -386,7 +386,7 @@ public sealed class DocumentPackage : KScriptPackage
                     "The language, such as python, for Markdown and HTML."),
             ])
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = Inside,
             InsideAnyAncestor = true,
             LiteralText = TextLiterals.All,
@@ -415,7 +415,7 @@ public sealed class DocumentPackage : KScriptPackage
             </KScript.Document>
             """,
             new AttributeInfo("title", AttributeKind.Name, "The heading (default Contents)."),
-            new AttributeInfo("depth", AttributeKind.Any,
+            new AttributeInfo("depth", AttributeKind.Expression,
                 "How many levels to list: 2 lists sections and subsections (default 3).")), DocumentElements.Contents);
         // Template content lets Source elements sit inside, alongside or instead of a path.
         p.Element(Info("Bibliography",
@@ -428,7 +428,7 @@ public sealed class DocumentPackage : KScriptPackage
               <Bibliography path="refs.bib" />
             </KScript.Document>
             """,
-            new AttributeInfo("path", AttributeKind.File, "A BibTeX (.bib) file, relative to the script."),
+            new AttributeInfo("path", AttributeKind.Path, "A BibTeX (.bib) file, relative to the script."),
             new AttributeInfo("title", AttributeKind.Name, "The heading (default References).")),
             DocumentElements.Bibliography);
         // AllowsExtraAttributes lets any further BibTeX field through unchecked. Only id, type,
@@ -441,7 +441,7 @@ public sealed class DocumentPackage : KScriptPackage
                 new AttributeInfo("id", AttributeKind.Name, "The citation key, as in [@conway1970].",
                     // Without an id, a written-out source has no key for [@key] to cite.
                     true),
-                new AttributeInfo("type", AttributeKind.OpenEnum,
+                new AttributeInfo("type", AttributeKind.Text,
                     "article, book, inproceedings, misc..."),
                 new AttributeInfo("author", AttributeKind.Name,
                     "Authors, separated by ' and ' as in BibTeX."),
@@ -451,7 +451,7 @@ public sealed class DocumentPackage : KScriptPackage
         {
             // Set directly because this element is not built through Info. It may only go in a
             // Bibliography, and literal text is not configured.
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = ["Bibliography"],
             AllowsExtraAttributes = true,
             ExtraAttributesDo = "are more fields of the source, such as journal, volume, pages, url or doi",
@@ -517,7 +517,7 @@ public sealed class DocumentPackage : KScriptPackage
               <Invoice number="INV-042" from="Life Lab Ltd\n1 High Street" to="Acme plc\n2 Low Road" currency="GBP" tax="20" items="[{ description: 'Consulting', quantity: 3, price: 450 }]" />
             </KScript.Document>
             """,
-            new AttributeInfo("items", AttributeKind.Any,
+            new AttributeInfo("items", AttributeKind.Expression,
                 "The lines: a list of maps with description, quantity (default 1) and price (or amount).", true),
             new AttributeInfo("number", AttributeKind.Name, "The invoice number."),
             new AttributeInfo("from", AttributeKind.Name, "Your name and address, one line each."),
@@ -525,10 +525,10 @@ public sealed class DocumentPackage : KScriptPackage
             new AttributeInfo("date", AttributeKind.Name, "The invoice date (default: today)."),
             new AttributeInfo("due", AttributeKind.Name, "When payment is due."),
             new AttributeInfo("currency", AttributeKind.Name, "A currency code (GBP, USD, EUR, JPY...) or symbol (default GBP)."),
-            new AttributeInfo("tax", AttributeKind.Any,
+            new AttributeInfo("tax", AttributeKind.Expression,
                 "The tax rate in percent, such as 20. Leave it out for no tax line."),
             new AttributeInfo("tax_name", AttributeKind.Name, "What the tax is called (default VAT)."),
-            new AttributeInfo("paid", AttributeKind.Any, "An amount already paid, shown with the balance due."),
+            new AttributeInfo("paid", AttributeKind.Expression, "An amount already paid, shown with the balance due."),
             new AttributeInfo("notes", AttributeKind.Name, "Payment details or terms, under the table."),
             new AttributeInfo("title", AttributeKind.Name, "The heading (default Invoice).")), DocumentElements.Invoice);
 
