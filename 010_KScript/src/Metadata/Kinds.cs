@@ -25,7 +25,35 @@ public enum AttributeKind
     Fields,
     ErrorType,
     Component,
-    Html
+    Html,
+    Assign = 102,
+    Boolean = Bool,
+    Call = FunctionReference,
+    Choice = Enum,
+    Code = Expression,
+    Command = DeclareFunction,
+    Commands = FunctionReferences,
+    Declare = DeclareVariable,
+    ElementName = Text,
+    Error = ErrorType,
+    Flag = Bool,
+    Keyword = Enum,
+    List = ExpressionList,
+    Literal = Text,
+    Map = Fields,
+    Name = 101,
+    Names = DeclareVariables,
+    Script = FunctionReference,
+    Type = TypeName,
+    Union = TypeNames,
+    Variable = DeclareVariable,
+    VariableName = DeclareVariable,
+    Words = 100,
+    YesNo = Bool,
+    FunctionList = FunctionReferences,
+    String = Text,
+    Value = Expression,
+    Handler = 103
 }
 
 public enum BindingProblemKind
@@ -37,7 +65,12 @@ public enum BindingProblemKind
     PositionalOnly,
     GivenTwice,
     NoSlotLeft,
-    Missing
+    Missing,
+    CallbackByName = 100,
+    Extraneous = TooMany,
+    Repeated = GivenTwice,
+    Unconsumed = 101,
+    UnknownParameter = 102,
 }
 
 public enum BindingRole
@@ -48,7 +81,10 @@ public enum BindingRole
     Kept,
     Inferred,
     Rest,
-    Unclaimed
+    Unclaimed,
+    LiteralBareWord = Flag,
+    Pass = Value,
+    Text = Word,
 }
 
 public enum CallableKind
@@ -66,7 +102,8 @@ public enum CallableRole
     Records,
     Inject,
     Ability,
-    RouteUrl
+    RouteUrl,
+    Injection = Inject,
 }
 
 public enum ContentKind
@@ -76,7 +113,20 @@ public enum ContentKind
     Template,
     Expression,
     AssignmentStatements,
-    Markup
+    Markup,
+    Annotation = Template,
+    Body = Statements,
+    Code = AssignmentStatements,
+    Elements = Markup,
+    ElementsOrText = Markup,
+    Inline = Template,
+    LineBlock = Statements,
+    None = Empty,
+    Split = 100,
+    Blocks = Statements,
+    Script = Statements,
+    Text = Template,
+    Rich = Template
 }
 
 /// <summary>
@@ -88,7 +138,16 @@ public enum ElementContext
 {
     Script = 1,
     Page = 2,
-    Everywhere = 3
+    Everywhere = 3,
+    Config = 4,
+    ScriptRoot = 8,
+    TopLevel = 16,
+    RequiresActiveUiContext = 32,
+    // Elements that run where a script runs.
+    OutsideEvaluation = Script,
+    Statement = Script,
+    Block = Script,
+    Blocks = Script
 }
 
 public enum ElementRole
@@ -110,7 +169,10 @@ public enum ElementRole
     ExpectError,
     Route,
     Resource,
-    Routing
+    Routing,
+    Extension = Extend,
+    Normalizer = Normalize,
+    Assertion
 }
 
 public enum FieldNameShape
@@ -124,5 +186,6 @@ public enum TextLiterals
 {
     None,
     Maths,
-    All
+    All,
+    Stop = 100,
 }
