@@ -23,6 +23,14 @@ public class DocumentTests
         return dir;
     }
 
+    private static string Tool(string name, params string[] args)
+    {
+        using var tool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(name, args) { RedirectStandardOutput = true })!;
+        var text = tool.StandardOutput.ReadToEnd();
+        tool.WaitForExit();
+        return text;
+    }
+
     private const string Report = """
         <import package="KScript.Document" />
         <KScript.Document template="report" title="Growth" author="Ada Lovelace" to="{ $to }">
@@ -56,9 +64,7 @@ public class DocumentTests
         Assert.Contains("/Type /Page", System.Text.Encoding.Latin1.GetString(bytes));
         // pdftotext (Debian's poppler-utils, installed by .ci/run) reads the text back.
         if (!File.Exists("/usr/bin/pdftotext")) return;
-        var read = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", [path, "-"]) { RedirectStandardOutput = true })!;
-        var text = read.StandardOutput.ReadToEnd();
-        read.WaitForExit();
+        var text = Tool("pdftotext", path, "-");
         Assert.Contains("1 Introduction", text);
         Assert.Contains("[1] J. Conway. The Game of Life.", text);
     }
@@ -66,12 +72,20 @@ public class DocumentTests
     [Fact]
     public void ReportSavesAsDocxWithOmmlMaths()
     {
-        using var zip = ZipFile.OpenRead(Save(".docx"));
-        using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
-        var xml = reader.ReadToEnd();
-        Assert.Contains("Introduction", xml);
-        Assert.Contains("<m:oMath", xml);
-        Assert.Contains("Glider", xml);
+        var path = Save(".docx");
+        using (var zip = ZipFile.OpenRead(path))
+        using (var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open()))
+        {
+            var xml = reader.ReadToEnd();
+            Assert.Contains("Introduction", xml);
+            Assert.Contains("<m:oMath", xml);
+            Assert.Contains("Glider", xml);
+        }
+        // LibreOffice (Debian's libreoffice-writer-nogui, installed by .ci/run) opens it and prints it to PDF.
+        if (!File.Exists("/usr/bin/soffice") || !File.Exists("/usr/bin/pdftotext")) return;
+        var dir = Path.GetDirectoryName(path)!;
+        Tool("soffice", "-env:UserInstallation=file://" + Path.Combine(dir, "lo"), "--headless", "--convert-to", "pdf", "--outdir", dir, path);
+        Assert.Contains("Glider", Tool("pdftotext", Path.ChangeExtension(path, ".pdf"), "-"));
     }
 
     [Fact]
