@@ -129,6 +129,17 @@ public class DocumentTests
     }
 
     [Fact]
+    public void MarkdownQuoteAndListLinesLoseTheirMarkers()
+    {
+        var printed = Run(Folder(), """
+            <import package="KScript.Document" />
+            <echo>{ @document('> line *one*&#10;> line two&#10;&#10;- item a&#10;  continued')->convert(to: html) }</echo>
+            """);
+        Assert.Contains("line <em>one</em> line two", printed);
+        Assert.Contains("item a continued", printed);
+    }
+
+    [Fact]
     public void BadLatexMathsIsASyntaxError()
     {
         var dir = Folder();

@@ -133,6 +133,15 @@ public static class MarkdownBlocks
             var line = source.Substring(h.Span.Start, h.Span.Length).Trim();
             return line.TrimStart('#').TrimEnd('#').Trim();
         }
-        return source.Substring(leaf.Span.Start, leaf.Span.Length);
+        // Later lines of a block inside a quote or a list item carry the container's "> " or
+        // indentation, up to the column the block starts at; that is taken off each of them.
+        var lines = source.Substring(leaf.Span.Start, leaf.Span.Length).Split('\n');
+        for (int i = 1; i < lines.Length; i++)
+        {
+            int cut = 0;
+            while (cut < lines[i].Length && cut < leaf.Column && lines[i][cut] is ' ' or '>' or '\t') cut++;
+            lines[i] = lines[i][cut..];
+        }
+        return string.Join("\n", lines);
     }
 }
