@@ -131,7 +131,8 @@ public static class MarkdownBlocks
         if (leaf is HeadingBlock h)
         {
             var line = source.Substring(h.Span.Start, h.Span.Length).Trim();
-            return line.TrimStart('#').TrimEnd('#').Trim();
+            // A setext heading is its text line, underlined by the next.
+            return h.IsSetext ? line.Split('\n')[0].Trim() : line.TrimStart('#').TrimEnd('#').Trim();
         }
         // Later lines of a block inside a quote or a list item carry the container's "> " or
         // indentation, up to the column the block starts at; that is taken off each of them.
