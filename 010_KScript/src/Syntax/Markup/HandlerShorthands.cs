@@ -392,7 +392,7 @@ public static partial class HandlerShorthands
     }
 
     /// <summary>A key: value read as its one key and the modifiers held with it.</summary>
-    private static (string? Key, HashSet<string> With) Keys(ExprNode value)
+    internal static (string? Key, HashSet<string> With) Keys(ExprNode value)
     {
         IEnumerable<ExprNode> items = value is ListNode l ? l.Items : new[] { value };
         var names = items.Select(KeyName).OfType<string>().ToList();
