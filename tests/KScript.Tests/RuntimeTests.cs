@@ -1,0 +1,272 @@
+using KScript.Runtime;
+using Xunit;
+
+namespace KScript.Tests;
+
+public class RuntimeTests
+{
+    static (int Exit, string Output) Run(string source, string? path = null, string? input = null, params string[] args)
+    {
+        var output = new StringWriter();
+        var host = KScriptHost.ForText(output, input);
+        host.Arguments = args;
+        var exit = new Interpreter(host).RunText(source, path ?? Path.Combine(Path.GetTempPath(), "h004-test.kscript"));
+        return (exit, output.ToString());
+    }
+
+    static string Out(string source, params string[] args) => Run(source, null, null, args).Output;
+
+    // ---- running a script ----
+
+    [Fact]
+    public void ScriptWithVariablesArgsAndFunctions()
+    {
+        Assert.Equal("hello Ada, 2 args\n6\n", Out("""
+            fn double(n: int) => $n * 2
+            $name = $args[0]
+            echo "hello {$name}, {$args->count()} args"
+            echo @double(3)
+            """, "Ada", "x"));
+    }
+
+    [Fact]
+    public void TypesRecordsListsAndMaps()
+    {
+        Assert.Equal("Write tests\n2\nJoan 82\n", Out("""
+            type Task {
+              title: string
+              done: bool = false
+            }
+            $tasks = [Task(title: 'Write tests'), Task(title: 'Ship', done: true)]
+            echo $tasks->filter(fn(t) => not $t.done)[0].title
+            echo $tasks->count()
+            $person = { name: 'Joan', age: 82 }
+            echo "{$person.name} {$person.age}"
+            """));
+    }
+
+    [Fact]
+    public void LoopsAndMatch()
+    {
+        Assert.Equal("1 2 3 \nsome\n", Out("""
+            $line = ''
+            for n in 1..4 {
+              $line = $line + "{$n} "
+            }
+            echo $line
+            match $line->count() {
+              0 => echo 'none'
+              _ => echo 'some'
+            }
+            """));
+    }
+
+    [Fact]
+    public void CatchClauseSeesTheError()
+    {
+        Assert.Equal("caught Argument: bad\n", Out("""
+            try {
+              throw Argument "bad"
+            } catch err {
+              echo "caught {$err.type}: {$err.message}"
+            }
+            """));
+    }
+
+    [Fact]
+    public void UncaughtErrorNamesFileAndLine()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "h004-fails.kscript");
+        var error = Assert.Throws<KScriptException>(() => Run("$a = 1\n$b = $missing + 1\n", path));
+        Assert.Equal("Name", error.Type);
+        Assert.Equal(2, error.Line);
+        Assert.Equal(path, error.File);
+        Assert.Contains($"{path}:2:", ErrorReport.Format(error));
+    }
+
+    [Fact]
+    public void CatchMatchesByTypeAndLetsOthersThrough()
+    {
+        Assert.Equal("not found\n", Out("""
+            try {
+              throw NotFound "gone"
+            } catch err when $err.type == 'Argument' {
+              echo 'argument'
+            } catch err {
+              echo 'not found'
+            }
+            """));
+        var error = Assert.Throws<KScriptException>(() => Run("try {\n  throw Argument \"x\"\n} catch err when $err.type == 'IO' {\n  echo 'io'\n}\n"));
+        Assert.Equal("Argument", error.Type);
+    }
+
+    [Fact]
+    public void BreakOutsideALoopIsASyntaxError()
+    {
+        var error = Assert.Throws<KScriptException>(() => Run("echo 'a'\nbreak\n"));
+        Assert.Equal("Syntax", error.Type);
+        Assert.Equal(2, error.Line);
+    }
+
+    [Fact]
+    public void BadProjectFileIsAConfigError()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-bad").FullName;
+        File.WriteAllText(Path.Combine(dir, "kscript.json"), "{ \"name\": ");
+        var error = Assert.Throws<KScript.Projects.ProjectConfigException>(() => KScript.Projects.ProjectConfig.FindAndLoad(dir));
+        Assert.Equal("Config", error.ToKScriptError().Type);
+        Assert.Contains("not valid JSON", error.Message);
+    }
+
+    [Fact]
+    public void ExitCodeComesBack()
+    {
+        Assert.Equal(3, Run("echo 'bye'\nexit 3\n").Exit);
+    }
+
+    sealed class RecordingDebugger : KScript.Runtime.Debugging.ScriptDebugger
+    {
+        public readonly List<string> Stops = [];
+        public override void Statement(Interpreter interpreter, KScript.Runtime.Debugging.DebugStack stack) =>
+            Stops.Add($"{stack.Top.Name}:{stack.Top.Line}:{stack.Count}");
+        public override void Thrown(Interpreter interpreter, KScript.Runtime.Debugging.DebugStack stack, KScriptException error) =>
+            Stops.Add($"thrown {error.Type} at {stack.Top.Line}");
+    }
+
+    [Fact]
+    public void DebuggerStopsAtEachStatementWithItsFrames()
+    {
+        var debugger = new RecordingDebugger();
+        var interpreter = new Interpreter(KScriptHost.ForText(new StringWriter()), options: new InterpreterOptions { Debugger = debugger });
+        Assert.Throws<KScriptException>(() => interpreter.RunText("fn f(n) {\n  return $n + 1\n}\n$x = @f(1)\nthrow Argument \"stop\"\n", Path.Combine(Path.GetTempPath(), "h004-debug.kscript")));
+        Assert.Contains(debugger.Stops, s => s.EndsWith(":4:1"));
+        Assert.Contains(debugger.Stops, s => s.StartsWith("f:2:2"));
+        Assert.Equal("thrown Argument at 5", debugger.Stops[^1]);
+    }
+
+    // ---- the core package ----
+
+    [Fact]
+    public void StringsAndConversions()
+    {
+        Assert.Equal("HELLO\n42\ntrue\n", Out("""
+            echo 'hello'->upper()
+            echo '41'->to_number() + 1
+            echo 'a,b'->split(',')->count() == 2
+            """));
+    }
+
+    [Fact]
+    public void JsonRoundTrip()
+    {
+        Assert.Equal("Ada\n{\"n\":1}\n", Out("""
+            $data = '{"name": "Ada"}'->convert(from: json)
+            echo $data.name
+            echo { n: 1 }->convert(to: json)
+            """));
+    }
+
+    [Fact]
+    public void RegexAndSemanticTypes()
+    {
+        Assert.Equal("true\nexample.com\n10.0.0.0/8\n", Out("""
+            echo /^[a-z]+$/->test('abc')
+            $who: email = 'Joan@Example.com'
+            echo $who.domain
+            $net: cidr = '10.1.2.3/8'
+            echo $net
+            """));
+    }
+
+    [Fact]
+    public void ShapesFindsMasksAndFlaggedShapes()
+    {
+        Assert.Equal("1\n1\n", Out("type Ell extends Mask {\n  layout: string = \"#\n##\"\n}\n" +
+            "echo [['#', '.'], ['#', '#']]->shapes(Ell)->count()\n" +
+            "echo [['#', '#', '.'], ['#', '#', '.']]->shapes(square, of: '#')->count()\n"));
+    }
+
+    [Fact]
+    public void SemanticTypeRefusesBadText()
+    {
+        var error = Assert.Throws<KScriptException>(() => Run("$who: email = 'not an email'\n"));
+        Assert.Equal("Type", error.Type);
+    }
+
+    [Fact]
+    public void DatesDurationsAndMoney()
+    {
+        Assert.Equal("90\n2026-11-21\n", Out("""
+            $d: duration = '1h30m'
+            echo $d.minutes
+            echo '2026-11-20'->to_date()->add(days: 1)->format('yyyy-MM-dd')
+            """));
+    }
+
+    [Fact]
+    public void ConfigLayersEnvironmentFileOverProjectFile()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-config").FullName;
+        File.WriteAllText(Path.Combine(dir, "kscript.json"), """{ "config": { "db": { "host": "localhost", "port": 5432 } } }""");
+        File.WriteAllText(Path.Combine(dir, "kscript.staging.json"), """{ "config": { "db": { "host": "staging.example" } } }""");
+        var options = new ConfigOptions { Root = dir, Environment = "staging" };
+        var loaded = ConfigLoader.LoadWithEnvironment(options, KScriptHost.ForText(new StringWriter()), dir);
+        Assert.True(ConfigLoader.TryGet(loaded.Values, "db.host", out var host));
+        Assert.Equal("staging.example", host);
+        Assert.True(ConfigLoader.TryGet(loaded.Values, "db.port", out var port));
+        Assert.Equal(5432.0, port);
+        Assert.Equal("staging", loaded.Name);
+    }
+
+    [Fact]
+    public void ScriptReadsConfigAndEnvOfItsEnvironment()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-project").FullName;
+        File.WriteAllText(Path.Combine(dir, "kscript.json"), """{ "name": "demo", "config": { "db": { "host": "localhost" } } }""");
+        File.WriteAllText(Path.Combine(dir, "kscript.staging.json"), """{ "config": { "db": { "host": "staging.example" } } }""");
+        File.WriteAllText(Path.Combine(dir, ".env.staging"), "TOKEN=abc\n");
+        var output = new StringWriter();
+        var host = KScriptHost.ForText(output);
+        host.Config = new ConfigOptions { Root = dir, Environment = "staging" };
+        new Interpreter(host).RunText("echo $config.db.host\necho $config->environment()\necho @env('TOKEN')\n", Path.Combine(dir, "main.kscript"));
+        Assert.Equal("staging.example\nstaging\nabc\n", output.ToString());
+    }
+
+    [Fact]
+    public void SecretsRoundTripWithTheAppSecret()
+    {
+        Environment.SetEnvironmentVariable("KSCRIPT_SECRET", "h004-test-secret-0123456789abcdef0123");
+        Assert.Equal("1\n", Out("echo @decrypt(@encrypt({ a: 1 })).a\n"));
+        var error = Assert.Throws<KScriptException>(() => Run("@decrypt('not-a-token')\n"));
+        Assert.Equal("Format", error.Type);
+    }
+
+    [Fact]
+    public void LoggingAndTranslations()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-i18n").FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "locales"));
+        File.WriteAllText(Path.Combine(dir, "locales", "en.json"), """{ "greeting": "Hello {name}" }""");
+        var output = new StringWriter();
+        new Interpreter(KScriptHost.ForText(output)).RunText("$log->info('started')\necho @t('greeting', { name: 'Ada' })\n", Path.Combine(dir, "main.kscript"));
+        Assert.Contains("INFO  started", output.ToString());
+        Assert.EndsWith("Hello Ada\n", output.ToString());
+    }
+
+    [Fact]
+    public void MoneyAddsInOneCurrencyAndRefusesTwo()
+    {
+        Assert.Equal("EUR 15.00\n", Out("$m: money = '12.50 EUR'\necho $m + '2.50 EUR'\n"));
+        var error = Assert.Throws<KScriptException>(() => Run("$a: money = '1 EUR'\n$b: money = '1 USD'\necho $a + $b\n"));
+        Assert.Equal("Type", error.Type);
+    }
+
+    [Fact]
+    public void RequiredSettingThatIsMissingFails()
+    {
+        var dir = Directory.CreateTempSubdirectory("h004-config").FullName;
+        var options = new ConfigOptions { Root = dir, Required = ["api.key"] };
+        var error = Assert.Throws<KScriptException>(() => ConfigLoader.LoadWithEnvironment(options, KScriptHost.ForText(new StringWriter()), dir));
+        Assert.Equal("Config", error.Type);
+    }
+}
