@@ -28,7 +28,8 @@ public sealed partial class Analyzer
                 Report(TrimmedSpan(name.Value), DiagnosticSeverity.Error, "KS4004", $"A type named '{typeName}' is already declared.");
                 continue;
             }
-            var instance = new TypeShape("map") { Name = typeName, Closed = true };
+            // A type made from others is left open: what it takes from them is added below.
+            var instance = new TypeShape("map") { Name = typeName, Closed = WithNames(type).Count == 0 && type.GetAttribute("extends") is null };
             FillFields(type, instance);
             if (IsModelElement(type)) FillRelations(type, instance);
             result.DeclaredTypes[type] = instance;
@@ -37,6 +38,14 @@ public sealed partial class Analyzer
             symbol.Description = type.GetAttributeValue("description") ?? type.Documentation;
             root.Declare(symbol, 0);
         }
+
+        // Every type declared, each takes the fields of the declared types it is made from that it
+        // does not declare itself.
+        foreach (var (type, instance) in result.DeclaredTypes.ToList())
+            foreach (var parent in WithNames(type).Select(n => TypeElementNamed(TypeInference.WithoutTypeArguments(n))))
+                if (parent is not null && result.DeclaredTypes.TryGetValue(parent, out var inherited))
+                    foreach (var field in inherited.Fields)
+                        instance.Fields.TryAdd(field.Key, field.Value);
     }
 
     /// <summary>Elements that declare a type by name.</summary>
@@ -185,5 +194,16 @@ public sealed partial class Analyzer
                 if (patterns[i].Shape.LiteralPattern!.Regex.ToString() == patterns[j].Shape.LiteralPattern!.Regex.ToString())
                     Report(patterns[i].DeclarationSpan, DiagnosticSeverity.Warning, "KS4004",
                         $"{patterns[i].Name} matches the same words as {patterns[j].Name}, so a word can't tell them apart.");
+    }
+
+    /// <summary>Whether a field holds a value shaped like the given one: the same type, and the same declared type where there is one.</summary>
+    internal static bool SameStructure(TypeShape self, FieldInfo field) => field.Shape.Type == self.Type && field.Shape.Name == self.Name;
+
+    /// <summary>The function a route's <c>to</c> names, when it is one this document can see.</summary>
+    internal static Symbol? RouteFunction(MarkupElement? route, MarkupAttribute? to, Scope scope)
+    {
+        string? name = to?.ValueText?.Trim().TrimStart('@');
+        if (route is null || string.IsNullOrEmpty(name)) return null;
+        return scope.Lookup(name, int.MaxValue, true) is { Kind: SymbolKind.Function } fn ? fn : null;
     }
 }
