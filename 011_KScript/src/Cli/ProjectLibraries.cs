@@ -53,7 +53,7 @@ internal static class ProjectLibraries
             using var document = JsonDocument.Parse(json, new JsonDocumentOptions
             {
                 AllowTrailingCommas = true,
-                CommentHandling = JsonCommentHandling.Allow
+                CommentHandling = JsonCommentHandling.Skip
             });
             // An identical existing entry is a no-op; any other entry under the same name is a
             // conflict.
