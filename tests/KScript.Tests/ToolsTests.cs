@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Text.Json.Nodes;
 using KScript.Cli;
+using KScript.Conversion;
 using KScript.Ide;
 using KScript.Scaffolding;
 using KScript.Updates;
@@ -147,6 +148,21 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
         Assert.True(code == 0, error);
         Assert.Contains("<h1>About</h1>", File.ReadAllText(Path.Combine(project, "about.html")));
         Assert.Contains("<slot />", File.ReadAllText(Path.Combine(project, "_layout.html")));
+    }
+
+    [Fact]
+    public void ConvertTurnsAScriptIntoXmlAndBack()
+    {
+        var script = Path.Combine(Temp(), "hello.kscript");
+        File.WriteAllText(script, "$name = 'Ada'\necho \"Hello, { $name }\"\n");
+        var (code, _, error) = Capture((o, e) => ConvertCommand.Run([script], o, e));
+        Assert.True(code == 0, error);
+        var xml = Path.ChangeExtension(script, null) + ".ks.xml";
+        Assert.Contains("<echo", File.ReadAllText(xml));
+        var (back, text, _) = Capture((o, e) => ConvertCommand.Run([xml, "--stdout"], o, e));
+        Assert.Equal(0, back);
+        Assert.Contains("echo", text);
+        Assert.NotEqual(0, Capture((o, e) => ConvertCommand.Run([script], o, e)).Code);
     }
 
     UpdateEnvironment Environment(string repository) => new()
