@@ -1,0 +1,273 @@
+using System.Net;
+using Xunit;
+
+namespace KScript.Tests;
+
+public class AuthTests
+{
+    // API routes: JSON errors, and no CSRF form token to carry.
+    private const string Api = """
+        import KScript.Http
+        import KScript.Auth
+
+        fn signup(json) {
+          $user = @register($json.email, $json.password)
+          @login($user)
+          return @response({ email: $user.email }, status: 201)
+        }
+
+        fn signin(json) {
+          $user = @attempt($json.email, $json.password)
+          if $user == null {
+            return @response({ error: "wrong email or password" }, status: 422)
+          }
+          return { email: $user.email }
+        }
+
+        fn me() {
+          return { email: @user().email }
+        }
+
+        Routes {
+          Post(path: /signup, to: @signup)
+          Post(path: /login, to: @signin)
+          Get(path: /me, to: @me, middleware: [auth])
+        }
+        """;
+
+    private static Task<ServedSite> Site() => new ServedSite().Write("api.kscript", Api).StartAsync();
+
+    // Sites without a project share the kscript app's user store, so each test signs up its own address.
+    private static string Email() => "ada-" + Guid.NewGuid().ToString("N")[..8] + "@example.com";
+
+    [Fact]
+    public async Task SignUpSignsInAndTheGuardedRouteLetsThemThrough()
+    {
+        await using var site = await Site();
+        var email = Email();
+        var signup = await site.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}");
+        Assert.Equal(HttpStatusCode.Created, signup.StatusCode);
+        Assert.True(signup.Headers.Contains("Set-Cookie"));
+        var me = await site.Client.GetAsync("/api/me");
+        Assert.Equal(HttpStatusCode.OK, me.StatusCode);
+        Assert.Contains(email, await me.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task SignInChecksThePassword()
+    {
+        await using var site = await Site();
+        var email = Email();
+        await site.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}");
+        using var other = new HttpClient { BaseAddress = site.Client.BaseAddress };
+        var wrong = await other.PostAsync("/api/login", new StringContent("{\"email\":\"" + email + "\",\"password\":\"wrong horse battery\"}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal((HttpStatusCode)422, wrong.StatusCode);
+        var right = await other.PostAsync("/api/login", new StringContent("{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, right.StatusCode);
+    }
+
+    [Fact]
+    public async Task GuardedRouteRefusesAVisitorWithoutASession()
+    {
+        await using var site = await Site();
+        var me = await site.Client.GetAsync("/api/me");
+        Assert.Equal(HttpStatusCode.Unauthorized, me.StatusCode);
+        Assert.Contains("\"error\"", await me.Content.ReadAsStringAsync());
+    }
+
+    private const string Kit = """
+        import KScript.Http
+        import KScript.Auth
+
+        type Post {
+          owner: string
+        }
+
+        policy for Post {
+          fn update(user, post) => $post.owner == $user.email
+        }
+
+        fn signup(json) {
+          $user = @register($json.email, $json.password)
+          @login($user)
+          return @response({ token: @create_token() }, status: 201)
+        }
+
+        fn me() {
+          return { email: @user().email }
+        }
+
+        fn may() {
+          return { mine: @can(update, Post(owner: @user().email)), theirs: @can(update, Post(owner: 'x@example.com')) }
+        }
+
+        fn forgot(json) {
+          return { token: @password_reset($json.email) }
+        }
+
+        fn reset(json) {
+          @reset_password($json.token, $json.password)
+          return { ok: true }
+        }
+
+        fn signin(json) {
+          return { ok: @attempt($json.email, $json.password) != null }
+        }
+
+        Routes {
+          Post(path: /signup, to: @signup)
+          Get(path: /me, to: @me, middleware: [auth])
+          Get(path: /may, to: @may, middleware: [auth])
+          Post(path: /forgot, to: @forgot)
+          Post(path: /reset, to: @reset)
+          Post(path: /login, to: @signin)
+        }
+        """;
+
+    private static string Token(string json) => System.Text.RegularExpressions.Regex.Match(json, "\"token\":\"([^\"]+)\"").Groups[1].Value;
+
+    [Fact]
+    public async Task ApiTokenSignsARequestInWithoutASession()
+    {
+        await using var site = await new ServedSite().Write("api.kscript", Kit).StartAsync();
+        var email = Email();
+        var token = Token(await (await site.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}")).Content.ReadAsStringAsync());
+        using var other = new HttpClient { BaseAddress = site.Client.BaseAddress };
+        other.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        Assert.Contains(email, await other.GetStringAsync("/api/me"));
+        other.DefaultRequestHeaders.Authorization = new("Bearer", token + "x");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await other.GetAsync("/api/me")).StatusCode);
+    }
+
+    [Fact]
+    public async Task PolicyDecidesWhatTheUserMayDo()
+    {
+        await using var site = await new ServedSite().Write("api.kscript", Kit).StartAsync();
+        await site.PostJson("/api/signup", "{\"email\":\"" + Email() + "\",\"password\":\"correct horse battery\"}");
+        Assert.Equal("{\"mine\":true,\"theirs\":false}", await site.Client.GetStringAsync("/api/may"));
+    }
+
+    [Fact]
+    public async Task PasswordResetTokenWorksOnce()
+    {
+        await using var site = await new ServedSite().Write("api.kscript", Kit).StartAsync();
+        var email = Email();
+        await site.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}");
+        var token = Token(await (await site.PostJson("/api/forgot", "{\"email\":\"" + email + "\"}")).Content.ReadAsStringAsync());
+        var reset = "{\"token\":\"" + token + "\",\"password\":\"another horse battery\"}";
+        Assert.Equal(HttpStatusCode.OK, (await site.PostJson("/api/reset", reset)).StatusCode);
+        Assert.Equal((HttpStatusCode)422, (await site.PostJson("/api/reset", reset)).StatusCode);
+        Assert.Contains("true", await (await site.PostJson("/api/login", "{\"email\":\"" + email + "\",\"password\":\"another horse battery\"}")).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task FormPostWithoutTheCsrfTokenIsRefused()
+    {
+        await using var site = await new ServedSite().Write("routes.kscript", """
+            import KScript.Http
+            import KScript.Auth
+
+            fn token() {
+              return { token: @csrf_token() }
+            }
+
+            fn note(form) {
+              return { saved: $form.text }
+            }
+
+            Routes {
+              Get(path: /token, to: @token)
+              Post(path: /note, to: @note)
+            }
+            """).StartAsync();
+        Assert.Equal((HttpStatusCode)419, (await site.Client.PostAsync("/note", new FormUrlEncodedContent([new("text", "hi")]))).StatusCode);
+        var token = Token(await site.Client.GetStringAsync("/token"));
+        var saved = await site.Client.PostAsync("/note", new FormUrlEncodedContent([new("text", "hi"), new("_token", token)]));
+        Assert.Contains("\"saved\":\"hi\"", await saved.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task SignInWithAnotherSiteThroughItsOpenIdProvider()
+    {
+        // The provider is another kscript site with http.auth.provider: the app's own OidcProvider stands in for the outside one.
+        Environment.SetEnvironmentVariable("KSCRIPT_TEST_OIDC_KEYS", KScript.Runtime.Jose.NewKeySet());
+        Environment.SetEnvironmentVariable("KSCRIPT_TEST_CLIENT_SECRET", "a-client-secret-of-at-least-32-characters");
+        await using var provider = new ServedSite();
+        await using var app = new ServedSite();
+        provider.Write("kscript.json", "{\"name\": \"provider\", \"http\": {\"auth\": {\"provider\": {\"issuer\": \"" + provider.Url + "\", \"keys_env\": \"KSCRIPT_TEST_OIDC_KEYS\", \"clients\": \"clients.json\"}}}}")
+            .Write("clients.json", "[{\"client_id\": \"app\", \"redirect_uris\": [\"" + app.Url + "/callback\"], \"client_secret_env\": \"KSCRIPT_TEST_CLIENT_SECRET\"}]")
+            .Write("api.kscript", Api);
+        app.Write("kscript.json", "{\"name\": \"app\", \"http\": {\"auth\": {\"sign_in_with\": {\"issuer\": \"" + provider.Url + "\", \"client_id\": \"app\", \"secret_env\": \"KSCRIPT_TEST_CLIENT_SECRET\", \"redirect_uri\": \"" + app.Url + "/callback\"}}}}")
+            .Write("routes.kscript", """
+                import KScript.Http
+                import KScript.Auth
+
+                fn go() {
+                  return @redirect(@sign_in_with('/done'))
+                }
+
+                fn callback() {
+                  return @signed_in_with()
+                }
+
+                Routes {
+                  Get(path: /go, to: @go)
+                  Get(path: /callback, to: @callback)
+                }
+                """);
+        await provider.StartAsync();
+        await app.StartAsync();
+        var email = Email();
+        await provider.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}");
+        var toProvider = (await app.Client.GetAsync("/go")).Headers.Location!;
+        Assert.StartsWith(provider.Url + "/auth?", toProvider.ToString());
+        var back = (await provider.Client.GetAsync(toProvider)).Headers.Location!;
+        Assert.StartsWith(app.Url + "/callback?code=", back.ToString());
+        var outcome = await app.Client.GetStringAsync(back);
+        Assert.Contains("\"status\":\"signed_in\"", outcome);
+        Assert.Contains("\"return_to\":\"/done\"", outcome);
+        // The code was used up: the same callback again is refused.
+        Assert.DoesNotContain("signed_in", await app.Client.GetStringAsync(back));
+    }
+
+    // The passkey authenticator stand-in (stubs/passkey_authenticator.py) answers the server's options as a device would.
+    private static string Authenticator(string action, string origin, string keyfile, string options)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir!.FullName, "stubs"))) dir = dir.Parent;
+        var run = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (var arg in new[] { Path.Combine(dir.FullName, "stubs", "passkey_authenticator.py"), action, origin, keyfile }) run.ArgumentList.Add(arg);
+        using var process = System.Diagnostics.Process.Start(run)!;
+        process.StandardInput.Write(options);
+        process.StandardInput.Close();
+        var answer = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return answer;
+    }
+
+    [Fact]
+    public async Task PasskeySignsUpAndSignsInAgain()
+    {
+        await using var site = new ServedSite();
+        var origin = "http://localhost:" + site.Port;
+        site.Write("kscript.json", "{\"name\": \"passkeys\", \"http\": {\"auth\": {\"passkey_origin\": \"" + origin + "\", \"passkey_signup\": true}}}").Write("api.kscript", Api);
+        await site.StartAsync();
+        async Task<string> Post(HttpClient client, string path, string json)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+            request.Headers.Add("Origin", origin);
+            return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+        }
+        var keyfile = Path.Combine(site.Folder, "device-key.json");
+        var created = Authenticator("create", origin, keyfile, await Post(site.Client, "/_ks/passkeys/signup/options", "{\"name\":\"Ada\"}"));
+        Assert.Contains("\"ok\":true", await Post(site.Client, "/_ks/passkeys/signup/verify", created));
+        Assert.Equal(HttpStatusCode.OK, (await site.Client.GetAsync("/api/me")).StatusCode);
+
+        using var device = new HttpClient(new HttpClientHandler { UseCookies = true }) { BaseAddress = site.Client.BaseAddress };
+        var assertion = Authenticator("get", origin, keyfile, await Post(device, "/_ks/passkeys/login/options", "{}"));
+        Assert.Contains("\"ok\":true", await Post(device, "/_ks/passkeys/login/verify", assertion));
+        Assert.Equal(HttpStatusCode.OK, (await device.GetAsync("/api/me")).StatusCode);
+        // A replayed assertion finds no pending challenge.
+        Assert.DoesNotContain("\"ok\":true", await Post(device, "/_ks/passkeys/login/verify", assertion));
+    }
+}
