@@ -153,5 +153,18 @@ public class DocumentTests
     }
 
     [Fact]
+    public void UnclosedBibTexEntryIsAFormatError()
+    {
+        var dir = Folder();
+        File.WriteAllText(Path.Combine(dir, "refs.bib"), "@book{knuth1984, title = {The TeXbook}, year = 1984\n");
+        var error = Assert.Throws<KScriptException>(() => Run(dir, """
+            <import package="KScript.Document" />
+            <KScript.Document title="x" to="x.html"><Paragraph>See [@knuth1984].</Paragraph><Bibliography path="refs.bib" /></KScript.Document>
+            """));
+        Assert.Equal("Format", error.Type);
+        Assert.Contains("@book", error.Message);
+    }
+
+    [Fact]
     public void PackageLoadsByName() => Assert.NotNull(PackageRegistry.Default.Get("KScript.Document"));
 }
