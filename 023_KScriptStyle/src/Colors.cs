@@ -35,7 +35,8 @@ public struct Rgba(double r, double g, double b, double a = 1)
         {
             t = t < 0 ? t + 1 : t > 1 ? t - 1 : t;
             double v = t < 1.0 / 6 ? p + (q - p) * 6 * t : t < 0.5 ? q : t < 2.0 / 3 ? p + (q - p) * (2.0 / 3 - t) * 6 : p;
-            return v * 255;
+            // Rounded to millionths, so float drift (127.4999…) doesn't tip a channel below its half.
+            return Math.Round(v * 255, 6);
         }
         return new Rgba(Channel(h + 1.0 / 3), Channel(h), Channel(h - 1.0 / 3), alpha);
     }

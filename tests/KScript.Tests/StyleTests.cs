@@ -10,9 +10,9 @@ public class StyleTests
     public void StylesheetCompilesWithVarsAndColourHelpers()
     {
         var css = Stylesheets.CompileText(
-            ".btn { color: { $vars.brand }; background: { @darken('#ffffff', '50%') }; }\n",
+            ".btn { color: { $vars.brand }; background: { @darken('#ffffff', '50%') }; border-color: { @lighten('#336699', '10%') }; }\n",
             Path.Combine(Path.GetTempPath(), "site.ks.css"), new() { ["brand"] = "#3355ff" });
-        Assert.Equal(".btn { color: #3355ff; background: #808080; }\n", css);
+        Assert.Equal(".btn { color: #3355ff; background: #808080; border-color: #4080bf; }\n", css);
     }
 
     [Fact]
