@@ -165,6 +165,26 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
         Assert.NotEqual(0, Capture((o, e) => ConvertCommand.Run([script], o, e)).Code);
     }
 
+    [Fact]
+    public void PublishWritesTheQueueTablesMigration()
+    {
+        var project = Project();
+        var (code, output, error) = Capture((o, e) => PublishCommand.Run(["queue", "--dir", project], o, e));
+        Assert.True(code == 0, error);
+        Assert.Contains("queue tables' migration", output);
+        Assert.Single(Directory.GetFiles(Path.Combine(project, "database", "migrations"), "*_create_queue_tables.kscript"));
+        Assert.Equal(2, Capture((o, e) => PublishCommand.Run(["Nothing", "--dir", project], o, e)).Code);
+    }
+
+    [Fact]
+    public void CompileRefusesARuntimeThatIsNoSingleFileKscript()
+    {
+        var file = Path.Combine(Temp(), "kscript");
+        File.WriteAllBytes(file, new byte[4096]);
+        var refused = Assert.Throws<KScript.Compile.CompileException>(() => KScript.Compile.SingleFileBundle.Read(file));
+        Assert.Contains("isn't a single-file kscript", refused.Message);
+    }
+
     UpdateEnvironment Environment(string repository) => new()
     {
         Repository = repository, Handler = github.Handler(), CurrentVersion = "1.0.0", RuntimeId = "linux-x64", TargetPath = null, Token = null,
