@@ -1,8 +1,8 @@
 namespace KScript.Runtime;
 
-internal enum Compilation { Full, Regions, Scopes, Off }
+internal enum Compilation { Full, Regions, Scopes, Off, On = Full, Trees = Full, Blocks = Scopes }
 
-internal enum ConfigLayerKind { Json, Manifest, Script, EnvFile }
+internal enum ConfigLayerKind { Json, Manifest, Script, EnvFile, Environment, ProjectJson = Manifest, ProjectScript = Script }
 
 public enum ExtraKeys { Drop, Keep, Error }
 

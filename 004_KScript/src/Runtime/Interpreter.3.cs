@@ -317,6 +317,12 @@ public sealed partial class Interpreter
             // Exports are read after the body has run, so they hold the final values.
             CollectExports(module);
         }
+        catch (KScriptException error) when (!error.HasLocation)
+        {
+            // A compiled statement gives its error an offset only: it is placed here, in the
+            // module the offset was read in.
+            throw Located(error, module, null);
+        }
         finally
         {
             timing?.Leave();
@@ -427,7 +433,7 @@ public sealed partial class Interpreter
         }
 
         RunModule(imported);
-        module.Import(imported);
+        Extensions.Import(module, imported);
 
         // An aliased import declares none of the exported names in the scope.
         if (element.GetAttribute("as") != null)

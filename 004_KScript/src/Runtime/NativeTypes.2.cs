@@ -19,21 +19,21 @@ public sealed class NativeMembers
     public PackageBuilder Package => p;
 
     /// <summary>A <c>Type.field</c> member, optionally with its example.</summary>
-    public ValueFieldDefinition Field(string name, string returns, string description, FieldHandler handler, string? example = null)
+    public NativeMembers Field(string name, string returns, string description, FieldHandler handler, string? example = null)
     {
-        var field = p.Field(type, name, returns, description, handler);
+        p.Field(type, name, returns, description, handler);
         // The example is keyed "Type.name", matching how a field is written.
         if (example != null) p.Examples(($"{type}.{name}", example));
-        return field;
+        return this;
     }
 
     /// <summary>A <c>Type->method</c>, optionally with its example.</summary>
-    public MethodDefinition Method(string name, string parameters, string description, string returns, MethodHandler handler, string? example = null)
+    public NativeMembers Method(string name, string parameters, string description, string returns, MethodHandler handler, string? example = null)
     {
-        var method = p.Method(type, name, parameters, description, returns, handler);
+        p.Method(type, name, parameters, description, returns, handler);
         // Methods are keyed "Type->name", apart from fields' "Type.name".
         if (example != null) p.Examples(($"{type}->{name}", example));
-        return method;
+        return this;
     }
 }
 
@@ -176,14 +176,14 @@ internal sealed class NativeOperator(string op, string? left, string right, stri
 /// <summary>
 /// A value of a native type: its text, its parts, and an optional localized <see cref="Display"/> used where it prints.
 /// </summary>
-public sealed class NativeText(string type, string text, IReadOnlyDictionary<string, object?>? parts = null,
-    string? display = null) : ISemanticText, IKObject
+public sealed class NativeText(string type, string text, Dictionary<string, object?>? parts = null,
+    string? show = null) : ISemanticText, IKObject
 {
     public string TypeName { get; } = type;
     public string Text { get; } = text;
     public IReadOnlyDictionary<string, object?> Parts { get; } = parts ?? new Dictionary<string, object?>();
     /// <summary>How it prints, when a locale has its own wording for what <see cref="Text"/> means. Otherwise null.</summary>
-    public string? Display { get; } = display;
+    public string? Display { get; } = show;
 
     /// <summary>
     /// Returns null both for a missing part and for a part stored as null.
