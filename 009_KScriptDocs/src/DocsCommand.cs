@@ -222,8 +222,8 @@ public static class DocsCommand
             var query = terms.Count == 0 ? string.Empty : "/?q=" + Uri.EscapeDataString(string.Join(" ", terms));
 
             // The host listens before it returns, so there is no window where the address isn't answering.
-            var server = HttpServer.RunAsync(site, null, chosen, "localhost", log: null, stop: stop,
-                before: request => HandleApiAsync(request, chosen), started: url =>
+            var server = HttpServer.RunAsync(site, null, chosen, "localhost", error: null, stop: stop,
+                handle: request => HandleApiAsync(request, chosen), report: url =>
                 {
                     var docs = new CliOutput(output);
                     docs.NewLine();
@@ -333,9 +333,9 @@ public static class DocsCommand
         try
         {
             var docs = new ProjectDocs(DocsSite.Build(), folder, project, site);
-            return await HttpServer.RunAsync(site, null, chosen, "localhost", log: null, stop: stop,
-                before: request => { docs.Refresh(request.Path.Value); return HandleApiAsync(request, chosen); },
-                started: url => output.WriteLine($"Docs for {docs.Guide.Name}: {url}/project (the KScript docs, with a page about this project)"));
+            return await HttpServer.RunAsync(site, null, chosen, "localhost", error: null, stop: stop,
+                handle: request => { docs.Refresh(request.Path.Value); return HandleApiAsync(request, chosen); },
+                report: url => output.WriteLine($"Docs for {docs.Guide.Name}: {url}/project (the KScript docs, with a page about this project)"));
         }
         catch (IOException started)
         {
