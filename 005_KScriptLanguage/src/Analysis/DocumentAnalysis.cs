@@ -34,7 +34,7 @@ public sealed class DocumentAnalysis
     internal Dictionary<int, DotSlot> DotSlots { get; } = new();
 
     // The symbol a reserved word stands for. Go to definition, hover and rename all follow it.
-    internal List<(TextSpan Span, string Slot, Symbol Symbol)> DotTargets { get; } = new();
+    internal List<(TextSpan Span, string Shape, Symbol EnumSymbol)> DotTargets { get; } = new();
     internal List<MarkupElement> StatementElements { get; } = new();
     internal List<(string Arm, TextSpan Span)> BuiltInErrors { get; } = new();
 
@@ -232,6 +232,12 @@ public sealed class DocumentAnalysis
 
     public IEnumerable<SymbolReference> ReferencesTo(Symbol symbol)
         => References.Where(r => ReferenceEquals(r.Symbol, symbol));
+
+    /// <summary>References to a symbol of the project, which another file's analysis holds as its own
+    /// symbol: the same kind under the same project name.</summary>
+    public IEnumerable<SymbolReference> ProjectReferencesTo(Symbol symbol)
+        => References.Where(r => ReferenceEquals(r.Symbol, symbol)
+            || r.Symbol.Kind == symbol.Kind && r.Symbol.ProjectUseName == symbol.ProjectUseName);
 
     public Scope ScopeAt(int offset) => RootScope.Innermost(offset);
 

@@ -170,7 +170,7 @@ public sealed partial class LanguageService
 		}
 		// A distance of one still counts the cursor just past the closing quote, and an empty
 		// value is matched where it starts.
-		return item.Attributes.FirstOrDefault(a => a.Value?.SourceSpan.DistanceTo(offset) <= 1 || a.ValueSpan is { Length: 0 } at && at.Start == offset);
+		return item.Attributes.FirstOrDefault(a => a.Value is { } v && offset >= v.SourceSpan.Start - 1 && offset <= v.SourceSpan.End + 1);
 	}
 
 	private ExpectedValueSlot? AssignedFieldSlot(DocumentAnalysis analysis, int equals)
@@ -362,7 +362,7 @@ public sealed partial class LanguageService
 	/// paths and `KScript.` imports are left alone.
 	/// `projectFolder` names the project whose files are searched; without
 	/// it, the project of the first moved file.
-	public List<(string, TextChange)> RenameFileEdits(IReadOnlyList<(string Source, string Destination)> moves, string? projectFolder = null)
+	public List<(string Path, TextChange Change)> RenameFileEdits(IReadOnlyList<(string Source, string Destination)> moves, string? projectFolder = null)
 	{
 		var edits = new List<(string, TextChange)>();
 		if (moves.Count == 0)
