@@ -62,6 +62,33 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void LongLoopsGiveTheSameAnswersOnceCompiled()
+    {
+        // Past 64 runs a loop body is compiled; the answers must not change.
+        Assert.Equal("499999 267 8955050\n", Out("""
+            fn sq(n) => $n * $n
+            $total = 0
+            for i in 1..1000 {
+              $total += $i
+              if $i % 2 == 0 { $total += 1 } else { $total += 0 }
+            }
+            $i = 0
+            $hits = 0
+            while $i < 500 {
+              $i += 1
+              if $i % 3 == 0 { continue }
+              if $i > 400 { break }
+              $hits += 1
+            }
+            $s = 0
+            for n in 0..300 {
+              $s = $s + @sq($n)
+            }
+            echo "{$total} {$hits} {$s}"
+            """));
+    }
+
+    [Fact]
     public void CatchClauseSeesTheError()
     {
         Assert.Equal("caught Argument: bad\n", Out("""
@@ -179,6 +206,14 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void ShapesFindsMasksAndFlaggedShapes()
+    {
+        Assert.Equal("1\n1\n", Out("type Ell extends Mask {\n  layout: string = \"#\n##\"\n}\n" +
+            "echo [['#', '.'], ['#', '#']]->shapes(Ell)->count()\n" +
+            "echo [['#', '#', '.'], ['#', '#', '.']]->shapes(square, of: '#')->count()\n"));
+    }
+
+    [Fact]
     public void SemanticTypeRefusesBadText()
     {
         var error = Assert.Throws<KScriptException>(() => Run("$who: email = 'not an email'\n"));
@@ -260,5 +295,20 @@ public class RuntimeTests
         var options = new ConfigOptions { Root = dir, Required = ["api.key"] };
         var error = Assert.Throws<KScriptException>(() => ConfigLoader.LoadWithEnvironment(options, KScriptHost.ForText(new StringWriter()), dir));
         Assert.Equal("Config", error.Type);
+    }
+
+    // ---- the command reference and its output ----
+
+    [Fact]
+    public void CommandReferenceParsesOptionsAndPrintsHelp()
+    {
+        var args = CliReference.Parse("check", ["src", "--output", "json", "--fix", "--wrong"]);
+        Assert.Equal(["src"], args.Positional);
+        Assert.Equal("json", args.Value("output"));
+        Assert.True(args.Flag("fix"));
+        Assert.Equal("--wrong", Assert.Single(CliReference.Unknown("check", args)));
+        var help = new StringWriter();
+        CliReference.PrintCommand(help, CliReference.Get("run"));
+        Assert.Contains("--env", help.ToString());
     }
 }
