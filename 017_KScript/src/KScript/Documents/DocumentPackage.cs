@@ -44,10 +44,10 @@ public sealed class DocumentPackage : KScriptPackage
         params AttributeInfo[] attributes)
         => new(name, description, content, attributes)
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = name == "Document" ? null : Inside,
             InsideAnyAncestor = true,
-            LiteralText = content == ContentKind.Text ? TextLiterals.Maths : TextLiterals.None,
+            LiteralText = content == ContentKind.Template ? TextLiterals.Maths : TextLiterals.None,
             Example = example,
         };
 
@@ -60,7 +60,7 @@ public sealed class DocumentPackage : KScriptPackage
             "A document. Its content (Section, Paragraph, List, Table, Figure, Math...) is laid "
             + "out by the template and saved where to: says, or kept in into:. Statements such as "
             + "for, if and let work inside it.",
-            ContentKind.Template,
+            ContentKind.Statements,
             [
                 new AttributeInfo("template", AttributeKind.Enum,
                     "The look: plain (the default), paper, report, letter or invoice.")
@@ -144,7 +144,7 @@ public sealed class DocumentPackage : KScriptPackage
             // Document is not built through Info, so it sets its own context. DeclaresType
             // "document" is the type name that the command, fields and methods below register
             // under, so the two must match.
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             DeclaresType = "document",
             Example =
                 """
@@ -159,7 +159,7 @@ public sealed class DocumentPackage : KScriptPackage
         // Text content means Info allows literal text, which becomes the author's name.
         p.Element(Info("Author",
             "An author, with an affiliation and email. Its text is the name.",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Author affiliation="University of Cambridge" email="ada@example.org">Ada Lovelace</Author>
@@ -170,7 +170,7 @@ public sealed class DocumentPackage : KScriptPackage
             DocumentElements.Author);
         p.Element(Info("Abstract",
             "The summary under the title. A blank line starts a new paragraph.",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Abstract>We measure how gliders move.</Abstract>
@@ -180,7 +180,7 @@ public sealed class DocumentPackage : KScriptPackage
         // Paragraph or a similar element.
         p.Element(Info("Section",
             "A section with a numbered heading. A Section inside a Section is a subsection.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Section title="Methods" id="methods">
@@ -198,7 +198,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(Info("Paragraph",
             "A paragraph. Its text may hold **bold**, *italic*, `code`, [links](https://...), "
             + "\\( maths \\), [@key] citations, [#id] cross-references and ^[footnotes]. A blank line starts a new paragraph.",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Paragraph>Gliders travel **diagonally**, one cell every \( 4 \) generations.^[Down and to the right.]</Paragraph>
@@ -215,13 +215,13 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(Info("Markdown",
             "Markdown, from its text or a file: # headings become sections, with paragraphs, lists, "
             + "tables, code, quotes, images and maths (\\[ \\] in scripts, also $ $ and $$ $$ in files).",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Markdown path="chapters/results.md" />
             </KScript.Document>
             """,
-            new AttributeInfo("path", AttributeKind.File, "A Markdown file, relative to the script.")),
+            new AttributeInfo("path", AttributeKind.Path, "A Markdown file, relative to the script.")),
             DocumentElements.Markdown);
         // Built directly because it needs LiteralText = TextLiterals.All, which Info never
         // sets. That is why Context, MustBeInside and InsideAnyAncestor are repeated here and must
@@ -230,14 +230,14 @@ public sealed class DocumentPackage : KScriptPackage
             "LaTeX, from its text, a latex value or a .tex file, read as a document part reads it: "
             + "sections, paragraphs, lists, maths, quotes, figures and the usual text commands. Its "
             + "text is used as written, so braces are LaTeX's.",
-            ContentKind.Text,
+            ContentKind.Template,
             [
-                new AttributeInfo("path", AttributeKind.File, "A .tex file, relative to the script."),
-                new AttributeInfo("value", AttributeKind.Any,
+                new AttributeInfo("path", AttributeKind.Path, "A .tex file, relative to the script."),
+                new AttributeInfo("value", AttributeKind.Expression,
                     "A latex value, such as what a function that returns a latex block gives."),
             ])
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = Inside,
             InsideAnyAncestor = true,
             LiteralText = TextLiterals.All,
@@ -250,7 +250,7 @@ public sealed class DocumentPackage : KScriptPackage
         }, DocumentElements.Latex);
         p.Element(Info("List",
             "A bulleted or numbered list of Item elements. A List right after an Item is nested in it.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <List style="number">
@@ -264,16 +264,16 @@ public sealed class DocumentPackage : KScriptPackage
             {
                 Type = "bullet|'number'|letter|roman",
             },
-            new AttributeInfo("start", AttributeKind.Any, "The first number, such as 3.")),
+            new AttributeInfo("start", AttributeKind.Expression, "The first number, such as 3.")),
             DocumentElements.List);
         // This sets only MustBeInside = ["List"] and leaves out InsideAnyAncestor, unlike the
         // elements made by Info. The containment rule for Item is therefore not the any-ancestor
         // one that Inside uses.
         p.Element(new ElementInfo("Item",
             "An item of a list. Its text works like a Paragraph's.",
-            ContentKind.Text)
+            ContentKind.Template)
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = ["List"],
             LiteralText = TextLiterals.Maths,
             Example =
@@ -287,7 +287,7 @@ public sealed class DocumentPackage : KScriptPackage
         }, DocumentElements.Item);
         p.Element(Info("Table",
             "A table: from rows:, or from Tr rows inside it. Tables with a caption are numbered. It takes the same rows, columns, align and header as the terminal's table.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Table caption="Patterns" rows="$patterns" columns="{ Pattern: 'name', Period: 'period' }" align="['left', 'right']" />
@@ -296,17 +296,17 @@ public sealed class DocumentPackage : KScriptPackage
             new AttributeInfo("caption", AttributeKind.Name,
                 "The caption, shown above the table as 'Table 1: ...'."),
             Id,
-            new AttributeInfo("rows", AttributeKind.Any,
+            new AttributeInfo("rows", AttributeKind.Expression,
                 "The rows: a list of maps (each a row), or a list of lists (the first is the heading row)."),
-            new AttributeInfo("columns", AttributeKind.Any,
+            new AttributeInfo("columns", AttributeKind.Expression,
                 "Which values of each map to show, in order: a list of keys ['name', 'age'], "
                 + "or a map from heading to key { Name: 'name' }. Defaults to the first row's keys.")
             {
                 Type = "rows.item.fields[]",
             },
-            new AttributeInfo("align", AttributeKind.Any,
+            new AttributeInfo("align", AttributeKind.Expression,
                 "left, center or right for each column, such as ['left', 'right']. Numbers line up right by default."),
-            new AttributeInfo("widths", AttributeKind.Any,
+            new AttributeInfo("widths", AttributeKind.Expression,
                 "Relative column widths for a table across the page, such as [3, 1, 1]."),
             new AttributeInfo("rules", AttributeKind.Enum,
                 "booktabs, grid or none (the document's setting is the default).")
@@ -314,17 +314,17 @@ public sealed class DocumentPackage : KScriptPackage
                 Type = "booktabs|grid|none",
             },
             new AttributeInfo("header", AttributeKind.Flag, "false: no heading row."),
-            new AttributeInfo("size", AttributeKind.Any,
+            new AttributeInfo("size", AttributeKind.Expression,
                 "Text size relative to the body, such as 0.9.")),
             DocumentElements.Table);
         // Like Item, this is tied to its Table and does not set InsideAnyAncestor. It takes a
         // single attribute instead of an array.
         p.Element(new ElementInfo("Tr",
             "A table row: cells separated by |, each like a Paragraph's text. \\| is a | inside a cell.",
-            ContentKind.Text,
+            ContentKind.Template,
             new AttributeInfo("header", AttributeKind.Flag, "true makes it a heading row, repeated at the top of each page."))
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = ["Table"],
             LiteralText = TextLiterals.Maths,
             Example =
@@ -346,25 +346,25 @@ public sealed class DocumentPackage : KScriptPackage
               <Figure path="glider.png" caption="A glider" id="fig-glider" width="0.5" />
             </KScript.Document>
             """,
-            new AttributeInfo("path", AttributeKind.File, "The image, relative to the script.", true),
+            new AttributeInfo("path", AttributeKind.Path, "The image, relative to the script.", true),
             new AttributeInfo("caption", AttributeKind.Name,
                 "The caption, shown below as 'Figure 1: ...'."),
             Id,
-            new AttributeInfo("width", AttributeKind.Any,
+            new AttributeInfo("width", AttributeKind.Expression,
                 "The share of the text width, from 0 to 1 (or '60%').")), DocumentElements.Figure);
         // Built directly, like Latex, so the LaTeX source stays literal text. The defaults from
         // Info are copied here.
         p.Element(new ElementInfo("Math",
             "A displayed equation in LaTeX, numbered unless numbered: false. Its text is used as "
             + "written, so braces are LaTeX's. Inside matrix, cases and aligned, a new line ends a row.",
-            ContentKind.Text,
+            ContentKind.Template,
             [
                 Id,
                 new AttributeInfo("numbered", AttributeKind.Flag,
                     "false leaves it without an equation number."),
             ])
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = Inside,
             InsideAnyAncestor = true,
             LiteralText = TextLiterals.All,
@@ -379,14 +379,14 @@ public sealed class DocumentPackage : KScriptPackage
         // defaults from Info are copied here.
         p.Element(new ElementInfo("Code",
             "A block of source code in a monospaced font, used as written.",
-            ContentKind.Text,
+            ContentKind.Template,
             [
                 Id,
                 new AttributeInfo("language", AttributeKind.Name,
                     "The language, such as python, for Markdown and HTML."),
             ])
         {
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = Inside,
             InsideAnyAncestor = true,
             LiteralText = TextLiterals.All,
@@ -399,7 +399,7 @@ public sealed class DocumentPackage : KScriptPackage
         }, DocumentElements.Code);
         p.Element(Info("Quote",
             "A quotation, set in from both margins.",
-            ContentKind.Text,
+            ContentKind.Template,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Quote by="John Conway">I hate the Game of Life.</Quote>
@@ -415,20 +415,20 @@ public sealed class DocumentPackage : KScriptPackage
             </KScript.Document>
             """,
             new AttributeInfo("title", AttributeKind.Name, "The heading (default Contents)."),
-            new AttributeInfo("depth", AttributeKind.Any,
+            new AttributeInfo("depth", AttributeKind.Expression,
                 "How many levels to list: 2 lists sections and subsections (default 3).")), DocumentElements.Contents);
         // Template content lets Source elements sit inside, alongside or instead of a path.
         p.Element(Info("Bibliography",
             "The list of works cited with [@key]: from a BibTeX file, Source elements inside it, "
             + "or both. Without one, the list goes at the end.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Paragraph>Life is universal [@berlekamp1982].</Paragraph>
               <Bibliography path="refs.bib" />
             </KScript.Document>
             """,
-            new AttributeInfo("path", AttributeKind.File, "A BibTeX (.bib) file, relative to the script."),
+            new AttributeInfo("path", AttributeKind.Path, "A BibTeX (.bib) file, relative to the script."),
             new AttributeInfo("title", AttributeKind.Name, "The heading (default References).")),
             DocumentElements.Bibliography);
         // AllowsExtraAttributes lets any further BibTeX field through unchecked. Only id, type,
@@ -441,7 +441,7 @@ public sealed class DocumentPackage : KScriptPackage
                 new AttributeInfo("id", AttributeKind.Name, "The citation key, as in [@conway1970].",
                     // Without an id, a written-out source has no key for [@key] to cite.
                     true),
-                new AttributeInfo("type", AttributeKind.OpenEnum,
+                new AttributeInfo("type", AttributeKind.Text,
                     "article, book, inproceedings, misc..."),
                 new AttributeInfo("author", AttributeKind.Name,
                     "Authors, separated by ' and ' as in BibTeX."),
@@ -451,7 +451,7 @@ public sealed class DocumentPackage : KScriptPackage
         {
             // Set directly because this element is not built through Info. It may only go in a
             // Bibliography, and literal text is not configured.
-            Context = ElementContext.Template,
+            Context = ElementContext.Everywhere,
             MustBeInside = ["Bibliography"],
             AllowsExtraAttributes = true,
             ExtraAttributesDo = "are more fields of the source, such as journal, volume, pages, url or doi",
@@ -490,7 +490,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(Info("Letter",
             "A letter: the sender's address and date on the right, the recipient, a subject line, "
             + "a greeting, the body inside it, a closing and a signature.",
-            ContentKind.Template,
+            ContentKind.Statements,
             """
             <KScript.Document template="letter" to="letter.pdf">
               <Letter from="1 High Street\nCambridge" to="Sam Smith\n2 Low Road\nLeeds" subject="Your order" opening="Dear Sam," closing="Best wishes," signature="Ada">
@@ -517,7 +517,7 @@ public sealed class DocumentPackage : KScriptPackage
               <Invoice number="INV-042" from="Life Lab Ltd\n1 High Street" to="Acme plc\n2 Low Road" currency="GBP" tax="20" items="[{ description: 'Consulting', quantity: 3, price: 450 }]" />
             </KScript.Document>
             """,
-            new AttributeInfo("items", AttributeKind.Any,
+            new AttributeInfo("items", AttributeKind.Expression,
                 "The lines: a list of maps with description, quantity (default 1) and price (or amount).", true),
             new AttributeInfo("number", AttributeKind.Name, "The invoice number."),
             new AttributeInfo("from", AttributeKind.Name, "Your name and address, one line each."),
@@ -525,10 +525,10 @@ public sealed class DocumentPackage : KScriptPackage
             new AttributeInfo("date", AttributeKind.Name, "The invoice date (default: today)."),
             new AttributeInfo("due", AttributeKind.Name, "When payment is due."),
             new AttributeInfo("currency", AttributeKind.Name, "A currency code (GBP, USD, EUR, JPY...) or symbol (default GBP)."),
-            new AttributeInfo("tax", AttributeKind.Any,
+            new AttributeInfo("tax", AttributeKind.Expression,
                 "The tax rate in percent, such as 20. Leave it out for no tax line."),
             new AttributeInfo("tax_name", AttributeKind.Name, "What the tax is called (default VAT)."),
-            new AttributeInfo("paid", AttributeKind.Any, "An amount already paid, shown with the balance due."),
+            new AttributeInfo("paid", AttributeKind.Expression, "An amount already paid, shown with the balance due."),
             new AttributeInfo("notes", AttributeKind.Name, "Payment details or terms, under the table."),
             new AttributeInfo("title", AttributeKind.Name, "The heading (default Invoice).")), DocumentElements.Invoice);
 
