@@ -28,8 +28,14 @@ public sealed partial class Analyzer
                 Report(TrimmedSpan(name.Value), DiagnosticSeverity.Error, "KS4004", $"A type named '{typeName}' is already declared.");
                 continue;
             }
-            // A type made from others is left open: what it takes from them is added below.
-            var instance = new TypeShape("map") { Name = typeName, Closed = WithNames(type).Count == 0 && type.GetAttribute("extends") is null };
+            // A type made from one built-in holds that value; a type made from others is left open:
+            // what it takes from them is added below.
+            var refined = RefinedRoot(type);
+            var instance = new TypeShape("map")
+            {
+                Name = typeName, RefinementBase = refined is null ? null : TypeNamed(refined, 0),
+                Closed = WithNames(type).Count == 0 && type.GetAttribute("extends") is null,
+            };
             FillFields(type, instance);
             if (IsModelElement(type)) FillRelations(type, instance);
             result.DeclaredTypes[type] = instance;

@@ -237,8 +237,8 @@ public sealed partial class Analyzer
             // Nested in scopeInner, so checks also see the fields, or a refinement's `value`,
             // declared there.
             Scope checkInner = new(scopeInner, check.Span);
-            // The checked shape wins over the refinement base when both exist.
-            TypeShape checkedShape = instance!.CheckedShape ?? instance.RefinementBase!;
+            // The checked shape wins over the refinement base when both exist; a record checks itself.
+            TypeShape checkedShape = instance!.CheckedShape ?? instance.RefinementBase ?? instance;
             DeclareImplicit(checkInner, "value", checkedShape, check.Name == "value" || instance.CheckedShape is not null ? ComputedValues.CheckedValue(checkedShape.Display()) : "The underlying " + checkedShape.Display() + " value.", e);
             if (check.Name != "normalize")
             {
