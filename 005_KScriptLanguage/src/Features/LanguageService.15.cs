@@ -53,7 +53,7 @@ public sealed partial class LanguageService
             // tag.
             if (offset > e.StartTagSpan.Start &&
                 (offset < e.StartTagSpan.End || (offset == e.StartTagSpan.End && (!e.StartTagClosed ||
-                    (sgml && e.Attributes.Any(a => a.Value.SourceSpan.End == offset))))) &&
+                    (sgml && e.Attributes.Any(a => a.Value?.SourceSpan.End == offset))))) &&
                 !e.FunctionBlocks.Any(b => b.ContentSpan.Start <= offset && offset <= b.ContentSpan.End)) {
                 c.TagElement = e;
                 c.InStartTag = true;

@@ -60,6 +60,8 @@ public sealed partial class LanguageService
         var xmlField = XmlFieldValueAt(analysis, offset);
         // Inside an XML field the value cannot start before the field value's own span.
         if (xmlField is not null) exprStart = Math.Max(exprStart, xmlField.Value.SourceSpan.Start);
+        // A cursor before the field value's start is not in the value.
+        if (exprStart > offset) return null;
         var quoted = false;
         var typed = text[exprStart..offset];
         var replace = TextSpan.FromBounds(exprStart, Math.Min(RawValueEnd(text, offset), xmlField?.Value.SourceSpan.End ?? text.Length));
