@@ -409,7 +409,7 @@ public sealed partial class Analyzer
                 }
                 break;
 
-            case AttributeKind.Variable:
+            case AttributeKind.VariableReference:
                 // For bind, only the path part of the directive names the variable. A forward
                 // reference is allowed and the name may be declared. Only bind results are added
                 // to boundVariables.
@@ -474,7 +474,7 @@ public sealed partial class Analyzer
                 CheckPath(attr.ValueText.Trim(), TrimmedSpan(attr.Value), e.Name);
                 break;
 
-            case AttributeKind.Name:
+            case AttributeKind.DeclareVariable:
                 CheckIdentifier(attr.Value);
                 break;
 
