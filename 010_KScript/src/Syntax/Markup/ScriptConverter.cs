@@ -1,4 +1,7 @@
 using System.Text;
+using KScript.Metadata;
+using KScript.Runtime;
+using KScript.Syntax.Grammar;
 using KScript.Syntax.Text;
 
 namespace KScript.Syntax.Markup;
@@ -48,51 +51,14 @@ public static class ScriptConverter
     public static ConversionResult ToXml(MarkupDocument document, Func<string, string?>? importFor = null,
         Func<string, string, bool>? isNameList = null, object? options = null)
     {
-        var result = new ConversionResult();
-        var sb = new StringBuilder();
+        var writer = new Writer(importFor, isNameList);
         var roots = document.Children.Where(n => n is not MarkupText t || !t.IsWhitespace).ToList();
         var wrap = !(roots.Count == 1 && roots[0] is MarkupElement { Name: "kscript" });
-        if (wrap) sb.Append("<kscript>\n");
-        foreach (var node in roots) WriteXml(sb, node, wrap ? 1 : 0, importFor);
-        if (wrap) sb.Append("</kscript>\n");
-        result.Text = sb.ToString();
-        return result;
-    }
-
-    private static void WriteXml(StringBuilder sb, MarkupNode node, int depth, Func<string, string?>? importFor)
-    {
-        var indent = new string(' ', depth * 4);
-        switch (node)
-        {
-            case MarkupComment c:
-                sb.Append(indent).Append("<!--").Append(c.Text).Append("-->\n");
-                break;
-            case MarkupText t when !t.IsWhitespace:
-                sb.Append(indent).Append(Escape(t.Value.Trim(), false)).Append('\n');
-                break;
-            case MarkupElement e:
-                sb.Append(indent).Append('<').Append(e.Name);
-                foreach (var a in e.Attributes)
-                {
-                    var value = a.ValueText;
-                    if (value is not null && e.Name == "import" && a.Name == "path" && importFor is not null) value = importFor(value) ?? value;
-                    sb.Append(' ').Append(a.Name);
-                    if (value is not null) sb.Append("=\"").Append(Escape(value, true)).Append('"');
-                }
-                var children = e.Children.Concat(e.FunctionBlocks).Where(n => n is not MarkupText t || !t.IsWhitespace).ToList();
-                if (children.Count == 0) { sb.Append(" />\n"); break; }
-                if (children is [MarkupText only]) { sb.Append('>').Append(Escape(only.Value.Trim(), false)).Append("</").Append(e.Name).Append(">\n"); break; }
-                sb.Append(">\n");
-                foreach (var child in children) WriteXml(sb, child, depth + 1, importFor);
-                sb.Append(indent).Append("</").Append(e.Name).Append(">\n");
-                break;
-        }
-    }
-
-    private static string Escape(string text, bool attribute)
-    {
-        var escaped = text.Replace("&", "&amp;").Replace("<", "&lt;");
-        return attribute ? escaped.Replace("\"", "&quot;") : escaped;
+        if (wrap) writer.Out.Append("<kscript>\n");
+        foreach (var node in roots) writer.Xml(node, wrap ? 1 : 0);
+        if (wrap) writer.Out.Append("</kscript>\n");
+        writer.Result.Text = writer.Out.ToString();
+        return writer.Result;
     }
 
     /// <summary>The document in code form. importFor rewrites each import's path. An element with no
@@ -100,101 +66,402 @@ public static class ScriptConverter
     public static ConversionResult ToCode(MarkupDocument document, Func<string, string?>? importFor = null,
         Func<string, string, bool>? isNameList = null)
     {
-        var result = new ConversionResult();
-        var sb = new StringBuilder();
+        var writer = new Writer(importFor, isNameList);
         IEnumerable<MarkupNode> roots = document.Children;
         if (document.RootElements.ToList() is [{ Name: "kscript" } root]) roots = root.Children;
-        foreach (var node in roots) WriteCode(sb, node, 0, importFor, result);
-        result.Text = sb.ToString();
-        return result;
+        writer.Body(roots, 0);
+        writer.Result.Text = writer.Out.ToString();
+        return writer.Result;
     }
 
-    private static void WriteCode(StringBuilder sb, MarkupNode node, int depth, Func<string, string?>? importFor, ConversionResult result)
+    /// <summary>Declarations whose '///' documentation the code form reads into a description.</summary>
+    private static readonly HashSet<string> Documented = ["fn", "type", "model", "event", "enum", "error", "job", "policy",
+        "listener", "extend", "const", "let", "field", "construct"];
+
+    /// <summary>Dispatched words that still read as a general element when '(' follows them straight away.</summary>
+    private static readonly HashSet<string> GenericToo = ["set", "var", "let", "wait", "override", "extend", "type", "model",
+        "enum", "error", "job", "event", "listener", "policy", "function", "def", "func"];
+
+    private sealed class Writer(Func<string, string?>? importFor, Func<string, string, bool>? isNameList)
     {
-        var indent = new string(' ', depth * 4);
-        switch (node)
+        public readonly StringBuilder Out = new();
+        public readonly ConversionResult Result = new();
+        private readonly Dictionary<string, ElementInfo?> infos = new();
+
+        private ElementInfo? Info(string name)
         {
-            case MarkupComment c:
-                foreach (var line in c.Text.Trim().Split('\n')) sb.Append(indent).Append("// ").Append(line.Trim()).Append('\n');
-                return;
-            case MarkupText t when !t.IsWhitespace:
-                sb.Append(indent).Append("echo ").Append(Quote(t.Value.Trim())).Append('\n');
-                return;
-            case not MarkupElement:
-                return;
+            var bare = ElementInfo.BareName(name);
+            if (infos.TryGetValue(bare, out var known)) return known;
+            try { known = PackageRegistry.Default.FindElement(bare).Select(p => p.Elements[bare].Info).FirstOrDefault(); }
+            catch (Exception) { known = null; }
+            return infos[bare] = known;
         }
-        var e = (MarkupElement)node;
-        string? A(string name) => e.GetAttributeValue(name);
-        var body = e.Children.Concat(e.FunctionBlocks).Where(n => n is not MarkupText t || !t.IsWhitespace).ToList();
-        sb.Append(indent);
-        switch (e.Name)
+
+        private bool NameList(MarkupElement e, string attribute)
+            => isNameList?.Invoke(e.Name, attribute) ?? Info(e.Name)?.GetAttribute(attribute)?.IsNameList == true;
+
+        private string? Import(MarkupElement e, string? path)
+            => path is not null && e.Name == "import" && importFor is not null ? importFor(path) ?? path : path;
+
+        private static string Indent(int depth) => new(' ', depth * 4);
+
+        private static bool IsBlankLine(MarkupNode n) => n is MarkupText t && t.IsWhitespace && t.Value.Count(c => c == '\n') > 1;
+
+        // ---- markup ----
+
+        public void Xml(MarkupNode node, int depth)
         {
-            case "do" when body is [MarkupText expression]:
-                sb.Append(expression.Value.Trim()).Append('\n');
-                return;
-            case "echo" when A("value") is { } value:
-                sb.Append("echo ").Append(value).Append('\n');
-                return;
-            case "echo" when body is [MarkupText text]:
-                sb.Append("echo ").Append(Quote(text.Value.Trim())).Append('\n');
-                return;
-            case "let" or "const" when A("name") is { } name:
-                sb.Append(e.Name == "const" ? "const " : "$").Append(name.TrimStart('$'));
-                if (A("type") is { } type) sb.Append(": ").Append(type);
-                if (A("value") is { } initial) sb.Append(" = ").Append(Code(initial));
-                sb.Append('\n');
-                return;
-            case "import":
-                var path = A("path");
-                if (path is not null && importFor is not null) path = importFor(path) ?? path;
-                sb.Append("import ").Append(path is not null ? Quote(path) : A("package") ?? A("names"));
-                if (A("as") is { } alias) sb.Append(" as ").Append(alias);
-                sb.Append('\n');
-                return;
-            case "if" or "elif" or "while" when A("test") is { } test:
-                sb.Append(e.Name).Append(' ').Append(test);
-                Block(sb, body, depth, importFor, result);
-                return;
-            case "else":
-                sb.Append("else");
-                Block(sb, body, depth, importFor, result);
-                return;
-            case "for" when A("each") is { } each && A("in") is { } source:
-                sb.Append("for ").Append(each);
-                if (A("at") is { } at) sb.Append(" at ").Append(at);
-                sb.Append(" in ").Append(source);
-                Block(sb, body, depth, importFor, result);
-                return;
-            case "return" or "throw" or "exit" or "break" or "continue":
-                sb.Append(e.Name);
-                if (A("value") is { } returned) sb.Append(' ').Append(Code(returned));
-                sb.Append('\n');
-                return;
+            var indent = Indent(depth);
+            switch (node)
+            {
+                case MarkupComment c:
+                    Out.Append(indent).Append("<!-- ").Append(c.IsDoc ? c.Text.Trim() : c.Text.Trim().Replace("-->", "-- >")).Append(" -->\n");
+                    return;
+                case MarkupText t when t.IsWhitespace:
+                    if (IsBlankLine(t)) Out.Append('\n');
+                    return;
+                case MarkupText t:
+                    Out.Append(indent).Append(Escape(t.Value.Trim(), false)).Append('\n');
+                    return;
+                case not MarkupElement:
+                    return;
+            }
+            var e = (MarkupElement)node;
+            // Arguments written in code are first brought to the form markup holds.
+            CodeArguments.Normalise(e, Info(e.Name));
+            Out.Append(indent).Append('<').Append(e.Name);
+            foreach (var a in e.Attributes)
+            {
+                Out.Append(' ').Append(a.Name);
+                var value = a.Name == "path" ? Import(e, a.ValueText) : a.ValueText;
+                if (value is null) continue;
+                if (NameList(e, a.Name) && global::KScript.Metadata.NameList.IsArray(value) && SplitTopLevel(value.Trim()[1..^1]).Count > 1)
+                    value = value.Trim()[1..^1].Trim();
+                var quote = value.Contains('"') && !value.Contains('\'') ? '\'' : '"';
+                Out.Append('=').Append(quote).Append(quote == '"' ? Escape(value, true) : Escape(value, false)).Append(quote);
+            }
+            // Function blocks are read out of an expression's own text, so they are not written again.
+            var children = e.Children.Where(n => n is not MarkupText t || !t.IsWhitespace || IsBlankLine(t)).ToList();
+            while (children.Count > 0 && children[^1] is MarkupText { IsWhitespace: true }) children.RemoveAt(children.Count - 1);
+            while (children.Count > 0 && children[0] is MarkupText { IsWhitespace: true }) children.RemoveAt(0);
+            if (children.Count == 0) { Out.Append(" />\n"); return; }
+            Out.Append('>');
+            var rest = children;
+            if (children[0] is MarkupText first)
+            {
+                Out.Append(Escape(children.Count == 1 ? first.Value : first.Value.Trim(), false));
+                rest = children.Skip(1).ToList();
+            }
+            if (rest.Count > 0)
+            {
+                Out.Append('\n');
+                foreach (var child in rest) Xml(child, depth + 1);
+                Out.Append(indent);
+            }
+            Out.Append("</").Append(e.Name).Append(">\n");
         }
-        if (CodeParser.DispatchedWords.Contains(e.Name))
-            result.Warnings.Add($"<{e.Name}> has a statement form of its own that this conversion does not write; check the line it gave.");
-        sb.Append(e.Name);
-        if (e.Attributes.Count > 0)
-            sb.Append('(').Append(string.Join(", ", e.Attributes.Select(a => a.ValueText is null ? a.Name : a.Name + ": " + Code(a.ValueText)))).Append(')');
-        if (body is [MarkupText only]) { sb.Append(' ').Append(Quote(only.Value.Trim())).Append('\n'); return; }
-        if (body.Count == 0) { sb.Append('\n'); return; }
-        Block(sb, body, depth, importFor, result);
+
+        // ---- code ----
+
+        public void Body(IEnumerable<MarkupNode> nodes, int depth)
+        {
+            var list = nodes.ToList();
+            for (var i = 0; i < list.Count; i++)
+            {
+                // Blank lines keep their place, but not at the start or end of a body.
+                if (list[i] is MarkupText { IsWhitespace: true } t)
+                {
+                    if (IsBlankLine(t) && i > 0 && list.Skip(i + 1).Any(n => n is not MarkupText { IsWhitespace: true })) Out.Append('\n');
+                    continue;
+                }
+                Code(list[i], depth);
+            }
+        }
+
+        private void Block(MarkupElement e, IEnumerable<MarkupNode> body, int depth)
+        {
+            var nodes = body.Where(n => n is not MarkupText t || !t.IsWhitespace || IsBlankLine(t)).ToList();
+            if (!nodes.Any(n => n is not MarkupText { IsWhitespace: true })) { Out.Append(" {}\n"); return; }
+            Out.Append(" {\n");
+            Body(nodes, depth + 1);
+            Out.Append(Indent(depth)).Append("}\n");
+        }
+
+        /// <summary>elif, else, catch and finally go on after the } before them.</summary>
+        private void After(int depth)
+        {
+            if (Out.Length >= 2 && Out[^1] == '\n' && Out[^2] == '}') Out[^1] = ' ';
+            else Out.Append(Indent(depth));
+        }
+
+        private static string Str(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+
+        private void Doc(string? description, int depth)
+        {
+            if (description is null) return;
+            foreach (var line in description.Split('\n')) Out.Append(Indent(depth)).Append(("/// " + line).TrimEnd()).Append('\n');
+        }
+
+        private void Code(MarkupNode node, int depth)
+        {
+            var indent = Indent(depth);
+            switch (node)
+            {
+                case MarkupComment { IsDoc: true } d:
+                    Doc(d.DocText, depth);
+                    return;
+                case MarkupComment { IsBlock: true } b:
+                    Out.Append(indent).Append("/* ").Append(b.Text.Trim().Replace("*/", "* /")).Append(" */\n");
+                    return;
+                case MarkupComment c:
+                    foreach (var line in c.Text.Trim().Split('\n')) Out.Append(indent).Append(("// " + line.Trim()).TrimEnd()).Append('\n');
+                    return;
+                case MarkupText t when !t.IsWhitespace:
+                    Out.Append(indent).Append("echo ").Append(Str(t.Value.Trim())).Append('\n');
+                    return;
+                case not MarkupElement:
+                    return;
+            }
+            var e = (MarkupElement)node;
+            string? A(string name) => e.GetAttributeValue(name);
+            var body = e.Children.Where(n => n is not MarkupText t || !t.IsWhitespace).ToList();
+            if (Documented.Contains(e.Name)) Doc(A("description"), depth);
+            if (e.Name is "elif" or "else" or "catch" or "finally") After(depth);
+            else Out.Append(indent);
+            if (Statement(e, body, depth)) return;
+            if (CodeParser.DispatchedWords.Contains(e.Name) && !GenericToo.Contains(e.Name))
+                Result.Warnings.Add($"<{e.Name}> lacks what its statement needs, so it has no code form; it was written as name(...), which reads differently.");
+            Generic(e, e.Attributes, body, depth);
+        }
+
+        /// <summary>Writes an element in its own statement form; false when it has none.</summary>
+        private bool Statement(MarkupElement e, List<MarkupNode> body, int depth)
+        {
+            string? A(string name) => e.GetAttributeValue(name);
+            var handlers = e.Name is "try" or "fn" or "type" or "model" or "event"
+                ? body.SkipWhile(n => n is not MarkupElement { Name: "catch" or "finally" }).ToList() : [];
+            var inner = body.Take(body.Count - handlers.Count).ToList();
+            void Line(string text) => Out.Append(text).Append('\n');
+            void Then(string head) { Out.Append(head); Block(e, inner, depth); foreach (var h in handlers) Code(h, depth); }
+            switch (e.Name)
+            {
+                case "do" when body is [MarkupText expression]:
+                    Line(expression.Value.Trim());
+                    return true;
+                case "echo" when body.Count == 0 || body is [MarkupText]:
+                    Out.Append("echo");
+                    var echoArgs = e.Attributes.Where(a => a.Name != "value").ToList();
+                    if (echoArgs.Count > 0) Out.Append('(').Append(Arguments(e, echoArgs)).Append(')');
+                    if (A("value") is { } value) Out.Append(' ').Append(value.Trim());
+                    else if (body is [MarkupText text]) Out.Append(' ').Append(Str(text.Value));
+                    Line("");
+                    return true;
+                case "let" or "const" when A("name") is { } name && body.Count == 0:
+                    Out.Append(e.Name == "const" ? "const $" : "$").Append(name.TrimStart('$'));
+                    if (A("type") is { } type) Out.Append(": ").Append(type);
+                    Line(" = " + (A("value")?.Trim() ?? "null"));
+                    return true;
+                case "import":
+                    var path = Import(e, A("path"));
+                    Out.Append("import ");
+                    if (A("names") is { } names && path is not null) Out.Append(names).Append(" from ").Append(Str(path));
+                    else if (path is not null) Out.Append(Str(path));
+                    else if (A("package") is { } package) Out.Append(package);
+                    else return false;
+                    if (A("as") is { } alias) Out.Append(" as ").Append(alias);
+                    Line("");
+                    return true;
+                case "if" or "elif" or "while" when A("test") is { } test:
+                    Then(e.Name + " " + test.Trim());
+                    return true;
+                case "guard" when A("test") is { } test:
+                    Then("guard " + test.Trim() + " else");
+                    return true;
+                case "else" or "try" or "finally":
+                    Then(e.Name);
+                    return true;
+                case "for" when A("each") is { } each && A("in") is { } source:
+                    Then("for " + each + (A("at") is { } at ? " at " + at : "") + " in " + source.Trim());
+                    return true;
+                case "match" when A("value") is { } matched:
+                    Out.Append("match ").Append(matched.Trim()).Append(" {\n");
+                    foreach (var arm in body)
+                    {
+                        if (arm is not MarkupElement { Name: "case" or "default" } a) { Code(arm, depth + 1); continue; }
+                        var pattern = a.Name == "default" ? "_" : a.GetAttributeValue("is") ?? "_";
+                        if (a.GetAttributeValue("when") is { } when) pattern += " when " + when;
+                        Out.Append(Indent(depth + 1)).Append(pattern).Append(" =>");
+                        Block(a, a.Children, depth + 1);
+                    }
+                    Line(Indent(depth) + "}");
+                    return true;
+                case "catch":
+                    var catchArgs = e.Attributes.Where(a => a.Name is not ("type" or "as" or "when")).ToList();
+                    Out.Append("catch");
+                    if (catchArgs.Count > 0) Out.Append('(').Append(Arguments(e, catchArgs)).Append(')');
+                    if (A("type") is { } errors) Out.Append(' ').Append(errors).Append(A("as") is { } named ? " as " + named : "");
+                    else if (A("as") is { } bare) Out.Append(' ').Append(bare);
+                    if (A("when") is { } guardTest) Out.Append(" when ").Append(guardTest);
+                    Block(e, body, depth);
+                    return true;
+                case "return" or "exit" when body.Count == 0:
+                    Line(e.Name + (A(e.Name == "exit" ? "code" : "value") is { } returned ? " " + returned.Trim() : ""));
+                    return true;
+                case "wait" when e.Attributes is [{ Name: "duration", ValueText: { } duration }] && body.Count == 0:
+                    Line("wait(" + duration.Trim() + ")");
+                    return true;
+                case "throw" when body.Count == 0 || body is [MarkupText]:
+                    Out.Append("throw");
+                    if (A("value") is { } thrown) Out.Append(' ').Append(thrown.Trim());
+                    else if (A("type") is { } kind) Out.Append(' ').Append(kind);
+                    if (A("value") is null && body is [MarkupText message]) Out.Append(' ').Append(Str(message.Value));
+                    Line("");
+                    return true;
+                case "break" or "continue" or "strict" when e.Attributes.Count == 0:
+                    Out.Append(e.Name);
+                    if (body.Count > 0) Block(e, body, depth); else Line("");
+                    return true;
+                case "fn" when A("name") is { } fnName:
+                    if (A("private") is not null) Out.Append("private ");
+                    if (A("override") is not null) Out.Append("override ");
+                    Out.Append("fn ").Append(fnName).Append(A("optional") is not null ? "?" : "");
+                    if (A("generics") is { } generics) Out.Append('<').Append(generics).Append('>');
+                    Out.Append('(').Append(A("params") ?? A("surface") ?? "").Append(')');
+                    if (A("returns") is { } returns) Out.Append(": ").Append(returns);
+                    if (A("signature") is not null) { Line(";"); return true; }
+                    if (A("value") is { } arrow) { Line(" => " + arrow.Trim()); foreach (var h in handlers) Code(h, depth); return true; }
+                    Then("");
+                    return true;
+                case "extend" when A("type") is { } extended:
+                    Then("extend " + extended);
+                    return true;
+                case "policy" or "listener" when A("for") is { } target:
+                    Then(e.Name + " for " + target);
+                    return true;
+                case "enum" when A("name") is { } enumName && body.Count == 0:
+                    Line("enum " + enumName + " { " + A("values") + " }");
+                    return true;
+                case "type" or "model" or "event" or "error" or "job" when A("name") is { } typeName:
+                    Declaration(e, typeName, inner, handlers, depth);
+                    return true;
+                case "construct":
+                    var fields = inner.Where(n => n is MarkupElement { Name: "field" }).ToList();
+                    Out.Append("construct({ ");
+                    var at0 = Out.Length;
+                    foreach (MarkupElement f in fields) { if (Out.Length > at0) Out.Append(", "); Out.Append(Field(f)); }
+                    Out.Append(" })");
+                    var steps = inner.Except(fields).ToList();
+                    if (steps.Any(n => n is MarkupElement)) Block(e, steps, depth); else Line("");
+                    return true;
+                case "field" when A("name") is not null && body.Count == 0:
+                    Line(Field(e));
+                    return true;
+                case "validate" when A("test") is { } check:
+                    Out.Append("validate: ").Append(check.Trim());
+                    if (A("message") is { } said) Out.Append(", ").Append(Quoted(said));
+                    Line("");
+                    return true;
+                case "normalize" or "value" when A("value") is { } rule:
+                    Line(e.Name + ": " + rule.Trim());
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>A type, model, event, error or job: its header, options, rules, members and handlers.</summary>
+        private void Declaration(MarkupElement e, string name, List<MarkupNode> inner, List<MarkupNode> handlers, int depth)
+        {
+            bool IsRule(string a) => Lexicon.TypeRuleWords.Contains(a) || e.Name == "model" && Lexicon.ModelSettingNames.Contains(a);
+            var header = new HashSet<string> { "name", "with", "extends", "description", "private" };
+            var options = e.Attributes.Where(a => !header.Contains(a.Name) && !IsRule(a.Name)).ToList();
+            Out.Append(e.Name).Append(' ').Append(name);
+            if (options.Count > 0) Out.Append('(').Append(Arguments(e, options)).Append(')');
+            if (e.GetAttributeValue("with") is { } with) Out.Append(e.Name == "model" ? " with " + with : " with [" + with + "]");
+            if (e.GetAttributeValue("extends") is { } extends) Out.Append(" extends ").Append(extends);
+            var rules = e.Attributes.Where(a => IsRule(a.Name) && a.ValueText is not null).ToList();
+            if (rules.Count == 0 && !inner.Any(n => n is not MarkupText)) Out.Append('\n');
+            else
+            {
+                Out.Append(" {\n");
+                foreach (var r in rules) Out.Append(Indent(depth + 1)).Append(Rule(r.Name, r.ValueText!)).Append('\n');
+                Body(inner, depth + 1);
+                Out.Append(Indent(depth)).Append("}\n");
+            }
+            foreach (var h in handlers) Code(h, depth);
+        }
+
+        private static string Rule(string rule, string value) => rule switch
+        {
+            "factory" when value.StartsWith("fn(", StringComparison.Ordinal) => "factory" + value[2..],
+            "pattern" when !value.StartsWith('/') => "pattern: " + Quoted(value),
+            "min" or "max" when value.IndexOfAny([' ', ',', '\'', '"']) >= 0 => rule + ": " + Quoted(value),
+            _ => rule + ": " + value.Trim(),
+        };
+
+        /// <summary>Text read back between quotes as written: the quote that the text does not hold.</summary>
+        private static string Quoted(string text) => text.Contains('\'') ? "\"" + text + "\"" : "'" + text + "'";
+
+        private static string Field(MarkupElement f)
+        {
+            string? A(string name) => f.GetAttributeValue(name);
+            var line = new StringBuilder(A("private") is not null ? "private " : "").Append(A("name"));
+            if (A("type") is { } type) line.Append(": ").Append(type);
+            if (A("from") is { } from) line.Append(" from ").Append(from.All(c => char.IsLetterOrDigit(c) || c is '_' or '.') ? from : Str(from));
+            if (A("default") is { } initial) line.Append(" = ").Append(initial.Trim());
+            if (A("value") is { } computed) line.Append(" => ").Append(computed.Trim());
+            return line.ToString();
+        }
+
+        private void Generic(MarkupElement e, IEnumerable<MarkupAttribute> attributes, List<MarkupNode> body, int depth)
+        {
+            Out.Append(e.Name);
+            var list = attributes.ToList();
+            if (list.Count > 0) Out.Append('(').Append(Arguments(e, list)).Append(')');
+            if (body.FirstOrDefault() is MarkupText text)
+            {
+                Out.Append(' ').Append(Str(body.Count == 1 ? text.Value : text.Value.Trim()));
+                body = body.Skip(1).ToList();
+            }
+            if (body.OfType<MarkupText>().Any(t => !t.IsWhitespace))
+                Result.Warnings.Add($"<{e.Name}> mixes text and elements; in code only text that comes first can stay with it.");
+            if (body.Count == 0) Out.Append('\n');
+            else Block(e, body, depth);
+        }
+
+        /// <summary>Attributes as code arguments, each written the way the element's argument of that kind reads.</summary>
+        private string Arguments(MarkupElement e, List<MarkupAttribute> attributes)
+        {
+            var positional = CodeArguments.Positional(e.Name);
+            var ordered = attributes.OrderBy(a => a.Name == positional ? 0 : 1).ToList();
+            return string.Join(", ", ordered.Select((a, i) =>
+            {
+                var value = Argument(e, a);
+                return value is null ? a.Name : i == 0 && a.Name == positional ? value : a.Name + ": " + value;
+            }));
+        }
+
+        private string? Argument(MarkupElement e, MarkupAttribute a)
+        {
+            var value = a.ValueText;
+            if (value is null || value == "yes") return null;
+            // An argument still as code wrote it goes back the same way.
+            if (a.IsArgument && !a.Normalised) return a.Quote == '"' ? Str(value) : value;
+            if (NameList(e, a.Name))
+                return SplitTopLevel(value).Count > 1 && !global::KScript.Metadata.NameList.IsArray(value) ? "[" + value.Trim() + "]" : value.Trim();
+            var kind = Info(e.Name)?.GetAttribute(a.Name)?.Kind ?? AttributeKind.Template;
+            if (kind == AttributeKind.Expression || kind == AttributeKind.Bool && (value.TrimStart().StartsWith('{') || CodeArguments.IsBoolWord(value.Trim())))
+                return value.Trim().Length > 0 ? value.Trim() : "\"\"";
+            if (kind == AttributeKind.Statements) return "{ " + value.Trim() + " }";
+            if (CodeArguments.IsList(kind)) return "[" + value.Trim() + "]";
+            // Everything else holds text, which a double-quoted value keeps exactly.
+            return value.Length > 0 && (char.IsLetter(value[0]) || char.IsDigit(value[0])) && value.All(c => char.IsLetterOrDigit(c) || c is '_' or '.')
+                ? value : Str(value);
+        }
     }
 
-    private static void Block(StringBuilder sb, List<MarkupNode> body, int depth, Func<string, string?>? importFor, ConversionResult result)
+    private static string Escape(string text, bool attribute)
     {
-        sb.Append(" {\n");
-        foreach (var child in body) WriteCode(sb, child, depth + 1, importFor, result);
-        sb.Append(new string(' ', depth * 4)).Append("}\n");
-    }
-
-    /// <summary>A markup attribute's value as code: values that read as code stay, other text is quoted.</summary>
-    private static string Code(string value)
-    {
-        var v = value.Trim();
-        if (v.Length == 0) return "''";
-        if (v[0] is '$' or '@' or '[' or '{' or '(' or '\'' or '"' or '-' || char.IsDigit(v[0])) return v;
-        if (v is "true" or "false" or "null") return v;
-        return Quote(value);
+        var escaped = text.Replace("&", "&amp;").Replace("<", "&lt;");
+        return attribute ? escaped.Replace("\"", "&quot;") : escaped;
     }
 }
