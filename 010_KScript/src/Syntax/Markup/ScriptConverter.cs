@@ -194,7 +194,41 @@ public static class ScriptConverter
             else Out.Append(Indent(depth));
         }
 
+        private static string Content(string text) => Str(SpelledText(text));
+
         private static string Str(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+
+        /// <summary>Text as a code string: between single quotes where it holds nothing a template reads.</summary>
+        private static string Text(string text)
+            => CanSingleQuote(text) && text.IndexOfAny(['{', '}', '$']) < 0 ? Quote(text) : Content(text);
+
+        /// <summary>Code in the spelling a .kscript file reads: comparisons as symbols, names set with $,
+        /// values in quoted text between braces. Code that does not parse stays as it is.</summary>
+        private static string Spelled(string code, bool statements = false)
+        {
+            var parsed = statements ? ExpressionParser.ParseStatements(code) : ExpressionParser.ParseExpression(code);
+            return (parsed.Success ? Apply(code, OldSpellings.InExpression(parsed.Nodes, code, true)) : code).Trim();
+        }
+
+        private static string SpelledText(string text)
+        {
+            var template = TemplateParser.Parse(text, true);
+            return template.Errors.Any() ? text : Apply(text, OldSpellings.InQuotedTemplate(template, text)
+                .Concat(OldSpellings.InExpression(template.Expressions.Select(s => s.Node!), text, true)));
+        }
+
+        private static string Apply(string text, IEnumerable<OldSpelling> spellings)
+        {
+            var built = new StringBuilder(text);
+            var before = int.MaxValue;
+            foreach (var change in spellings.Where(o => o.Fix is not null).SelectMany(o => o.Fix!.Changes).OrderByDescending(c => c.Span.Start))
+            {
+                if (change.Span.End > before) continue;
+                built.Remove(change.Span.Start, change.Span.Length).Insert(change.Span.Start, change.NewText);
+                before = change.Span.Start;
+            }
+            return built.ToString();
+        }
 
         private void Doc(string? description, int depth)
         {
@@ -217,7 +251,7 @@ public static class ScriptConverter
                     foreach (var line in c.Text.Trim().Split('\n')) Out.Append(indent).Append(("// " + line.Trim()).TrimEnd()).Append('\n');
                     return;
                 case MarkupText t when !t.IsWhitespace:
-                    Out.Append(indent).Append("echo ").Append(Str(t.Value.Trim())).Append('\n');
+                    Out.Append(indent).Append("echo ").Append(Content(t.Value.Trim())).Append('\n');
                     return;
                 case not MarkupElement:
                     return;
@@ -246,20 +280,28 @@ public static class ScriptConverter
             switch (e.Name)
             {
                 case "do" when body is [MarkupText expression]:
-                    Line(expression.Value.Trim());
+                    Line(Spelled(expression.Value, statements: true));
                     return true;
                 case "echo" when body.Count == 0 || body is [MarkupText]:
                     Out.Append("echo");
                     var echoArgs = e.Attributes.Where(a => a.Name != "value").ToList();
                     if (echoArgs.Count > 0) Out.Append('(').Append(Arguments(e, echoArgs)).Append(')');
-                    if (A("value") is { } value) Out.Append(' ').Append(value.Trim());
-                    else if (body is [MarkupText text]) Out.Append(' ').Append(Str(text.Value));
+                    if (A("value") is { } value) Out.Append(' ').Append(Spelled(value));
+                    else if (body is [MarkupText text]) Out.Append(' ').Append(Content(text.Value));
                     Line("");
                     return true;
-                case "let" or "const" when A("name") is { } name && body.Count == 0:
+                // A value markup holds as content, or a whole assignment there, is written as code reads it.
+                case "let" or "set" or "const" when e.Attributes.All(a => a.Name is "name" or "type" or "value" or "description") && (body.Count == 0 || body is [MarkupText]):
+                    var content = body is [MarkupText held] ? held.Value : null;
+                    if (A("name") is not { } name)
+                    {
+                        if (e.Name == "const" || content is null || e.Attributes.Count > 0) return false;
+                        Line(Spelled(content, statements: true));
+                        return true;
+                    }
                     Out.Append(e.Name == "const" ? "const $" : "$").Append(name.TrimStart('$'));
                     if (A("type") is { } type) Out.Append(": ").Append(type);
-                    Line(" = " + (A("value")?.Trim() ?? "null"));
+                    Line(" = " + ((A("value") ?? content) is { } initial ? Spelled(initial) : "null"));
                     return true;
                 case "import":
                     var path = Import(e, A("path"));
@@ -272,24 +314,24 @@ public static class ScriptConverter
                     Line("");
                     return true;
                 case "if" or "elif" or "while" when A("test") is { } test:
-                    Then(e.Name + " " + test.Trim());
+                    Then(e.Name + " " + Spelled(test));
                     return true;
                 case "guard" when A("test") is { } test:
-                    Then("guard " + test.Trim() + " else");
+                    Then("guard " + Spelled(test) + " else");
                     return true;
                 case "else" or "try" or "finally":
                     Then(e.Name);
                     return true;
                 case "for" when A("each") is { } each && A("in") is { } source:
-                    Then("for " + each + (A("at") is { } at ? " at " + at : "") + " in " + source.Trim());
+                    Then("for " + each + (A("at") is { } at ? " at " + at : "") + " in " + Spelled(source));
                     return true;
                 case "match" when A("value") is { } matched:
-                    Out.Append("match ").Append(matched.Trim()).Append(" {\n");
+                    Out.Append("match ").Append(Spelled(matched)).Append(" {\n");
                     foreach (var arm in body)
                     {
                         if (arm is not MarkupElement { Name: "case" or "default" } a) { Code(arm, depth + 1); continue; }
                         var pattern = a.Name == "default" ? "_" : a.GetAttributeValue("is") ?? "_";
-                        if (a.GetAttributeValue("when") is { } when) pattern += " when " + when;
+                        if (a.GetAttributeValue("when") is { } when) pattern += " when " + Spelled(when);
                         Out.Append(Indent(depth + 1)).Append(pattern).Append(" =>");
                         Block(a, a.Children, depth + 1);
                     }
@@ -301,20 +343,22 @@ public static class ScriptConverter
                     if (catchArgs.Count > 0) Out.Append('(').Append(Arguments(e, catchArgs)).Append(')');
                     if (A("type") is { } errors) Out.Append(' ').Append(errors).Append(A("as") is { } named ? " as " + named : "");
                     else if (A("as") is { } bare) Out.Append(' ').Append(bare);
-                    if (A("when") is { } guardTest) Out.Append(" when ").Append(guardTest);
+                    if (A("when") is { } guardTest) Out.Append(" when ").Append(Spelled(guardTest));
                     Block(e, body, depth);
                     return true;
                 case "return" or "exit" when body.Count == 0:
-                    Line(e.Name + (A(e.Name == "exit" ? "code" : "value") is { } returned ? " " + returned.Trim() : ""));
+                    Line(e.Name + (A(e.Name == "exit" ? "code" : "value") is { } returned ? " " + Spelled(returned) : ""));
                     return true;
                 case "wait" when e.Attributes is [{ Name: "duration", ValueText: { } duration }] && body.Count == 0:
-                    Line("wait(" + duration.Trim() + ")");
+                    Line("wait(" + Spelled(duration) + ")");
                     return true;
-                case "throw" when body.Count == 0 || body is [MarkupText]:
+                case "throw" when e.Attributes.All(a => a.Name is "value" or "type" or "message") && (body.Count == 0 || body is [MarkupText]):
                     Out.Append("throw");
-                    if (A("value") is { } thrown) Out.Append(' ').Append(thrown.Trim());
+                    if (A("value") is { } thrown) Out.Append(' ').Append(Spelled(thrown));
                     else if (A("type") is { } kind) Out.Append(' ').Append(kind);
-                    if (A("value") is null && body is [MarkupText message]) Out.Append(' ').Append(Str(message.Value));
+                    // The message markup gives as an attribute is the text of the code form.
+                    if (A("value") is null && (A("message") ?? (body is [MarkupText told] ? told.Value : null)) is { } message)
+                        Out.Append(' ').Append(Content(message));
                     Line("");
                     return true;
                 case "break" or "continue" or "strict" when e.Attributes.Count == 0:
@@ -329,7 +373,7 @@ public static class ScriptConverter
                     Out.Append('(').Append(A("params") ?? A("surface") ?? "").Append(')');
                     if (A("returns") is { } returns) Out.Append(": ").Append(returns);
                     if (A("signature") is not null) { Line(";"); return true; }
-                    if (A("value") is { } arrow) { Line(" => " + arrow.Trim()); foreach (var h in handlers) Code(h, depth); return true; }
+                    if (A("value") is { } arrow) { Line(" => " + Spelled(arrow)); foreach (var h in handlers) Code(h, depth); return true; }
                     Then("");
                     return true;
                 case "extend" when A("type") is { } extended:
@@ -357,12 +401,12 @@ public static class ScriptConverter
                     Line(Field(e));
                     return true;
                 case "validate" when A("test") is { } check:
-                    Out.Append("validate: ").Append(check.Trim());
+                    Out.Append("validate: ").Append(Spelled(check));
                     if (A("message") is { } said) Out.Append(", ").Append(Quoted(said));
                     Line("");
                     return true;
                 case "normalize" or "value" when A("value") is { } rule:
-                    Line(e.Name + ": " + rule.Trim());
+                    Line(e.Name + ": " + Spelled(rule));
                     return true;
             }
             return false;
@@ -407,8 +451,8 @@ public static class ScriptConverter
             var line = new StringBuilder(A("private") is not null ? "private " : "").Append(A("name"));
             if (A("type") is { } type) line.Append(": ").Append(type);
             if (A("from") is { } from) line.Append(" from ").Append(from.All(c => char.IsLetterOrDigit(c) || c is '_' or '.') ? from : Str(from));
-            if (A("default") is { } initial) line.Append(" = ").Append(initial.Trim());
-            if (A("value") is { } computed) line.Append(" => ").Append(computed.Trim());
+            if (A("default") is { } initial) line.Append(" = ").Append(Spelled(initial));
+            if (A("value") is { } computed) line.Append(" => ").Append(Spelled(computed));
             return line.ToString();
         }
 
@@ -419,7 +463,7 @@ public static class ScriptConverter
             if (list.Count > 0) Out.Append('(').Append(Arguments(e, list)).Append(')');
             if (body.FirstOrDefault() is MarkupText text)
             {
-                Out.Append(' ').Append(Str(body.Count == 1 ? text.Value : text.Value.Trim()));
+                Out.Append(' ').Append(Content(body.Count == 1 ? text.Value : text.Value.Trim()));
                 body = body.Skip(1).ToList();
             }
             if (body.OfType<MarkupText>().Any(t => !t.IsWhitespace))
@@ -446,16 +490,24 @@ public static class ScriptConverter
             if (value is null || value == "yes") return null;
             // An argument still as code wrote it goes back the same way.
             if (a.IsArgument && !a.Normalised) return a.Quote == '"' ? Str(value) : value;
+            var meta = Info(e.Name)?.GetAttribute(a.Name);
+            var kind = meta?.Kind ?? AttributeKind.Template;
+            if (CodeArguments.TakesFunctions(ElementInfo.BareName(e.Name), meta)) return CodeArguments.FunctionNames(value, true);
             if (NameList(e, a.Name))
-                return SplitTopLevel(value).Count > 1 && !global::KScript.Metadata.NameList.IsArray(value) ? "[" + value.Trim() + "]" : value.Trim();
-            var kind = Info(e.Name)?.GetAttribute(a.Name)?.Kind ?? AttributeKind.Template;
+            {
+                // Text and path names are each quoted; other names stand bare.
+                var names = global::KScript.Metadata.NameList.Names(value)
+                    .Select(n => kind is AttributeKind.Template or AttributeKind.Path && !n.StartsWith('$') ? Quote(n) : n).ToList();
+                return names.Count == 1 && !global::KScript.Metadata.NameList.IsArray(value) ? names[0] : "[" + string.Join(", ", names) + "]";
+            }
             if (kind == AttributeKind.Expression || kind == AttributeKind.Bool && (value.TrimStart().StartsWith('{') || CodeArguments.IsBoolWord(value.Trim())))
-                return value.Trim().Length > 0 ? value.Trim() : "\"\"";
-            if (kind == AttributeKind.Statements) return "{ " + value.Trim() + " }";
+                return value.Trim().Length > 0 ? Spelled(value) : "\"\"";
+            if (kind == AttributeKind.Statements) return "{ " + Spelled(value, statements: true) + " }";
             if (CodeArguments.IsList(kind)) return "[" + value.Trim() + "]";
-            // Everything else holds text, which a double-quoted value keeps exactly.
-            return value.Length > 0 && (char.IsLetter(value[0]) || char.IsDigit(value[0])) && value.All(c => char.IsLetterOrDigit(c) || c is '_' or '.')
-                ? value : Str(value);
+            // A choice or a name stands bare; other text goes in quotes, which keep it exactly.
+            var plain = value.Length > 0 && char.IsLetter(value[0]) && value.All(c => char.IsLetterOrDigit(c) || c is '_' or '.');
+            if (plain && (!CodeArguments.IsText(kind) || meta?.IsName == true || meta?.Options.Contains(value) == true)) return value;
+            return CodeArguments.IsText(kind) ? Text(value) : Str(value);
         }
     }
 
