@@ -127,6 +127,8 @@ public static class ScriptConverter
                     return;
             }
             var e = (MarkupElement)node;
+            if (e.FunctionBlocks.Count > 0)
+                Result.Warnings.Add($"<{e.Name}> holds a fn(...) {{ }} block, which markup does not read: write fn(x) => value, or a <fn> passed as @name.");
             // Arguments written in code are first brought to the form markup holds.
             CodeArguments.Normalise(e, Info(e.Name));
             Out.Append(indent).Append('<').Append(e.Name);
@@ -147,6 +149,17 @@ public static class ScriptConverter
             if (children.Count == 0) { Out.Append(" />\n"); return; }
             Out.Append('>');
             var rest = children;
+            // Markup lays its text out afresh, so text with outer spaces or indented lines is echoed as a value.
+            if (children is [MarkupText laid] && laid.Value != ElementText.Tidy(laid.Value) && Info(e.Name)?.Content == ContentKind.Template)
+            {
+                if (e.Name == "echo" && e.GetAttribute("value") is null)
+                {
+                    Out.Length--;
+                    Out.Append(" value=\"").Append(Escape(Str(laid.Value), true)).Append("\" />\n");
+                    return;
+                }
+                Result.Warnings.Add($"The text of <{e.Name}> loses its outer spaces and indentation in markup.");
+            }
             if (children[0] is MarkupText first)
             {
                 Out.Append(Escape(children.Count == 1 ? first.Value : first.Value.Trim(), false));
@@ -194,7 +207,8 @@ public static class ScriptConverter
             else Out.Append(Indent(depth));
         }
 
-        private static string Content(string text) => Str(SpelledText(text));
+        /// <summary>An element's text as a code string, laid out as markup lays out its text.</summary>
+        private static string Content(string text) => Str(SpelledText(ElementText.Tidy(text)));
 
         private static string Str(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
