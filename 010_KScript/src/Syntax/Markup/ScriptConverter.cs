@@ -276,7 +276,12 @@ public static class ScriptConverter
             if (Documented.Contains(e.Name)) Doc(A("description"), depth);
             if (e.Name is "elif" or "else" or "catch" or "finally") After(depth);
             else Out.Append(indent);
-            if (Statement(e, body, depth)) return;
+            if (Statement(e, body, depth))
+            {
+                if (Info(e.Name) is { } info && e.Attributes.FirstOrDefault(a => info.GetAttribute(a.Name) is null && !Lexicon.ModelSettingNames.Contains(a.Name)) is { } stray)
+                    Result.Warnings.Add($"<{e.Name}> takes no {stray.Name}, so its code form leaves it out.");
+                return;
+            }
             if (CodeParser.DispatchedWords.Contains(e.Name) && !GenericToo.Contains(e.Name))
                 Result.Warnings.Add($"<{e.Name}> lacks what its statement needs, so it has no code form; it was written as name(...), which reads differently.");
             Generic(e, e.Attributes, body, depth);
@@ -305,7 +310,7 @@ public static class ScriptConverter
                     Line("");
                     return true;
                 // A value markup holds as content, or a whole assignment there, is written as code reads it.
-                case "let" or "set" or "const" when e.Attributes.All(a => a.Name is "name" or "type" or "value" or "description") && (body.Count == 0 || body is [MarkupText]):
+                case "let" or "set" or "const" when e.Attributes.All(a => a.Name is "name" or "type" or "value" or "description" or "const" or "op") && (body.Count == 0 || body is [MarkupText]):
                     var content = body is [MarkupText held] ? held.Value : null;
                     if (A("name") is not { } name)
                     {
@@ -313,9 +318,9 @@ public static class ScriptConverter
                         Line(Spelled(content, statements: true));
                         return true;
                     }
-                    Out.Append(e.Name == "const" ? "const $" : "$").Append(name.TrimStart('$'));
+                    Out.Append(e.Name == "const" || A("const") is "yes" or "true" ? "const $" : "$").Append(name.TrimStart('$'));
                     if (A("type") is { } type) Out.Append(": ").Append(type);
-                    Line(" = " + ((A("value") ?? content) is { } initial ? Spelled(initial) : "null"));
+                    Line(" " + (A("op") ?? "=") + " " + ((A("value") ?? content) is { } initial ? Spelled(initial) : "null"));
                     return true;
                 case "import":
                     var path = Import(e, A("path"));
@@ -462,8 +467,11 @@ public static class ScriptConverter
         private static string Field(MarkupElement f)
         {
             string? A(string name) => f.GetAttributeValue(name);
-            var line = new StringBuilder(A("private") is not null ? "private " : "").Append(A("name"));
-            if (A("type") is { } type) line.Append(": ").Append(type);
+            var line = new StringBuilder(A("private") is not null ? "private " : "").Append(A("name"))
+                .Append(A("optional") is "yes" or "true" && A("name")?.EndsWith('?') == false ? "?" : "");
+            // Rules markup gives a field go with its type in code: name: string(min: 3).
+            var rules = f.Attributes.Where(a => Lexicon.TypeRuleAttributes.Contains(a.Name)).Select(a => a.Name + ": " + a.ValueText).ToList();
+            if (A("type") is { } type) line.Append(": ").Append(type).Append(rules.Count > 0 ? "(" + string.Join(", ", rules) + ")" : "");
             if (A("from") is { } from) line.Append(" from ").Append(from.All(c => char.IsLetterOrDigit(c) || c is '_' or '.') ? from : Str(from));
             if (A("default") is { } initial) line.Append(" = ").Append(Spelled(initial));
             if (A("value") is { } computed) line.Append(" => ").Append(Spelled(computed));
