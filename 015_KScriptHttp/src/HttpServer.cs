@@ -11,19 +11,19 @@ namespace KScript.Http;
 public static class HttpServer
 {
     /// <summary>Serves until Ctrl+C or <paramref name="stop"/> is cancelled. Returns an exit code.</summary>
-    /// <param name="started">Passed on to the page server, which calls it once it listens.</param>
+    /// <param name="report">Passed on to the page server, which calls it once it listens.</param>
     public static Task<int> RunAsync(
-        string siteFolder, ProjectConfig? project, int port, string host, TextWriter log,
-        CancellationToken stop = default, Func<Microsoft.AspNetCore.Http.HttpRequest, Task<PageResult?>>? before = null,
-        Action<string>? started = null, bool liveReload = false, bool production = false)
+        string siteFolder, ProjectConfig? project, int port, string host, TextWriter? error,
+        CancellationToken stop = default, Func<Microsoft.AspNetCore.Http.HttpRequest, Task<PageResult?>>? handle = null,
+        Action<string>? report = null, bool liveReload = false, bool productionMode = false)
     {
         // Settings are read from the startup config, so it must load before the site options below
         // are set.
-        var app = new HttpApp(siteFolder, project, log) { Production = production };
+        var app = new HttpApp(siteFolder, project, error) { Production = productionMode };
         app.LoadStartupConfig(); // before any routes load
         var site = app.PageSite;
         // In production, error pages leave out details.
-        site.HideErrorDetails = production;
+        site.HideErrorDetails = productionMode;
         site.RequestTimeout = app.Settings.Timeout;
         site.Outbound = new OutboundPolicy(app.Settings.OutboundAllow);
         site.RenderPage = app.RenderFilePage;
@@ -36,9 +36,9 @@ public static class HttpServer
                 // so the server still starts.
                 var routes = app.Table();
                 // The log can be null, and then nothing is printed.
-                if (log is not null)
+                if (error is not null)
                 {
-                    var show = new CliOutput(log);
+                    var show = new CliOutput(error);
                     show.Info($"Routes: {routes.Routes.Count} from " +
                               $"{string.Join(", ", app.Files.Select(f => Path.GetFileName(f.Path)))} " +
                               "(kscript routes lists them).");
@@ -48,12 +48,12 @@ public static class HttpServer
             }
             catch (KScriptException ex)
             {
-                if (log is not null)
-                    ErrorReport.Write(log, "The routes have an error; requests get an error page until it is fixed.", ex);
+                if (error is not null)
+                    ErrorReport.Write(error, "The routes have an error; requests get an error page until it is fixed.", ex);
             }
         // The auth provider's endpoints start with the server.
         if (app.Settings.Auth.Provider is not null)
-            ProviderEndpoints.Start(app, log, stop);
+            ProviderEndpoints.Start(app, error, stop);
         // {client_origins} in a configured header stands for the provider's client origins.
         string origins = app.Settings.Auth.Provider is null ? string.Empty
             : string.Join(' ', OidcProvider.For(app.Auth).ClientOrigins.Order(StringComparer.Ordinal));
@@ -66,13 +66,13 @@ public static class HttpServer
         Func<Microsoft.AspNetCore.Http.HttpRequest, Task<PageResult?>>? handler =
             app.HasRoutes || app.Settings.Auth.PasskeyOrigin is not null || app.Settings.Auth.Provider is not null ? app.HandleAsync : null;
         // A non-null result from the before hook wins; null passes the request on to the handler.
-        var serve = before is null ? handler
-            : async request => await before(request) ?? (handler is null ? null : await handler(request));
+        var serve = handle is null ? handler
+            : async request => await handle(request) ?? (handler is null ? null : await handler(request));
         LocalApi.Install();
         LocalApi.Serve(app);
         // Live reload watches the project directory when there is a project, otherwise the site
         // root.
-        return RunAndForget(app, PageServer.RunAsync(site, port, host, log, serve, stop, started,
+        return RunAndForget(app, PageServer.RunAsync(site, port, host, error, serve, stop, report,
             liveReload ? project?.Directory ?? site.Root : null));
     }
 
@@ -107,7 +107,7 @@ public static class HttpServer
             }
         }
         var (authData, authState) = AuthApp.StorageFolders(projectRoot,
-            AppFolders.AppNameFor(projectRoot), settings);
+            AppFolders.AppNameFor(projectRoot, null), settings);
         HideAuthStores(authData, authState);
         // The auth settings may name their own folder.
         if (settings.Folder is { } folder)
@@ -160,7 +160,7 @@ public static class HttpServer
     /// (<paramref name="plain"/> for the editor) or as JSON with the merged schemas inline
     /// (<paramref name="json"/>).</summary>
     public static int ListRoutes(string siteFolder, ProjectConfig? project, TextWriter output, TextWriter error,
-        bool verbose = false, bool plain = false, bool json = false)
+        bool verbose = false, bool plain = false, bool asJson = false)
     {
         HttpApp app;
         int NoRoutes()
@@ -173,16 +173,16 @@ public static class HttpServer
         catch (FileNotFoundException ex) { ErrorReport.Write(error, ex); return 2; }
         // JSON output checks for routes later, after the startup config and the table load, and
         // fails only when there are no route files and no entries.
-        if (!json && !app.HasRoutes) return NoRoutes();
+        if (!asJson && !app.HasRoutes) return NoRoutes();
         try
         {
-            if (json)
+            if (asJson)
             {
                 // The merged route table as JSON, schemas inline.
                 app.LoadStartupConfig();
-                var routes = RouteCatalog.Entries(app, app.Table(), null, null, null, withVersions: false);
+                var routes = RouteCatalog.Entries(app, app.Table(), null, null, null, includeData: true);
                 if (!app.HasRoutes && routes.Count == 0) return NoRoutes();
-                output.WriteLine(Runtime.Values.ToJson(routes, indent: true));
+                output.WriteLine(Runtime.Values.ToJson(routes, indented: true));
                 return 0;
             }
             if (plain) { output.Write(HttpApp.Describe(app.LoadRoutes(), app.SiteRoot)); return 0; }
