@@ -70,7 +70,8 @@ public static class ScriptConverter
         IEnumerable<MarkupNode> roots = document.Children;
         if (document.RootElements.ToList() is [{ Name: "kscript" } root]) roots = root.Children;
         writer.Body(roots, 0);
-        writer.Result.Text = writer.Out.ToString();
+        // A package markup names on an element is imported in code, which names it only there.
+        writer.Result.Text = string.Concat(writer.Packages.Except(writer.Imported).Select(p => "import " + p + "\n")) + writer.Out;
         return writer.Result;
     }
 
@@ -86,6 +87,7 @@ public static class ScriptConverter
     {
         public readonly StringBuilder Out = new();
         public readonly ConversionResult Result = new();
+        public readonly SortedSet<string> Packages = new(), Imported = new();
         private readonly Dictionary<string, ElementInfo?> infos = new();
 
         private ElementInfo? Info(string name)
@@ -327,7 +329,7 @@ public static class ScriptConverter
                     Out.Append("import ");
                     if (A("names") is { } names && path is not null) Out.Append(names).Append(" from ").Append(Str(path));
                     else if (path is not null) Out.Append(Str(path));
-                    else if (A("package") is { } package) Out.Append(package);
+                    else if (A("package") is { } package) { Out.Append(package); Imported.Add(package); }
                     else return false;
                     if (A("as") is { } alias) Out.Append(" as ").Append(alias);
                     Line("");
@@ -434,7 +436,8 @@ public static class ScriptConverter
         /// <summary>A type, model, event, error or job: its header, options, rules, members and handlers.</summary>
         private void Declaration(MarkupElement e, string name, List<MarkupNode> inner, List<MarkupNode> handlers, int depth)
         {
-            bool IsRule(string a) => Lexicon.TypeRuleWords.Contains(a) || e.Name == "model" && Lexicon.ModelSettingNames.Contains(a);
+            // A model's settings go with its options, in brackets.
+            bool IsRule(string a) => Lexicon.TypeRuleWords.Contains(a);
             var header = new HashSet<string> { "name", "with", "extends", "description", "private" };
             var options = e.Attributes.Where(a => !header.Contains(a.Name) && !IsRule(a.Name)).ToList();
             Out.Append(e.Name).Append(' ').Append(name);
@@ -480,7 +483,9 @@ public static class ScriptConverter
 
         private void Generic(MarkupElement e, IEnumerable<MarkupAttribute> attributes, List<MarkupNode> body, int depth)
         {
-            Out.Append(e.Name);
+            var bare = ElementInfo.BareName(e.Name);
+            if (bare != e.Name && Info(bare) is { Package: { } package }) Packages.Add(package);
+            Out.Append(bare);
             var list = attributes.ToList();
             if (list.Count > 0) Out.Append('(').Append(Arguments(e, list)).Append(')');
             if (body.FirstOrDefault() is MarkupText text)
