@@ -117,7 +117,7 @@ public static class ScriptConverter
             switch (node)
             {
                 case MarkupComment c:
-                    Out.Append(indent).Append("<!-- ").Append(c.IsDoc ? c.Text.Trim() : c.Text.Trim().Replace("-->", "-- >")).Append(" -->\n");
+                    Out.Append(indent).Append("<!-- ").Append(c.Text.Trim().Replace("-->", "-- >")).Append(" -->\n");
                     return;
                 case MarkupText t when t.IsWhitespace:
                     if (IsBlankLine(t)) Out.Append('\n');
@@ -144,7 +144,7 @@ public static class ScriptConverter
                 var quote = value.Contains('"') && !value.Contains('\'') ? '\'' : '"';
                 Out.Append('=').Append(quote).Append(quote == '"' ? Escape(value, true) : Escape(value, false)).Append(quote);
             }
-            // Function blocks are read out of an expression's own text, so they are not written again.
+            // Function blocks are read out of an expression's own text, so only the children are written.
             var children = e.Children.Where(n => n is not MarkupText t || !t.IsWhitespace || IsBlankLine(t)).ToList();
             while (children.Count > 0 && children[^1] is MarkupText { IsWhitespace: true }) children.RemoveAt(children.Count - 1);
             while (children.Count > 0 && children[0] is MarkupText { IsWhitespace: true }) children.RemoveAt(0);
@@ -490,7 +490,11 @@ public static class ScriptConverter
             if (list.Count > 0) Out.Append('(').Append(Arguments(e, list)).Append(')');
             if (body.FirstOrDefault() is MarkupText text)
             {
-                Out.Append(' ').Append(Content(body.Count == 1 ? text.Value : text.Value.Trim()));
+                // Text an element reads as code keeps the code's spelling rather than a template's.
+                var code = Info(e.Name)?.Content;
+                Out.Append(' ').Append(code is ContentKind.Code or ContentKind.Statements or ContentKind.Expression
+                    ? Str(Spelled(text.Value, statements: code != ContentKind.Expression))
+                    : Content(body.Count == 1 ? text.Value : text.Value.Trim()));
                 body = body.Skip(1).ToList();
             }
             if (body.OfType<MarkupText>().Any(t => !t.IsWhitespace))
