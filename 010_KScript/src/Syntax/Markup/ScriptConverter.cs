@@ -280,7 +280,9 @@ public static class ScriptConverter
             else Out.Append(indent);
             if (Statement(e, body, depth))
             {
-                if (Info(e.Name) is { } info && e.Attributes.FirstOrDefault(a => info.GetAttribute(a.Name) is null && !Lexicon.ModelSettingNames.Contains(a.Name)) is { } stray)
+                // A declaration writes every attribute (options in brackets), and '///' writes a description.
+                if (e.Name is not ("type" or "model" or "event" or "error" or "job") && Info(e.Name) is { } info
+                    && e.Attributes.FirstOrDefault(a => info.GetAttribute(a.Name) is null && !(a.Name == "description" && Documented.Contains(e.Name))) is { } stray)
                     Result.Warnings.Add($"<{e.Name}> takes no {stray.Name}, so its code form leaves it out.");
                 return;
             }
