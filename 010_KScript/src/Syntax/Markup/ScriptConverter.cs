@@ -540,6 +540,8 @@ public static class ScriptConverter
             // A choice or a name stands bare; other text goes in quotes, which keep it exactly.
             var plain = value.Length > 0 && char.IsLetter(value[0]) && value.All(c => char.IsLetterOrDigit(c) || c is '_' or '.');
             if (plain && (!CodeArguments.IsText(kind) || meta?.IsName == true || meta?.Options.Contains(value) == true)) return value;
+            // Text other than a template keeps a bracketed list as written, so it stays a list.
+            if (kind != AttributeKind.Template && value.Trim() is ['[', .., ']'] list) return list;
             return CodeArguments.IsText(kind) ? Text(value) : Str(value);
         }
     }
