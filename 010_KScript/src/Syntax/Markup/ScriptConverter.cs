@@ -94,7 +94,13 @@ public static class ScriptConverter
         {
             var bare = ElementInfo.BareName(name);
             if (infos.TryGetValue(bare, out var known)) return known;
-            try { known = PackageRegistry.Default.FindElement(bare).Select(p => p.Elements[bare].Info).FirstOrDefault(); }
+            // Where several packages hold the name, one the script imports wins, then Core.
+            try
+            {
+                known = PackageRegistry.Default.FindElement(bare)
+                    .OrderBy(p => Imported.Contains(p.Name, StringComparer.OrdinalIgnoreCase) ? 0 : p.Name == "KScript.Core" ? 1 : 2)
+                    .Select(p => p.Elements[bare].Info).FirstOrDefault();
+            }
             catch (Exception) { known = null; }
             return infos[bare] = known;
         }
@@ -129,6 +135,7 @@ public static class ScriptConverter
                     return;
             }
             var e = (MarkupElement)node;
+            if (e.Name == "import" && e.GetAttributeValue("package") is { } imported) Imported.Add(PackageRegistry.Normalise(imported));
             if (e.FunctionBlocks.Count > 0)
                 Result.Warnings.Add($"<{e.Name}> holds a fn(...) {{ }} block, which markup does not read: write fn(x) => value, or a <fn> passed as @name.");
             // Arguments written in code are first brought to the form markup holds.
@@ -331,7 +338,7 @@ public static class ScriptConverter
                     Out.Append("import ");
                     if (A("names") is { } names && path is not null) Out.Append(names).Append(" from ").Append(Str(path));
                     else if (path is not null) Out.Append(Str(path));
-                    else if (A("package") is { } package) { Out.Append(package); Imported.Add(package); }
+                    else if (A("package") is { } package) { Out.Append(package); Imported.Add(PackageRegistry.Normalise(package)); }
                     else return false;
                     if (A("as") is { } alias) Out.Append(" as ").Append(alias);
                     Line("");
