@@ -503,7 +503,7 @@ public static class ScriptConverter
                 var code = Info(e.Name)?.Content;
                 Out.Append(' ').Append(code is ContentKind.Code or ContentKind.Statements or ContentKind.Expression
                     ? Str(Spelled(text.Value, statements: code != ContentKind.Expression))
-                    : Content(body.Count == 1 ? text.Value : text.Value.Trim()));
+                    : Content(text.Value));
                 body = body.Skip(1).ToList();
             }
             if (body.OfType<MarkupText>().Any(t => !t.IsWhitespace))
