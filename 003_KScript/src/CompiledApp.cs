@@ -11,9 +11,9 @@ internal static class CompiledApp
     /// <summary> True when this copy of the CLI is running a compiled application rather than KScript itself. </summary>
     public static bool IsCompiled => AppContext.GetData(ConfigProperty) is string;
 
-    /// <summary> Finds the manifest through the search directories the managed host reports. </summary>
+    /// <summary> Finds the manifest through the search directories the managed host reports, then the app's own folder (a program with no native libraries left has no search directories). </summary>
     public static string FindManifest()
-        => FindManifest(AppContext.GetData(ConfigProperty) as string, AppContext.GetData("NATIVE_DLL_SEARCH_DIRECTORIES") as string);
+        => FindManifest(AppContext.GetData(ConfigProperty) as string, AppContext.GetData("NATIVE_DLL_SEARCH_DIRECTORIES") + Path.PathSeparator.ToString() + AppContext.BaseDirectory);
 
     /// <summary>
     /// Returns null when either value is missing or no directory holds the file. Directories are
