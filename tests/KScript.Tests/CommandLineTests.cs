@@ -379,6 +379,35 @@ public class CommandLineTests : IDisposable
     }
 
     [Fact]
+    public void CompilePacksAScriptIntoTheRuntime()
+    {
+        // a runtime as a release ships it, in miniature: a launcher with the bundle marker, and the
+        // deps, runtimeconfig and kscript.dll (which knows the compiled-app property) inside
+        var host = new byte[64];
+        KScript.Compile.SingleFileBundle.Signature.CopyTo(host, 16);
+        var runtime = new KScript.Compile.SingleFileBundle { Host = host };
+        runtime.Entries.Add(KScript.Compile.BundleEntry.FromBytes("kscript.deps.json", KScript.Compile.BundleFileType.DepsJson,
+            Encoding.UTF8.GetBytes("{\"targets\":{\"net10.0/linux-x64\":{\"kscript/1.0.0\":{}}},\"libraries\":{\"kscript/1.0.0\":{\"type\":\"project\"}}}")));
+        runtime.Entries.Add(KScript.Compile.BundleEntry.FromBytes("kscript.runtimeconfig.json", KScript.Compile.BundleFileType.RuntimeConfigJson,
+            Encoding.UTF8.GetBytes("{\"runtimeOptions\":{}}")));
+        runtime.Entries.Add(KScript.Compile.BundleEntry.FromBytes("kscript.dll", KScript.Compile.BundleFileType.Assembly,
+            Encoding.Unicode.GetBytes(CompiledApp.ConfigProperty)));
+        var runtimeFile = Path.Combine(dir, "runtime", "kscript");
+        Directory.CreateDirectory(Path.GetDirectoryName(runtimeFile)!);
+        File.WriteAllBytes(runtimeFile, runtime.ToBytes());
+        var script = Write("app/hi.kscript", "echo 'hi'\n");
+
+        var (code, output, error) = Kscript("compile", script, "--runtime", runtimeFile, "--target", "linux-x64");
+        Assert.True(code == 0, error);
+        var program = KScript.Compile.SingleFileBundle.Read(Path.Combine(dir, "app", "dist", "linux-x64", "hi"));
+        Assert.Equal("echo 'hi'\n", Encoding.UTF8.GetString(program.Find("kscript-app/app/hi.kscript")!.Content()));
+        var manifest = JsonNode.Parse(program.Find("kscript-app/kscript-app.json")!.Content())!;
+        Assert.Equal("script", (string?)manifest["kind"]);
+        Assert.Equal("app/hi.kscript", (string?)manifest["main"]);
+        Assert.Equal(2, Kscript("compile", script, "--target", "amiga").Code);
+    }
+
+    [Fact]
     public void LspAnswersInitializeOnStdio()
     {
         var stdin = Framed(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "initialize", ["params"] = new JsonObject() })
