@@ -206,7 +206,7 @@ public static class Stylesheets
 
         var name = new string(tag.Skip(1).TakeWhile(c => char.IsLetterOrDigit(c) || c is '-' or '.' or '_').ToArray());
         // an unknown tag, or a known non-body one, is still a markup element
-        open.Push(!Contents.Value.TryGetValue(name, out var content) || content == ContentKind.Markup);
+        open.Push(!Contents.Value.TryGetValue(name, out var content) || content is ContentKind.Markup or ContentKind.LineBlock);
     }
 
     /// <summary>The end of the KScript tag starting at <paramref name="start"/>, or -1.</summary>

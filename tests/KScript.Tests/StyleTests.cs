@@ -16,6 +16,15 @@ public class StyleTests
     }
 
     [Fact]
+    public void TagsInAStylesheetChooseAndRepeatCss()
+    {
+        var css = Stylesheets.CompileText(
+            "<if test=\"$vars.dark\">\nbody { background: #000; }\n</if>\n<for each=\"n\" in=\"[1, 2]\">\n.m-{$n} { margin: {@rem($n * 4)}; }\n</for>\n",
+            Path.Combine(Path.GetTempPath(), "tags.ks.css"), new() { ["dark"] = true });
+        Assert.Equal("body { background: #000; }\n.m-1 { margin: 0.25rem; }\n.m-2 { margin: 0.5rem; }\n", css);
+    }
+
+    [Fact]
     public void UnclosedExpressionGivesItsLine()
     {
         var error = Assert.Throws<KScriptException>(() => Stylesheets.CompileText(
