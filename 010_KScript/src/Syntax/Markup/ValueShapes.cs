@@ -1,7 +1,7 @@
 namespace KScript.Syntax.Markup;
 
 /// <summary>Which elements hand a value back. (Read by the language analysis; it belongs with the markup
-/// model, and stands here until 010 holds it.)</summary>
+/// model.)</summary>
 public static class ValueShapes
 {
     /// <summary>A <c>return</c> that gives a value.</summary>
