@@ -109,7 +109,13 @@ public class CommandLineTests : IDisposable
     }
 
     [Fact]
-    public void EnvNeedsAName() => Assert.Equal(2, Kscript("--env").Code);
+    public void EnvNeedsAName()
+    {
+        var (code, _, error) = Kscript("--env");
+        Assert.Equal(2, code);
+        Assert.Contains("Argument error: --env needs a name", error);
+        Assert.DoesNotContain("System.ArgumentException", error);   // a usage error shows no .NET trace
+    }
 
     [Fact]
     public void VersionPrintsTheVersion()

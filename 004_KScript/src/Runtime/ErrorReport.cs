@@ -9,8 +9,8 @@ namespace KScript.Runtime;
 /// </summary>
 public static class ErrorReport
 {
-    /// <summary>Set by --stack-trace: reports also show the .NET exception and its stack.</summary>
-    public static bool StackTrace { get; set; }
+    /// <summary>Set by --stack-trace or KSCRIPT_STACK_TRACE=1: reports also show the .NET exception and its stack.</summary>
+    public static bool StackTrace { get; set; } = Environment.GetEnvironmentVariable("KSCRIPT_STACK_TRACE") == "1";
 
     /// <summary>Any failure as a script error: a KScriptException as it is, another error by its kind, anything unforeseen as Internal.</summary>
     public static KScriptException ToKScript(Exception ex) => ex switch
@@ -21,6 +21,7 @@ public static class ErrorReport
         UnauthorizedAccessException => new KScriptException(ex.Message, "Access", ex),
         IOException => new KScriptException(ex.Message, "IO", ex),
         OperationCanceledException => new KScriptException(ex.Message, "Cancelled", ex),
+        ArgumentException => new KScriptException(ex.Message, "Argument", ex),
         _ => new KScriptException(ex.Message, "Internal", ex)
     };
 
