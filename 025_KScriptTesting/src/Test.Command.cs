@@ -117,7 +117,7 @@ public static class TestCommand
     }
 
     // Load every named path's config up front, so a broken config fails before any test runs
-    foreach (var named in paths.Where(p => Directory.Exists(p) || File.Exists(p)))
+    foreach (var named in paths.Select(p => Path.Combine(cwd, p)).Where(p => Directory.Exists(p) || File.Exists(p)))
     {
       try { ProjectConfig.FindAndLoad(Directory.Exists(named) ? named : Path.GetDirectoryName(Path.GetFullPath(named))!); }
       catch (ProjectConfigException ex) { return Fail(error, ex); }
@@ -135,7 +135,7 @@ public static class TestCommand
     int runOnce(bool first = false)
     {
       var badPaths = new List<string>();
-      var files = TestRunner.Discover(paths, badPaths);
+      var files = TestRunner.Discover(paths, badPaths, cwd);
       foreach (var bad in badPaths) new CliOutput(error).Error($"There is no file or folder at '{bad}'.", format: true);
       if (badPaths.Count > 0) return 2;
       if (files.Count == 0)

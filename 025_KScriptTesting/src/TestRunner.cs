@@ -74,15 +74,16 @@ public static class TestRunner
 
     /// <summary>The test files reachable from the given paths: each file is taken as given,
     /// each folder is scanned recursively for test file names, or for the project's own
-    /// patterns. Result paths are full and de-duplicated.</summary>
-    public static List<string> Discover(IEnumerable<string> paths, List<string>? missing = null)
+    /// patterns. Relative paths are read from baseDirectory (the current folder by default).
+    /// Result paths are full and de-duplicated.</summary>
+    public static List<string> Discover(IEnumerable<string> paths, List<string>? missing = null, string? baseDirectory = null)
     {
         List<string> files = new();
         HashSet<string> seen = new(OperatingSystem.IsLinux() ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
 
         foreach (string path in paths)
         {
-            string full = Path.GetFullPath(path);
+            string full = Path.GetFullPath(Path.Combine(baseDirectory ?? "", path));
             if (File.Exists(full))
             {
                 if (seen.Add(full)) files.Add(full);

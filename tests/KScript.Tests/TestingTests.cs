@@ -73,6 +73,14 @@ public class TestingTests
     }
 
     [Fact]
+    public void RelativePathIsReadFromTheWorkingDirectory()
+    {
+        var (code, output) = Test(Project(), Path.Combine("tests", "text.test.ks.xml"));
+        Assert.Equal(0, code);
+        Assert.Equal("Tests:    1 passed, 1 total", Tests(output));
+    }
+
+    [Fact]
     public void FilterPicksTests()
     {
         var (code, output) = Test(Project(), "--filter", "adds two");
