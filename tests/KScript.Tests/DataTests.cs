@@ -57,6 +57,25 @@ public class DataTests
     }
 
     [Fact]
+    public void ShippedMixinsAddTimestampsAndSoftDeletes()
+    {
+        string output = Run(Folder(), """
+            import KScript.Data
+            model Note extends Timestamps, SoftDeletes {
+              text: string
+            }
+            $db->create_table(Note)
+            $note = Note->create(text: 'hi')
+            echo $note.created_at->format('yyyy') == @now()->format('yyyy')
+            $note->delete()
+            echo Note->count()
+            $note->restore()
+            echo Note->count()
+            """);
+        Assert.Equal("true\n0\n1", output);
+    }
+
+    [Fact]
     public void RelationsLinkRecords()
     {
         string output = Run(Folder(), """
