@@ -128,6 +128,26 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void CatchSeesAMissingFileFromACommand()
+    {
+        // The same once the loop body is compiled (past 64 runs) as in the tree.
+        Assert.Equal("100 100\n", Out("""
+            import KScript.IO
+            $a = 0
+            $b = 0
+            for i in 0..100 {
+              try {
+                $t = @read_text('h004-missing.txt')
+              } catch FileNotFound as e {
+                $a += 1
+              }
+              $b += @read_text('h004-missing.txt') catch FileNotFound => 1
+            }
+            echo "{$a} {$b}"
+            """));
+    }
+
+    [Fact]
     public void BreakOutsideALoopIsASyntaxError()
     {
         var error = Assert.Throws<KScriptException>(() => Run("echo 'a'\nbreak\n"));

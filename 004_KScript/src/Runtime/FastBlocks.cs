@@ -842,6 +842,12 @@ internal sealed partial class FastBlocks
             {
                 return env.Fail(e, module);
             }
+            catch (Exception other) when (other is not (KScriptException or ControlSignal) && Interpreter.Wrap(other) != null)
+            {
+                // A host's failure (a missing file...) becomes the script error the interpreter
+                // makes of it at the statement, so a try around it catches it.
+                throw StatementError(other, e);
+            }
         };
     }
 

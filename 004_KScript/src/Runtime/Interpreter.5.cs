@@ -438,7 +438,8 @@ public sealed partial class Interpreter
                 {
                     return Evaluate(c.Protected, scope, ctx);
                 }
-                catch (KScriptException error) when (c.ErrorType == null || ErrorTypes.Matches(error, c.ErrorType))
+                // A host's failure (a missing file...) is matched as the script error it stands for.
+                catch (Exception thrown) when (thrown is not ControlSignal && Wrap(thrown) is { } error && (c.ErrorType == null || ErrorTypes.Matches(error, c.ErrorType)))
                 {
                     // The binding lives in a child scope, so the error variable is visible only to
                     // the fallback and never leaks into the enclosing scope.
@@ -457,6 +458,7 @@ public sealed partial class Interpreter
                     // value for the failure to count as handled.
                     if (Values.Unwrap(fallback) == null)
                     {
+                        if (thrown != error) throw error;
                         throw;
                     }
 
