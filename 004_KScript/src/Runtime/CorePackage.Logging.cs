@@ -41,7 +41,7 @@ public sealed partial class CorePackage : KScriptPackage
             LoggerMethod("flush"));
 
         p.Element(new ElementInfo("log", "Logs its text through $log's providers, at a level. Fields add values such as { user: $id }.",
-                ContentKind.Body,
+                ContentKind.Template,
                 attributes: new[]
                 {
                     new AttributeInfo("level", AttributeKind.Choice, "How serious it is (default info).") { Type = WordUnion.Write(LogLevels.Names.Take(6)) },
