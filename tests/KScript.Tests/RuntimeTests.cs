@@ -130,20 +130,26 @@ public class RuntimeTests
     [Fact]
     public void CatchSeesAMissingFileFromACommand()
     {
-        // The same once the loop body is compiled (past 64 runs) as in the tree.
-        Assert.Equal("100 100\n", Out("""
+        // The same once the loop body is compiled (past 64 runs) as in the tree, at the line that failed.
+        Assert.Equal("Type 6, FileNotFound 9, 100\n", Out("""
             import KScript.IO
-            $a = 0
+            $seen = []
             $b = 0
             for i in 0..100 {
               try {
-                $t = @read_text('h004-missing.txt')
+                if $i == 98 { $n = 'abc'->to_number() }
+                $a = 1
+                if $i == 99 {
+                  $t = @read_text('h004-missing.txt')
+                }
               } catch FileNotFound as e {
-                $a += 1
+                $seen = $seen->push("FileNotFound {$e.line}")
+              } catch e {
+                $seen = $seen->push("{$e.type} {$e.line}")
               }
               $b += @read_text('h004-missing.txt') catch FileNotFound => 1
             }
-            echo "{$a} {$b}"
+            echo "{$seen->join(', ')}, {$b}"
             """));
     }
 

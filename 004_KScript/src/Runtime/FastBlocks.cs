@@ -842,10 +842,11 @@ internal sealed partial class FastBlocks
             {
                 return env.Fail(e, module);
             }
-            catch (Exception other) when (other is not (KScriptException or ControlSignal) && Interpreter.Wrap(other) != null)
+            catch (Exception other) when (Interpreter.Wrap(other) != null)
             {
-                // A host's failure (a missing file...) becomes the script error the interpreter
-                // makes of it at the statement, so a try around it catches it.
+                // An error, or a host's failure (a missing file...) as the script error it stands
+                // for, is placed at the statement as the interpreter places it, so a try around it
+                // catches it and sees its line.
                 throw StatementError(other, e);
             }
         };
