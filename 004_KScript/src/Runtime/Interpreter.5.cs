@@ -439,7 +439,7 @@ public sealed partial class Interpreter
                     return Evaluate(c.Protected, scope, ctx);
                 }
                 // A host's failure (a missing file...) is matched as the script error it stands for.
-                catch (Exception thrown) when (thrown is not ControlSignal && Wrap(thrown) is { } error && (c.ErrorType == null || ErrorTypes.Matches(error, c.ErrorType)))
+                catch (Exception thrown) when (Wrap(thrown) is { } error && (c.ErrorType == null || ErrorTypes.Matches(error, c.ErrorType)))
                 {
                     // The binding lives in a child scope, so the error variable is visible only to
                     // the fallback and never leaks into the enclosing scope.
