@@ -89,6 +89,25 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void FunctionLoopsSeeTheFunctionsVariables()
+    {
+        // A function body is compiled at its first call; its loops read and change its variables.
+        Assert.Equal("6 3\n", Out("""
+            fn total(list) {
+              $sum = 0
+              for x in $list { $sum = $sum + $x }
+              return $sum
+            }
+            fn last(list) {
+              $found = 0
+              for x in $list { $found = $x }
+              return $found
+            }
+            echo "{@total([1, 2, 3])} {@last([1, 2, 3])}"
+            """));
+    }
+
+    [Fact]
     public void CatchClauseSeesTheError()
     {
         Assert.Equal("caught Argument: bad\n", Out("""

@@ -33,10 +33,10 @@ internal sealed partial class FastBlocks
                 // A slot whose boxed side is Unset has no value yet, so the read falls back to the
                 // outer scope.
                 return cells[c].O != Unset
-                        ? cells[c].O
+                        ? cells[c].Value
                         : outside.Invoke(e);
             }),
-            _ => new(e => LexicalValue(e, it.Variable(name, v, e.Scope, ctx), slots))
+            _ => new(e => LexicalValue(e, outside, slots))
         };
     }
 

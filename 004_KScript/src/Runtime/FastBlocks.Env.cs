@@ -127,12 +127,13 @@ internal sealed partial class FastBlocks
         return double.IsNaN(count) || count > int.MaxValue ? -1 : (int)Math.Max(0, count);
     }
 
-    /// <summary>A name several of the region's scopes may hold: the nearest slot that holds it, else the value read outside.</summary>
-    private static object? LexicalValue(Env env, object? outside, int[] slots)
+    /// <summary>A name several of the region's scopes may hold: the nearest slot that holds it, else the value read outside
+    /// (only then, as the name may be in no scope outside the region).</summary>
+    private static object? LexicalValue(Env env, Expr outside, int[] slots)
     {
         foreach (var c in slots)
             if (!ReferenceEquals(env.Slots[c].O, Unset)) return env.Slots[c].Value;
-        return outside;
+        return outside(env);
     }
 
     // ---- expression compilers this build doesn't have: they decline, and the node is evaluated by
