@@ -89,6 +89,25 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void FunctionLoopsSeeTheFunctionsVariables()
+    {
+        // A function body is compiled at its first call; its loops read and change its variables.
+        Assert.Equal("6 3\n", Out("""
+            fn total(list) {
+              $sum = 0
+              for x in $list { $sum = $sum + $x }
+              return $sum
+            }
+            fn last(list) {
+              $found = 0
+              for x in $list { $found = $x }
+              return $found
+            }
+            echo "{@total([1, 2, 3])} {@last([1, 2, 3])}"
+            """));
+    }
+
+    [Fact]
     public void CatchClauseSeesTheError()
     {
         Assert.Equal("caught Argument: bad\n", Out("""
@@ -125,6 +144,32 @@ public class RuntimeTests
             """));
         var error = Assert.Throws<KScriptException>(() => Run("try {\n  throw Argument \"x\"\n} catch err when $err.type == 'IO' {\n  echo 'io'\n}\n"));
         Assert.Equal("Argument", error.Type);
+    }
+
+    [Fact]
+    public void CatchSeesAMissingFileFromACommand()
+    {
+        // The same once the loop body is compiled (past 64 runs) as in the tree, at the line that failed.
+        Assert.Equal("Type 6, FileNotFound 9, 100\n", Out("""
+            import KScript.IO
+            $seen = []
+            $b = 0
+            for i in 0..100 {
+              try {
+                if $i == 98 { $n = 'abc'->to_number() }
+                $a = 1
+                if $i == 99 {
+                  $t = @read_text('h004-missing.txt')
+                }
+              } catch FileNotFound as e {
+                $seen = $seen->push("FileNotFound {$e.line}")
+              } catch e {
+                $seen = $seen->push("{$e.type} {$e.line}")
+              }
+              $b += @read_text('h004-missing.txt') catch FileNotFound => 1
+            }
+            echo "{$seen->join(', ')}, {$b}"
+            """));
     }
 
     [Fact]

@@ -842,6 +842,13 @@ internal sealed partial class FastBlocks
             {
                 return env.Fail(e, module);
             }
+            catch (Exception other) when (Interpreter.Wrap(other) != null)
+            {
+                // An error, or a host's failure (a missing file...) as the script error it stands
+                // for, is placed at the statement as the interpreter places it, so a try around it
+                // catches it and sees its line.
+                throw StatementError(other, e);
+            }
         };
     }
 
