@@ -782,7 +782,8 @@ sealed partial class CommandLine
         try { global = TakeGlobalOptions(args); }
         catch (ArgumentException problem)
         {
-            // a bad use, not a crash: no error page, no trace
+            // a bad use, not a crash: no error page, and a trace only when --stack-trace asks
+            if (args.Contains("--stack-trace")) ErrorReport.StackTrace = true;
             ErrorReport.Write(Error, problem);
             return 2;
         }

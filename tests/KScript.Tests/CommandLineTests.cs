@@ -118,6 +118,18 @@ public class CommandLineTests : IDisposable
     }
 
     [Fact]
+    public void StackTraceCoversArgumentErrors()
+    {
+        try
+        {
+            var (code, _, error) = Kscript("--stack-trace", "--env");
+            Assert.Equal(2, code);
+            Assert.Contains("System.ArgumentException", error);
+        }
+        finally { KScript.Runtime.ErrorReport.StackTrace = false; }
+    }
+
+    [Fact]
     public void VersionPrintsTheVersion()
     {
         var (code, output, _) = Kscript("version");
