@@ -163,4 +163,15 @@ public class SyntaxTests
         // A fn block inside an expression has no markup form.
         Assert.NotEmpty(ScriptConverter.ToXml(CodeParser.Parse("[1]->each(fn(x) {\n    echo $x\n})\n")).Warnings);
     }
+
+    [Fact]
+    public void ScriptOnlyContextsStillCountAsScript()
+    {
+        // <config> (TopLevel) and <log_provider> (Config) are script elements, so a script offers them.
+        var text = "<kscript>\n  <\n</kscript>\n";
+        var analysis = KScript.Language.Analysis.Analyzer.Analyze(text, "ctx.ks.xml");
+        var labels = new KScript.Language.Features.LanguageService().GetCompletions(analysis, text.IndexOf("<\n", 2) + 1).Select(c => c.Label).ToList();
+        Assert.Contains("config", labels);
+        Assert.Contains("log_provider", labels);
+    }
 }

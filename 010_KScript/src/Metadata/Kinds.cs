@@ -131,7 +131,8 @@ public enum ContentKind
 
 /// <summary>
 /// Everywhere (3) is Script | Page, so a test for either bit also matches Everywhere. A new context
-/// needs the next power of two, 4, and Everywhere must be widened to include it.
+/// needs the next power of two, 4, and carries the Script and/or Page bit of where it works, so
+/// tests for those bits still see it.
 /// </summary>
 [Flags]
 public enum ElementContext
@@ -139,10 +140,11 @@ public enum ElementContext
     Script = 1,
     Page = 2,
     Everywhere = 3,
-    Config = 4,
-    ScriptRoot = 8,
-    TopLevel = 16,
-    RequiresActiveUiContext = 32,
+    Config = 4 | Script,
+    ScriptRoot = 8 | Script,
+    TopLevel = 16 | Script,
+    // A page's layout or a component's render: both a page and a script.
+    RequiresActiveUiContext = 32 | Everywhere,
     // Elements that run where a script runs.
     OutsideEvaluation = Script,
     Statement = Script,
