@@ -297,6 +297,17 @@ public class RuntimeTests
         Assert.Equal("Config", error.Type);
     }
 
+    [Fact]
+    public void RoundWithoutDigitsRoundsToAWholeNumber() => Assert.Equal("3\n", Out("echo 2.5->round()\n"));
+
+    [Fact]
+    public void UnknownArgumentNameIsAnArgumentError()
+    {
+        var error = Assert.Throws<KScriptException>(() => Run("echo @now()->add(hours: 2)\n"));
+        Assert.Equal("Argument", error.Type);
+        Assert.Contains("no parameter named 'hours'", error.Message);
+    }
+
     // ---- the command reference and its output ----
 
     [Fact]

@@ -713,7 +713,7 @@ public static class ArgumentBinder
 
 		switch (problem.Kind)
 		{
-			case BindingProblemKind.UnknownName:
+			case BindingProblemKind.NotAValue:
 				return NotAValue(call, (BareWord)values[problem.Argument], slot, slots);
 			case BindingProblemKind.Extraneous:
 				return new($"{call.Display} takes {Count(slots.Count)} but was given {problem.Count}.", "Argument");

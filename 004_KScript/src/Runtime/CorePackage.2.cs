@@ -89,7 +89,7 @@ public sealed partial class CorePackage : KScriptPackage
         const string text = "number";
 
         p.Method(text, "round", "digits?: number", "Rounded to a number of decimal places (0 by default).", "number",
-            (t, c) => t is BigInteger ? t : Math.Round(N(t), Math.Clamp(c.Int(0), 0, 15), MidpointRounding.AwayFromZero));
+            (t, c) => t is BigInteger ? t : Math.Round(N(t), Math.Clamp(c.Int(0, 0), 0, 15), MidpointRounding.AwayFromZero));
         p.Method(text, "floor", "", "Rounded down.", "number",
             (t, _) => t is BigInteger ? t : Math.Floor(N(t)));
         p.Method(text, "ceil", "", "Rounded up.", "number",

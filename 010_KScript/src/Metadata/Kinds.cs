@@ -69,8 +69,8 @@ public enum BindingProblemKind
     CallbackByName = 100,
     Extraneous = TooMany,
     Repeated = GivenTwice,
-    Unconsumed = 101,
-    UnknownParameter = 102,
+    Unconsumed = NoSlotLeft,
+    UnknownParameter = UnknownName,
 }
 
 public enum BindingRole
