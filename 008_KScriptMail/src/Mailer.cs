@@ -83,14 +83,16 @@ internal static class Mailer
             mail.ReplyToList.Add(Address(message.ReplyTo, "reply_to"));
         }
 
-        // The html is the main body, and a plain text view, given or derived, goes alongside it
-        // for clients that don't show html.
+        // The html is the main body, and a plain text view, given or derived, goes before it
+        // for clients that don't show html (the last alternative is the preferred one).
         if (message.Html != null)
         {
-            mail.Body = message.Html;
-            mail.IsBodyHtml = true;
             string plain = message.Text ?? MailMessage.PlainText(message.Html);
-            mail.AlternateViews.Add(AlternateView.CreateAlternateViewFromString(plain, Encoding.UTF8, "text/plain"));
+            AlternateView text = AlternateView.CreateAlternateViewFromString(plain, Encoding.UTF8, "text/plain");
+            AlternateView html = AlternateView.CreateAlternateViewFromString(message.Html, Encoding.UTF8, "text/html");
+            text.TransferEncoding = html.TransferEncoding = System.Net.Mime.TransferEncoding.QuotedPrintable;
+            mail.AlternateViews.Add(text);
+            mail.AlternateViews.Add(html);
         }
         else
         {

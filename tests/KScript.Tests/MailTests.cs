@@ -82,6 +82,7 @@ public class MailTests
         Assert.Contains("Subject: Welcome", received);
         Assert.Contains("joan@example.com", received);
         Assert.Contains("signing up", received);
+        Assert.Contains("Content-Type: text/html", received);
     }
 
     [Fact]

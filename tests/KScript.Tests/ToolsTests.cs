@@ -151,6 +151,17 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void MakeModelWritesTheFieldsGiven()
+    {
+        var project = Project();
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["model", "Post", "--fields", "title: string, views?: int", "--dir", project, "-n"], o, e));
+        Assert.True(code == 0, error);
+        var model = File.ReadAllText(Path.Combine(project, "models", "post.kscript"));
+        Assert.Contains("views?: int", model);
+        Assert.DoesNotContain("name: string", model);
+    }
+
+    [Fact]
     public void ConvertTurnsAScriptIntoXmlAndBack()
     {
         var script = Path.Combine(Temp(), "hello.kscript");
