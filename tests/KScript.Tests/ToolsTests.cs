@@ -162,6 +162,13 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void CompiledProgramKeepsWhatItsPackagesNeed()
+    {
+        var deps = JsonNode.Parse("""{ "targets": { "net10.0": { "kscript/1.0.0": { "dependencies": { "Avalonia": "11.3.0" } }, "Avalonia/11.3.0": {} } }, "libraries": {} }""")!.AsObject();
+        Assert.Contains("Avalonia", KScript.Compile.ProgramPackager.KeptLibraries(deps, "kscript", ["KScript.UI"]));
+    }
+
+    [Fact]
     public void ConvertTurnsAScriptIntoXmlAndBack()
     {
         var script = Path.Combine(Temp(), "hello.kscript");

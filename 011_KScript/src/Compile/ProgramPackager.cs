@@ -96,10 +96,10 @@ internal static class ProgramPackager {
                     refs.AddRange(dependencies.Select(pair => pair.Key));
             }
 
-        // The entry assembly is in keep before the walk starts, so if the walk reaches it,
-        // keep.Add fails and its own dependencies are never followed.
-        HashSet<string> keep = new(StringComparer.OrdinalIgnoreCase) { entryName };
-        Queue<string> todo = new(["KScript.Core", .. packages]);
+        // The packages are built into the entry assembly, so the walk starts from it and keeps
+        // the libraries it depends on (Avalonia for a window, the ASP.NET pack for a site...).
+        HashSet<string> keep = new(StringComparer.OrdinalIgnoreCase);
+        Queue<string> todo = new([entryName, "KScript.Core", .. packages]);
 
         while (todo.Count > 0) {
             string name = todo.Dequeue();
