@@ -37,6 +37,13 @@ public sealed class DocsTests
     }
 
     [Fact]
+    public void TranslationReadsTheExportedPages()
+    {
+        // kscript docs --translate reads each exported page with HtmlTree; its tag pattern must compile.
+        Assert.NotNull(KScript.Docs.Translation.HtmlTree.Parse("<p>Hi <b>there</b></p>", false, false));
+    }
+
+    [Fact]
     public void DocsExportWritesPagesAssetsAndTheSearchScript()
     {
         var folder = Path.Combine(Path.GetTempPath(), "kscript-docs-" + Guid.NewGuid().ToString("N"));

@@ -177,7 +177,7 @@ internal static class HtmlTree
     /// Groups: 1 end slash, 2 tag name, 3 attributes with leading whitespace, 4 self-closing slash.
     /// A comment runs to its first --&gt;.
     /// </summary>
-    private static readonly Regex Markup = new(@"<!--[\s\S]*?-->|<(\/?)([a-zA-Z][-.:0-9_a-zA-Z@·À-ÖØ-öø-ΡΣ-ϙϛ-ϯϷ-ϿЀ-ӿԀ-ԯᴀ-ᴫᵫ-ᵷᵹ-ᶚḀ-ẛἀ-ἕἘ-Ἕἠ-ὅὈ-Ὅὐ-ὗὙὛὝὟ-ώᾀ-ᾴᾶ-ᾼιῂ-ῄῆ-ῌῐ-ΐῖ-Ίῠ-Ῥῲ-ῴῶ-ῼΩK-ÅℲⅎⅠ-ↈⱠ-ⱿꜢ-ꞇꞋ-ꞎꞐ-ꞭꞰ-ꞷꟷ-ꟿꬰ-ꭚꭜ-ꭟꭤ-ꭥﬀ-ﬆﬓ-ﬗＡ-Ｚａ-ｚ7F-\u1FFF\u200C-\u200D‿-⁀⁰-\u218FⰀ-\u2FEF、-\uD7FF豈-﷏ﷰ-�]*)((?:\s+[^>]*?(?:(?:'[^']*')|(?:""[^""]*""))?)*)\s*(\/?)>", RegexOptions.CultureInvariant);
+    private static readonly Regex Markup = new(@"<!--[\s\S]*?-->|<(\/?)([a-zA-Z][-.:0-9_a-zA-Z@·À-ÖØ-öø-ΡΣ-ϙϛ-ϯϷ-ϿЀ-ӿԀ-ԯᴀ-ᴫᵫ-ᵷᵹ-ᶚḀ-ẛἀ-ἕἘ-Ἕἠ-ὅὈ-Ὅὐ-ὗὙὛὝὟ-\u1F7Dᾀ-ᾴᾶ-ᾼιῂ-ῄῆ-ῌῐ-\u1FD3ῖ-\u1FDBῠ-Ῥῲ-ῴῶ-ῼΩ\u212A-\u212BℲⅎⅠ-ↈⱠ-ⱿꜢ-ꞇꞋ-ꞎꞐ-ꞭꞰ-ꞷꟷ-ꟿꬰ-ꭚꭜ-ꭟꭤ-ꭥﬀ-ﬆﬓ-ﬗＡ-Ｚａ-ｚ7F-\u1FFF\u200C-\u200D‿-⁀⁰-\u218FⰀ-\u2FEF、-\uD7FF豈-﷏ﷰ-�]*)((?:\s+[^>]*?(?:(?:'[^']*')|(?:""[^""]*""))?)*)\s*(\/?)>", RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Only all-lower or all-upper names take part, so "Li" never matches.
