@@ -162,6 +162,15 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void MakeMiddlewareCallsTheNextStep()
+    {
+        var project = Project();
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["middleware", "stamp", "--dir", project, "-n"], o, e));
+        Assert.True(code == 0, error);
+        Assert.Contains("return $next($request)", File.ReadAllText(Path.Combine(project, "middleware", "stamp.kscript")));
+    }
+
+    [Fact]
     public void CompiledProgramKeepsWhatItsPackagesNeed()
     {
         var deps = JsonNode.Parse("""{ "targets": { "net10.0": { "kscript/1.0.0": { "dependencies": { "Avalonia": "11.3.0" } }, "Avalonia/11.3.0": {} } }, "libraries": {} }""")!.AsObject();
