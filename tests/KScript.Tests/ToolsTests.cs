@@ -151,6 +151,33 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void MakeModelWritesTheFieldsGiven()
+    {
+        var project = Project();
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["model", "Post", "--fields", "title: string, views?: int", "--dir", project, "-n"], o, e));
+        Assert.True(code == 0, error);
+        var model = File.ReadAllText(Path.Combine(project, "models", "post.kscript"));
+        Assert.Contains("views?: int", model);
+        Assert.DoesNotContain("name: string", model);
+    }
+
+    [Fact]
+    public void MakeMiddlewareCallsTheNextStep()
+    {
+        var project = Project();
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["middleware", "stamp", "--dir", project, "-n"], o, e));
+        Assert.True(code == 0, error);
+        Assert.Contains("return $next($request)", File.ReadAllText(Path.Combine(project, "middleware", "stamp.kscript")));
+    }
+
+    [Fact]
+    public void CompiledProgramKeepsWhatItsPackagesNeed()
+    {
+        var deps = JsonNode.Parse("""{ "targets": { "net10.0": { "kscript/1.0.0": { "dependencies": { "Avalonia": "11.3.0" } }, "Avalonia/11.3.0": {} } }, "libraries": {} }""")!.AsObject();
+        Assert.Contains("Avalonia", KScript.Compile.ProgramPackager.KeptLibraries(deps, "kscript", ["KScript.UI"]));
+    }
+
+    [Fact]
     public void ConvertTurnsAScriptIntoXmlAndBack()
     {
         var script = Path.Combine(Temp(), "hello.kscript");
