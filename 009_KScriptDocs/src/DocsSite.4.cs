@@ -313,7 +313,7 @@ public sealed partial class DocsSite
             _ => "Holds HTML and KScript elements."
         });
         if (e.Context == ElementContext.Page) facts.Add("Pages only.");
-        else if (e.Context == ElementContext.Script) facts.Add("Scripts only.");
+        else if ((e.Context & ElementContext.Everywhere) == ElementContext.Script) facts.Add("Scripts only.");
         if (e.MustBeInside?.Count > 0) facts.Add("Goes inside " + string.Join(" or ", e.MustBeInside.Select(TagName)) + ".");
         if (e.MustFollow?.Count > 0) facts.Add("Follows " + string.Join(" or ", e.MustFollow.Select(TagName)) + ".");
         if (e.StepsOnly) facts.Add("Holds only " + string.Join(", ", KScript.Metadata.ContentRules.StepsOf(e, Catalog.Elements).Select(TagName)) + ".");

@@ -309,7 +309,7 @@ public sealed class DocsMarkdown
             _ => "Holds HTML and KScript elements.",
         } };
         if (e.Context == ElementContext.Page) presence.Add("Pages only.");
-        else if (e.Context == ElementContext.Script) presence.Add("Scripts only.");
+        else if ((e.Context & ElementContext.Everywhere) == ElementContext.Script) presence.Add("Scripts only.");
         if (e.MustBeInside is { Count: > 0 }) presence.Add("Goes inside " + string.Join(" or ", e.MustBeInside.Select(n => "<" + n + ">")) + ".");
         if (e.MustFollow is { Count: > 0 }) presence.Add("Follows " + string.Join(" or ", e.MustFollow.Select(n => "<" + n + ">")) + ".");
         // The allowed children are worked out by ContentRules from the whole element catalog.
