@@ -88,4 +88,13 @@ public class LanguageTests
         var analysis = Analyzer.Analyze(text, "rename.kscript");
         Assert.Equal("'1x' isn't a valid name.", new LanguageService().Rename(analysis, 1, "1x").Error);
     }
+
+    [Fact]
+    public void PagesHaveTheDefaultPackagesAndScriptsMustImportThem()
+    {
+        var page = Analyzer.Analyze("<layout path=\"_layout.html\">\n  <h1>Shop</h1>\n</layout>\n", "index.html");
+        Assert.DoesNotContain(page.Diagnostics, d => d.Code == "KS3009");
+        var script = Analyzer.Analyze("echo @redirect('/x')\n", "go.kscript");
+        Assert.Contains(script.Diagnostics, d => d.Code == "KS3009" && d.Message.Contains("KScript.Http"));
+    }
 }

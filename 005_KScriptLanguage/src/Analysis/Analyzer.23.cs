@@ -22,7 +22,7 @@ namespace KScript.Language.Analysis;
 /// </summary>
 public sealed partial class Analyzer
 {
-    bool ChecksImports => result.Kind == DocumentKind.Page;
+    bool ChecksImports => result.Kind == DocumentKind.Script;
     bool IsCode => !inComponentHtml && result.Markup.Syntax is SourceSyntax.Code;
     string FnHint(string name) => IsCode ? "fn " + name + "() { }" : "<fn name=\"" + name + "\">";
 
@@ -477,11 +477,11 @@ public sealed partial class Analyzer
         // The core package always provides the native nodes available in every document.
         ImportPackage("KScript.Core");
         result.UnqualifiedCommandPackages = unqualifiedCommandPackages;
-        // Only a page has to import what it uses; other documents get the
+        // Only a script has to import what it uses; pages and other documents get the
         // default packages plus their own imports.
         if (!ChecksImports)
         {
-            // Non-page documents get the default packages without having to import them.
+            // Non-script documents get the default packages without having to import them.
             foreach (var name in PageElementNames.DefaultPackages)
                 ImportPackage(name);
             foreach (var element in result.Markup.DescendantElements())
@@ -515,7 +515,7 @@ public sealed partial class Analyzer
             }
             else if (element.Name == "import" && element.GetAttribute("package") is { Value: not null } pkg)
             {
-                // A page's import element is hoisted but not added to pageImports.
+                // A script's import element is hoisted but not added to pageImports.
                 HoistPackageImport(element, pkg, root);
             }
         }
