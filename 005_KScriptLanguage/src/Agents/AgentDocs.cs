@@ -80,7 +80,7 @@ public static class AgentDocs
         }
 
         $tasks = @exists('tasks.json') ? @read_json('tasks.json', as: Task[]) : []
-        $count = 0 // declare or change: no $ on the left
+        $count = 0 // declare or change: $ on the left too
         for task in @open_tasks($tasks) {
           $count += 1
           echo "{ $count }. { @label($task, mark: '*') }" // read with $, call with @
@@ -101,7 +101,7 @@ public static class AgentDocs
     /// starts on a fresh line.
     /// </summary>
     internal const string Rules = """
-        - `$name` reads a variable; `name = value` sets it. `@name(...)` calls a fn or command; `$x->name(...)` calls a method; `$x.name` reads a field (a plain fact: `$response.status`, `$file.size`); `$x |> name()` pipes.
+        - `$name` reads a variable; `$name = value` sets it. `@name(...)` calls a fn or command; `$x->name(...)` calls a method; `$x.name` reads a field (a plain fact: `$response.status`, `$file.size`); `$x |> name()` pipes.
         - Text: write `"Hi { $name }"` with braces around expressions and `{{ }}` for literal braces. Lambdas: `fn(x) => $x * 2`.
         - Errors: use `guard $ready else { return }` for preconditions. Recover a value with `@load() catch FileNotFound => 'Missing'`. Share a handler across callers with `catch FileNotFound { return 'Missing' }` after a function. A null fallback propagates the original error.
         - Operators: `== !=` (loose) `=== !==` (strict) `< <= > >=` `and or not` `??` `?.` `a ? b : c` `in`. Ranges `0..10` exclude the end.
@@ -117,7 +117,7 @@ public static class AgentDocs
     /// As with Rules, the text ends in a newline so the next appended line starts cleanly.
     /// </summary>
     internal const string Mistakes = """
-        - Leaving out `$` when reading (`$count`, not `count`), or adding it when setting (`count = 1`, not `$count = 1`).
+        - Leaving out `$` when reading (`$count`, not `count`) or when setting (`$count = 1`, not `count = 1`, KS6010).
         - Write `and` and `or` for Boolean combinations. Use `not` or `!` to negate a condition, or `->!method()` to negate a method result.
         - Calling your own fn without `@`, or calling a package command without its `import` (`@read_json` needs `import KScript.IO`).
         - Inventing methods from other languages (`.length`, `.push()` on a string, `len()`): methods use `->` and are listed per package.

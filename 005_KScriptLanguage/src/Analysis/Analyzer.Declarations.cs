@@ -37,6 +37,8 @@ public sealed partial class Analyzer
                 Closed = WithNames(type).Count == 0 && type.GetAttribute("extends") is null,
             };
             FillFields(type, instance);
+            // A model's options may name the fields it declares itself, before relations and bases add theirs.
+            if (IsModelElement(type)) result.ModelFieldsAtDeclaration[type] = [.. instance.Fields.Values];
             if (IsModelElement(type)) FillRelations(type, instance);
             result.DeclaredTypes[type] = instance;
             var symbol = NewVariable(typeName!, TrimmedSpan(name.Value), type, SymbolKind.Constant,
