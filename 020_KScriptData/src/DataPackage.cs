@@ -181,7 +181,7 @@ public sealed class DataPackage : KScriptPackage
             content: Metadata.ContentKind.Statements,
             attributes: attributes.ToArray())
         {
-            Role = Metadata.ElementRole.Type,
+            Role = Metadata.ElementRole.Model,
             Example = """
                 <model name="User" with="Timestamps" unique="email">
                   <field name="name" type="string(max: 120)" />
