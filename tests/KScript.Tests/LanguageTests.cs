@@ -97,4 +97,11 @@ public class LanguageTests
         var script = Analyzer.Analyze("echo @redirect('/x')\n", "go.kscript");
         Assert.Contains(script.Diagnostics, d => d.Code == "KS3009" && d.Message.Contains("KScript.Http"));
     }
+
+    [Fact]
+    public void ModelIsADeclaredType()
+    {
+        var analysis = Analyzer.Analyze("import KScript.Data\nmodel Post {\n  title: string\n}\n$p = Post->create(title: 'Hi')\necho $p.title\n", "post.kscript");
+        Assert.DoesNotContain(analysis.Diagnostics, d => d.Severity == DiagnosticSeverity.Error);
+    }
 }
