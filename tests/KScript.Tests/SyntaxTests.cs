@@ -174,4 +174,13 @@ public class SyntaxTests
         Assert.Contains("config", labels);
         Assert.Contains("log_provider", labels);
     }
+
+    [Fact]
+    public void AssignmentDeclaresOnceInMarkup()
+    {
+        var code = CodeParser.Parse("$n = 0\nfor i in [1, 2] {\n    $n = $n + $i\n}\n");
+        var xml = ScriptConverter.ToXml(code).Text!;
+        Assert.Contains("<let name=\"n\" value=\"0\" />", xml);
+        Assert.Contains("<set name=\"n\" value=\"$n + $i\" />", xml);
+    }
 }

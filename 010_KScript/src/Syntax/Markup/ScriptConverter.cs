@@ -89,6 +89,7 @@ public static class ScriptConverter
         public readonly ConversionResult Result = new();
         public readonly SortedSet<string> Packages = new(), Imported = new();
         private readonly Dictionary<string, ElementInfo?> infos = new();
+        private readonly HashSet<(MarkupElement?, string)> declared = new();
 
         private ElementInfo? Info(string name)
         {
@@ -136,6 +137,17 @@ public static class ScriptConverter
             }
             var e = (MarkupElement)node;
             if (e.Name == "import" && e.GetAttributeValue("package") is { } imported) Imported.Add(PackageRegistry.Normalise(imported));
+            // A plain '$x = value' declares $x the first time in its block in code; markup says so with <let>, and <set> after.
+            if (e.Name == "do" && e.SingleText?.Value.Trim() is { } statement && !statement.Contains(';')
+                && System.Text.RegularExpressions.Regex.Match(statement, @"^\$(\w+)\s*=(?!=)\s*(.+)$", System.Text.RegularExpressions.RegexOptions.Singleline) is { Success: true } m)
+            {
+                var name = m.Groups[1].Value;
+                var known = e.Ancestors().Prepend(e.Parent).Any(scope => declared.Contains((scope, name)));
+                if (!known) declared.Add((e.Parent, name));
+                Out.Append(indent).Append(known ? "<set" : "<let").Append(" name=\"").Append(name).Append("\" value=\"")
+                    .Append(Escape(m.Groups[2].Value.Trim(), true)).Append("\" />\n");
+                return;
+            }
             if (e.FunctionBlocks.Count > 0)
                 Result.Warnings.Add($"<{e.Name}> holds a fn(...) {{ }} block, which markup does not read: write fn(x) => value, or a <fn> passed as @name.");
             // Arguments written in code are first brought to the form markup holds.
