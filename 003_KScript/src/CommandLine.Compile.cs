@@ -115,7 +115,8 @@ sealed partial class CommandLine
         }
         catch (Exception failed) when (failed is ProjectConfigException or EntryScriptException or InvalidDataException or HttpRequestException or IOException)
         {
-            return CliFail.Failed(Error, failed);
+            // a failed download is the Network error it is to a script, with no trace
+            return CliFail.Failed(Error, Interpreter.Wrap(failed) ?? failed);
         }
     }
 

@@ -426,6 +426,22 @@ public class CommandLineTests : IDisposable
     }
 
     [Fact]
+    public void CompileReportsAFailedDownloadWithoutATrace()
+    {
+        var script = Write("app/hi.kscript", "echo 'hi'\n");
+        // a repository that has no releases, so no runtime is fetched even with a network
+        Environment.SetEnvironmentVariable("KSCRIPT_REPO", "kscript-tests/no-such-repository");
+        try
+        {
+            var (code, _, error) = Kscript("compile", script, "--target", "mac-arm64");
+            Assert.Equal(1, code);
+            Assert.Contains("Network error: ", error);
+            Assert.DoesNotContain("HttpRequestException", error);
+        }
+        finally { Environment.SetEnvironmentVariable("KSCRIPT_REPO", null); }
+    }
+
+    [Fact]
     public void LspAnswersInitializeOnStdio()
     {
         var stdin = Framed(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "initialize", ["params"] = new JsonObject() })

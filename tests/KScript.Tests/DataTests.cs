@@ -186,6 +186,47 @@ public class DataTests
     }
 
     [Fact]
+    public void DiffLeavesTheTablesAPublishedMigrationMade()
+    {
+        string folder = Folder();
+        Directory.CreateDirectory(Path.Combine(folder, "models"));
+        File.WriteAllText(Path.Combine(folder, "models", "note.kscript"), "import KScript.Data\nmodel Note {\n  text: string\n}\n");
+        Directory.CreateDirectory(Path.Combine(folder, "database", "migrations"));
+        File.WriteAllText(Path.Combine(folder, "database", "migrations", "001_create_queue_tables.kscript"),
+            KScript.Scaffolding.QueueTables.Migration("database", "kscript_jobs", "kscript_failed_jobs", "kscript_job_locks"));
+        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
+        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        var steps = Differ.Diff(migrator.Replay(migrator.Files()), Schema.FromModels(migrator.Models()));
+        Assert.Equal("create table notes", Assert.Single(steps).Describe());
+    }
+
+    [Fact]
+    public void RollbackOfADroppedRequiredFieldKeepsTheRows()
+    {
+        string folder = Folder();
+        Directory.CreateDirectory(Path.Combine(folder, "database", "migrations"));
+        File.WriteAllText(Path.Combine(folder, "database", "migrations", "001_create_notes.kscript"), """
+            import KScript.Data
+
+            Migration {
+              CreateTable(name: 'notes') {
+                Field(name: 'id', type: int, key, auto)
+                Field(name: 'text', type: string)
+                Field(name: 'title', type: string)
+              }
+              Sql(up: "INSERT INTO notes (text, title) VALUES ('a', 'b')", down: "DELETE FROM notes")
+            }
+            """);
+        File.WriteAllText(Path.Combine(folder, "database", "migrations", "002_drop_title.kscript"),
+            "import KScript.Data\n\nMigration {\n  DropField(table: 'notes', name: 'title')\n}\n");
+        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
+        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        Assert.Equal(2, migrator.Migrate().Count);
+        Assert.Equal("002_drop_title", Assert.Single(migrator.Rollback(1)).Name);
+        Assert.Equal("1", Run(folder, "import KScript.Data\necho @db('notes')->where(title: null)->count()"));
+    }
+
+    [Fact]
     public void HooksRunAroundASave()
     {
         string output = Run(Folder(), """

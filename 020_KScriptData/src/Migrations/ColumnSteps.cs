@@ -42,12 +42,13 @@ internal sealed class DropColumnStep : Step
     public override IEnumerable<string> Sql(Ddl ddl, Schema before, Schema after, Lookup lookup) =>
         ddl.DropColumn(before.Table(Table), after.Table(Table), before.Table(Table).Column(Name)!);
 
-    /// <summary>Dropping a column loses the data in it, so it can only be undone by one that was there before.</summary>
+    /// <summary>Dropping a column loses the data in it, so it can only be undone by one that was there before: added back
+    /// empty, so a required one with no default comes back optional (the rows have nothing to fill it with).</summary>
     public override IEnumerable<Step>? Reverse(Schema before)
     {
         TableSpec table = before.Need(Table, "undo dropping " + Table + "." + Name);
         ColumnSpec column = table.Column(Name) ?? throw References.NoColumn(table, Name, "undo dropping " + Name);
-        yield return new AddColumnStep(Table, column);
+        yield return new AddColumnStep(Table, column.Default == null ? column.With(nullable: true) : column);
         // Indexes come back whole, including the other columns of multi-column ones.
         foreach (TableIndex index in table.Indexes.Where(i => i.Columns.Contains(Name)))
             yield return new AddIndexStep(Table, index.Columns, index.Unique);
