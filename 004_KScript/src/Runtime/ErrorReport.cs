@@ -22,6 +22,7 @@ public static class ErrorReport
         IOException => new KScriptException(ex.Message, "IO", ex),
         OperationCanceledException => new KScriptException(ex.Message, "Cancelled", ex),
         ArgumentException => new KScriptException(ex.Message, "Argument", ex),
+        System.Net.Http.HttpRequestException => new KScriptException(ex.Message, "Network", ex),
         _ => new KScriptException(ex.Message, "Internal", ex)
     };
 
