@@ -72,7 +72,23 @@ public sealed class AuthPackage : KScriptPackage
             p.Field("session", name, type, sentence);
         foreach (var (name, parameters, summary, returns) in UserStore.Methods)
             p.Method("users", name, parameters, summary, returns, (t, c) => ((UserStore)t).Invoke(c, name));
+
+        // The User model that http.auth.users: "User" names, and kscript publish User copies into a project.
+        p.Source("user.kscript", UserModel, replaceable: true);
     }
+
+    /// <summary>The people who sign in: the email and password fields <see cref="ModelRecordStore"/> needs, and the stamp <see cref="IsVerified"/> reads.</summary>
+    private const string UserModel = """
+        import KScript.Data
+
+        /// The people who sign in to the app. Change its fields here; keep email and password.
+        model User(unique: [email], auto_create) extends Timestamps {
+          email: email
+          password: password
+          email_verified_at?: date
+        }
+
+        """;
 
     // The failures count per client address group and email, so one address can't guess on.
     private static object? Attempt(CallContext c)

@@ -83,6 +83,25 @@ public class AuthTests
         Assert.Contains("\"error\"", await me.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task PublishedUserModelKeepsTheUsersSignedUp()
+    {
+        await using var site = new ServedSite();
+        site.Write("kscript.json", "{\"name\": \"people\", \"packages\": [\"KScript.Data\"], \"http\": {\"auth\": {\"users\": \"User\"}}}").Write("api.kscript", Api);
+        var output = new StringWriter();
+        Assert.Equal(0, KScript.Scaffolding.PublishCommand.Run(["User", "--dir", site.Folder], output, output));
+        Assert.Contains("email: email", File.ReadAllText(Path.Combine(site.Folder, "models", "user.kscript")));
+        await site.StartAsync();
+        var email = Email();
+        Assert.Equal(HttpStatusCode.Created, (await site.PostJson("/api/signup", "{\"email\":\"" + email + "\",\"password\":\"correct horse battery\"}")).StatusCode);
+        Assert.Contains(email, await site.Client.GetStringAsync("/api/me"));
+        // The user is a record of the project's User model, in its database.
+        var run = new StringWriter();
+        new KScript.Runtime.Interpreter(new KScript.Runtime.KScriptHost(run, run) { WorkingDirectory = site.Folder })
+            .RunFile(site.Write("count.kscript", "import KScript.Data\nimport \"models/user.kscript\"\necho User->count()\n").Folder + "/count.kscript");
+        Assert.Equal("1", run.ToString().Trim());
+    }
+
     private const string Kit = """
         import KScript.Http
         import KScript.Auth
