@@ -49,7 +49,7 @@ public sealed class LiveActionStream : IAsyncDisposable
     {
         lock (updates)
             if (updates.Count > 0 && status < 400 && !http.Response.HasStarted)
-                http.Response.Headers["X-KScript-Stream"] = Uri.EscapeDataString(Values.ToJson(updates));
+                http.Response.Headers["X-KScript-Stream"] = Uri.EscapeDataString(Values.ToJson(updates.ToList<object?>()));
         return Task.CompletedTask;
     }
 

@@ -137,8 +137,18 @@ public static class PageLive
             });
             return out;
           }
+          // What the action streamed (the X-KScript-Stream header): each update's HTML put in or after its live-stream target's.
+          function streamed(header, root) {
+            if (!header) return;
+            JSON.parse(decodeURIComponent(header)).forEach(function (update) {
+              var target = root.querySelector('[data-ks-live-stream="' + CSS.escape(update.target) + '"]');
+              if (!target) return;
+              if (update.mode === 'replace') target.innerHTML = update.content;
+              else target.insertAdjacentHTML('beforeend', update.content);
+            });
+          }
           function send(block, handler, source, detail) {
-            var route = block.getAttribute('data-ks-route');
+            var route = block.getAttribute('data-ks-route'), stream = null;
             var body = {
               page: location.pathname + location.search,
               block: block.getAttribute('data-ks-live'),
@@ -156,17 +166,19 @@ public static class PageLive
             }).then(function (response) {
               if (response.status === 409) { location.reload(); return null; }
               if (!response.ok) throw new Error('The live request failed with ' + response.status + '.');
+              stream = response.headers.get('X-KScript-Stream');
               return response.text();
             }).then(function (html) {
               if (html === null) return;
               var template = document.createElement('template');
               template.innerHTML = html.trim();
               var fresh = template.content.firstElementChild;
-              if (!fresh) return;
+              if (!fresh) { streamed(stream, block); return; }
               if (fresh.hasAttribute('data-ks-live-preserve')) block.setAttribute('data-ks-state', fresh.getAttribute('data-ks-state'));
               else block.replaceWith(fresh);
               var redirect = fresh.getAttribute('data-ks-redirect');
               if (redirect) { location.href = redirect; return; }
+              streamed(stream, fresh.isConnected ? fresh : block);
               start(fresh.isConnected ? fresh : block);
             }).catch(function (error) { console.error(error); });
           }

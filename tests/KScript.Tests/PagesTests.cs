@@ -56,6 +56,25 @@ public class PagesTests
     }
 
     [Fact]
+    public async Task LiveActionStreamsItsUpdatesToThePage()
+    {
+        await using var site = await new ServedSite()
+            .Write("stream.html", "<live id=\"s\"><div live-stream=\"log\"></div><button on-click=\"@stream('log', '<b>hi</b>')\">Go</button></live>").StartAsync();
+        var page = await (await site.Client.GetAsync("/stream")).Content.ReadAsStringAsync();
+        string Attr(string name) => WebUtility.HtmlDecode(Regex.Match(page, name + "=\"([^\"]*)\"").Groups[1].Value);
+        var body = "{\"page\":\"/stream\",\"block\":\"s\",\"state\":" + Json(Attr("data-ks-state"))
+            + ",\"handler\":0,\"args\":" + Json(Attr("data-ks-args-0")) + ",\"binds\":{},\"event\":{}}";
+        var post = new HttpRequestMessage(HttpMethod.Post, "/stream") { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        post.Headers.Add("X-KScript-Live", Attr("data-ks-route"));
+        var answer = await site.Client.SendAsync(post);
+        Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+        // The updates ride the X-KScript-Stream header, which the page's script reads.
+        Assert.Equal("[{\"target\":\"log\",\"content\":\"&lt;b&gt;hi&lt;/b&gt;\",\"mode\":\"append\"}]",
+            Uri.UnescapeDataString(answer.Headers.GetValues("X-KScript-Stream").Single()));
+        Assert.Contains("X-KScript-Stream", await site.Client.GetStringAsync("/_ks/live.js"));
+    }
+
+    [Fact]
     public async Task LivePostWithAForgedStateIsExpired()
     {
         await using var site = await Site();
