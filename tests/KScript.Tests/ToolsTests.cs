@@ -133,6 +133,17 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void MakeProjectWithAuthWritesTheAuthKit()
+    {
+        var parent = Temp();
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "site", "--template", "web", "--db", "sqlite", "--auth", "--dir", parent, "-n"], o, e));
+        Assert.True(code == 0, error);
+        var site = Path.Combine(parent, "site");
+        Assert.True(File.Exists(Path.Combine(site, "views", "login.html")));
+        Assert.Contains("\"users\": \"User\"", File.ReadAllText(Path.Combine(site, "kscript.json")));
+    }
+
+    [Fact]
     public void MakeProjectRefusesAnUnknownTemplate()
     {
         var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "shop", "--template", "nope", "--dir", Temp(), "-n"], o, e));
