@@ -144,6 +144,16 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void MakeRouteAddsToAConvertedXmlRoutesFile()
+    {
+        var site = Temp();
+        File.WriteAllText(Path.Combine(site, "routes.ks.xml"), "<kscript>\n    <import package=\"KScript.Http\" />\n    <Routes>\n        <Get path=\"/\" view=\"home.html\" />\n    </Routes>\n</kscript>\n");
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["route", "/people", "--view", "people.html", "--dir", site], o, e));
+        Assert.True(code == 0, error);
+        Assert.Contains("        <Get path=\"/people\" view=\"people.html\" />\n    </Routes>", File.ReadAllText(Path.Combine(site, "routes.ks.xml")));
+    }
+
+    [Fact]
     public void MakeProjectRefusesAnUnknownTemplate()
     {
         var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "shop", "--template", "nope", "--dir", Temp(), "-n"], o, e));
