@@ -162,6 +162,19 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void MakeModelAllWritesItsPolicyControllerSeederAndMigration()
+    {
+        var project = Project();
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["model", "Comment", "--fields", "body: string", "--all", "--dir", project, "-n"], o, e));
+        Assert.True(code == 0, error);
+        Assert.Contains("policy for Comment", File.ReadAllText(Path.Combine(project, "policies", "comment.kscript")));
+        Assert.Contains("Comment->paginate()", File.ReadAllText(Path.Combine(project, "controllers", "comments.kscript")));
+        Assert.Contains("Comment->fake_many(", File.ReadAllText(Path.Combine(project, "database", "seeders", "comments.kscript")));
+        Assert.Single(Directory.GetFiles(Path.Combine(project, "database", "migrations"), "*_create_comments.kscript"));
+        Assert.Empty(Scaffolder.Categories.SelectMany(c => c.Names).Except(Scaffolder.BuiltInTemplates().Select(t => t.Type)));
+    }
+
+    [Fact]
     public void MakeMiddlewareCallsTheNextStep()
     {
         var project = Project();
