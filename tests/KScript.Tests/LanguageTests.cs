@@ -104,4 +104,33 @@ public class LanguageTests
         var analysis = Analyzer.Analyze("import KScript.Data\nmodel Post {\n  title: string\n}\n$p = Post->create(title: 'Hi')\necho $p.title\n", "post.kscript");
         Assert.DoesNotContain(analysis.Diagnostics, d => d.Severity == DiagnosticSeverity.Error);
     }
+
+    [Fact]
+    public void AModelsRecordTakesRecordMethodsAndAMapIsToldOncePlural()
+    {
+        var text = "import KScript.Data\nmodel Post {\n  title: string\n}\nPost->find_or_fail(1)->update(title: 'x')\nPost->find_or_fail(1)->delete()\n";
+        Assert.DoesNotContain(Analyzer.Analyze(text, "post.kscript").Diagnostics, d => d.Code == "KS5005");
+        var map = Analyzer.Analyze("import KScript.Data\n$m = { a: 1 }\n$m->delete()\n", "map.kscript");
+        Assert.Contains(map.Diagnostics, d => d.Code == "KS5005" && d.Message.Contains("this value is a map") && !d.Message.Contains("ss,"));
+    }
+
+    [Fact]
+    public void AJobsOwnNameIsNoUnknownType()
+    {
+        var text = "import KScript.Queue\n\njob SendReminders {\n    fn handle() {\n        echo 'x'\n    }\n}\n";
+        Assert.DoesNotContain(Analyzer.Analyze(text, "jobs/send.kscript").Diagnostics, d => d.Code == "KS3006");
+    }
+
+    [Fact]
+    public void AConstantOfAnImportedFileIsOfferedAsAliasDotNameWithoutDollar()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "kscript-lang-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "lib"));
+        File.WriteAllText(Path.Combine(folder, "kscript.json"), "{}\n");
+        File.WriteAllText(Path.Combine(folder, "lib", "limits.kscript"), "const $max = 5\n");
+        var analysis = Analyzer.Analyze("import \"lib/limits.kscript\" as lim\necho $max\n", Path.Combine(folder, "c.kscript"));
+        var d = Assert.Single(analysis.Diagnostics, d => d.Code == "KS4001");
+        Assert.EndsWith("write lim.max.", d.Message);
+        Assert.Contains(d.Fixes, f => f.Title == "Change to lim.max");
+    }
 }

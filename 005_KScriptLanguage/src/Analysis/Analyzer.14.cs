@@ -29,7 +29,7 @@ public sealed partial class Analyzer
     /// <summary>
     /// number[] becomes "lists of number values"; date becomes "dates".
     /// </summary>
-    private static string Plural(string type) => type.EndsWith("[]", StringComparison.Ordinal) ? "lists of " + type[..^2] + " values" : type + "s";
+    private static string Plural(string type) => type.EndsWith("[]", StringComparison.Ordinal) ? "lists of " + type[..^2] + " values" : type.EndsWith('s') ? type : type + "s";
 
     /// <summary>
     /// The native type's own article wins. Otherwise a leading vowel gives "an", so int becomes "an

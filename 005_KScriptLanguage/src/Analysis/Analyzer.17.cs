@@ -25,15 +25,15 @@ public sealed partial class Analyzer
                 return null;
             }
             // The message starts with a space so it can be appended to another diagnostic. With an
-            // alias it tells the writer to use `alias.name` without `$`; ConstantDeclaredElsewhere
-            // keeps the `$`.
+            // alias it tells the writer to use `alias.name` without `$`, as ConstantDeclaredElsewhere
+            // does.
             var imported = ImportAlias.For(result.Symbols, other);
             return imported == null
                 ? $" {name} is declared in {ProjectRelative(other)}. Import it to use it here."
                 : $" {name} is in {ProjectRelative(other)}, which is imported as {imported.Name}: write {imported.Name}.{name}.";
         }
 
-        /// <summary>The quick fixes offered on an undeclared `$name`, when it is a shared constant of the project: switching to the import where there already is one (`$limits.max`), else adding the file to the imports.</summary>
+        /// <summary>The quick fixes offered on an undeclared `$name`, when it is a shared constant of the project: switching to the import where there already is one (`limits.max`), else adding the file to the imports.</summary>
         private IReadOnlyList<QuickFix> ImportConstantFixes(string name, TextSpan span)
         {
             var fixes = new List<QuickFix>();
@@ -43,7 +43,7 @@ public sealed partial class Analyzer
                 if (imported != null)
                 {
                     fixes.Add(new QuickFix(
-                        "Change to $" + imported.Name + "." + name,
+                        "Change to " + imported.Name + "." + name,
                         new[] { new TextChange(span, imported.Name + "." + name) }));
                 }
                 else
@@ -75,7 +75,7 @@ public sealed partial class Analyzer
             var imported = ImportAlias.For(result.Symbols, other);
             return imported == null
                 ? $" {name} is declared in {ProjectRelative(other)}. Import it to use it here."
-                : $" {name} is in {ProjectRelative(other)}, which is imported as {imported.Name}: write ${imported.Name}.{name}.";
+                : $" {name} is in {ProjectRelative(other)}, which is imported as {imported.Name}: write {imported.Name}.{name}.";
         }
 
         /// <summary>The project's other files that declare this `$constant`. Distinct: the same file seen at two paths would otherwise name itself twice.</summary>
@@ -258,7 +258,7 @@ public sealed partial class Analyzer
         /// <summary>Analyzes the inside of a <job>: the inline fields= list and each <field> are checked, as are its handle, failed and middleware functions. The body gets a scope holding every field by name, $this and $job.</summary>
         private void AnalyzeJob(MarkupElement e, ElementInfo info, Scope scope, Scope inner, bool markupMode)
         {
-            AnalyzeAttributes(e, info, scope);
+            AnalyzeAttributes(e, info, scope, "name");
             // One ordinal set is shared by the inline `fields=` list and the <field> children. A
             // name given in both places is reported as listed twice.
             var names = new HashSet<string>(StringComparer.Ordinal);

@@ -34,6 +34,7 @@ public sealed partial class Analyzer
             var instance = new TypeShape("map")
             {
                 Name = typeName, RefinementBase = refined is null ? null : TypeNamed(refined, 0),
+                Kind = IsModelElement(type) ? "record" : null,
                 Closed = WithNames(type).Count == 0 && type.GetAttribute("extends") is null,
             };
             FillFields(type, instance);
