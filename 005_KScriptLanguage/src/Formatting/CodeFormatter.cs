@@ -345,7 +345,7 @@ public static class CodeFormatter
         return text[start..i];
     }
 
-    private static string DominantEndOfLine(string text)
+    internal static string DominantEndOfLine(string text)
     {
         var crlf = 0;
         var lf = 0;

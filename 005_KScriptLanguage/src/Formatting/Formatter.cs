@@ -118,7 +118,7 @@ public static class Formatter
         {
             EndOfLine.Lf => "\n",
             EndOfLine.CrLf => "\r\n",
-            _ => body.Split('\n').Count(l => l.EndsWith('\r')) * 2 > body.Count(c => c == '\n') ? "\r\n" : "\n",
+            _ => CodeFormatter.DominantEndOfLine(body),
         };
         var lines = body.Replace("\r\n", "\n").Split('\n');
         var output = new StringBuilder(bom);
