@@ -20,9 +20,6 @@ public static class Formatter
     /// <summary>Formats an open document: as code when it is written in code syntax, else as markup.</summary>
     public static FormatResult FormatDocument(string text, string? path, DocumentKind kind, bool asCode, FormatOptions options, DocumentRules rules)
     {
-        options ??= FormatOptions.Default;
-        rules ??= DocumentRules.Default;
-        text ??= string.Empty;
         if (asCode) return CodeFormatter.Format(text, options, rules);
 
         // Markup that does not parse is not touched, the way code is not.
