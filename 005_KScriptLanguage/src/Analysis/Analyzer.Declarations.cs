@@ -63,7 +63,7 @@ public sealed partial class Analyzer
     private static string? TypeElementName(MarkupElement e) => e.GetAttributeValue("name")?.Trim().TrimStart('$');
 
     /// <summary>A written name that can stand as an identifier.</summary>
-    private static bool IsNameToken(string? name) => !string.IsNullOrEmpty(name) && Lexer.IsIdentStart(name[0]) && name.All(Lexer.IsIdentChar);
+    private static bool IsNameToken(string? name) => name is not null && TypeVariants.IsTypeName(name);
 
     /// <summary>Whether a model's <c>with</c> chain comes back to where it started.</summary>
     private bool IsCircular(MarkupElement type, HashSet<MarkupElement> seen)
