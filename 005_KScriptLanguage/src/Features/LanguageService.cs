@@ -242,8 +242,9 @@ public sealed partial class LanguageService
             // parsed nor analysed.
             if (text == null || !text.Contains("send-http", StringComparison.OrdinalIgnoreCase)) continue;
             HttpApp.RouteFileInfo info;
-            // A file found this way is a route file of the project's root, with no prefix of its own.
-            info = new HttpApp.RouteFileInfo { Path = path };
+            try { info = HttpApp.RouteManifest(path, new SourceText(text)); }
+            catch (KScript.Projects.ProjectConfigException) { continue; }
+            if (info == null) continue;
             var analysis = Analyzer.AnalyzeFile(text, path, Files, Catalog);
             yield return (info, analysis.Markup);
         }
