@@ -169,7 +169,7 @@ public sealed partial class Analyzer
         RequirePackage(info.Package, e.NameSpan, "<" + e.Name + ">", false);
         if (Kind != DocumentKind.Script && !info.Context.HasFlag(ElementContext.Page))
             Report(e.NameSpan, DiagnosticSeverity.Warning, "KS3007", $"<{e.Name}> only works in scripts, not in pages.");
-        else if (Kind == DocumentKind.Script && !info.Context.HasFlag(ElementContext.Script) && info.Context.HasFlag(ElementContext.Page))
+        else if (Kind == DocumentKind.Script && !info.Context.HasFlag(ElementContext.Script))
             Report(e.NameSpan, DiagnosticSeverity.Warning, "KS3007", $"<{e.Name}> only works in pages served by kscript serve.");
         // A planned element is an error only in code documents.
         if (info.Planned && Kind == DocumentKind.Script)
