@@ -87,11 +87,7 @@ public sealed partial class Analyzer
     }
 
     /// <summary>The fields the request carries inside a matched route.</summary>
-    private static IEnumerable<ValueFieldInfo> RequestContextFields() =>
-    [
-        KScript.Http.RouteRequestFields.Ip, KScript.Http.RouteRequestFields.Json, KScript.Http.RouteRequestFields.Input,
-        KScript.Http.RouteRequestFields.Route, KScript.Http.RouteRequestFields.HasValidSignature,
-    ];
+    private static IEnumerable<ValueFieldInfo> RequestContextFields() => KScript.Http.RouteRequestFields.Matched;
 
     /// <summary>The shape of a route handler's <c>request</c> parameter: the request with its matched-route fields.</summary>
     private TypeShape MatchedRequestParameter(bool declared)
