@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using KScript.Docs;
@@ -14,7 +13,7 @@ public sealed class DocsTests
     [Fact]
     public void DocsServesPagesAndTheSearchOnLocalhost()
     {
-        var port = FreePort();
+        var port = DocsCommand.AnyFreePort();
         using var stop = new CancellationTokenSource();
         var output = new StringWriter();
         var error = new StringWriter();
@@ -112,15 +111,6 @@ public sealed class DocsTests
             try { return http.GetStringAsync(path).GetAwaiter().GetResult(); }
             catch (HttpRequestException) when (tries < 100) { Thread.Sleep(200); }
         }
-    }
-
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     static (int Code, string Output, string Error) Capture(Func<TextWriter, TextWriter, int> run)
