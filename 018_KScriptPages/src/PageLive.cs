@@ -1,4 +1,4 @@
-using System.Security.Cryptography;
+using System.Buffers.Text;
 using System.Text;
 using KScript.Runtime;
 
@@ -11,11 +11,11 @@ namespace KScript.Pages;
 /// </summary>
 public static class PageLive
 {
-    /// <summary>Sign values for the browser to hand back: base64url JSON, a dot, and an HMAC of the scope and the JSON under the app's secret.</summary>
+    /// <summary>Sign values for the browser to hand back: base64url JSON, a dot, and the app secret's signature of the scope and the JSON.</summary>
     public static string Sign(Dictionary<string, object?> values, string? scope = null)
     {
-        var payload = Base64Url(Encoding.UTF8.GetBytes(Values.ToJson(values)));
-        return payload + "." + Signature(payload, scope);
+        var payload = Base64Url.EncodeToString(Encoding.UTF8.GetBytes(Values.ToJson(values)));
+        return payload + "." + AppSecret.Sign("live", (scope ?? string.Empty) + "\0" + payload);
     }
 
     /// <summary>The values a token carries, when it was signed under this scope; a token that wasn't is expired.</summary>
@@ -24,24 +24,13 @@ public static class PageLive
         var dot = token?.LastIndexOf('.') ?? -1;
         if (dot <= 0) throw new LiveExpiredException();
         var payload = token![..dot];
-        if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(token[(dot + 1)..]), Encoding.ASCII.GetBytes(Signature(payload, scope))))
+        if (!AppSecret.Verify("live", (scope ?? string.Empty) + "\0" + payload, token[(dot + 1)..]))
             throw new LiveExpiredException();
         try
         {
-            return Values.ParseJson(Encoding.UTF8.GetString(FromBase64Url(payload))) as Dictionary<string, object?> ?? throw new LiveExpiredException();
+            return Values.ParseJson(Encoding.UTF8.GetString(Base64Url.DecodeFromChars(payload))) as Dictionary<string, object?> ?? throw new LiveExpiredException();
         }
         catch (FormatException) { throw new LiveExpiredException(); }
-    }
-
-    private static string Signature(string payload, string? scope) =>
-        Base64Url(HMACSHA256.HashData(AppSecret.For("live"), Encoding.UTF8.GetBytes((scope ?? string.Empty) + "\0" + payload)));
-
-    private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private static byte[] FromBase64Url(string text)
-    {
-        var s = text.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(s + new string('=', (4 - s.Length % 4) % 4));
     }
 
     /// <summary>JSON text as values, or null when it isn't JSON.</summary>
