@@ -96,13 +96,9 @@ public sealed class AuthPackage : KScriptPackage
         var auth = Request(c);
         var email = AuthApp.Text(Values.Unwrap(c.Arg(0, "email"))) ?? string.Empty;
         var key = "login|" + ClientAddress.Group(AuthApp.Text(auth.Request.GetValueOrDefault("ip"))) + "|" + email.Trim().ToLowerInvariant();
-        auth.App.CheckAttempts(key);
+        auth.App.ReserveAttempt(key);
         var user = auth.Users.Verify(c.Arg(0, "email"), c.Arg(1, "password"));
-        if (user is null)
-        {
-            auth.App.Failed(key);
-            return null;
-        }
+        if (user is null) return null;
         auth.App.Succeeded(key);
         return auth.LoginPassword(user, c.Has(2, "remember") && Values.Truthy(c.Arg(2, "remember")));
     }
