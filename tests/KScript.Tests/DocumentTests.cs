@@ -16,12 +16,7 @@ public class DocumentTests
         return output.ToString();
     }
 
-    private static string Folder()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "kscript-doc-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
+    private static string Folder() => Directory.CreateTempSubdirectory("kscript-doc-").FullName;
 
     private static string Tool(string name, params string[] args)
     {
