@@ -159,7 +159,7 @@ internal static partial class PasskeyEndpoints
         }
         catch (KScriptException ex)
         {
-            result = Json(ErrorTypes.StatusOf(ex) ?? 400, Values.ToJson(new Dictionary<string, object?> { ["error"] = ex.Message }, false));
+            result = Error(ErrorTypes.StatusOf(ex) ?? 400, ex.Message);
             if (ex.Fields.TryGetValue("retry_after", out var retry)) result.Headers["Retry-After"] = Values.ToStr(retry);
         }
         result.Cookies.AddRange(RequestHooks.Finish(request));
