@@ -82,7 +82,7 @@ sealed partial class CommandLine
             "openapi" => OpenApi(rest),
             "docs" => RunDocs(rest),
             "mcp" => RunMcp(rest),
-            "css" => Css(rest),
+            "css" => CssCommand.Run(rest, Out, Error),
             "convert" => ConvertCommand.Run(rest, Out, Error),
             "repo" => RepoCommand.Run(rest, Out, Error),
             "lib" => LibCommand.Run(rest, Out, Error),
@@ -322,93 +322,6 @@ sealed partial class CommandLine
             try { return ProjectConfig.FindAndLoad(Path.GetDirectoryName(Path.GetFullPath(file))!); }
             catch (ProjectConfigException) { return null; }
         }
-    }
-
-    /// <summary>kscript css: compiles .ks.css and .ks.scss stylesheets into .css files.</summary>
-    private int Css(string[] args)
-    {
-        string? outFolder = null;
-        var vars = new Dictionary<string, object>(StringComparer.Ordinal);
-        var paths = new List<string>();
-        for (var i = 0; i < args.Length; i++)
-        {
-            switch (args[i])
-            {
-                case "--help" or "-h":
-                    CliReference.PrintCommand(Out, CliReference.Get("css"));
-                    return 0;
-                case "--out":
-                    if (i + 1 >= args.Length)
-                    {
-                        return CliFail.Usage(Error, "--out needs a folder, e.g. --out public");
-                    }
-                    outFolder = args[++i];
-                    break;
-                case "--var":
-                    if (i + 1 >= args.Length || args[i + 1].IndexOf('=') < 1)
-                    {
-                        return CliFail.Usage(Error, "--var needs name=value, e.g. --var brand=#0af");
-                    }
-                    var pair = args[++i];
-                    vars[pair[..pair.IndexOf('=')]] = pair[(pair.IndexOf('=') + 1)..];
-                    break;
-                default:
-                    if (args[i].StartsWith('-'))
-                    {
-                        return CliFail.UnknownOption(Error, "css", args[i]);
-                    }
-                    paths.Add(args[i]);
-                    break;
-            }
-        }
-        if (paths.Count == 0)
-        {
-            paths.Add(WorkingFolder.Current);
-        }
-        var sheets = new List<string>();
-        foreach (var path in paths)
-        {
-            if (Directory.Exists(path))
-            {
-                sheets.AddRange(Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).Where(Stylesheets.IsStylesheet).Order(StringComparer.Ordinal));
-            }
-            else if (File.Exists(path) && Stylesheets.IsStylesheet(path))
-            {
-                sheets.Add(path);
-            }
-            else
-            {
-                return CliFail.Usage(Error, File.Exists(path)
-                    ? $"{path} isn't a stylesheet: kscript css compiles {string.Join(", ", Stylesheets.Extensions)} files."
-                    : path + ": file not found");
-            }
-        }
-        if (sheets.Count == 0)
-        {
-            return CliFail.Usage(Error, $"There are no stylesheets ({string.Join(", ", Stylesheets.Extensions)}) in {string.Join(", ", paths)}.");
-        }
-        var failed = 0;
-        foreach (var sheet in sheets)
-        {
-            var target = Stylesheets.OutputPath(sheet);
-            if (outFolder is not null)
-            {
-                target = Path.Combine(outFolder, Path.GetFileName(target));
-            }
-            try
-            {
-                var css = Stylesheets.Compile(sheet, vars);
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(target))!);
-                File.WriteAllText(target, css);
-                Out.WriteLine($"{sheet} -> {target}");
-            }
-            catch (KScriptException problem)
-            {
-                ErrorReport.Write(Error, problem);
-                failed++;
-            }
-        }
-        return failed > 0 ? 1 : 0;
     }
 
     /// <summary>kscript lsp: the language server over standard input and output.</summary>
