@@ -84,14 +84,15 @@ sealed partial class CommandLine
             var name = given.Value("name") ?? project?.App.Name ?? (File.Exists(named) ? Path.GetFileName(named).Split('.')[0] : Path.GetFileName(root));
             var plan = new ProgramPlan(name, project?.App.Version, kind, Path.GetRelativePath(root, main).Replace('\\', '/'), files, packages);
             var targets = (given.Value("target") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            var rids = targets.Length == 0 ? [SelfUpdater.RuntimeId() ?? throw new CompileException("No KScript release is built for this computer.")]
+            var env = new CompileEnvironment();
+            var rids = targets.Length == 0 ? [env.HostRuntime ?? throw new CompileException("No KScript release is built for this computer.")]
                 : targets.Contains("all", StringComparer.OrdinalIgnoreCase) ? CompileTargets.Values.ToArray()
                 : targets.Select(t => CompileTargets.TryGetValue(t, out var rid) ? rid
                     : throw new CompileException($"'{t}' isn't a target. Use {string.Join(", ", CompileTargets.Keys)} or all.") { Usage = true }).ToArray();
             var outFolder = Path.GetFullPath(given.Value("out") ?? Path.Combine(root, "dist"));
             foreach (var rid in rids)
             {
-                var runtime = SingleFileBundle.Read(CompileRuntime(rid, given.Value("runtime")));
+                var runtime = SingleFileBundle.Read(CompileRuntime(rid, given.Value("runtime"), env));
                 var program = ProgramPackager.Package(runtime, plan, out _);
                 var windows = rid.StartsWith("win-", StringComparison.Ordinal);
                 if (windows)
@@ -121,23 +122,22 @@ sealed partial class CommandLine
     }
 
     /// <summary>The kscript runtime a program is packed into: --runtime (a binary, or a release archive), else this version's, downloaded once into the runtime cache.</summary>
-    private static string CompileRuntime(string rid, string? given)
+    private static string CompileRuntime(string rid, string? given, CompileEnvironment env)
     {
         var binary = rid.StartsWith("win-", StringComparison.Ordinal) ? "kscript.exe" : "kscript";
         if (given is not null && !given.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) && !given.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase))
         {
             return File.Exists(given) ? given : throw new CompileException($"There is no runtime at {given}.") { Usage = true };
         }
-        var cached = Path.Combine(CompileEnvironment.DefaultCache(), SelfUpdater.CurrentVersion, rid, binary);
+        var cached = Path.Combine(env.RuntimeCache, env.Version, rid, binary);
         if (given is null && File.Exists(cached))
         {
             return cached;
         }
         var asset = SelfUpdater.RuntimeAssetName(rid);
-        var repository = Environment.GetEnvironmentVariable("KSCRIPT_REPO") ?? SelfUpdater.DefaultRepository;
-        using var client = new HttpClient();
+        using var client = new HttpClient(env.Handler, disposeHandler: false);
         using var archive = given is not null ? File.OpenRead(given)
-            : client.GetStreamAsync($"https://github.com/{repository}/releases/download/v{SelfUpdater.CurrentVersion}/{asset}").GetAwaiter().GetResult();
+            : client.GetStreamAsync($"https://github.com/{env.Repository}/releases/download/v{env.Version}/{asset}").GetAwaiter().GetResult();
         var into = given is null ? cached : Path.Combine(Path.GetTempPath(), "kscript-runtime-" + Guid.NewGuid().ToString("N"), binary);
         Directory.CreateDirectory(Path.GetDirectoryName(into)!);
         SelfUpdater.ExtractBinary(archive, given ?? asset, into);
