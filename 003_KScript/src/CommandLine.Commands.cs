@@ -117,11 +117,6 @@ sealed partial class CommandLine
     /// <summary>kscript [run] [script-or-folder] [script arguments]: a script, a folder's main script, or the project's.</summary>
     private int RunScriptCommand(string[] args)
     {
-        if (args is ["--help" or "-h"])
-        {
-            CliReference.PrintCommand(Out, CliReference.Get("run"));
-            return 0;
-        }
         string? path;
         string[] scriptArgs = args.Length > 0 ? args[1..] : [];
         if (args.Length == 0 || Directory.Exists(args[0]))
