@@ -29,6 +29,10 @@ public class DataTests
         return output.ToString().Replace("\r\n", "\n").Trim();
     }
 
+    /// <summary>The folder's migrator, with its project config.</summary>
+    private static Migrator MigratorFor(string folder) =>
+        new(folder, new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder }, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+
     private const string Tasks = """
         import KScript.Data
         model Task(unique: [title]) {
@@ -175,8 +179,7 @@ public class DataTests
               }
             }
             """);
-        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
-        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        var migrator = MigratorFor(folder);
         Assert.Single(migrator.Migrate());
         Assert.Single(migrator.Applied());
         Assert.Contains("notes", Run(folder, "import KScript.Data\necho $db->tables()"));
@@ -194,8 +197,7 @@ public class DataTests
         Directory.CreateDirectory(Path.Combine(folder, "database", "migrations"));
         File.WriteAllText(Path.Combine(folder, "database", "migrations", "001_create_queue_tables.kscript"),
             KScript.Scaffolding.QueueTables.Migration("database", "kscript_jobs", "kscript_failed_jobs", "kscript_job_locks"));
-        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
-        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        var migrator = MigratorFor(folder);
         var steps = Differ.Diff(migrator.Replay(migrator.Files()), Schema.FromModels(migrator.Models()));
         Assert.Equal("create table notes", Assert.Single(steps).Describe());
     }
@@ -219,8 +221,7 @@ public class DataTests
             """);
         File.WriteAllText(Path.Combine(folder, "database", "migrations", "002_drop_title.kscript"),
             "import KScript.Data\n\nMigration {\n  DropField(table: 'notes', name: 'title')\n}\n");
-        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
-        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        var migrator = MigratorFor(folder);
         Assert.Equal(2, migrator.Migrate().Count);
         Assert.Equal("002_drop_title", Assert.Single(migrator.Rollback(1)).Name);
         Assert.Equal("1", Run(folder, "import KScript.Data\necho @db('notes')->where(title: null)->count()"));
@@ -258,13 +259,12 @@ public class DataTests
               pinned: bool = false
             }
             """);
-        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
-        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        var migrator = MigratorFor(folder);
         var steps = Differ.Diff(migrator.Replay(migrator.Files()), Schema.FromModels(migrator.Models()));
         Assert.Equal("create_notes", Differ.NameFor(steps));
         Directory.CreateDirectory(migrator.MigrationsFolder);
         File.WriteAllText(Path.Combine(migrator.MigrationsFolder, "001_create_notes.kscript"), MigrationWriter.File(steps, null));
-        migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        migrator = MigratorFor(folder);
         Assert.Single(migrator.Migrate());
         Assert.Empty(Differ.Diff(migrator.Replay(migrator.Files()), Schema.FromModels(migrator.Models())));
     }
@@ -306,8 +306,7 @@ public class DataTests
               }
             }
             """);
-        var host = new KScriptHost(new StringWriter(), new StringWriter()) { WorkingDirectory = folder };
-        var migrator = new Migrator(folder, host, KScript.Projects.ProjectConfig.FindAndLoad(folder));
+        var migrator = MigratorFor(folder);
         migrator.DropAll();
         Assert.Single(migrator.Migrate());
         string output = Run(folder, """
