@@ -31,16 +31,9 @@ public class AITests(ClaudeStub stub) : IClassFixture<ClaudeStub>
 {
     readonly ClaudeStub stub = stub;
 
-    static (int Code, string Output) Run(string script, bool markup = false)
-    {
-        var output = new StringWriter();
-        string text = markup ? "<kscript>\n<import package=\"KScript.AI\" />\n" + script + "\n</kscript>" : "import KScript.AI\n" + script;
-        int code;
-        // A script error ends the run as kscript run ends it: exit code 3, the message after the output.
-        try { code = new Interpreter(KScriptHost.ForText(output), PackageRegistry.Default).RunText(text, Path.Combine(Path.GetTempPath(), markup ? "ai.ks.xml" : "ai.kscript")); }
-        catch (KScriptException e) { code = 3; output.WriteLine(e.Message); }
-        return (code, output.ToString().ReplaceLineEndings("\n").Trim());
-    }
+    static (int Code, string Output) Run(string script, bool markup = false) =>
+        Scripts.Run(markup ? "<kscript>\n<import package=\"KScript.AI\" />\n" + script + "\n</kscript>" : "import KScript.AI\n" + script,
+            Path.Combine(Path.GetTempPath(), markup ? "ai.ks.xml" : "ai.kscript"));
 
     [Fact]
     public void PackageLoadsByName() => Assert.Equal("KScript.AI", PackageRegistry.Default.Get("AI")?.Name);

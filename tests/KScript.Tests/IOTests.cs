@@ -9,12 +9,8 @@ public class IOTests
     static (int Code, string Output, string Folder) Run(string script)
     {
         string folder = Directory.CreateTempSubdirectory("kscript-io-").FullName;
-        var output = new StringWriter();
-        int code;
-        // A script error ends the run as kscript run ends it: exit code 3, the message after the output.
-        try { code = new Interpreter(KScriptHost.ForText(output), PackageRegistry.Default).RunText("import KScript.IO\n" + script, Path.Combine(folder, "io.kscript")); }
-        catch (KScriptException e) { code = 3; output.WriteLine(e.Message); }
-        return (code, output.ToString().Trim().ReplaceLineEndings("\n"), folder);
+        var (code, output) = Scripts.Run("import KScript.IO\n" + script, Path.Combine(folder, "io.kscript"));
+        return (code, output, folder);
     }
 
     static (int Code, string Output) Result(string script)

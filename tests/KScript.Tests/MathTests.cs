@@ -6,15 +6,7 @@ namespace KScript.Tests;
 public class MathTests
 {
     // Runs a script through the Interpreter with the default registry; output and errors in one text.
-    static (int Code, string Output) Run(string script)
-    {
-        var output = new StringWriter();
-        int code;
-        // A script error ends the run as kscript run ends it: exit code 3, the message after the output.
-        try { code = new Interpreter(KScriptHost.ForText(output), PackageRegistry.Default).RunText(script, Path.Combine(Path.GetTempPath(), "math.kscript")); }
-        catch (KScriptException e) { code = 3; output.WriteLine(e.Message); }
-        return (code, output.ToString().Trim());
-    }
+    static (int Code, string Output) Run(string script) => Scripts.Run(script, Path.Combine(Path.GetTempPath(), "math.kscript"));
 
     [Fact]
     public void PackageLoadsByName() => Assert.Equal("KScript.Math", PackageRegistry.Default.Get("Math")?.Name);

@@ -39,16 +39,8 @@ public sealed class NetServer : IAsyncLifetime
 
 public class NetTests(NetServer server) : IClassFixture<NetServer>
 {
-    static (int Code, string Output) Run(string script)
-    {
-        string folder = Directory.CreateTempSubdirectory("kscript-net-").FullName;
-        var output = new StringWriter();
-        int code;
-        // A script error ends the run as kscript run ends it: exit code 3, the message after the output.
-        try { code = new Interpreter(KScriptHost.ForText(output), PackageRegistry.Default).RunText("import KScript.Net\n" + script, Path.Combine(folder, "net.kscript")); }
-        catch (KScriptException e) { code = 3; output.WriteLine(e.Message); }
-        return (code, output.ToString().ReplaceLineEndings("\n").Trim());
-    }
+    static (int Code, string Output) Run(string script) =>
+        Scripts.Run("import KScript.Net\n" + script, Path.Combine(Directory.CreateTempSubdirectory("kscript-net-").FullName, "net.kscript"));
 
     [Fact]
     public void PackageLoadsByName() => Assert.Equal("KScript.Net", PackageRegistry.Default.Get("Net")?.Name);

@@ -14,15 +14,7 @@ public class StorageTests
             Environment.SetEnvironmentVariable(variable, Path.Combine(Home, folder));
     }
 
-    static (int Code, string Output) Run(string script)
-    {
-        var output = new StringWriter();
-        int code;
-        // A script error ends the run as kscript run ends it: exit code 3, the message after the output.
-        try { code = new Interpreter(KScriptHost.ForText(output), PackageRegistry.Default).RunText("import KScript.Storage\n" + script, Path.Combine(Home, "storage.kscript")); }
-        catch (KScriptException e) { code = 3; output.WriteLine(e.Message); }
-        return (code, output.ToString().Trim());
-    }
+    static (int Code, string Output) Run(string script) => Scripts.Run("import KScript.Storage\n" + script, Path.Combine(Home, "storage.kscript"));
 
     [Fact]
     public void PackageLoadsByName() => Assert.Equal("KScript.Storage", PackageRegistry.Default.Get("Storage")?.Name);

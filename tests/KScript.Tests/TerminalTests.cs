@@ -7,16 +7,9 @@ namespace KScript.Tests;
 public class TerminalTests
 {
     // A markup script with the Terminal package, given its answers as piped input.
-    static (int Code, string Output) Run(string body, string input = "", bool terminal = false)
-    {
-        var output = new StringWriter();
-        var host = new KScriptHost(output, output, new StringReader(input), terminal) { WorkingDirectory = Path.GetTempPath() };
-        int code;
-        // A script error ends the run as kscript run ends it: exit code 3, the message after the output.
-        try { code = new Interpreter(host, PackageRegistry.Default).RunText("<kscript>\n<import package=\"KScript.Terminal\" />\n" + body + "\n</kscript>", Path.Combine(Path.GetTempPath(), "terminal.ks.xml")); }
-        catch (KScriptException e) { code = 3; output.WriteLine(e.Message); }
-        return (code, output.ToString().ReplaceLineEndings("\n").Trim());
-    }
+    static (int Code, string Output) Run(string body, string input = "", bool terminal = false) =>
+        Scripts.Run("<kscript>\n<import package=\"KScript.Terminal\" />\n" + body + "\n</kscript>", Path.Combine(Path.GetTempPath(), "terminal.ks.xml"),
+            output => new KScriptHost(output, output, new StringReader(input), terminal) { WorkingDirectory = Path.GetTempPath() });
 
     [Fact]
     public void PackageLoadsByName() => Assert.Equal("KScript.Terminal", PackageRegistry.Default.Get("Terminal")?.Name);
