@@ -235,7 +235,7 @@ public class CommandLineTests : IDisposable
     public void ServeServesUntilStopped()
     {
         Write("site/index.html", "<h1>Home</h1>\n");
-        var port = FreePort();
+        var port = ServedSite.FreePort();
         using var stop = new CancellationTokenSource();
         var output = new StringWriter();
         var cli = new CommandLine { Out = output, Error = new StringWriter(), Cancellation = stop.Token };
@@ -460,14 +460,5 @@ public class CommandLineTests : IDisposable
         var (code, output, _) = KscriptWithInput(stdin, "debug");
         Assert.Equal(0, code);
         Assert.Contains("\"initialized\"", output);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

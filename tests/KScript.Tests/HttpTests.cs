@@ -38,7 +38,7 @@ public sealed class ServedSite : IAsyncDisposable
         return this;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
