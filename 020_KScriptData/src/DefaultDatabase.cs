@@ -29,7 +29,7 @@ internal sealed class DefaultDatabase : IKObject
 
     public override string ToString() => ToText();
 
-    public override bool Equals(object? obj) => Resolve().Equals(obj is DefaultDatabase other ? other.Resolve() : obj);
+    public override bool Equals(object? obj) => Resolve().Equals(obj);
 
     public override int GetHashCode() => Resolve().GetHashCode();
 }
