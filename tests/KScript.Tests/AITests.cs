@@ -18,9 +18,7 @@ public sealed class ClaudeStub : IDisposable
     {
         Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", "test-key");
         if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL"))) return;
-        string dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "stubs", "claude_messages_stub.py"))) dir = Path.GetDirectoryName(dir)!;
-        process = Process.Start(new ProcessStartInfo("python3", [Path.Combine(dir, "stubs", "claude_messages_stub.py"), "0"]) { RedirectStandardOutput = true })!;
+        process = Process.Start(new ProcessStartInfo("python3", [Path.Combine(ToolsTests.Stubs, "claude_messages_stub.py"), "0"]) { RedirectStandardOutput = true })!;
         Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", "http://127.0.0.1:" + process.StandardOutput.ReadLine());
     }
 

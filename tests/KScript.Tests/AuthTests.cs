@@ -265,10 +265,8 @@ public class AuthTests
     // The passkey authenticator stand-in (stubs/passkey_authenticator.py) answers the server's options as a device would.
     private static string Authenticator(string action, string origin, string keyfile, string options)
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir!.FullName, "stubs"))) dir = dir.Parent;
         var run = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        foreach (var arg in new[] { Path.Combine(dir.FullName, "stubs", "passkey_authenticator.py"), action, origin, keyfile }) run.ArgumentList.Add(arg);
+        foreach (var arg in new[] { Path.Combine(ToolsTests.Stubs, "passkey_authenticator.py"), action, origin, keyfile }) run.ArgumentList.Add(arg);
         using var process = System.Diagnostics.Process.Start(run)!;
         process.StandardInput.Write(options);
         process.StandardInput.Close();

@@ -255,7 +255,7 @@ public class CommandLineTests : IDisposable
     [Fact]
     public void ServeWithDockerRunsComposeThroughTheStandIn()
     {
-        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+        var stubs = ToolsTests.Stubs;
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
         try
@@ -375,7 +375,7 @@ public class CommandLineTests : IDisposable
         Write("github/releases/jallenix/kscript/v9.0.0/kscript-linux-x64.tar.gz", "release");
         Write("github/repos/acme/tools/README.md", "tools");
         Write("app/kscript.json", "{}");
-        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+        var stubs = ToolsTests.Stubs;
         var serve = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardOutput = true };
         foreach (var arg in new[] { Path.Combine(stubs, "github_stub.py"), github, "0", "--proxy" }) serve.ArgumentList.Add(arg);
         using var stub = System.Diagnostics.Process.Start(serve)!;

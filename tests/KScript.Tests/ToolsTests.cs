@@ -251,7 +251,7 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
         Repository = repository, Handler = github.Handler(), CurrentVersion = "1.0.0", RuntimeId = "linux-x64", TargetPath = null, Token = null,
     };
 
-    static string Stubs => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+    internal static string Stubs => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
 
     static string Temp()
     {
