@@ -34,9 +34,6 @@ public class AITests(ClaudeStub stub) : IClassFixture<ClaudeStub>
             Path.Combine(Path.GetTempPath(), markup ? "ai.ks.xml" : "ai.kscript"));
 
     [Fact]
-    public void PackageLoadsByName() => Assert.Equal("KScript.AI", PackageRegistry.Default.Get("AI")?.Name);
-
-    [Fact]
     public void PromptGetsTheModelsAnswer() =>
         Assert.Equal((0, "5|[Answer briefly.] 3 words: blue sky the"), Run("echo \"{ @llm('What is 2 + 3?') }|{ @llm('the sky blue', system: 'Answer briefly.') }\""));
 

@@ -159,7 +159,4 @@ public class DocumentTests
         Assert.Equal("Format", error.Type);
         Assert.Contains("@book", error.Message);
     }
-
-    [Fact]
-    public void PackageLoadsByName() => Assert.NotNull(PackageRegistry.Default.Get("KScript.Document"));
 }

@@ -1,4 +1,3 @@
-using KScript.Runtime;
 using Xunit;
 
 namespace KScript.Tests;
@@ -18,9 +17,6 @@ public class IOTests
         var (code, output, _) = Run(script);
         return (code, output);
     }
-
-    [Fact]
-    public void PackageLoadsByName() => Assert.Equal("KScript.IO", PackageRegistry.Default.Get("IO")?.Name);
 
     [Fact]
     public void WritesAndReadsText()

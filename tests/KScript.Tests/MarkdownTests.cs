@@ -51,7 +51,4 @@ public class MarkdownTests
         Assert.DoesNotContain("<script>", KScript.Markdown.MarkdownText.ToHtml("<script>x</script>", false));
         Assert.Contains("href=\"#\"", KScript.Markdown.MarkdownText.ToHtml("[a](javascript:alert(1))", false));
     }
-
-    [Fact]
-    public void PackageLoadsByName() => Assert.NotNull(PackageRegistry.Default.Get("KScript.Markdown"));
 }

@@ -9,9 +9,6 @@ public class MathTests
     static (int Code, string Output) Run(string script) => Scripts.Run(script, Path.Combine(Path.GetTempPath(), "math.kscript"));
 
     [Fact]
-    public void PackageLoadsByName() => Assert.Equal("KScript.Math", PackageRegistry.Default.Get("Math")?.Name);
-
-    [Fact]
     public void RootsPowersAndRounding() =>
         Assert.Equal((0, "4 3 1 3.14 -2 3 -3"), Run("import KScript.Math\necho \"{ @sqrt(16) } { @cbrt(27) } { @exp(0) } { @round(3.14159, 2) } { @floor(-1.5) } { @round(2.5) } { @round(-2.5) }\""));
 

@@ -43,9 +43,6 @@ public class NetTests(NetServer server) : IClassFixture<NetServer>
         Scripts.Run("import KScript.Net\n" + script, Path.Combine(Directory.CreateTempSubdirectory("kscript-net-").FullName, "net.kscript"));
 
     [Fact]
-    public void PackageLoadsByName() => Assert.Equal("KScript.Net", PackageRegistry.Default.Get("Net")?.Name);
-
-    [Fact]
     public void GetWithHeadersAndQuery() =>
         Assert.Equal((0, "200 hello Ada 2"), Run($"$r = @api('{server.Url}/hello', options: {{ headers: {{ 'X-Name': 'Ada' }} }}, query: {{ page: 2 }})\necho \"{{ $r.status }} {{ $r.text }}\""));
 

@@ -16,6 +16,14 @@ public class RuntimeTests
 
     static string Out(string source, params string[] args) => Run(source, null, null, args).Output;
 
+    /// <summary>Each package loads by its name, short or full.</summary>
+    [Theory]
+    [InlineData("AI", "KScript.AI"), InlineData("KScript.Document", "KScript.Document"), InlineData("IO", "KScript.IO")]
+    [InlineData("KScript.Markdown", "KScript.Markdown"), InlineData("Math", "KScript.Math"), InlineData("Net", "KScript.Net")]
+    [InlineData("Storage", "KScript.Storage"), InlineData("KScript.Style", "KScript.Style"), InlineData("Terminal", "KScript.Terminal")]
+    [InlineData("Test", "KScript.Test"), InlineData("UI", "KScript.UI")]
+    public void PackageLoadsByName(string name, string package) => Assert.Equal(package, PackageRegistry.Default.Get(name)?.Name);
+
     // ---- running a script ----
 
     [Fact]

@@ -1,4 +1,3 @@
-using KScript.Runtime;
 using Xunit;
 
 namespace KScript.Tests;
@@ -15,9 +14,6 @@ public class StorageTests
     }
 
     static (int Code, string Output) Run(string script) => Scripts.Run("import KScript.Storage\n" + script, Path.Combine(Home, "storage.kscript"));
-
-    [Fact]
-    public void PackageLoadsByName() => Assert.Equal("KScript.Storage", PackageRegistry.Default.Get("Storage")?.Name);
 
     [Fact]
     public void FoldersFollowThePlatformLayout()

@@ -36,9 +36,6 @@ public class StyleTests
     public void OutputDropsTheKs() => Assert.Equal("site.scss", Stylesheets.OutputPath("site.ks.scss"));
 
     [Fact]
-    public void PackageLoadsByName() => Assert.NotNull(PackageRegistry.Default.Get("KScript.Style"));
-
-    [Fact]
     public void CssCommandCompilesAFolderWithVars()
     {
         var dir = Path.Combine(Path.GetTempPath(), "kscript-css-" + Guid.NewGuid().ToString("N"));

@@ -12,9 +12,6 @@ public class TerminalTests
             output => new KScriptHost(output, output, new StringReader(input), terminal) { WorkingDirectory = Path.GetTempPath() });
 
     [Fact]
-    public void PackageLoadsByName() => Assert.Equal("KScript.Terminal", PackageRegistry.Default.Get("Terminal")?.Name);
-
-    [Fact]
     public void InputAsksAgainUntilTheAnswerFits()
     {
         var (code, output) = Run("<input into=\"age\" type=\"int\">Age: </input>\n<echo>{ $age + 1 }</echo>", "abc\n41\n");

@@ -60,9 +60,6 @@ public class TestingTests
     static string Tests(string output) => output.Split('\n').First(l => l.TrimStart().StartsWith("Tests:")).Trim();
 
     [Fact]
-    public void PackageLoadsByName() => Assert.Equal("KScript.Test", PackageRegistry.Default.Get("Test")?.Name);
-
-    [Fact]
     public void RunsPassingAndFailingTests()
     {
         var (code, output) = Test(Project(), "--all");

@@ -63,9 +63,6 @@ public class UITests
     });
 
     [Fact]
-    public void PackageLoadsByName() => Assert.Equal("KScript.UI", PackageRegistry.Default.Get("UI")?.Name);
-
-    [Fact]
     public void WindowTakesClicksAndTyping()
     {
         EnsureDisplay();
