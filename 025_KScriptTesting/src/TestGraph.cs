@@ -1,6 +1,4 @@
-using System.Reflection;
 using System.Text.Json;
-using KScript.Runtime;
 
 namespace KScript.Testing;
 
@@ -22,8 +20,8 @@ public sealed class TestGraph
     /// <summary>Declaration hashes (and "*" for the rest) of every reached file, by project-relative path.</summary>
     public Dictionary<string, Dictionary<string, string>> Fingerprints { get; set; } = new(StringComparer.Ordinal);
 
-    /// <summary>This build's identity (the assembly's informational version).</summary>
-    public static string CurrentBuild => typeof(Interpreter).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "dev";
+    /// <summary>This build's identity, as kscript check's cache records it.</summary>
+    public static string CurrentBuild => KScript.Language.Analysis.CheckCache.CurrentBuild;
 
     public static string PathFor(string projectRoot) => Path.Combine(projectRoot, ".kscript", "cache", "tests.json");
 
