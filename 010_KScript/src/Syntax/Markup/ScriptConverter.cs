@@ -26,7 +26,9 @@ public static class ScriptConverter
     /// <summary>Text written as a code string: single-quoted where it can be, else double-quoted with escapes.</summary>
     public static string Quote(string text) => CanSingleQuote(text)
         ? "'" + text + "'"
-        : "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r") + "\"";
+        : Str(text).Replace("\n", "\\n").Replace("\r", "\\r");
+
+    private static string Str(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
     /// <summary>Splits a list on its commas outside brackets and quotes.</summary>
     public static List<string> SplitTopLevel(string text)
@@ -230,8 +232,6 @@ public static class ScriptConverter
 
         /// <summary>An element's text as a code string, laid out as markup lays out its text.</summary>
         private static string Content(string text) => Str(SpelledText(ElementText.Tidy(text)));
-
-        private static string Str(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
         /// <summary>Text as a code string: between single quotes where it holds nothing a template reads.</summary>
         private static string Text(string text)
