@@ -19,45 +19,14 @@ public sealed partial class Interpreter
         {
             switch (node.Target)
             {
+                // A field, list item or map key is set as a compiled region sets it.
                 case MemberNode member:
-                {
-                    var container = Values.Unwrap(Evaluate(member.Target, scope, ctx));
-                    if (container is not Dictionary<string, object?> map)
-                        throw Fail(member, ctx, $"Only map fields can be set, but {ReadSourceOf(member.Target, ctx)} is {Values.Describe(container)}.", "Type");
-                    GuardPrivate(map, member.Name, false, scope, member, ctx);
-                    if (op != "=") value = Combine(map.TryGetValue(member.Name, out var had) ? had : null, op, value, node, ctx);
-                    SetKey(map, member.Name, value, member, ctx);
+                    (ctx.Module.Fast ??= new FastBlocks(this, ctx.Module)).SetMember(node, member, Values.Unwrap(Evaluate(member.Target, scope, ctx)), value!, scope, ctx);
                     return;
-                }
                 case IndexNode index:
-                {
-                    var container = Values.Unwrap(Evaluate(index.Target, scope, ctx));
-                    var key = Values.Unwrap(Evaluate(index.Index, scope, ctx));
-                    switch (container)
-                    {
-                        case List<object?> list:
-                        {
-                            var at = Values.ToInt(key, "A list index");
-                            // A negative index counts from the end; one past the end appends.
-                            if (at < 0) at += list.Count;
-                            if (at == list.Count && op == "=") { list.Add(value); return; }
-                            if (at < 0 || at >= list.Count)
-                                throw Fail(index, ctx, $"Index {Values.ToStr(key)} is outside the list (it has {list.Count} items).", "Index");
-                            list[at] = op == "=" ? value : Combine(list[at], op, value, node, ctx);
-                            return;
-                        }
-                        case Dictionary<string, object?> map:
-                        {
-                            var field = Values.ToStr(key);
-                            GuardPrivate(map, field, false, scope, index, ctx);
-                            if (op != "=") value = Combine(map.TryGetValue(field, out var had) ? had : null, op, value, node, ctx);
-                            SetKey(map, field, value, index, ctx);
-                            return;
-                        }
-                        default:
-                            throw Fail(index, ctx, $"Only list items and map keys can be set, but {ReadSourceOf(index.Target, ctx)} is {Values.Describe(container)}.", "Type");
-                    }
-                }
+                    (ctx.Module.Fast ??= new FastBlocks(this, ctx.Module)).SetIndex(node, index, Values.Unwrap(Evaluate(index.Target, scope, ctx)),
+                        Evaluate(index.Index, scope, ctx), value!, scope, ctx, null!);
+                    return;
                 default:
                 {
                     var name = node.Name;

@@ -220,7 +220,7 @@ internal sealed partial class FastBlocks
 
     // Assigning into a map or list that lives somewhere outside the element:
     // the list a $while appends to, the set a loop fills.
-    private void SetIndex(AssignmentNode node, IndexNode index, object container,
+    internal void SetIndex(AssignmentNode node, IndexNode index, object container,
         object key, object value, Scope scope, EvalContext ctx, string typedItems)
     {
         key = Values.Unwrap(key);
@@ -275,7 +275,7 @@ internal sealed partial class FastBlocks
         }
     }
 
-    private void SetMember(AssignmentNode node, MemberNode member, object container,
+    internal void SetMember(AssignmentNode node, MemberNode member, object container,
         object value, Scope scope, EvalContext ctx)
     {
         if (container is not Dictionary<string, object> map)
