@@ -1,3 +1,5 @@
+using KScript.Projects;
+
 namespace KScript.Runtime;
 
 /// <summary>A time zone by its IANA name, such as Europe/London or UTC.</summary>
@@ -19,23 +21,16 @@ public sealed class TimezoneType : NativeType
     protected override void DeclareMembers(NativeMembers m)
     {
         m.Field("offset", "duration", "How far ahead of UTC it is now (behind when negative).",
-            (t, i) => TimeZoneInfo.FindSystemTimeZoneById(((NativeText)t).Text).GetUtcOffset(i.Host.Now.ToUniversalTime()));
+            (t, i) => ProjectConfig.FindZone(((NativeText)t).Text)!.GetUtcOffset(i.Host.Now.ToUniversalTime()));
     }
 
     public override (object? Value, string? Problem) Parse(string s)
     {
         var text = s.Trim();
         if (text.Length == 0) return (null, "it is empty");
-        try
-        {
-            var zone = TimeZoneInfo.FindSystemTimeZoneById(text);
-            // Windows names are read too, but a time zone is kept under its IANA name.
-            var name = zone.HasIanaId ? zone.Id : TimeZoneInfo.TryConvertWindowsIdToIanaId(zone.Id, out var iana) ? iana : zone.Id;
-            return (new NativeText(Name, name), null);
-        }
-        catch (Exception e) when (e is TimeZoneNotFoundException or InvalidTimeZoneException)
-        {
-            return (null, $"'{text}' isn't a known time zone, such as Europe/London or UTC");
-        }
+        if (ProjectConfig.FindZone(text) is not { } zone) return (null, $"'{text}' isn't a known time zone, such as Europe/London or UTC");
+        // Windows names are read too, but a time zone is kept under its IANA name.
+        var name = zone.HasIanaId ? zone.Id : TimeZoneInfo.TryConvertWindowsIdToIanaId(zone.Id, out var iana) ? iana : zone.Id;
+        return (new NativeText(Name, name), null);
     }
 }
