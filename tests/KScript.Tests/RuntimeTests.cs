@@ -5,7 +5,7 @@ namespace KScript.Tests;
 
 public class RuntimeTests
 {
-    static (int Exit, string Output) Run(string source, string? path = null, string? input = null, params string[] args)
+    internal static (int Exit, string Output) Run(string source, string? path = null, string? input = null, params string[] args)
     {
         var output = new StringWriter();
         var host = KScriptHost.ForText(output, input);

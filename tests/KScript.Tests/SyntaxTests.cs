@@ -68,12 +68,7 @@ public class SyntaxTests
         return e;
     }
 
-    static string Run(string source, string path)
-    {
-        var output = new StringWriter();
-        new Interpreter(KScriptHost.ForText(output)).RunText(source, Path.Combine(Path.GetTempPath(), path));
-        return output.ToString();
-    }
+    static string Run(string source, string path) => RuntimeTests.Run(source, Path.Combine(Path.GetTempPath(), path)).Output;
 
     /// <summary>code -> markup -> code gives the same tree, and each form prints the same.</summary>
     static void RoundTrips(string code, string expected)
