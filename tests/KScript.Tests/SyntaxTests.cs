@@ -178,4 +178,8 @@ public class SyntaxTests
         Assert.Contains("<let name=\"n\" value=\"0\" />", xml);
         Assert.Contains("<set name=\"n\" value=\"$n + $i\" />", xml);
     }
+
+    [Fact]
+    public void QuotedTextReadsBackAsItWas()
+        => Assert.Equal("a\nb \"c\" \\d\n", Run("echo " + ScriptConverter.Quote("a\nb \"c\" \\d") + "\n", "quote.kscript"));
 }

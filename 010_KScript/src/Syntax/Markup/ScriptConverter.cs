@@ -23,10 +23,9 @@ public static class ScriptConverter
     /// <summary>Whether text reads back the same between single quotes: no quote, backslash or line break.</summary>
     public static bool CanSingleQuote(string text) => text.IndexOfAny(['\'', '\\', '\n', '\r']) < 0;
 
-    /// <summary>Text written as a code string: single-quoted where it can be, else double-quoted with escapes.</summary>
-    public static string Quote(string text) => CanSingleQuote(text)
-        ? "'" + text + "'"
-        : Str(text).Replace("\n", "\\n").Replace("\r", "\\r");
+    /// <summary>Text written as a code string: single-quoted where it can be, else double-quoted with
+    /// escapes (a line break stays as it is: a double-quoted string reads it back, and has no \n escape).</summary>
+    public static string Quote(string text) => CanSingleQuote(text) ? "'" + text + "'" : Str(text);
 
     private static string Str(string text) => "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
