@@ -166,11 +166,6 @@ public class AuthTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await other.GetAsync("/api/me")).StatusCode);
     }
 
-    // Loading every package checks the conventions across them (language server, MCP, docs).
-    [Fact]
-    public void EveryPackageLoadsWithAuthorize() =>
-        Assert.Contains(KScript.Runtime.PackageRegistry.Default.LoadAll(), p => p.Name == "KScript.Auth" && p.Commands.ContainsKey("authorize"));
-
     [Fact]
     public async Task PolicyDecidesWhatTheUserMayDo()
     {

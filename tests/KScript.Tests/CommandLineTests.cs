@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -160,10 +161,12 @@ public class CommandLineTests : IDisposable
     [Fact]
     public void CssCompilesAStylesheet()
     {
-        var sheet = Write("styles/site.ks.css", "body { color: red; }\n");
-        var (code, _, error) = Kscript("css", sheet, "--out", Path.Combine(dir, "public"));
-        Assert.True(code == 0, error);
-        Assert.Contains("color", File.ReadAllText(Path.Combine(dir, "public", "site.css")));
+        Write("styles/site.ks.scss", ".a { color: { $vars.brand }; }\n");
+        Write("styles/bad.ks.css", "a { }\nb { c: { $vars.x ;\n");
+        var (code, _, error) = Kscript("css", Path.Combine(dir, "styles"), "--out", Path.Combine(dir, "public"), "--var", "brand=#3355ff");
+        Assert.Equal(1, code);   // the folder's good sheet is written, the bad one named with its line
+        Assert.Equal(".a { color: #3355ff; }\n", File.ReadAllText(Path.Combine(dir, "public", "site.scss")));
+        Assert.Contains("line 2", error);
     }
 
     [Fact]
@@ -178,11 +181,14 @@ public class CommandLineTests : IDisposable
     [Fact]
     public void AgentsPrintsTheGeneratedSection()
     {
-        Write("kscript.json", "{}");
-        Write("main.kscript", "echo 'hi'\n");
+        Write("kscript.json", "{ \"name\": \"shop\" }");
+        Write("main.kscript", "import KScript.Http\n\nfn with_tax(price: number) => $price * 1.2\n");
         var (code, output, _) = Kscript("agents", dir, "--print");
         Assert.Equal(0, code);
-        Assert.False(string.IsNullOrWhiteSpace(output));
+        Assert.Contains("This project (shop) is written in KScript", output);
+        Assert.Contains("- 1 script, 0 test files. The index lists 1 function", output);
+        Assert.Contains("`KScript.Http`:", output);
+        Assert.False(File.Exists(Path.Combine(dir, "AGENTS.md")));   // --print writes nothing
     }
 
     [Fact]
@@ -217,18 +223,29 @@ public class CommandLineTests : IDisposable
     public void RoutesListsASitesRoutes()
     {
         Write("site/index.html", "<h1>Home</h1>\n");
+        Write("site/blog/[slug].html", "<h1>Post</h1>\n");
+        Write("site/routes.kscript", "import KScript.Http\n\nfn show(id: int) => { id: $id }\n\nRoutes {\n  Get(path: /people/{id}, to: @show, name: \"people.show\")\n}\n");
         var (code, output, error) = Kscript("routes", Path.Combine(dir, "site"), "--output", "json");
         Assert.True(code == 0, error);
-        Assert.NotNull(JsonNode.Parse(output));
+        var routes = JsonNode.Parse(output)!.AsArray().ToDictionary(r => (string)r!["path"]!);
+        Assert.Equal(["/", "/blog/{slug}", "/people/{id}"], routes.Keys.Order());
+        Assert.Equal("page", (string?)routes["/"]!["kind"]);
+        Assert.Equal("slug", (string?)routes["/blog/{slug}"]!["parameters"]![0]);
+        Assert.Equal("people.show", (string?)routes["/people/{id}"]!["name"]);
+        Assert.Equal("GET", (string?)routes["/people/{id}"]!["methods"]![0]);
     }
 
     [Fact]
     public void OpenApiWritesTheDocument()
     {
-        Write("site/api.kscript", "import KScript.Http\n\nfn hello(request: map) {\n  return { message: 'hi' }\n}\n\nRoutes {\n  Get(path: '/hello', to: @hello)\n}\n");
+        Write("site/routes.kscript", "import KScript.Http\n\nfn show(id: int) {\n  return { id: $id }\n}\n\nRoutes {\n  Get(path: /people/{id}, to: @show, where: { id: int }, name: \"people.show\")\n}\n");
         var (code, output, error) = Kscript("openapi", Path.Combine(dir, "site"));
         Assert.True(code == 0, error);
-        Assert.Contains("openapi", output);
+        var document = JsonNode.Parse(output)!;
+        Assert.StartsWith("3.", (string?)document["openapi"]);
+        var show = document["paths"]!["/people/{id}"]!["get"]!;
+        Assert.Equal("people.show", (string?)show["operationId"]);
+        Assert.Equal("integer", (string?)show["parameters"]![0]!["schema"]!["type"]);
     }
 
     [Fact]
@@ -255,17 +272,14 @@ public class CommandLineTests : IDisposable
     [Fact]
     public void ServeWithDockerRunsComposeThroughTheStandIn()
     {
-        var stubs = ToolsTests.Stubs;
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
-        try
-        {
-            Write("kscript.json", "{}");
-            Write("compose.yaml", "services:\n  app:\n    image: kscript\n");
-            var (code, _, error) = Kscript("serve", dir, "--docker");
-            Assert.True(code == 0, error);
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Write("kscript.json", "{}");
+        Write("compose.yaml", "services:\n  app:\n    image: kscript\n");
+        var path = ToolsTests.Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        var (code, output) = Process(dir, new Dictionary<string, string> { ["PATH"] = path }, "serve", ".", "--docker");
+        Assert.True(code == 0, output);
+        // the stand-in prints the compose command it was given: the service run with the project's source mounted
+        Assert.Contains($"compose run of service app (compose --file {dir}/compose.yaml run --rm --service-ports --name kscript-serve-", output);
+        Assert.Contains($"--env KSCRIPT_SERVE_IN_DOCKER=1 --env KSCRIPT_SERVE_MIGRATE=1 --build --volume {dir}:/app:ro --env KSCRIPT_ENV=development app)", output);
     }
 
     [Fact]
@@ -280,10 +294,16 @@ public class CommandLineTests : IDisposable
     [Fact]
     public void WorkerRunsTheWaitingJobsAndStops()
     {
-        Write("kscript.json", "{}");
+        // the default file driver, its jobs kept in the project
+        Write("kscript.json", "{ \"queue\": { \"connections\": { \"file\": { \"driver\": \"file\", \"path\": \"queue\" } } } }");
+        Write("jobs/greet.kscript", "import KScript.Queue\n\njob Greet {\n  name: string\n  fn handle() {\n    echo \"Hello { $name }\"\n  }\n}\n");
+        var send = Write("send.kscript", "import KScript.Queue\nimport \"jobs/greet.kscript\"\n\nGreet(name: 'Ada')->dispatch()\nGreet(name: 'Joan')->dispatch()\n");
+        Assert.Equal(0, Kscript(send).Code);
         var (code, output, error) = Kscript("worker", "--stop-when-empty", "--project", dir);
         Assert.True(code == 0, error);
-        Assert.Contains("Ran 0 jobs", output);
+        // each job's line ends DONE (what a job echoes goes to the console, as in a terminal)
+        Assert.Equal(2, output.Split('\n').Count(line => line.Contains("Greet #") && line.TrimEnd().EndsWith("DONE")));
+        Assert.Contains("Ran 2 jobs", output);
     }
 
     [Fact]
@@ -318,17 +338,36 @@ public class CommandLineTests : IDisposable
     [Fact]
     public void DocsExportWritesTheSite()
     {
-        var (code, _, error) = Kscript("docs", "--export-to", Path.Combine(dir, "docs"));
+        var docs = Path.Combine(dir, "docs");
+        var (code, _, error) = Kscript("docs", "--export-to", docs, "--syntax", "kscript");
         Assert.True(code == 0, error);
-        Assert.True(File.Exists(Path.Combine(dir, "docs", "index.html")));
+        Assert.Contains("Your first script", File.ReadAllText(Path.Combine(docs, "guide", "getting-started.html")));
+        Assert.True(File.Exists(Path.Combine(docs, "index.html")));
+        Assert.True(File.Exists(Path.Combine(docs, "assets", "docs.css")));
+        Assert.StartsWith("window.KScriptDocsSearch = [", File.ReadAllText(Path.Combine(docs, "assets", "search.js")));
     }
 
     [Fact]
     public void McpAnswersOnStdio()
     {
-        var (code, output, _) = KscriptWithInput("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/list\"}\n", "mcp");
+        var requests = string.Join("\n",
+            """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18"}}""",
+            """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""",
+            """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"search_docs","arguments":{"query":"install"}}}""",
+            """{"jsonrpc":"2.0","id":4,"method":"tools/call","params":{"name":"lookup","arguments":{"name":"echo"}}}""",
+            """{"jsonrpc":"2.0","id":5,"method":"tools/call","params":{"name":"no_such_tool","arguments":{}}}""") + "\n";
+        var (code, output, _) = KscriptWithInput(requests, "mcp");
         Assert.Equal(0, code);
-        Assert.Contains("search_docs", output);
+        var replies = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonNode.Parse(line)!).ToDictionary(reply => (int)reply["id"]!);
+        Assert.Equal("2025-06-18", (string?)replies[1]["result"]!["protocolVersion"]);
+        var tools = replies[2]["result"]!["tools"]!.AsArray().Select(t => (string?)t!["name"]).ToList();
+        Assert.Contains("search_docs", tools);
+        Assert.Contains("lookup", tools);
+        Assert.False((bool)replies[3]["result"]!["isError"]!);
+        Assert.Contains("/guide/install", (string?)replies[3]["result"]!["content"]![0]!["text"]);
+        Assert.False((bool)replies[4]["result"]!["isError"]!);
+        Assert.Contains("echo", (string?)replies[4]["result"]!["content"]![0]!["text"]);
+        Assert.Equal(-32602, (int)replies[5]["error"]!["code"]!);
     }
 
     [Fact]
@@ -354,7 +393,7 @@ public class CommandLineTests : IDisposable
         finally { Directory.SetCurrentDirectory(old); }
     }
 
-    /// <summary>kscript itself as a process (dotnet kscript.dll), for what reaches past the process: GitHub through its stand-in.</summary>
+    /// <summary>kscript itself as a process (dotnet kscript.dll), for what reaches past the process: GitHub and docker through their stand-ins.</summary>
     private static (int Code, string Out) Process(string folder, IDictionary<string, string> environment, params string[] args)
     {
         var start = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -368,32 +407,44 @@ public class CommandLineTests : IDisposable
         return (process.ExitCode, output.Result + error.Result);
     }
 
-    [Fact]
-    public void UpdateCheckAndRepoAddReachGitHubsStandIn()
+    /// <summary>Runs the job with the GitHub stand-in serving the folder github as an HTTPS proxy, and the environment that sends kscript's requests to it.</summary>
+    private void WithGitHubStandIn(Action<Dictionary<string, string>> job)
     {
         var github = Path.Combine(dir, "github");
-        Write("github/releases/jallenix/kscript/v9.0.0/kscript-linux-x64.tar.gz", "release");
-        Write("github/repos/acme/tools/README.md", "tools");
-        Write("app/kscript.json", "{}");
-        var stubs = ToolsTests.Stubs;
+        Directory.CreateDirectory(github);
         var serve = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { Path.Combine(stubs, "github_stub.py"), github, "0", "--proxy" }) serve.ArgumentList.Add(arg);
+        foreach (var arg in new[] { Path.Combine(ToolsTests.Stubs, "github_stub.py"), github, "0", "--proxy" }) serve.ArgumentList.Add(arg);
         using var stub = System.Diagnostics.Process.Start(serve)!;
         try
         {
             var port = stub.StandardOutput.ReadLine();
-            var environment = new Dictionary<string, string>
+            job(new Dictionary<string, string>
             {
-                ["HTTPS_PROXY"] = "http://127.0.0.1:" + port, ["SSL_CERT_FILE"] = Path.Combine(github, "ca.pem"),
-            };
-            var (code, output) = Process(dir, environment, "update", "--check");
-            Assert.True(code == 0, output);
-            Assert.Contains("9.0.0", output);
-            (code, output) = Process(Path.Combine(dir, "app"), environment, "repo", "add", "acme/tools");
-            Assert.True(code == 0, output);
-            Assert.True(Directory.Exists(Path.Combine(dir, "app", ".kscript", "repos")));
+                ["HTTPS_PROXY"] = "http://127.0.0.1:" + port, ["SSL_CERT_FILE"] = Path.Combine(github, "ca.pem"), ["HOME"] = dir,
+            });
         }
         finally { stub.Kill(); }
+    }
+
+    [Fact]
+    public void UpdateCheckAndRepoAddReachGitHubsStandIn()
+    {
+        Write("github/releases/jallenix/kscript/v9.0.0/kscript-linux-x64.tar.gz", "release");
+        Write("github/repos/acme/tools/README.md", "tools");
+        Write("app/kscript.json", "{}");
+        var app = Path.Combine(dir, "app");
+        WithGitHubStandIn(environment =>
+        {
+            var (code, output) = Process(dir, environment, "update", "--check");
+            Assert.True(code == 0, output);
+            Assert.Contains("kscript 9.0.0 is available (you have ", output);
+            (code, output) = Process(app, environment, "repo", "add", "acme/tools");
+            Assert.True(code == 0, output);
+            Assert.Contains("Registered acme/tools", output);
+            Assert.True(File.Exists(Path.Combine(app, ".kscript", "repos", "acme@tools")));
+            Assert.Contains("acme/tools is already available", Process(app, environment, "repo", "add", "acme/tools").Out);
+            Assert.Equal(2, Process(app, environment, "repo", "add", "not a repo").Code);
+        });
     }
 
     [Fact]
@@ -428,17 +479,19 @@ public class CommandLineTests : IDisposable
     [Fact]
     public void CompileReportsAFailedDownloadWithoutATrace()
     {
-        var script = Write("app/hi.kscript", "echo 'hi'\n");
-        // a repository that has no releases, so no runtime is fetched even with a network
-        Environment.SetEnvironmentVariable("KSCRIPT_REPO", "kscript-tests/no-such-repository");
-        try
+        Write("app/hi.kscript", "echo 'hi'\n");
+        // this version's release on the stand-in has kscript itself but not the runtime that compile downloads
+        var version = typeof(CliReference).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion.Split('+')[0];
+        Write($"github/releases/acme/kscript/v{version}/kscript-osx-arm64.tar.gz", "release");
+        WithGitHubStandIn(environment =>
         {
-            var (code, _, error) = Kscript("compile", script, "--target", "mac-arm64");
+            environment["KSCRIPT_REPO"] = "acme/kscript";
+            var (code, output) = Process(Path.Combine(dir, "app"), environment, "compile", "hi.kscript", "--target", "mac-arm64");
             Assert.Equal(1, code);
-            Assert.Contains("Network error: ", error);
-            Assert.DoesNotContain("HttpRequestException", error);
-        }
-        finally { Environment.SetEnvironmentVariable("KSCRIPT_REPO", null); }
+            Assert.Contains("Network error: ", output);
+            Assert.Contains("404", output);
+            Assert.DoesNotContain("HttpRequestException", output);
+        });
     }
 
     [Fact]

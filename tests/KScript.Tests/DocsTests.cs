@@ -1,13 +1,11 @@
 using System.Net;
 using System.Text;
-using System.Text.Json.Nodes;
 using KScript.Docs;
-using KScript.Docs.Mcp;
 using Xunit;
 
 namespace KScript.Tests;
 
-/// <summary>009's jobs: the docs site served and exported, the project's docs page, and the docs over MCP.</summary>
+/// <summary>009's jobs: the docs site served, the export's refusal, the project's docs page and the translation's reading of pages; the export and MCP run through kscript in CommandLineTests.</summary>
 public sealed class DocsTests
 {
     [Fact]
@@ -38,20 +36,12 @@ public sealed class DocsTests
     [Fact]
     public void TranslationReadsTheExportedPages()
     {
-        // kscript docs --translate reads each exported page with HtmlTree; its tag pattern must compile.
-        Assert.NotNull(KScript.Docs.Translation.HtmlTree.Parse("<p>Hi <b>there</b></p>", false, false));
-    }
-
-    [Fact]
-    public void DocsExportWritesPagesAssetsAndTheSearchScript()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "kscript-docs-" + Guid.NewGuid().ToString("N"));
-        var (code, _, error) = Capture((o, e) => DocsCommand.Run(["--export-to", folder, "--syntax", "kscript"], o, e));
-        Assert.True(code == 0, error);
-        Assert.Contains("Your first script", File.ReadAllText(Path.Combine(folder, "guide", "getting-started.html")));
-        Assert.True(File.Exists(Path.Combine(folder, "index.html")));
-        Assert.True(File.Exists(Path.Combine(folder, "assets", "docs.css")));
-        Assert.StartsWith("window.KScriptDocsSearch = [", File.ReadAllText(Path.Combine(folder, "assets", "search.js")));
+        // kscript docs --translate reads each exported page with HtmlTree, finds the pieces to translate, and writes the page back.
+        var page = "<html><head><title>Install</title></head><body><p class=\"lead\">Hi <b>there</b> &amp; you</p><!-- kept --></body></html>";
+        var root = KScript.Docs.Translation.HtmlTree.Parse(page, comments: true, page: true);
+        Assert.Equal("Hi there & you", root.Find(".lead")!.Text);
+        Assert.Equal("there", root.Find("body")!.Find("b")!.Text);
+        Assert.Equal(page, root.ToString());
     }
 
     [Fact]
@@ -75,33 +65,6 @@ public sealed class DocsTests
         var page = File.ReadAllText(Path.Combine(folder, ProjectDocsOutput.File));
         Assert.Contains("## prices.kscript", page);
         Assert.Contains("The price with tax.", page);
-    }
-
-    [Fact]
-    public void McpAnswersInitializeToolsSearchLookupAndAnUnknownTool()
-    {
-        var requests = string.Join("\n",
-            """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18"}}""",
-            """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""",
-            """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"search_docs","arguments":{"query":"install"}}}""",
-            """{"jsonrpc":"2.0","id":4,"method":"tools/call","params":{"name":"lookup","arguments":{"name":"echo"}}}""",
-            """{"jsonrpc":"2.0","id":5,"method":"tools/call","params":{"name":"no_such_tool","arguments":{}}}""") + "\n";
-        using var input = new MemoryStream(Encoding.UTF8.GetBytes(requests));
-        using var output = new MemoryStream();
-        var log = new StringWriter();
-        Assert.Equal(0, McpCommand.Run([], input, output, log));
-
-        var replies = Encoding.UTF8.GetString(output.ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries)
-            .Select(line => JsonNode.Parse(line)!).ToDictionary(reply => (int)reply["id"]!);
-        Assert.Equal("2025-06-18", (string?)replies[1]["result"]!["protocolVersion"]);
-        var tools = replies[2]["result"]!["tools"]!.AsArray().Select(t => (string?)t!["name"]).ToList();
-        Assert.Contains("search_docs", tools);
-        Assert.Contains("lookup", tools);
-        Assert.False((bool)replies[3]["result"]!["isError"]!);
-        Assert.Contains("/guide/install", (string?)replies[3]["result"]!["content"]![0]!["text"]);
-        Assert.False((bool)replies[4]["result"]!["isError"]!);
-        Assert.Contains("echo", (string?)replies[4]["result"]!["content"]![0]!["text"]);
-        Assert.Equal(-32602, (int)replies[5]["error"]!["code"]!);
     }
 
     static string Get(HttpClient http, string path)

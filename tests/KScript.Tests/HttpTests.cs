@@ -139,15 +139,6 @@ public class HttpTests
         Assert.Contains("people.show", output.ToString());
     }
 
-    [Fact]
-    public void OpenApiDescribesTheRoutes()
-    {
-        var site = new ServedSite().Write("routes.kscript", Routes);
-        var output = new StringWriter();
-        Assert.Equal(0, HttpServer.WriteOpenApi(site.Folder, null, false, null, output, output));
-        Assert.Contains("\"/people/{id}\"", output.ToString());
-    }
-
     private const string Guarded = """
         import KScript.Http
 
@@ -213,14 +204,6 @@ public class HttpTests
         // A route name the table doesn't hold is an error, not an empty link.
         Assert.Throws<KScript.Runtime.KScriptException>(() => new KScript.Runtime.Interpreter(host)
             .RunText("import KScript.Http\necho @route('nobody')\n", Path.Combine(site.Folder, "bad.kscript")));
-    }
-
-    [Fact]
-    public void PackagesLoadByName()
-    {
-        Assert.IsType<HttpPackage>(KScript.Runtime.PackageRegistry.Default.Get("KScript.Http"));
-        Assert.IsType<KScript.Web.WebPackage>(KScript.Runtime.PackageRegistry.Default.Get("KScript.Web"));
-        Assert.IsType<KScript.Auth.AuthPackage>(KScript.Runtime.PackageRegistry.Default.Get("KScript.Auth"));
     }
 
     [Fact]

@@ -113,20 +113,35 @@ public class LanguageServerTests
     {
         var (editor, running) = Start();
         using var _ = editor;
-        Initialize(editor);
-        var uri = "file:///tmp/kscript-lsp-test/name.kscript";
-        editor.Send(Open(uri, "$name = 'Ada'\necho $name\n"));
-        editor.Send(Request(2, "textDocument/completion", At(uri, 1, 6)));
+        editor.Send(Request(1, "initialize"));
+        var legend = Answer(editor, 1)["result"]!["capabilities"]!["semanticTokensProvider"]!["legend"]!["tokenTypes"]!.AsArray().Select(t => (string?)t).ToList();
+        editor.Send(Notification("initialized", new JsonObject()));
+        var uri = "file:///tmp/kscript-lsp-test/greet.kscript";
+        editor.Send(Open(uri, "fn greet(name: string) => 'Hi ' + $name\n$who = 'Ada'\necho @greet($who)\n"));
+        editor.Send(Request(2, "textDocument/completion", At(uri, 2, 14)));
         var completion = Answer(editor, 2)["result"];
         var items = completion is JsonArray list ? list : completion!["items"]!.AsArray();
-        Assert.Contains(items, i => (string?)i!["label"] == "args");
-        editor.Send(Request(3, "textDocument/hover", At(uri, 1, 7)));
-        Assert.Null(Answer(editor, 3)["error"]);
+        Assert.Contains(items, i => ((string?)i!["label"])!.Contains("who"));
+        editor.Send(Request(3, "textDocument/hover", At(uri, 2, 7)));
+        Assert.Contains("greet", Answer(editor, 3)["result"]!["contents"]!.ToJsonString());
+        editor.Send(Request(4, "textDocument/definition", At(uri, 2, 7)));
+        var definition = Answer(editor, 4)["result"]!;
+        var start = (definition is JsonArray found ? Assert.Single(found)! : definition)["range"]!["start"]!;
+        Assert.Equal((0, 3), ((int)start["line"]!, (int)start["character"]!));
+        var rename = At(uri, 2, 15);
+        rename["newName"] = "person";
+        editor.Send(Request(5, "textDocument/rename", rename));
+        Assert.Equal(2, Answer(editor, 5)["result"]!["changes"]![uri]!.AsArray().Count);
         // a rename where no name is gets the request's failure, not a crash
-        var rename = At(uri, 0, 7);
-        rename["newName"] = "who";
-        editor.Send(Request(4, "textDocument/rename", rename));
-        Assert.Equal(ErrorCodes.RequestFailed, (int)Answer(editor, 4)["error"]!["code"]!);
+        var nowhere = At(uri, 0, 27);
+        nowhere["newName"] = "who";
+        editor.Send(Request(6, "textDocument/rename", nowhere));
+        Assert.Equal(ErrorCodes.RequestFailed, (int)Answer(editor, 6)["error"]!["code"]!);
+        editor.Send(Request(7, "textDocument/documentSymbol", new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = uri } }));
+        Assert.Contains(Answer(editor, 7)["result"]!.AsArray(), s => (string?)s!["name"] == "greet");
+        editor.Send(Request(8, "textDocument/semanticTokens/full", new JsonObject { ["textDocument"] = new JsonObject { ["uri"] = uri } }));
+        var data = Answer(editor, 8)["result"]!["data"]!.AsArray().Select(n => (int)n!).ToList();
+        Assert.Contains(legend.IndexOf("function"), data.Where((_, i) => i % 5 == 3));
         Assert.Equal(0, Stop(editor, running));
     }
 

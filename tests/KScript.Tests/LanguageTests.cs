@@ -63,25 +63,6 @@ public class LanguageTests
     }
 
     [Fact]
-    public void ServiceAnswersForASmallScript()
-    {
-        var text = "fn greet(name: string) => 'Hi ' + $name\n$who = 'Ada'\necho @greet($who)\n";
-        var analysis = Analyzer.Analyze(text, "lsp.kscript");
-        var service = new LanguageService();
-        int call = text.LastIndexOf("greet", StringComparison.Ordinal) + 1;
-        int use = text.LastIndexOf("$who", StringComparison.Ordinal) + 2;
-
-        Assert.Contains(service.GetCompletions(analysis, use), c => c.Label.Contains("who"));
-        Assert.Contains("greet", service.GetHover(analysis, call)!.Markdown);
-        Assert.Equal(text.IndexOf("greet", StringComparison.Ordinal), Assert.Single(service.GetDefinition(analysis, call)).Span.Start);
-        var rename = service.Rename(analysis, use, "person");
-        Assert.Null(rename.Error);
-        Assert.Equal(2, rename.Changes.Count);
-        Assert.Contains(service.GetOutline(analysis), o => o.Name == "greet");
-        Assert.Contains(service.GetSemanticTokens(analysis), t => t.Type == SemanticTokenType.Function);
-    }
-
-    [Fact]
     public void RenameRefusesAnInvalidName()
     {
         var text = "$who = 'Ada'\necho $who\n";

@@ -34,12 +34,10 @@ public class MarkdownTests
         Assert.Contains("<span class=\"hl-com\">// with tax</span>", printed);
     }
 
-    [Theory]
-    [InlineData("ks.css", ".a { color: { $brand }; }", "<span class=\"hl-expr\">{</span>")]
-    [InlineData("ks.xml", "<echo>{ $n }</echo>", "<span class=\"hl-tag\">")]
-    [InlineData("js", "const a = 1;", "<span class=\"hl-kw\">")]
-    public void EachBuiltInGrammarLoads(string language, string code, string expected)
-        => Assert.Contains(expected, CodeHighlighter.ToHtml(code, language));
+    /// <summary>Another language than KScript's own (highlighted above) takes its grammar from the ones VS Code ships.</summary>
+    [Fact]
+    public void BuiltInGrammarLoads()
+        => Assert.Contains("<span class=\"hl-kw\">const</span>", CodeHighlighter.ToHtml("const a = 1;", "js"));
 
     [Fact]
     public void UnknownLanguageIsAnError()

@@ -16,14 +16,6 @@ public class RuntimeTests
 
     static string Out(string source, params string[] args) => Run(source, null, null, args).Output;
 
-    /// <summary>Each package loads by its name, short or full.</summary>
-    [Theory]
-    [InlineData("AI", "KScript.AI"), InlineData("KScript.Document", "KScript.Document"), InlineData("IO", "KScript.IO")]
-    [InlineData("KScript.Markdown", "KScript.Markdown"), InlineData("Math", "KScript.Math"), InlineData("Net", "KScript.Net")]
-    [InlineData("Storage", "KScript.Storage"), InlineData("KScript.Style", "KScript.Style"), InlineData("Terminal", "KScript.Terminal")]
-    [InlineData("Test", "KScript.Test"), InlineData("UI", "KScript.UI")]
-    public void PackageLoadsByName(string name, string package) => Assert.Equal(package, PackageRegistry.Default.Get(name)?.Name);
-
     // ---- running a script ----
 
     [Fact]
@@ -284,32 +276,17 @@ public class RuntimeTests
     }
 
     [Fact]
-    public void ConfigLayersEnvironmentFileOverProjectFile()
-    {
-        var dir = Directory.CreateTempSubdirectory("h004-config").FullName;
-        File.WriteAllText(Path.Combine(dir, "kscript.json"), """{ "config": { "db": { "host": "localhost", "port": 5432 } } }""");
-        File.WriteAllText(Path.Combine(dir, "kscript.staging.json"), """{ "config": { "db": { "host": "staging.example" } } }""");
-        var options = new ConfigOptions { Root = dir, Environment = "staging" };
-        var loaded = ConfigLoader.LoadWithEnvironment(options, KScriptHost.ForText(new StringWriter()), dir);
-        Assert.True(ConfigLoader.TryGet(loaded.Values, "db.host", out var host));
-        Assert.Equal("staging.example", host);
-        Assert.True(ConfigLoader.TryGet(loaded.Values, "db.port", out var port));
-        Assert.Equal(5432.0, port);
-        Assert.Equal("staging", loaded.Name);
-    }
-
-    [Fact]
     public void ScriptReadsConfigAndEnvOfItsEnvironment()
     {
         var dir = Directory.CreateTempSubdirectory("h004-project").FullName;
-        File.WriteAllText(Path.Combine(dir, "kscript.json"), """{ "name": "demo", "config": { "db": { "host": "localhost" } } }""");
+        File.WriteAllText(Path.Combine(dir, "kscript.json"), """{ "name": "demo", "config": { "db": { "host": "localhost", "port": 5432 } } }""");
         File.WriteAllText(Path.Combine(dir, "kscript.staging.json"), """{ "config": { "db": { "host": "staging.example" } } }""");
         File.WriteAllText(Path.Combine(dir, ".env.staging"), "TOKEN=abc\n");
         var output = new StringWriter();
         var host = KScriptHost.ForText(output);
         host.Config = new ConfigOptions { Root = dir, Environment = "staging" };
-        new Interpreter(host).RunText("echo $config.db.host\necho $config->environment()\necho @env('TOKEN')\n", Path.Combine(dir, "main.kscript"));
-        Assert.Equal("staging.example\nstaging\nabc\n", output.ToString());
+        new Interpreter(host).RunText("echo $config.db.host\necho $config.db.port\necho $config->environment()\necho @env('TOKEN')\n", Path.Combine(dir, "main.kscript"));
+        Assert.Equal("staging.example\n5432\nstaging\nabc\n", output.ToString());
     }
 
     [Fact]
@@ -345,9 +322,14 @@ public class RuntimeTests
     public void RequiredSettingThatIsMissingFails()
     {
         var dir = Directory.CreateTempSubdirectory("h004-config").FullName;
-        var options = new ConfigOptions { Root = dir, Required = ["api.key"] };
-        var error = Assert.Throws<KScriptException>(() => ConfigLoader.LoadWithEnvironment(options, KScriptHost.ForText(new StringWriter()), dir));
+        File.WriteAllText(Path.Combine(dir, "kscript.json"), """{ "config": { "db": { "host": "localhost" } } }""");
+        var output = new StringWriter();
+        var error = Assert.Throws<KScriptException>(() => new Interpreter(KScriptHost.ForText(output)).RunText(
+            "config(require: ['db.host'])\necho $config.db.host\nconfig(require: ['db.host', 'api.key'])\necho 'not here'\n", Path.Combine(dir, "main.kscript")));
+        Assert.Equal("localhost\n", output.ToString());
         Assert.Equal("Config", error.Type);
+        Assert.Equal(3, error.Line);
+        Assert.Contains("'api.key' is required", error.Message);
     }
 
     [Fact]

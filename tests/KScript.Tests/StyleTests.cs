@@ -34,19 +34,4 @@ public class StyleTests
 
     [Fact]
     public void OutputDropsTheKs() => Assert.Equal("site.scss", Stylesheets.OutputPath("site.ks.scss"));
-
-    [Fact]
-    public void CssCommandCompilesAFolderWithVars()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "kscript-css-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(dir, "styles"));
-        File.WriteAllText(Path.Combine(dir, "styles", "site.ks.scss"), ".a { color: { $vars.brand }; }\n");
-        File.WriteAllText(Path.Combine(dir, "styles", "bad.ks.css"), "a { }\nb { c: { $vars.x ;\n");
-        var output = new StringWriter();
-        var error = new StringWriter();
-        var code = CssCommand.Run([Path.Combine(dir, "styles"), "--out", Path.Combine(dir, "public"), "--var", "brand=#3355ff"], output, error);
-        Assert.Equal(1, code);
-        Assert.Equal(".a { color: #3355ff; }\n", File.ReadAllText(Path.Combine(dir, "public", "site.scss")));
-        Assert.Contains("line 2", error.ToString());
-    }
 }

@@ -42,18 +42,6 @@ public class SyntaxTests
         Assert.Contains(doc.Diagnostics, d => d.Severity == DiagnosticSeverity.Error);
     }
 
-    [Fact]
-    public void ConverterRoundTripsBetweenForms()
-    {
-        var code = MarkupParser.Parse(new SourceText("$n = 2\necho 'hi'\n"), DocumentKind.Script, "a.kscript");
-        var xml = ScriptConverter.ToXml(code).Text!;
-        var back = MarkupParser.Parse(xml, DocumentKind.Script);
-        Assert.Empty(back.Diagnostics);
-        var again = ScriptConverter.ToCode(back).Text!;
-        Assert.Equal(code.DescendantElements().Select(e => e.Name), CodeParser.Parse(again).DescendantElements().Select(e => e.Name));
-        Assert.Equal("a.ks.xml", ScriptConverter.ConvertedPath("a.kscript"));
-    }
-
     /// <summary>The element tree as arguments read it: names, attributes and text, in order.</summary>
     static string Tree(MarkupDocument doc) => string.Join("\n", doc.DescendantNodes().Select(n => n switch
     {
@@ -178,8 +166,4 @@ public class SyntaxTests
         Assert.Contains("<let name=\"n\" value=\"0\" />", xml);
         Assert.Contains("<set name=\"n\" value=\"$n + $i\" />", xml);
     }
-
-    [Fact]
-    public void QuotedTextReadsBackAsItWas()
-        => Assert.Equal("a\nb \"c\" \\d\n", Run("echo " + ScriptConverter.Quote("a\nb \"c\" \\d") + "\n", "quote.kscript"));
 }

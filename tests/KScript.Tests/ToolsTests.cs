@@ -47,14 +47,6 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
-    public void UpdateCheckReportsTheNewerRelease()
-    {
-        var (code, output, error) = Capture((o, e) => SelfUpdater.Run(["--check", "--no-ide"], o, e, Environment("jallenix/kscript")));
-        Assert.True(code == 0, error);
-        Assert.Contains("kscript 9.9.0 is available (you have 1.0.0)", output);
-    }
-
-    [Fact]
     public void UpdateSaysWhenTheRepositoryHasNoRelease()
     {
         var (code, _, error) = Capture((o, e) => SelfUpdater.Run(["--check", "--no-ide"], o, e, Environment("nobody/nothing")));
@@ -77,18 +69,6 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
         var (code, _, error) = Capture((o, e) => VersionCommand.Run(["use", "banana"], o, e, Environment("jallenix/kscript")));
         Assert.Equal(2, code);
         Assert.Contains("'banana' isn't a KScript version", error);
-    }
-
-    [Fact]
-    public void RepoAddRegistersTheRepositoryOnce()
-    {
-        var project = Project();
-        var (code, output, _) = Capture((o, e) => RepoCommand.Run(["add", "acme/libs"], o, e, project));
-        Assert.Equal(0, code);
-        Assert.Contains("Registered acme/libs", output);
-        Assert.True(File.Exists(Path.Combine(project, ".kscript", "repos", "acme@libs")));
-        Assert.Contains("already available", Capture((o, e) => RepoCommand.Run(["add", "acme/libs"], o, e, project)).Output);
-        Assert.Equal(2, Capture((o, e) => RepoCommand.Run(["add", "not a repo"], o, e, project)).Code);
     }
 
     [Fact]
