@@ -46,6 +46,15 @@ public class LanguageTests
     }
 
     [Fact]
+    public void FixWrapsOnlyABareValueInADoubleQuotedAttribute()
+    {
+        var text = "<kscript>\n<let name=\"id\" value=\"7\" />\n<log level=\"info\" message=\"Bare $id, braced {$id}\" />\n</kscript>\n";
+        var (fixedText, count) = Fixer.Apply(text, "fix.ks.xml");
+        Assert.Equal(1, count);
+        Assert.Contains("message=\"Bare { $id }, braced {$id}\"", fixedText);
+    }
+
+    [Fact]
     public void MarkupFormatWrapsALongStartTagAndTidiesLines()
     {
         var value = new string('x', 90);

@@ -458,7 +458,7 @@ public sealed partial class Analyzer
         // This applies only to documents in the custom-element syntax, and only to holes that
         // parsed.
         if (result.Markup.Syntax != SourceSyntax.Xml
-            || segment.Kind != TemplateSegmentKind.Interpolation
+            || segment.Kind != TemplateSegmentKind.Reference
             || !segment.Expression.Success)
         {
             return;
