@@ -142,4 +142,18 @@ public class LanguageTests
         Assert.EndsWith("write lim.max.", d.Message);
         Assert.Contains(d.Fixes, f => f.Title == "Change to lim.max");
     }
+
+    [Fact]
+    public void TwoFilesOfOneStemCheckWithoutRecursing()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "kscript-lang-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "lib"));
+        Directory.CreateDirectory(Path.Combine(folder, "controllers"));
+        File.WriteAllText(Path.Combine(folder, "kscript.json"), "{}\n");
+        File.WriteAllText(Path.Combine(folder, "lib", "people.kscript"), "import KScript.Storage\nconst $people = @storage(data)\n");
+        var path = Path.Combine(folder, "controllers", "people.kscript");
+        var text = "fn index(request: map) {\n    return { message: 'People' }\n}\n";
+        File.WriteAllText(path, text);
+        Assert.DoesNotContain(Analyzer.Analyze(text, path).Diagnostics, d => d.Severity == DiagnosticSeverity.Error);
+    }
 }

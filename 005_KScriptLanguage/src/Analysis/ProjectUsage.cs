@@ -184,7 +184,7 @@ public static class ProjectUsage
 
         // Analysis runs outside the lock, so two callers may analyse the same file at once. The
         // later write replaces the earlier.
-        var analysis = Analyzer.Analyze(text, file, files, catalog);
+        var analysis = Analyzer.AnalyzeFile(text, file, files, catalog);
         var uses = new HashSet<string>(
             analysis.Links.Where(l => l.Kind == "import").Select(l => l.TargetPath), StringComparer.Ordinal);
         lock (Gate)
