@@ -54,6 +54,17 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void AQuotedValueOfASlashWrittenTypeIsTheTextInsideItsQuotes()
+    {
+        Assert.Equal("Asia/Tokyo\nAsia/Tokyo\n", Out("""
+            $quoted: timezone = 'Asia/Tokyo'
+            $bare: timezone = Asia/Tokyo
+            echo $quoted
+            echo $bare
+            """));
+    }
+
+    [Fact]
     public void LoopsAndMatch()
     {
         Assert.Equal("1 2 3 \nsome\n", Out("""

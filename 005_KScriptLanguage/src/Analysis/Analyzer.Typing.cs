@@ -104,7 +104,7 @@ public sealed partial class Analyzer
         if (rawKind != null && (!parsed.Success || Interpreter.IsRawWord(parsed.Root, rawKind, null, null, true)) && !NamesDeclaredMember(parsed, scope, offset))
         {
             // Each kind is checked character by character against its pattern — its own, for a declared kind.
-            CheckLiteralFits(value.Value.Trim(), type, span, scope, offset, raw: true);
+            CheckLiteralFits(Interpreter.WrittenText(parsed, value.Value), type, span, scope, offset, raw: true);
             return true;
         }
 
@@ -238,13 +238,13 @@ public sealed partial class Analyzer
             // successive positions rather than all to the first one.
             var found = value.Value.IndexOf(raw, offsetCursor, StringComparison.Ordinal);
             offsetCursor = found + raw.Length;
-            var text = raw.Trim();
             var parsed = ExpressionParser.ParseExpression(raw);
+            var text = Interpreter.WrittenText(parsed, raw);
             if (!parsed.Success || Interpreter.IsRawWord(parsed.Root, itemRaw, null, null, true) || Interpreter.LooksRaw(raw, itemRaw))
             {
                 // A raw item's span starts past its leading whitespace.
                 var loosely = found + (raw.Length - raw.TrimStart().Length);
-                loose.Add((text, value.ToSource(new TextSpan(loosely, text.Length))));
+                loose.Add((text, value.ToSource(new TextSpan(loosely, raw.Trim().Length))));
                 continue;
             }
 
