@@ -91,6 +91,17 @@ public class LanguageTests
     }
 
     [Fact]
+    public void HoverAndSignatureHelpAnswerInsideAPlainAssignment()
+    {
+        var text = "fn with_vat(price: number, rate: number) => $price * (1 + $rate)\n$plain = @with_vat(10, 0.1)\necho $plain\n";
+        var analysis = Analyzer.Analyze(text, "assign.kscript");
+        var service = new LanguageService();
+        int call = text.LastIndexOf("with_vat", StringComparison.Ordinal) + 1;
+        Assert.Contains("with_vat", service.GetHover(analysis, call)!.Markdown);
+        Assert.NotNull(service.GetSignatureHelp(analysis, text.IndexOf("(10", StringComparison.Ordinal) + 1));
+    }
+
+    [Fact]
     public void RenameRefusesAnInvalidName()
     {
         var text = "$who = 'Ada'\necho $who\n";

@@ -1215,6 +1215,9 @@ public sealed class CodeParser
 
         e.ContentSpan = TextSpan.FromBounds(from, end);
         Finish(e, start);
+        // A do has no keyword: its start tag is the empty text before its statement, which stays
+        // code. Set after Finish, which takes an empty start tag for one never set.
+        e.StartTagSpan = TextSpan.FromBounds(start, from);
     }
 
     private void ParseImport(MarkupElement parent, int start)
