@@ -46,6 +46,15 @@ public class LanguageTests
     }
 
     [Fact]
+    public void FixWrapsOnlyABareValueInADoubleQuotedAttribute()
+    {
+        var text = "<kscript>\n<let name=\"id\" value=\"7\" />\n<log level=\"info\" message=\"Bare $id, braced {$id}\" />\n</kscript>\n";
+        var (fixedText, count) = Fixer.Apply(text, "fix.ks.xml");
+        Assert.Equal(1, count);
+        Assert.Contains("message=\"Bare { $id }, braced {$id}\"", fixedText);
+    }
+
+    [Fact]
     public void MarkupFormatWrapsALongStartTagAndTidiesLines()
     {
         var value = new string('x', 90);
@@ -60,6 +69,17 @@ public class LanguageTests
         var result = Formatter.Format("if {\n", "broken.kscript");
         Assert.False(result.Succeeded);
         Assert.StartsWith("not formatted: line 1", result.Error);
+    }
+
+    [Fact]
+    public void HoverAndSignatureHelpAnswerInsideAPlainAssignment()
+    {
+        var text = "fn with_vat(price: number, rate: number) => $price * (1 + $rate)\n$plain = @with_vat(10, 0.1)\necho $plain\n";
+        var analysis = Analyzer.Analyze(text, "assign.kscript");
+        var service = new LanguageService();
+        int call = text.LastIndexOf("with_vat", StringComparison.Ordinal) + 1;
+        Assert.Contains("with_vat", service.GetHover(analysis, call)!.Markdown);
+        Assert.NotNull(service.GetSignatureHelp(analysis, text.IndexOf("(10", StringComparison.Ordinal) + 1));
     }
 
     [Fact]
@@ -113,5 +133,19 @@ public class LanguageTests
         var d = Assert.Single(analysis.Diagnostics, d => d.Code == "KS4001");
         Assert.EndsWith("write lim.max.", d.Message);
         Assert.Contains(d.Fixes, f => f.Title == "Change to lim.max");
+    }
+
+    [Fact]
+    public void TwoFilesOfOneStemCheckWithoutRecursing()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "kscript-lang-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "lib"));
+        Directory.CreateDirectory(Path.Combine(folder, "controllers"));
+        File.WriteAllText(Path.Combine(folder, "kscript.json"), "{}\n");
+        File.WriteAllText(Path.Combine(folder, "lib", "people.kscript"), "import KScript.Storage\nconst $people = @storage(data)\n");
+        var path = Path.Combine(folder, "controllers", "people.kscript");
+        var text = "fn index(request: map) {\n    return { message: 'People' }\n}\n";
+        File.WriteAllText(path, text);
+        Assert.DoesNotContain(Analyzer.Analyze(text, path).Diagnostics, d => d.Severity == DiagnosticSeverity.Error);
     }
 }
