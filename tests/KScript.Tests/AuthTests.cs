@@ -282,12 +282,7 @@ public class AuthTests
         var origin = "http://localhost:" + site.Port;
         site.Write("kscript.json", "{\"name\": \"passkeys\", \"http\": {\"auth\": {\"passkey_origin\": \"" + origin + "\", \"passkey_signup\": true}}}").Write("api.kscript", Api);
         await site.StartAsync();
-        async Task<string> Post(HttpClient client, string path, string json)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
-            request.Headers.Add("Origin", origin);
-            return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
-        }
+        Task<string> Post(HttpClient client, string path, string json) => PasskeyPost(client, origin, path, json);
         var keyfile = Path.Combine(site.Folder, "device-key.json");
         var created = Authenticator("create", origin, keyfile, await Post(site.Client, "/_ks/passkeys/signup/options", "{\"name\":\"Ada\"}"));
         Assert.Contains("\"ok\":true", await Post(site.Client, "/_ks/passkeys/signup/verify", created));
@@ -299,5 +294,82 @@ public class AuthTests
         Assert.Equal(HttpStatusCode.OK, (await device.GetAsync("/api/me")).StatusCode);
         // A replayed assertion finds no pending challenge.
         Assert.DoesNotContain("\"ok\":true", await Post(device, "/_ks/passkeys/login/verify", assertion));
+    }
+
+    private static async Task<string> PasskeyPost(HttpClient client, string origin, string path, string json)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+        request.Headers.Add("Origin", origin);
+        return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+    }
+
+    /// <summary>A project with the sign-in kit as kscript make auth writes it, its mail going to the SMTP server given.</summary>
+    private static ServedSite KitSite(string mail)
+    {
+        var site = new ServedSite();
+        // http.auth.folder keeps the passkeys and sessions in the project, not in a shop app's folders that outlive the test.
+        site.Write("kscript.json", "{\n  \"name\": \"shop\",\n  \"packages\": [\"KScript.Data\"],\n  \"http\": { \"auth\": { \"folder\": \"auth\" } },\n  \"config\": { \"mail\": " + mail + " }\n}\n");
+        var output = new StringWriter();
+        Assert.True(KScript.Scaffolding.MakeCommand.Run(["auth", "--dir", site.Folder], output, output) == 0, output.ToString());
+        return site;
+    }
+
+    /// <summary>Posts a form of the kit's, with the CSRF token the page it stands on gives.</summary>
+    private static async Task<HttpResponseMessage> Form(ServedSite site, string page, string action, params (string, string)[] fields)
+    {
+        var token = System.Text.RegularExpressions.Regex.Match(await site.Client.GetStringAsync(page), "name=\"_token\" value=\"([^\"]+)\"").Groups[1].Value;
+        return await site.Client.PostAsync(action, new FormUrlEncodedContent([new("_token", token), .. fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2))]));
+    }
+
+    /// <summary>The path of the last link the SMTP server received, out of its quoted-printable body.</summary>
+    private static string MailedLink(MailTests.SmtpServer smtp, string subject)
+    {
+        var printed = smtp.Received(subject).Replace("=\r\n", "").Replace("=\n", "").Replace("=3D", "=");
+        return new Uri(System.Text.RegularExpressions.Regex.Matches(printed, @"http://\S+").Last().Value).PathAndQuery;
+    }
+
+    [Fact]
+    public async Task PasskeyKitOverThePasswordKitSignsPeopleUpByName()
+    {
+        await using var site = KitSite("{}");
+        var origin = "http://localhost:" + site.Port;
+        var output = new StringWriter();
+        Assert.True(KScript.Scaffolding.MakeCommand.Run(["auth", "--passkeys", "--api", "--origin", origin, "--force", "--dir", site.Folder], output, output) == 0, output.ToString());
+        await site.StartAsync();
+        var keyfile = Path.Combine(site.Folder, "device-key.json");
+        var created = Authenticator("create", origin, keyfile, await PasskeyPost(site.Client, origin, "/_ks/passkeys/signup/options", "{\"name\":\"Ada\"}"));
+        Assert.Contains("\"ok\":true", await PasskeyPost(site.Client, origin, "/_ks/passkeys/signup/verify", created));
+        Assert.Contains("\"name\":\"Ada\"", await site.Client.GetStringAsync("/api/me"));
+    }
+
+    [Fact]
+    public async Task KitMailsAResetLinkThatWorksOnce()
+    {
+        using var smtp = new MailTests.SmtpServer();
+        await using var site = await KitSite(MailTests.Smtp(smtp.Port)).StartAsync();
+        var email = Email();
+        await Form(site, "/register", "/register", ("email", email), ("password", "correct horse battery"));
+        await Form(site, "/account", "/logout");
+        Assert.Equal(HttpStatusCode.OK, (await Form(site, "/forgot-password", "/forgot-password", ("email", email))).StatusCode);
+        var link = MailedLink(smtp, "Reset your password");
+        var reset = (string page) => Form(site, page, "/reset-password", ("token", link["/reset-password/".Length..]), ("password", "another horse battery"));
+        Assert.Equal("/login", (await reset(link)).Headers.Location!.ToString());
+        Assert.Equal((HttpStatusCode)422, (await reset(link)).StatusCode);
+        Assert.Equal((HttpStatusCode)422, (await Form(site, "/login", "/login", ("email", email), ("password", "correct horse battery"))).StatusCode);
+        Assert.Equal("/account", (await Form(site, "/login", "/login", ("email", email), ("password", "another horse battery"))).Headers.Location!.ToString());
+    }
+
+    [Fact]
+    public async Task KitMailsAVerificationLinkThatWorksOnce()
+    {
+        using var smtp = new MailTests.SmtpServer();
+        await using var site = await KitSite(MailTests.Smtp(smtp.Port)).StartAsync();
+        await Form(site, "/register", "/register", ("email", Email()), ("password", "correct horse battery"));
+        Assert.Contains("/verify-email", await site.Client.GetStringAsync("/account"));
+        var link = MailedLink(smtp, "Verify your email address");
+        Assert.Equal(HttpStatusCode.OK, (await site.Client.GetAsync(link)).StatusCode);
+        Assert.Equal(HttpStatusCode.Gone, (await site.Client.GetAsync(link)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await site.Client.GetAsync(link.Replace("signature=", "signature=0"))).StatusCode);
+        Assert.DoesNotContain("/verify-email", await site.Client.GetStringAsync("/account"));
     }
 }

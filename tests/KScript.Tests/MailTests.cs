@@ -16,7 +16,7 @@ public class MailTests
         DataTests.Folder($$"""{ "name": "shop", "config": { "mail": {{mail}} }, "queue": { "default": "main", "connections": { "main": { "driver": "file", "path": "queue" } } } }""");
 
     /// <summary>An SMTP server that prints what it receives; Dispose stops it and gives what it printed.</summary>
-    private sealed class SmtpServer : IDisposable
+    internal sealed class SmtpServer : IDisposable
     {
         private readonly Process process;
         private readonly System.Text.StringBuilder printed = new();
@@ -65,7 +65,7 @@ public class MailTests
         }
     }
 
-    private static string Smtp(int port) =>
+    internal static string Smtp(int port) =>
         $$"""{ "driver": "smtp", "host": "127.0.0.1", "port": {{port}}, "encryption": "none", "from": { "name": "Shop", "address": "shop@example.com" } }""";
 
     [Fact]

@@ -139,8 +139,8 @@ namespace KScript.Scaffolding {
             : "Routes {\n" + kitLines + "\n}";
           var addedRoutes = KitRoutes(combined, xml);
           var reserved = addedRoutes.Select(r => r.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
-          // The kit never adds these paths but must own them. A password kit's token or reset
-          // routes therefore count as a clash.
+          // The kit must own these paths. It never adds the API's /tokens, so a password kit's
+          // token route counts as a clash; the reset paths are among its own web routes.
           foreach (var path in api ? new[] { "/tokens" } : new[] { "/forgot-password", "/reset-password", "/reset-password/{token}" }) {
             reserved.Add(path);
           }
@@ -215,6 +215,16 @@ namespace KScript.Scaffolding {
           publishedModel = Publisher.PathFor(project, model, format);
         }
       }
+      // The passkey kit adapts a User model the project already has, as it adapts one it
+      // publishes.
+      string changedModel = null, changedModelText = null;
+      if (passkeys && publishedModel == null && !usersGiven && (project?.Http.Auth.Users ?? "User") == "User"
+          && Publisher.Existing(root, project, Publisher.Find("User")) is { } own) {
+        var modelText = File.ReadAllText(Path.Combine(root, own)).Replace("\r\n", "\n");
+        if (PasskeyUser(modelText) != modelText) {
+          (changedModel, changedModelText) = (own, PasskeyUser(modelText));
+        }
+      }
       // Any "mail" key at any depth counts as configured, and a passkey kit never gets a mail
       // seed.
       if (!passkeys && !Regex.IsMatch(configUpdated ?? configText ?? string.Empty, @"""mail""\s*:")) {
@@ -245,6 +255,9 @@ namespace KScript.Scaffolding {
         if (publishedModel != null) {
           Publisher.Publish(root, Publisher.Find("User"), options, false, false, passkeyConfigure);
         }
+        if (changedModel != null) {
+          File.WriteAllText(Path.Combine(root, changedModel), changedModelText);
+        }
       }
 
       foreach (var (relative, _, existing) in routeResults) {
@@ -257,6 +270,9 @@ namespace KScript.Scaffolding {
       if (publishedModel != null) {
         result.Files.Add(("Published", publishedModel));
       }
+      if (changedModel != null) {
+        result.Files.Add(("Changed", changedModel));
+      }
       if (configUpdated != null) {
         result.Files.Add((passkeys ? "Configured passkeys in" : "Configured sign-in in", Path.GetRelativePath(root, configPath).Replace('\\', '/')));
       }
@@ -266,6 +282,9 @@ namespace KScript.Scaffolding {
         result.Next.Add("Set http.auth.passkey_origin to your public HTTPS origin before deploying. Add a backup passkey on /account.");
       } else {
         result.Next.Add("Verification and password reset emails are written to the server's log until config.mail in kscript.json names a mail server (see the Mail guide).");
+      }
+      if (changedModel != null) {
+        result.Next.Add("kscript db diff, then kscript db migrate, so the users table takes the User model's changes.");
       }
       if (wantsApi && passkeys) {
         result.Next.Add("Create a token on /account to call " + values["api_prefix"] + "/me.");
@@ -298,12 +317,17 @@ namespace KScript.Scaffolding {
       yield return Publisher.Publish(root, model, new Dictionary<string, string> { ["syntax"] = format }, false, false);
     }
 
-    /// <summary>The generated User model, with both sign-in methods optional.</summary>
+    /// <summary>The User model with both sign-in methods optional, and the name a passkey sign-up gives (Passkeys.Handle).</summary>
     internal static string PasskeyUser(string text) {
-      // Matches two-space-indented lines exactly. Any other layout leaves the text unchanged.
-      return text
-        .Replace("\n  email: email\n", "\n  email?: email\n", StringComparison.Ordinal)
-        .Replace("\n  password: password\n", "\n  password?: password\n", StringComparison.Ordinal);
+      // Matches field lines of the code form (email: email) and the XML form (<field name="email"
+      // type="email" />) at any indent. Any other layout leaves the text unchanged.
+      text = Regex.Replace(text, @"(?m)^([ \t]+)(email|password): \2$", "$1$2?: $2");
+      text = Regex.Replace(text, @"(<field name="")(email|password)("" type=""\2"")", "$1$2?$3");
+      if (Regex.IsMatch(text, @"(?m)^[ \t]+name\??:|<field name=""name\??""")) {
+        return text;
+      }
+      text = Regex.Replace(text, @"(?m)^([ \t]+)email\?: email$", "$0\n$1name?: string");
+      return Regex.Replace(text, @"(?m)^([ \t]+)<field name=""email\?"" type=""email"" />$", "$0\n$1<field name=\"name?\" type=\"string\" />");
     }
 
     static string PasskeyConfig(string json, string file, Dictionary<string, string> options, ProjectConfig project) {
