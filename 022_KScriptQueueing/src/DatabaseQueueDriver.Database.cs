@@ -40,13 +40,13 @@ public sealed partial class DatabaseQueueDriver
 		// The index on queue and available_at matches the filter and order Reserve reads jobs in.
 		foreach (var sql in d.CreateTable(jobs,
 				[Q("id") + " " + key + " PRIMARY KEY", Q("queue") + " " + key + " NOT NULL", Q("available_at") + " " + number + " NOT NULL", Q("reserved_until") + " " + number, Q("payload") + " " + text + " NOT NULL"],
-				[new TableIndex("ix_" + jobs + "_next", ["queue", "available_at"], false)])
+				[new TableIndex("ix_" + jobs + "_next", ["queue", "available_at"], false)], true)
 			.Concat(d.CreateTable(failed,
-				[Q("id") + " " + key + " PRIMARY KEY", Q("queue") + " " + key + " NOT NULL", Q("failed_at") + " " + number + " NOT NULL", Q("payload") + " " + text + " NOT NULL"], []))
+				[Q("id") + " " + key + " PRIMARY KEY", Q("queue") + " " + key + " NOT NULL", Q("failed_at") + " " + number + " NOT NULL", Q("payload") + " " + text + " NOT NULL"], [], true))
 			.Concat(d.CreateTable(locks,
-				[Q("key") + " " + key + " PRIMARY KEY", Q("until") + " " + number + " NOT NULL"], []))
+				[Q("key") + " " + key + " PRIMARY KEY", Q("until") + " " + number + " NOT NULL"], [], true))
 			.Concat(d.CreateTable(batches,
-				[Q("id") + " " + key + " PRIMARY KEY", Q("created_at") + " " + number + " NOT NULL", Q("payload") + " " + text + " NOT NULL"], [])))
+				[Q("id") + " " + key + " PRIMARY KEY", Q("created_at") + " " + number + " NOT NULL", Q("payload") + " " + text + " NOT NULL"], [], true)))
 			db.Execute(null!, new SqlStatement(sql, []));
 		// This runs only after every statement succeeds, so a failed creation is tried again on
 		// the next call.

@@ -151,6 +151,7 @@ public class QueueTests
             """));
         string folder = Project("""{ "driver": "database", "auto_create": true }""");
         DataTests.Run(folder, "import KScript.Queue\nimport \"jobs/jobs.kscript\"\nGreet(name: 'Ada')->dispatch()");
+        DatabaseQueueDriver.ForgetTables(); // as the worker's own process would, which finds the tables already there
         var (_, output) = Worker(folder);
         Assert.Contains("Hello Ada", output);
     }
