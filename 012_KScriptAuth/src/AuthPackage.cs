@@ -75,6 +75,11 @@ public sealed class AuthPackage : KScriptPackage
 
         // The User model that http.auth.users: "User" names, and kscript publish User copies into a project.
         p.Source("user.kscript", UserModel, replaceable: true);
+        // Guest and the Ownable mixin Owners reads, which kscript publish copies too; Ownable's models are owned.
+        p.Source("guest.kscript", GuestModel, replaceable: true);
+        p.Source("ownable.kscript", OwnableModel, replaceable: true);
+        KScript.Data.ModelInfo.OwnerMixin(Name, "Ownable");
+        KScript.Data.ModelInfo.CurrentOwner = Owners.Of;
     }
 
     /// <summary>The people who sign in: the email and password fields <see cref="ModelRecordStore"/> needs, and the stamp <see cref="IsVerified"/> reads.</summary>
@@ -86,6 +91,29 @@ public sealed class AuthPackage : KScriptPackage
           email: email
           password: password
           email_verified_at?: date
+        }
+
+        """;
+
+    /// <summary>A visitor not signed in, by the id <see cref="Owners"/> keeps in the guest cookie: a uuid by default.</summary>
+    private const string GuestModel = """
+        import KScript.Data
+
+        /// A visitor who hasn't signed in, known by the id in the guest cookie, who can own records until signing in.
+        model Guest(key: 'id', auto_create) extends Timestamps {
+          id: uuid = @uuid()
+        }
+
+        """;
+
+    /// <summary>The owner's two relations <see cref="Owners"/> and ModelInfo.OwnerRelation read: user and guest.</summary>
+    private const string OwnableModel = """
+        import KScript.Data
+
+        /// Gives a model an owner: the signed-in user who makes a record, or the guest before they sign in.
+        model Ownable(mixin) {
+          user?: User
+          guest?: Guest
         }
 
         """;

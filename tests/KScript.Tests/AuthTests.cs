@@ -102,6 +102,27 @@ public class AuthTests
         Assert.Equal("1", run.ToString().Trim());
     }
 
+    [Fact]
+    public void OwnableNoteMigratesAndKnowsItsOwner()
+    {
+        string folder = DataTests.Folder();
+        var output = new StringWriter();
+        Assert.Equal(0, KScript.Scaffolding.PublishCommand.Run(["Guest", "Ownable", "--dir", folder], output, output));
+        File.WriteAllText(Path.Combine(folder, "models", "note.kscript"), "import KScript.Data\nimport KScript.Auth\n\nmodel Note extends Ownable {\n  title: string\n}\n");
+        Assert.Equal(0, KScript.Databases.DbCommand.Run(["diff"], output, output, folder));
+        Assert.Equal(0, KScript.Databases.DbCommand.Run(["migrate"], output, output, folder));
+        const string head = "import KScript.Data\nimport KScript.Auth\nimport \"models/note.kscript\"\n";
+        Assert.Equal("ada@example.com\nbob@example.com", DataTests.Run(folder, head + """
+            $ada = User->create(email: 'ada@example.com', password: 'correct horse battery')
+            Note->create(title: 'first', user: $ada)
+            Note->create(title: 'second', user: User->create(email: 'bob@example.com', password: 'another long secret'))
+            for note in Note->with(user)->order_by(title)->get() {
+              echo $note.user.email
+            }
+            """));
+        Assert.Contains("needs an owner", Assert.Throws<KScript.Runtime.KScriptException>(() => DataTests.Run(folder, head + "Note->create(title: 'mine')")).Message);
+    }
+
     private const string Kit = """
         import KScript.Http
         import KScript.Auth
