@@ -77,7 +77,7 @@ sealed partial class CommandLine
             "worker" => RunWorker(rest),
             "queue" => QueueCommand.Run(rest, Out, Error, environment: EnvironmentName),
             "schedule" => RunSchedule(rest),
-            "db" => DbCommand.Run(rest, Out, Error, environment: EnvironmentName, input: In),
+            "db" => DbCommand.Run(rest, Out, Error, environment: EnvironmentName, input: input),
             "routes" => Routes(rest),
             "openapi" => OpenApi(rest),
             "docs" => RunDocs(rest),

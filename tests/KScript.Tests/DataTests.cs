@@ -189,17 +189,21 @@ public class DataTests
     }
 
     [Fact]
-    public void DiffLeavesTheTablesAPublishedMigrationMade()
+    public void DiffDropsAndRenamesTheModelsTablesAndLeavesThePublishedOnes()
     {
         string folder = Folder();
         Directory.CreateDirectory(Path.Combine(folder, "models"));
-        File.WriteAllText(Path.Combine(folder, "models", "note.kscript"), "import KScript.Data\nmodel Note {\n  text: string\n}\n");
+        File.WriteAllText(Path.Combine(folder, "models", "memo.kscript"), "import KScript.Data\nmodel Memo {\n  text: string\n}\n");
         Directory.CreateDirectory(Path.Combine(folder, "database", "migrations"));
-        File.WriteAllText(Path.Combine(folder, "database", "migrations", "001_create_queue_tables.kscript"),
+        File.WriteAllText(Path.Combine(folder, "database", "migrations", "001_create_notes_tasks.kscript"),
+            "import KScript.Data\n\nMigration {\n  CreateTable(name: 'notes') {\n    Field(name: 'id', type: int, key, auto)\n    Field(name: 'text', type: string)\n  }\n  CreateTable(name: 'tasks') {\n    Field(name: 'id', type: int, key, auto)\n  }\n}\n");
+        File.WriteAllText(Path.Combine(folder, "database", "migrations", "002_create_queue_tables.kscript"),
             KScript.Scaffolding.QueueTables.Migration("database", "kscript_jobs", "kscript_failed_jobs", "kscript_job_locks"));
+        File.WriteAllText(Path.Combine(folder, "database", "migrations", "003_create_sessions_table.kscript"), KScript.Scaffolding.SessionTables.Migration());
         var migrator = MigratorFor(folder);
-        var steps = Differ.Diff(migrator.Replay(migrator.Files()), Schema.FromModels(migrator.Models()));
-        Assert.Equal("create table notes", Assert.Single(steps).Describe());
+        var from = migrator.Replay(migrator.Files());
+        var steps = Differ.Diff(from, migrator.Wanted(from, migrator.Models()), (kind, table, name, to) => name == "notes");
+        Assert.Equal(["rename table notes to memos", "drop table tasks"], steps.Select(s => s.Describe()));
     }
 
     [Fact]

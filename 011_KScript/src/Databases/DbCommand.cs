@@ -177,7 +177,7 @@ public static class DbCommand
             return Fail(err, "There are no models in " + migrator.Relative(migrator.ModelsFolder) + " to write a migration for. Make one with kscript make model Post.");
 
         var from = migrator.Replay(migrator.Files());
-        var wanted = Schema.FromModels(models);
+        var wanted = migrator.Wanted(from, models);
         var unasked = new List<string>();   // the suspect column renames a migration may be meant to be
         // When there is no one to ask, every suspected rename is treated as a drop plus an add. It
         // is recorded so the warning after writing can name it.
@@ -316,7 +316,10 @@ public static class DbCommand
         List<Step>? pending = null;
         var models = migrator.Models();
         if (models.Count > 0)
-            pending = Differ.Diff(migrator.Replay(migrator.Ordered(applied)), Schema.FromModels(models), null, false);
+        {
+            var ran = migrator.Replay(migrator.Ordered(applied));
+            pending = Differ.Diff(ran, migrator.Wanted(ran, models), null, false);
+        }
 
         if (json)
         {

@@ -1,12 +1,10 @@
 namespace KScript.Data.Migrations;
 
 // Compares the database-as-scripts-say-it-should-be to the database-as-models-say-it-should-be, and
-// describes the difference as a list of steps. Scripts are the baseline: only the tables the models
-// declare are the models'; a table the scripts created that no model declares (the queue's and
-// sessions' tables kscript publish writes, or one kept with no model) is left as it is. Anything a
-// model asks for that the scripts didn't create is created. A rename is the one place that's
-// genuinely ambiguous - drop a column and add another is the same data as rename it - so that, and
-// only that, can ask.
+// describes the difference as a list of steps. Scripts are the baseline: anything the scripts
+// created that no model still talks about is dropped; anything a model asks for that the scripts
+// didn't create is created. A rename is the one place that's genuinely ambiguous - drop `tasks` and
+// create `work` is the same data as rename it - so that, and only that, can ask.
 internal static class Differ
 {
     internal delegate bool RenameQuestion(string kind, string? table, string from, string to);
@@ -27,8 +25,7 @@ internal static class Differ
         var addIndex = new List<Step>();
         var dropIndex = new List<Step>();
 
-        // No table is dropped or renamed: those the models don't declare aren't theirs.
-        var gone = new List<TableSpec>();
+        var gone = current.Tables.Where(t => target.Table(t.Name) == null).ToList();
         var added = target.Tables.Where(t => current.Table(t.Name) == null).ToList();
 
         // 1. tables that might have been renamed: ask.
@@ -57,7 +54,7 @@ internal static class Differ
 
         // 2. tables in both: the columns between them.
         var shared = current.Tables
-            .Where(t => target.Table(t.Name) != null)
+            .Where(t => !gone.Contains(t))
             .ToList();
 
         foreach (var old in shared)

@@ -536,6 +536,18 @@ internal sealed class Migrator
             return tables;
         });
 
+    /// <summary>The tables the models want, and the queue's and sessions' tables (kscript publish queue and sessions) as
+    /// <paramref name="current"/> has them: those are KScript's own, so db diff neither drops nor changes them.</summary>
+    public Schema Wanted(Schema current, IEnumerable<ModelInfo> models)
+    {
+        Schema wanted = Schema.FromModels(models);
+        var kept = (Project?.Queue ?? new QueueSettings()).Connections.Values
+            .SelectMany(c => new[] { c.JobsTable, c.FailedTable, c.LocksTable, c.BatchesTable }).Append(AuthSettings.SessionsTable);
+        foreach (TableSpec table in current.Tables.Where(t => kept.Contains(t.Name) && wanted.Table(t.Name) == null))
+            wanted.Add(table.Clone());
+        return wanted;
+    }
+
     /// <summary>The models declared by the model scripts that use the default connection, by name.</summary>
     public List<ModelInfo> Models()
     {
