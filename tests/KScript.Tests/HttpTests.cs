@@ -113,11 +113,13 @@ public class HttpTests
     }
 
     [Fact]
-    public async Task BodyTheTypedParameterRefusesIsUnprocessable()
+    public async Task BodyTheTypedParameterRefusesIsUnprocessableWithItsProblems()
     {
-        await using var site = await Site();
-        var response = await site.PostJson("/people", "{\"nick\":\"G\"}");
+        await using var site = await new ServedSite().Write("api.kscript", Routes).StartAsync();
+        var response = await site.PostJson("/api/people", "{\"name\":null}");
         Assert.Equal(HttpStatusCode.UnprocessableEntity, response.StatusCode);
+        using var body = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        Assert.Equal("$.name", body.RootElement.GetProperty("problems")[0].GetProperty("path").GetString());
     }
 
     [Fact]

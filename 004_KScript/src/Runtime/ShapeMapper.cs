@@ -53,7 +53,7 @@ internal sealed class ShapeMapper {
         if (Problems.Count == 1 && Problems[0].Path == "$") {
             builder.Append($"{what} doesn't fit {type}: {Problems[0].Message}");
             throw new KScriptException(builder.ToString(), "Shape") {
-                Fields = { ["problems"] = Problems.Select(p => p.ToValue()).ToList() }
+                Fields = { ["problems"] = Problems.Select(p => (object?)p.ToValue()).ToList() }
             };
         }
         builder.Append($"{what} doesn't fit {type} ({Problems.Count} problem{(Problems.Count == 1 ? "" : "s")}):");
@@ -62,7 +62,7 @@ internal sealed class ShapeMapper {
         if (Problems.Count > 20) builder.Append($"\n  ...and {Problems.Count - 20} more.");
         // Names the argument a problem that is exactly a field of it came from.
         var ex = new KScriptException(builder.ToString(), "Shape");
-        ex.Fields["problems"] = (object) Problems.Select(p => p.ToValue()).ToList();
+        ex.Fields["problems"] = (object) Problems.Select(p => (object?)p.ToValue()).ToList();
         // The argument is named only when the first problem sits directly on a field of the root,
         // e.g. path $.age with field age.
         if (Problems[0].Field is { } named && Problems[0].Path == "$." + named) ex.AtArgument(named);
