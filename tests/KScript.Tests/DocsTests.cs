@@ -51,7 +51,17 @@ public sealed class DocsTests
         Assert.Contains("Your first script", File.ReadAllText(Path.Combine(folder, "guide", "getting-started.html")));
         Assert.True(File.Exists(Path.Combine(folder, "index.html")));
         Assert.True(File.Exists(Path.Combine(folder, "assets", "docs.css")));
-        Assert.StartsWith("window.KScriptDocsSearch = [", File.ReadAllText(Path.Combine(folder, "assets", "search.js")));
+        var search = File.ReadAllText(Path.Combine(folder, "assets", "search.js"));
+        Assert.StartsWith("window.KScriptDocsSearch = [", search);
+        // Every entry leads to a written page and an anchor on it: money[] has a page of its own, not money's.
+        var pages = new Dictionary<string, string>();
+        foreach (var entry in JsonNode.Parse(search["window.KScriptDocsSearch = ".Length..].TrimEnd().TrimEnd(';'))!.AsArray())
+        {
+            var url = ((string)entry!["u"]!).Split('#');
+            var page = Path.Combine(folder, url[0]);
+            Assert.True(File.Exists(page), url[0]);
+            if (url.Length > 1) Assert.Contains($"id=\"{url[1]}\"", pages.TryGetValue(page, out var text) ? text : pages[page] = File.ReadAllText(page));
+        }
     }
 
     [Fact]
