@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using KScript.Docs;
 using KScript.Docs.Mcp;
 using Xunit;
@@ -62,6 +63,17 @@ public sealed class DocsTests
             Assert.True(File.Exists(page), url[0]);
             if (url.Length > 1) Assert.Contains($"id=\"{url[1]}\"", pages.TryGetValue(page, out var text) ? text : pages[page] = File.ReadAllText(page));
         }
+    }
+
+    [Fact]
+    public void EveryExampleAGuideOffersToTryRuns()
+    {
+        foreach (var guide in DocsSite.Guides)
+            foreach (Match block in Regex.Matches(DocsSite.ReadEmbeddedGuide(guide.File) ?? "", "```(kscript|xml) try\n(.*?)```", RegexOptions.Singleline))
+            {
+                var (code, output) = Scripts.Run(block.Groups[2].Value, Path.Combine(Path.GetTempPath(), "guide" + (block.Groups[1].Value == "xml" ? ".ks.xml" : ".kscript")));
+                Assert.True(code == 0, guide.File + ": " + output);
+            }
     }
 
     [Fact]
