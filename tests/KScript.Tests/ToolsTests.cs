@@ -110,6 +110,15 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void LibAddFindsABareNameInTheTrustedOwnersRepositories()
+    {
+        var project = Project();
+        var (code, _, error) = Capture((o, e) => LibCommand.Run(["add", "slug"], o, e, project, github.Handler()));
+        Assert.True(code == 0, error);
+        Assert.Contains("https://github.com/sydarel/kit/tree/HEAD/libraries/slug", File.ReadAllText(Path.Combine(project, "kscript.json")));
+    }
+
+    [Fact]
     public void LibAddSaysWhenTheLibraryIsNotThere()
     {
         var project = Project();
@@ -306,6 +315,13 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
             Directory.CreateDirectory(library);
             File.WriteAllText(Path.Combine(library, "kscript.json"), "{ \"name\": \"json\", \"library\": { \"version\": \"1.0.0\", \"entry\": \"json.kscript\" } }\n");
             File.WriteAllText(Path.Combine(library, "json.kscript"), "fn encode(value: any) => $value->to_json()\n");
+            // A library in a repository of sydarel's, one of the owners a bare name searches, beside the built-in catalog.
+            var slug = Path.Combine(root, "repos", "sydarel", "kit", "libraries", "slug");
+            Directory.CreateDirectory(slug);
+            File.WriteAllText(Path.Combine(slug, "kscript.json"), "{ \"name\": \"slug\", \"library\": { \"version\": \"1.0.0\", \"entry\": \"slug.kscript\" } }\n");
+            File.WriteAllText(Path.Combine(slug, "slug.kscript"), "fn make(text: string) => $text->lower()\n");
+            Directory.CreateDirectory(Path.Combine(root, "repos", "jallenix", "kscript"));
+            File.WriteAllText(Path.Combine(root, "repos", "jallenix", "kscript", "README.md"), "# kscript\n");
             foreach (var tag in new[] { "v1.0.0", "v9.9.0" })
             {
                 var release = Path.Combine(root, "releases", "jallenix", "kscript", tag);

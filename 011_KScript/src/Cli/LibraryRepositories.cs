@@ -3,12 +3,12 @@ namespace KScript.Cli;
 internal static class LibraryRepositories
 {
     internal const string DefaultRepository = "jallenix/kscript";
-    internal static IReadOnlyList<string> PublisherOwners { get; } = new[] { "example-org", "sample-publisher" };
+    internal static IReadOnlyList<string> PublisherOwners { get; } = new[] { "sydarel", "lorledex-gb" };
 
     /// <summary>
     /// True only for "owner/name" with exactly one slash, both parts non-empty and an owner from
-    /// PublisherOwners, compared case-sensitively. For example "example-org/x" passes, while
-    /// "example-org/a/b" and "/x" fail.
+    /// PublisherOwners, compared case-sensitively. For example "sydarel/x" passes, while
+    /// "sydarel/a/b" and "/x" fail.
     /// </summary>
     internal static bool IsPublisherRepository(string repository)
     {
