@@ -183,8 +183,9 @@ public static class ProjectUsage
         }
 
         // Analysis runs outside the lock, so two callers may analyse the same file at once. The
-        // later write replaces the earlier.
-        var analysis = Analyzer.Analyze(text, file, files, catalog);
+        // later write replaces the earlier. The importer is analysed on its own: a project-wide
+        // analysis would ask for its own importers, and two files that reach each other never end.
+        var analysis = Analyzer.AnalyzeFile(text, file, files, catalog);
         var uses = new HashSet<string>(
             analysis.Links.Where(l => l.Kind == "import").Select(l => l.TargetPath), StringComparer.Ordinal);
         lock (Gate)
