@@ -132,10 +132,11 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     public void MakeProjectWritesTheTemplatesFiles()
     {
         var parent = Temp();
-        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "shop", "--template", "api", "--dir", parent, "-n"], o, e));
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "shop", "--template", "api", "--db", "postgres", "--dir", parent, "-n"], o, e));
         Assert.True(code == 0, error);
         var shop = Path.Combine(parent, "shop");
         Assert.Contains("\"name\": \"shop\"", File.ReadAllText(Path.Combine(shop, "kscript.json")));
+        Assert.Contains("\"main\": \"postgres://shop@localhost/shop\"", File.ReadAllText(Path.Combine(shop, "kscript.json")));
         Assert.Contains("Routes", File.ReadAllText(Path.Combine(shop, "api.kscript")));
         Assert.True(File.Exists(Path.Combine(shop, "controllers", "health.kscript")));
         Assert.True(File.Exists(Path.Combine(shop, ".gitignore")));
@@ -150,6 +151,19 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
         var site = Path.Combine(parent, "site");
         Assert.True(File.Exists(Path.Combine(site, "views", "login.html")));
         Assert.Contains("\"users\": \"User\"", File.ReadAllText(Path.Combine(site, "kscript.json")));
+    }
+
+    [Fact]
+    public void MakeProjectFullstackWithExamplesChecksClean()
+    {
+        var parent = Temp();
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "jot", "--template", "fullstack", "--examples", "--dir", parent, "-n"], o, e));
+        Assert.True(code == 0, error);
+        var jot = Path.Combine(parent, "jot");
+        Assert.Contains("@notes.store", File.ReadAllText(Path.Combine(jot, "api.kscript")));
+        // notes.html and api.kscript name each other's files, which the check follows once each.
+        var output = new StringWriter();
+        Assert.True(KScript.LanguageServer.CheckCommand.Run([jot], output, warningsAsErrors: true) == 0, output.ToString());
     }
 
     [Fact]
@@ -174,9 +188,10 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     public void MakePageAddsThePageAndItsLayout()
     {
         var project = Project();
-        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["page", "about", "--dir", project, "-n"], o, e));
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["page", "blog/[slug]", "--dir", project, "-n"], o, e));
         Assert.True(code == 0, error);
-        Assert.Contains("<h1>About</h1>", File.ReadAllText(Path.Combine(project, "about.html")));
+        // A layout's path is read from the site root, however deep the page is.
+        Assert.Contains("<layout path=\"_layout.html\">", File.ReadAllText(Path.Combine(project, "blog", "[slug].html")));
         Assert.Contains("<slot />", File.ReadAllText(Path.Combine(project, "_layout.html")));
     }
 
