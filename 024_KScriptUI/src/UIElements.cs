@@ -189,7 +189,7 @@ namespace KScript.UI
         public override string ToString() => Text == null ? $"<{Type}>" : $"<{Type}>{Text}</{Type}>";
     }
 
-    /// <summary>An on_click handler: KScript statements and the scope they close over.</summary>
+    /// <summary>An on_click handler: statements as &lt;do&gt; holds them (assignments and calls, separated by ';'; a statement with a body of its own, such as echo, goes in a fn the handler calls) and the scope they close over.</summary>
     public sealed class UIHandler
     {
         internal UIHandler(DecodedText statements, Scope scope, Module module)
