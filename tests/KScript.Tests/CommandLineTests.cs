@@ -344,7 +344,17 @@ public class CommandLineTests : IDisposable
         Assert.Contains("Your first script", File.ReadAllText(Path.Combine(docs, "guide", "getting-started.html")));
         Assert.True(File.Exists(Path.Combine(docs, "index.html")));
         Assert.True(File.Exists(Path.Combine(docs, "assets", "docs.css")));
-        Assert.StartsWith("window.KScriptDocsSearch = [", File.ReadAllText(Path.Combine(docs, "assets", "search.js")));
+        var search = File.ReadAllText(Path.Combine(docs, "assets", "search.js"));
+        Assert.StartsWith("window.KScriptDocsSearch = [", search);
+        // Every entry leads to a written page and an anchor on it: money[] has a page of its own, not money's.
+        var pages = new Dictionary<string, string>();
+        foreach (var entry in JsonNode.Parse(search["window.KScriptDocsSearch = ".Length..].TrimEnd().TrimEnd(';'))!.AsArray())
+        {
+            var url = ((string)entry!["u"]!).Split('#');
+            var page = Path.Combine(docs, url[0]);
+            Assert.True(File.Exists(page), url[0]);
+            if (url.Length > 1) Assert.Contains($"id=\"{url[1]}\"", pages.TryGetValue(page, out var text) ? text : pages[page] = File.ReadAllText(page));
+        }
     }
 
     [Fact]

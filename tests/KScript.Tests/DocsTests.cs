@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using KScript.Docs;
 using Xunit;
 
@@ -42,6 +43,17 @@ public sealed class DocsTests
         Assert.Equal("Hi there & you", root.Find(".lead")!.Text);
         Assert.Equal("there", root.Find("body")!.Find("b")!.Text);
         Assert.Equal(page, root.ToString());
+    }
+
+    [Fact]
+    public void EveryExampleAGuideOffersToTryRuns()
+    {
+        foreach (var guide in DocsSite.Guides)
+            foreach (Match block in Regex.Matches(DocsSite.ReadEmbeddedGuide(guide.File) ?? "", "```(kscript|xml) try\n(.*?)```", RegexOptions.Singleline))
+            {
+                var (code, output) = Scripts.Run(block.Groups[2].Value, Path.Combine(Path.GetTempPath(), "guide" + (block.Groups[1].Value == "xml" ? ".ks.xml" : ".kscript")));
+                Assert.True(code == 0, guide.File + ": " + output);
+            }
     }
 
     [Fact]

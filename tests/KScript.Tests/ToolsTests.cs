@@ -90,6 +90,15 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void LibAddFindsABareNameInTheTrustedOwnersRepositories()
+    {
+        var project = Project();
+        var (code, _, error) = Capture((o, e) => LibCommand.Run(["add", "slug"], o, e, project, github.Handler()));
+        Assert.True(code == 0, error);
+        Assert.Contains("https://github.com/sydarel/kit/tree/HEAD/libraries/slug", File.ReadAllText(Path.Combine(project, "kscript.json")));
+    }
+
+    [Fact]
     public void LibAddSaysWhenTheLibraryIsNotThere()
     {
         var project = Project();
@@ -103,10 +112,11 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     public void MakeProjectWritesTheTemplatesFiles()
     {
         var parent = Temp();
-        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "shop", "--template", "api", "--dir", parent, "-n"], o, e));
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "shop", "--template", "api", "--db", "postgres", "--dir", parent, "-n"], o, e));
         Assert.True(code == 0, error);
         var shop = Path.Combine(parent, "shop");
         Assert.Contains("\"name\": \"shop\"", File.ReadAllText(Path.Combine(shop, "kscript.json")));
+        Assert.Contains("\"main\": \"postgres://shop@localhost/shop\"", File.ReadAllText(Path.Combine(shop, "kscript.json")));
         Assert.Contains("Routes", File.ReadAllText(Path.Combine(shop, "api.kscript")));
         Assert.True(File.Exists(Path.Combine(shop, "controllers", "health.kscript")));
         Assert.True(File.Exists(Path.Combine(shop, ".gitignore")));
@@ -121,6 +131,19 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
         var site = Path.Combine(parent, "site");
         Assert.True(File.Exists(Path.Combine(site, "views", "login.html")));
         Assert.Contains("\"users\": \"User\"", File.ReadAllText(Path.Combine(site, "kscript.json")));
+    }
+
+    [Fact]
+    public void MakeProjectFullstackWithExamplesChecksClean()
+    {
+        var parent = Temp();
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "jot", "--template", "fullstack", "--examples", "--dir", parent, "-n"], o, e));
+        Assert.True(code == 0, error);
+        var jot = Path.Combine(parent, "jot");
+        Assert.Contains("@notes.store", File.ReadAllText(Path.Combine(jot, "api.kscript")));
+        // notes.html and api.kscript name each other's files, which the check follows once each.
+        var output = new StringWriter();
+        Assert.True(KScript.LanguageServer.CheckCommand.Run([jot], output, warningsAsErrors: true) == 0, output.ToString());
     }
 
     [Fact]
@@ -145,9 +168,10 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     public void MakePageAddsThePageAndItsLayout()
     {
         var project = Project();
-        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["page", "about", "--dir", project, "-n"], o, e));
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["page", "blog/[slug]", "--dir", project, "-n"], o, e));
         Assert.True(code == 0, error);
-        Assert.Contains("<h1>About</h1>", File.ReadAllText(Path.Combine(project, "about.html")));
+        // A layout's path is read from the site root, however deep the page is.
+        Assert.Contains("<layout path=\"_layout.html\">", File.ReadAllText(Path.Combine(project, "blog", "[slug].html")));
         Assert.Contains("<slot />", File.ReadAllText(Path.Combine(project, "_layout.html")));
     }
 
@@ -286,6 +310,13 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
             Directory.CreateDirectory(library);
             File.WriteAllText(Path.Combine(library, "kscript.json"), "{ \"name\": \"json\", \"library\": { \"version\": \"1.0.0\", \"entry\": \"json.kscript\" } }\n");
             File.WriteAllText(Path.Combine(library, "json.kscript"), "fn encode(value: any) => $value->to_json()\n");
+            // A library in a repository of sydarel's, one of the owners a bare name searches, beside the built-in catalog.
+            var slug = Path.Combine(root, "repos", "sydarel", "kit", "libraries", "slug");
+            Directory.CreateDirectory(slug);
+            File.WriteAllText(Path.Combine(slug, "kscript.json"), "{ \"name\": \"slug\", \"library\": { \"version\": \"1.0.0\", \"entry\": \"slug.kscript\" } }\n");
+            File.WriteAllText(Path.Combine(slug, "slug.kscript"), "fn make(text: string) => $text->lower()\n");
+            Directory.CreateDirectory(Path.Combine(root, "repos", "jallenix", "kscript"));
+            File.WriteAllText(Path.Combine(root, "repos", "jallenix", "kscript", "README.md"), "# kscript\n");
             foreach (var tag in new[] { "v1.0.0", "v9.9.0" })
             {
                 var release = Path.Combine(root, "releases", "jallenix", "kscript", tag);
