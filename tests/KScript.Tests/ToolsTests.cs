@@ -147,10 +147,12 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     public void MakeRouteAddsToAConvertedXmlRoutesFile()
     {
         var site = Temp();
-        File.WriteAllText(Path.Combine(site, "routes.ks.xml"), "<kscript>\n    <import package=\"KScript.Http\" />\n    <Routes>\n        <Get path=\"/\" view=\"home.html\" />\n    </Routes>\n</kscript>\n");
+        File.WriteAllText(Path.Combine(site, "routes.kscript"), "import KScript.Http\n\nRoutes {\n    Get(path: '/', view: 'home.html')\n}\n");
+        Assert.Equal(0, Capture((o, e) => ConvertCommand.Run([Path.Combine(site, "routes.kscript")], o, e)).Code);
+        File.Delete(Path.Combine(site, "routes.kscript"));
         var (code, _, error) = Capture((o, e) => MakeCommand.Run(["route", "/people", "--view", "people.html", "--dir", site], o, e));
         Assert.True(code == 0, error);
-        Assert.Contains("        <Get path=\"/people\" view=\"people.html\" />\n    </Routes>", File.ReadAllText(Path.Combine(site, "routes.ks.xml")));
+        Assert.Equal("<KScript.Routes>\n  <Get path=\"/\" view=\"home.html\" />\n  <Get path=\"/people\" view=\"people.html\" />\n</KScript.Routes>\n", File.ReadAllText(Path.Combine(site, "routes.ks.xml")));
     }
 
     [Fact]

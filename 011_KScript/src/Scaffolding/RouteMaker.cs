@@ -483,26 +483,23 @@ public static class RouteMaker
     private static string Normalise(string line) => Regex.Replace(line.Trim(), @"\s+", " ");
 
     // The lines, put in a Routes block, converted to the XML form and cut back out of its
-    // <KScript.Routes> (or <Routes>) element, without the element's indentation.
+    // <KScript.Routes> element, one level out.
     internal static List<string> ToXmlLines(List<string> lines)
     {
-        // Indented inside a Routes block so the converter gets a whole routes file; the
-        // indentation comes off again below.
+        // Indented two spaces inside a Routes block so the converter gets a whole routes file; the
+        // two spaces come off again below.
         var stock = "import KScript.Http\n\nRoutes {\n" + string.Join("\n", lines.Select(l => "  " + l)) + "\n}\n";
 
         var rendered = ScriptFormat.Apply("route.kscript", "routes.kscript", stock, "xml").Item2.Replace("\r\n", "\n").Split('\n').ToList();
 
-        // The converter may write the block as <Routes> inside <kscript>, which serve reads the same.
-        var open = rendered.FindIndex(l => Regex.IsMatch(l, @"^\s*<(KScript\.)?Routes\b"));
-        var closeAt = rendered.FindLastIndex(l => l.Trim() is "</KScript.Routes>" or "</Routes>");
+        var open = rendered.FindIndex(l => l.TrimStart().StartsWith("<KScript.Routes", StringComparison.Ordinal));
+        var closeAt = rendered.FindLastIndex(l => l.Trim() == "</KScript.Routes>");
         if (open < 0 || closeAt <= open)
         {
             throw new StubException($"The route template didn't give a route that converts to XML:\n{string.Join("\n", lines)}");
         }
 
-        var inside = rendered.Skip(open + 1).Take(closeAt - open - 1).Where(l => l.Trim().Length > 0).ToList();
-        var depth = inside.Select(l => l.Length - l.TrimStart().Length).DefaultIfEmpty(0).Min();
-        return inside.Select(l => l[depth..]).ToList();
+        return rendered.Skip(open + 1).Take(closeAt - open - 1).Where(l => l.Trim().Length > 0).Select(l => l.StartsWith("  ", StringComparison.Ordinal) ? l[2..] : l).ToList();
     }
 
     // Put the routes at the end of the Routes block, at the indentation of the block's own contents, and the
@@ -513,7 +510,7 @@ public static class RouteMaker
 
         // In the code form the block opens at the start of a line with Routes and ends in {, with
         // an optional // comment after it.
-        int open = xml ? lines.FindIndex(l => Regex.IsMatch(l, @"^\s*<(KScript\.)?Routes\b")) : lines.FindIndex(l => Regex.IsMatch(l, @"^Routes\b.*\{\s*(//.*)?$"));
+        int open = xml ? lines.FindIndex(l => l.TrimStart().StartsWith("<KScript.Routes", StringComparison.Ordinal)) : lines.FindIndex(l => Regex.IsMatch(l, @"^Routes\b.*\{\s*(//.*)?$"));
         var close = -1;
 
         if (open >= 0)
@@ -521,7 +518,7 @@ public static class RouteMaker
             var indent = Regex.Match(lines[open], @"^\s*").Value;
             // The close is the last } at exactly the opener's indentation, so braces of nested
             // blocks, deeper in, are skipped.
-            close = xml ? lines.FindLastIndex(l => l.Trim() is "</KScript.Routes>" or "</Routes>") : lines.FindLastIndex(l => l.TrimEnd() == indent + "}");
+            close = xml ? lines.FindLastIndex(l => l.Trim() == "</KScript.Routes>") : lines.FindLastIndex(l => l.TrimEnd() == indent + "}");
         }
 
         if (open < 0 || close <= open)

@@ -54,9 +54,16 @@ public static class ScriptConverter
     {
         var writer = new Writer(importFor, isNameList);
         var roots = document.Children.Where(n => n is not MarkupText t || !t.IsWhitespace).ToList();
-        var wrap = !(roots.Count == 1 && roots[0] is MarkupElement { Name: "kscript" });
+        // A package's one element after its import alone is written <KScript.Name>, which brings the package in itself.
+        var top = roots is [MarkupElement { Name: "kscript", Attributes.Count: 0 } k] ? k.Children.Where(n => n is not MarkupText t || !t.IsWhitespace).ToList() : roots;
+        var elements = top.OfType<MarkupElement>().ToList();
+        var package = elements is [{ Name: "import", Attributes.Count: 1 } import, _] ? PackageRegistry.Normalise(import.GetAttributeValue("package") ?? "") : null;
+        var main = package is not null && elements[1].Name == ElementInfo.BareName(elements[1].Name)
+            && PackageRegistry.Default.FindElement(elements[1].Name).FirstOrDefault()?.Name == package ? elements[1] : null;
+        if (main is not null) { roots = top; roots.Remove(elements[0]); writer.Imported.Add(package!); }
+        var wrap = main is null && !(roots.Count == 1 && roots[0] is MarkupElement { Name: "kscript" });
         if (wrap) writer.Out.Append("<kscript>\n");
-        foreach (var node in roots) writer.Xml(node, wrap ? 1 : 0);
+        foreach (var node in roots) writer.Xml(node, wrap ? 1 : 0, node == main ? "KScript." + main.Name : null);
         if (wrap) writer.Out.Append("</kscript>\n");
         writer.Result.Text = writer.Out.ToString();
         return writer.Result;
@@ -119,9 +126,10 @@ public static class ScriptConverter
 
         // ---- markup ----
 
-        public void Xml(MarkupNode node, int depth)
+        public void Xml(MarkupNode node, int depth, string? written = null)
         {
-            var indent = Indent(depth);
+            // Markup steps in two spaces a level, as its examples and RouteMaker's XML routes do.
+            var indent = new string(' ', depth * 2);
             switch (node)
             {
                 case MarkupComment c:
@@ -153,7 +161,7 @@ public static class ScriptConverter
                 Result.Warnings.Add($"<{e.Name}> holds a fn(...) {{ }} block, which markup does not read: write fn(x) => value, or a <fn> passed as @name.");
             // Arguments written in code are first brought to the form markup holds.
             CodeArguments.Normalise(e, Info(e.Name));
-            Out.Append(indent).Append('<').Append(e.Name);
+            Out.Append(indent).Append('<').Append(written ?? e.Name);
             foreach (var a in e.Attributes)
             {
                 Out.Append(' ').Append(a.Name);
@@ -193,7 +201,7 @@ public static class ScriptConverter
                 foreach (var child in rest) Xml(child, depth + 1);
                 Out.Append(indent);
             }
-            Out.Append("</").Append(e.Name).Append(">\n");
+            Out.Append("</").Append(written ?? e.Name).Append(">\n");
         }
 
         // ---- code ----
