@@ -104,7 +104,7 @@ public sealed partial class Analyzer
             // The first package whose alias resolves to the name is offered. This applies only
             // when the name is neither a declared type nor in scope.
             if (parentElement == null && result.RootScope.Lookup(name, model.Span.Start, false) == null
-                && catalog.Packages.Keys.FirstOrDefault(p => catalog.SourcesOf(p).Any(s => TypeElementIn(MarkupParser.Parse(new SourceText(s.Text), MarkupParser.KindFromPath(s.FileName), s.FileName), name) is not null)) is { } package)
+                && catalog.Packages.Keys.FirstOrDefault(p => catalog.Packages[p].ResolveModelAlias(name) == name) is { } package)
             {
                 // The error is still reported when no import edit can be made, just without a fix.
                 TextChange? added = ImportChange(result, package);
@@ -417,5 +417,22 @@ public sealed partial class Analyzer
             ? new[] { new QuickFix($"Change to {rename}", new[] { new TextChange(replace, rename) }) }
             : null;
         Report(span, DiagnosticSeverity.Warning, "KS4008", deprecation.Describe(subject), quickFixes);
+    }
+}
+
+/// <summary>The models, mixins and record types that package sources declare, read once a package.</summary>
+static class PackageModels
+{
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, HashSet<string>> Declared = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The type a name stands for in the package with this catalog description: the name itself when one of
+    /// the package's sources declares a type, model or event of that name, else null.</summary>
+    public static string? ResolveModelAlias(this string description, string name)
+    {
+        var catalog = KScript.Language.Catalog.LanguageCatalog.Default;
+        return catalog.Packages.Where(p => p.Value == description).Any(p => Declared.GetOrAdd(p.Key, package => catalog.SourcesOf(package)
+            .SelectMany(s => MarkupParser.Parse(new SourceText(s.Text), MarkupParser.KindFromPath(s.FileName), s.FileName).DescendantElements())
+            .Where(e => e.Name is "type" or "model" or "event").Select(e => e.GetAttributeValue("name")?.Trim().TrimStart('$')).OfType<string>()
+            .ToHashSet()).Contains(name)) ? name : null;
     }
 }
