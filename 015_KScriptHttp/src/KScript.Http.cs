@@ -32,7 +32,7 @@ public sealed class HttpPackage : KScriptPackage
 
     /// <summary>The middleware attribute route elements carry: built-in names or functions taking request and next.</summary>
     private static AttributeInfo Middleware(string description, string name = "middleware", bool required = false) =>
-        new(name, AttributeKind.FunctionReferences, description, required, BuiltInMiddleware) { FunctionSignature = MiddlewareSignature };
+        new(name, AttributeKind.FunctionList, description, required, BuiltInMiddleware) { FunctionSignature = MiddlewareSignature };
 
     /// <summary>
     /// This is the contract custom middleware functions are checked against: a request map and a
@@ -52,11 +52,11 @@ public sealed class HttpPackage : KScriptPackage
         p.Element(new("Routes",
                 "A route file: maps HTTP methods and paths to controllers, views and redirects. kscript serve loads routes.ks.xml (or routes.kscript) and api.ks.xml (under /api, with JSON errors). Its <import>, <fn> and <let> children run on every request before the route is matched.",
                 ContentKind.Markup,
-                new AttributeInfo("prefix", AttributeKind.Text, "A path in front of every route in the file, such as /v1.")
+                new AttributeInfo("prefix", AttributeKind.String, "A path in front of every route in the file, such as /v1.")
                     { Type = "slash_path", Literal = true },
                 Middleware("Middleware for every route in the file, comma separated: built-ins (log, cors, auth, throttle:30) or <fn>s taking ($request, $next)."),
-                new("name", AttributeKind.Text, "Put in front of every route name, such as admin."),
-                new("api", AttributeKind.Bool, "true: errors and missing routes are answered with JSON (api.* files are API files already).")
+                new("name", AttributeKind.String, "Put in front of every route name, such as admin."),
+                new("api", AttributeKind.Boolean, "true: errors and missing routes are answered with JSON (api.* files are API files already).")
             ) { Role = ElementRole.Routing, Context = ElementContext.Script,
                 Example = """
                     <KScript.Routes>
@@ -100,7 +100,7 @@ public sealed class HttpPackage : KScriptPackage
 
         var route = RouteAttributes().ToList();
         // Index 1 places methods right after path, which is the first route attribute.
-        route.Insert(1, new("methods", AttributeKind.Text, "The HTTP methods: [get, post].", true) { NameList = true, Type = "(" + string.Join("|", HttpMethods) + ")[]" });
+        route.Insert(1, new("methods", AttributeKind.String, "The HTTP methods: [get, post].", true) { NameList = true, Type = "(" + string.Join("|", HttpMethods) + ")[]" });
         p.Element(new("Route", "A route for several HTTP methods at once.", ContentKind.Markup, route.ToArray()) {
                 Role = ElementRole.Route, Context = ElementContext.Script,
                 MustBeInside = new[] { "Routes", "Group" }, InsideAnyAncestor = true,
@@ -121,10 +121,10 @@ public sealed class HttpPackage : KScriptPackage
             });
 
         p.Element(new("Group", "Routes that share a path prefix, middleware or a name prefix.", ContentKind.Markup,
-                new AttributeInfo("prefix", AttributeKind.Text, "A path in front of every route inside, such as /admin.")
+                new AttributeInfo("prefix", AttributeKind.String, "A path in front of every route inside, such as /admin.")
                     { Type = "slash_path", Literal = true },
                 Middleware("Middleware for every route inside, comma separated."),
-                new("name", AttributeKind.Text, "Put in front of every route name inside, such as admin.")
+                new("name", AttributeKind.String, "Put in front of every route name inside, such as admin.")
             ) { Role = ElementRole.Routing, Context = ElementContext.Script, MustBeInside = new[] { "Routes", "Group" }, InsideAnyAncestor = true,
                 Example = "<KScript.Routes>\n  <Group prefix=\"/admin\" middleware=\"auth\" name=\"admin.\">\n    <Get path=\"/\" to=\"admin.dashboard\" name=\"home\" />\n  </Group>\n</KScript.Routes>" },
             run =>
@@ -138,7 +138,7 @@ public sealed class HttpPackage : KScriptPackage
                 return null;
             });
 
-        p.Element(new("Middleware", "Middleware for the routes that follow it in this file or group.", ContentKind.Empty,
+        p.Element(new("Middleware", "Middleware for the routes that follow it in this file or group.", ContentKind.None,
                 Middleware("Built-ins or custom functions to run before the routes that follow.", "use", required: true)) {
                 Role = ElementRole.Routing, Context = ElementContext.Script, MustBeInside = new[] { "Routes", "Group" }, InsideAnyAncestor = true,
                 Example = "<KScript.Routes>\n  <Middleware use=\"log, cors\" />\n</KScript.Routes>"
@@ -154,24 +154,24 @@ public sealed class HttpPackage : KScriptPackage
 
         p.Element(new("Resource",
                 "The usual routes of a JSON resource, answered by the functions a controller script exports: index (GET path), store (POST path), show (GET path/{id}), update (PUT and PATCH path/{id}) and destroy (DELETE path/{id}). Functions the controller doesn't have get no route.",
-                ContentKind.Empty,
-                new AttributeInfo("path", AttributeKind.Text, "The resource's path, such as /people.", true)
+                ContentKind.None,
+                new AttributeInfo("path", AttributeKind.String, "The resource's path, such as /people.", true)
                     { Literal = true, Type = "slash_path" },
-                new("to", AttributeKind.Text, "The controller: the name a script is imported as (<import path=\"...\" as=\"people\" />).", true) { IsName = true },
-                new("only", AttributeKind.Text, "Only these actions: [index, show].") { NameList = true, Type = ResourceActionList },
-                new("except", AttributeKind.Text, "All actions but these: [destroy].") { NameList = true, Type = ResourceActionList },
-                new("name", AttributeKind.Text, "The route name prefix (people gives people.index, people.show...). The default is the controller's name."),
-                new("param", AttributeKind.Text, "The name of the path parameter, id by default."),
-                new("model", AttributeKind.Text, "The model the resource is about. Each action then asks the model's policy first: show asks read, store asks create, update asks update and destroy asks delete. index isn't asked, since it has no one record.") { IsName = true },
+                new("to", AttributeKind.String, "The controller: the name a script is imported as (<import path=\"...\" as=\"people\" />).", true) { IsName = true },
+                new("only", AttributeKind.String, "Only these actions: [index, show].") { NameList = true, Type = ResourceActionList },
+                new("except", AttributeKind.String, "All actions but these: [destroy].") { NameList = true, Type = ResourceActionList },
+                new("name", AttributeKind.String, "The route name prefix (people gives people.index, people.show...). The default is the controller's name."),
+                new("param", AttributeKind.String, "The name of the path parameter, id by default."),
+                new("model", AttributeKind.String, "The model the resource is about. Each action then asks the model's policy first: show asks read, store asks create, update asks update and destroy asks delete. index isn't asked, since it has no one record.") { IsName = true },
                 Middleware("Middleware for these routes, comma separated.")
             ) { Role = ElementRole.Resource, Context = ElementContext.Script, MustBeInside = new[] { "Routes", "Group" }, InsideAnyAncestor = true,
                 Example = "<KScript.Routes>\n  <import path=\"controllers/people.ks.xml\" as=\"people\" />\n  <Resource path=\"/people\" to=\"people\" middleware=\"auth\" />\n</KScript.Routes>" },
             AddResource);
-        p.Element(new("ModelUpdate", "Lets a named HTML model form edit selected fields of a record owned by the signed-in user.", ContentKind.Empty,
-                new AttributeInfo("name", AttributeKind.Text, "The binding name used by <form model-update>.", true) { IsName = true },
-                new AttributeInfo("model", AttributeKind.Text, "The model in the project's models folder.", true) { IsName = true },
-                new AttributeInfo("owner", AttributeKind.Text, "The column holding the authenticated user's ID.", true) { IsName = true, Type = "model.fields" },
-                new AttributeInfo("fields", AttributeKind.Text, "Writable model fields, for example [title, body].", true) { NameList = true, Type = "model.fields[]" },
+        p.Element(new("ModelUpdate", "Lets a named HTML model form edit selected fields of a record owned by the signed-in user.", ContentKind.None,
+                new AttributeInfo("name", AttributeKind.String, "The binding name used by <form model-update>.", true) { IsName = true },
+                new AttributeInfo("model", AttributeKind.String, "The model in the project's models folder.", true) { IsName = true },
+                new AttributeInfo("owner", AttributeKind.String, "The column holding the authenticated user's ID.", true) { IsName = true, Type = "model.fields" },
+                new AttributeInfo("fields", AttributeKind.String, "Writable model fields, for example [title, body].", true) { NameList = true, Type = "model.fields[]" },
                 Middleware("Additional authorization or other middleware for this binding.")) {
                 Role = ElementRole.Routing, Context = ElementContext.Script, MustBeInside = new[] { "Routes", "Group" }, InsideAnyAncestor = true,
                 Example = "<KScript.Routes><ModelUpdate name=\"edit_note\" model=\"Note\" owner=\"user_id\" fields=\"title, body\" /></KScript.Routes>"
@@ -276,20 +276,20 @@ public sealed class HttpPackage : KScriptPackage
 
     private static AttributeInfo[] RouteAttributes() => new AttributeInfo[]
     {
-        new("path", AttributeKind.Text, "The path, with {name} parameters: /people/{id}. {name?} is optional and {name*} takes the rest of the path.", true)
+        new("path", AttributeKind.String, "The path, with {name} parameters: /people/{id}. {name?} is optional and {name*} takes the rest of the path.", true)
             { Literal = true, Type = "slash_path" },
         new("to", AttributeKind.FunctionReference, "The controller: a <fn> (`@show`) or a function of an imported script (`@people.show`); in XML, to=\"people.show\". Its parameters are filled by name: path parameters, request, json, query, form, input, headers."),
-        new("view", AttributeKind.Text, "Answer with this view instead, from the views folder, with the path parameters as variables."),
-        new("redirect", AttributeKind.Text, "Answer with a redirect to this address instead."),
+        new("view", AttributeKind.String, "Answer with this view instead, from the views folder, with the path parameters as variables."),
+        new("redirect", AttributeKind.String, "Answer with a redirect to this address instead."),
         new("status", AttributeKind.Expression, "The redirect's status code, 302 by default."),
-        new("name", AttributeKind.Text, "A name for the route, for @route('name', ...)."),
-        new("label_key", AttributeKind.Text, "A translation key for the route's display label."),
+        new("name", AttributeKind.String, "A name for the route, for @route('name', ...)."),
+        new("label_key", AttributeKind.String, "A translation key for the route's display label."),
         new("data", AttributeKind.Expression, "Optional route metadata made from a declared record type.") { RequiresDeclaredRecord = true },
         Middleware("Middleware for this route, comma separated."),
-        new("can", AttributeKind.Text, "An ability the model's policy must allow before the controller runs: can: update. It is asked about the record the controller's typed path parameter names, fn update(post: Post). A no answers 403, and a guest the ability turns away is sent to sign in (401 for an API).") { IsName = true },
-        new("where", AttributeKind.Text, "Rules for the parameters: where: { id: int, slug: slug } (XML: where=\"id: int, slug: slug\"). Rules: number, int, alpha, alnum, slug, uuid or a regular expression.") { Literal = true },
-        new("etag", AttributeKind.Bool, "true tags GET answers with an ETag (a hash of the body) and answers If-None-Match with 304 Not Modified when the client already has that version."),
-        new("cache", AttributeKind.Text, "The Cache-Control header for GET answers: public, max-age=300, or just a number of seconds (300 is public for 5 minutes), private, no-store...") { Literal = true }
+        new("can", AttributeKind.String, "An ability the model's policy must allow before the controller runs: can: update. It is asked about the record the controller's typed path parameter names, fn update(post: Post). A no answers 403, and a guest the ability turns away is sent to sign in (401 for an API).") { IsName = true },
+        new("where", AttributeKind.String, "Rules for the parameters: where: { id: int, slug: slug } (XML: where=\"id: int, slug: slug\"). Rules: number, int, alpha, alnum, slug, uuid or a regular expression.") { Literal = true },
+        new("etag", AttributeKind.Boolean, "true tags GET answers with an ETag (a hash of the body) and answers If-None-Match with 304 Not Modified when the client already has that version."),
+        new("cache", AttributeKind.String, "The Cache-Control header for GET answers: public, max-age=300, or just a number of seconds (300 is public for 5 minutes), private, no-store...") { Literal = true }
     };
 
     /// <summary>

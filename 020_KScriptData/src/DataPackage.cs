@@ -116,9 +116,9 @@ public sealed class DataPackage : KScriptPackage
                 "one <field> per line."),
             new("with", Metadata.AttributeKind.TypeNames,
                 "The record types, models and mixins this model extends, in order."),
-            new("mixin", Metadata.AttributeKind.Bool,
+            new("mixin", Metadata.AttributeKind.Flag,
                 "Declares reusable fields, methods and options for other models. A mixin has no table."),
-            new("auto_create", Metadata.AttributeKind.Bool,
+            new("auto_create", Metadata.AttributeKind.Flag,
                 "Creates this model's table and indexes on first use if the table is missing."),
             new("table", Metadata.AttributeKind.Text,
                 "The table its records are kept in. Default: the plural of the name in snake case " +
@@ -129,10 +129,10 @@ public sealed class DataPackage : KScriptPackage
             new("key", Metadata.AttributeKind.Text,
                 "The field that is the key. Default: id, an int the database numbers, " +
                 "added when the model doesn't declare it.") { Type = "Self.fields" },
-            new("timestamps", Metadata.AttributeKind.Bool,
+            new("timestamps", Metadata.AttributeKind.Flag,
                 "Retired: extend the Timestamps mixin instead. Only KScript.Data's own script, which " +
                 "declares the mixin, sets it."),
-            new("soft_deletes", Metadata.AttributeKind.Bool,
+            new("soft_deletes", Metadata.AttributeKind.Flag,
                 "Retired: extend the SoftDeletes mixin instead. Only KScript.Data's own script, which " +
                 "declares the mixin, sets it."),
             new("unique", Metadata.AttributeKind.Text,
@@ -149,7 +149,7 @@ public sealed class DataPackage : KScriptPackage
                 "Fields ->create($form) and ->update($form) don't set, so a form can't change them: " +
                 "`[role]`. Set them on the record instead: `user.role = 'admin'`.")
                 { Type = "Self.fields[]" },
-            new("extra", Metadata.AttributeKind.Enum,
+            new("extra", Metadata.AttributeKind.Choice,
                 "Keys ->create() is given that the model doesn't have: drop them (the default), " +
                 "keep them, or make them an error.")
                 { Type = "drop|keep|error" },
@@ -167,7 +167,7 @@ public sealed class DataPackage : KScriptPackage
                     $"KScript.Data: the model setting '{setting.Name}' has no attribute on <model>.");
             // A setting that is a flag in the lexicon must be a flag attribute, and the other way
             // round. The comparison of two booleans catches a mismatch in either direction.
-            if ((setting.Form == Syntax.Grammar.ModelSettingForm.Flag) != (attribute.Kind == Metadata.AttributeKind.Bool))
+            if ((setting.Form == Syntax.Grammar.ModelSettingForm.Flag) != (attribute.Kind == Metadata.AttributeKind.Flag))
                 throw new ConventionException(
                     $"KScript.Data: the model setting '{setting.Name}' is a flag in one place and not the other.");
         }

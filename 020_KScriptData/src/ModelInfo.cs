@@ -527,7 +527,7 @@ internal sealed class ModelInfo : IRecordKind
 
         // Outside a package's own source, the options only mixins use may
         // be given neither directly nor through a base.
-        if (!PackageSource.IsSource(run.Module.Path))
+        if (!run.Module.Path.IsSource())
         {
             var modelName = run.Raw("name")?.Trim();
             foreach (var option in ModelMixins.ForOption.Keys)
@@ -585,7 +585,7 @@ internal sealed class ModelInfo : IRecordKind
                 var strange = field.Type.Args.Keys.FirstOrDefault(k => !RelationOptions.Contains(k));
                 if (strange != null)
                     throw run.Error(
-                        $"{declaration.Name}.{field.Name}: '{strange}' isn't an option of a relation. Its options are {Values.OrList(RelationOptions)}.",
+                        $"{declaration.Name}.{field.Name}: '{strange}' isn't an option of a relation. Its options are {RelationOptions.OrList()}.",
                         null, "Syntax");
 
                 // The type is rebuilt without its arguments but keeps its list depth and
@@ -758,7 +758,7 @@ internal sealed class ModelInfo : IRecordKind
         if (written == null)
             return false;
 
-        var value = Values.ParseBool(written);
+        var value = written.ParseBool();
         if (value == null)
             throw run.Error($"{name} is true or false, not '{written}'.", name, "Syntax");
 
@@ -816,11 +816,11 @@ internal sealed class ModelInfo : IRecordKind
 
     /// The table a model uses: as written, else the snake_case plural of its name.
     internal static string TableOf(string? written, string model) =>
-        Quotes.UnquoteWhole(written) is { Length: > 0 } table ? table : TableName(model);
+        written.UnquoteWhole() is { Length: > 0 } table ? table : TableName(model);
 
     /// The column a model's records are found with: as written, else its id.
     internal static string KeyOf(string? written) =>
-        Quotes.UnquoteWhole(written) is { Length: > 0 } key ? key : DefaultKey;
+        written.UnquoteWhole() is { Length: > 0 } key ? key : DefaultKey;
 
     /// <summary>
     /// For example, a snake form of "blog_post" becomes the table "blog_posts".

@@ -106,6 +106,12 @@ public sealed class PackageSource
         => IsSource(path) ? packages.SelectMany(p => p.Sources).FirstOrDefault(s => string.Equals(s.Path, path, StringComparison.Ordinal)) : null;
 }
 
+/// <summary>PackageSource.IsSource, called on the path: module.Path.IsSource().</summary>
+public static class PackageSourcePaths
+{
+    public static bool IsSource(this string path) => PackageSource.IsSource(path);
+}
+
 /// <summary>
 /// Everything one package hands the interpreter: its elements, commands, methods, fields, variables,
 /// echo formats and log providers, the packages it <see cref="Requires"/>, and any source text it ships.

@@ -367,7 +367,7 @@ public static class Values
         { throw new KScriptException("That is outside the dates KScript can hold (the years 1 to 9999).", "Argument"); }
     }
 
-    public static bool? ParseBool(string text) =>
+    public static bool? ParseBool(this string text) =>
         KScript.Syntax.Text.FlagText.Read(text);
 
     public static string Describe(object? value) => Unwrap(value) switch
@@ -605,7 +605,7 @@ public static class Values
     }
 
     // "a, b or c" — the last two are joined with "or", not "and".
-    public static string OrList(IReadOnlyList<string> words) =>
+    public static string OrList(this IReadOnlyList<string> words) =>
         words.Count > 1
             ? $"{string.Join(", ", words.Take(words.Count - 1))} or {words[^1]}"
             : string.Concat(words);

@@ -624,8 +624,9 @@ public sealed partial class Analyzer
     }
 
     /// <summary>A reference to a variable, found by its name so it can be reported at any span.</summary>
-    private Symbol? ReferenceVariable(string name, TextSpan span, Scope scope, bool isWrite, bool mustBeMutable, int offset)
+    private Symbol? ReferenceVariable(string name, TextSpan span, Scope scope, bool write, bool readThroughAnchoredBlocks, int offset)
     {
+        bool isWrite = write, mustBeMutable = readThroughAnchoredBlocks;
         Symbol? symbol = scope.LookupVariable(name, offset);
 
         if (symbol is not null)

@@ -166,7 +166,7 @@ public sealed partial class Analyzer
                 "The guard's failure block must leave with return, throw, break, continue or exit.");
         NoteResourceUses(e, info, scope);
         CheckElse(e, previous, markupMode);
-        RequirePackage(info.Package, e.NameSpan, "<" + e.Name + ">", false);
+        RequirePackage(info.Package, e.NameSpan, "<" + e.Name + ">", adapt: false);
         if (Kind != DocumentKind.Script && !info.Context.HasFlag(ElementContext.Page))
             Report(e.NameSpan, DiagnosticSeverity.Warning, "KS3007", $"<{e.Name}> only works in scripts, not in pages.");
         else if (Kind == DocumentKind.Script && !info.Context.HasFlag(ElementContext.Script))
@@ -247,7 +247,7 @@ public sealed partial class Analyzer
                 WalkChildren(e.Children, inner, markupMode);
                 return;
             case "do":
-                AnalyzeStatementsContent(e, scope, false);
+                AnalyzeStatementsContent(e, scope, allowMarkup: false);
                 return;
             case "test":
             case "before_each":
@@ -397,7 +397,7 @@ public sealed partial class Analyzer
                     AnalyzeExpressionRegion(single.Content, RegionKind.Expression, scope, e);
                 break;
             case ContentKind.AssignmentStatements:
-                AnalyzeStatementsContent(e, scope, false);
+                AnalyzeStatementsContent(e, scope, allowMarkup: false);
                 break;
         }
     }

@@ -67,8 +67,8 @@ public sealed partial class Analyzer
                     continue;
                 }
 
-                Symbol? existing = ReferenceVariable(a.Name!, nameSpan, scope, true,
-                    true, nameSpan.Start);
+                Symbol? existing = ReferenceVariable(a.Name!, nameSpan, scope, write: true,
+                    readThroughAnchoredBlocks: true, nameSpan.Start);
                 if (a.Target is IdentifierNode)
                     CheckOwnFieldWrite(a.Name!, nameSpan, existing, region);
                 else if (a.Target is VariableNode wholeTarget)
@@ -163,8 +163,8 @@ public sealed partial class Analyzer
                 {
                     // The name is recorded as written, because the toggle fix writes it. This
                     // happens even for argument attributes, which get no report.
-                    ReferenceVariable(handlerVar.Name, realSpan, scope, true,
-                        true, realSpan.Start);
+                    ReferenceVariable(handlerVar.Name, realSpan, scope, write: true,
+                        readThroughAnchoredBlocks: true, realSpan.Start);
                     if (attr.IsArgument) continue;
                     TextSpan handlerSpan = region.Source.ToSource(node.Span);
                     Report(handlerSpan, DiagnosticSeverity.Error, "KS2003",

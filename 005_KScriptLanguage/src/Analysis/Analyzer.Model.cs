@@ -143,7 +143,7 @@ public sealed partial class Analyzer
     }
 
     // KS3009: a command, method or element from a package the script hasn't brought in this file
-    private void RequirePackage(string? package, TextSpan span, string what, bool command = false)
+    private void RequirePackage(string? package, TextSpan span, string what, bool adapt = false)
     {
         if (package is not null)
         {
@@ -151,7 +151,7 @@ public sealed partial class Analyzer
             usedPackages.Add(package);
         }
         if (!ChecksImports || package is null
-            || (command ? unqualifiedCommandPackages : importedPackages).Contains(package)
+            || (adapt ? unqualifiedCommandPackages : importedPackages).Contains(package)
             || inComponentHtml && PageElementNames.DefaultPackages.Any(p => catalog.WithRequired(p).Contains(package)))
         {
             return;

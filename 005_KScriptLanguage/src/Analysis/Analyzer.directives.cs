@@ -259,7 +259,7 @@ public sealed partial class Analyzer
     }
 
     /// <summary>The statements written as an element's only text; an empty <c>&lt;do&gt;</c> is reported.</summary>
-    void AnalyzeStatementsContent(MarkupElement e, Scope scope, bool declare)
+    void AnalyzeStatementsContent(MarkupElement e, Scope scope, bool allowMarkup)
     {
         var inner = e.SingleText;
         // A missing or whitespace-only body is not analysed. Only <do> reports it.
@@ -272,7 +272,7 @@ public sealed partial class Analyzer
         }
 
         // The last argument is true only for <do>.
-        AnalyzeStatements(inner.Content, e, null, scope, declare, e.Name == "do");
+        AnalyzeStatements(inner.Content, e, null, scope, allowMarkup, e.Name == "do");
     }
 
     /// <summary>A statement that is nothing but a call to a custom element not shadowed by a local name is read as that element, through <see cref="Syntax.Markup.StatementElements.Read"/>.</summary>

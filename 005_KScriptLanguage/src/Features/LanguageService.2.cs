@@ -12,8 +12,9 @@ namespace KScript.Language.Features;
 public sealed partial class LanguageService
 {
     private List<CompletionItem> CodeStatementItems(DocumentAnalysis analysis, MarkupElement? parent,
-             MarkupElement? previous, TextSpan replace, bool followOn)
+             MarkupElement? previous, TextSpan replace, bool addFocus)
     {
+        bool followOn = addFocus;
         var items = new List<CompletionItem>();
         foreach (var e in Catalog.Elements)
         {
@@ -104,8 +105,9 @@ public sealed partial class LanguageService
         var arg = args.FirstOrDefault();
         return arg != null && ArgumentSnippets.SuggestsValues(arg);
     }
-    private List<CompletionItem> PackageElementCompletions(TextSpan replace, bool xml, bool snippets)
+    private List<CompletionItem> PackageElementCompletions(TextSpan replace, bool closeTag, bool trailingSpace)
     {
+        bool xml = closeTag, snippets = trailingSpace;
         var items = new List<CompletionItem>();
         // Core elements and elements that must sit inside another element are not offered here.
         foreach (var e in Catalog.Elements.Where(e => e.Package != null && e.Package != "KScript.Core" &&
@@ -186,8 +188,9 @@ public sealed partial class LanguageService
     // A code expression gap: after a pipe or an arrow, after a statement keyword, or
     // after an operator. Null means this is no gap.
     private List<CompletionItem>? ExpressionGapCompletions(DocumentAnalysis analysis, int wordStart,
-        int offset, bool keywordsOnly)
+        int offset, bool betweenWords)
     {
+        bool keywordsOnly = betweenWords;
         var text = analysis.Source.Text;
         var before = wordStart;
         while (before > 0 && char.IsWhiteSpace(text[before - 1])) before--;

@@ -374,8 +374,9 @@ public sealed partial class LanguageService
 
     // expression starters: language keywords; plus variables, @ and type names
     private List<CompletionItem> ExpressionStartCompletions(
-        DocumentAnalysis analysis, int offset, TextSpan replace, bool template = false, bool preferModels = false)
+        DocumentAnalysis analysis, int offset, TextSpan replace, bool includeKeywords = false, bool preferModels = false)
     {
+        bool template = includeKeywords;
         var results = new List<CompletionItem>();
         // no expression starter is valid in a template file: bare identifiers, function
         // names and project names come from @-commands, $variables and model-loading

@@ -191,8 +191,8 @@ public sealed partial class LanguageService
         if (!isCmp && cursor.InElementName && cursor.TagElement.Name.StartsWith("KScript.", StringComparison.Ordinal))
             return PackageElementCompletions(
                 cursor.TagElement.NameSpan,
-                true,
-                !cursor.TagElement.Attributes.Any() && !cursor.TagElement.StartTagClosed);
+                closeTag: true,
+                trailingSpace: !cursor.TagElement.Attributes.Any() && !cursor.TagElement.StartTagClosed);
 
         // In a region, an attribute value or an end tag name there is nothing to offer.
         if (cursor.Region is not null || cursor.InAttributeValue || cursor.InEndTagName)
@@ -229,7 +229,7 @@ public sealed partial class LanguageService
                          (offset == 0 || char.IsWhiteSpace(text[offset - 1]) || text[offset - 1] == '>') &&
                          element is not null && Catalog.GetElement(element.Name) is { Content: ContentKind.Markup };
         return !betweenTags ? null
-            : ExpressionStartCompletions(analysis, offset, new TextSpan(offset, 0), false)
+            : ExpressionStartCompletions(analysis, offset, new TextSpan(offset, 0), includeKeywords: false)
                 .Where(i => i.Kind != CompletionKind.Keyword).ToList();
     }
 
@@ -269,7 +269,7 @@ public sealed partial class LanguageService
                 return ParameterValueCompletions(analysis, attr.ValueText + gap, offset, TextSpan.FromBounds(wordStart, offset));
         }
 
-        return ExpressionGapCompletions(analysis, wordStart, offset, true);
+        return ExpressionGapCompletions(analysis, wordStart, offset, betweenWords: true);
     }
 
     private List<CompletionItem>? ParameterValueCompletions(DocumentAnalysis analysis, string before, int offset, TextSpan replace)
@@ -279,7 +279,7 @@ public sealed partial class LanguageService
         // `=` is tested before `:`, so `b: int = ` offers a default value, not a type.
         if (arm.Contains('='))
             // After `=`: an expression, the arm's default value
-            return ExpressionStartCompletions(analysis, offset, replace, false);
+            return ExpressionStartCompletions(analysis, offset, replace, includeKeywords: false);
         if (!arm.Contains(':'))
             // No shape named yet: nothing to offer
             return [];
@@ -375,7 +375,7 @@ public sealed partial class LanguageService
                     InsertText = "_ => $0", IsSnippet = true, ReplaceSpan = replace, SortText = "0c" }
             ];
 
-        var items = CodeStatementItems(analysis, parent, previous, replace, false);
+        var items = CodeStatementItems(analysis, parent, previous, replace, addFocus: false);
         items.RemoveAll(i => !FitsInBlock(parent, i.Label));
         // A steps holder takes statement keywords only, with no components or names.
         if (StepsHolder(parent) is not null)
@@ -464,6 +464,6 @@ public sealed partial class LanguageService
         if (finished is null) return [];
         // The finished construct becomes the previous sibling and its parent the block, so its
         // chain keywords are offered.
-        return CodeStatementItems(analysis, finished.Parent, finished, replace, true);
+        return CodeStatementItems(analysis, finished.Parent, finished, replace, addFocus: true);
     }
 }

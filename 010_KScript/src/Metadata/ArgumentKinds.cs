@@ -34,7 +34,7 @@ public static class ArgumentKinds
         string? content = ContentProblem(declared, kind);
         if (content is not null) return content;
 
-        List<string> members = TypeText.Members(TypeText.WithoutOptional(declared)).Select(TypeText.WithoutOptional).ToList();
+        List<string> members = declared.WithoutOptional().Members().Select(TypeText.WithoutOptional).ToList();
 
         List<string> needed = new();
         foreach (string member in members)
@@ -55,7 +55,7 @@ public static class ArgumentKinds
     private static string? ContentProblem(string declared, string kind)
     {
         if (!IsContent(kind)) return null;
-        List<string> members = TypeText.Members(TypeText.WithoutOptional(declared)).Select(m => TypeText.WithoutArguments(TypeText.WithoutOptional(m))?.Trim()).ToList();
+        List<string> members = declared.WithoutOptional().Members().Select(m => m.WithoutOptional().WithoutArguments()?.Trim()).ToList();
         // A member that is blank, the same kind, unknown to NativeTypes or content itself lets the
         // content through.
         if (members.Count == 0 || members.Any(m => string.IsNullOrEmpty(m) || m == kind || NativeTypes.Get(m!) is null || IsContent(m!))) return null;
@@ -78,7 +78,7 @@ public static class ArgumentKinds
     {
         // Only the declared type's basic name picks a hint; an unjudged or absent type leaves the
         // plain sentence.
-        string kind = Normal(TypeText.WithoutOptional(declared ?? string.Empty)) ?? string.Empty;
+        string kind = Normal((declared ?? string.Empty).WithoutOptional()) ?? string.Empty;
 
         // This suffix is the exact wording ContentProblem builds for csv, so the two must change
         // together.
@@ -108,9 +108,9 @@ public static class ArgumentKinds
     /// </summary>
     private static string? Normal(string type)
     {
-        string t = TypeText.WithoutArguments(type)?.Trim() ?? string.Empty;
+        string t = type.WithoutArguments()?.Trim() ?? string.Empty;
         if (string.IsNullOrEmpty(t)) return null;
-        if (TypeText.IsList(t) || t.StartsWith("list<", StringComparison.Ordinal)) return "list";
+        if (t.IsList() || t.StartsWith("list<", StringComparison.Ordinal)) return "list";
         if (t.StartsWith("map<", StringComparison.Ordinal)) return "map";
         if (t.StartsWith("fn(", StringComparison.Ordinal)) return "fn";
         return Judged.Contains(t) ? t : null;

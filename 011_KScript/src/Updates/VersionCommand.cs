@@ -63,7 +63,7 @@ public static class VersionCommand
                     // Catches a version typed where the action goes, such as "kscript version
                     // 0.50.0", and suggests use.
                     var hint = KScriptVersions.Normalize(arg) != null ? " To switch to it, run: kscript version use " + arg : "";
-                    new CliOutput(error).Error($"kscript version has no '{arg}'. Use list, install, use, pin, unpin, remove or jit." + hint);
+                    new CliOutput(error).Error($"kscript version has no '{arg}'. Use list, install, use, pin, unpin, remove or jit." + hint, blankLine: true);
                     return 2;
                 }
 
@@ -84,7 +84,7 @@ public static class VersionCommand
         // Checked after the loop so --available can come before or after list.
         if (available && action != "list")
         {
-            new CliOutput(error).Error("--available goes with list: kscript version list --available");
+            new CliOutput(error).Error("--available goes with list: kscript version list --available", blankLine: true);
             return 2;
         }
 
@@ -93,7 +93,7 @@ public static class VersionCommand
         if (needsVersion && wanted == null)
         {
             // remove's example leaves out latest, since remove accepts only an exact version.
-            new CliOutput(error).Error($"kscript version {action} needs a version, such as: kscript version {action} {(action == "remove" ? "0.50.0" : "0.50.0 (or latest)")}");
+            new CliOutput(error).Error($"kscript version {action} needs a version, such as: kscript version {action} {(action == "remove" ? "0.50.0" : "0.50.0 (or latest)")}", blankLine: true);
             return 2;
         }
 
@@ -110,7 +110,8 @@ public static class VersionCommand
         {
             new CliOutput(error).Error(action == "remove"
                 ? $"'{wanted}' isn't one version. Name the version to remove exactly, such as 0.50.0: kscript version list shows the ones kept."
-                : $"'{wanted}' isn't a KScript version. Use a release such as 0.50.0, a series such as 0.50 (its newest release), or latest.");
+                : $"'{wanted}' isn't a KScript version. Use a release such as 0.50.0, a series such as 0.50 (its newest release), or latest.",
+                blankLine: true);
             return 2;
         }
 
@@ -277,7 +278,7 @@ public static class VersionCommand
             var file = ProjectConfig.Find(env.WorkingDirectory);
             if (file == null)
             {
-                error.Error("There is no kscript.json here or in a folder above, so there is no project to pin. kscript make project makes one; kscript version use sets this computer's version instead.");
+                error.Error("There is no kscript.json here or in a folder above, so there is no project to pin. kscript make project makes one; kscript version use sets this computer's version instead.", blankLine: true);
                 return 1;
             }
 
@@ -326,20 +327,20 @@ public static class VersionCommand
             // on this computer".
             if (version == Current && !store!.Has(version))
             {
-                error.Error($"KScript {version} is the installed kscript ([{env.TargetPath}]), not a kept version. kscript update replaces it.");
+                error.Error($"KScript {version} is the installed kscript ([{env.TargetPath}]), not a kept version. kscript update replaces it.", blankLine: true);
                 return 1;
             }
 
             if (!store!.Has(version))
             {
-                error.Error($"KScript {version} isn't on this computer. kscript version list shows the versions that are.");
+                error.Error($"KScript {version} isn't on this computer. kscript version list shows the versions that are.", blankLine: true);
                 return 1;
             }
 
             // Refusing here keeps the default file from naming a version that is gone.
             if (store.Default == version)
             {
-                error.Error($"KScript {version} is this computer's default. Switch to another first, such as: kscript version use {Current}");
+                error.Error($"KScript {version} is this computer's default. Switch to another first, such as: kscript version use {Current}", blankLine: true);
                 return 1;
             }
 
@@ -394,7 +395,7 @@ public static class VersionCommand
 
             error.Error(store == null
                 ? "This kscript runs from a .NET build, not an installed release, so it can't keep versions. Install a release with install.sh or install.ps1."
-                : "No KScript release is built for this computer's operating system and CPU.");
+                : "No KScript release is built for this computer's operating system and CPU.", blankLine: true);
             return false;
         }
     }

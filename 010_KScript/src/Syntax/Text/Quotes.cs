@@ -30,7 +30,7 @@ public static class Quotes
     }
 
     ///<summary>The contents of a quoted literal, escapes decoded; any other text is returned trimmed.</summary>
-    public static string UnquoteWhole(string text) =>
+    public static string UnquoteWhole(this string text) =>
         TryUnquoteWhole(text, out var value) ? value! : text?.Trim() ?? string.Empty;
 
     ///<summary>True when the whole (trimmed) text is a quoted literal.</summary>

@@ -205,3 +205,12 @@ public sealed class TypeText
         return trimmed.Length > 0 ? trimmed : null;
     }
 }
+
+/// <summary>TypeText's readers, called on a type's text: declared.WithoutOptional().Members().</summary>
+public static class TypeTextCalls
+{
+    public static string WithoutOptional(this string? text) => TypeText.WithoutOptional(text);
+    public static List<string> Members(this string? text) => TypeText.Members(text);
+    public static string WithoutArguments(this string? text) => TypeText.WithoutArguments(text);
+    public static bool IsList(this string? text) => TypeText.IsList(text);
+}

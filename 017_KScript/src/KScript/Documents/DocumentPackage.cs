@@ -47,7 +47,7 @@ public sealed class DocumentPackage : KScriptPackage
             Context = ElementContext.Everywhere,
             MustBeInside = name == "Document" ? null : Inside,
             InsideAnyAncestor = true,
-            LiteralText = content == ContentKind.Template ? TextLiterals.Maths : TextLiterals.None,
+            LiteralText = content == ContentKind.Text ? TextLiterals.Maths : TextLiterals.None,
             Example = example,
         };
 
@@ -159,7 +159,7 @@ public sealed class DocumentPackage : KScriptPackage
         // Text content means Info allows literal text, which becomes the author's name.
         p.Element(Info("Author",
             "An author, with an affiliation and email. Its text is the name.",
-            ContentKind.Template,
+            ContentKind.Text,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Author affiliation="University of Cambridge" email="ada@example.org">Ada Lovelace</Author>
@@ -170,7 +170,7 @@ public sealed class DocumentPackage : KScriptPackage
             DocumentElements.Author);
         p.Element(Info("Abstract",
             "The summary under the title. A blank line starts a new paragraph.",
-            ContentKind.Template,
+            ContentKind.Text,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Abstract>We measure how gliders move.</Abstract>
@@ -198,7 +198,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(Info("Paragraph",
             "A paragraph. Its text may hold **bold**, *italic*, `code`, [links](https://...), "
             + "\\( maths \\), [@key] citations, [#id] cross-references and ^[footnotes]. A blank line starts a new paragraph.",
-            ContentKind.Template,
+            ContentKind.Text,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Paragraph>Gliders travel **diagonally**, one cell every \( 4 \) generations.^[Down and to the right.]</Paragraph>
@@ -215,7 +215,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(Info("Markdown",
             "Markdown, from its text or a file: # headings become sections, with paragraphs, lists, "
             + "tables, code, quotes, images and maths (\\[ \\] in scripts, also $ $ and $$ $$ in files).",
-            ContentKind.Template,
+            ContentKind.Text,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Markdown path="chapters/results.md" />
@@ -230,7 +230,7 @@ public sealed class DocumentPackage : KScriptPackage
             "LaTeX, from its text, a latex value or a .tex file, read as a document part reads it: "
             + "sections, paragraphs, lists, maths, quotes, figures and the usual text commands. Its "
             + "text is used as written, so braces are LaTeX's.",
-            ContentKind.Template,
+            ContentKind.Text,
             [
                 new AttributeInfo("path", AttributeKind.Path, "A .tex file, relative to the script."),
                 new AttributeInfo("value", AttributeKind.Expression,
@@ -271,7 +271,7 @@ public sealed class DocumentPackage : KScriptPackage
         // one that Inside uses.
         p.Element(new ElementInfo("Item",
             "An item of a list. Its text works like a Paragraph's.",
-            ContentKind.Template)
+            ContentKind.Text)
         {
             Context = ElementContext.Everywhere,
             MustBeInside = ["List"],
@@ -321,7 +321,7 @@ public sealed class DocumentPackage : KScriptPackage
         // single attribute instead of an array.
         p.Element(new ElementInfo("Tr",
             "A table row: cells separated by |, each like a Paragraph's text. \\| is a | inside a cell.",
-            ContentKind.Template,
+            ContentKind.Text,
             new AttributeInfo("header", AttributeKind.Flag, "true makes it a heading row, repeated at the top of each page."))
         {
             Context = ElementContext.Everywhere,
@@ -357,7 +357,7 @@ public sealed class DocumentPackage : KScriptPackage
         p.Element(new ElementInfo("Math",
             "A displayed equation in LaTeX, numbered unless numbered: false. Its text is used as "
             + "written, so braces are LaTeX's. Inside matrix, cases and aligned, a new line ends a row.",
-            ContentKind.Template,
+            ContentKind.Text,
             [
                 Id,
                 new AttributeInfo("numbered", AttributeKind.Flag,
@@ -379,7 +379,7 @@ public sealed class DocumentPackage : KScriptPackage
         // defaults from Info are copied here.
         p.Element(new ElementInfo("Code",
             "A block of source code in a monospaced font, used as written.",
-            ContentKind.Template,
+            ContentKind.Text,
             [
                 Id,
                 new AttributeInfo("language", AttributeKind.Name,
@@ -399,7 +399,7 @@ public sealed class DocumentPackage : KScriptPackage
         }, DocumentElements.Code);
         p.Element(Info("Quote",
             "A quotation, set in from both margins.",
-            ContentKind.Template,
+            ContentKind.Text,
             """
             <KScript.Document title="Gliders" to="gliders.pdf">
               <Quote by="John Conway">I hate the Game of Life.</Quote>
