@@ -123,7 +123,12 @@ public sealed class CliOutput
 
     public void Warn(string message) => Label("WARN", WarnCode, message);
 
-    public void Error(string message, bool format = true) => Label("ERROR", ErrorCode, message, format);
+    /// <summary>An error under its badge; <paramref name="blankLine"/> sets it off from what follows with a blank line.</summary>
+    public void Error(string message, bool format = true, bool blankLine = false)
+    {
+        Label("ERROR", ErrorCode, message, format);
+        if (blankLine) NewLine();
+    }
 
     /// <summary>
     /// One message under a coloured badge: the badge in its own colour, the text after it, and a
