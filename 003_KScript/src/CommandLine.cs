@@ -782,8 +782,7 @@ sealed partial class CommandLine
         try { global = TakeGlobalOptions(args); }
         catch (ArgumentException problem)
         {
-            // a bad use, not a crash: no error page, and a trace only when --stack-trace asks
-            if (args.Contains("--stack-trace")) ErrorReport.StackTrace = true;
+            // a bad use, not a crash: no error page, no trace
             ErrorReport.Write(Error, problem);
             return 2;
         }

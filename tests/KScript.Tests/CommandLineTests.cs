@@ -111,22 +111,10 @@ public class CommandLineTests : IDisposable
     [Fact]
     public void EnvNeedsAName()
     {
-        var (code, _, error) = Kscript("--env");
+        var (code, _, error) = Kscript("--stack-trace", "--env");
         Assert.Equal(2, code);
         Assert.Contains("Argument error: --env needs a name", error);
-        Assert.DoesNotContain("System.ArgumentException", error);   // a usage error shows no .NET trace
-    }
-
-    [Fact]
-    public void StackTraceCoversArgumentErrors()
-    {
-        try
-        {
-            var (code, _, error) = Kscript("--stack-trace", "--env");
-            Assert.Equal(2, code);
-            Assert.Contains("System.ArgumentException", error);
-        }
-        finally { KScript.Runtime.ErrorReport.StackTrace = false; }
+        Assert.DoesNotContain("System.ArgumentException", error);   // a usage error shows no .NET trace, --stack-trace or not
     }
 
     [Fact]
