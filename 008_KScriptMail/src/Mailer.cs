@@ -90,7 +90,6 @@ internal static class Mailer
             string plain = message.Text ?? MailMessage.PlainText(message.Html);
             AlternateView text = AlternateView.CreateAlternateViewFromString(plain, Encoding.UTF8, "text/plain");
             AlternateView html = AlternateView.CreateAlternateViewFromString(message.Html, Encoding.UTF8, "text/html");
-            text.TransferEncoding = html.TransferEncoding = System.Net.Mime.TransferEncoding.QuotedPrintable;
             mail.AlternateViews.Add(text);
             mail.AlternateViews.Add(html);
         }

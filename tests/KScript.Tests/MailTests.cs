@@ -78,11 +78,14 @@ public class MailTests
             echo $sent.from
             """);
         Assert.Equal("Shop <shop@example.com>", output);
-        string received = server.Received("Welcome");
+        string received = server.Received("END MESSAGE");
         Assert.Contains("Subject: Welcome", received);
         Assert.Contains("joan@example.com", received);
-        Assert.Contains("signing up", received);
         Assert.Contains("Content-Type: text/html", received);
+        // The parts go base64-encoded; the html and its plain copy both read back.
+        var parts = System.Text.RegularExpressions.Regex.Matches(received, @"base64\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)")
+            .Select(m => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[1].Value.Replace("\r", "").Replace("\n", "")))).ToList();
+        Assert.Equal(["Thanks for signing up.", "<p>Thanks for <b>signing up</b>.</p>"], parts);
     }
 
     [Fact]
