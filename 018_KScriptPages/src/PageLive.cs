@@ -103,7 +103,10 @@ public static class PageLive
         return handlers;
     }
 
-    /// <summary>The browser's side, served at /_ks/live.js: posts a block's handler, bindings and tokens, and swaps in the markup that comes back.</summary>
+    /// <summary>
+    /// The browser's side, served at /_ks/live.js: posts a block's handler, bindings and tokens, and swaps in the markup that comes back;
+    /// runs the passkey buttons' ceremonies, saves autosave forms as they are edited, and follows live-navigate links in place.
+    /// </summary>
     public const string Script = """
         (function () {
           'use strict';
@@ -206,6 +209,129 @@ public static class PageLive
               }, parseInt(el.getAttribute('data-ks-every'), 10));
             });
           }
+          // Passkey buttons (data-ks-passkey): the ceremony's options from /_ks/passkeys/, the browser's credential, and
+          // the verdict: a redirect, or the refusal's text in the button's data-ks-passkey-status.
+          function bytes(text) {
+            var raw = atob(text.replace(/-/g, '+').replace(/_/g, '/'));
+            return Uint8Array.from(raw, function (c) { return c.charCodeAt(0); });
+          }
+          function base64url(buffer) {
+            var raw = '';
+            new Uint8Array(buffer).forEach(function (b) { raw += String.fromCharCode(b); });
+            return btoa(raw).replace(/\+/g, '-').replace(/\//g, '_').replace(/=+$/, '');
+          }
+          function passkey(button) {
+            var ceremony = button.getAttribute('data-ks-passkey'), creating = ceremony !== 'login';
+            var post = function (step, body) {
+              return fetch('/_ks/passkeys/' + ceremony + '/' + step, {
+                method: 'POST', credentials: 'same-origin',
+                headers: { 'Content-Type': 'application/json' }, body: JSON.stringify(body)
+              }).then(function (response) { return response.json(); }).then(function (answer) {
+                if (answer.error) throw new Error(answer.error);
+                return answer;
+              });
+            };
+            var field = button.form && button.form.elements.namedItem('name'), status = button.nextElementSibling;
+            var show = function (text) { if (status && status.hasAttribute('data-ks-passkey-status')) status.textContent = text; };
+            button.disabled = true;
+            show('');
+            post('options', ceremony === 'signup' && field && field.value ? { name: field.value } : {}).then(function (options) {
+              options.challenge = bytes(options.challenge);
+              (options.excludeCredentials || options.allowCredentials || []).forEach(function (key) { key.id = bytes(key.id); });
+              if (!creating) return navigator.credentials.get({ publicKey: options });
+              options.user.id = bytes(options.user.id);
+              return navigator.credentials.create({ publicKey: options });
+            }).then(function (credential) {
+              var r = credential.response, response = { clientDataJSON: base64url(r.clientDataJSON) };
+              if (creating) {
+                response.attestationObject = base64url(r.attestationObject);
+                response.transports = r.getTransports ? r.getTransports() : [];
+              } else {
+                response.authenticatorData = base64url(r.authenticatorData);
+                response.signature = base64url(r.signature);
+                response.userHandle = r.userHandle ? base64url(r.userHandle) : null;
+              }
+              return post('verify', {
+                id: credential.id, rawId: base64url(credential.rawId), type: credential.type,
+                response: response, clientExtensionResults: credential.getClientExtensionResults()
+              });
+            }).then(function (answer) {
+              var redirect = button.getAttribute('data-ks-passkey-redirect') || answer.redirect;
+              if (redirect) location.href = redirect; else location.reload();
+            }).catch(function (error) { console.error(error); show(error.message); })
+              .then(function () { button.disabled = false; });
+          }
+          document.addEventListener('click', function (e) {
+            var button = e.target.closest ? e.target.closest('button[data-ks-passkey]') : null;
+            if (button && !button.disabled) { e.preventDefault(); passkey(button); }
+          });
+          // Autosave forms (data-ks-autosave, a delay in ms): each edit posts the form after the delay, marked
+          // X-KScript-Model-Form: save, and the answer (204, or an error's text) shows in its data-ks-save-status.
+          function autosave(form) {
+            var status = form.querySelector('[data-ks-save-status]');
+            var show = function (text) { if (status) status.textContent = text; };
+            var body = new URLSearchParams(new FormData(form));
+            show('Saving…');
+            form.__ksSaving = (form.__ksSaving || Promise.resolve()).then(function () {
+              return fetch(form.getAttribute('action'), {
+                method: 'POST', credentials: 'same-origin',
+                headers: { 'X-KScript-Model-Form': 'save' }, body: body
+              });
+            }).then(function (response) {
+              if (response.status === 204) { show('Saved'); return; }
+              var plain = (response.headers.get('Content-Type') || '').indexOf('text/plain') === 0;
+              return response.text().then(function (text) { show(plain && text ? text : 'Not saved (' + response.status + ')'); });
+            }).catch(function (error) { console.error(error); show('Not saved'); });
+          }
+          document.addEventListener('input', function (e) {
+            var form = e.target.form;
+            if (!form || !form.hasAttribute('data-ks-autosave')) return;
+            clearTimeout(form.__ksSave);
+            form.__ksSave = setTimeout(function () { autosave(form); }, parseInt(form.getAttribute('data-ks-autosave'), 10) || 0);
+          });
+          // Live-navigate links (<a live-navigate>): the page is fetched and its body swapped in, with history kept.
+          // Its scripts run again, except kscript's own (this one and serve's reload script, already running) and a
+          // <script live-navigate-once> that has already run.
+          var shown = location.pathname + location.search, ran = {}, own = ['/_ks/live.js', '/_kscript/reload.js'];
+          function once(script) { return script.getAttribute('src') || script.textContent; }
+          function navigate(url, push) {
+            return fetch(url, { credentials: 'same-origin', headers: { Accept: 'text/html' } }).then(function (response) {
+              var html = (response.headers.get('Content-Type') || '').indexOf('text/html') === 0;
+              if (!response.ok || !html || new URL(response.url).origin !== location.origin) { location.href = url; return; }
+              return response.text().then(function (text) {
+                var page = new DOMParser().parseFromString(text, 'text/html'), target = new URL(response.url);
+                target.hash = new URL(url, location.href).hash;
+                if (push) history.pushState(null, '', target.href);
+                shown = target.pathname + target.search;
+                document.title = page.title;
+                document.body.replaceWith(document.adoptNode(page.body));
+                document.body.querySelectorAll('script').forEach(function (old) {
+                  if (own.indexOf(old.getAttribute('src')) >= 0) return;
+                  if (old.hasAttribute('live-navigate-once')) { if (ran[once(old)]) return; ran[once(old)] = true; }
+                  var script = document.createElement('script');
+                  Array.prototype.forEach.call(old.attributes, function (a) { script.setAttribute(a.name, a.value); });
+                  script.async = false;
+                  script.textContent = old.textContent;
+                  old.replaceWith(script);
+                });
+                var anchor = target.hash && document.getElementById(decodeURIComponent(target.hash.slice(1)));
+                if (anchor) anchor.scrollIntoView(); else if (push) window.scrollTo(0, 0);
+                start(document.body);
+              });
+            }).catch(function (error) { console.error(error); location.href = url; });
+          }
+          document.addEventListener('click', function (e) {
+            var link = e.target.closest ? e.target.closest('a[live-navigate]') : null;
+            if (!link || e.defaultPrevented || e.button !== 0 || e.metaKey || e.ctrlKey || e.shiftKey || e.altKey) return;
+            if ((link.target && link.target !== '_self') || link.hasAttribute('download') || link.origin !== location.origin) return;
+            if (link.pathname + link.search === shown && link.hash) return;
+            e.preventDefault();
+            navigate(link.href, true);
+          });
+          window.addEventListener('popstate', function () {
+            if (location.pathname + location.search !== shown) navigate(location.href, false);
+          });
+          document.querySelectorAll('script[live-navigate-once]').forEach(function (script) { ran[once(script)] = true; });
           if (document.readyState === 'loading') document.addEventListener('DOMContentLoaded', function () { start(document); });
           else start(document);
         })();

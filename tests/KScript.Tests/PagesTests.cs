@@ -139,4 +139,64 @@ public class PagesTests
         Assert.Equal("Count 2", output.ToString().Trim());
         Assert.Throws<KScript.Runtime.KScriptException>(() => new KScript.Runtime.Interpreter(host).RunText("import KScript.Web\n@visit('/nowhere')\n", Path.Combine(site.Folder, "missing.kscript")));
     }
+
+    [Fact]
+    public async Task AutosaveFormSavesInTheBackgroundAndAnswers204()
+    {
+        await using var site = await new ServedSite()
+            .Write("kscript.json", "{\"name\": \"autosave\", \"packages\": [\"KScript.Data\"], \"http\": {\"auth\": {\"users\": \"User\"}}}")
+            .Write("models/user.kscript", "import KScript.Data\nmodel User(unique: [email], auto_create) {\n  email: email\n  password: password\n}\n")
+            .Write("models/note.kscript", "import KScript.Data\nmodel Note(auto_create) {\n  title: string\n  user_id: int\n}\n")
+            .Write("views/note.html", "<form model-update=\"edit_note\" key=\"{$note.id}\" autosave><input name=\"title\" value=\"{$note.title}\"></form>")
+            .Write("api.kscript", """
+                import KScript.Http
+                import KScript.Auth
+                import KScript.Data
+                import "models/note.kscript"
+
+                fn signup(json) {
+                  $user = @register($json.email, $json.password)
+                  @login($user)
+                  Note->create(title: 'First', user_id: $user.id)
+                  return @response({}, status: 201)
+                }
+
+                Routes {
+                  Post(path: /signup, to: @signup)
+                }
+                """)
+            .Write("routes.kscript", """
+                import KScript.Http
+                import KScript.Data
+                import "models/note.kscript"
+
+                fn edit() {
+                  return @view('note', note: Note->first())
+                }
+
+                Routes {
+                  Get(path: /note, to: @edit, middleware: [auth])
+                  ModelUpdate(name: edit_note, model: Note, owner: user_id, fields: [title])
+                }
+                """).StartAsync();
+        Assert.Equal(HttpStatusCode.Created, (await site.PostJson("/api/signup", "{\"email\":\"ada@example.com\",\"password\":\"correct horse battery\"}")).StatusCode);
+        var page = await site.Client.GetStringAsync("/note");
+        Assert.Contains("data-ks-autosave=\"500\"", page);
+        Assert.Contains("/_ks/live.js", page);
+        // What the page's script posts after an edit: the form's fields, marked as a background save.
+        Task<HttpResponseMessage> Save(string key)
+        {
+            var save = new HttpRequestMessage(HttpMethod.Post, "/_model-forms/edit_note") { Content = new FormUrlEncodedContent([
+                new("_key", key), new("_token", WebUtility.HtmlDecode(Regex.Match(page, "name=\"_token\" value=\"([^\"]*)\"").Groups[1].Value)),
+                new("_return", "/note"), new("title", "Saved as typed")]) };
+            save.Headers.Add("X-KScript-Model-Form", "save");
+            return site.Client.SendAsync(save);
+        }
+        Assert.Equal(HttpStatusCode.NoContent, (await Save(Regex.Match(page, "name=\"_key\" value=\"([^\"]*)\"").Groups[1].Value)).StatusCode);
+        Assert.Contains("value=\"Saved as typed\"", await site.Client.GetStringAsync("/note"));
+        // A refusal is plain text the script shows beside the form, not a redirect or an error page.
+        var refused = await Save("999");
+        Assert.Equal(HttpStatusCode.NotFound, refused.StatusCode);
+        Assert.Equal("No editable record matches this form.", await refused.Content.ReadAsStringAsync());
+    }
 }
