@@ -374,7 +374,7 @@ internal sealed partial class FastBlocks
     /// <summary>
     /// Puts a slot back to the unset marker, in its local and its cell, unless it already holds it.
     /// </summary>
-    private static Expression Unset_(Tree t, int slot)
+    private static Expression Reset(Tree t, int slot)
     {
         // The cell is written only when the local is not already unset, which relies on the local
         // and cell holding the same marker.

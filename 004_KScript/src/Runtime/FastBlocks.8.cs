@@ -122,7 +122,7 @@ internal sealed partial class FastBlocks {
                             Expression.IfThen(
                                 Expression.Call(ScopeHasMethod,
                                     t.Parameter(name) >= 0 ? t.Scope() : t.Around(), Expression.Constant(name)),
-                                Expression.Block(Unset_(t, out_), Expression.Goto(found))),
+                                Expression.Block(Reset(t, out_), Expression.Goto(found))),
                             Expression.Assign(seen, t.Calls))));
                 }
 
@@ -356,7 +356,7 @@ internal sealed partial class FastBlocks {
         var code = new List<Expression>();
         foreach (var own in inner.Own) {
             if (!keeps.Contains(own)) {
-                code.Add(Unset_(t, own));
+                code.Add(Reset(t, own));
             }
         }
         code.Add(TreeStatements(e.ChildElements, inner, t));

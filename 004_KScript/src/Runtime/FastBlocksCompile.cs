@@ -32,7 +32,7 @@ internal sealed partial class FastBlocks
         // Slots are ordered so that the guards come out in the same order on every build.
         foreach (var s in nest.Empty.OrderBy(s => s))
         {
-            guards.Add(Unset_(t, s));
+            guards.Add(Reset(t, s));
         }
         foreach (var v in nest.Slots.Values.OrderBy(v => v.Slot))
         {

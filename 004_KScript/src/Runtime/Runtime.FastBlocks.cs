@@ -243,7 +243,7 @@ internal sealed partial class FastBlocks {
         // carries over from the previous pass.
         foreach (var slot in inner.Own) {
             if (slot != first && slot != second && !kept.Contains(slot))
-                pass.Add(Unset_(t, slot));
+                pass.Add(Reset(t, slot));
         }
         // The number for pass i is from + i * by. For example, from 1 with by 0.5 gives 2 on pass
         // 2.
