@@ -115,6 +115,49 @@ public class RuntimeTests
             """));
     }
 
+    /// <summary>Runs the script compiled, as kscript run does, and with compilation off: the output, or the error and its
+    /// place, must be the same.</summary>
+    static string Compiled(string source)
+    {
+        string Run(bool off)
+        {
+            var output = new StringWriter();
+            var options = new InterpreterOptions();
+            if (off) options.Compile = Compilation.Off;
+            try { new Interpreter(KScriptHost.ForText(output), options: options).RunText(source, Path.Combine(Path.GetTempPath(), "h004-compiled.kscript")); }
+            catch (KScriptException e) { output.Write($"{e.Type} {e.Line}:{e.Column} {e.Message}"); }
+            return output.ToString();
+        }
+        var compiled = Run(false);
+        Assert.Equal(Run(true), compiled);
+        return compiled;
+    }
+
+    /// <summary>A call that fails on its 50th run, inside a compiled body, fails with the interpreter's error at the
+    /// interpreter's place: the innermost expression, or the argument a call names.</summary>
+    [Theory]
+    [InlineData("if $n == 50 { $s = -$x }", "Type 5:22 '-' in '-$x' needs a number, but got the string 'q'.")]
+    [InlineData("if $n == 50 { $s = 'abc'->slice(0, $x) }", "Type 5:38 The 'end' argument needs a number, but 'q' is text.")]
+    [InlineData("if $n == 50 { $s = @read_text('h004-missing.txt') }", "FileNotFound 5:22 There is no file at")]
+    [InlineData("if $n == 50 { $s2 = 1; $s = $s12 }", "Name 5:32 $s12 is not defined. Did you mean $s2?")]
+    [InlineData("if $n == 50 {\n    $s = [1,\n      -$x]\n  }", "Type 7:7 '-' in '-$x' needs a number")]
+    [InlineData("for i in 0..$n { $s = $s + 100 / ($n - 50 - $i) }", "Math 5:36 Division by zero in '100 / ($n - 50 - $i)'.")]
+    public void ACompiledBodyFailsAsTheInterpreterDoes(string statement, string error)
+    {
+        Assert.StartsWith(error, Compiled($$"""
+            import KScript.IO
+            fn f(x, n) {
+              $s = 0
+              $s1 = 0
+              {{statement}}
+              return $s
+            }
+            $t = 0
+            for i in 0..100 { $t = $t + @f('q', $i) }
+            echo $t
+            """));
+    }
+
     [Fact]
     public void CatchClauseSeesTheError()
     {

@@ -136,15 +136,84 @@ internal sealed partial class FastBlocks
         return outside(env);
     }
 
-    // ---- expression compilers this build doesn't have: they decline, and the node is evaluated by
-    // the interpreter (see Compile, which falls back on null) ----
+    // ---- expression compilers: each evaluates its node's parts in the interpreter's order and gives
+    // what the interpreter's Evaluate gives, failing as it fails; a null leaves the node to it ----
 
-    private Expr? Member(MemberNode node, EvalContext ctx, Lex lex) => null;
-    private Expr? Index(IndexNode node, EvalContext ctx, Lex lex) => null;
-    private Expr? Method(MethodCallNode node, EvalContext ctx, Lex lex) => null;
-    private Expr? Command(CommandCallNode node, EvalContext ctx, Lex lex) => null;
-    private Expr? Unary(UnaryNode node, EvalContext ctx, Lex lex) => null;
-    private Expr? Chain(ChainNode node, EvalContext ctx, Lex lex) => null;
+    /// <summary>A member read: the target, then the checks and the read of <see cref="MemberSlow"/>.</summary>
+    private Expr? Member(MemberNode node, EvalContext ctx, Lex lex)
+    {
+        var target = Compile(node.Target, ctx, lex);
+        return e => MemberSlow(target(e), e, node, ctx);
+    }
+
+    /// <summary>An index read: the target, then the index, then <see cref="ReadIndex"/>.</summary>
+    private Expr? Index(IndexNode node, EvalContext ctx, Lex lex)
+    {
+        Expr target = Compile(node.Target, ctx, lex), key = Compile(node.Index, ctx, lex);
+        return e => ReadIndex(target(e), key(e), node, ctx, e);
+    }
+
+    /// <summary>A method call with plain positional arguments: the receiver, the arguments in order, then the method
+    /// as the interpreter invokes it, a failure placed at the call.</summary>
+    private Expr? Method(MethodCallNode node, EvalContext ctx, Lex lex)
+    {
+        var args = PlainArguments(node.Arguments, node.Name, ctx, lex);
+        if (args is null) return null;
+        var target = Compile(node.Target, ctx, lex);
+        return e =>
+        {
+            var receiver = target(e);
+            var values = new List<object>(args.Length);
+            foreach (var arg in args) values.Add(arg(e));
+            try { return it.InvokeMethod(receiver, node.Name, values, null, e.Scope, ctx, node); }
+            catch (Exception ex) when (NeedsPlace(ex)) { throw Place(ex, node, ctx); }
+        };
+    }
+
+    /// <summary>A command call with plain positional arguments, resolved after them and called through
+    /// <see cref="CallCommand"/>. A name the region binds resolves in the scope the interpreter builds of its slots.</summary>
+    private Expr? Command(CommandCallNode node, EvalContext ctx, Lex lex)
+    {
+        if (lex is not null && lex.Region.Names.Contains(node.Name)) return null;
+        var args = PlainArguments(node.Arguments, node.Name, ctx, lex);
+        if (args is null) return null;
+        var site = new Site { Node = node, Ctx = ctx, Call = new CallSite(node, node.Arguments, ctx), Cache = node.Name.Contains('.') ? null : new CallCache() };
+        return e =>
+        {
+            var values = new object[args.Length];
+            for (var i = 0; i < args.Length; i++) values[i] = args[i](e);
+            return CallCommand(e.Scope, values, site);
+        };
+    }
+
+    /// <summary><c>not</c> and <c>-</c>; a <c>+</c> sign stays with the interpreter.</summary>
+    private Expr? Unary(UnaryNode node, EvalContext ctx, Lex lex)
+    {
+        if (node.Operator is not ("not" or "-")) return null;
+        var operand = Compile(node.Operand, ctx, lex);
+        if (node.Operator == "not") return e => Boxes.Of(!Values.Truthy(operand(e)));
+        return e => NegateSlow(operand(e), node, ctx);
+    }
+
+    /// <summary>A chain such as <c>1 &lt; $x &lt; 10</c>: each operand read once, false at the first link that fails. A link's
+    /// failure is placed at the chain, where the interpreter places it.</summary>
+    private Expr? Chain(ChainNode node, EvalContext ctx, Lex lex)
+    {
+        var operands = node.Operands.Select(o => Compile(o, ctx, lex)).ToArray();
+        var links = node.Links;
+        return e =>
+        {
+            var ahead = operands[0](e);
+            for (var i = 0; i < links.Count; i++)
+            {
+                var next = operands[i + 1](e);
+                try { if (!Values.Truthy(it.Binary(links[i].Operator, ahead, next, links[i], ctx))) return Boxes.False; }
+                catch (Exception ex) when (NeedsPlace(ex)) { throw Place(ex, node, ctx); }
+                ahead = next;
+            }
+            return Boxes.True;
+        };
+    }
 
     /// <summary>A variable in a tree, read as a region reads it (its slot, else the scope around) through the interpreter's call.</summary>
     private Val TreeVariable(VariableNode node, EvalContext ctx, Lex lex, Tree t, List<Expression> code) => Fallback(node, ctx, lex, t, code);

@@ -643,20 +643,16 @@ internal sealed partial class FastBlocks
         }
 
         var scope = env.Scope.Child();
-        var stack = new List<Lex>();
+        var declared = new HashSet<String>(StringComparer.Ordinal);
+
+        // Innermost first, the order the interpreter's own scopes give their names in (a misspelt
+        // name is offered the first of two as near); a name an inner level holds hides the outer one.
         for (Lex? level = lex; level != null; level = level.Parent)
         {
-            stack.Add(level);
-        }
-
-        // Reversed so an inner redeclaration overwrites an outer one in place,
-        // exactly as Declare would have done one at a time.
-        for (var index = stack.Count - 1; index >= 0; index--)
-        {
-            foreach (var entry in stack[index].Slots)
+            foreach (var entry in level.Slots)
             {
                 var value = env.Slots[entry.Value].Value;
-                if (value != Unset)
+                if (value != Unset && declared.Add(entry.Key))
                 {
                     scope.Declare(entry.Key, value, false);
                 }

@@ -4,8 +4,17 @@ namespace KScript.Runtime;
 
 public sealed partial class Interpreter
 {
-    /// <summary>The value of an expression in a scope.</summary>
-    internal object Evaluate(ExprNode node, Scope scope, EvalContext ctx) => EvaluateCore(node, scope, ctx);
+    /// <summary>
+    /// The value of an expression in a scope. An error that has no place yet is placed at the innermost node it came
+    /// out of (at the argument it names, for a call), and a host's failure as the script error it stands for, as the
+    /// compiled blocks place theirs.
+    /// </summary>
+    internal object Evaluate(ExprNode node, Scope scope, EvalContext ctx)
+    {
+        try { return EvaluateCore(node, scope, ctx); }
+        catch (KScriptException e) when (!e.Offset.HasValue && !e.HasLocation) { throw e.Stamp(node, ctx); }
+        catch (Exception e) when (e is not (KScriptException or ControlSignal) && Wrap(e) is { } wrapped) { throw wrapped.Stamp(node, ctx); }
+    }
 
     /// <summary>
     /// Writes an evaluated value where an assignment points: a variable (declared here when
