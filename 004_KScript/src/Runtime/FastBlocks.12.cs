@@ -137,7 +137,7 @@ internal sealed partial class FastBlocks
         public readonly List<MarkupElement> Elements = [];
         public readonly List<ParameterExpression> Locals = [];
         public readonly List<Expression> Start = [];
-        public readonly Stack<(LabelTarget Continue, LabelTarget Break)> Loops = [];
+        public readonly Stack<(LabelTarget Break, LabelTarget Continue)> Loops = [];
         public readonly Stack<int[]> Left = [];
         public readonly Stack<List<ParameterExpression>> Temps = [];
         /// <summary>

@@ -280,7 +280,7 @@ internal sealed partial class FastBlocks
         }
 
         /// <summary>The loop's body, written in the loop's own names.</summary>
-        internal Expression Body() => owner.TreeBody(e, inner, t);
+        internal Expression Body() => owner.TreeStatements(e.ChildElements, inner, t);
     }
 
     /// <summary>What a run is on: the scope names are read from and the region's slots.</summary>
