@@ -133,6 +133,45 @@ public class RuntimeTests
         return compiled;
     }
 
+    [Fact]
+    public void CompiledLoopsAndTreesComputeWhatTheInterpreterDoes()
+    {
+        // spread's loop runs as a native nest (a counter that comes in as a fraction is read as one); labels' loop and
+        // label run as compiled trees and expressions: member reads, an index, method and command calls, not, a
+        // negation and a chain.
+        Assert.Equal("608463 608849 80 P1b!, -1, 102 P0a, -4, 108\n", Compiled("""
+            import KScript.Math
+            fn spread(from, n) {
+              $s = 0
+              $x = $from
+              for i in 0..$n {
+                if $i % 7 == 3 { continue }
+                if $i > 900 { break }
+                $s = $s + @abs($i - 50) + $x
+                $x = $x + 1
+              }
+              return $s
+            }
+            fn label(p) {
+              $tag = $p.name->upper() + $p.tags[$p.age % 2]
+              if not $p.ok or 0 < $p.age < 3 { $tag = $tag + '!' }
+              return [$tag, -$p.age, @spread($p.age, 2)]
+            }
+            fn labels(people) {
+              $out = []
+              for p in $people {
+                if $p.age == 0 { continue }
+                $out = $out->push(@label($p))
+              }
+              return $out
+            }
+            $people = []
+            for i in 0..100 { $people = $people->push({ name: "p{$i % 3}", age: $i % 5, ok: $i % 4 > 0, tags: ['a', 'b'] }) }
+            $labels = @labels($people)
+            echo "{@spread(0, 1000)} {@spread(0.5, 1000)} {$labels->count()} {$labels[0]} {$labels[79]}"
+            """));
+    }
+
     /// <summary>A call that fails on its 50th run, inside a compiled body, fails with the interpreter's error at the
     /// interpreter's place: the innermost expression, or the argument a call names.</summary>
     [Theory]

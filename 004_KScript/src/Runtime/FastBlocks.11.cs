@@ -266,6 +266,8 @@ internal sealed partial class FastBlocks
         public MarkupElement Root = null!;
         public LabelTarget After = Expression.Label("after");
         public LabelTarget Dispatch = Expression.Label("dispatch");
+        /// <summary>Where the nest's method returns its code: the end of every write of it.</summary>
+        public readonly LabelTarget Return = Expression.Label(typeof(int), "return");
         public readonly ParameterExpression Env = Expression.Parameter(typeof(Env), "env");
         public readonly ParameterExpression State = Expression.Parameter(typeof(double[]), "state");
         public readonly ParameterExpression Entry = Expression.Parameter(typeof(int), "entry");
@@ -328,7 +330,7 @@ internal sealed partial class FastBlocks
         public readonly List<Expression> Blocks = [];
         public readonly Dictionary<FLoop, LabelTarget> Tops = new();
         public LabelTarget Resume = null!;
-        public readonly LabelTarget Return = Expression.Label(typeof(int), "return");
+        public LabelTarget Return => N.Return;
         public readonly Stack<(LabelTarget Break, LabelTarget Continue)> Loops = new();
         public FLoop? Current;
         public int Steps;

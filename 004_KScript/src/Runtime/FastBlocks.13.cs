@@ -42,7 +42,8 @@ internal sealed partial class FastBlocks
         Num,
         Obj,
         List,
-        Condition
+        /// <summary>The whole-number class under the name the loop entry reads it by.</summary>
+        Condition = Int
     }
 
     private sealed class AndOperation
@@ -82,7 +83,8 @@ internal sealed partial class FastBlocks
         Bool,
         Obj,
         List,
-        Unknown
+        /// <summary>The whole-number type under the name assignments read it by.</summary>
+        Unknown = Int
     }
 
     private struct OuterValue

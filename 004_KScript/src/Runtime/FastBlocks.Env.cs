@@ -9,11 +9,10 @@ namespace KScript.Runtime;
 internal sealed partial class FastBlocks
 {
     /// <summary>
-    /// The compilation levels this build has: plain blocks, regions over slots and expression trees.
-    /// Loop nests are off: a nest whose variable can't stay a whole number isn't built (see
-    /// <see cref="Fallback(object, Nest)"/>), so its loop runs in the tree, which is complete.
+    /// The compilation levels this build has: plain blocks, regions over slots, expression trees, and
+    /// the loop nests inside the trees.
     /// </summary>
-    internal const bool Enabled = true, Regions = true, Trees = true, Loops = false;
+    internal const bool Enabled = true, Regions = true, Trees = true, Loops = true;
 
     /// <summary>The core statements a region may compile; any other element keeps the region with the interpreter.</summary>
     private static readonly HashSet<string> RegionStatements = new(StringComparer.Ordinal)
@@ -83,7 +82,7 @@ internal sealed partial class FastBlocks
     private static readonly MethodInfo BitsMethod = typeof(BitConverter).GetMethod(nameof(BitConverter.DoubleToInt64Bits), [typeof(double)])!;
     private static readonly MethodInfo TruthyMethod = typeof(Values).GetMethod(nameof(Values.Truthy), [typeof(object)])!;
     private static readonly MethodInfo LoopCountMethod = Own(nameof(LoopCount));
-    private static readonly MethodInfo AsListMethod = Own(nameof(ListOf));
+    private static readonly MethodInfo AsListMethod = Own(nameof(ListOf), typeof(object));
 
     private static readonly MethodInfo AssignOutsideAtMethod = Own(nameof(AssignOutsideAt));
     private static readonly MethodInfo AssignOutsideOrDeclareAtMethod = Own(nameof(AssignOutsideOrDeclareAt));
@@ -218,8 +217,10 @@ internal sealed partial class FastBlocks
     /// <summary>A variable in a tree, read as a region reads it (its slot, else the scope around) through the interpreter's call.</summary>
     private Val TreeVariable(VariableNode node, EvalContext ctx, Lex lex, Tree t, List<Expression> code) => Fallback(node, ctx, lex, t, code);
 
-    /// <summary>A nest variable that can't stay a whole number: the nest is not built, and the loop runs in the interpreter.</summary>
-    private static Expression Fallback(object what, Nest nest) => throw NotFast.Instance;
+    /// <summary>A nest variable that can't stay a whole number: the nest gives back before its first pass, asking
+    /// that the variable be read as the interpreter reads it, a fraction (see TryFast, which demotes it and runs the pass
+    /// in the tree).</summary>
+    private static Expression Fallback(object what, Nest nest) => Expression.Return(nest.Return, Expression.Constant(-2 - nest.DemoteId(what)));
 
     /// <summary>A nest value in the form a result of the given type is held in.</summary>
     private static Expression Express(FVal v, FType type) => type switch
