@@ -118,6 +118,88 @@ public class RuntimeTests
             """));
     }
 
+    /// <summary>Runs the script compiled, as kscript run does, and with compilation off: the output, or the error and its
+    /// place, must be the same.</summary>
+    static string Compiled(string source)
+    {
+        string Run(bool off)
+        {
+            var output = new StringWriter();
+            var options = new InterpreterOptions();
+            if (off) options.Compile = Compilation.Off;
+            try { new Interpreter(KScriptHost.ForText(output), options: options).RunText(source, Path.Combine(Path.GetTempPath(), "h004-compiled.kscript")); }
+            catch (KScriptException e) { output.Write($"{e.Type} {e.Line}:{e.Column} {e.Message}"); }
+            return output.ToString();
+        }
+        var compiled = Run(false);
+        Assert.Equal(Run(true), compiled);
+        return compiled;
+    }
+
+    [Fact]
+    public void CompiledLoopsAndTreesComputeWhatTheInterpreterDoes()
+    {
+        // spread's loop runs as a native nest (a counter that comes in as a fraction is read as one); labels' loop and
+        // label run as compiled trees and expressions: member reads, an index, method and command calls, not, a
+        // negation and a chain.
+        Assert.Equal("608463 608849 80 P1b!, -1, 102 P0a, -4, 108\n", Compiled("""
+            import KScript.Math
+            fn spread(from, n) {
+              $s = 0
+              $x = $from
+              for i in 0..$n {
+                if $i % 7 == 3 { continue }
+                if $i > 900 { break }
+                $s = $s + @abs($i - 50) + $x
+                $x = $x + 1
+              }
+              return $s
+            }
+            fn label(p) {
+              $tag = $p.name->upper() + $p.tags[$p.age % 2]
+              if not $p.ok or 0 < $p.age < 3 { $tag = $tag + '!' }
+              return [$tag, -$p.age, @spread($p.age, 2)]
+            }
+            fn labels(people) {
+              $out = []
+              for p in $people {
+                if $p.age == 0 { continue }
+                $out = $out->push(@label($p))
+              }
+              return $out
+            }
+            $people = []
+            for i in 0..100 { $people = $people->push({ name: "p{$i % 3}", age: $i % 5, ok: $i % 4 > 0, tags: ['a', 'b'] }) }
+            $labels = @labels($people)
+            echo "{@spread(0, 1000)} {@spread(0.5, 1000)} {$labels->count()} {$labels[0]} {$labels[79]}"
+            """));
+    }
+
+    /// <summary>A call that fails on its 50th run, inside a compiled body, fails with the interpreter's error at the
+    /// interpreter's place: the innermost expression, or the argument a call names.</summary>
+    [Theory]
+    [InlineData("if $n == 50 { $s = -$x }", "Type 5:22 '-' in '-$x' needs a number, but got the string 'q'.")]
+    [InlineData("if $n == 50 { $s = 'abc'->slice(0, $x) }", "Type 5:38 The 'end' argument needs a number, but 'q' is text.")]
+    [InlineData("if $n == 50 { $s = @read_text('h004-missing.txt') }", "FileNotFound 5:22 There is no file at")]
+    [InlineData("if $n == 50 { $s2 = 1; $s = $s12 }", "Name 5:32 $s12 is not defined. Did you mean $s2?")]
+    [InlineData("if $n == 50 {\n    $s = [1,\n      -$x]\n  }", "Type 7:7 '-' in '-$x' needs a number")]
+    [InlineData("for i in 0..$n { $s = $s + 100 / ($n - 50 - $i) }", "Math 5:36 Division by zero in '100 / ($n - 50 - $i)'.")]
+    public void ACompiledBodyFailsAsTheInterpreterDoes(string statement, string error)
+    {
+        Assert.StartsWith(error, Compiled($$"""
+            import KScript.IO
+            fn f(x, n) {
+              $s = 0
+              $s1 = 0
+              {{statement}}
+              return $s
+            }
+            $t = 0
+            for i in 0..100 { $t = $t + @f('q', $i) }
+            echo $t
+            """));
+    }
+
     [Fact]
     public void CatchClauseSeesTheError()
     {
