@@ -140,7 +140,7 @@ public sealed partial class Interpreter
     var parse = ExpressionParser.ParseExpression(text.Value);
     // Text that does not parse is taken as its trimmed self rather than failing.
     if (!parse.Success || IsRawWord(parse.Root, kind, scope, module, true) || LooksRaw(text.Value, kind))
-      return WrittenText(parse, text.Value);
+      return Quotes.UnquoteWhole(text.Value);
     return EvaluateText(text, scope, module);
   }
 
@@ -148,13 +148,9 @@ public sealed partial class Interpreter
   {
     var parse = ExpressionParser.ParseExpression(item);
     if (!parse.Success || IsRawWord(parse.Root, kind, scope, module, true) || LooksRaw(item, kind))
-      return WrittenText(parse, item);
+      return Quotes.UnquoteWhole(item);
     return Evaluate(parse.Root, scope, new EvalContext(module, whole));
   }
-
-  // Raw text as written, trimmed; a quoted literal ('Asia/Tokyo') gives the text inside its quotes.
-  internal static string WrittenText(ParseResult parse, string text) =>
-    parse.Success && parse.Root is LiteralNode { Kind: LiteralKind.String, Value: { } quoted } ? quoted : text.Trim();
 
   /// <summary>An already parsed value of a declared type: a raw name or dotted path is its own text.</summary>
   internal object EvaluateTyped(ExprNode node, Scope scope, EvalContext ctx, TypeRef typeRef)

@@ -104,7 +104,7 @@ public sealed partial class Analyzer
         if (rawKind != null && (!parsed.Success || Interpreter.IsRawWord(parsed.Root, rawKind, null, null, true)) && !NamesDeclaredMember(parsed, scope, offset))
         {
             // Each kind is checked character by character against its pattern — its own, for a declared kind.
-            CheckLiteralFits(Interpreter.WrittenText(parsed, value.Value), type, span, scope, offset, raw: true);
+            CheckLiteralFits(Quotes.UnquoteWhole(value.Value), type, span, scope, offset, raw: true);
             return true;
         }
 
@@ -239,7 +239,7 @@ public sealed partial class Analyzer
             var found = value.Value.IndexOf(raw, offsetCursor, StringComparison.Ordinal);
             offsetCursor = found + raw.Length;
             var parsed = ExpressionParser.ParseExpression(raw);
-            var text = Interpreter.WrittenText(parsed, raw);
+            var text = Quotes.UnquoteWhole(raw);
             if (!parsed.Success || Interpreter.IsRawWord(parsed.Root, itemRaw, null, null, true) || Interpreter.LooksRaw(raw, itemRaw))
             {
                 // A raw item's span starts past its leading whitespace.

@@ -221,8 +221,8 @@ namespace KScript.Scaffolding {
       if (passkeys && publishedModel == null && !usersGiven && (project?.Http.Auth.Users ?? "User") == "User"
           && Publisher.Existing(root, project, Publisher.Find("User")) is { } own) {
         var modelText = File.ReadAllText(Path.Combine(root, own)).Replace("\r\n", "\n");
-        if (PasskeyUser(modelText) != modelText) {
-          (changedModel, changedModelText) = (own, PasskeyUser(modelText));
+        if (PasskeyUser(modelText) is var adapted && adapted != modelText) {
+          (changedModel, changedModelText) = (own, adapted);
         }
       }
       // Any "mail" key at any depth counts as configured, and a passkey kit never gets a mail
