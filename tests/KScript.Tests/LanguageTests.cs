@@ -147,5 +147,28 @@ public class LanguageTests
         var text = "fn index(request: map) {\n    return { message: 'People' }\n}\n";
         File.WriteAllText(path, text);
         Assert.DoesNotContain(Analyzer.Analyze(text, path).Diagnostics, d => d.Severity == DiagnosticSeverity.Error);
+        // A view's inputs come from the controller that renders it, and that controller's callers from the view.
+        Directory.CreateDirectory(Path.Combine(folder, "views"));
+        File.WriteAllText(Path.Combine(folder, "views", "home.html"), "<a href=\"/home\">{ $title }</a>\n");
+        var home = Path.Combine(folder, "controllers", "home.kscript");
+        File.WriteAllText(home, "import KScript.Http\n\nfn show() {\n    return @view('home', title: 'Hi')\n}\n");
+        Assert.DoesNotContain(Analyzer.Analyze(File.ReadAllText(home), home).Diagnostics, d => d.Severity == DiagnosticSeverity.Error);
+    }
+
+    [Fact]
+    public void AModelHasItsKeyTimestampsAndTheFieldsOfAnImportedMixin()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "kscript-lang-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "models"));
+        File.WriteAllText(Path.Combine(folder, "kscript.json"), "{\"packages\": [\"KScript.Data\"]}\n");
+        File.WriteAllText(Path.Combine(folder, "models", "owner.kscript"), "import KScript.Data\n\nmodel Person {\n  name: string\n}\n");
+        File.WriteAllText(Path.Combine(folder, "models", "owned.kscript"), "import KScript.Data\nimport \"owner.kscript\"\n\nmodel Owned(mixin) {\n  person?: Person\n}\n");
+        File.WriteAllText(Path.Combine(folder, "models", "note.kscript"), "import KScript.Data\nimport \"owned.kscript\"\n\nmodel Note extends Owned, Timestamps {\n  title: string\n}\n");
+        var text = "import KScript.Data\nimport \"models/note.kscript\"\nimport \"models/owner.kscript\"\n\n$p = Person->create(name: 'Ada')\n"
+            + "$n = Note->create(title: 'a', person: $p)\necho Note->where(id: $n.id)->order_by(created_at)->first().person.name\necho Note->where(titel: 'a')->count()\n";
+        var analysis = Analyzer.Analyze(text, Path.Combine(folder, "main.kscript"));
+        var error = Assert.Single(analysis.Diagnostics, d => d.Severity == DiagnosticSeverity.Error);
+        Assert.Equal(("KS5013", 7), (error.Code, Line(analysis, error)));
+        Assert.EndsWith("Did you mean title?", error.Message);
     }
 }

@@ -38,6 +38,7 @@ public sealed partial class Analyzer
                 Closed = WithNames(type).Count == 0 && type.GetAttribute("extends") is null,
             };
             FillFields(type, instance);
+            if (IsModelElement(type) && !IsModelMixin(type)) FillModelFields(type, instance);
             // A model's options may name the fields it declares itself, before relations and bases add theirs.
             if (IsModelElement(type)) result.ModelFieldsAtDeclaration[type] = [.. instance.Fields.Values];
             if (IsModelElement(type)) FillRelations(type, instance);
@@ -48,13 +49,20 @@ public sealed partial class Analyzer
             root.Declare(symbol, 0);
         }
 
-        // Every type declared, each takes the fields of the declared types it is made from that it
-        // does not declare itself.
+        // Every type declared, each takes the fields of the types it is made from that it does not
+        // declare itself. A base another file or a package declares gives the shape worked out
+        // there, its relations to models this file may not import included.
         foreach (var (type, instance) in result.DeclaredTypes.ToList())
             foreach (var parent in WithNames(type).Select(n => TypeElementNamed(TypeInference.WithoutTypeArguments(n))))
-                if (parent is not null && result.DeclaredTypes.TryGetValue(parent, out var inherited))
+                if (parent is not null && (result.DeclaredTypes.TryGetValue(parent, out var inherited)
+                    || (inherited = root.Lookup(TypeElementName(parent), type.Span.Start, false)?.Shape.Instance) is not null))
+                {
                     foreach (var field in inherited.Fields)
                         instance.Fields.TryAdd(field.Key, field.Value);
+                    // A model's relations are methods as well.
+                    foreach (var method in IsModelElement(type) ? inherited.Methods : new Dictionary<string, Symbol>())
+                        instance.Methods.TryAdd(method.Key, method.Value);
+                }
     }
 
     /// <summary>Elements that declare a type by name.</summary>

@@ -203,7 +203,9 @@ public static class ViewInputs
         }
 
         List<(string View, ViewInput Input)> calls = new();
-        DocumentAnalysis analysis = Analyzer.Analyze(text, file, files, catalog);
+        // Only the calls are read, so the file's unused-code checks, which analyse the views
+        // that lead back here, are left out.
+        DocumentAnalysis analysis = Analyzer.AnalyzeFile(text, file, files, catalog);
         TypeInference types = new(catalog, analysis);
         foreach (ExpressionRegion region in analysis.Regions)
         {
