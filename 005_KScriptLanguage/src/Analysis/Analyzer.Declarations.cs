@@ -60,8 +60,9 @@ public sealed partial class Analyzer
                     foreach (var field in inherited.Fields)
                         instance.Fields.TryAdd(field.Key, field.Value);
                     // A model's relations are methods as well.
-                    foreach (var method in IsModelElement(type) ? inherited.Methods : new Dictionary<string, Symbol>())
-                        instance.Methods.TryAdd(method.Key, method.Value);
+                    if (IsModelElement(type))
+                        foreach (var method in inherited.Methods)
+                            instance.Methods.TryAdd(method.Key, method.Value);
                 }
     }
 
