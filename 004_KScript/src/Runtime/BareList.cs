@@ -17,5 +17,5 @@ public sealed class BareList
 
     /// <summary>The first bare word among the values.</summary>
     public BareWord? FirstWord
-        => Items.OfType<BareWord>().First();
+        => Items.OfType<BareWord>().FirstOrDefault();
 }
