@@ -61,7 +61,7 @@ internal static class CountryCodes
             ("BTN", "Bhutanese Ngultrum", "Nu.", 2)
         })
             currencies.TryAdd(code, new() { Name = name, Symbol = symbol, Digits = digits });
-        currencies["JPY"].Digits = 0; // Present yen prices in whole yen.
+        if (currencies.TryGetValue("JPY", out var yen)) yen.Digits = 0; // Present yen prices in whole yen.
         return (countries, currencies);
     }
 
