@@ -369,6 +369,19 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void FractionalDurationsReadAsTheirWholeUnits()
+    {
+        Assert.Equal("1h6m true\n16h48m true PT16H48M\n", Out("""
+            $a: duration = '1.1h'
+            $b: duration = '1h6m'
+            echo "{$a} {$a == $b}"
+            $c: duration = '0.7d'
+            $d: duration = '16h48m'
+            echo "{$c} {$c == $d} {$c->iso()}"
+            """));
+    }
+
+    [Fact]
     public void ScriptReadsConfigAndEnvOfItsEnvironment()
     {
         var dir = Directory.CreateTempSubdirectory("h004-project").FullName;

@@ -406,7 +406,8 @@ public sealed class DurationType : NativeType
     private static string Iso(object? duration)
     {
         // XmlConvert writes the seconds alone, e.g. PT1H30M, or PT0S for zero.
-        string clock = XmlConvert.ToString(TimeSpan.FromSeconds(Seconds(duration)));
+        // Rounded to milliseconds as the text is, so 0.7d reads PT16H48M.
+        string clock = XmlConvert.ToString(TimeSpan.FromSeconds(Math.Round(Seconds(duration), 3)));
         int months = Months(duration);
 
         if (months == 0)
@@ -469,7 +470,8 @@ public sealed class DurationType : NativeType
         }
 
         StringBuilder text = new(seconds < 0 ? "-" : string.Empty);
-        double rest = Math.Abs(seconds);
+        // Whole milliseconds first, so 0.7d (60479.99999... seconds) reads 16h48m, not 16h47m60s.
+        double rest = Math.Round(Math.Abs(seconds), 3);
 
         foreach ((char unit, double size) in Units)
         {
@@ -477,11 +479,17 @@ public sealed class DurationType : NativeType
             // the loop ends here.
             if (unit == 's')
             {
-                if (rest > 0)
+                // Rounded to three places so milliseconds show as a fraction (1.5s). Rounding
+                // also hides float residue left by the subtractions above.
+                double rounded = Math.Round(rest, 3);
+
+                if (rounded > 0)
                 {
-                    // Rounded to three places so milliseconds show as a fraction (1.5s). Rounding
-                    // also hides float residue left by the subtractions above.
-                    text.Append(Math.Round(rest, 3).ToString(CultureInfo.InvariantCulture)).Append('s');
+                    text.Append(rounded.ToString(CultureInfo.InvariantCulture)).Append('s');
+                }
+                else if (text.Length <= 1)
+                {
+                    return "0s";
                 }
 
                 break;
