@@ -30,6 +30,14 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void AFunctionNamedWithItsAtIsImported()
+    {
+        var dir = Directory.CreateTempSubdirectory("kscript-export-").FullName;
+        File.WriteAllText(Path.Combine(dir, "lib.ks.xml"), "<kscript>\n<fn name=\"@greet\" params=\"who\" value=\"'Hi ' + $who\" />\n</kscript>\n");
+        Assert.Equal("Hi Ada\n", Run("import \"lib.ks.xml\"\necho @greet('Ada')\n", Path.Combine(dir, "main.kscript")).Output);
+    }
+
+    [Fact]
     public void TypesRecordsListsAndMaps()
     {
         Assert.Equal("Write tests\n2\nJoan 82\n", Out("""

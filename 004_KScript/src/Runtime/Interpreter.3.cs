@@ -408,7 +408,7 @@ public sealed partial class Interpreter
         if (module.IsPackageRoot) { return; }
         foreach (var e in module.Root.ChildElements)
         {
-            string? name = e.GetAttributeValue("name")?.Trim().TrimStart('$');
+            string? name = e.GetAttributeValue("name")?.Trim().TrimStart('@', '$');
             if (name == null)
             {
                 continue;
