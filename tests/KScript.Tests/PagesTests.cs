@@ -75,6 +75,24 @@ public class PagesTests
     }
 
     [Fact]
+    public async Task LiveCallStepRunsItsArgumentOnce()
+    {
+        await using var site = await new ServedSite()
+            .Write("keep.kscript", "fn keep(x) {\n}\n")
+            .Write("call.html", "<import path=\"keep.kscript\" /><live id=\"s\"><div live-stream=\"log\"></div><button on-click=\"call: $keep, with: @stream('log', 'hi')\">Go</button></live>").StartAsync();
+        var page = await (await site.Client.GetAsync("/call")).Content.ReadAsStringAsync();
+        string Attr(string name) => WebUtility.HtmlDecode(Regex.Match(page, name + "=\"([^\"]*)\"").Groups[1].Value);
+        var body = "{\"page\":\"/call\",\"block\":\"s\",\"state\":" + Json(Attr("data-ks-state"))
+            + ",\"handler\":0,\"args\":" + Json(Attr("data-ks-args-0")) + ",\"binds\":{},\"event\":{}}";
+        var post = new HttpRequestMessage(HttpMethod.Post, "/call") { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        post.Headers.Add("X-KScript-Live", Attr("data-ks-route"));
+        var answer = await site.Client.SendAsync(post);
+        Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+        Assert.Equal("[{\"target\":\"log\",\"content\":\"hi\",\"mode\":\"append\"}]",
+            Uri.UnescapeDataString(answer.Headers.GetValues("X-KScript-Stream").Single()));
+    }
+
+    [Fact]
     public async Task LivePostWithAForgedStateIsExpired()
     {
         await using var site = await Site();

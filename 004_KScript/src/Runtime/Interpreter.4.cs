@@ -483,7 +483,7 @@ public sealed partial class Interpreter
       if (step.Action.Name == "call")
       {
         // A list gives the arguments one by one; any other value is the only argument.
-        var args = step.Companion is null ? Array.Empty<object>() : Evaluate(step.Companion.Value, scope, ctx) as List<object> is { } list ? list.ToArray() : new[] { Evaluate(step.Companion.Value, scope, ctx) };
+        var args = step.Companion is null ? Array.Empty<object>() : Evaluate(step.Companion.Value, scope, ctx) switch { List<object> list => list.ToArray(), var single => new[] { single } };
         if (step.Value.Value is VariableNode variable)
         {
           if (!CallHandlerValue(variable, whole, scope, module, args))
