@@ -351,7 +351,7 @@ public sealed class SemverType : NativeType
                 // metadata.
                 bool? ok = op switch
                 {
-                    "=" or "" => given == 3 ? sign == 0 : (double)version.Part("major") == major
+                    "=" or "" => given == 3 ? sign == 0 : (given < 1 || (double)version.Part("major") == major)
                         && (given < 2 || (double)version.Part("minor") == minor),
                     ">" => sign > 0,
                     ">=" => sign >= 0,
