@@ -22,7 +22,7 @@ public static class RealPaths
     /// unchanged.
     /// </summary>
     public static string Of(string path) =>
-        Of(Path.GetFullPath(path), 0);
+        Of(Path.Combine(Directory.GetCurrentDirectory(), path), 0);
 
     static string Of(string full, int links)
     {
@@ -36,6 +36,15 @@ public static class RealPaths
 
         for (var i = 0; i < parts.Length; i++)
         {
+            if (parts[i] == ".")
+                continue;
+            if (parts[i] == "..")
+            {
+                // Climbs from the resolved prefix, so a link already followed is not undone by text.
+                current = Path.GetDirectoryName(current) ?? current;
+                continue;
+            }
+
             var step = Path.Combine(current, parts[i]);
             var target = LinkTarget(step);
 
@@ -47,9 +56,9 @@ public static class RealPaths
                 // A relative target is read from the folder holding the link, while Path.Combine
                 // keeps an absolute one as it is. The target is resolved again because it can
                 // itself pass through links.
-                step = Of(Path.GetFullPath(Path.Combine(current, target)), links);
+                step = Of(Path.Combine(current, target), links);
             }
-            else if (!File.Exists(step) && !Directory.Exists(step))
+            else if (!File.Exists(step) && !Directory.Exists(step) && !parts.Skip(i + 1).Contains(".."))
             {
                 // What is missing is passed through with the rest of its
                 // parts as they are.
