@@ -36,6 +36,7 @@ public static class TextLayout
         {
             // The escape hook receives the marker, not the value. It escapes the held value in
             // place and returns the marker, so the tidied text still contains only markers.
+            if (marker.Length == 0) return marker;
             var i = int.Parse(marker.AsSpan(1, marker.Length - 2), System.Globalization.CultureInfo.InvariantCulture);
             values[i] = escape(values[i]);
             return marker;
