@@ -75,7 +75,7 @@ namespace KScript.Runtime
         /// <summary>Change where the strings are and which language is fallen back on, and
         /// forget what has been read.</summary>
         public void Configure(string folder, string defaultLocale)
-        { if (folder != null) Folder = folder; if (defaultLocale != null) Default = Normalise(defaultLocale); loaded.Clear(); available = null; }
+        { if (folder != null) Folder = folder; if (defaultLocale != null) Default = Normalise(defaultLocale); lock (loaded) loaded.Clear(); available = null; }
 
         /// <summary>The language actually chosen, once @i18n.negotiate has run.</summary>
         public string Chosen { get; private set; }
@@ -117,7 +117,8 @@ namespace KScript.Runtime
         {
             get
             {
-                if (available != null) return available;
+                var cached = available;
+                if (cached != null) return cached;
                 // The set is sorted, so the "first" relatives that Best picks come in alphabetical
                 // order.
                 var found = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -130,8 +131,9 @@ namespace KScript.Runtime
                 }
                 // Names that aren't locales are dropped. Distinct folds names that differ only in
                 // writing, such as "en_GB.json" beside an "en-GB" folder.
-                available = found.Select(f => TryNormalise(f)).Where(f => f != null).Distinct().ToList();
-                return available;
+                var list = found.Select(f => TryNormalise(f)).Where(f => f != null).Distinct().ToList();
+                available = list;
+                return list;
             }
         }
 
@@ -230,7 +232,8 @@ namespace KScript.Runtime
         {
             // A language with no files is cached as an empty map too, so later misses don't touch
             // the disk. Configure is what empties this cache.
-            if (loaded.TryGetValue(name, out var current)) return current;
+            Dictionary<string, object> current;
+            lock (loaded) { if (loaded.TryGetValue(name, out current)) return current; }
             current = ConfigLoader.NewMap();
             var root = Root;
             foreach (var extension in Extensions)
@@ -244,7 +247,7 @@ namespace KScript.Runtime
                 foreach (var file in Directory.EnumerateFiles(folder).Where(f => Extensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
                                               .OrderBy(f => f, StringComparer.Ordinal))
                 { var wrapped = ConfigLoader.NewMap(); wrapped[Path.GetFileNameWithoutExtension(file)] = Read(file); ConfigLoader.Merge(current, wrapped); }
-            loaded[name] = current;
+            lock (loaded) { if (loaded.TryGetValue(name, out var first)) return first; loaded[name] = current; }
             return current;
         }
 
@@ -291,7 +294,9 @@ namespace KScript.Runtime
             }
             // Each pair of language and key is reported once for the translator's lifetime.
             // Configure doesn't reset this.
-            if (reported.Add(locale + "|" + key)) Missing?.Invoke(key, locale);
+            bool firstMiss;
+            lock (reported) firstMiss = reported.Add(locale + "|" + key);
+            if (firstMiss) Missing?.Invoke(key, locale);
             // The key comes back with its placeholders still filled, so "{n} items" shows the
             // count even when untranslated.
             return Fill(key, values, locale);
