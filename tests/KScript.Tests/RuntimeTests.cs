@@ -30,6 +30,16 @@ public class RuntimeTests
     }
 
     [Fact]
+    public void AGenericParameterIsBoundByItsArgumentNotByAVariableOfItsName()
+    {
+        Assert.Equal("1\n", Out("""
+            $a = 'text'
+            fn first<T>(a: T, b: T) => $a
+            echo @first(1, 2)
+            """));
+    }
+
+    [Fact]
     public void AFunctionNamedWithItsAtIsImported()
     {
         var dir = Directory.CreateTempSubdirectory("kscript-export-").FullName;

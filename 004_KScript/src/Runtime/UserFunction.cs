@@ -242,10 +242,13 @@ public sealed class UserFunction : ICallable
 
   /// The type a name like `T` is bound to by this call - taken from the parameter that declared it, as long
   /// as an argument for it was passed.
-  private (string Type, string Parameter)? BoundType(string typeParameter, Scope scope)
+  private (string Type, string Parameter)? BoundType(string typeParameter, Scope scope) => BoundType(typeParameter, scope, Parameters.Count);
+
+  // Only the first `declared` parameters are looked at, since later ones are not in the call's scope yet.
+  private (string Type, string Parameter)? BoundType(string typeParameter, Scope scope, int declared)
   {
     // Only an argument that was passed and is not null binds the type parameter.
-    foreach (Parameter p in Parameters)
+    foreach (Parameter p in Parameters.Take(declared))
       if (p.TypeParameter == typeParameter && scope.TryGet(p.Name, out object? bound) && bound != null)
         return (Values.TypeOf(bound), p.Name);
 
@@ -646,7 +649,7 @@ public sealed class UserFunction : ICallable
       // BoundType finds the first parameter of this type parameter that is already declared and
       // non-null. That parameter fixes the type, and every later one must match it. A null value
       // binds nothing and is never compared.
-      if (p.TypeParameter != null && value != null && BoundType(p.TypeParameter, scope) is { Type: { } wanted, Parameter: { } from } && Values.TypeOf(value) != wanted)
+      if (p.TypeParameter != null && value != null && BoundType(p.TypeParameter, scope, i) is { Type: { } wanted, Parameter: { } from } && Values.TypeOf(value) != wanted)
         throw new KScriptException($"@{Name}() takes one type for {p.TypeParameter}: '{from}' is {Article(wanted)}, so '{p.Name}' must be too, but it is {Values.Describe(value)}.", "Type")
               {
                 Argument = given.Contains(i) ? new ArgumentPlace(p.Name, i, false) : null
