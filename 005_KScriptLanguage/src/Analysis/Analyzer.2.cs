@@ -184,6 +184,7 @@ public sealed partial class Analyzer
             foreach (var item in items)
             {
                 var key = item.GetAttribute("key")!;
+                if (key.Value == null) continue;
                 // With duplicate keys, `TryAdd` keeps the first.
                 shape.Fields.TryAdd(key.ValueText, new FieldInfo(key.ValueText, TypeShape.Unknown, key.Value.SourceSpan, null));
             }
