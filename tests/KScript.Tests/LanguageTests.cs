@@ -91,6 +91,20 @@ public class LanguageTests
     }
 
     [Fact]
+    public void RenameOfATypeLeavesALongerNameInAWithListAlone()
+    {
+        var types = "type User {\n  name: string\n}\ntype AdminUser {\n  level: int\n}\ntype Staff with [AdminUser, User] {\n}\n";
+        var models = "import KScript.Data\nmodel Owned(mixin) {\n  note: string\n}\nmodel AdminOwned(mixin) {\n  level: int\n}\nmodel Thing extends [AdminOwned, Owned] {\n  title: string\n}\n";
+        foreach (var (text, declared, renamed, expected) in new[] {
+            (types, "type User", "Person", "type Staff with [AdminUser, Person]"), (models, "model Owned", "Held", "model Thing extends [AdminOwned, Held]") })
+        {
+            var result = new LanguageService().Rename(Analyzer.Analyze(text, "types.kscript"), text.IndexOf(declared, StringComparison.Ordinal) + declared.Length - 1, renamed);
+            var edited = result.Changes.OrderByDescending(c => c.Span.Start).Aggregate(text, (t, c) => t[..c.Span.Start] + c.NewText + t[c.Span.End..]);
+            Assert.Contains(expected, edited);
+        }
+    }
+
+    [Fact]
     public void PagesHaveTheDefaultPackagesAndScriptsMustImportThem()
     {
         var page = Analyzer.Analyze("<layout path=\"_layout.html\">\n  <h1>Shop</h1>\n</layout>\n", "index.html");

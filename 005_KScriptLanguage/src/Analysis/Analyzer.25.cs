@@ -68,13 +68,22 @@ public sealed partial class Analyzer
                 var type = result.Symbols.FirstOrDefault(s => s.Shape?.Type == "type" && s.Name == target);
                 if (type is not null)
                 {
-                    var at = with.Value.Value.IndexOf(name, StringComparison.Ordinal);
+                    var at = IndexOfWholeName(with.Value.Value, name);
                     // The reference covers target.Length characters from where the name starts, so
                     // a list or optional suffix is left out.
                     if (at >= 0) result.References.Add(new SymbolReference(type, with.Value.ToSource(new TextSpan(at, target.Length))));
                 }
             }
         }
+    }
+
+    // The first place the name's text occurs without an identifier character directly before or after it.
+    private static int IndexOfWholeName(string text, string name)
+    {
+        for (var at = text.IndexOf(name, StringComparison.Ordinal); at >= 0; at = text.IndexOf(name, at + 1, StringComparison.Ordinal))
+            if ((at == 0 || !Lexer.IsIdentChar(text[at - 1])) && (at + name.Length >= text.Length || !Lexer.IsIdentChar(text[at + name.Length])))
+                return at;
+        return -1;
     }
 
     // Checks one entry of an inline field list: name, name?, name: type or name?: type,

@@ -130,7 +130,7 @@ public sealed partial class Analyzer
             Symbol? parentSymbol = result.RootScope.Lookup(name, model.Span.Start, false);
             // The offset is into the value text, so ToSource maps it to the document. A name that
             // is not found gets no reference.
-            int position = attribute.ValueText.IndexOf(name, StringComparison.Ordinal);
+            int position = IndexOfWholeName(attribute.ValueText, name);
             if (parentSymbol != null && position >= 0)
                 result.References.Add(new SymbolReference(parentSymbol, attribute.Value.ToSource(new TextSpan(position, name.Length))));
         }
