@@ -306,7 +306,7 @@ public sealed partial class Analyzer
                 else
                 {
                     // Written after the last statement, on a new line when that statement has a line of its own.
-                    var end = InsertionPoint(ending.Span.End, branch.ContentSpan.End, code);
+                    var end = InsertionPoint(ending.Span.End, LineOf(ending.Span.Start) != LineOf(branch.Span.Start) ? branch.ContentSpan.End : ending.Span.End, code);
                     // When the last statement shares the branch's line, the exit is appended on
                     // that line after `; ` in code or a space in markup. Otherwise it goes on a
                     // new line with that statement's indent.
