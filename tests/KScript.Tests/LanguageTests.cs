@@ -29,6 +29,13 @@ public class LanguageTests
     }
 
     [Fact]
+    public void AnErrorTypeNamedWithADollarHasItsFieldsInItsMessage()
+    {
+        var text = "<kscript>\n<error name=\"$Missing\" fields=\"item: string\" message=\"No { $item }\" />\n</kscript>\n";
+        Assert.DoesNotContain(Analyzer.Analyze(text, "missing.ks.xml").Diagnostics, d => d.Code == "KS4001");
+    }
+
+    [Fact]
     public void FormatTidiesAnUntidyScriptAndLeavesATidyOneAlone()
     {
         var result = CodeFormatter.Format("if $a == 1 {\necho 'x'\n}\n\n\n");

@@ -293,7 +293,7 @@ namespace KScript.Language.Analysis
             MarkupAttribute status = e.GetAttribute("status");
             if (status?.Value != null && (!int.TryParse(status.ValueText.Trim(), out int code) || code < 100 || code > 599)) { Report(TrimmedSpan(status.Value), DiagnosticSeverity.Error, "KS3006", $"'{status.ValueText.Trim()}' isn't an HTTP status. Use a number from 100 to 599, such as 404."); }
 
-            string typeName = e.GetAttributeValue("name")?.Trim();
+            string typeName = e.GetAttributeValue("name")?.Trim().TrimStart('$');
             if (typeName != null && declaredErrors.TryGetValue(typeName, out DeclaredError declared) && declared.Element == e && declared.Parent != null)
             {
                 List<DeclaredError> chain = ErrorChain(declared);
