@@ -496,7 +496,7 @@ public sealed partial class Analyzer
 
         // A routes element in a file that imports KScript.Auth counts as using the package.
         if (catalogPackage == "KScript.Auth" && result.Markup.RootElements.Any(r =>
-            r.Name == "KScript.Routes" || r.ChildElements.Any(c => c.Name == "Routes")))
+            r.Name is "Routes" or "KScript.Routes" || r.ChildElements.Any(c => c.Name == "Routes")))
             return;
 
         Report(TrimmedSpan(packageNameValue), DiagnosticSeverity.Information, "KS6005",
