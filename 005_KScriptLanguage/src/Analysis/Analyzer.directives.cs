@@ -119,7 +119,7 @@ public sealed partial class Analyzer
             if (option.Type == "any" || !region.Parse.Success || region.Parse.Root is not { } expression) continue;
             var inferred = Infer(expression, region).Type;
             // A number option takes either int or float.
-            if (inferred == "any" || inferred == option.Type || (option.Type == "number" && inferred is "int" or "float")) continue;
+            if (inferred is null || inferred == "any" || inferred == option.Type || (option.Type == "number" && inferred is "int" or "float")) continue;
             Report(text.ToSource(argument.Value.Span), DiagnosticSeverity.Warning, "KS5005",
                 $"@drag: {option.Name}: takes a {option.Type}, and {region.Source.Value.Trim()} is {inferred}.");
         }
@@ -155,8 +155,25 @@ public sealed partial class Analyzer
         // as it is. A second brace right after the first also leaves the text whole. For example,
         // "  {$a}  " trims to bounds 2..6 and slices 3..5, giving "$a".
         return end - start >= 3 && value[start] == '{' && value[end - 1] == '}' && value[start + 1] != '{'
+            && ClosesAtEnd(value, start, end)
             ? Slice(text, TextSpan.FromBounds(start + 1, end - 1))
             : text;
+    }
+
+    /// <summary>True when the brace at <paramref name="start"/> is closed only by the one at <paramref name="end"/> - 1.</summary>
+    static bool ClosesAtEnd(string value, int start, int end)
+    {
+        var depth = 0;
+        var quote = '\0';
+        for (var i = start; i < end - 1; i++)
+        {
+            var c = value[i];
+            if (quote != '\0') { if (c == '\\') i++; else if (c == quote) quote = '\0'; }
+            else if (c is '\'' or '"') quote = c;
+            else if (c == '{') depth++;
+            else if (c == '}' && --depth == 0) return false;
+        }
+        return true;
     }
 
     /// <summary>
