@@ -276,7 +276,7 @@ public sealed class MaskDeclaration
                 // the decoded value.
                 var open = layout.IndexOf("```", StringComparison.Ordinal);
                 var eol = layout.IndexOf('\n', open);
-                var close = layout.LastIndexOf('\n');
+                var close = layout.TrimEnd().LastIndexOf('\n');
                 // A fence with no line break has no rows.
                 if (eol < 0)
                 {
