@@ -372,7 +372,7 @@ namespace KScript.Language.Features
                 }
             }
             // The named parameters neither written nor filled positionally.
-            foreach (var signature in signatures.Where(sig => sig.Details is not null or {Count: 0}))
+            foreach (var signature in signatures)
             {
                 var groups = signature.ParameterGroups; // captions only: the names to offer are the signature's
                 var written = new HashSet<int>();
