@@ -250,7 +250,13 @@ public sealed class StorageFolder : IKObject
 
         // Folders have no overwrite flag of their own: replace the target first when allowed.
         if (Directory.Exists(to))
+        {
+            // A target folder that holds the source can't be replaced, or the source goes with it.
+            if (from.StartsWith(to.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar,
+                    StringComparison.Ordinal))
+                throw new KScriptException($"'{call.Str(0)}' can't be {(move ? "moved" : "copied")} onto a folder that contains it.", "Argument");
             Directory.Delete(to, recursive: true);
+        }
         else if (File.Exists(to))
             File.Delete(to);
         if (move)

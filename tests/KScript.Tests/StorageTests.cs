@@ -47,6 +47,15 @@ public class StorageTests
     }
 
     [Fact]
+    public void FolderMovedOntoItsParentKeepsItsFiles()
+    {
+        var (code, output) = Run("$d = @storage(data, app: 'Onto Parent')\n$d->write('a/b/note.txt', 'keep')\n$d->move('a/b', 'a', overwrite: true)");
+        Assert.NotEqual(0, code);
+        Assert.Contains("can't be moved onto a folder that contains it", output);
+        Assert.True(File.Exists(Path.Combine(Home, "data", "onto-parent", "a", "b", "note.txt")));
+    }
+
+    [Fact]
     public void UnknownKindIsRefused()
     {
         var (code, output) = Run("@storage('music', app: 'Kinds')");
