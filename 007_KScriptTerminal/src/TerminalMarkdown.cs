@@ -1,5 +1,6 @@
 using System.Text;
 using KScript.Markdown;
+using KScript.Output;
 using Markdig.Extensions.Mathematics;
 using Markdig.Extensions.TaskLists;
 using Markdig.Extensions.Tables;
@@ -254,14 +255,14 @@ public static class TerminalMarkdown
             var widths = new int[columns];
             for (int c = 0; c < columns; c++)
             {
-                widths[c] = rows.Max(r => c < r.Count ? r[c].Length : 0);
+                widths[c] = rows.Max(r => c < r.Count ? CliStyle.VisibleLength(r[c]) : 0);
             }
             // The ruler uses the same two-space gap as the cells, so widths 3 and 5 give "───
             // ─────".
             var ruler = string.Join("  ", widths.Select(w => new string('─', w)));
             for (int i = 0; i < rows.Count; i++)
             {
-                string cell(int c) => (c < rows[i].Count ? rows[i][c] : string.Empty).PadRight(widths[c]);
+                string cell(int c) => CliStyle.Pad(c < rows[i].Count ? rows[i][c] : string.Empty, widths[c]);
                 _out.Append(indent).Append(string.Join("  ", Enumerable.Range(0, columns).Select(cell))).Append('\n');
                 // The first row is treated as the header and is underlined by the ruler.
                 if (i == 0)
