@@ -42,8 +42,9 @@ public sealed class MethodGuide
     public static MethodGuide Parse(string type, string markdown)
     {
         markdown = markdown.Replace("\r\n", "\n");
-        string title = Regex.Match(markdown, @"^# (.+)$", RegexOptions.Multiline).Groups[1].Value.Trim();
-        int introStart = markdown.IndexOf('\n', Math.Max(0, markdown.IndexOf("# ", StringComparison.Ordinal))) + 1;
+        Match titleMatch = Regex.Match(markdown, @"^# (.+)$", RegexOptions.Multiline);
+        string title = titleMatch.Groups[1].Value.Trim();
+        int introStart = titleMatch.Success ? Math.Min(titleMatch.Index + titleMatch.Length + 1, markdown.Length) : 0;
 
         List<Match> headings = AnyHeading.Matches(markdown).Cast<Match>().Where(m => !InFence(markdown, m.Index)).ToList();
 
