@@ -69,7 +69,7 @@ internal sealed class HtmlElement : HtmlNode
         {
             string name = m.Groups[1].Value;
             string? val = m.Groups[2].Success ? m.Groups[2].Value : null;
-            if (val is { Length: > 0 } && (val[0] == '\'' || val[0] == '"')) val = val[1..^1];
+            if (val is { Length: > 1 } && (val[0] == '\'' || val[0] == '"') && val[^1] == val[0]) val = val[1..^1];
             // Duplicates here compare case-sensitively, so "ID" and "id" are both kept.
             int existing = rawPairs.FindIndex(p => p.Key == name);
             if (existing < 0) rawPairs.Add(new(name, val));
@@ -110,7 +110,7 @@ internal sealed class HtmlElement : HtmlNode
     /// Wraps the value in double quotes with embedded double quotes as &amp;quot;, e.g. a"b becomes
     /// "a&amp;quot;b".
     /// </summary>
-    private static string Quote(string value) => JsJson.Quote(value.Replace("\"", "&quot;")).Replace("\\t", "\t").Replace("\\n", "\n").Replace("\\r", "\r").Replace("\\", string.Empty);
+    private static string Quote(string value) => "\"" + value.Replace("\"", "&quot;") + "\"";
 
     private string? GetClassAttribute()
     {
@@ -119,7 +119,7 @@ internal sealed class HtmlElement : HtmlNode
         Match Raw = Regex.Match(RawAttributes, "(?:^|\\s)(class)\\s*=\\s*((?:'[^']*')|(?:\"[^\"]*\")|\\S+)", RegexOptions.IgnoreCase);
         if (!Raw.Success) return null;
         string value = Raw.Groups[2].Value;
-        return value.Length > 0 && (value[0] == '\'' || value[0] == '"') ? value[1..^1] : value;
+        return value.Length > 1 && (value[0] == '\'' || value[0] == '"') && value[^1] == value[0] ? value[1..^1] : value;
     }
 
 
