@@ -19,6 +19,10 @@ public class SyntaxTests
     }
 
     [Fact]
+    public void TypedStringBlockIsReadAsItsType() =>
+        Assert.Equal("42\n", Run("$n = ```<int>\n41\n```\necho $n + 1\n", "h010.kscript"));
+
+    [Fact]
     public void MarkupScriptParsesIntoStatements()
     {
         var doc = MarkupParser.Parse("<kscript>\n  <let name=\"n\" value=\"2\" />\n  <echo>{ $n + 1 }</echo>\n</kscript>", DocumentKind.Script);

@@ -1518,7 +1518,7 @@ namespace KScript.Syntax
             // <json> becomes literal->convert(from: json). Any other type adds an as: argument, so
             // <Order> becomes literal->convert(from: json, as: Order).
             if (type != "json")
-                arguments.Arguments.Add(new ArgumentNode { Name = "as", NameSpan = at, Value = new VariableNode { Name = type, Span = at }, Span = at });
+                arguments.Arguments.Add(new ArgumentNode { Name = "as", NameSpan = at, Value = new IdentifierNode { Name = type, Span = at }, Span = at });
             return new MethodCallNode { Target = literal, Name = "convert", NameSpan = at, ArgumentList = arguments, Span = t.Span };
         }
 
