@@ -164,7 +164,7 @@ namespace KScript.Syntax.Markup
             // If any name isn't an identifier (dots allowed), the value stays as written, so code
             // such as a call passes through.
             if (names.Count == 0
-                || names.Any(n => !Lexer.IsIdentStart(n[0]) || !n.All(c => Lexer.IsIdentChar(c) || c == '.')))
+                || names.Any(n => n.Length == 0 || !Lexer.IsIdentStart(n[0]) || !n.All(c => Lexer.IsIdentChar(c) || c == '.')))
             {
                 return value;
             }
