@@ -60,9 +60,13 @@ public static class CodeSpellings
         // Right to left, so writing one change doesn't move the rest of them.
         var built = new StringBuilder(code);
 
-        // OrderByDescending is stable, so changes that share a start run in the order they were
-        // collected, and a later insert lands in front of an earlier one.
-        foreach (var change in changes.OrderByDescending(static c => c.Span.Start))
+        // Changes that share a start run latest-collected first, so an earlier insert lands in
+        // front of a later one.
+        foreach (var change in changes
+            .Select(static (c, n) => (c, n))
+            .OrderByDescending(static p => p.c.Span.Start)
+            .ThenByDescending(static p => p.n)
+            .Select(static p => p.c))
         {
             // A zero-length span makes this a pure insert, and empty new text makes it a pure
             // removal.
