@@ -59,9 +59,12 @@ internal sealed class CompileEnvironment
             })!;
             try
             {
+                var output = process.StandardOutput.ReadToEndAsync();
+                var error = process.StandardError.ReadToEnd();
                 process.WaitForExit();
+                output.Wait();
                 // A non-zero exit returns the tool's trimmed error output as the failure.
-                return process.ExitCode == 0 ? null : process.StandardError.ReadToEnd().Trim();
+                return process.ExitCode == 0 ? null : error.Trim();
             }
             finally
             {
