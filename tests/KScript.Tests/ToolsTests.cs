@@ -233,6 +233,17 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void ConvertLeavesTheDocsAloneWhenAScriptFailsToConvert()
+    {
+        var folder = Temp();
+        File.WriteAllText(Path.Combine(folder, "a.kscript"), "echo 'a'\n");
+        File.WriteAllText(Path.Combine(folder, "b.kscript"), "fn x( {\n");
+        File.WriteAllText(Path.Combine(folder, "README.md"), "Run a.kscript and b.kscript.\n");
+        Assert.Equal(1, Capture((o, e) => ConvertCommand.Run([folder], o, e)).Code);
+        Assert.Equal("Run a.kscript and b.kscript.\n", File.ReadAllText(Path.Combine(folder, "README.md")));
+    }
+
+    [Fact]
     public void PublishWritesTheQueueTablesMigration()
     {
         var project = Project();

@@ -211,7 +211,7 @@ public static class ConvertCommand
         }
 
         // Project configs, docs and other scripts naming the old scripts follow the rename.
-        if (!toStdout && outPath is null)
+        if (!toStdout && outPath is null && written == 0)
         {
             // This is skipped for --stdout and --out because no file then sits at the converted
             // name beside the original. Renamed mentions would point at nothing.
