@@ -159,6 +159,16 @@ public sealed class ToolsTests : IClassFixture<ToolsTests.GitHub>
     }
 
     [Fact]
+    public void MakeRouteWritesANewListedXmlRoutesFileAsXml()
+    {
+        var site = Temp();
+        File.WriteAllText(Path.Combine(site, "kscript.json"), "{ \"name\": \"site\", \"http\": { \"routes\": [ { \"file\": \"web.ks.xml\" } ] } }");
+        var (code, _, error) = Capture((o, e) => MakeCommand.Run(["route", "/people", "--view", "people.html", "--dir", site], o, e));
+        Assert.True(code == 0, error);
+        Assert.Contains("<Get path=\"/people\" view=\"people.html\" />", File.ReadAllText(Path.Combine(site, "web.ks.xml")));
+    }
+
+    [Fact]
     public void MakeProjectRefusesAnUnknownTemplate()
     {
         var (code, _, error) = Capture((o, e) => MakeCommand.Run(["project", "shop", "--template", "nope", "--dir", Temp(), "-n"], o, e));

@@ -173,9 +173,9 @@ public static class RouteMaker
         var routesFile = RoutesFile(root, project, api, format);
         var abs = Path.Combine(root, routesFile);
         var exists = File.Exists(abs);
-        // An existing routes file keeps its own language whatever --format says; only a new one
-        // follows the format.
-        var xml = exists ? !MarkupParser.IsCodePath(abs) : format == "xml";
+        // A routes file keeps the language of its extension whatever --format says; only a new one
+        // without either extension follows the format.
+        var xml = exists || abs.EndsWith(".ks.xml", StringComparison.OrdinalIgnoreCase) || abs.EndsWith(".kscript", StringComparison.OrdinalIgnoreCase) ? !MarkupParser.IsCodePath(abs) : format == "xml";
 
         // Everything after this works on \n lines, and the file is written back with \n.
         var source = exists ? File.ReadAllText(abs).Replace("\r\n", "\n") : NewRoutesFile(api, xml);
