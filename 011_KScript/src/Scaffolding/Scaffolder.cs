@@ -311,7 +311,7 @@ public static partial class Scaffolder
                 "component" => Make(new MakeRequest
                 {
                     Type = "component", Name = request.Name, Root = request.Root,
-                    Force = request.Force, DryRun = true, PlannedModel = model
+                    Force = request.Force, DryRun = true, PlannedModel = model, Options = Options()
                 }),
                 "policy" => Make(new MakeRequest
                 {
