@@ -77,7 +77,7 @@ public static class ScriptFormat
     /// </summary>
     public static string Tidy(string? path, string content, FormatOptions? options = null)
     {
-        if (!IsScript(path!)) return content;
+        if (path == null || !IsScript(path)) return content;
         var result = Formatter.Format(content, path, options);
         // A formatter failure never fails the command; the unformatted text is written instead.
         return result.Succeeded ? result.Text : content;
