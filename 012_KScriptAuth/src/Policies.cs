@@ -123,10 +123,9 @@ internal static class Policies
 
         // With no id a new key is made. Otherwise the key is the parsed guest's own value.
         var key = model is null ? Owners.New(call) : Values.ToStr(Values.Unwrap(model));
-        // Once the acting user is cleared, User() falls back to the request's user inside a
-        // request, and to null outside one.
-        host.Items.Remove(ActingKey);
-        AuthRequest.Current(host)?.Request.Remove(ActingKey);
+        // The acting user is set to null, so User() gives no user both inside a request and
+        // outside one.
+        ActAs(host, null);
         if (!host.Items.ContainsKey(GuestKey))
         {
             host.AfterTest.Add(() => host.Items.Remove(GuestKey));

@@ -149,6 +149,11 @@ public class AuthTests
           return { mine: @can(update, Post(owner: @user().email)), theirs: @can(update, Post(owner: 'x@example.com')) }
         }
 
+        fn as_guest() {
+          @acting_as_guest()
+          return { signed_in: @is_signed_in() }
+        }
+
         fn forgot(json) {
           return { token: @password_reset($json.email) }
         }
@@ -166,6 +171,7 @@ public class AuthTests
           Post(path: /signup, to: @signup)
           Get(path: /me, to: @me, middleware: [auth])
           Get(path: /may, to: @may, middleware: [auth])
+          Get(path: /as-guest, to: @as_guest, middleware: [auth])
           Post(path: /forgot, to: @forgot)
           Post(path: /reset, to: @reset)
           Post(path: /login, to: @signin)
@@ -193,6 +199,8 @@ public class AuthTests
         await using var site = await new ServedSite().Write("api.kscript", Kit).StartAsync();
         await site.PostJson("/api/signup", "{\"email\":\"" + Email() + "\",\"password\":\"correct horse battery\"}");
         Assert.Equal("{\"mine\":true,\"theirs\":false}", await site.Client.GetStringAsync("/api/may"));
+        // Acting as a guest inside the signed-in request leaves no user signed in.
+        Assert.Equal("{\"signed_in\":false}", await site.Client.GetStringAsync("/api/as-guest"));
     }
 
     [Fact]
