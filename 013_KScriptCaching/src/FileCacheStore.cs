@@ -89,6 +89,7 @@ public sealed class FileCacheStore : CacheStore
             return true;
         }
         catch (KScriptException) { return false; } // A file that can't be parsed: as if it is not there.
+        catch (IOException) { return false; } // A file removed or replaced while it was being read: as if it is not there.
     }
 
     public override void Put(string key, object? value, DateTime? expires) => Locked(() => { PutUnlocked(key, value, expires); return true; });
