@@ -195,7 +195,7 @@ public sealed class HttpResponse : IKObject
 
         // Named options follow the positional arguments, counted from here: offset 0 expires, 1
         // path, 2 domain, 3 http_only, 4 secure, 5 same_site.
-        int options = clear ? 1 : 2; // without_cookie takes no value
+        int options = clear ? 0 : 2; // without_cookie takes no value and no expires
         object? Option(int offset, string option) => call.Arg(options + offset, option);
 
         // The value is percent-encoded, so "a b;c" is sent as "a%20b%3Bc" and cannot add

@@ -209,6 +209,15 @@ public class HttpTests
     }
 
     [Fact]
+    public void WithoutCookieClearsTheCookieAtThePathAndDomainGiven()
+    {
+        var output = new StringWriter();
+        new KScript.Runtime.Interpreter(KScript.Runtime.KScriptHost.ForText(output))
+            .RunText("import KScript.Http\necho @response('bye')->without_cookie('theme', '/app', 'example.com').headers['Set-Cookie']\n", "cookie.kscript");
+        Assert.Equal("theme=; Path=/app; Domain=example.com; Max-Age=0; Expires=Thu, 01 Jan 1970 00:00:00 GMT", output.ToString().Trim());
+    }
+
+    [Fact]
     public async Task ControllersAnswerWithViewsRedirectsGroupsAndResources()
     {
         await using var site = await new ServedSite()
