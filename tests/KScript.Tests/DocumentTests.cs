@@ -93,6 +93,17 @@ public class DocumentTests
     }
 
     [Fact]
+    public void GroupedBaseKeepsItsBracesInLatex()
+    {
+        var dir = Folder();
+        Run(dir, """
+            <import package="KScript.Document" />
+            <KScript.Document title="x" to="x.tex"><Math>{a+b}^2</Math></KScript.Document>
+            """);
+        Assert.Contains("{a+b}^{2}", File.ReadAllText(Path.Combine(dir, "x.tex")));
+    }
+
+    [Fact]
     public void ReportSavesAsHtmlWithMathMlAndCitation()
     {
         var html = File.ReadAllText(Save(".html"));

@@ -94,10 +94,12 @@ public static class MathLatex
                 break;
             case MathScripts scripts:
                 {
-                    if (scripts.Base is MathScripts or MathFrac or MathRow { Items.Count: 0 })
+                    if (scripts.Base is MathScripts or MathFrac or MathRow { Items.Count: not 1 }
+                        || scripts.Base is MathRow { Items.Count: 1 } one && one.Items[0] is MathScripts or MathFrac)
                     {
-                        // a base that already carries scripts, a fraction or an empty
-                        // row is grouped off so the new scripts attach to all of it
+                        // a base that already carries scripts, a fraction, or a row that is
+                        // empty, has several items or holds one such item is grouped off so
+                        // the new scripts attach to all of it
                         Group(scripts.Base, sb);
                     }
                     else
