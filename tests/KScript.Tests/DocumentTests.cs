@@ -84,6 +84,20 @@ public class DocumentTests
     }
 
     [Fact]
+    public void ListItemsLaterParagraphHasOneIndentInDocx()
+    {
+        var dir = Folder();
+        File.WriteAllText(Path.Combine(dir, "part.md"), "- item one\n\n  second paragraph\n");
+        Run(dir, """
+            <import package="KScript.Document" />
+            <KScript.Document template="paper" title="x" to="x.docx"><Markdown path="part.md" /></KScript.Document>
+            """);
+        using var zip = ZipFile.OpenRead(Path.Combine(dir, "x.docx"));
+        using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
+        Assert.Contains("<w:pPr><w:ind w:left=\"720\"/></w:pPr>", reader.ReadToEnd());
+    }
+
+    [Fact]
     public void ReportSavesAsLatex()
     {
         var tex = File.ReadAllText(Save(".tex"));

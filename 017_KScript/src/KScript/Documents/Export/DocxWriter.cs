@@ -521,13 +521,13 @@ public sealed class DocxWriter
         // A list item's later paragraphs carry their level as a negative listLevel: they sit
         // on the item's indent without a number of their own.
         if (listLevel >= 0) body.Append($"<w:numPr><w:ilvl w:val=\"{listLevel}\"/><w:numId w:val=\"{listId}\"/></w:numPr>");
-        else if (listLevel <= -2) body.Append($"<w:ind w:left=\"{360 * (-2 - listLevel + 1) + 360}\"/>");
         if (p.SpaceBefore > 0) body.Append($"<w:spacing w:before=\"{Twips(p.SpaceBefore)}\"/>");
+        if (listLevel <= -2) body.Append($"<w:ind w:left=\"{360 * (-2 - listLevel + 1) + 360}\"/>");
         // A first-line indent of 1.5 × the font size (10 pt gives 300 twips) goes only on unstyled
         // body paragraphs. It is skipped when paragraphs already have spacing between them,
         // directly after a heading, math block or contents, and when the paragraph sets NoIndent
         // or an alignment.
-        if (style == null && S.ParagraphSpacing == 0 && !afterHeading && !p.NoIndent && p.Align == null)
+        else if (style == null && S.ParagraphSpacing == 0 && !afterHeading && !p.NoIndent && p.Align == null)
             body.Append($"<w:ind w:firstLine=\"{Twips(S.FontSize * 1.5)}\"/>");
         if (p.Align != null)
             body.Append("<w:jc w:val=\"" + (p.Align switch { PaperAlign.Right => "right", PaperAlign.Center => "center", PaperAlign.Justify => "both", _ => "left" }) + "\"/>");
