@@ -63,15 +63,15 @@ public static class Resolver
                         // Uncaptioned tables take no number, so the count runs over captioned
                         // tables only.
                         t.Number = t.Caption is null ? 0 : ++tables;
-                        Label(r, t, t.Number.ToString());
+                        Label(r, t, t.Caption is null ? null : t.Number.ToString());
                         break;
                     case Figure f:
                         f.Number = f.Caption is null ? 0 : ++figures;
-                        Label(r, f, f.Number.ToString());
+                        Label(r, f, f.Caption is null ? null : f.Number.ToString());
                         break;
                     case MathBlock m:
                         m.Number = m.Numbered ? ++equations : 0;
-                        Label(r, m, $"({m.Number})");
+                        Label(r, m, m.Numbered ? $"({m.Number})" : null);
                         break;
                     case Bibliography:
                         r.HasBibliography = true;
