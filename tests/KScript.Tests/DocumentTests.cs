@@ -173,6 +173,21 @@ public class DocumentTests
     }
 
     [Fact]
+    public void BibTexValuesMayHoldQuotes()
+    {
+        var dir = Folder();
+        File.WriteAllText(Path.Combine(dir, "refs.bib"),
+            "@book{ruler, title = {The 12\" Ruler}, year = 1990}\n@book{best, title = \"The {\"}Best{\"} Book\", year = 2001}\n");
+        Run(dir, """
+            <import package="KScript.Document" />
+            <KScript.Document title="x" to="x.md"><Paragraph>See [@ruler] and [@best].</Paragraph><Bibliography path="refs.bib" /></KScript.Document>
+            """);
+        var md = File.ReadAllText(Path.Combine(dir, "x.md"));
+        Assert.Contains("*The 12\" Ruler*. 1990.", md);
+        Assert.Contains("*The \"Best\" Book*. 2001.", md);
+    }
+
+    [Fact]
     public void UnclosedBibTexEntryIsAFormatError()
     {
         var dir = Folder();

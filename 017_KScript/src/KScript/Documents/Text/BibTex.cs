@@ -58,21 +58,33 @@ public static class BibTex
 
     /// <summary>
     /// Returns the index of the bracket that balances the one at open, or -1. A backslash skips the
-    /// next character. With braces, a double quote at the first nesting level hides brackets until
-    /// the next quote.
+    /// next character. Quotes hide no brackets, so a quoted value's {"} does not end the entry.
     /// </summary>
     private static int Matching(string text, int open, char o, char c)
     {
         int depth = 0;
-        bool quotes = false;
         for (int i = open; i < text.Length; i++)
         {
             char ch = text[i];
             if (ch == '\\') { i++; continue; }
-            if (ch == '"' && depth == 1 && o == '{') quotes = !quotes;
-            if (quotes) continue;
             if (ch == o) depth++;
             else if (ch == c && --depth == 0) return i;
+        }
+        return -1;
+    }
+
+    // Returns the index of the brace or quote that closes the value opened at start, or -1.
+    // Quotes inside braces do not end a quoted value, and quotes never hide braces.
+    private static int ValueEnd(string text, int start)
+    {
+        int depth = 0;
+        for (int i = start + 1; i < text.Length; i++)
+        {
+            char ch = text[i];
+            if (ch == '\\') { i++; continue; }
+            if (ch == '{') depth++;
+            else if (ch == '}') { if (--depth < 0 && text[start] == '{') return i; }
+            else if (ch == '"' && depth <= 0 && text[start] == '"') return i;
         }
         return -1;
     }
@@ -107,7 +119,7 @@ public static class BibTex
             string value;
             if (start < body.Length && (body[start] == '{' || body[start] == '"'))
             {
-                int end = body[start] == '{' ? Matching(body, start, '{', '}') : body.IndexOf('"', start + 1);
+                int end = ValueEnd(body, start);
                 if (end < 0) end = body.Length - 1;
                 value = body.Substring(start + 1, end - start - 1);
                 position = end + 1;
