@@ -294,7 +294,7 @@ public static class InlineParser
 
             // Every part must be an @key with a name, or the whole bracket stays text. For
             // example, [@a; @b] cites two sources.
-            if (ref_.StartsWith("@", StringComparison.Ordinal))
+            if (ref_.StartsWith("@", StringComparison.Ordinal) && At(close + 1) != '(')
             {
                 var cite = new CiteInline();
                 foreach (string part in ref_.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
@@ -310,7 +310,7 @@ public static class InlineParser
             }
             // [#id] is a cross-reference only when the id uses letters, digits, '-', '_', ':' or
             // '.'.
-            if (ref_.StartsWith("#", StringComparison.Ordinal) && ref_.Length > 1 && ref_.Skip(1).All(ch => char.IsLetterOrDigit(ch) || ch == '-' || ch == '_' || ch == ':' || ch == '.'))
+            if (ref_.StartsWith("#", StringComparison.Ordinal) && ref_.Length > 1 && At(close + 1) != '(' && ref_.Skip(1).All(ch => char.IsLetterOrDigit(ch) || ch == '-' || ch == '_' || ch == ':' || ch == '.'))
             {
                 Flush(items);
                 items.Add(new RefInline(ref_.Substring(1)));
