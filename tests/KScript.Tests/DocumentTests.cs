@@ -173,6 +173,19 @@ public class DocumentTests
     }
 
     [Fact]
+    public void StrayLatexEndIsASyntaxError()
+    {
+        var error = Assert.Throws<KScriptException>(() => Run(Folder(), """
+            <import package="KScript.Document" />
+            <KScript.Document title="x" to="x.md"><Latex>One.
+            \end{itemize}
+            Two.</Latex></KScript.Document>
+            """));
+        Assert.Equal("Syntax", error.Type);
+        Assert.Contains(@"\end", error.Message);
+    }
+
+    [Fact]
     public void BibTexValuesMayHoldQuotes()
     {
         var dir = Folder();

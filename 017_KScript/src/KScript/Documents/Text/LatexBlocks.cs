@@ -303,6 +303,7 @@ public static class LatexBlocks
 
                 // Neither "\end" nor a list's next "\item" is consumed: Close or the list loop
                 // reads them. Open sections end with the environment.
+                if (command == "end" && environment == null) throw LatexBlocks.Error(@"An \end has no \begin before it.");
                 if (command == "end" || (command == "item" && inList)) { Flush(); return blocks; }
 
                 if (bare != null && Sections.TryGetValue(bare, out int level))
