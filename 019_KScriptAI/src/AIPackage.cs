@@ -120,7 +120,7 @@ public sealed class AIPackage : KScriptPackage
                 }
                 var request = new AiRequest
                 {
-                    Model = ModelName(run.Raw("model")),
+                    Model = ModelName(run.Has("model") ? run.Eval("model") : null),
                     System = run.Template("system"),
                     Tools = tools,
                     Schema = run.Has("schema") ? Schemas.FromValue(run.Eval("schema"), run.Module.ArgumentHint("llm", "schema")) : null,
