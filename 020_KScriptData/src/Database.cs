@@ -579,7 +579,7 @@ internal sealed class Database : IKObject
         catch (DbException error)
         {
             // A deferred constraint fails at the COMMIT, not at the statement, so it's translated the same way.
-            throw Dialect.Translate(error, null)!;
+            throw Dialect.Translate(error, null) ?? new KScriptException(error.Message, "Query", error);
         }
     }
 
