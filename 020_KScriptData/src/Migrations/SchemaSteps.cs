@@ -17,8 +17,8 @@ internal static class References
         TableSpec? target = c.References == table.Name ? table : schema.Table(c.References);
         if (target == null)
             throw new Runtime.KScriptException($"{table.Name}.{c.Name} points to {c.References}, but there is no table called {c.References} by then. Create it first.", "Migration");
-        // Without references_column it points to the target's first key column.
-        string? points = c.ReferencesColumn ?? target.Columns.FirstOrDefault(x => x.IsKey)?.Name;
+        // Without references_column it points to the target's key when that key is one column.
+        string? points = c.ReferencesColumn ?? (target.Columns.Count(x => x.IsKey) == 1 ? target.Columns.First(x => x.IsKey).Name : null);
         if (points == null)
             throw new Runtime.KScriptException($"{table.Name}.{c.Name} points to {c.References}, which has no key of one column. Say which column with references_column.", "Migration");
         if (target.Column(points) == null)
