@@ -312,8 +312,8 @@ public sealed partial class NetPackage : KScriptPackage
                     // A path with no folder part has nothing to create.
                     if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
                     using Stream source2 = response.Content.ReadAsStream(source.Token);
-                    using FileStream target = File.Create(temporary);
-                    source2.CopyToAsync(target, source.Token).GetAwaiter().GetResult();
+                    using (FileStream target = File.Create(temporary))
+                        source2.CopyToAsync(target, source.Token).GetAwaiter().GetResult();
                     File.Move(temporary, path, true);
                 }
                 catch (OperationCanceledException) when (!c.Interpreter.Options.Cancellation.IsCancellationRequested)
