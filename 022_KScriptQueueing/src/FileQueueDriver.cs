@@ -459,13 +459,13 @@ public sealed partial class FileQueueDriver : IBatchStore, IQueueDriver
     // Taking a lock is creating a file that may exist already, so of two servers
     // reaching here together exactly one gets the file, and the other finds the
     // key held. A lock that has run on past its moment is one whose job died
-    // without unlocking; it is removed and taken once more.
+    // without unlocking; its mark is replaced, under an open no one else shares.
     public bool Lock(string key, DateTime until, DateTime now)
     {
         var file = LockFile(key);
         Directory.CreateDirectory(LocksFolder);
-        // Two passes: the first creates the lock or finds an expired one, the second creates it
-        // after the expired one is removed.
+        // Two passes: the first creates the lock or takes over an expired one, the second runs
+        // only when the file was gone again before it could be opened.
         for (var attempt = 0; attempt < 2; attempt++)
         {
             try
@@ -479,19 +479,34 @@ public sealed partial class FileQueueDriver : IBatchStore, IQueueDriver
             }
             catch (IOException) when (File.Exists(file))
             {
-                string text;
+                FileStream held;
                 try
                 {
-                    text = File.ReadAllText(file);
+                    // Opened for itself alone, so a creator still writing its mark, or another worker
+                    // taking over the same lock, keeps this one out.
+                    held = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
                 }
+                catch (FileNotFoundException) { continue; }
                 catch (IOException) { return false; }
-                // A mark still ahead of now means the holder is within its time. Only past that is
-                // the file removed and CreateNew tried again.
-                if (Dates.ReadStored(text) is { } mark && mark > now)
+                using (held)
                 {
-                    return false;
+                    string text;
+                    using (var reader = new StreamReader(held, System.Text.Encoding.UTF8, false, 1024, true))
+                    {
+                        text = reader.ReadToEnd();
+                    }
+                    // A mark still ahead of now means the holder is within its time. Only past that is
+                    // the mark replaced with this one, under the same open.
+                    if (Dates.ReadStored(text) is { } mark && mark > now)
+                    {
+                        return false;
+                    }
+                    var fresh = System.Text.Encoding.UTF8.GetBytes(until.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture));
+                    held.SetLength(0);
+                    held.Position = 0;
+                    held.Write(fresh, 0, fresh.Length);
+                    return true;
                 }
-                File.Delete(file);
             }
         }
         return false;
