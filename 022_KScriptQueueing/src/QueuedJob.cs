@@ -38,7 +38,7 @@ public sealed class QueuedJob
     }
 
     /// <summary>A copy made through the storage form, so changing it leaves this job as it is.</summary>
-    public QueuedJob Copy() => FromMap(ToMap());
+    public QueuedJob Copy() => FromJson(ToJson());
 
     /// <summary>The storage form, which ToJson writes out as JSON.</summary>
     public KHashable ToMap()
