@@ -43,7 +43,7 @@ public sealed class UISession
 	/// <summary>The components drawn in the current draw. There can't be any two the same.</summary>
 	private readonly HashSet<(MarkupElement, string)> drawn = new();
 
-	/// <summary>How many times each element has been started this time round. Used to tell the loop iterations apart.</summary>
+	/// <summary>How many times each element has been started with no id this time round. Used to tell the loop iterations apart.</summary>
 	private readonly Dictionary<MarkupElement, int> counts = new();
 
 	/// <summary>Everything the draw draws, loaded once.</summary>
@@ -96,7 +96,10 @@ public sealed class UISession
 		// Counts are cleared at the start of each draw, so the nth unkeyed use of an element gets
 		// the same key in every draw. For example, the third <Row> with no id is "#3" each time
 		// and finds the state it had last time.
-		counts[element] = counts.GetValueOrDefault(element) + 1;
+		if (id == null)
+		{
+			counts[element] = counts.GetValueOrDefault(element) + 1;
+		}
 		// The "id " prefix keeps ids apart from counts, so an id written as "#1" becomes "id #1"
 		// and cannot take the state of the first unkeyed component.
 		var key = (element, id != null ? "id " + Values.ToStr(id) : "#" + counts[element]);
