@@ -269,6 +269,9 @@ public sealed class WindowView
                 if (n.Flag("scroll"))
                 {
                     var scroll = border.Child as ScrollViewer ?? new ScrollViewer();
+                    // A control can have only one parent. A panel shown without scroll must leave
+                    // the Border before it becomes the ScrollViewer's content.
+                    if (ReferenceEquals(border.Child, panel)) border.Child = null;
                     if (!ReferenceEquals(scroll.Content, panel)) scroll.Content = panel;
                     if (!ReferenceEquals(border.Child, scroll)) border.Child = scroll;
                 }

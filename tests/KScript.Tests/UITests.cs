@@ -117,6 +117,44 @@ public class UITests
     }
 
     [Fact]
+    public void ColumnTakesScrollAfterItWasShownWithout()
+    {
+        EnsureDisplay();
+        int scrollers = 0;
+        Exception? failure = null;
+        var opened = typeof(DesktopHost).GetField("Opened", BindingFlags.NonPublic | BindingFlags.Static)!;
+        opened.SetValue(null, (Action<Window>)(window => new Thread(() =>
+        {
+            try
+            {
+                Thread.Sleep(500);
+                Dispatcher.UIThread.Invoke(() => window.GetVisualDescendants().OfType<Button>().Single().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)));
+                Thread.Sleep(500);
+                scrollers = Dispatcher.UIThread.Invoke(() => window.GetVisualDescendants().OfType<ScrollViewer>().Count());
+            }
+            catch (Exception e) { failure = e; }
+            Dispatcher.UIThread.Post(window.Close);
+        }) { IsBackground = true }.Start()));
+        try
+        {
+            new Interpreter(KScriptHost.ForText(new StringWriter()), PackageRegistry.Default).RunText("""
+                <kscript>
+                  <import package="KScript.UI" />
+                  <KScript.Window title="KScript scroll test">
+                    <let name="long" value="false" />
+                    <Button on_click="$long = true">Scroll</Button>
+                    <Column scroll="{$long}"><Text>one</Text></Column>
+                  </KScript.Window>
+                </kscript>
+                """, Path.Combine(Path.GetTempPath(), "scroll.ks.xml"));
+            Assert.Null(failure);
+            // The window's own surface scrolls, and now the column too.
+            Assert.Equal(2, scrollers);
+        }
+        finally { opened.SetValue(null, null); }
+    }
+
+    [Fact]
     public void ItemOutsideAWindowIsRefused()
     {
         var error = Assert.Throws<KScriptException>(() => new Interpreter(KScriptHost.ForText(new StringWriter()), PackageRegistry.Default)
