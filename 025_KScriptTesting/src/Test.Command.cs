@@ -34,6 +34,8 @@ public static class TestCommand
       var arg = args[i];
       // Skip the values of flags that take one, so "--filter foo" doesn't make foo the target.
       if (arg is "--filter" or "-f" or "--timeout" or "--junit") { i++; continue; }
+      // A git base after --changed is not the target, the way runTests reads it.
+      if (arg == "--changed" && i + 1 < args.Length && !args[i + 1].StartsWith("-", StringComparison.Ordinal) && !File.Exists(Path.Combine(cwd, args[i + 1])) && !Directory.Exists(Path.Combine(cwd, args[i + 1]))) { i++; continue; }
       if (!args[i].StartsWith('-')) target = args[i];
     }
     var start = target == null ? cwd : Path.GetFullPath(Path.Combine(cwd, target));
@@ -129,6 +131,7 @@ public static class TestCommand
     // failures included, goes on to watch.
     if (!watch || first == 2 || first == 130) return first;
     var cli = new CliOutput(output, color);
+    watchIgnoredReport = junit == null ? null : Path.GetFullPath(junit);     // The report a run writes is not a change to run again for
     return Watch(paths, cwd, cli, cancellation, () => runOnce());
 
     // One complete discovery / run / report pass; returns its exit code (2 is bad usage and never reaches a watch's loop)
@@ -267,6 +270,9 @@ public static class TestCommand
   /// </summary>
   internal static int WatchQuietMilliseconds = 300;
 
+  /// <summary>The full path of the JUnit report a watched run writes, which the watch does not treat as a change.</summary>
+  [ThreadStatic] private static string? watchIgnoredReport;
+
   /// <summary>
   /// Re-runs on every save until interrupted: watches the project folder,
   /// waits out editor save bursts, then blanks the terminal and runs again.
@@ -289,11 +295,13 @@ public static class TestCommand
 
     // Watcher events arrive on other threads; the loop below consumes them on this one.
     var pending = new System.Collections.Concurrent.BlockingCollection<string>();
+    var report = watchIgnoredReport;
     using var watcher = new FileSystemWatcher(root) { IncludeSubdirectories = true, NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite };
     var queue = (string path) =>
     {
       var relative = Path.GetRelativePath(root, path).Replace('\\', '/');
       if (IgnoredByWatch(relative)) return;
+      if (report != null && string.Equals(Path.GetFullPath(path), report, StringComparison.OrdinalIgnoreCase)) return;
       pending.Add(relative);     // BlockingCollection is the cross-thread synchronization primitive
     };
     watcher.Changed += (_, e) => queue(e.FullPath);

@@ -112,6 +112,38 @@ public class TestingTests
     }
 
     [Fact]
+    public void ChangedWithABaseRunsInTheTestEnvironment()
+    {
+        string root = Project();
+        File.WriteAllText(Path.Combine(root, "kscript.json"), "{ \"name\": \"demo\", \"test\": { \"env\": \"testing\" } }");
+        string envTest = Path.Combine(root, "tests", "env.test.ks.xml");
+        File.WriteAllText(envTest, "<kscript>\n  <test name=\"env\">\n    <expect value=\"@env('KSCRIPT_ENV')\" equals=\"'testing'\" />\n  </test>\n</kscript>\n");
+        foreach (var git in new[] { "init -q", "-c user.email=t@t -c user.name=t add -A", "-c user.email=t@t -c user.name=t commit -qm start" })
+            Process.Start(new ProcessStartInfo("git", git) { WorkingDirectory = root })!.WaitForExit();
+        File.AppendAllText(envTest, "\n");
+        Assert.Contains("✓ env", Test(root, "--changed", "HEAD").Output);
+    }
+
+    [Fact]
+    public void WatchDoesNotRunAgainForItsOwnJUnitReport()
+    {
+        string root = Project();
+        var text = new StringWriter();
+        var output = TextWriter.Synchronized(text);
+        using var stop = new CancellationTokenSource();
+        var watching = Task.Run(() => TestCommand.Run(["--all", "--watch", "--junit", Path.Combine(root, "report.xml")], output, output, stop.Token, color: false, workingDirectory: root));
+        string Seen() { lock (output) return text.ToString(); }
+        int Runs() => Seen().Split("Duration:").Length - 1;
+        for (int i = 0; i < 100 && !Seen().Contains("Watching for changes"); i++) Thread.Sleep(100);
+        File.AppendAllText(Path.Combine(root, "lib", "text.ks.xml"), "\n");
+        for (int i = 0; i < 100 && Runs() < 2; i++) Thread.Sleep(100);
+        Thread.Sleep(2000);
+        stop.Cancel();
+        watching.Wait();
+        Assert.Equal(2, Runs());
+    }
+
+    [Fact]
     public void TimeoutFailsASlowTest()
     {
         string root = Project();
