@@ -506,7 +506,7 @@ public sealed class TestPackage : KScriptPackage
                 if (Values.Unwrap(value) is not double actual)
                     throw Failure(run, $"Expected {valueText} to be a number close to {Values.FormatNumber(near)}, {but}.", "value");
                 // Math.Abs lets a negative within act like its positive value.
-                if (Math.Abs(actual - near) > Math.Abs(within))
+                if (double.IsNaN(actual) || Math.Abs(actual - near) > Math.Abs(within))
                     throw Failure(run, $"Expected {valueText} to be within {Values.FormatNumber(Math.Abs(within))} of {Values.FormatNumber(near)}, {but}, which is {Values.FormatNumber(Math.Abs(actual - near))} away.", "value");
                 break;
 

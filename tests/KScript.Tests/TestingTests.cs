@@ -154,6 +154,16 @@ public class TestingTests
     }
 
     [Fact]
+    public void CloseToFailsOnNaN()
+    {
+        string root = Project();
+        File.WriteAllText(Path.Combine(root, "tests", "nan.test.ks.xml"), "<kscript>\n  <import package=\"KScript.Math\" />\n  <test name=\"root of -1\">\n    <expect value=\"@sqrt(-1)\" close_to=\"0\" />\n  </test>\n</kscript>\n");
+        var (code, output) = Test(root, Path.Combine(root, "tests", "nan.test.ks.xml"));
+        Assert.Equal(1, code);
+        Assert.Equal("Tests:    1 failed, 1 total", Tests(output));
+    }
+
+    [Fact]
     public void UnknownFlagIsRefused() => Assert.Equal(2, Test(Project(), "--everything").Code);
 
     [Fact]
