@@ -147,7 +147,7 @@ public sealed class KScriptLanguageServer
             {
                 // -32700 is JSON-RPC's parse error. The id is null because it couldn't be read
                 // from the bad text.
-                connection.SendError(null, -32700, "Invalid JSON.");
+                connection.SendError(null, ErrorCodes.ParseError, "Invalid JSON.");
                 continue;
             }
             message = incomingMessage.Message;
@@ -178,7 +178,7 @@ public sealed class KScriptLanguageServer
             if (messageId is not null)
             {
                 if (handled) connection.SendResponse(messageId, result);
-                else connection.SendError(messageId, -32601, $"Unhandled method {method}.");
+                else connection.SendError(messageId, ErrorCodes.MethodNotFound, $"Unhandled method {method}.");
             }
         }
         catch (LspException error) { if (messageId is not null) connection.SendError(messageId, error.Code, error.Message); }
@@ -186,7 +186,7 @@ public sealed class KScriptLanguageServer
         {
             // -32603 is JSON-RPC's internal error. LspException codes above go back as raised and
             // are not logged.
-            if (messageId is not null) connection.SendError(messageId, -32603, error.Message);
+            if (messageId is not null) connection.SendError(messageId, ErrorCodes.InternalError, error.Message);
             Log($"Error handling {method}: {error}");
         }
         }
@@ -215,12 +215,12 @@ public sealed class KScriptLanguageServer
             if (sent == "$/cancelRequest")
             {
                 // A cancellation applies to every method, whatever its document.
-                if (request!["params"]?["id"]?.ToJsonString() == key) return (-32800, "Cancelled.");
+                if (request!["params"]?["id"]?.ToJsonString() == key) return (ErrorCodes.RequestCancelled, "Cancelled.");
             }
             else if (sent == "textDocument/didChange" && uri is not null && aboutTheDocumentBeingEdited)
             {
                 // A change to any other document leaves the request as it is.
-                if (request!["params"]?["textDocument"]?["uri"]?.GetValue<string>() == uri) return (-32801, "The document has changed since this was asked.");
+                if (request!["params"]?["textDocument"]?["uri"]?.GetValue<string>() == uri) return (ErrorCodes.ContentModified, "The document has changed since this was asked.");
             }
         }
         return null;
@@ -233,7 +233,7 @@ public sealed class KScriptLanguageServer
         // dropped.
         if (!initialized && method != "initialize")
         {
-            if (isRequest) throw new LspException(-32002, "The server has not been initialized.");
+            if (isRequest) throw new LspException(ErrorCodes.ServerNotInitialized, "The server has not been initialized.");
             return null;
         }
         switch (method)
@@ -731,7 +731,7 @@ public sealed class KScriptLanguageServer
         if (analysis is null) return null;
         // -32803 is LSP's RequestFailed, and the client shows its message as it stands.
         var result = service.Rename(analysis, Offset(analysis.Source, p!["position"]!), p["newName"]?.GetValue<string>());
-        if (result.Error != null) throw new LspException(-32803, result.Error); // RequestFailed — shown as-is
+        if (result.Error != null) throw new LspException(ErrorCodes.RequestFailed, result.Error); // RequestFailed — shown as-is
         return RenameEdit(doc!, analysis, result);
     }
 
