@@ -116,7 +116,7 @@ public sealed class SeededRandom : IKObject
         double n = call.Num(index);
         // Above 2^53 a double cannot hold every whole number; infinity also fails here, since its
         // Floor equals itself.
-        if (double.IsNaN(n) || n != System.Math.Floor(n) || System.Math.Abs(n) > 9007199254740992.0)
+        if (double.IsNaN(n) || n != System.Math.Floor(n) || System.Math.Abs(n) > WholeNumbers.SafeLimit)
             throw call.Error($"->int() needs {name} to be a whole number, but got {Values.FormatNumber(n)}.", "Argument");
         return n;
     }

@@ -489,7 +489,7 @@ internal sealed partial class FastBlocks
         /// The default bound 9007199254740991 is 2^53 - 1, the largest integer a double holds
         /// exactly.
         /// </summary>
-        public FVal(FType type, Expression e, bool elem = false, bool constant = false, FVar? variable = null, ExprNode? site = null, bool real = false, double bound = 9007199254740991d) {
+        public FVal(FType type, Expression e, bool elem = false, bool constant = false, FVar? variable = null, ExprNode? site = null, bool real = false, double bound = WholeLimit) {
             Type = type;
             Bound = bound;
             // An Int value always counts as Real.
@@ -506,7 +506,7 @@ internal sealed partial class FastBlocks
         /// Number-typed arithmetic may be done in doubles on the generic path, so it carries an exactness
         /// bound rather than pretending to be an integer for every value.
         public static FVal Num(Expression e) => new(FType.Num, e);
-        public static FVal Int(Expression e, double bound = 9007199254740991d) => new(FType.Int, e, bound: bound);
+        public static FVal Int(Expression e, double bound = WholeLimit) => new(FType.Int, e, bound: bound);
         public static FVal Flag(Expression e) => new(FType.Bool, e);
     }
 

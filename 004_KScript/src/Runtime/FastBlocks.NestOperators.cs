@@ -219,7 +219,7 @@ internal sealed partial class FastBlocks
                 // 2^53 is where doubles stop holding every whole number. A result at or beyond it
                 // falls back.
                 run.Code.Add(Expression.IfThen(
-                    Expression.Not(Expression.LessThan(Expression.Call(AbsMethod, result), Expression.Constant(9007199254740992.0))),
+                    Expression.Not(Expression.LessThan(Expression.Call(AbsMethod, result), Expression.Constant(WholeNumbers.SafeLimit))),
                     run.Fail));
                 break;
             case "/":
@@ -265,7 +265,7 @@ internal sealed partial class FastBlocks
     {
         return Expression.Not(Expression.LessThan(
             Expression.Call(AbsMethod, Expression.Convert(l, typeof(double))),
-            Expression.Constant(9007199254740992.0)));
+            Expression.Constant(WholeNumbers.SafeLimit)));
     }
 
     // 64-bit whole arithmetic. Each result whose bound cannot be proven in
@@ -332,7 +332,7 @@ internal sealed partial class FastBlocks
                     run.Code.Add(Expression.IfThen(
                         Expression.Not(Expression.LessThan(
                             Expression.Call(AbsMethod, Expression.Multiply(Expression.Convert(x, typeof(double)), Expression.Convert(y, typeof(double)))),
-                            Expression.Constant(9007199254740992.0))),
+                            Expression.Constant(WholeNumbers.SafeLimit))),
                         run.Fail));
                 run.Code.Add(Expression.Assign(result, Expression.Multiply(x, y)));
                 // A zero product with a negative operand is negative zero in double; the sign bit

@@ -421,7 +421,7 @@ internal sealed partial class FastBlocks
                     throw NotFast.Instance;
                 }
                 // The last argument is 2^53-1, the largest integer a double holds exactly.
-                resolved = Binary(compound!, new FVal(v.Type, v.Local(run.N), false, false, v, null, false, 9007199254740991.0), resolved, run);
+                resolved = Binary(compound!, new FVal(v.Type, v.Local(run.N), false, false, v, null, false, WholeLimit), resolved, run);
             }
             Store(v, resolved, run);
         }

@@ -121,7 +121,7 @@ internal sealed partial class FastBlocks
                     // 9007199254740992 is 2^53. At or above it a double can no longer hold every
                     // integer, so such sums, differences and products take the slow path. NaN
                     // fails this test and stays on the fast path.
-                    code.Add(Expression.IfThen(Expression.GreaterThanOrEqual(Expression.Call(AbsMethod, wide), Expression.Constant(9007199254740992d)), Expression.Goto(takeSlowly)));
+                    code.Add(Expression.IfThen(Expression.GreaterThanOrEqual(Expression.Call(AbsMethod, wide), Expression.Constant(WholeNumbers.SafeLimit)), Expression.Goto(takeSlowly)));
                     break;
                 case "/":
                     // A zero divisor takes the slow path here instead of yielding infinity or NaN.

@@ -122,9 +122,9 @@ public sealed partial class Interpreter
     /// <summary>The lean core of the ordinary operators between ordinary numbers.</summary>
     internal static object? PlainNumbers(string op, double x, double y) => op switch
     {
-        "+" => Math.Abs(x + y) >= 9007199254740992d ? null : Boxes.Of(x + y),
-        "-" => Math.Abs(x - y) >= 9007199254740992d ? null : Boxes.Of(x - y),
-        "*" => Math.Abs(x * y) >= 9007199254740992d ? null : Boxes.Of(x * y),
+        "+" => Math.Abs(x + y) >= WholeNumbers.SafeLimit ? null : Boxes.Of(x + y),
+        "-" => Math.Abs(x - y) >= WholeNumbers.SafeLimit ? null : Boxes.Of(x - y),
+        "*" => Math.Abs(x * y) >= WholeNumbers.SafeLimit ? null : Boxes.Of(x * y),
         "<" => Boxes.Of(x.CompareTo(y) < 0),
         "<=" => Boxes.Of(x.CompareTo(y) <= 0),
         ">" => Boxes.Of(x.CompareTo(y) > 0),
