@@ -238,14 +238,14 @@ internal sealed partial class FastBlocks
     };
 
     /// <summary>A range of whole numbers held exactly: -limit up to limit, twice limit wide.</summary>
-    private struct iv
+    private struct ExactRange
     {
         public Expression limit;
         public Expression twice;
     }
 
     /// <summary>True when a whole number lies outside the range: one unsigned compare of x + limit against twice.</summary>
-    private static Expression xx(Expression x, ref iv range) =>
+    private static Expression OutsideRange(Expression x, ref ExactRange range) =>
         Expression.GreaterThanOrEqual(Expression.Convert(Expression.Add(x, range.limit), typeof(ulong)), range.twice);
 
     private sealed partial class BlockTable

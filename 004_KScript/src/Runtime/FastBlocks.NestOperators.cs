@@ -366,11 +366,11 @@ internal sealed partial class FastBlocks
 
             case "~/":
                 bound = bx;
-                iv range;
+                ExactRange range;
                 range.limit = Expression.Constant(4503599627370496L);
                 range.twice = Expression.Constant(9007199254740992ul);
                 run.Code.Add(Expression.IfThen(
-                    Expression.OrElse(Expression.OrElse(xx(x, ref range), xx(y, ref range)), Expression.Equal(y, zero)),
+                    Expression.OrElse(Expression.OrElse(OutsideRange(x, ref range), OutsideRange(y, ref range)), Expression.Equal(y, zero)),
                     run.Fail));
                 // 0 divided by a negative number is negative zero in double arithmetic.
                 run.Code.Add(Expression.IfThen(
