@@ -320,7 +320,7 @@ public sealed partial class LanguageService
         ContentRules.StepsHolder(parent, name => Catalog.GetElement(name));
 
     // At a fence's opening line every language tag is a candidate: nothing else is legal after the three
-    // backticks. Tags only play in Ksml.
+    // backticks. Tags only play in the code syntax.
     private static List<CompletionItem>? FenceTagCompletions(DocumentAnalysis analysis, int offset)
     {
         if (analysis.Markup.Syntax != KScript.Syntax.Markup.SourceSyntax.Code) return null;

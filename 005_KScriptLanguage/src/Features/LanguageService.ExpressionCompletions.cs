@@ -250,7 +250,7 @@ public sealed partial class LanguageService
             // non-code region gets an empty list at the end of this block.
             var generic = region.Kind == RegionKind.Template && analysis.Kind == DocumentKind.Page
                 && region.Attribute == null;
-            // #5: no sigil in a template file
+            // no sigil in a template file
             if (generic && previous == '$')
                 return VariableCompletions(analysis, offset, replace, withSigil: false);
             if (generic && previous == '@')
@@ -271,7 +271,7 @@ public sealed partial class LanguageService
         if (previous == '$')
             return VariableCompletions(analysis, offset, replace, withSigil: false);
 
-        // value position of a string-keyed record field: options (1 but not 2, #10)
+        // value position of a string-keyed record field: options
         if (previous is ' ' or '(' or ',' or ':' or '[')
         {
             var fieldValues = FieldArgumentCompletions(analysis, region, index);
@@ -308,7 +308,7 @@ public sealed partial class LanguageService
         if (pipe < start && pipe >= 2 && text[pipe - 1] == '>' && text[pipe - 2] == '-')
             return MethodCompletions(analysis, region, pipe - 2, replace, false);
 
-        // 'catch err X' names an error type, optionally filtered by the word (#3)
+        // 'catch err X' names an error type, optionally filtered by the word
         if (AfterWord(text, start, "catch")) return ErrorTypeCompletions(analysis, offset, replace);
         // 'throw TypeName' names any error type (built-in or declared)
         if (AfterWord(text, start, "throw")) return ErrorTypeCompletions(analysis, offset, replace);
@@ -380,7 +380,7 @@ public sealed partial class LanguageService
         var results = new List<CompletionItem>();
         // no expression starter is valid in a template file: bare identifiers, function
         // names and project names come from @-commands, $variables and model-loading
-        // @include asserts (#13)
+        // @include asserts
         if (template) return results;
         results.AddRange(VariableCompletions(analysis, offset, replace,
             withSigil: true, preferModels));
@@ -428,7 +428,7 @@ public sealed partial class LanguageService
                 .SelectMany(s => s.Members.Values).Where(m => m.IsTypeDeclaration && m.Shape.Kind == "model"));
         }
 
-        // nearest locals first; everything else stays alphabetical (#12)
+        // nearest locals first; everything else stays alphabetical
         var nearest = symbols
             .Where(s => s.Kind is not SymbolKind.BuiltIn and not SymbolKind.FrontMatter)
             .OrderByDescending(s => s.DeclarationSpan.Start)
