@@ -123,7 +123,7 @@ public sealed class TerminalPackage : KScriptPackage
                 {
                     // The width is returned as a double, the script's number type. Output that
                     // isn't a terminal, or a width that can't be read, gives 80.
-                    try { return c.Host.IsInteractive ? (object)(double)c.Host.TerminalWidth : 80.0; }
+                    try { return c.Host.IsInteractive ? c.Host.TerminalWidth : 80.0; }
                     catch (IOException) { return 80.0; }
                 });
             p.Command("is_terminal", "", "True when a person is at a terminal, false when input or output is redirected (a pipe, a file, a test). Use it to skip animations and prompts.", "bool", c => c.Host.IsInteractive,

@@ -171,7 +171,7 @@ public sealed class ProjectGuide
             var element = symbol.DeclaringElement;
             // Only direct children of the first root element count; nested declarations are
             // ignored.
-            if (element is null || element.Parent != (MarkupNode?)root) continue;
+            if (element is null || element.Parent != root) continue;
             if (!Declares.Contains(element.Name)) continue;
             if (analysis.ExternalDeclarations.ContainsKey(symbol)) continue;
             if (symbol.Kind == SymbolKind.Import) continue;

@@ -67,8 +67,8 @@ internal static class Owners
         // obtain one.
         bool generated = key != null && (key.DefaultNode != null || key.DefaultText != null);
         var values = new Dictionary<string, object?>(StringComparer.Ordinal);
-        return Values.ToStr(Values.Unwrap(((IReadOnlyDictionary<string, object?>)(generated
-            ? Records.Prepare(call, guests, values, true) : Records.Create(call, guests, values, true))).GetValueOrDefault(guests.Key)))!;
+        return Values.ToStr(Values.Unwrap((generated
+            ? Records.Prepare(call, guests, values, true) : Records.Create(call, guests, values, true)).GetValueOrDefault(guests.Key)))!;
     }
 
     // What a cookie should be to be a Guest id: whatever the model's key is.

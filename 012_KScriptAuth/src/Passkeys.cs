@@ -140,7 +140,7 @@ public static class Passkeys
             ServerDomain = rp,
             ServerName = auth.App.Name,
             Origins = new HashSet<string> { origin },
-            Timeout = (uint)(Lifetime * 1000),
+            Timeout = Lifetime * 1000,
             ChallengeSize = 32,
         });
         if (options_step)

@@ -108,7 +108,7 @@ public sealed class MemoryCacheStore : CacheStore
             _ => ((double?)1d, (DateTime?)expiresIfNew),
             (_, old) => old.Expires is not null && old.Expires <= now
                 ? ((double?)1d, (DateTime?)expiresIfNew)  //past its time, it counts back from nothing
-                : (Number(key, old.Value) + 1, (DateTime?)old.Expires)); //its own expiry: hits don't push it back
+                : (Number(key, old.Value) + 1, old.Expires)); //its own expiry: hits don't push it back
         Prune();
         return ((double)result.Value!, result.Expires);
     }

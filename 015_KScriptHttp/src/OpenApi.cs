@@ -70,7 +70,7 @@ public static class OpenApi
             Dictionary<string, object?> item = (Dictionary<string, object?>)pathItem;
             // A route with no methods is described under all five listed methods; HEAD and OPTIONS
             // are never added this way.
-            foreach (string method in route.Methods.Count > 0 ? (IReadOnlyList<string>)route.Methods : AnyMethods)
+            foreach (string method in route.Methods.Count > 0 ? route.Methods : AnyMethods)
             {
                 string verb = method.ToLowerInvariant();
                 // Only the first route for a path and method becomes the operation, so route table

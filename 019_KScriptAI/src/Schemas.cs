@@ -115,7 +115,7 @@ internal static class Schemas
         {
             // An untyped parameter counts as "any". A null schema becomes {}, which accepts any
             // value.
-            var schema = (Dictionary<string, object?>?)Shapes.SchemaFor(p.Type ?? "any", fn, definitions, "#/$defs/")
+            var schema = Shapes.SchemaFor(p.Type ?? "any", fn, definitions, "#/$defs/")
                 ?? new Dictionary<string, object?>();
             properties[p.Name] = ToJson(schema);
         }

@@ -696,7 +696,7 @@ public sealed class DataPackage : KScriptPackage
                         KScript.Runtime.Record record = Records.Create(c, relation.Target, values, save: true);
 
                         // The parent's loaded relation is out of date now.
-                        ((Dictionary<string, object?>)q.Parent).Remove(relation.Name);
+                        q.Parent.Remove(relation.Name);
                         return record;
                     }
                     case RelationKind.ManyToMany:
@@ -752,7 +752,7 @@ public sealed class DataPackage : KScriptPackage
                 // The second map is optional. Absent or null, the new record is made from the
                 // match fields alone.
                 return Records.Create(c, q.Model!,
-                    Merged(match, c.Has(1) && c.Arg(1) != null ? (Dictionary<string, object?>)c.Map(1) : null),
+                    Merged(match, c.Has(1) && c.Arg(1) != null ? c.Map(1) : null),
                     save: true);
             }),
         new("first_or_new", "match: map, values?: map",
@@ -768,7 +768,7 @@ public sealed class DataPackage : KScriptPackage
                 // Records.Prepare is used here, not Create, so the record is built and checked but
                 // left for the caller's ->save().
                 return Records.Prepare(c, q.Model!,
-                    Merged(match, c.Has(1) && c.Arg(1) != null ? (Dictionary<string, object?>)c.Map(1) : null),
+                    Merged(match, c.Has(1) && c.Arg(1) != null ? c.Map(1) : null),
                     true);
             }),
         new("update_or_create", "match: map, values?: map",
@@ -778,7 +778,7 @@ public sealed class DataPackage : KScriptPackage
             {
                 Dictionary<string, object?> match = c.Map(0);
                 Dictionary<string, object?> values = c.Has(1) && c.Arg(1) != null
-                    ? (Dictionary<string, object?>)c.Map(1) : new Dictionary<string, object?>(StringComparer.Ordinal);
+                    ? c.Map(1) : new Dictionary<string, object?>(StringComparer.Ordinal);
                 // The lookup and the update or create run inside one transaction on the model's
                 // own database. Both writes are kept or undone together with the read they depend
                 // on.
@@ -808,7 +808,7 @@ public sealed class DataPackage : KScriptPackage
                 int count = Count(c.Arg(0, "count"), "->fake_many()'s count");
                 Dictionary<string, object?> values = new(StringComparer.Ordinal);
                 // Arguments after the count must be maps. Later maps overwrite earlier keys.
-                foreach (object? extra in ((IReadOnlyList<object?>)c.Args).Skip(1))
+                foreach (object? extra in c.Args.Skip(1))
                     if (Values.Unwrap(extra) is not Dictionary<string, object?> map)
                         throw new KScriptException($"->fake_many() takes a count, then a map of values " +
                             $"or names and values, not {Values.Describe(extra)}.",

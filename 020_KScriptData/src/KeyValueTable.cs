@@ -304,7 +304,7 @@ public sealed class KeyValueTable
                 // The names are 1-based to match the @p1, @p2 placeholders in the SQL.
                 p.ParameterName = "@p" + (i + 1).ToString(CultureInfo.InvariantCulture);
                 // ADO.NET sends SQL NULL only for DBNull.Value, not for a plain null.
-                p.Value = parameters[i] ?? (object)DBNull.Value;
+                p.Value = parameters[i] ?? DBNull.Value;
                 command.Parameters.Add(p);
             }
             return command;

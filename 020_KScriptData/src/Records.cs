@@ -242,7 +242,7 @@ internal static class Records
     internal static Record Prepare(CallContext call, ModelInfo model, Dictionary<string, object?> values, bool fillable = true)
     {
         var fill = (fillable ? Fillable(model, values) : values)
-            .ToDictionary(kv => kv.Key, kv => kv.Value is BareWord w ? (object?)w.Name : kv.Value, StringComparer.Ordinal);
+            .ToDictionary(kv => kv.Key, kv => kv.Value is BareWord w ? w.Name : kv.Value, StringComparer.Ordinal);
         // Gets the unfiltered values, so an owner given under a guarded name is still seen and
         // checked.
         if (model.IsOwned) FillOwner(call, model, values, fill);

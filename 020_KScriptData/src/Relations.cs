@@ -436,7 +436,7 @@ internal sealed partial class Relation
             {
                 case null: return;
                 case List<object?> list: foreach (var x in list) Key(x); return;
-                case KScript.Runtime.Record r when r.Type.Tag == (object)Target:
+                case KScript.Runtime.Record r when r.Type.Tag == Target:
                     keys.Add(r.GetValueOrDefault(Target.Key) ?? throw new KScript.Runtime.KScriptException($"->{method}() was given a {Target.Name} that hasn't been saved. Save it first, so it has a {Target.Key}.", "Value"));
                     break;
                 case KScript.Runtime.Record r:
@@ -455,7 +455,7 @@ internal sealed partial class Relation
     {
         var writer = new SqlWriter(db.Dialect).Append("SELECT ").Name(PivotTarget!).Append(" FROM ").Name(Pivot!)
             .Append(" WHERE ").Expr(new SqlBinary("=", new SqlColumn(PivotOwner!, PivotOwnerColumn), new SqlValue(owner! , PivotOwnerColumn)), false);
-        return db.Rows(call.Interpreter, writer.Build(), Pivot!).Select(r => (object?)Rows.FromDb(r[PivotTarget!], PivotTargetColumn)).ToList();
+        return db.Rows(call.Interpreter, writer.Build(), Pivot!).Select(r => Rows.FromDb(r[PivotTarget!], PivotTargetColumn)).ToList();
     }
 
     object SavedKey(KScript.Runtime.Record owner, string method) =>

@@ -318,7 +318,7 @@ public sealed class ResponseValue : IKObject, IConvertibleText {
       string.Equals(kv.Key, "Set-Cookie", StringComparison.OrdinalIgnoreCase));
     var values = (Values.Unwrap(entry.Value) as List<object?>) ??
       (Values.Unwrap(entry.Value) is null ? Enumerable.Empty<object?>() :
-        new object?[] { Values.Unwrap(entry.Value) }) as IEnumerable<object?>;
+        new object?[] { Values.Unwrap(entry.Value) });
     foreach (var raw in values) {
       // Only the name=value part before the first ';' is kept. For example, "session=abc; Path=/"
       // gives session → "abc". Entries without a name (eq ≤ 0) are skipped, and a later cookie

@@ -89,7 +89,7 @@ public sealed class QueueHandle : IKObject
             case "retry":
                 call.Host.CheckWrite("Retrying a failed job");
                 var all = call.Bool(1);
-                var id = call.Arg(0) is null ? (string?)null : Values.ToStr(call.Arg(0));
+                var id = call.Arg(0) is null ? null : Values.ToStr(call.Arg(0));
                 // Exactly one of an id or all: both, or neither, is an error.
                 if (all == (id is not null))
                 {

@@ -167,7 +167,7 @@ namespace KScript.UI
         public double? Number(string name)
         {
             object? value = Prop(name);
-            return value == null ? (double?)null : Values.ToNumber(value, $"<{Type} {name}>");
+            return value == null ? null : Values.ToNumber(value, $"<{Type} {name}>");
         }
 
         public string? String(string name)

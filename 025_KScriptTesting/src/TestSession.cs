@@ -80,10 +80,10 @@ public sealed class TestSession
     /// This returns null when no session is attached; the cast throws if Items is not a Dictionary.
     /// </summary>
     public static TestSession? Of(KScriptHost host) =>
-        ((Dictionary<string, object>)host.Items).TryGetValue(Key, out var v) ? v as TestSession : null;
+        host.Items.TryGetValue(Key, out var v) ? v as TestSession : null;
 
     /// <summary>
     /// An earlier session on the same host is replaced.
     /// </summary>
-    public void Attach(KScriptHost host) => ((Dictionary<string, object>)host.Items)[Key] = this;
+    public void Attach(KScriptHost host) => host.Items[Key] = this;
 }

@@ -230,7 +230,7 @@ public sealed partial class DebugAdapter
             .ToList();
         // Without a source path nothing is placed, and the requested lines are echoed back as
         // given.
-        var placed = path is null ? (IReadOnlyList<LineBreakpoint>)wanted : session.SetBreakpoints(path, wanted);
+        var placed = path is null ? wanted : session.SetBreakpoints(path, wanted);
 
         var verified = new JsonArray(placed.Select(b => (JsonNode)new JsonObject
         {

@@ -1695,7 +1695,7 @@ public sealed partial class ProjectConfig
                     // "auto" here means the same as serve.docker: "auto", leaving the choice to
                     // detection.
                     docker.Enabled = setting.Value.ValueKind == JsonValueKind.String && setting.Value.GetString() == "auto"
-                        ? (bool?)null
+                        ? null
                         : Bool(setting.Value, "serve.docker.enabled", config).GetValueOrDefault();
                     break;
                 case "build":

@@ -239,7 +239,7 @@ public static class Yaml {
                         // A merge key: its entry or entries take effect only if the
                         // mapping doesn't already say the same thing itself.
                         var sources = pair.Value is YamlDotNet.RepresentationModel.YamlSequenceNode sequence
-                            ? sequence.Children : (IList<YamlDotNet.RepresentationModel.YamlNode>)new[] { pair.Value };
+                            ? sequence.Children : new[] { pair.Value };
                         foreach (var source in sources)
                             if (FromNode(source, depth + 1) is Dictionary<string, object> taken)
                                 foreach (var entry in taken) map.TryAdd(entry.Key, entry.Value);

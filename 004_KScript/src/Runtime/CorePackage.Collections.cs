@@ -18,7 +18,7 @@ public sealed partial class CorePackage
                 // A callable argument is used as a predicate. Any other value is compared with ==
                 // in its wrapped form.
                 return match is ICallable predicate
-                    ? (double)L(t).Where((x, i) => Values.Truthy(Apply(c, predicate, x, i))).Count()
+                    ? L(t).Where((x, i) => Values.Truthy(Apply(c, predicate, x, i))).Count()
                     : (double)L(t).Count(x => Values.LooseEquals(x, c.Arg(0)));
             });
         p.Method(TYPE, "is_empty", "", "True when the list has no items.", "bool", (t, c) => L(t).Count == 0);

@@ -179,7 +179,7 @@ public sealed partial class CorePackage : KScriptPackage
                 // With one loop name a map yields {key, value} maps, so each="e" reads $e.key and
                 // $e.value. With two names it yields the bare values, and the keys travel
                 // separately in keyList.
-                items = keyed.Select(kv => names.Length > 1 ? kv.Value : (object)new Dictionary<string, object?> { ["key"] = kv.Key, ["value"] = kv.Value }).ToArray();
+                items = keyed.Select(kv => names.Length > 1 ? kv.Value : new Dictionary<string, object?> { ["key"] = kv.Key, ["value"] = kv.Value }).ToArray();
                 keyList = keyed.Keys.Cast<object?>().ToArray();
                 break;
             // A number loops a range starting at 0. The value is clamped first and then truncated,

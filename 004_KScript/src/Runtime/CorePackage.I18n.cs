@@ -153,11 +153,11 @@ public sealed partial class CorePackage : KScriptPackage
         var translator = Translator.For(interpreter.Host, module?.Directory ?? interpreter.Host.WorkingDirectory);
         // Set only when none is set yet, so later warnings about missing translations log through
         // the interpreter and module of the first caller.
-        translator.Missing ??= (Action<string, string>)((key, locale) =>
+        translator.Missing ??= (key, locale) =>
         {
             var logger = new LoggerValue(interpreter, module, "i18n");
             logger.Log(LogLevel.Warn, $"Missing translation '{key}' for {locale}", null);
-        });
+        };
         return translator;
     }
 }

@@ -240,7 +240,7 @@ public sealed partial class CorePackage : KScriptPackage
 		{
 			var row = rows[GridIndex(call, at, rows.Count, "row")];
 			// With a row, the column is bounded by that row's length, not by the widest row.
-			return wholeColumn ? row[GridIndex(call, column, row.Count, "column", $"Row {Values.ToStr(at)} has {row.Count} cell{(row.Count == 1 ? "" : "s")}")] : (object)row.ToList();
+			return wholeColumn ? row[GridIndex(call, column, row.Count, "column", $"Row {Values.ToStr(at)} has {row.Count} cell{(row.Count == 1 ? "" : "s")}")] : row.ToList();
 		}
 		if (wholeColumn)
 			return GridColumn(rows, GridIndex(call, column, widest, "column", widest == 0 ? null : $"The longest row has {widest} cell{(widest == 1 ? "" : "s")}"));

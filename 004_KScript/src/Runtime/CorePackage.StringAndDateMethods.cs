@@ -29,12 +29,12 @@ namespace KScript.Runtime
             // Counts non-overlapping occurrences from how much text removing them takes away. For
             // 'abab', counting 'ab' gives (4 - 0) / 2 = 2, and for 'aaa', counting 'aa' gives (3 -
             // 1) / 2 = 1. An empty match gives 0 so the division never runs on zero.
-            p.Method(t, "count_of", "match", "How many times a piece of text occurs.", "number", (v, c) => (object)(double)(c.Str(0).Length == 0 ? 0 : (S(v).Length - S(v).Replace(c.Str(0), "", StringComparison.Ordinal).Length) / c.Str(0).Length));
-            p.Method(t, "is_empty", "", "True when the text has zero characters.", "bool", (v, _) => (object)(S(v).Length == 0));
-            p.Method(t, "is_blank", "", "True when the text is empty or contains only whitespace.", "bool", (v, _) => (object)string.IsNullOrWhiteSpace(S(v)));
-            p.Method(t, "contains", "text, ignore_case?: bool", "True when the text contains this text. With ignore_case: true, upper and lower case match.", "bool", (v, c) => (object)S(v).Contains(c.Str(0), CaseOf(c, 1)));
-            p.Method(t, "starts_with", "text, ignore_case?: bool", "True when the text starts with this text. With ignore_case: true, upper and lower case match.", "bool", (v, c) => (object)S(v).StartsWith(c.Str(0), CaseOf(c, 1)));
-            p.Method(t, "ends_with", "text, ignore_case?: bool", "True when the text ends with this text. With ignore_case: true, upper and lower case match.", "bool", (v, c) => (object)S(v).EndsWith(c.Str(0), CaseOf(c, 1)));
+            p.Method(t, "count_of", "match", "How many times a piece of text occurs.", "number", (v, c) => (double)(c.Str(0).Length == 0 ? 0 : (S(v).Length - S(v).Replace(c.Str(0), "", StringComparison.Ordinal).Length) / c.Str(0).Length));
+            p.Method(t, "is_empty", "", "True when the text has zero characters.", "bool", (v, _) => S(v).Length == 0);
+            p.Method(t, "is_blank", "", "True when the text is empty or contains only whitespace.", "bool", (v, _) => string.IsNullOrWhiteSpace(S(v)));
+            p.Method(t, "contains", "text, ignore_case?: bool", "True when the text contains this text. With ignore_case: true, upper and lower case match.", "bool", (v, c) => S(v).Contains(c.Str(0), CaseOf(c, 1)));
+            p.Method(t, "starts_with", "text, ignore_case?: bool", "True when the text starts with this text. With ignore_case: true, upper and lower case match.", "bool", (v, c) => S(v).StartsWith(c.Str(0), CaseOf(c, 1)));
+            p.Method(t, "ends_with", "text, ignore_case?: bool", "True when the text ends with this text. With ignore_case: true, upper and lower case match.", "bool", (v, c) => S(v).EndsWith(c.Str(0), CaseOf(c, 1)));
             p.Method(t, "strip", "prefix?: string, suffix?: string", "The text without one exact prefix, suffix or both, where present: 'v1.2'->strip(prefix: 'v'), 'a.txt'->strip(suffix: '.txt').", t, (v, c) =>
             {
                 if (!c.Has(0) && !c.Has(1))
@@ -75,7 +75,7 @@ namespace KScript.Runtime
             // \r\n becomes \n first so no line keeps a trailing \r. A lone \r does not split.
             p.Method(t, "lines", "", "The lines of the text, as a list.", "string[]", (v, _) => S(v).Replace("\r\n", "\n").Split('\n').Cast<object>().ToList());
             p.Method(t, "chars", "", "The characters, as a list.", "string[]", (v, _) => Characters(S(v)).ConvertAll(ch => (object)ch));
-            p.Method(t, "index_of", "text, ignore_case?: bool, last?: bool", "Where text first occurs, or with last, where it last occurs; -1 when it doesn't. With ignore_case, upper and lower case match.", "number", (v, c) => (object)(double)(c.Bool(2) ? S(v).LastIndexOf(c.Str(0), CaseOf(c, 1)) : S(v).IndexOf(c.Str(0), CaseOf(c, 1))));
+            p.Method(t, "index_of", "text, ignore_case?: bool, last?: bool", "Where text first occurs, or with last, where it last occurs; -1 when it doesn't. With ignore_case, upper and lower case match.", "number", (v, c) => (double)(c.Bool(2) ? S(v).LastIndexOf(c.Str(0), CaseOf(c, 1)) : S(v).IndexOf(c.Str(0), CaseOf(c, 1))));
             // The size check runs in double so count times length cannot overflow int. It caps the
             // result at 100,000,000 characters, and a negative count gives empty text.
             p.Method(t, "repeat", "count: number", "The text repeated count times.", t, (v, c) =>
@@ -121,11 +121,11 @@ namespace KScript.Runtime
             // passing through double. The default is returned as given, not converted.
             p.Method(t, "to_number", "default?", "The text as a number, or default when it isn't one.", "number", (v, c) =>
                 WholeNumbers.TryParseBig(S(v).Trim(), out var whole) ? whole
-                : Values.TryNumber(S(v), out var number) ? (object)number
+                : Values.TryNumber(S(v), out var number) ? number
                 : c.Has(0) ? c.Arg(0) : throw c.Error($"'{S(v)}' is not a number. Pass a default: ->to_number(0).", "Type"));
             p.Method(t, "to_int", "default?", "The text as a whole number, or default when it isn't one.", "number", (v, c) =>
                 WholeNumbers.TryParseBig(S(v).Trim(), out var whole) ? whole
-                : Values.TryNumber(S(v), out var number) ? (object)Math.Truncate(number)
+                : Values.TryNumber(S(v), out var number) ? Math.Truncate(number)
                 : c.Has(0) ? c.Arg(0) : throw c.Error($"'{S(v)}' is not a number. Pass a default: ->to_int(0).", "Type"));
             p.Method(t, "to_bool", "", "Text such as 'true', 'false', 'yes', 'no', '1' or '0' as a bool.", "bool", (v, c) => Values.ParseBool(S(v)) is { } b ? b : throw c.Error($"'{S(v)}' is not a true/false value.", "Type"));
             p.Method(t, "to_date", "format?: date_format", "Reads the text as a date: '2026-11-22'->to_date(), or with the way it is written, '22-11-2026'->to_date(dd-MM-yyyy).", "date", (v, c) =>
@@ -281,23 +281,23 @@ namespace KScript.Runtime
             p.Field(t, "days_in_month", "number", "How many days the date's month has, 28 to 31.", (v, _) => (double)DateTime.DaysInMonth(D(v).Year, D(v).Month));
             // This date is read on the host clock's kind first, so a UTC date is compared as the
             // same moment as a local now.
-            p.Field(t, "is_past", "bool", "True when the date is before now. Tests can fix now with @with_clock().", (v, i) => (object)(SameClock(D(v), i.Host.Now) < i.Host.Now));
-            p.Field(t, "is_future", "bool", "True when the date is after now. Tests can fix now with @with_clock().", (v, i) => (object)(SameClock(D(v), i.Host.Now) > i.Host.Now));
-            p.Field(t, "is_today", "bool", "True when the date falls on today's date.", (v, i) => (object)(SameClock(D(v), i.Host.Now).Date == i.Host.Now.Date));
-            p.Field(t, "is_weekend", "bool", "True when the date is a Saturday or a Sunday.", (v, _) => (object)(D(v).DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday));
+            p.Field(t, "is_past", "bool", "True when the date is before now. Tests can fix now with @with_clock().", (v, i) => SameClock(D(v), i.Host.Now) < i.Host.Now);
+            p.Field(t, "is_future", "bool", "True when the date is after now. Tests can fix now with @with_clock().", (v, i) => SameClock(D(v), i.Host.Now) > i.Host.Now);
+            p.Field(t, "is_today", "bool", "True when the date falls on today's date.", (v, i) => SameClock(D(v), i.Host.Now).Date == i.Host.Now.Date);
+            p.Field(t, "is_weekend", "bool", "True when the date is a Saturday or a Sunday.", (v, _) => D(v).DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday);
             p.Method(t, "start_of", "unit: day|week|month|quarter|year, week_start?: monday|tuesday|wednesday|thursday|friday|saturday|sunday", "The first moment of the day, week, month, quarter or year the date is in. A week starts on the locale's first day unless week_start: says otherwise.", t, (v, c) => StartOf(D(v), c.Str(0), WeekStart(c, 1), c));
             // StartOf runs before Next and throws on an unknown unit, so Next's year fallback only
             // serves 'year'. One tick before the next period's start is 23:59:59.9999999 on the
             // last day.
             p.Method(t, "end_of", "unit: day|week|month|quarter|year, week_start?: monday|tuesday|wednesday|thursday|friday|saturday|sunday", "The last moment of the day, week, month, quarter or year the date is in: ->end_of(month) is 23:59:59 on its last day.", t, (v, c) => Next(StartOf(D(v), c.Str(0), WeekStart(c, 1), c), c.Str(0)).AddTicks(-1));
-            p.Method(t, "since", "other: date, in: days|weeks|months|years", "The whole days, weeks, months or years from other to this date, negative when other is later. Months and years count the way a birthday does: @today()->since($born, in: years) is an age. For the exact time between two dates, subtract them: $finish - $start is a duration.", "number", (v, c) => (object)(double)WholeUnitsSince(OtherDate(c, 0), D(v), c.Str(1), c));
+            p.Method(t, "since", "other: date, in: days|weeks|months|years", "The whole days, weeks, months or years from other to this date, negative when other is later. Months and years count the way a birthday does: @today()->since($born, in: years) is an age. For the exact time between two dates, subtract them: $finish - $start is a duration.", "number", (v, c) => (double)WholeUnitsSince(OtherDate(c, 0), D(v), c.Str(1), c));
             p.Method(t, "is_same", "other: date, unit?: day|week|month|quarter|year", "True when both dates are in the same day (the default), week, month, quarter or year.", "bool", (v, c) =>
             {
                 var unit = c.Str(1, "day");
                 var week = WeekStart(c, 2);
                 // The other date is read on this date's clock before both are cut to the unit's
                 // start. week_start is read even when the unit is not week.
-                return (object)(StartOf(D(v), unit, week, c) == StartOf(SameClock(OtherDate(c, 0), D(v)), unit, week, c));
+                return StartOf(D(v), unit, week, c) == StartOf(SameClock(OtherDate(c, 0), D(v)), unit, week, c);
             });
         }
 
@@ -328,6 +328,6 @@ namespace KScript.Runtime
         static IEnumerable<object> NumbersIn(string text) =>
             NumberInText.Matches(text).Select(m =>
                 WholeNumbers.TryParseBig(m.Value, out var whole) ? whole
-                : (object)double.Parse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture));
+                : double.Parse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture));
     }
 }

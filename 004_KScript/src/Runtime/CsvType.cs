@@ -212,7 +212,7 @@ public sealed class CsvType : NativeType
                 return Csv.Cell(cells[n], typed: true);
             }
 
-            return (object)Column(call, rows, names, n);
+            return Column(call, rows, names, n);
         }
 
         if (allColumns)
@@ -224,7 +224,7 @@ public sealed class CsvType : NativeType
 
             // Names were checked unique above, so ToDictionary can't meet a duplicate key.
             return names != null
-                ? (object)names.Zip(columns).ToDictionary(column => column.First, column => (object)column.Second, StringComparer.Ordinal)
+                ? names.Zip(columns).ToDictionary(column => column.First, column => (object)column.Second, StringComparer.Ordinal)
                 : columns.Cast<object>().ToList();
         }
 
@@ -234,7 +234,7 @@ public sealed class CsvType : NativeType
         {
             if (names == null)
             {
-                all.Add(cells.Select(field => (object)Csv.Cell(field, true)).ToList());
+                all.Add(cells.Select(field => Csv.Cell(field, true)).ToList());
             }
             else
             {
@@ -244,7 +244,7 @@ public sealed class CsvType : NativeType
                     throw call.Error($"Line {line} of the csv has {cells.Length} cell{(cells.Length == 1 ? "" : "s")} and the header has {names.Length}, so it can't be a row of named cells. " +
                         "If the first line is data too, say so: ->cells(not header).", "Format");
 
-                all.Add(names.Zip(cells).ToDictionary(field => field.First, field => (object)Csv.Cell(field.Second, true), StringComparer.Ordinal));
+                all.Add(names.Zip(cells).ToDictionary(field => field.First, field => Csv.Cell(field.Second, true), StringComparer.Ordinal));
             }
         }
 

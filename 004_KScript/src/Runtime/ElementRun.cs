@@ -200,7 +200,7 @@ public sealed class ElementRun
     {
         // An attribute that is named but not written falls back to the element's start, as does a
         // null attribute.
-        var offset = attribute == null ? (int?)null : Element.GetAttribute(attribute)?.Span.Start;
+        var offset = attribute == null ? null : Element.GetAttribute(attribute)?.Span.Start;
         return new KScriptException(message, type) { Offset = offset ?? Element.Span.Start, OffsetModule = Module };
     }
 

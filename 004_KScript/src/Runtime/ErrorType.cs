@@ -252,7 +252,7 @@ public sealed class ErrorType : IKObject, IDeclaredType, IDeclaredSource
       // Reading Parent links the type, so this can throw for a bad parent name.
       case "extends": value = Parent?.Name; return true;
       // The status is boxed as a double, so 404 reads back as 404.0 rather than an int.
-      case "status": value = Status is { } s ? (object)(double)s : null; return true;
+      case "status": value = Status is { } s ? (double)s : null; return true;
       case "description": value = Description; return true;
       case "fields": value = FieldList(); return true;
       }

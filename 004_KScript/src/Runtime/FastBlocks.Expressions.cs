@@ -399,7 +399,7 @@ internal sealed partial class FastBlocks
             code.Add(Expression.Assign(loop.First.Items,
                 loop.Each
                     ? Expression.ArrayIndex(nest.FirstLists, Expression.Constant(loop.Index))
-                    : (Expression)Expression.Constant(null, typeof(IReadOnlyList<object>))));
+                    : Expression.Constant(null, typeof(IReadOnlyList<object>))));
             code.Add(Expression.Assign(loop.First.I, Expression.Convert(StateAt(nest.FirstState, at), typeof(int))));
             code.Add(Expression.Assign(loop.First.Count, Expression.Convert(StateAt(nest.FirstState, at + 1), typeof(int))));
             code.Add(Expression.Assign(loop.First.From, StateAt(nest.FirstState, at + 2)));

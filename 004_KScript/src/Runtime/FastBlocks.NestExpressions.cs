@@ -24,7 +24,7 @@ internal sealed partial class FastBlocks
                         // The parse result is cached on the node, so repeated builds of the same
                         // literal skip parsing.
                         object parsed = node.Memo ??= WholeNumbers.TryParseBig(literal.Value, out var big)
-                            ? (object)big!
+                            ? big!
                             : double.Parse(literal.Value, System.Globalization.NumberStyles.Float,
                                 System.Globalization.CultureInfo.InvariantCulture);
                         // A literal that parsed as a big whole number cannot be held in a long, so

@@ -34,7 +34,7 @@ namespace KScript.Runtime
                 {
                     // Whole numbers are widened into the double cell; the object cell then carries
                     // only the number tag.
-                    yield return Expression.Assign(CellOf(nest, v.Slot, CellD), v.Kind == FKind.Int ? (Expression)Expression.Convert(v.Local(nest), typeof(double)) : v.Local(nest));
+                    yield return Expression.Assign(CellOf(nest, v.Slot, CellD), v.Kind == FKind.Int ? Expression.Convert(v.Local(nest), typeof(double)) : v.Local(nest));
                     yield return Expression.Assign(CellOf(nest, v.Slot, CellO), NumberTag);
                 }
                 else
@@ -184,7 +184,7 @@ namespace KScript.Runtime
                 // 0.1 gives iter 9.999999999999998, inclusive count 11; from 0 until 5 by 1 gives
                 // ceil(5 - 5e-12) = 5.
                 run.Code.Add(Expression.Assign(steps, range.Inclusive
-                    ? (Expression)Expression.Condition(Expression.LessThan(iter, Expression.Multiply(Expression.Negate(mag), eps)), zero, Expression.Add(Expression.Call(FloorMethod, Expression.Add(iter, Expression.Multiply(Expression.Condition(Expression.GreaterThan(mag, Expression.Constant(1.0)), mag, Expression.Constant(1.0)), eps))), Expression.Constant(1.0)))
+                    ? Expression.Condition(Expression.LessThan(iter, Expression.Multiply(Expression.Negate(mag), eps)), zero, Expression.Add(Expression.Call(FloorMethod, Expression.Add(iter, Expression.Multiply(Expression.Condition(Expression.GreaterThan(mag, Expression.Constant(1.0)), mag, Expression.Constant(1.0)), eps))), Expression.Constant(1.0)))
                     : Expression.Call(CeilingMethod, Expression.Subtract(iter, Expression.Multiply(mag, eps)))));
                 // Written as not less-or-equal so that a NaN step count (infinite start or bound)
                 // fails too, along with counts past the int range.
@@ -212,8 +212,8 @@ namespace KScript.Runtime
             // The value is recomputed from From + I * By on each turn, so rounding never
             // accumulates across iterations. An Int variable takes Whole instead, which advances
             // by WholeBy.
-            run.Code.Add(Expression.Assign(loopv.Local(run.N), variable ? (Expression)Expression.ArrayIndex(fl.Items, fl.I) :
-                (loopv.Kind == FKind.Int ? (Expression)fl.Whole : loopv.Kind == FKind.Num ? Expression.Add(fl.From, Expression.Multiply(idx, fl.By)) : Box(FVal.Num(Expression.Add(fl.From, Expression.Multiply(idx, fl.By))), run))));
+            run.Code.Add(Expression.Assign(loopv.Local(run.N), variable ? Expression.ArrayIndex(fl.Items, fl.I) :
+                (loopv.Kind == FKind.Int ? fl.Whole : loopv.Kind == FKind.Num ? Expression.Add(fl.From, Expression.Multiply(idx, fl.By)) : Box(FVal.Num(Expression.Add(fl.From, Expression.Multiply(idx, fl.By))), run))));
             run.Release(hp);
             run.Loops.Push((done, cont));
             FastStatements(e.ChildElements.ToList(), sub, run);
@@ -319,7 +319,7 @@ namespace KScript.Runtime
             var i = run.Temp(typeof(long));
             wide = IntLike(v, run);
             // Exact unless an integer value may lie past the int range.
-            exact = !wide || v.Type != FType.Int || v.Bound <= (double)int.MaxValue;
+            exact = !wide || v.Type != FType.Int || v.Bound <= int.MaxValue;
             if (wide)
             {
                 run.Code.Add(Expression.Assign(i, AsInt(v, run)));
@@ -377,7 +377,7 @@ namespace KScript.Runtime
                         return v.Var.Boxed(run.N);
                     if (v.Type == FType.Num) break;
                     // -256..4095 go through the table, everything else allocates.
-                    if (v.E is ConstantExpression { Value: long k }) return Expression.Constant(Boxes.Of((double)k), typeof(object));
+                    if (v.E is ConstantExpression { Value: long k }) return Expression.Constant(Boxes.Of(k), typeof(object));
                     var widened = Held(v.E, run);
                     var tagged = run.Temp(typeof(object));
                     var small = run.Temp(typeof(long));

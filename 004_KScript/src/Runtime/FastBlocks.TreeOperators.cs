@@ -26,7 +26,7 @@ internal sealed partial class FastBlocks
                     // the IfThen: for "and" when the left is true, for "or" when it is false.
                     var maybe = TreeTruthy(logic.Right, ctx, lex, t, doMaybe);
                     doMaybe.Add(Expression.Assign(holder, maybe));
-                    code.Add(Expression.IfThen(logic.Operator == "and" ? (Expression)holder : Expression.Not(holder), Expression.Block(typeof(void), doMaybe)));
+                    code.Add(Expression.IfThen(logic.Operator == "and" ? holder : Expression.Not(holder), Expression.Block(typeof(void), doMaybe)));
                     return holder;
                 }
                 case BinaryNode { Operator: "<=" or ">=" or "==" or "!=" or "<" or ">" } cmp when Comparable(cmp):

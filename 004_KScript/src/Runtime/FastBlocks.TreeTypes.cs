@@ -16,7 +16,7 @@ internal sealed partial class FastBlocks
     {
         public TieredBlock(RegionBlock first, int slots, IReadOnlyList<MarkupNode> nodes, bool loops,
             string[] parameters, Func<IReadOnlyList<MarkupNode>, string[], FunctionMethod?> build)
-            : this(first, slots, nodes, loops, (Func<IReadOnlyList<MarkupNode>, Func<Env, ControlSignal>>?)null)
+            : this(first, slots, nodes, loops, null)
         {
             this.parameters = parameters;
             this.build = list =>

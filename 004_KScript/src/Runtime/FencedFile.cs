@@ -77,7 +77,7 @@ public sealed class FencedFile : IKObject
                 var file = (FencedFile)value;
                 object inserted = call.Arg(0);
                 // A missing offset is passed as null, which Insert reads as the end of the text.
-                return file.Insert(inserted, call.Has(1) ? (double?)call.Num(1) : null);
+                return file.Insert(inserted, call.Has(1) ? call.Num(1) : null);
             });
         if (save is not null)
             p.Method(type, "save", "path: string, as?: pdf|docx|'latex'|'markdown'|html",

@@ -36,7 +36,7 @@ public sealed class HexType : NativeType
 	{
 		// The number of bytes it holds: half its digits, rounded up.
 		m.Field("bytes", "number", "How many bytes it holds: half its number of digits.",
-			(t, _) => (double)Math.Ceiling(((NativeText)t).Text.Length / 2.0), example: "<let name=\"x\" type=\"hex\" value=\"'0xFF80'\" />\n<echo>{ $x.bytes }</echo>");
+			(t, _) => Math.Ceiling(((NativeText)t).Text.Length / 2.0), example: "<let name=\"x\" type=\"hex\" value=\"'0xFF80'\" />\n<echo>{ $x.bytes }</echo>");
 		// Its value as a whole number: 0xFF80 comes out as 65408.
 		m.Method("to_number", "", "Its value as a number: 'ff' gives 255.", "number", (t, _) =>
 		{

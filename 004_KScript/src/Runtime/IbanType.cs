@@ -68,7 +68,7 @@ public sealed class IbanType : NativeType
 		foreach (char c in moved)
 		{
 			// A letter becomes two digits, A as 10 up to Z as 35, so GB becomes 1611.
-			string digits = c is >= '0' and <= '9' ? ((char)c).ToString() : (c - 'A' + 10).ToString(CultureInfo.InvariantCulture);
+			string digits = c is >= '0' and <= '9' ? c.ToString() : (c - 'A' + 10).ToString(CultureInfo.InvariantCulture);
 
 			foreach (char d in digits)
 				remainder = (remainder * 10 + (d - '0')) % 97;

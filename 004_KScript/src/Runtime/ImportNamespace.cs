@@ -26,7 +26,7 @@ public sealed class ImportNamespace
 
     /// <summary>The backing package's name or the module's display name — whichever backs this namespace — for messages; null
     /// when neither is there.</summary>
-    public string? Display => (string?)this.Package?.Name ?? Module?.DisplayName;
+    public string? Display => this.Package?.Name ?? Module?.DisplayName;
 
     /// <summary>Names the namespace offers: the backing package's commands, or the module's exports.</summary>
     public IEnumerable<string> Names => this.Package is null ? Module!.Exports.Keys : Package!.Commands.Keys;

@@ -458,10 +458,10 @@ public sealed partial class Interpreter
             => TryFindMethod(sample, name, module, out var method) && ReferenceEquals(method.Handler, handler);
         var found = new CoreMethodsFound
         {
-            ListCount = Core(new List<object?> { (object)0d }, "count", CorePackage.ListCount),
+            ListCount = Core(new List<object?> { 0d }, "count", CorePackage.ListCount),
             MapCount = Core(new Dictionary<string, object?>(), "count", CorePackage.MapCount),
             MapHas = Core(new Dictionary<string, object?>(), "has", CorePackage.MapHas),
-            NumberToString = Core((object)0d, "to_string", CorePackage.AnyToString),
+            NumberToString = Core(0d, "to_string", CorePackage.AnyToString),
         };
         // Read after the lookups above, which may have reset the table to the current catalog
         // size.

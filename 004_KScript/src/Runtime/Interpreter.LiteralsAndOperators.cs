@@ -79,10 +79,10 @@ public sealed partial class Interpreter
             // words and bare lists, and only then plain evaluation. This means a bare word is
             // never evaluated and an unknown name in it doesn't fail.
             var value = argument.Value is LambdaNode { DotName: not null } baseAccess
-                ? (object)new DotMember(new Lambda(baseAccess, scope, ctx, SourceOf(baseAccess, ctx)), this, scope, ctx)
+                ? new DotMember(new Lambda(baseAccess, scope, ctx, SourceOf(baseAccess, ctx)), this, scope, ctx)
                 : TextAsWritten(argument.Value, callName) ?? (
-                BareWordOf(argument.Value, scope, ctx, named is not null && argument.Name is null) is { } bare ? (object)bare :
-                BareListOf(argument.Value, scope, ctx) is { } barelist ? (object)barelist :
+                BareWordOf(argument.Value, scope, ctx, named is not null && argument.Name is null) is { } bare ? bare :
+                BareListOf(argument.Value, scope, ctx) is { } barelist ? barelist :
                 Evaluate(argument.Value, scope, ctx));
             if (argument.Name is not null)
             {

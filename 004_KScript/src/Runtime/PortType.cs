@@ -29,6 +29,6 @@ public sealed class PortType : NativeType
 
     public override (object? Value, string? Problem) Parse(string s) =>
         int.TryParse(s.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var port)
-            ? port is >= 1 and <= 65535 ? ((object?)(double)port, (string?)null) : ((object?)null, "it must be from 1 to 65535")
-            : ((object?)null, "it must be a whole number from 1 to 65535");
+            ? port is >= 1 and <= 65535 ? ((object?)(double)port, null) : (null, "it must be from 1 to 65535")
+            : (null, "it must be a whole number from 1 to 65535");
 }

@@ -62,7 +62,7 @@ internal sealed class ShapeMapper {
         if (Problems.Count > 20) builder.Append($"\n  ...and {Problems.Count - 20} more.");
         // Names the argument a problem that is exactly a field of it came from.
         var ex = new KScriptException(builder.ToString(), "Shape");
-        ex.Fields["problems"] = (object) Problems.Select(p => (object?)p.ToValue()).ToList();
+        ex.Fields["problems"] = Problems.Select(p => (object?)p.ToValue()).ToList();
         // The argument is named only when the first problem sits directly on a field of the root,
         // e.g. path $.age with field age.
         if (Problems[0].Field is { } named && Problems[0].Path == "$." + named) ex.AtArgument(named);
@@ -368,11 +368,11 @@ internal sealed class ShapeMapper {
         // int starts at 0.0 like the other numbers. A built-in type not listed here, and any type
         // that is not built in, has no initializer.
         return (type.IsBuiltIn ? type.Name : null) switch {
-            "int" or "float" or "number" => () => (object) 0.0,
+            "int" or "float" or "number" => () => 0.0,
             "string" or "text" => () => string.Empty,
-            "bool" => () => (object) false,
-            "list" => () => (object) new List<object?>(),
-            "map" => () => (object) new Dictionary<string, object?>(StringComparer.Ordinal),
+            "bool" => () => false,
+            "list" => () => new List<object?>(),
+            "map" => () => new Dictionary<string, object?>(StringComparer.Ordinal),
             _ => null,
         };
     }

@@ -274,7 +274,7 @@ public static class UrlSafety
             // Tabs and newlines are dropped even inside the scheme, so java\tscript: still counts.
             if (character is '\t' or '\n' or '\r') continue;
             // Spaces and control characters are skipped only before the first kept character.
-            if (!started && ((int)character <= 0x20 || char.IsControl(character))) continue;
+            if (!started && (character <= 0x20 || char.IsControl(character))) continue;
             started = true;
             // Only the first colon decides. A URL with no colon returns false.
             if (character == ':') return Array.IndexOf(ScriptSchemes, scheme.ToString()) >= 0;

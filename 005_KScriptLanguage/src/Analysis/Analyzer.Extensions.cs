@@ -357,7 +357,7 @@ public sealed partial class Analyzer
         if (region?.Parse?.Root is null)
             return;
         // For a lambda the body is what gets returned. A lambda with no body is checked as itself.
-        ExprNode root = region.Parse.Root is LambdaNode lambda ? lambda.Body ?? (ExprNode)lambda : region.Parse.Root;
+        ExprNode root = region.Parse.Root is LambdaNode lambda ? lambda.Body ?? lambda : region.Parse.Root;
         TypeShape produced = Infer(root, region);
         // Only say what is known: an expression we cannot follow may still return right.
         if (!produced.IsVague && produced.Type is not ("any" or "null") && produced.RefinementBase is null && produced.Name is null

@@ -336,7 +336,7 @@ public sealed partial class Analyzer
 
         var type = ColumnNames.Unquote(e.GetAttributeValue("type"));
         // With no type, or one that is not a known kind, auto is not checked.
-        var kind = type == null ? (KScript.Data.ColumnKind?)null : KScript.Data.Migrations.ColumnSpec.KindOf(type);
+        var kind = type == null ? null : KScript.Data.Migrations.ColumnSpec.KindOf(type);
 
         // Warns when auto sits on a non-int column, or on an int column without a set key.
         if (e.GetAttribute("auto") is MarkupAttribute auto && Flagged(auto) && kind != null &&

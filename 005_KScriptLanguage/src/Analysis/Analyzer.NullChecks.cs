@@ -141,7 +141,7 @@ public sealed partial class Analyzer
         var (value, _) = LastAssignment(symbol, source);
         var arguments = value switch
         {
-            CallNode call => (IEnumerable<ArgumentNode>)call.Arguments,
+            CallNode call => call.Arguments,
             CommandCallNode command => command.Arguments,
             _ => Enumerable.Empty<ArgumentNode>()
         };

@@ -60,7 +60,7 @@ public sealed partial class Analyzer
                     members.TryAdd(symbol.Name, new ImportedName(SymbolKind.Function, symbol.ReturnShape,
                         symbol.EscapingErrors,
                         symbol.Parameters.Where(p => p.Type is not null)
-                            .Select(p => (p.Name, Type: (Symbol?)imported.RootScope.Lookup(
+                            .Select(p => (p.Name, Type: imported.RootScope.Lookup(
                                 TypeText.ItemOf(p.Type!) ?? TypeText.WithoutOptional(p.Type!).Trim(), int.MaxValue)))
                             .Where(p => p.Type is not null && TypeInference.IsTypeSymbol(p.Type!))
                             .GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.First().Type, StringComparer.Ordinal)));
@@ -140,7 +140,7 @@ public sealed partial class Analyzer
                 $"{symbol.Name}() says it returns {declared}, but it never returns a value, so every call gets null. Return one: return ..., or write {declared}? if it may give nothing.");
         var returnShape = declared is "Component" or "ComponentStyle"
             ? new TypeShape(declared)
-            : declared is not null ? TypeNamed(declared, ((MarkupNode)fn).Span.Start) : null;
+            : declared is not null ? TypeNamed(declared, fn.Span.Start) : null;
         // A declared type that TypeNamed cannot resolve falls back to the unified returns, just
         // like no declaration.
         returnShape ??= Unify(shapes);
@@ -338,7 +338,7 @@ public sealed partial class Analyzer
         // so checking it would be a guess. The same goes for non-call uses (bound to a dependency, exported).
         var calledNowhere = projectWide ? CheckUnusedFunctions(() => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog)) : [];
         CheckUnusedVariables(projectWide, () => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog));
-        CheckUnusedParameters(calledNowhere, projectWide ? () => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog) : (Func<ProjectUses>)null);
+        CheckUnusedParameters(calledNowhere, projectWide ? () => project ??= ProjectUsage.Find(result.Path, source.Text, files, catalog) : null);
         CheckUnusedImports();
     }
 
@@ -348,7 +348,7 @@ public sealed partial class Analyzer
         .Any(s => boundVariables.Contains(s) || mentionedInText.Contains(s)
                   || uses[s].Any(r => !r.IsWrite
                                       && (s.Kind != SymbolKind.Function
-                                          || !((MarkupNode)s.DeclaringElement!).Span.Contains(r.Span.Start))));
+                                          || !s.DeclaringElement!.Span.Contains(r.Span.Start))));
 
     /// Every symbol declared under the same name at the same place: several declarations of one variable.
     private IEnumerable<Symbol> SameDeclaration(Symbol symbol) => symbol.DeclarationSpan.Length == 0

@@ -75,9 +75,9 @@ public sealed partial class Analyzer
             // Only lambdas with a block body are checked for producing a value.
             if (slot.UsesResult && argument.Value is LambdaNode { Body: FunctionBlockNode block })
             {
-                MarkupElement element = result.Markup.FunctionBlockAt(region.Source.ToSource(((ExprNode)block).Span.Start));
+                MarkupElement element = result.Markup.FunctionBlockAt(region.Source.ToSource(block.Span.Start));
                 if (element != null && !BlockFunctions.GivesValue(element))
-                    Report(region.Source.ToSource(new TextSpan(((ExprNode)block).Span.Start, 1)), DiagnosticSeverity.Warning, "KS5005",
+                    Report(region.Source.ToSource(new TextSpan(block.Span.Start, 1)), DiagnosticSeverity.Warning, "KS5005",
                         BlockFunctions.NoValue(slot.Name, element), null);
             }
 
@@ -172,7 +172,7 @@ public sealed partial class Analyzer
         // text.
         if (BareWord(argument) is (string word, false, IdentifierNode identifier) && slot.RawText != null)
         {
-            CheckLiteralFits(word, slot.Type, region.Source.ToSource(((ExprNode)identifier).Span), null, 0, false, null);
+            CheckLiteralFits(word, slot.Type, region.Source.ToSource(identifier.Span), null, 0, false, null);
             return;
         }
 

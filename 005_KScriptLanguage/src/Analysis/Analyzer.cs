@@ -217,9 +217,9 @@ public sealed partial class Analyzer
         }
 
         var (written, literal) = compare.Right is LiteralNode { Kind: LiteralKind.String, Template: null } right
-                ? ((ExprNode?)compare.Left, right)
+                ? (compare.Left, right)
                 : compare.Left is LiteralNode { Kind: LiteralKind.String, Template: null } left
-                    ? ((ExprNode?)compare.Right, left)
+                    ? (compare.Right, left)
                     : (null, null);
 
         // Returns when no side is a plain text literal, or when both sides are literals.
@@ -272,9 +272,9 @@ public sealed partial class Analyzer
         }
 
         var (written, literal) = compare.Right is LiteralNode { Kind: LiteralKind.String, Template: null } right
-            ? ((ExprNode?)compare.Left, right)
+            ? (compare.Left, right)
             : compare.Left is LiteralNode { Kind: LiteralKind.String, Template: null } left
-                ? ((ExprNode?)compare.Right, left)
+                ? (compare.Right, left)
                 : (null, null);
 
         // Applies only to a declared number that has no fixed value choices.

@@ -279,7 +279,7 @@ public static class ViewInputs
 
     private static string FunctionOf(MarkupElement element)
     {
-        for (MarkupElement current = element; current is not null; current = current.Parent as MarkupElement)
+        for (MarkupElement current = element; current is not null; current = current.Parent)
         {
             // The nearest enclosing `fn` with a name attribute wins; null when there is none.
             if (current.Name == "fn" && current.GetAttributeValue("name") is { } name)

@@ -159,8 +159,8 @@ public sealed partial class LanguageService
         // Only the first element after the comment is considered. If it is not a function, the
         // result is null without looking further.
         var element = analysis.Markup.DescendantNodes().OfType<MarkupElement>()
-            .Where(e => ((MarkupNode)e).Span.Start >= spot.CommentEnd)
-            .OrderBy(e => ((MarkupNode)e).Span.Start).FirstOrDefault();
+            .Where(e => e.Span.Start >= spot.CommentEnd)
+            .OrderBy(e => e.Span.Start).FirstOrDefault();
         return element is null ? null : analysis.Symbols.FirstOrDefault(s => s.Kind == SymbolKind.Function && ReferenceEquals(s.DeclaringElement, element));
     }
 
@@ -323,7 +323,7 @@ public sealed partial class LanguageService
     }
 
     private static bool DocumentedDeclarationExists(DocumentAnalysis analysis, DocCommentSpot spot) =>
-        analysis.Markup.DescendantNodes().OfType<MarkupElement>().Any(e => ((MarkupNode)e).Span.Start >= spot.CommentEnd);
+        analysis.Markup.DescendantNodes().OfType<MarkupElement>().Any(e => e.Span.Start >= spot.CommentEnd);
 
     /// <summary>
     /// Hover inside a doc comment, or <c>null</c> to fall through to the ordinary hover: a known tag describes
@@ -545,8 +545,8 @@ public sealed partial class LanguageService
         // Looks at the character before the caret, so a caret at an element's end still finds it.
         // Without an element, lexing runs from the line start to the end of the text.
         var element = analysis.Markup.FindElementAt(offset - 1);
-        var start = element is null ? lineStart : ((MarkupNode)element).Span.Start;
-        var end = element is null ? text.Length : ((MarkupNode)element).Span.End;
+        var start = element is null ? lineStart : element.Span.Start;
+        var end = element is null ? text.Length : element.Span.End;
         var lexer = new Lexer(text, start, end);
         for (var token = lexer.Next(); token.Kind != TokenKind.EndOfInput && token.Span.Start < offset; token = lexer.Next())
         {

@@ -186,7 +186,7 @@ public sealed partial class LanguageService
 		{
 			MemberNode { Target: { } t, Name: { } n } => (t, n),
 			IndexNode { Target: { } t, Index: LiteralNode { Kind: LiteralKind.String, Value: { } n } } => (t, n),
-			_ => ((ExprNode?)null, (string?)null)
+			_ => (null, null)
 		};
 		if (owner is null) return null;
 		return InferAt(analysis, region, Interpreter.AssignedThrough(owner)).Fields.TryGetValue(name!, out var field) && field.ValueType is { } declared

@@ -157,7 +157,7 @@ public static class CodeFormatter
             // A value list that EnumValues.Problem objects to is left as written.
             if (EnumValues.Problem("x", values.ValueText) != null) continue;
             var declarations = EnumValues.Read(values.ValueText);
-            var elementStart = ((MarkupNode)element).Span.Start;
+            var elementStart = element.Span.Start;
             var lineStart = elementStart == 0 ? 0 : text.LastIndexOf('\n', elementStart - 1) + 1;
             var indent = text.Substring(lineStart, elementStart - lineStart);
             // Anything but whitespace before the enum on its line leaves it alone, since the width
@@ -827,7 +827,7 @@ public static class CodeFormatter
                             // an `if`. ThrowPayload is read at each `{`, so that brace counts as
                             // an expression, not a block.
                             foreach (var element in CodeParser.Parse(text).DescendantElements()
-                                         .Where(e => e.Name == "throw" && e.NameSpan.IsEmpty && ((MarkupNode)e).Parent?.Name == "if"))
+                                         .Where(e => e.Name == "throw" && e.NameSpan.IsEmpty && e.Parent?.Name == "if"))
                             {
                                 var value = element.GetAttribute("value")?.Value;
                                 if (value != null) s.ThrowPayload[value.SourceSpan.Start] = true;
@@ -1034,7 +1034,7 @@ public static class CodeFormatter
                 ? element.ContentSpan.Start - 1
                 : element.ContentSpan.Start;
             while (at >= 0 && at < text.Length && char.IsWhiteSpace(text[at])) at--;
-            if (at >= 0 && at < text.Length && text[at] == '{' && at >= ((MarkupNode)element).Span.Start) braces.Add(at);
+            if (at >= 0 && at < text.Length && text[at] == '{' && at >= element.Span.Start) braces.Add(at);
         }
         return braces;
     }
@@ -2052,7 +2052,7 @@ public static class CodeFormatter
         var end = at + 1;
         while (end < body.Length && (IsIdentChar(body[end]) || body[end] == '-')) end++;
         var name = body[(at + 1)..end];
-        return DocComment.FindTag(name) == null ? (string?)null : name;
+        return DocComment.FindTag(name) == null ? null : name;
     }
 
     private static bool StartsSomethingElse(string rest, bool doc) =>

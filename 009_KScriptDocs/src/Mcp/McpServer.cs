@@ -116,7 +116,7 @@ public sealed class McpServer
                 "resources/templates/list" => ListResourceTemplates(),
                 "resources/read" => ReadResource(parameters),
                 "prompts/list" => new JsonObject { ["prompts"] = new JsonArray() },
-                _ when notification => (JsonObject)null, // unknown notifications: say nothing
+                _ when notification => null, // unknown notifications: say nothing
                 _ => throw new McpException(-32601, "Method not found: " + method + ".")
             };
             // A notification that names a known method still runs; only its result is dropped.

@@ -308,7 +308,7 @@ public static class DbCommand
 
         // Rows for files come first, in file order. Rows whose script has gone follow, in applied
         // order.
-        var rows = files.Select(f => (f.Name, ran: byName.TryGetValue(f.Name, out var row), batch: (int?)row?.Batch, at: row?.RanAt, missing: false)).ToList();
+        var rows = files.Select(f => (f.Name, ran: byName.TryGetValue(f.Name, out var row), batch: row?.Batch, at: row?.RanAt, missing: false)).ToList();
         // A row with no file now: it ran, and the script has gone since.
         rows.AddRange(applied.Where(r => files.All(f => f.Name != r.Name)).Select(r => (r.Name, ran: true, batch: (int?)r.Batch, at: r.RanAt, missing: true)));
 

@@ -71,7 +71,7 @@ internal sealed class Releases : IDisposable
         var data = await GetBytesAsync(url, asset);
         var expected = (await GetStringAsync(sums))
             .Split('\n')
-            .Select(line => line.Trim().Split((char[])[' ', '\t', '*'], StringSplitOptions.RemoveEmptyEntries))
+            .Select(line => line.Trim().Split([' ', '\t', '*'], StringSplitOptions.RemoveEmptyEntries))
             .FirstOrDefault(parts => parts.Length == 2 && parts[1] == asset)?[0];
         if (expected is null) throw new ReleaseException($"{Checksums} of release {release.Tag} doesn't list {asset}.");
         if (!string.Equals(Convert.ToHexString(SHA256.HashData(data)), expected, StringComparison.OrdinalIgnoreCase))

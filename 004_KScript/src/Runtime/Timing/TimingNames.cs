@@ -26,11 +26,11 @@ internal static class TimingNames
 	/// <summary>
 	/// The element must be a MarkupNode; any other type throws on the cast.
 	/// </summary>
-	internal static readonly Func<UserFunction, (string, string)> Function = fn => (fn.Name, Where(fn.Module, ((MarkupNode)fn.Element).Span.Start));
+	internal static readonly Func<UserFunction, (string, string)> Function = fn => (fn.Name, Where(fn.Module, fn.Element.Span.Start));
 	/// <summary>
 	/// An untranslatable body position becomes offset 0.
 	/// </summary>
-	internal static readonly Func<Lambda, (string, string)> Lambda = fn => ("fn", fn.Context.Module is { } module ? Where(module, fn.Context.ToSource(((ExprNode)fn.Node).Span.Start).GetValueOrDefault()) : null);
+	internal static readonly Func<Lambda, (string, string)> Lambda = fn => ("fn", fn.Context.Module is { } module ? Where(module, fn.Context.ToSource(fn.Node.Span.Start).GetValueOrDefault()) : null);
 	/// <summary>
 	/// A null or "any" receiver leaves a bare arrow before the name, such as "-&gt;sort".
 	/// </summary>

@@ -297,7 +297,7 @@ public sealed class MarkupDocument
             if (it.Current is MarkupElement el)
                 stack.Push((el.FunctionBlocks.Count > 0
                     ? el.Children.Concat(el.FunctionBlocks)
-                    : (IEnumerable<MarkupNode>)el.Children).GetEnumerator());
+                    : el.Children).GetEnumerator());
         }
     }
 

@@ -351,7 +351,7 @@ public sealed class LatexWriter
             PaperAlign.Right => "flushright",
             PaperAlign.Center => "center",
             PaperAlign.Left when this.S.Align == PaperAlign.Justify => "flushleft",
-            _ => (string?)null,
+            _ => null,
         };
         if (env is not null)
             this.sb.Append($"\\begin{{{env}}}\n");
