@@ -157,7 +157,6 @@ public sealed partial class DocsSite
     internal static IEnumerable<(string Name, JsonObject Schema)> Settings()
     {
         var schema = SettingsSchema;
-        var definitions = schema["definitions"];
         return SchemaProperties(schema, string.Empty, 0);
     }
 

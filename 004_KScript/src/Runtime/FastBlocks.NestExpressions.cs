@@ -177,7 +177,7 @@ internal sealed partial class FastBlocks
                     Expression.Block(typeof(void), trueSide), Expression.Block(typeof(void), falseSide)));
                 return new FVal(resultType, value, false, false, null, null, false, WholeLimit);
             }
-            case BinaryNode { Operator: "and" or "or" } logic:
+            case BinaryNode { Operator: "and" or "or" }:
                 return FVal.Flag(Truthy(node, ctx, lex, run));
             case BinaryNode { Operator: "<" or ">" or "<=" or ">=" or "==" or "!=" } comparison when Comparable(comparison):
                 return FVal.Flag(Compare(comparison, ctx, lex, run));

@@ -569,7 +569,7 @@ internal sealed partial class FastBlocks
         {
             Vet(it.GetParse(module, text, Interpreter.ParseMode.Expression).Root, lex);
         }
-        catch (Exception e1)
+        catch (Exception)
         {
             // The attribute stays in the regular path; a value that won't even
             // parse isn't something a slot could make faster.

@@ -171,7 +171,7 @@ public sealed partial class Interpreter
     /// in scope under a name that isn't an import alias, or one an aliased import
     /// holds.</summary>
     private static bool IsEnumMember(MemberNode member, Scope scope, Module module) =>
-        (member.Target is IdentifierNode { Name: var first } declared
+        (member.Target is IdentifierNode { Name: var first }
          && module?.TryGetAlias(first, out _) != true && scope.TryGet(first, out var held)
             ? held
          : member.Target is MemberNode { Target: IdentifierNode prefix, Name: var member2 }
