@@ -427,7 +427,7 @@ internal sealed class OpenIdClient
                 return new HttpClient(handler, disposeHandler: false) { Timeout = TimeSpan.FromSeconds(10) };
             }
             // Redirects are not followed.
-            var httpClient = http ??= new HttpClient(new SocketsHttpHandler
+            return http ??= new HttpClient(new SocketsHttpHandler
             {
                 AllowAutoRedirect = false,
                 ConnectTimeout = TimeSpan.FromSeconds(5),
@@ -438,7 +438,6 @@ internal sealed class OpenIdClient
                 Timeout = TimeSpan.FromSeconds(10),
                 MaxResponseContentBufferSize = 256 * 1024,
             };
-            return httpClient;
         }
     }
 

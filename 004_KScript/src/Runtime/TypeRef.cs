@@ -156,10 +156,9 @@ public sealed class TypeRef
         var trimmed = (text ?? string.Empty).Trim();
         if (DerivedTypes.IsUnion(trimmed))
         {
-            var union = DerivedTypes.Canonical(trimmed) is { } canonicalUnion
+            return DerivedTypes.Canonical(trimmed) is { } canonicalUnion
                 ? new TypeRef(canonicalUnion, 0, false, null)
                 : null;
-            return union;
         }
         var parsedType = Syntax.Text.TypeText.Read(trimmed);
         if (parsedType is null) return null;

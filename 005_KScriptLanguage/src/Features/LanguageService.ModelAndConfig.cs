@@ -432,7 +432,6 @@ public sealed partial class LanguageService
         var reader = new Utf8JsonReader(bytes, new JsonReaderOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
         // The top-level value must be an object for any key to be found.
         if (!reader.Read() || reader.TokenType != JsonTokenType.StartObject) return default;
-        var owner = FindJsonKey(ref reader, bytes, names, 0);
-        return owner;
+        return FindJsonKey(ref reader, bytes, names, 0);
     }
 }

@@ -569,8 +569,7 @@ internal sealed class MathLayout
         // With no fences the matrix box is returned as it is, with no side gaps.
         if (m.Left.Length == 0 && m.Right.Length == 0) return box;
         // the fences sit at the centre, spanning the body - like a fenced expression
-        var glued = Fenced(box, m.Left, m.Right, size);
-        return glued;
+        return Fenced(box, m.Left, m.Right, size);
     }
 
     /// <summary>A mark over or under its body - accents, bars, tildes,
