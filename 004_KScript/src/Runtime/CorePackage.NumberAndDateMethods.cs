@@ -77,8 +77,8 @@ public sealed partial class CorePackage : KScriptPackage
             return 0d;
         // A generous ceiling rather than none: shift: comes from the user's data, and an unchecked shift of a huge
         // number steals the machine for as long as it takes to finish.
-        if (by + n.GetBitLength() > 100000)
-            return WholeNumbers.Settle(BigInteger.One << 100001);
+        if (by + n.GetBitLength() > WholeNumbers.MaxBits)
+            return WholeNumbers.Settle(BigInteger.One << (WholeNumbers.MaxBits + 1));
         // The ceiling check leaves by below 100000, so the cast fits.
         return WholeNumbers.Settle(n << (int)by);
     }
