@@ -158,7 +158,7 @@ public sealed partial class Analyzer
 
     /// <summary>A model's relations from its own fields: a field typed by a list of models is counted
     /// (the third item), a field typed by one model holds that record's key (the fourth).</summary>
-    private IEnumerable<(string Name, MarkupElement Element, bool Single, bool Multiple)> OwnModelRelations(MarkupElement model)
+    private IEnumerable<(string Name, MarkupElement Element, bool List, bool HoldsKey)> OwnModelRelations(MarkupElement model)
     {
         foreach (var (name, type, _) in ModelFieldTypes(model))
         {

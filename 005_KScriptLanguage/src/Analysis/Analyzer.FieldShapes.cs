@@ -235,9 +235,9 @@ public sealed partial class Analyzer
 
     /// <summary>The relations a model declares: its own, then each mixin it's built on (a chain
     /// of them included), in order and once each by name.</summary>
-    private IEnumerable<(string Name, MarkupElement Element, bool Single, bool Multiple)> ModelRelations(MarkupElement e) => ModelRelations(e, []);
+    private IEnumerable<(string Name, MarkupElement Element, bool List, bool HoldsKey)> ModelRelations(MarkupElement e) => ModelRelations(e, []);
 
-    private IEnumerable<(string Name, MarkupElement Element, bool Single, bool Multiple)> ModelRelations(MarkupElement e, HashSet<MarkupElement> seen)
+    private IEnumerable<(string Name, MarkupElement Element, bool List, bool HoldsKey)> ModelRelations(MarkupElement e, HashSet<MarkupElement> seen)
     {
         // A mixin reached twice, or a chain that loops, contributes only once.
         if (!seen.Add(e)) { yield break; }
@@ -290,10 +290,8 @@ public sealed partial class Analyzer
     /// that starts a query of the records it points at.</summary>
     private void FillRelations(MarkupElement e, TypeShape shape)
     {
-        // The tuple is taken apart by position, so single is its Single item and pivots its
-        // Multiple item. ToList snapshots the relations before any method or field is added to
-        // this shape.
-        foreach (var (name, target, single, pivots) in ModelRelations(e).ToList())
+        // ToList snapshots the relations before any method or field is added to this shape.
+        foreach (var (name, target, list, holdsKey) in ModelRelations(e).ToList())
         {
             // targetShape stays null when the target has no declared shape, and the query's
             // instance is then null.
@@ -301,7 +299,7 @@ public sealed partial class Analyzer
             var record = target.GetAttributeValue("name")?.Trim();
 
             // The key of the record it points at, typed like that record's own key.
-            if (pivots)
+            if (holdsKey)
             {
                 var key = ModelInfo.KeyOf(ModelOptions(target).GetValueOrDefault("key"));
                 var field = Relation.ForeignKeyName(name, key);
@@ -317,13 +315,13 @@ public sealed partial class Analyzer
             }
 
             // The same holds for a declared _count field.
-            if (single && !shape.Fields.ContainsKey(name + "_count"))
+            if (list && !shape.Fields.ContainsKey(name + "_count"))
             {
                 shape.Fields[name + "_count"] = new FieldInfo(name + "_count", new TypeShape("number") { Declared = true }, null,
                     "How many " + name + " there are, on records read with ->with_count(" + name + ").") { Generated = true };
             }
 
-            Symbol method = new() { Name = name, Kind = SymbolKind.Function, DeclaringElement = e }; method.Description = "The " + name + " relation as a query of " + record + " records, to filter, count or add to: ->" + name + "()->where(...), ->" + name + "()->create(...)" + (single ? ", ->" + name + "()->attach(...) for a many to many relation." : ".");
+            Symbol method = new() { Name = name, Kind = SymbolKind.Function, DeclaringElement = e }; method.Description = "The " + name + " relation as a query of " + record + " records, to filter, count or add to: ->" + name + "()->where(...), ->" + name + "()->create(...)" + (list ? ", ->" + name + "()->attach(...) for a many to many relation." : ".");
             method.ReturnShape = new TypeShape("query") { Name = record, Instance = targetShape };
             shape.Methods[name] = method;
         }
