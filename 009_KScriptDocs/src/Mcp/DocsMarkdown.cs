@@ -135,9 +135,9 @@ public sealed class DocsMarkdown
             var info = m.Groups[2].Value.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             // A fence may name its language in its info string; one without, or with `try`, is in the guide's own.
             var written = info.Length == 0 || info[0] == "try" ? fenceLanguage : info[0];
-            // The fence's indent is written on both sides of the rewritten block.
-            var indent = m.Groups[1].Value;
-            return indent + Code(m.Groups[3].Value, written, format, out _) + indent;
+            // The fence's backticks are written on both sides of the rewritten block.
+            var fence = m.Groups[1].Value;
+            return fence + Code(m.Groups[3].Value, written, format, out _) + fence;
         });
 
     /// <summary>Writes <paramref name="code"/>, shown in <paramref name="format"/> when it has a counterpart.</summary>
