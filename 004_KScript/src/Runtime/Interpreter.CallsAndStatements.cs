@@ -14,7 +14,7 @@ using ExprNode = KScript.Syntax.ExprNode;
 
 namespace KScript.Runtime;
 
-/// <summary>Executes koda against an <see cref="Module"/> for server render, client render, and handlers.</summary>
+/// <summary>Executes code against a <see cref="Module"/> for server render, client render, and handlers.</summary>
 public sealed partial class Interpreter
 {
   /// <summary>

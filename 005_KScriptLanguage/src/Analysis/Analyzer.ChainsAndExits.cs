@@ -408,7 +408,7 @@ public sealed partial class Analyzer
 
     /// <summary>
     /// The columns the rows the <paramref name="rows"/> attribute of <paramref name="e"/>
-    /// evaluates to carry (#141), where what they carry is literal enough to say — a query
+    /// evaluates to carry, where what they carry is literal enough to say — a query
     /// result, a model, a model collection.
     /// </summary>
     internal TypeShape RowRecord(MarkupElement e, string rows)
@@ -425,7 +425,7 @@ public sealed partial class Analyzer
     }
 
     /// <summary>
-    /// The column names a data tag is asked for (#139) that are not among the columns of its
+    /// The column names a data tag is asked for that are not among the columns of its
     /// rows, and a record of each column found.
     /// </summary>
     private void CheckRowColumns()

@@ -19,7 +19,7 @@ namespace KScript.Language.Analysis
             (LambdaNode node, Scope scope) = dot;
             // A bare dot that has an owner here is analyzed as a member of that owner. Otherwise
             // it is recorded with an unknown shape and analyzed as a plain lambda.
-            if (node.IsBareDot && OwnerAt(scope, region.Source.ToSource(node.Span.Start), node.DotName, OwnerMode.Maybe) is (TypeShape owner, Symbol source))
+            if (node.IsBareDot && OwnerAt(scope, region.Source.ToSource(node.Span.Start), node.DotName, OwnerMode.Maybe) is (TypeShape owner, Symbol))
             {
                 AnalyzeOnThis(node, region, scope, owner);
                 return;
@@ -37,7 +37,7 @@ namespace KScript.Language.Analysis
             {
                 int region = pair.Key;
                 (LambdaNode node, ExpressionRegion written, Scope scope) = pair.Value; unclaimedDots.Remove(region);
-                if (OwnerAt(scope, region, node.DotName, OwnerMode.Any) is (TypeShape owner, Symbol source))
+                if (OwnerAt(scope, region, node.DotName, OwnerMode.Any) is (TypeShape owner, Symbol))
                 {
                     AnalyzeOnThis(node, written, scope, owner);
                 } else
