@@ -59,7 +59,7 @@ public sealed class FileCacheStore : CacheStore
 
     public override bool TryGet(string key, out object? value, out DateTime? expires)
     {
-        var found = Locked(() => TryGetUnlocked(key, out var v, out var e) ? (true, (object?)v, (DateTime?)e) : (false, null, null));
+        var found = Locked(() => TryGetUnlocked(key, out var v, out var e) ? (true, v, e) : (false, null, null));
         (value, expires) = (found.Item2, found.Item3);
         return found.Item1;
     }
@@ -111,7 +111,7 @@ public sealed class FileCacheStore : CacheStore
     private void PutUnlocked(string key, object? value, DateTime? expires)
     {
         Directory.CreateDirectory(Folder);
-        var entry = new Dictionary<string, object?> { ["key"] = key, ["expires"] = expires == null ? null : (object?)(expires.Value - DateTime.UnixEpoch).TotalSeconds, ["value"] = value };
+        var entry = new Dictionary<string, object?> { ["key"] = key, ["expires"] = expires == null ? null : (expires.Value - DateTime.UnixEpoch).TotalSeconds, ["value"] = value };
         var file = FileFor(key);
         // The temporary name ends in .tmp-<8 hex>, not .json, so the *.json scans in Flush and
         // Keys skip it.

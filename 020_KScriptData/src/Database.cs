@@ -370,7 +370,7 @@ internal sealed class Database : IKObject
             using DbDataReader reader = command.ExecuteReader();
             // A statement with no columns gives its affected-row count, boxed as a double rather
             // than an int.
-            return reader.FieldCount == 0 ? (object)(double)reader.RecordsAffected : (object)ReadAll(reader);
+            return reader.FieldCount == 0 ? (double)reader.RecordsAffected : ReadAll(reader);
         });
     }
 

@@ -542,7 +542,7 @@ internal sealed record Query : IKObject
     public List<object> Get(CallContext call)
     {
         var read = this.Database.Rows(call.Interpreter, this.Statement(call), this.Table)
-            .Select(r => (object)Records.Load(this, r, call))
+            .Select(r => Records.Load(this, r, call))
             .ToList();
         // Table rows and empty results need no batching and no relation loading.
         if (this.Model == null || read.Count == 0)
@@ -842,7 +842,7 @@ internal sealed record Query : IKObject
             ["items"] = items,
             ["page"] = (double)page,
             ["per_page"] = (double)perPage,
-            ["total"] = (double)totalCount,
+            ["total"] = totalCount,
             ["last_page"] = (double)lastPage,
             ["from"] = (double)from,
             ["to"] = (double)(items.Count == 0 ? 0 : from + items.Count - 1),
@@ -1182,10 +1182,10 @@ internal sealed record Query : IKObject
         {
             Dictionary<string, object> row => new List<Dictionary<string, object>> { row },
             List<object> many => many.Select(r =>
-                (Dictionary<string, object>)(r as Dictionary<string, object> ??
+                r as Dictionary<string, object> ??
                                              throw new KScriptException(
                                                  $"->insert() needs maps, one per row, but one is {Values.Describe(r)}.",
-                                                 "Argument"))).ToList()
+                                                 "Argument")).ToList()
             ,
             _ => throw new KScriptException(
                 $"->insert() needs a map, or a list of maps, but got {Values.Describe(rows)}.", "Argument")

@@ -51,7 +51,7 @@ public sealed partial class NetPackage : KScriptPackage
                 Uri folder = root.AbsolutePath.EndsWith('/') ? root : new UriBuilder(root) { Path = root.AbsolutePath + "/", Query = string.Empty, Fragment = string.Empty }.Uri;
                 // The entries are copied, so keys the script adds to its map later don't change
                 // the client's defaults.
-                Dictionary<string, object?> defaults = c.Arg(1) is null ? [] : new((Dictionary<string, object?>)c.Map(1));
+                Dictionary<string, object?> defaults = c.Arg(1) is null ? [] : new(c.Map(1));
                 return new NativeFunction("http_client", (CallContext call) =>
                 {
                     // Leading slashes are dropped so "/repos/x" stays under the base path instead
@@ -265,7 +265,7 @@ public sealed partial class NetPackage : KScriptPackage
             },
             Api);
         p.Command("query_string", "map", "A map as a URL query: a=1&b=two. A list is written once per item (tag=a&tag=b), the form @parse_query reads back.", "string",
-            (CallContext c) => QueryString((Dictionary<string, object?>)c.Map(0)));
+            (CallContext c) => QueryString(c.Map(0)));
         p.Command("download", "url, to, overwrite?: bool, timeout?: duration",
             "Downloads a URL to a file and returns the file's full path. Folders are created as needed, and a relative path is from the script's folder. overwrite: false keeps a file that is already there. timeout: is how long the whole download may take (30 minutes unless given), so a server that stops answering can't hold the script forever.", "string", c =>
             {
@@ -409,7 +409,7 @@ public sealed partial class NetPackage : KScriptPackage
     static object? Api(CallContext c)
     {
         // Copied with ordinal keys, so shorthands added below never change the caller's map.
-        Dictionary<string, object?> options = c.Arg(1) is null ? new(StringComparer.Ordinal) : new((Dictionary<string, object?>)c.Map(1), StringComparer.Ordinal);
+        Dictionary<string, object?> options = c.Arg(1) is null ? new(StringComparer.Ordinal) : new(c.Map(1), StringComparer.Ordinal);
         object? Shorthand(string name) => c.Arg(2 + Array.IndexOf(ApiShorthands, name), name);
         bool HasShorthand(string name) => c.Has(2 + Array.IndexOf(ApiShorthands, name), name);
         void Set(string option, object? value, string shorthand)

@@ -555,9 +555,9 @@ public sealed class TestPackage : KScriptPackage
                 // count is cast to double? to compare with the script's number. A fractional
                 // wanted count such as 2.5 never equals a count, and a list of 5 fails
                 // count_at_most="4".
-                if (atMost && (double?)count > wantedCount)
+                if (atMost && count > wantedCount)
                     throw Failure(run, $"Expected {valueText} to have at most {Values.FormatNumber(wantedCount)} {unit}, but it has {count}: {Show(value)}.", "value");
-                if (!atMost && (double?)count != wantedCount)
+                if (!atMost && count != wantedCount)
                     throw Failure(run, $"Expected {valueText} to have {Values.FormatNumber(wantedCount)} {unit}, but it has {count}: {Show(value)}.", "value");
                 break;
         }

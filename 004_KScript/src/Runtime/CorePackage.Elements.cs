@@ -413,7 +413,7 @@ public sealed partial class CorePackage : KScriptPackage
               // The signal is set as pending instead of thrown. Execution only notices it when the
               // running element checks Pending, and the enclosing <while> or <for> is what
               // consumes it.
-              Interpreter.Pending = new BreakSignal { Module = run.Module, Offset = ((MarkupNode)run.Element).Span.Start };
+              Interpreter.Pending = new BreakSignal { Module = run.Module, Offset = run.Element.Span.Start };
               return null;
           });
 
@@ -425,7 +425,7 @@ public sealed partial class CorePackage : KScriptPackage
           {
               // This works the same way as break. The loop reads the pending ContinueSignal and
               // goes straight to its next turn.
-              Interpreter.Pending = new ContinueSignal { Module = run.Module, Offset = ((MarkupNode)run.Element).Span.Start };
+              Interpreter.Pending = new ContinueSignal { Module = run.Module, Offset = run.Element.Span.Start };
               return null;
           });
 

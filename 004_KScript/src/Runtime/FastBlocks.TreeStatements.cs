@@ -31,7 +31,7 @@ internal sealed partial class FastBlocks {
         // A `<return>` with no value returns null.
         var value = e.GetAttribute("value") is { } a
             ? Boxed(TreeText(a.Value, lex, t, code))
-            : (Expression)Expression.Constant(null);
+            : Expression.Constant(null);
         // The returned value travels in the static field, and the signal only marks that a return
         // happened.
         code.Add(Expression.Assign(Expression.Field(null, ReturnedField), value));

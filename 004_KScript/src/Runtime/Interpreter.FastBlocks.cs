@@ -515,11 +515,11 @@ internal sealed partial class FastBlocks
                 {
                     // Keys exist only for key/value sources. Otherwise the first name gets the
                     // position as a double.
-                    frame[first].O = pairKeys != null ? pairKeys[index] : Boxes.Of((double)index);
+                    frame[first].O = pairKeys != null ? pairKeys[index] : Boxes.Of(index);
                     frame[second].O = rowItems[index];
                 }
                 else frame[first].O = rowItems[index];
-                if (atSlot >= 0) frame[atSlot].O = Boxes.Of((double)index);
+                if (atSlot >= 0) frame[atSlot].O = Boxes.Of(index);
                 if (itemSlot >= 0)
                 {
                     object enclosing = null;

@@ -212,7 +212,7 @@ namespace KScript.Language.Analysis
                 // The first parseable status from this type upward wins. If none is set, the
                 // status comes from the built-in type the topmost declared ancestor extends.
                 int? status = chain.Select(d => int.TryParse(d.Element.GetAttributeValue("status")?.Trim(), out int all) ? all : (int?)null).FirstOrDefault(s => s != null)
-                              ?? (chain.Count > 0 && chain[^1].Parent is string rootParent && ErrorTypes.BuiltIn.TryGetValue(rootParent, out ErrorType builtin) ? builtin.Status : null as int?);
+                              ?? (chain.Count > 0 && chain[^1].Parent is string rootParent && ErrorTypes.BuiltIn.TryGetValue(rootParent, out ErrorType builtin) ? builtin.Status : null);
                 string description = declared.Element.GetAttributeValue("description");
                 declared.Symbol.Description = Symbol.DeclarationDescription(description, "error " + declared.Symbol.Name + (parentName != null ? " extends " + parentName : string.Empty) + (status != null ? $" (status {status})" : string.Empty)
                                                                                           + (declared.Own.Fields.Count > 0 || chain.Count > 1 ? " {\n" + string.Concat(shape.Fields.Values.Where(f => !BaseErrorFields.Contains(f.Name)).Select(f => "  " + f.Name + ": " + f.Shape.Display() + "\n")) + "}" : string.Empty));

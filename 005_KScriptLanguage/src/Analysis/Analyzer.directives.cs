@@ -253,7 +253,7 @@ public sealed partial class Analyzer
         // same word read differently when it was inside ${} than outside it.
         foreach (var region in result.Regions.ToList())
         foreach (var spelled in OldSpellings.InExpression(
-            region.Parse is { } parse ? (IEnumerable<KScript.Syntax.ExprNode>)parse.Nodes : region.Template?.Expressions.Select(s => s.Node) ?? Enumerable.Empty<KScript.Syntax.ExprNode>(), region.Source.Value, IsCodeFile))
+            region.Parse is { } parse ? parse.Nodes : region.Template?.Expressions.Select(s => s.Node) ?? Enumerable.Empty<KScript.Syntax.ExprNode>(), region.Source.Value, IsCodeFile))
         {
             if (spelled.Code == "KS6010" && result.Diagnostics.Any(d => d.Code == "KS6012" && d.Span.Start == region.Source.ToSource(spelled.Span.Start))) continue; // already reported on the attribute, one report, not two
             Report(region.Source.ToSource(spelled.Span), OldSpellings.Severity(IsCodeFile), spelled.Code, spelled.Message,

@@ -514,7 +514,7 @@ namespace KScript.Syntax
                         || (left is BinaryNode { Operator: "<" or "<=" or ">" or ">=" } && !grouped.Contains(left)));
                 if (chained)
                 {
-                    var leftComparison = (chain?.Links[^1] as BinaryNode) ?? (BinaryNode)left;
+                    var leftComparison = chain?.Links[^1] ?? (BinaryNode)left;
                     // < and <= go one way, > and >= the other. 1 < $n > 0 is reported but still
                     // built as a chain.
                     if (Direction(leftComparison.Operator) != Direction(op))
