@@ -25,6 +25,10 @@ public static class TestCommand
 
   // A test file runs with the environment the project asked for: kscript test reads the file's kscript.json to find its
   // test.env. Testing is the work it exists for, so the convention holds here too; run kscript yourself for another set
+  // The word after --changed at i is a git base, not a path, when it is no flag and names no file or folder
+  private static bool HasChangedBase(string[] args, int i, string cwd) =>
+    i + 1 < args.Length && !args[i + 1].StartsWith("-", StringComparison.Ordinal) && !File.Exists(Path.Combine(cwd, args[i + 1])) && !Directory.Exists(Path.Combine(cwd, args[i + 1]));
+
   private static string? TestEnvironment(string[] args, string cwd)
   {
     // The test target is the first positional, the way runTests takes it; flags that take a value hold theirs back
@@ -35,7 +39,7 @@ public static class TestCommand
       // Skip the values of flags that take one, so "--filter foo" doesn't make foo the target.
       if (arg is "--filter" or "-f" or "--timeout" or "--junit") { i++; continue; }
       // A git base after --changed is not the target, the way runTests reads it.
-      if (arg == "--changed" && i + 1 < args.Length && !args[i + 1].StartsWith("-", StringComparison.Ordinal) && !File.Exists(Path.Combine(cwd, args[i + 1])) && !Directory.Exists(Path.Combine(cwd, args[i + 1]))) { i++; continue; }
+      if (arg == "--changed" && HasChangedBase(args, i, cwd)) { i++; continue; }
       if (!args[i].StartsWith('-')) target = args[i];
     }
     var start = target == null ? cwd : Path.GetFullPath(Path.Combine(cwd, target));
@@ -84,7 +88,7 @@ public static class TestCommand
         case "--changed":
           changed = true;
           // git names the base: --changed main compares the branch to main ("my changes"); bare --changed means uncommitted
-          if (i + 1 < args.Length && !args[i + 1].StartsWith("-", StringComparison.Ordinal) && !File.Exists(Path.Combine(cwd, args[i + 1])) && !Directory.Exists(Path.Combine(cwd, args[i + 1])))
+          if (HasChangedBase(args, i, cwd))
             changedBase = args[++i];
           break;
         case "-w" or "--watch": watch = true; break;

@@ -119,9 +119,7 @@ namespace KScript.Scaffolding {
         }
         var all = Path.Combine(root, file);
         var existing = File.Exists(all);
-        // A file's extension wins over the requested format; only a new one without either
-        // extension follows it.
-        var xml = existing || all.EndsWith(".ks.xml", StringComparison.OrdinalIgnoreCase) || MarkupParser.IsCodePath(all) ? !MarkupParser.IsCodePath(all) : format == "xml";
+        var xml = RouteMaker.IsXmlRoutes(all, existing, format);
         var api = name.StartsWith("api", StringComparison.Ordinal);
         var text = existing ? File.ReadAllText(all).Replace("\r\n", "\n") : RouteMaker.NewRoutesFile(api, xml);
         // These paths are checked for clashes. The passkey API adds only /me; /tokens is reserved

@@ -173,9 +173,7 @@ public static class RouteMaker
         var routesFile = RoutesFile(root, project, api, format);
         var abs = Path.Combine(root, routesFile);
         var exists = File.Exists(abs);
-        // A routes file keeps the language of its extension whatever --format says; only a new one
-        // without either extension follows the format.
-        var xml = exists || abs.EndsWith(".ks.xml", StringComparison.OrdinalIgnoreCase) || abs.EndsWith(".kscript", StringComparison.OrdinalIgnoreCase) ? !MarkupParser.IsCodePath(abs) : format == "xml";
+        var xml = IsXmlRoutes(abs, exists, format);
 
         // Everything after this works on \n lines, and the file is written back with \n.
         var source = exists ? File.ReadAllText(abs).Replace("\r\n", "\n") : NewRoutesFile(api, xml);
@@ -405,6 +403,11 @@ public static class RouteMaker
         }
         return name + ext;
     }
+
+    /// <summary>A routes file keeps the language of its extension whatever --format says; only a
+    /// new one without either extension follows the format.</summary>
+    internal static bool IsXmlRoutes(string path, bool exists, string format) =>
+        exists || path.EndsWith(".ks.xml", StringComparison.OrdinalIgnoreCase) || MarkupParser.IsCodePath(path) ? !MarkupParser.IsCodePath(path) : format == "xml";
 
     internal static string NewRoutesFile(bool api, bool xml)
     {

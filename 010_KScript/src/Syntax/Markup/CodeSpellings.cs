@@ -60,13 +60,9 @@ public static class CodeSpellings
         // Right to left, so writing one change doesn't move the rest of them.
         var built = new StringBuilder(code);
 
-        // Changes that share a start run latest-collected first, so an earlier insert lands in
-        // front of a later one.
-        foreach (var change in changes
-            .Select(static (c, n) => (c, n))
-            .OrderByDescending(static p => p.c.Span.Start)
-            .ThenByDescending(static p => p.n)
-            .Select(static p => p.c))
+        // The list is reversed before a stable sort, so changes that share a start run
+        // latest-collected first and an earlier insert lands in front of a later one.
+        foreach (var change in Enumerable.Reverse(changes).OrderByDescending(static c => c.Span.Start))
         {
             // A zero-length span makes this a pure insert, and empty new text makes it a pure
             // removal.
