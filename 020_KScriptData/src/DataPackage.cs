@@ -647,7 +647,7 @@ public sealed class DataPackage : KScriptPackage
             "unique conflict. The key must name a unique column. The returned count is the provider’s " +
             "affected-row count.", "number", (q, c) => q.Upsert(c, c.Map(0), c.Str(1, null))),
         new("sql", "", "The SQL the query runs and its parameters, without running it: " +
-            "{ sql, params }.", "map", (q, _) => q.Describe()),
+            "{ sql, params }.", "map", (q, c) => q.Describe(c)),
         new("with", "relations...: Self.fields(relations: only)",
             "Loads relations with the records, one query per relation rather than one per record: " +
             "`->with(author, tags)`, `->with(posts.tags)`, or `->with(posts: fn(q) => $q->where(published: true))` " +

@@ -129,7 +129,13 @@ internal sealed record Query : IKObject
         get => GroupBy.Count > 0 ? "grouped_query" : "query";
     }
 
-    public string ToText() => $"query on {this.Table}: {this.SelectStatement().Text}";
+    /// <summary>
+    ///     Printing has no CallContext to call a ->with_count() constrain or a relation's scope with,
+    ///     so the text leaves those counts out; ->sql() shows them.
+    /// </summary>
+    public string ToText() =>
+        $"query on {this.Table}: {(this with { Counts = this.Counts
+            .Where(c => c.Constrain == null && this.Model.Relation(c.Name).Scope == null).ToList() }).SelectStatement().Text}";
 
     public override string ToString() => this.ToText();
 
@@ -1340,9 +1346,9 @@ internal sealed record Query : IKObject
     /// <summary>
     ///     The query's SQL and parameters, for debugging.
     /// </summary>
-    public Dictionary<string, object> Describe()
+    public Dictionary<string, object> Describe(CallContext call)
     {
-        var statement = this.SelectStatement();
+        var statement = this.Statement(call);
         return new Dictionary<string, object>(StringComparer.Ordinal)
         {
             ["sql"] = statement.Text,

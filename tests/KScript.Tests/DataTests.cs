@@ -101,8 +101,11 @@ public class DataTests
             echo Post->where(title: 'Notes')->first().author.name
             $ada->posts()->create(title: 'Hello')
             echo Post->where(title: 'Hello')->first().author.name
+            $counted = Author->with_count(posts: fn(q) => $q->where(title: 'Notes'))
+            echo $counted->sql().params
+            echo $counted
             """);
-        Assert.Equal("2\nAda\nAda", output);
+        Assert.Equal("2\nAda\nAda\nNotes\nquery on authors: SELECT * FROM \"authors\"", output);
     }
 
     [Fact]
