@@ -102,7 +102,7 @@ internal static class JobRunner
         {
             // They decided the failure themselves, so fn failed() decides nothing, and fn
             // failed()'s own failure is reported beside it rather than replacing it.
-            return Final(interpreter, type, value, jobContext, signal.Error, clock);
+            return Final(interpreter, type, value, jobContext, signal.Error, job.Timeout, clock);
         }
         catch (Exception ex) when (timeout.IsCancellationRequested
                                    && ex is KScriptException or OperationCanceledException)
@@ -140,7 +140,7 @@ internal static class JobRunner
                 Elapsed = clock.Elapsed,
             };
         }
-        return Final(interpreter, type, value, jobContext, error, clock);
+        return Final(interpreter, type, value, jobContext, error, job.Timeout, clock);
     }
 
     private static AttemptResult AttemptPackageJob(
@@ -181,13 +181,17 @@ internal static class JobRunner
         return new AttemptResult { Outcome = JobOutcome.Failed, Error = error, Elapsed = clock.Elapsed };
     }
 
-    // Out of retries: run fn failed() when the type has one, then call it failed for good.
+    // Out of retries: run fn failed() when the type has one, then call it failed for good. After a
+    // timeout the attempt's token is spent, so fn failed() runs under one of its own with the same timeout.
     private static AttemptResult Final(
         Interpreter interpreter, JobType type, JobValue value,
-        Dictionary<string, object?> jobContext, KScriptException error, Stopwatch clock)
+        Dictionary<string, object?> jobContext, KScriptException error, double timeout, Stopwatch clock)
     {
         var final = new KScriptException(
             $"{type.Name} failed: {error.Message}", "JobFailed", error);
+        using var own = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(0.001, timeout)));
+        if (interpreter.Options.Cancellation.IsCancellationRequested)
+            interpreter.Options.Cancellation = own.Token;
         try
         {
             type.RunFailed(interpreter, value, jobContext, final);

@@ -77,6 +77,22 @@ public class QueueTests
         Assert.Contains("│ default │       1 │       0 │       0 │      0 │", Queue(folder, "status").Output);
         Assert.Equal("1", DataTests.Run(folder, "import KScript.Queue\necho @queue()->size()"));
         Assert.Equal(1, Queue(folder, "retry", "no-such-id").Code);
+
+        // A job that runs past its timeout on its last try still gets to clean up in fn failed().
+        File.AppendAllText(Path.Combine(folder, "jobs", "jobs.kscript"), """
+            job Slow(tries: 1, timeout: 200ms) {
+              fn handle() {
+                wait(duration: 5s)
+              }
+              fn failed(e) {
+                wait(duration: 10ms)
+                echo "cleaned up after { $e.message }"
+              }
+            }
+
+            """);
+        DataTests.Run(folder, "import KScript.Queue\nimport \"jobs/jobs.kscript\"\nSlow()->dispatch()");
+        Assert.Contains("cleaned up after Slow failed: Slow ran for more than", Worker(folder).Output);
     }
 
     [Fact]
