@@ -302,10 +302,13 @@ public static class Stylesheets
     /// call, optionally with a <c>!</c> before it.</summary>
     private static bool StartsExpression(string s, int i, out int start)
     {
+        // A '!' right after the brace marks a raw fill, as in a template, and is left out of the piece. A '!' after
+        // a space is a 'not' and stays in it.
+        if (i < s.Length && s[i] == '!') i++;
         while (i < s.Length && s[i] is ' ' or '\t')
             i++;
-        if (i < s.Length && s[i] == '!') i++;
         start = i;
+        if (i < s.Length && s[i] == '!') i++;
         if (i >= s.Length)
             return false;
         if (s[i] == '$')

@@ -13,6 +13,10 @@ public class StyleTests
             ".btn { color: { $vars.brand }; background: { @darken('#ffffff', '50%') }; border-color: { @lighten('#336699', '10%') }; }\n",
             Path.Combine(Path.GetTempPath(), "site.ks.css"), new() { ["brand"] = "#3355ff" });
         Assert.Equal(".btn { color: #3355ff; background: #808080; border-color: #4080bf; }\n", css);
+        // "{!" is a raw fill, as in a template; a '!' after a space is a 'not'.
+        Assert.Equal(".a { --dark: true; --light: false; }\n", Stylesheets.CompileText(
+            ".a { --dark: {!$vars.dark}; --light: { !$vars.dark }; }\n",
+            Path.Combine(Path.GetTempPath(), "not.ks.css"), new() { ["dark"] = true }));
     }
 
     [Fact]
