@@ -90,6 +90,14 @@ public class LanguageTests
     }
 
     [Fact]
+    public void ASpaceAfterAnOperatorOffersVariablesBelowTheFirstLine()
+    {
+        var text = "$count = 1\n$total = $count + \n";
+        var items = new LanguageService().GetCompletions(Analyzer.Analyze(text, "sum.kscript"), text.Length - 1, " ");
+        Assert.Contains(items, i => i.Label == "$count");
+    }
+
+    [Fact]
     public void RenameRefusesAnInvalidName()
     {
         var text = "$who = 'Ada'\necho $who\n";

@@ -358,7 +358,7 @@ public sealed partial class LanguageService
             || op == "??";
         if (info is null || !handled) return null;
         int opStart = at - op!.Length;
-        var region = analysis.InnermostRegion(r => r.Source.Value.Length > opStart && opStart >= 0
+        var region = analysis.InnermostRegion(r => r.SourceSpan.ContainsStrict(opStart)
             && IsOperatorToken(r, r.Source.FromSource(opStart), op!), opStart);
         if (region is null || !IsOperatorToken(region, region.Source.FromSource(opStart), op)) return null;
         var span = new TextSpan(offset, 0);
